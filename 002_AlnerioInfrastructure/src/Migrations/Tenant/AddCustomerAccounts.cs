@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Migrations.Tenant
+{
+    public partial class AddCustomerAccounts : Migration
+    {
+    }
+}

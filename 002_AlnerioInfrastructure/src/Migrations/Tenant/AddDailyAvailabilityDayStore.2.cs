@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Migrations.Tenant;
+
+public partial class AddDailyAvailabilityDayStore : Migration
+{
+}

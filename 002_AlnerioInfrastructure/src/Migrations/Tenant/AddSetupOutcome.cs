@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Migrations.Tenant
+{
+    /// <inheritdoc />
+    public partial class AddSetupOutcome : Migration
+    {
+    }
+}

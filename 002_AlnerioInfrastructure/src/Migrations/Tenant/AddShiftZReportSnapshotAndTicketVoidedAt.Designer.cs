@@ -1,0 +1,18 @@
+#nullable disable
+
+using Alnerio.Infrastructure.Persistence;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Migrations.Tenant
+{
+    [DbContext(typeof(TenantDbContext))]
+    [Migration("20261004140224_AddShiftZReportSnapshotAndTicketVoidedAt")]
+    public partial class AddShiftZReportSnapshotAndTicketVoidedAt : Migration
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Migrations.Tenant
+{
+    /// <inheritdoc />
+    public partial class AddTerminalShifts : Migration
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Alnerio.Infrastructure.Migrations.Tenant;
+
+/// <inheritdoc />
+public partial class AddTicketReportedInZ : Migration
+{
+}

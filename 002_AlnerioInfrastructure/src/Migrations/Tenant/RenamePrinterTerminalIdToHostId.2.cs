@@ -1,0 +1,15 @@
+using Alnerio.Infrastructure.Persistence;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Migrations.Tenant
+{
+    /// <inheritdoc />
+    [DbContext(typeof(TenantDbContext))]
+    [Migration("20260504020631_RenamePrinterTerminalIdToHostId")]
+    public partial class RenamePrinterTerminalIdToHostId : Migration
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Alnerio.Devices.Abstractions;
+
+/// <summary>
+/// Outcome of a device test; error fields may be null on success.
+/// </summary>
+public sealed record DeviceTestResult(bool Success, int ElapsedMs, string? ErrorCode, string? ErrorDetail);

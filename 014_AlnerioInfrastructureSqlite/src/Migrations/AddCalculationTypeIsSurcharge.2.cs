@@ -1,0 +1,20 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations;
+
+/// <summary>
+/// Adds the IsSurcharge column to the CalculationTypes table
+/// </summary>
+[DbContext(typeof(Alnerio.Infrastructure.Sqlite.Persistence.SqliteDbContext))]
+[Migration("20261004090359_AddCalculationTypeIsSurcharge")]
+public partial class AddCalculationTypeIsSurcharge : Migration
+{
+    /// <summary>
+    /// EF Core creates migrations through a public parameterless constructor, so this must stay
+    /// public and take no arguments.
+    /// </summary>
+    public AddCalculationTypeIsSurcharge()
+    {
+    }
+}

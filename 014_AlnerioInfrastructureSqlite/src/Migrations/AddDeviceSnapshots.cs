@@ -1,0 +1,15 @@
+using Alnerio.Infrastructure.Sqlite.Persistence;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(SqliteDbContext))]
+    [Migration("20260504025653_AddDeviceSnapshots")]
+    public partial class AddDeviceSnapshots : Migration
+    {
+    }
+}

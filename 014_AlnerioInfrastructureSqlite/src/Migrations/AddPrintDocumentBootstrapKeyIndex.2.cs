@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Alnerio.Infrastructure.Sqlite.Persistence;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations
+{
+    [DbContext(typeof(SqliteDbContext))]
+    [Migration("20261019074405_AddPrintDocumentBootstrapKeyIndex")]
+    /// <inheritdoc />
+    public partial class AddPrintDocumentBootstrapKeyIndex : Migration
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Alnerio.Infrastructure.Sqlite.Persistence;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddPrintJobOriginTerminal : Migration
+    {
+    }
+}

@@ -1,0 +1,26 @@
+using Alnerio.Infrastructure.Sqlite.Persistence;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(SqliteDbContext))]
+    [Migration("20261028202725_AddS18cNoDrawerClaim")]
+    public partial class AddS18cNoDrawerClaim : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using Alnerio.Infrastructure.Sqlite.Persistence;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations
+{
+    [DbContext(typeof(SqliteDbContext))]
+    [Migration("20261004135726_AddTicketCalculationRate")]
+    public partial class AddTicketCalculationRate : Migration
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using Alnerio.Infrastructure.Sqlite.Persistence;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations
+{
+    [DbContext(typeof(SqliteDbContext))]
+    [Migration("20261005011202_AddTicketReportedInZ")]
+    partial class AddTicketReportedInZ
+    {
+    }
+}

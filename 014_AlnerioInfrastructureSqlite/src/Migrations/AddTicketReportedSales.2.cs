@@ -1,0 +1,5 @@
+namespace Alnerio.Infrastructure.Sqlite.Migrations;
+
+using Microsoft.EntityFrameworkCore.Migrations;
+
+public partial class AddTicketReportedSales : Migration { }

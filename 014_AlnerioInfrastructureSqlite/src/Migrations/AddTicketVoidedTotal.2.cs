@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Alnerio.Infrastructure.Sqlite.Persistence;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations;
+
+[DbContext(typeof(SqliteDbContext))]
+[Migration("20261004184103_AddTicketVoidedTotal")]
+public partial class AddTicketVoidedTotal : Migration
+{
+}

@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Alnerio.Infrastructure.Sqlite.Persistence;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(SqliteDbContext))]
+    [Migration("20261005002723_AddTrialAnchor")]
+    public partial class AddTrialAnchor : Migration
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddWeakHardwareIndexes : Migration
+    {
+    }
+}

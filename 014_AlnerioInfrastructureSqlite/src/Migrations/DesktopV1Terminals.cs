@@ -1,0 +1,15 @@
+using Alnerio.Infrastructure.Sqlite.Persistence;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Alnerio.Infrastructure.Sqlite.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(SqliteDbContext))]
+    [Migration("20260421074217_DesktopV1Terminals")]
+    public partial class DesktopV1Terminals : Migration
+    {
+    }
+}

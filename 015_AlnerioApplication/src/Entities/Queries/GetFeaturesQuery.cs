@@ -1,0 +1,9 @@
+using Alnerio.Application.Entities.DTOs;
+using Alnerio.Mediation;
+
+namespace Alnerio.Application.Entities.Queries;
+
+/// <summary>
+/// The tenant's feature flags.
+/// </summary>
+public record GetFeaturesQuery : IRequest<List<FeatureFlagDto>>;

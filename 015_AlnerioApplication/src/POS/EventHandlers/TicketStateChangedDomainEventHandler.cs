@@ -1,0 +1,45 @@
+using Alnerio.Application.Automation.Events;
+using Alnerio.Application.Common.Interfaces;
+using Alnerio.Domain.POS.Events;
+using Alnerio.Mediation;
+using Microsoft.Extensions.Logging;
+
+namespace Alnerio.Application.POS.EventHandlers;
+
+public class TicketStateChangedDomainEventHandler : INotificationHandler<TicketStateChangedDomainEvent>
+{
+    private readonly IPublisher _publisher;
+    private readonly ICurrentTenantService _tenant;
+    private readonly ILogger<TicketStateChangedDomainEventHandler> _logger;
+
+    public TicketStateChangedDomainEventHandler(IPublisher publisher, ICurrentTenantService tenant,
+        ILogger<TicketStateChangedDomainEventHandler> logger)
+    {
+        _publisher = publisher;
+        _tenant = tenant;
+        _logger = logger;
+    }
+
+    /// <summary>
+    /// Forwards the domain state change to the rule engine as a live, non-simulated, non-test
+    /// event. The terminal comes from the current tenant context.
+    /// </summary>
+    public async Task Handle(TicketStateChangedDomainEvent notification, CancellationToken ct)
+    {
+        // Rule-engine failures must not block the state change, so any exception is logged and
+        // swallowed.
+        try
+        {
+            await _publisher.Publish(new TicketStateChangedEvent(
+                notification.TicketId, notification.TenantId, notification.BranchId, notification.UserId,
+                notification.PreviousState, notification.NewState, notification.GrandTotal,
+                notification.TotalPaid, notification.Currency, IsSimulation: false, TerminalId: _tenant.TerminalId,
+                DepartmentId: notification.DepartmentId, TicketTypeId: notification.TicketTypeId, IsTest: false), ct);
+        }
+        catch (Exception ex)
+        {
+            // Only the ticket id is logged, beside the exception.
+            _logger.LogError(ex, "Rule engine event failed for TicketStateChanged {TicketId}, proceeding", notification.TicketId);
+        }
+    }
+}

@@ -1,0 +1,45 @@
+namespace Alnerio.Application.Procurement.DTOs;
+
+/// <summary>
+/// Read-only snapshot of one supplier return for display and printing. StoreId and StoreName come
+/// last because they have defaults, so callers that omit them get an empty Guid and an empty name.
+/// </summary>
+public sealed record SupplierReturnDto(
+    Guid Id,
+    string Number,
+    Guid SupplierId,
+    string? SupplierNameAr,
+    string? SupplierNameEn,
+    string? SupplierPhone,
+    Guid BranchId,
+    string? BranchName,
+    Guid? PurchaseInvoiceId,
+    string? PurchaseInvoiceNumber,
+    string? SupplierInvoiceNumber,
+    string Reason,
+    string? Notes,
+    string? RepresentativeName,
+    decimal Subtotal,
+    decimal DiscountAmount,
+    decimal VatAmount,
+    decimal NetTotal,
+    decimal CarryingCost,
+    decimal RefundNow,
+    string RefundSource,
+    Guid? RefundMethodId,
+    string? RefundMethodName,
+    string? RefundMethodNameAr,
+    string? CreditNoteReference,
+    DateTime? CreditNoteDate,
+    decimal? CreditedAmount,
+    string Status,
+    DateTime CreatedAt,
+    string? CreatedByName,
+    decimal SupplierBalance,
+    string? ShopName,
+    string? ShopNameAr,
+    string? TimeZone,
+    List<SupplierReturnLineDto> Lines,
+    List<SupplierReturnLedgerRowDto> LedgerRows,
+    Guid StoreId = default,
+    string StoreName = "");

@@ -1,0 +1,50 @@
+namespace Alnerio.Application.Shifts.DTOs;
+
+/// <summary>
+/// Positional record, so equality compares every field; AdjustmentTickets is compared by list
+/// reference, not contents. Parameters after CashAccountCollections have defaults, so callers may
+/// omit them. The nullable Refunds, RefundCount and NoDrawer amounts let null mean "not supplied",
+/// distinct from zero.
+/// </summary>
+public record ZReportDto(
+    Guid ShiftId,
+    DateTime OpenedAt,
+    DateTime? ClosedAt,
+    string Duration,
+    Guid CashierUserId,
+    int TicketCount,
+    decimal TotalSales,
+    decimal CashTotal,
+    decimal CardTotal,
+    decimal OtherTotal,
+    decimal OpeningBalance,
+    decimal CashIn,
+    decimal CashOut,
+    decimal ExpectedCash,
+    decimal ActualCash,
+    decimal Variance,
+    int DiscountCount,
+    decimal DiscountTotal,
+    int VoidCount,
+    decimal VoidTotal,
+    decimal TaxCollected,
+    decimal OnAccountSales,
+    decimal AccountCollections,
+    decimal CashAccountCollections,
+    bool ExpectedCashNegative = false,
+    string? CashierName = null,
+    decimal SalesAdjustments = 0m,
+    decimal SupplierPayments = 0m,
+    int SupplierPaymentCount = 0,
+    decimal SupplierRefunds = 0m,
+    int SupplierRefundCount = 0,
+    string? ShiftScope = null,
+    Guid? DrawerTerminalId = null,
+    string? DrawerName = null,
+    string? OpenedOnTerminalName = null,
+    IReadOnlyList<ZAdjustmentTicketDto>? AdjustmentTickets = null,
+    decimal? Refunds = null,
+    int? RefundCount = null,
+    decimal? NoDrawerCard = null,
+    decimal? NoDrawerOther = null,
+    decimal? NoDrawerCash = null);
