@@ -13,6 +13,8 @@ public enum LicenseInstallOutcome
     Malformed,
     /// <summary>The running build ships the placeholder public key.</summary>
     Unverifiable,
+    /// <summary>A rejected install carries its cause in <see cref="LicenseInstallResult.Rejection"/>.</summary>
+    Rejected,
 }
 
 /// <summary>How a licence removal attempt ended.</summary>
@@ -39,6 +41,8 @@ public enum LicenseRejection
     Unverifiable,
     /// <summary>The candidate file could not be read at all.</summary>
     Unreadable,
+    /// <summary>The licence text has no content.</summary>
+    Empty,
 }
 
 /// <summary>Result of <see cref="LicenseInstaller.Install"/>.</summary>

@@ -114,7 +114,7 @@ public static class LicenseIssuance
             // Matching is ordinal and case-sensitive, so a key differing only in case from a
             // catalog key is reported as unread.
             var unenforced = draft.Entitlements
-                .Where(e => !LicenseEntitlementCatalog.Known.Any(k => string.Equals(k.Key, e, StringComparison.Ordinal)))
+                .Where(e => !LicenseEntitlementCatalog.Known.Any(k => string.Equals(k.Id, e, StringComparison.Ordinal)))
                 .ToArray();
             if (unenforced.Length > 0)
                 outcome.Add(

@@ -89,7 +89,7 @@ public sealed class LicenseStore
     public LicenseRemovalResult Remove(bool keepBackup = true)
     {
         if (!File.Exists(LicensePath))
-            return new LicenseRemovalResult(LicenseRemovalOutcome.NotPresent, LicensePath, null, null);
+            return new LicenseRemovalResult(LicenseRemovalOutcome.NotFound, LicensePath, null, null);
 
         // A readable envelope still reports who had it; a damaged one reports nothing. Wire format only
         // parses, it never verifies.

@@ -32,7 +32,7 @@ public sealed class FileAcceptedSequenceStore : IAcceptedSequenceStore
         _path = Path.GetFullPath(path ?? throw new ArgumentNullException(nameof(path)));
     }
 
-    public (long Sequence, int Triggers) ReadTriggered()
+    public (long ReleaseSequence, int Triggered) ReadTriggered()
     {
         lock (_gate)
         {

@@ -109,7 +109,7 @@ public sealed class UpdateRunCoordinator
         if (!await _lock.WaitAsync(millisecondsTimeout: 0, ct).ConfigureAwait(false))
         {
             _logger.LogInformation("Scheduled update run skipped: a manual operation is in progress");
-            return new ScheduledRunResult(Skipped: true, Run: null);
+            return new ScheduledRunResult(Skipped: true, Result: null);
         }
 
         try
@@ -258,7 +258,7 @@ public sealed class UpdateRunCoordinator
             // With no attempt id in memory, for example after a restart, a zero-attempt id for
             // this sequence is built so the reply still carries one.
             attemptId = _pendingAttemptId
-                ?? UpdateOrchestrator.NextAttemptId(releaseSequence, releaseSequence, attempt: 0);
+                ?? UpdateOrchestrator.NextAttemptId(releaseSequence, releaseSequence, attempts: 0);
         }
 
         _logger.LogInformation(
