@@ -45,12 +45,20 @@ internal class Program
         return new ServiceControl.WindowsProcessProbe();
     }
 
-    private static int Main(string[] args)
+    private static int Main(string[] args) => Run(args);
+
+    /// <summary>
+    /// The whole program. <paramref name="configPath"/> and <paramref name="configureServices"/> are
+    /// left null when started as the service; tests and the ServiceControl stand-in host
+    /// (stubs/ServiceControl) use them to name another config file and to register their own
+    /// IServiceController / IProcessProbe over Program's Windows-only ones.
+    /// </summary>
+    internal static int Run(string[] args, string? configPath = null, Action<IServiceCollection>? configureServices = null)
     {
         // Resolve the config-file path off AppContext.BaseDirectory (NOT Directory.GetCurrentDirectory()):
         // SCM Windows Services with no configured WorkingDirectory start with cwd=%SystemRoot%\System32,
         // so a cwd-relative load would crash on FileNotFoundException and the SCM would restart-loop.
-        string configPath = Path.Combine(AppContext.BaseDirectory, "updater.appsettings.json");
+        configPath ??= Path.Combine(AppContext.BaseDirectory, "updater.appsettings.json");
 
         UpdaterConfig config;
         try
@@ -178,7 +186,7 @@ internal class Program
 
             // 24-hour backup-freshness gate over the configured backup directories.
             builder.Services.AddSingleton<Pipeline.IBackupPrecondition>(_ => new Pipeline.RecentBackupPrecondition(
-                roots: config.Paths.BackupsDirs,
+                backupsDirs: config.Paths.BackupsDirs,
                 maxAge: TimeSpan.FromHours(24),
                 // System clock.
                 clock: static () => DateTimeOffset.UtcNow));
@@ -186,18 +194,20 @@ internal class Program
             // Apply pipeline: every collaborator resolves via the container.
             builder.Services.AddSingleton(sp => new Pipeline.ApplyPipeline(
                 config: config,
-                serviceController: sp.GetRequiredService<ServiceControl.IServiceController>(),
+                service: sp.GetRequiredService<ServiceControl.IServiceController>(),
                 processProbe: sp.GetRequiredService<ServiceControl.IProcessProbe>(),
-                coordinator: sp.GetRequiredService<ServiceControl.ServiceControlCoordinator>(),
-                healthGate: sp.GetRequiredService<Health.IHealthGate>(),
-                backupPrecondition: sp.GetRequiredService<Pipeline.IBackupPrecondition>(),
+                serviceControl: sp.GetRequiredService<ServiceControl.ServiceControlCoordinator>(),
+                health: sp.GetRequiredService<Health.IHealthGate>(),
+                backup: sp.GetRequiredService<Pipeline.IBackupPrecondition>(),
                 // System clock.
                 clock: static () => DateTimeOffset.UtcNow,
-                applyPipelineLogger: sp.GetRequiredService<ILogger<Pipeline.ApplyPipeline>>()));
+                logger: sp.GetRequiredService<ILogger<Pipeline.ApplyPipeline>>()));
 
             // The worker watches for committed manifests; the full
             // verify→backup→apply→service-control→health→rollback pipeline runs per manifest.
             builder.Services.AddHostedService<UpdaterWorker>();
+
+            configureServices?.Invoke(builder.Services);
 
             IHost host = builder.Build();
             // Run blocks until the host shuts down, and a normal stop returns 0. The guard's using

@@ -37,4 +37,4 @@ public sealed record DrawerPulseCommand(Guid DeviceId, DeviceConnectionKind Conn
     : DeviceCommand(DeviceId, Connection, ConnectionTarget);
 
 /// <summary>Result of executing a DeviceCommand.</summary>
-public sealed record DeviceExecuteResult(bool Success, int ElapsedMs, string? ErrorCode, string? ErrorDetail);
+public sealed record DeviceExecuteResult(bool Success, int ElapsedMs = 0, string? ErrorCode = null, string? ErrorDetail = null);

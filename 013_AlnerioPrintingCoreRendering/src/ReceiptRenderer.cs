@@ -381,7 +381,7 @@ public class ReceiptRenderer
                                 {
                                     col.Item().PaddingRight(12f).Text(t =>
                                     {
-                                        if (kc.Action == CustomizationAction.Removed)
+                                        if (kc.Action == RecipeCustomizationAction.Removed)
                                         {
                                             t.Span("  - " + kc.OriginalNameAr).FontSize(7f).FontColor(PrintSafeColors.Removed);
                                         }

@@ -295,7 +295,10 @@ public sealed class HostHubClient : BackgroundService
 
     private async Task SayHelloAsync(HubConnection connection, CancellationToken ct)
     {
-        var discovered = await _device.EnumerateAsync(ct);
+        // The upload is capped (HostDiscoveryBudget.MaxBytes) so the hub never refuses the Hello.
+        var discovered = HostDiscoveryBudget.Fit(await _device.EnumerateAsync(ct), out var dropped);
+        if (dropped > 0)
+            _log.LogWarning("{Dropped} discovered device(s) left out of Hello to stay within {MaxBytes} bytes", dropped, HostDiscoveryBudget.MaxBytes);
         var hello = new HostHello(Environment.MachineName, Platform(), _handshake.ShellVersion, discovered);
         await connection.InvokeAsync("Hello", hello, ct);
         // Counted only after the server accepted the Hello invocation.

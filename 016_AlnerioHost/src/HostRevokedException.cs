@@ -3,8 +3,14 @@ namespace Alnerio.Host;
 /// <summary>The server rejected this host's token outright; it will never improve.</summary>
 public sealed class HostRevokedException : Exception
 {
+    public HostRevokedException(string reason)
+        : base($"The server refused this host's registration: {reason}")
+    {
+        Reason = reason;
+    }
+
     /// <summary>
-    /// Has no setter or constructor parameter here, so it always reads null.
+    /// The server's refusal code, such as TERMINAL_REVOKED.
     /// </summary>
     public string Reason { get; }
 }

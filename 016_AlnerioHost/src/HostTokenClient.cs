@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Alnerio.Host.Core.Transport;
 using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Host;

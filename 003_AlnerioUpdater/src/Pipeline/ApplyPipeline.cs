@@ -181,7 +181,7 @@ public sealed class ApplyPipeline
         {
             // The first journal write for this attempt. Corrupt-journal and unresolved-attempt
             // failures abort here, before any stage copy or extraction.
-            _journal.Append(updateId, UpdateState.ApplyRequested, seq, version);
+            _journal.Append(updateId, UpdateState.Downloaded, seq, version);
         }
         catch (JournalCorruptException ex)
         {
@@ -195,9 +195,9 @@ public sealed class ApplyPipeline
                 ApplyResult.Quarantined("unresolved in-progress attempt: " + ex.Message), ct).ConfigureAwait(false);
         }
 
-        // A fresh request always starts from ApplyRequested; the resume path passes the last
+        // A fresh request always starts from Downloaded; the resume path passes the last
         // journaled state instead.
-        return await DriveForwardAsync(updateId, located, request.CoreRequest, lastState: UpdateState.ApplyRequested, ct)
+        return await DriveForwardAsync(updateId, located, request.CoreRequest, lastState: UpdateState.Downloaded, ct)
             .ConfigureAwait(false);
     }
 
@@ -230,7 +230,7 @@ public sealed class ApplyPipeline
             case ResolutionAction.Restore:
                 return await RestoreAsync(resolution.LastRecord!, ct).ConfigureAwait(false);
 
-            case ResolutionAction.ResumeApply:
+            case ResolutionAction.Resume:
                 return await ResumePreMutationAsync(resolution.LastRecord!, ct).ConfigureAwait(false);
 
             default:
@@ -275,7 +275,7 @@ public sealed class ApplyPipeline
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             string reason = "could not take a private copy of the staged release: " + ex.Message;
-            _journal.Append(updateId, UpdateState.VerificationFailed, seq, version);
+            _journal.Append(updateId, UpdateState.Failed, seq, version);
             _history.FinishedWithoutStart(seq, PriorLabel(), version, "VerificationFailed", reason);
             return await AbortPreMutationAsync(ApplyResult.VerificationFailed(reason), ct).ConfigureAwait(false);
         }
@@ -312,7 +312,7 @@ public sealed class ApplyPipeline
         // Started is reserved for verified attempts.
         if (!verdict.IsValid)
         {
-            _journal.Append(updateId, UpdateState.VerificationFailed, seq, version);
+            _journal.Append(updateId, UpdateState.Failed, seq, version);
             _history.FinishedWithoutStart(seq, PriorLabel(), version, "VerificationFailed", verdict.Reason);
             return await AbortPreMutationAsync(
                 ApplyResult.VerificationFailed(verdict.Reason ?? "executor verification failed"), ct).ConfigureAwait(false);
@@ -324,9 +324,9 @@ public sealed class ApplyPipeline
         // 2) The recent-backup precondition — no backup, no mutation.
         if (!_backup.HasRecentBackup())
         {
-            // A missing backup is journaled as VerificationFailed, the same terminal state as a
+            // A missing backup is journaled as Failed, the same terminal state as a
             // failed check, so the journal does not resume it.
-            _journal.Append(updateId, UpdateState.VerificationFailed, seq, version);
+            _journal.Append(updateId, UpdateState.Failed, seq, version);
             _history.Finished(attemptId, seq, PriorLabel(), version, "BackupMissing", "no recent pre-update backup");
             return await AbortPreMutationAsync(
                 ApplyResult.BackupMissing("no recent pre-update backup; aborting before any mutation"), ct).ConfigureAwait(false);
@@ -346,21 +346,21 @@ public sealed class ApplyPipeline
         }
         catch (Exception ex) when (ex is ZipExtractionException or IOException)
         {
-            _journal.Append(updateId, UpdateState.VerificationFailed, seq, version);
+            _journal.Append(updateId, UpdateState.Failed, seq, version);
             _history.Finished(attemptId, seq, PriorLabel(), version, "VerificationFailed", "artifact extraction failed: " + ex.Message);
             return await AbortPreMutationAsync(
                 ApplyResult.VerificationFailed("artifact extraction failed: " + ex.Message), ct).ConfigureAwait(false);
         }
 
         // Journal only the validation steps the resumed attempt has not recorded yet.
-        if (lastState == UpdateState.ApplyRequested)
+        if (lastState == UpdateState.Downloaded)
         {
-            _journal.Append(updateId, UpdateState.ChecksumValidated, seq, version);
-            _journal.Append(updateId, UpdateState.ReadyForSwap, seq, version);
+            _journal.Append(updateId, UpdateState.Verified, seq, version);
+            _journal.Append(updateId, UpdateState.HandedOff, seq, version);
         }
-        else if (lastState == UpdateState.ChecksumValidated)
+        else if (lastState == UpdateState.Verified)
         {
-            _journal.Append(updateId, UpdateState.ReadyForSwap, seq, version);
+            _journal.Append(updateId, UpdateState.HandedOff, seq, version);
         }
 
         return await MutationWindowAsync(updateId, located, attemptId, ct).ConfigureAwait(false);
@@ -401,7 +401,7 @@ public sealed class ApplyPipeline
 
         // The rollback plan must exist on disk before the first mutation.
         _rollbackStore.Write(new RollbackPlan { UpdateId = updateId, PriorVersion = priorLabel, TargetVersion = version });
-        _journal.Append(updateId, UpdateState.StopIssued, seq, version);
+        _journal.Append(updateId, UpdateState.Applying, seq, version);
 
         // Stop, PID-confirmed.
         var stop = await _serviceControl.StopAndConfirmAsync(_service, _processProbe, ct).ConfigureAwait(false);
@@ -412,7 +412,7 @@ public sealed class ApplyPipeline
             // No swap has begun; put the service back rather than leave it stopped.
             await TryStartAsync(ct).ConfigureAwait(false);
             _rollbackStore.Clear();
-            _journal.Append(updateId, UpdateState.VerificationFailed, seq, version);
+            _journal.Append(updateId, UpdateState.Failed, seq, version);
             _history.Finished(attemptId, seq, priorLabel, version, "StopFailed", stop.Reason);
             return ApplyResult.StopFailed(stop.Reason ?? "service stop could not be PID-confirmed");
         }
@@ -444,14 +444,14 @@ public sealed class ApplyPipeline
             await TryStartAsync(ct).ConfigureAwait(false);
 
             _rollbackStore.Clear();
-            _journal.Append(updateId, UpdateState.VerificationFailed, seq, version);
+            _journal.Append(updateId, UpdateState.Failed, seq, version);
             _history.Finished(attemptId, seq, priorLabel, version, "RolledBack", why);
             return ApplyResult.RolledBack($"rolled back to '{priorLabel}': {why}");
         }
 
-        // BootVerificationPassed is journaled before the bookkeeping so a crash inside Commit
+        // BootVerified is journaled before the bookkeeping so a crash inside Commit
         // resumes through CommitFromRecord, not Restore.
-        _journal.Append(updateId, UpdateState.BootVerificationPassed, seq, version);
+        _journal.Append(updateId, UpdateState.BootVerified, seq, version);
         Commit(updateId, seq);
         _journal.Append(updateId, UpdateState.Committed, seq, version);
         _history.Finished(attemptId, seq, priorLabel, version, "Committed");
@@ -493,9 +493,9 @@ public sealed class ApplyPipeline
         await TryStartAsync(ct).ConfigureAwait(false);
 
         _rollbackStore.Clear();
-        // Journaled as VerificationFailed so the attempt is terminal and the next boot resolves
+        // Journaled as Failed so the attempt is terminal and the next boot resolves
         // nothing.
-        _journal.Append(last.AttemptId, UpdateState.VerificationFailed, last.ReleaseSequence, last.Version);
+        _journal.Append(last.AttemptId, UpdateState.Failed, last.ReleaseSequence, last.Version);
         CloseHistoryOnResume(last, "RolledBack", $"restored to '{priorLabel}' after an interrupted apply");
         return ApplyResult.RolledBack($"restored to '{priorLabel}' after an interrupted apply");
     }
@@ -512,7 +512,7 @@ public sealed class ApplyPipeline
         var located = _locator.Locate(updateId);
         if (located is null)
         {
-            _journal.Append(updateId, UpdateState.VerificationFailed, last.ReleaseSequence, last.Version);
+            _journal.Append(updateId, UpdateState.Failed, last.ReleaseSequence, last.Version);
             CloseHistoryOnResume(last, "UnknownUpdate", $"no staged release matches '{updateId}'");
             return ApplyResult.Unknown(updateId);
         }

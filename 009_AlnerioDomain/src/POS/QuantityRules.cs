@@ -20,7 +20,7 @@ public static class QuantityRules
         // considered.
         if (quantity <= 0)
             throw new DomainException(
-                DomainErrorCodes.InvalidQuantity,
+                ErrorCodes.InvalidQuantity,
                 "Quantity must be greater than zero.");
 
         if (!SaleUnits.IsMeasured(unitCode))
@@ -28,7 +28,7 @@ public static class QuantityRules
             // Non-measured units must be whole numbers: 2.0 passes, but 2.5 throws.
             if (quantity != decimal.Truncate(quantity))
                 throw new DomainException(
-                    DomainErrorCodes.QuantityMustBeWhole,
+                    ErrorCodes.QuantityMustBeWhole,
                     "This product is sold by the piece; its quantity must be a whole number.");
             return;
         }
@@ -40,7 +40,7 @@ public static class QuantityRules
         // while 1.234 passes; a negative decimals value clamps to 0 and requires whole numbers.
         if (decimal.Round(quantity, places) != quantity)
             throw new DomainException(
-                DomainErrorCodes.QuantityTooPrecise,
+                ErrorCodes.QuantityTooPrecise,
                 $"This product's quantity takes at most {places} decimal places.")
             { Details = new { decimalPlaces = places } };
     }

@@ -13,4 +13,5 @@ public enum SharedInitializationState
     Initializing = 1,
     Ready = 2,
     Failed = 3,
+    Corrupt = 4,
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Alnerio.Domain.Common;
-using Alnerio.RuleEngine.Evaluation;
 
 namespace Alnerio.RuleEngine.Abstractions;
 

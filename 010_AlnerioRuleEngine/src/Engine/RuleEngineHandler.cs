@@ -329,7 +329,7 @@ public  class RuleEngineHandler : INotificationHandler<IRuleEvent>
                 }
 
                 var context = new RuleActionContext(notification, action.Parameters, _serviceProvider, _logger,
-                    ruleId: rule.RuleId);
+                    RuleId: rule.RuleId);
                 var outer = ActiveRules.Value;
                 // The rule is pushed onto the chain only while its handler runs, so events raised
                 // by the handler see it. The chain is restored in finally so the next rule starts
@@ -530,7 +530,7 @@ public  class RuleEngineHandler : INotificationHandler<IRuleEvent>
                                 var bgLogger = sp.GetRequiredService<ILoggerFactory>()
                                     .CreateLogger("RuleAction." + actionType);
                                 var context = new RuleActionContext(
-                                    eventSnapshot, actionParams, sp, bgLogger, ruleId: ruleId);
+                                    eventSnapshot, actionParams, sp, bgLogger, RuleId: ruleId);
                                 await handler.ExecuteAsync(context, cancelToken);
                                 // The in-memory path ignores SkipReason and records every
                                 // completed action as Success.

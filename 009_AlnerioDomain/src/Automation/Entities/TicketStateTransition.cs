@@ -47,8 +47,8 @@ public class TicketStateTransition : Entity, ITenantScoped
                 "TICKET_STATUS_SYSTEM_GROUP",
                 "The money transitions cannot be edited.");
 
-        Entities.TicketStatusCodes.EnsureValid(fromCode);
-        Entities.TicketStatusCodes.EnsureValid(toCode);
+        TicketStatusCodes.EnsureValid(fromCode);
+        TicketStatusCodes.EnsureValid(toCode);
 
         // GroupKey is set after Create because Create always leaves it as Guid.Empty.
         var t = Create(tenantId, fromCode, toCode, requiredPermission, id);

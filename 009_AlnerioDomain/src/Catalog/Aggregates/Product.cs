@@ -216,7 +216,7 @@ public class Product : AggregateRoot, ITenantScoped, IAuditable
                 Details = new { unit = code, soldBy = soldBy.ToString() }
             };
         // A timed product is sold by the piece — its quantity is the billed blocks.
-        if (IsTimed && soldBy != ProductSoldBy.ByEach)
+        if (IsTimed && soldBy != ProductSoldBy.Unit)
             throw TimedInvalid("soldBy", "A timed product is sold by the piece (its quantity is billed blocks).");
 
         // When no decimals are passed, the defaults for this way of selling are used, but they
@@ -224,12 +224,12 @@ public class Product : AggregateRoot, ITenantScoped, IAuditable
         var decimals = quantityDecimals
             ?? SaleUnits.DefaultDecimalsFor(soldBy);
         // A product sold by the piece has no decimals; any other way of selling keeps at least one.
-        var maxDecimals = soldBy == ProductSoldBy.ByEach
+        var maxDecimals = soldBy == ProductSoldBy.Unit
             ? 0
             : SaleUnits.MaxDecimalsOf(code);
         // Example: selling by the piece allows exactly 0 decimals; a weighed unit whose maximum is
         // 3 allows 1 to 3, and 0 is refused.
-        var minDecimals = soldBy != ProductSoldBy.ByEach ? 1 : 0;
+        var minDecimals = soldBy != ProductSoldBy.Unit ? 1 : 0;
         if (decimals < minDecimals || decimals > maxDecimals)
             throw new DomainException(
                 "QUANTITY_DECIMALS_INVALID",
@@ -281,7 +281,7 @@ public class Product : AggregateRoot, ITenantScoped, IAuditable
             throw TimedInvalid("minimum", $"The minimum must be 0–{MaxTimedMinimumMinutes} minutes.");
         if (graceMinutes < 0 || graceMinutes >= blockMinutes)
             throw TimedInvalid("grace", "The grace must be at least 0 and shorter than the block.");
-        if (SoldBy != ProductSoldBy.ByEach)
+        if (SoldBy != ProductSoldBy.Unit)
             throw TimedInvalid("soldBy", "A timed product is sold by the piece (its quantity is billed blocks).");
         if (Price <= 0)
             throw TimedInvalid("price", "A timed product needs an hourly rate above zero.");

@@ -22,7 +22,7 @@ public class DeferredEvent : Entity, ITenantScoped
     public int PayloadVersion { get; private set; }
     public Guid? TicketId { get; private set; }
     public string PayloadJson { get; private set; } = "{}";
-    public string Status { get; private set; } = DeferredEventStatus.Pending;
+    public string Status { get; private set; } = DeferredEventStatuses.Pending;
     public string? LastError { get; private set; }
     public DateTime CreatedAt { get; private set; }
     public DateTime? DoneAt { get; private set; }

@@ -8,7 +8,7 @@ namespace Alnerio.Domain.Devices.Snapshots;
 /// Tenant jurisdiction: routes tenant discovery reads. The agent does NOT
 /// supply a tenant — resolved server-side.
 /// </summary>
-public sealed class DeviceSnapshot : Entity, Common.Interfaces.ITenantScoped
+public sealed class DeviceSnapshot : Entity, Domain.Common.Interfaces.ITenantScoped
 {
     /// <summary>Max length the API enforces on AgentPlatform (e.g., "Windows 11").</summary>
     public const int MaxAgentPlatformLength = 20;

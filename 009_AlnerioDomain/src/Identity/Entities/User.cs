@@ -1,7 +1,7 @@
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Common.Interfaces;
 using Alnerio.Domain.Identity.ValueObjects;
-using Alnerio.Domain.Shared.ValueObjects;
+using Alnerio.Domain.Common.SharedKernel;
 
 namespace Alnerio.Domain.Identity.Entities;
 

@@ -62,8 +62,8 @@ public class StockTransfer : AggregateRoot, ITenantScoped
     public static StockTransfer Create(
         Guid tenantId,
         string number,
-        Common.StoreRef source,
-        Common.StoreRef destination,
+        StoreRef source,
+        StoreRef destination,
         string? notes,
         string? idempotencyKey,
         string requestHash,

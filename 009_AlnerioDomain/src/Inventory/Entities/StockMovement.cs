@@ -42,7 +42,7 @@ public class StockMovement : Common.Entity, Common.Interfaces.ITenantScoped
     /// </summary>
     public static StockMovement CreateReceive(
         Guid tenantId,
-        Common.StoreRef store,
+        StoreRef store,
         Guid inventoryItemId,
         decimal quantity,
         Guid uomId,
@@ -97,7 +97,7 @@ public class StockMovement : Common.Entity, Common.Interfaces.ITenantScoped
     /// </summary>
     public static StockMovement CreateDeduction(
         Guid tenantId,
-        Common.StoreRef store,
+        StoreRef store,
         Guid inventoryItemId,
         decimal quantity,
         Guid uomId,
@@ -141,7 +141,7 @@ public class StockMovement : Common.Entity, Common.Interfaces.ITenantScoped
     /// </summary>
     public static StockMovement CreateReversal(
         Guid tenantId,
-        Common.StoreRef store,
+        StoreRef store,
         Guid inventoryItemId,
         decimal quantity,
         Guid uomId,
@@ -184,7 +184,7 @@ public class StockMovement : Common.Entity, Common.Interfaces.ITenantScoped
     /// </summary>
     public static StockMovement CreateAdjustment(
         Guid tenantId,
-        Common.StoreRef store,
+        StoreRef store,
         Guid inventoryItemId,
         decimal quantity,
         Guid uomId,
@@ -229,7 +229,7 @@ public class StockMovement : Common.Entity, Common.Interfaces.ITenantScoped
     /// is never invented here.</summary>
     public static StockMovement CreateWaste(
         Guid tenantId,
-        Common.StoreRef store,
+        StoreRef store,
         Guid inventoryItemId,
         decimal quantity,
         Guid uomId,
@@ -272,7 +272,7 @@ public class StockMovement : Common.Entity, Common.Interfaces.ITenantScoped
     /// </summary>
     public static StockMovement CreateWasteReversal(
         Guid tenantId,
-        Common.StoreRef store,
+        StoreRef store,
         Guid inventoryItemId,
         decimal quantity,
         Guid uomId,
@@ -305,7 +305,7 @@ public class StockMovement : Common.Entity, Common.Interfaces.ITenantScoped
     /// </summary>
     public static StockMovement CreateTransferOut(
         Guid tenantId,
-        Common.StoreRef store,
+        StoreRef store,
         Guid inventoryItemId,
         decimal quantity,
         Guid uomId,
@@ -348,7 +348,7 @@ public class StockMovement : Common.Entity, Common.Interfaces.ITenantScoped
     /// <summary>The transfer's counterpart — stock arriving at the destination store.</summary>
     public static StockMovement CreateTransferIn(
         Guid tenantId,
-        Common.StoreRef store,
+        StoreRef store,
         Guid inventoryItemId,
         decimal quantity,
         Guid uomId,
@@ -395,7 +395,7 @@ public class StockMovement : Common.Entity, Common.Interfaces.ITenantScoped
     /// </summary>
     public static StockMovement CreateSupplierReturn(
         Guid tenantId,
-        Common.StoreRef store,
+        StoreRef store,
         Guid inventoryItemId,
         decimal quantity,
         Guid uomId,

@@ -15,7 +15,7 @@ public class Ticket : AggregateRoot, ITenantScoped
     public Guid TicketNumeratorId { get; private set; }
     public string PeriodKey { get; private set; } = string.Empty;
     public string DisplayNumber { get; private set; } = string.Empty;
-    public string State { get; private set; } = Constants.TicketState.New;
+    public string State { get; private set; } = WellKnownStates.Ticket.New;
     public Guid CreatedByUserId { get; private set; }
     public decimal Subtotal { get; private set; }
     public decimal TotalTax { get; private set; }
@@ -126,7 +126,7 @@ public class Ticket : AggregateRoot, ITenantScoped
             TicketNumeratorId = ticketNumeratorId,
             PeriodKey = periodKey,
             DisplayNumber = displayNumber,
-            State = Constants.TicketState.New,
+            State = WellKnownStates.Ticket.New,
             CreatedByUserId = createdByUserId,
             Subtotal = 0m,
             TotalTax = 0m,
@@ -169,8 +169,8 @@ public class Ticket : AggregateRoot, ITenantScoped
 
                 // The first order moves a New ticket to Open. Both the merge path and the append
                 // path must do this.
-                if (State == Constants.TicketState.New)
-                    State = Constants.TicketState.Open;
+                if (State == WellKnownStates.Ticket.New)
+                    State = WellKnownStates.Ticket.Open;
 
                 return existing;
             }
@@ -183,8 +183,8 @@ public class Ticket : AggregateRoot, ITenantScoped
         _orderLines.Add(orderLine);
         RecalculateSubtotal();
 
-        if (State == Constants.TicketState.New)
-            State = Constants.TicketState.Open;
+        if (State == WellKnownStates.Ticket.New)
+            State = WellKnownStates.Ticket.Open;
 
         return orderLine;
     }
@@ -223,7 +223,7 @@ public class Ticket : AggregateRoot, ITenantScoped
 
         // Only lines still New can be removed outright. A line in any other state must be voided
         // instead, so its audit trail is kept.
-        if (line.State != Constants.OrderState.New)
+        if (line.State != WellKnownStates.OrderLine.New)
             throw new DomainException("ORDER_NOT_NEW", "Only new orders can be removed.");
 
         line.EnsureRemovable();
@@ -285,7 +285,7 @@ public class Ticket : AggregateRoot, ITenantScoped
 
         if (TotalPaid >= GrandTotal)
         {
-            State = Constants.TicketState.Paid;
+            State = WellKnownStates.Ticket.Paid;
             // SoldAt is set only once. A later full payment after a refund keeps the first sale
             // time.
             SoldAt ??= payment.PaidAt;
@@ -538,7 +538,7 @@ public class Ticket : AggregateRoot, ITenantScoped
         if (newDepartmentId == Guid.Empty)
             throw new DomainException("TICKET_DEPARTMENT_REQUIRED", "A target department is required.");
 
-        if (State != Constants.TicketState.New && State != Constants.TicketState.Open)
+        if (State != WellKnownStates.Ticket.New && State != WellKnownStates.Ticket.Open)
             throw new DomainException(
                 "TICKET_DEPARTMENT_LOCKED",
                 "A ticket's department can only be changed while it is New or Open.");
@@ -584,7 +584,7 @@ public class Ticket : AggregateRoot, ITenantScoped
     {
         // Only New and Open qualify. Paid is excluded, so a fully paid ticket can no longer change
         // type even before it is closed.
-        if (State != Constants.TicketState.New && State != Constants.TicketState.Open)
+        if (State != WellKnownStates.Ticket.New && State != WellKnownStates.Ticket.Open)
             throw new DomainException(
                 "TICKET_TYPE_LOCKED",
                 "Ticket type can only be changed while the ticket is New or Open.");
@@ -647,7 +647,7 @@ public class Ticket : AggregateRoot, ITenantScoped
         reason = reason?.Trim() ?? string.Empty;
         // Voided and New tickets cannot be refunded. Open is allowed because a ticket can be
         // partly paid.
-        if (State is not (Constants.TicketState.Paid or Constants.TicketState.Closed or Constants.TicketState.Open))
+        if (State is not (WellKnownStates.Ticket.Paid or WellKnownStates.Ticket.Closed or WellKnownStates.Ticket.Open))
             throw new DomainException(
                 "INVALID_TICKET_STATE",
                 "Can only refund paid, closed, or open tickets.");
@@ -735,8 +735,8 @@ public class Ticket : AggregateRoot, ITenantScoped
         RemainingBalance = Math.Max(0m, GrandTotal - TotalPaid);
 
         // Re-open if now under-paid
-        if (State == Constants.TicketState.Paid && TotalPaid < GrandTotal)
-            State = Constants.TicketState.Open;
+        if (State == WellKnownStates.Ticket.Paid && TotalPaid < GrandTotal)
+            State = WellKnownStates.Ticket.Open;
 
         return created;
     }
@@ -806,7 +806,7 @@ public class Ticket : AggregateRoot, ITenantScoped
 
     public void Close(Guid userId)
     {
-        if (State != Constants.TicketState.Paid)
+        if (State != WellKnownStates.Ticket.Paid)
             throw new DomainException("INVALID_TICKET_STATE", "Only paid tickets can be closed.");
 
         // An active line is one that is neither voided nor gifted, as far as IsActive decides. A
@@ -822,7 +822,7 @@ public class Ticket : AggregateRoot, ITenantScoped
             };
 
         var oldState = State;
-        State = Constants.TicketState.Closed;
+        State = WellKnownStates.Ticket.Closed;
         ClosedAt = DateTime.UtcNow;
         // A ticket not yet stamped as sold is stamped at close.
         SoldAt ??= ClosedAt;
@@ -841,7 +841,7 @@ public class Ticket : AggregateRoot, ITenantScoped
     /// </summary>
     public void Void(string reason)
     {
-        if (State == Constants.TicketState.Voided)
+        if (State == WellKnownStates.Ticket.Voided)
             throw new DomainException("TICKET_ALREADY_VOIDED", "Ticket is already voided.");
 
         if (string.IsNullOrWhiteSpace(reason))
@@ -853,7 +853,7 @@ public class Ticket : AggregateRoot, ITenantScoped
         if (totalPayments > 0)
             throw new DomainException("TICKET_HAS_PAYMENTS", "Cannot void a ticket with outstanding payments. Refund first.");
 
-        State = Constants.TicketState.Voided;
+        State = WellKnownStates.Ticket.Voided;
         VoidedAt = DateTime.UtcNow;
         // Captured before the totals are zeroed.
         VoidedTotal = GrandTotal;
@@ -861,7 +861,7 @@ public class Ticket : AggregateRoot, ITenantScoped
         foreach (var line in _orderLines)
         {
             // Lines that are already voided are skipped, so Void is not called twice on them.
-            if (line.State != Constants.OrderState.Voided) line.Void();
+            if (line.State != WellKnownStates.OrderLine.Voided) line.Void();
         }
 
         Subtotal = 0m;
@@ -876,7 +876,7 @@ public class Ticket : AggregateRoot, ITenantScoped
     /// Returns false for New, Open and Voided.
     /// </summary>
     public static bool CountsAsSale(string state)
-        => state is Constants.TicketState.Paid or Constants.TicketState.Closed;
+        => state is WellKnownStates.Ticket.Paid or WellKnownStates.Ticket.Closed;
 
     /// <summary>
     /// Called when the ticket is taken into a Z — freezes the reported sales and tax
@@ -898,14 +898,14 @@ public class Ticket : AggregateRoot, ITenantScoped
     /// </summary>
     public void Reopen(string reason, Guid userId)
     {
-        if (State != Constants.TicketState.Closed)
+        if (State != WellKnownStates.Ticket.Closed)
             throw new DomainException("TICKET_NOT_CLOSED", "Only closed tickets can be reopened.");
 
         if (string.IsNullOrWhiteSpace(reason))
             throw new DomainException("REOPEN_REASON_REQUIRED", "A reason is required to reopen a ticket.");
 
         var oldState = State;
-        State = Constants.TicketState.Open;
+        State = WellKnownStates.Ticket.Open;
         // SoldAt and ReportedInZ are kept, so the ticket stays dated to its original sale.
         ClosedAt = null;
 
@@ -928,8 +928,8 @@ public class Ticket : AggregateRoot, ITenantScoped
         GrandTotal = Subtotal + TotalDiscount + TotalTax;
         RemainingBalance = GrandTotal - TotalPaid;
 
-        if (State == Constants.TicketState.New)
-            State = Constants.TicketState.Open;
+        if (State == WellKnownStates.Ticket.New)
+            State = WellKnownStates.Ticket.Open;
     }
 
     private void RecalculateSubtotal()
@@ -946,14 +946,14 @@ public class Ticket : AggregateRoot, ITenantScoped
     /// <summary>
     /// Paid tickets can still send orders. Only Closed and Voided block sending.
     /// </summary>
-    public bool CanSendOrders => State != Constants.TicketState.Closed
-                                 && State != Constants.TicketState.Voided;
+    public bool CanSendOrders => State != WellKnownStates.Ticket.Closed
+                                 && State != WellKnownStates.Ticket.Voided;
 
     private void EnsureNotClosedOrVoided()
     {
-        if (State == Constants.TicketState.Closed)
+        if (State == WellKnownStates.Ticket.Closed)
             throw new DomainException("TICKET_CLOSED", "Cannot modify a closed ticket.");
-        if (State == Constants.TicketState.Voided)
+        if (State == WellKnownStates.Ticket.Voided)
             throw new DomainException("TICKET_VOIDED", "Cannot modify a voided ticket.");
     }
 

@@ -83,7 +83,7 @@ public class OrderLine : Entity, ITenantScoped
         if (held.HasValue && held.Value < 0)
             throw new DomainException("DAILY_AVAILABILITY_INVALID", "A line cannot hold a negative quantity.")
             {
-                Details = ["negative"]
+                Details = new[] { "negative" }
             };
         DailyDrawn = held;
     }

@@ -153,7 +153,7 @@ public class TicketTimer : Entity, ITenantScoped
     public TimedBill BillAt(DateTime stoppedAt) => TimedBilling.Compute(
         StartedAt, stoppedAt, PausedMinutes,
         RatePerHour, BlockMinutes, MinimumMinutes, GraceMinutes,
-        continuation: ContinuesTimerId != null, minimumCarry: CarriedMinimumMinutes);
+        continues: ContinuesTimerId != null, carriedMinimumMinutes: CarriedMinimumMinutes);
 
     /// <summary>
     /// Bills the part of this session that the ticket has not already paid for — the path of a
@@ -167,5 +167,5 @@ public class TicketTimer : Entity, ITenantScoped
         int paidUpToMinutes, int pausedBeforeMinutes) =>
         TimedBilling.ComputeSegment(sessionStartedAt, StartedAt, stoppedAt,
             PausedMinutes + pausedBeforeMinutes, RatePerHour, BlockMinutes, MinimumMinutes, GraceMinutes,
-            alreadyBilledActiveMinutes: paidUpToMinutes);
+            paidUpToMinutes: paidUpToMinutes);
 }

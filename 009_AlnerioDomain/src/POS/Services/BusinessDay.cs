@@ -7,8 +7,8 @@ public static class BusinessDay
 {
     public static string PeriodKeyFor(DateTime utcNow, string timeZoneId, int cutoffMinutes, NumeratorResetPolicy policy)
     {
-        // The Global policy never resets, so every instant shares the same empty key.
-        if (policy == NumeratorResetPolicy.Global) return string.Empty;
+        // The Never policy never resets, so every instant shares the same empty key.
+        if (policy == NumeratorResetPolicy.Never) return string.Empty;
 
         var atZone = utcNow;
         try

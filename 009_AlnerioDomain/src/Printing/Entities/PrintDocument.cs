@@ -205,7 +205,7 @@ public class PrintDocument : Entity, ITenantScoped
         // The count is checked before any state changes, so a rejected list leaves the old targets
         // intact.
         if (ordered.Count > MaxTargets)
-            throw new DomainException(DomainErrorCodes.PrintDocumentTargetInvalid,
+            throw new DomainException(ErrorCodes.PrintDocumentTargetInvalid,
                 $"A document has at most {MaxTargets} targets.");
 
         // A target's identity is what it prints: one printer, one layout,
@@ -219,7 +219,7 @@ public class PrintDocument : Entity, ITenantScoped
             if (!seen.Add((target.Destination, target.PrinterId, target.CategoryId,
                 target.DepartmentId, target.TicketTypeId, target.TemplateId)))
             {
-                throw new DomainException(DomainErrorCodes.PrintDocumentDuplicateTarget,
+                throw new DomainException(ErrorCodes.PrintDocumentDuplicateTarget,
                     "Two targets of this document print the same lines on the same printer.");
             }
         }
@@ -248,7 +248,7 @@ public class PrintDocument : Entity, ITenantScoped
         // A name that is all whitespace trims to length 0 and is rejected. The length limit
         // applies after trimming, so 101 trimmed characters fail.
         if (trimmed.Length is 0 || trimmed.Length > MaxNameLength)
-            throw new DomainException(DomainErrorCodes.PrintDocumentTargetInvalid,
+            throw new DomainException(ErrorCodes.PrintDocumentTargetInvalid,
                 "A document needs a name of 1–100 characters.");
         return trimmed;
     }
@@ -257,7 +257,7 @@ public class PrintDocument : Entity, ITenantScoped
     {
         // The match is exact and case-sensitive: "wholeTicket" fails, while "WholeTicket" passes.
         if (!PrintDocumentModes.All.Contains(mode))
-            throw new DomainException(DomainErrorCodes.PrintDocumentModeInvalid,
+            throw new DomainException(ErrorCodes.PrintDocumentModeInvalid,
                 "Unknown print document mode.");
         return mode;
     }
@@ -368,21 +368,21 @@ public class PrintDocumentTarget : Entity, ITenantScoped
         // The destination must be exactly one of the three constant strings, and the check is
         // case-sensitive.
         if (!PrintDestinations.All.Contains(destination))
-            throw new DomainException(DomainErrorCodes.PrintDocumentTargetInvalid,
+            throw new DomainException(ErrorCodes.PrintDocumentTargetInvalid,
                 "Unknown print destination.");
 
         // The two printer checks together mean a printerId is present if and only if the
         // destination is Printer.
         if (destination is PrintDestinations.Printer && printerId is null)
-            throw new DomainException(DomainErrorCodes.PrintDocumentTargetInvalid,
+            throw new DomainException(ErrorCodes.PrintDocumentTargetInvalid,
                 "A printer target names its printer.");
         if (destination is not PrintDestinations.Printer && printerId is not null)
-            throw new DomainException(DomainErrorCodes.PrintDocumentTargetInvalid,
+            throw new DomainException(ErrorCodes.PrintDocumentTargetInvalid,
                 "Only a printer target names a printer.");
 
         // The copy count must be from 1 to 10. Both 0 and 11 are rejected.
         if (copies is < 1 or > MaxCopies)
-            throw new DomainException(DomainErrorCodes.PrintDocumentTargetInvalid,
+            throw new DomainException(ErrorCodes.PrintDocumentTargetInvalid,
                 $"Copies are 1–{MaxCopies}.");
 
         // A customer-print document names no category. The sellers who
@@ -415,7 +415,7 @@ public class PrintDocumentTarget : Entity, ITenantScoped
         // Only a DepartmentPrinter target that already has a department qualifies. Any other
         // target throws before any field is changed.
         if (Destination is not PrintDestinations.DepartmentPrinter || DepartmentId is null)
-            throw new DomainException(DomainErrorCodes.PrintDocumentTargetInvalid,
+            throw new DomainException(ErrorCodes.PrintDocumentTargetInvalid,
                 "Only a department-printer target of one department serves it whole.");
 
         // Clearing the category and ticket type while keeping DepartmentId turns this into the

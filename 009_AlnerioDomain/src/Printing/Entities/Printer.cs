@@ -199,7 +199,7 @@ public class Printer : Entity, ITenantScoped, IPhysicalDevice
         // when nothing would change.
         if (!DrawerKickPolicies.IsValid(policy))
             throw new DomainException(
-                DomainErrorCodes.PrinterDrawerPolicyInvalid,
+                ErrorCodes.PrinterDrawerPolicyInvalid,
                 "The drawer policy is CashSales or EverySale.");
         if (DrawerKickPolicy == policy) return;
         DrawerKickPolicy = policy;
