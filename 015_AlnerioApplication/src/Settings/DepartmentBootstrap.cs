@@ -68,7 +68,7 @@ public static class DepartmentBootstrap
                 var dept = Department.Create(
                     tenantId, type.NameAr, type.NameEn, type.Color, type.Icon,
                     ticketTypeId: type.Id, entryMode: entryMode, sortOrder: type.SortOrder,
-                    requiresCustomer: type.RequiresCustomer,
+                    ticketTypeRequiresCustomer: type.RequiresCustomer,
                     bootstrapKey: WellKnownDepartments.BootstrapKeyFor(type.Id));
                 if (type.IsDefault) dept.MarkDefault();
                 db.Departments.Add(dept);
@@ -115,13 +115,13 @@ public static class DepartmentBootstrap
     }
 
     /// <summary>
-    /// Rules are checked in order: a type requiring a customer is always Dispatch, even when it is
+    /// Rules are checked in order: a type requiring a customer is always Customers, even when it is
     /// the default.
     /// </summary>
     private static DepartmentEntryMode MapEntryMode(TicketType type, bool anyScreen)
     {
-        if (type.RequiresCustomer) return DepartmentEntryMode.Dispatch;
-        if (type.IsDefault && anyScreen) return DepartmentEntryMode.Orders;
-        return DepartmentEntryMode.Simple;
+        if (type.RequiresCustomer) return DepartmentEntryMode.Customers;
+        if (type.IsDefault && anyScreen) return DepartmentEntryMode.EntityScreen;
+        return DepartmentEntryMode.Pos;
     }
 }

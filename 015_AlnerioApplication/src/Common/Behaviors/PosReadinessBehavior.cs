@@ -37,11 +37,11 @@ public sealed class PosReadinessBehavior<TRequest, TResponse>
 
         if (!report.PosReady)
         {
-            // Only Critical unsatisfied keys are listed; the list can be empty if PosReady is
+            // Only Required unsatisfied keys are listed; the list can be empty if PosReady is
             // false for another reason.
             throw new PosNotReadyException(
                 report.Requirements
-                    .Where(r => r.Severity == Domain.Settings.RequirementSeverity.Critical && !r.Satisfied)
+                    .Where(r => r.Severity == Domain.Settings.RequirementSeverity.Required && !r.Satisfied)
                     .Select(r => r.Key)
                     .ToList());
         }

@@ -38,7 +38,7 @@ public sealed class SaleLineAuthorizationBehavior<TRequest, TResponse>
     {
         // When sales are allowed no ticket lookup is made.
         var view = _authorization.Current;
-        if (view.Decision == Domain.Server.Entities.SalesAuthorizationDecision.Allow)
+        if (view.Decision is SalesAuthorizationDecision.Allowed or SalesAuthorizationDecision.InTrial)
             return await next(cancellationToken);
 
         var ticketCreatedAtUtc = await _inspector.GetTicketCreatedAtUtcAsync(

@@ -32,8 +32,8 @@ public sealed class SalesAuthorizationBehavior<TRequest, TResponse>
     {
         // Read once, so the decision, reason and times in the exception describe the same state.
         var view = _authorization.Current;
-        // Anything other than Allow refuses, including any decision added later.
-        if (view.Decision != Domain.Server.Entities.SalesAuthorizationDecision.Allow)
+        // Sales run while licensed or in trial; anything else refuses, including any decision added later.
+        if (view.Decision is not (SalesAuthorizationDecision.Allowed or SalesAuthorizationDecision.InTrial))
             throw new SalesBlockedException(view.ReasonCode, view.BlockedSinceUtc, view.ExpiresAtUtc);
 
         return await next(cancellationToken);

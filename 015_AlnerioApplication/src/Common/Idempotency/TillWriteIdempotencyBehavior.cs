@@ -34,22 +34,21 @@ public sealed class TillWriteIdempotencyBehavior<TRequest, TResponse>(
     {
         // A null or empty key skips everything below, so the request runs once with no claim and
         // no replay.
-        if (request is not ITillWriteIdempotent { IdempotencyKey: { Length: > 0 } key })
+        if (request is not ITillWriteCommand { IdempotencyKey: { Length: > 0 } key })
             return await next();
 
         var db = services.GetRequiredService<ITenantDbContext>();
         var scope = request.GetType().Name;
         var hash = RequestHash(request);
-        // Throws when the current user has no id. A key claimed by one user replays only for that
-        // same user.
-        var actor = services.GetRequiredService<ICurrentTenantService>().UserId!.Value;
+        // A key claimed by one user replays only for that same user.
+        var actor = services.GetRequiredService<ICurrentTenantService>().UserId;
 
         // An already booked key is answered before anything is added to the context, so a retry
         // writes nothing.
         var booked = await FindAsync(db, key, ct);
         if (booked is not null) return await ReplayAsync(booked, scope, hash, actor, ct);
 
-        db.TillWriteKeys.Add(new TillWriteKey { Key = key, RequestHash = hash, Scope = scope, ActorUserId = actor });
+        db.TillWriteKeys.Add(TillWriteKey.Create(key, scope, actor, hash, Guid.Empty, DateTime.UtcNow));
         try
         {
             // This save commits the claim on its own. A duplicate key fails here, before the
@@ -116,7 +115,7 @@ public sealed class TillWriteIdempotencyBehavior<TRequest, TResponse>(
         // not only those of TRequest.
         var json = JsonSerializer.SerializeToNode(request, request.GetType(), HashOptions);
         // The key is removed only when the request serializes to a JSON object.
-        if (json is JsonObject obj) obj.Remove(nameof(ITillWriteIdempotent.IdempotencyKey));
+        if (json is JsonObject obj) obj.Remove(nameof(ITillWriteCommand.IdempotencyKey));
         // A null node hashes as the text "null". The result is 64 lowercase hex characters.
         return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(json?.ToJsonString(HashOptions) ?? "null")));
     }

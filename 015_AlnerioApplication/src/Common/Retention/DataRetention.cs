@@ -7,6 +7,7 @@ using Alnerio.Domain.Printing.Entities;
 using Alnerio.Domain.Printing.Issuance;
 using Alnerio.Application.Telemetry;
 using Alnerio.Domain.Telemetry.Entities;
+using Alnerio.Domain.Telemetry.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -138,8 +139,8 @@ public static class DataRetention
         // This delete has no tenant filter and no configurable window. It runs on every call,
         // whatever the tenant's settings.
         telemetry = await DeleteInBatchesAsync(() => db.TelemetryOutbox
-            .Where(e => (e.Kind == TelemetryKind.Event && e.CreatedAt < eventCutoff)
-                     || (e.Kind != TelemetryKind.Event && e.CreatedAt < feedbackCutoff))
+            .Where(e => (e.Kind == TelemetryOutboxKind.Event && e.CreatedAt < eventCutoff)
+                     || (e.Kind != TelemetryOutboxKind.Event && e.CreatedAt < feedbackCutoff))
             .OrderBy(e => e.Id).Take(BatchSize).ExecuteDeleteAsync(ct), ct);
 
         int deferred = 0, keys = 0;

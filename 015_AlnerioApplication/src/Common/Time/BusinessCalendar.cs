@@ -1,6 +1,7 @@
 using System.Globalization;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.POS.Services;
+using Microsoft.EntityFrameworkCore;
 
 namespace Alnerio.Application.Common.Time;
 

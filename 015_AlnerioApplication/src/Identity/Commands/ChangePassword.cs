@@ -15,10 +15,8 @@ namespace Alnerio.Application.Identity.Commands;
 // could lock the real user out and erase audit). On success, force-revokes all other active
 // sessions of that user — current session id may opt to stay signed in (avoid logging out the
 // requester who initiated the change).
-public record ChangePasswordCommand(
-    string CurrentPassword,
-    string NewPassword,
-    Guid? SessionId = null) : IRequest<string>;
+// The request record (with its audit marker and the server-bound SessionId) is declared in ChangePasswordCommand.cs.
+public partial record ChangePasswordCommand;
 
 /// <summary>
 /// Rules run before the handler; a request that fails any of them never reaches the hash check or

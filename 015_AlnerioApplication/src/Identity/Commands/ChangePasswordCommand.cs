@@ -6,7 +6,7 @@ namespace Alnerio.Application.Identity.Commands;
 
 // ── Command ──
 
-public record ChangePasswordCommand(string CurrentPassword, string NewPassword) : IRequest<string>, IAuditableCommand
+public partial record ChangePasswordCommand(string CurrentPassword, string NewPassword) : IRequest<string>, IAuditableCommand
 {
     /// <summary>
     /// The requesting user's own session id, bound server-side rather than

@@ -80,7 +80,7 @@ public class CreateBranchCommandHandler : IRequestHandler<CreateBranchCommand, B
         // Every branch owns at least one store it sells from, so the new one
         // gets its default store in the same save. The store is the main one,
         // and the only one this branch has for now.
-        var store = Store.CreateMain(_tenant.TenantId, branch.Id, isDefault: true);
+        var store = Store.CreateMain(_tenant.TenantId, branch.Id, isActive: true);
 
         _db.Stores.Add(store);
         // Branch and store go in one save, so a failure leaves neither behind.

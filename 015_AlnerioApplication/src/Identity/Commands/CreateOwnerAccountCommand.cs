@@ -5,6 +5,7 @@ using Alnerio.Application.Identity.DTOs;
 using Alnerio.Domain.Common;
 using Alnerio.Application.Identity.Services;
 using Alnerio.Mediation;
+using Microsoft.EntityFrameworkCore;
 
 namespace Alnerio.Application.Identity.Commands;
 
@@ -111,7 +112,7 @@ public sealed class CreateOwnerAccountCommandHandler : IRequestHandler<CreateOwn
             }
         }
 
-        var auth = await _tenantAuthService.IssueTenantTokensAsync(owner, tenantId, ct, pairTerminalId: linkedTerminal);
+        var auth = await _tenantAuthService.IssueTenantTokensAsync(owner, tenantId, ct, terminalId: linkedTerminal);
         // The record is copied with TerminalRevoked set, so the account stays created and signed
         // in even when pairing fails.
         return tokenInvalid ? auth with { TerminalRevoked = true } : auth;

@@ -129,12 +129,12 @@ public class CreateUserCommandHandler : IRequestHandler<CreateUserCommand, UserD
         _catalogDb.Users.Add(loginIdentity);
 
         // Tenant membership row links this tenant to that login identity. Every new
-        // tenant-created user is an Operator. TenantId is set explicitly.
+        // tenant-created user is a Member. TenantId is set explicitly.
         _catalogDb.TenantUsers.Add(new TenantUser
         {
             TenantId = _tenant.TenantId,
             UserId = clientId,
-            Role = TenantUserRole.Operator,
+            Role = TenantUserRole.Member,
             CreatedAt = now,
         });
 
@@ -151,7 +151,7 @@ public class CreateUserCommandHandler : IRequestHandler<CreateUserCommand, UserD
                 branchId: request.BranchId,
                 permissions: permissions,
                 createdBy: _tenant.UserId.ToString(),
-                userIdentityId: clientId,
+                id: clientId,
                 startupScreen: startupScreen);
 
             // The tenant-projection row (same client id), its role (when assigned),
@@ -199,7 +199,7 @@ public class CreateUserCommandHandler : IRequestHandler<CreateUserCommand, UserD
             Permissions: permissions,
             StartupScreen: startupScreen,
             CreatedAt: now,
-            LastLoginAt: null,
+            ModifiedAt: null,
             Departments: assignedDepartments);
     }
 }

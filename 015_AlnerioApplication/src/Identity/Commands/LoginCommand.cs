@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Identity.DTOs;
-using Alnerio.Application.Identity.Interfaces;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Identity.Entities;
 using Alnerio.Mediation;

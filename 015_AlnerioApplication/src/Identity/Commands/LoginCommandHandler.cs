@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using Alnerio.Application.Identity.DTOs;
 using Alnerio.Application.Identity.Services;
 using Alnerio.Domain.Common;
+using Alnerio.Domain.Identity.Enums;
 using Alnerio.Mediation;
 
 namespace Alnerio.Application.Identity.Commands;

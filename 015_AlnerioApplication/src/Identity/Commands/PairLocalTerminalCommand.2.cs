@@ -16,7 +16,7 @@ namespace Alnerio.Application.Identity.Commands;
 /// Pairs the till on the same machine as a one-shop server, from the machine
 /// proving itself rather than from a PIN.
 /// </summary>
-public record PairLocalTerminalCommand : IRequest<PairTerminalResponse>,
+public partial record PairLocalTerminalCommand : IRequest<PairTerminalResponse>,
     IAnonymousRequest, IAuditableCommand, IAuditTenantOverride
 {
     /// <summary>
@@ -27,11 +27,8 @@ public record PairLocalTerminalCommand : IRequest<PairTerminalResponse>,
 
     public string? TerminalName { get; init; }
 
-    /// <summary>
-    /// Set by the handler once the shop is resolved, so the audit entry lands under that tenant
-    /// rather than none.
-    /// </summary>
-    public Guid? AuditTenantId { get; set; }
+    // AuditTenantId (set by the handler once the shop is resolved, so the audit entry lands under
+    // that tenant rather than none) is declared once, on the base declaration, kept out of JSON binding.
 }
 
 /// <summary>
@@ -142,7 +139,7 @@ public class PairLocalTerminalCommandHandler(
 
                 var terminal = await TerminalEnrollment.CreateAsync(
                     db, context.TenantId, context.BranchId, name, boundPrinterId: null,
-                    terminalId: id, ct);
+                    id: id, ct);
 
                 logger.LogInformation(
                     "Local till {TerminalId} paired from the server PC", terminal.Id);

@@ -11,7 +11,7 @@ namespace Alnerio.Application.Identity.Commands;
 /// Pairs a Printing Application instance (a "terminal") running on the same machine as the
 /// Alnerio Management App.
 /// </summary>
-public record PairLocalTerminalCommand(
+public partial record PairLocalTerminalCommand(
     string TerminalName,
     string MachineKey
 ) : IRequest<PairTerminalResponse>, IAnonymousRequest, IAuditableCommand, IAuditTenantOverride

@@ -77,11 +77,11 @@ public class PairTerminalCommandHandler(
         {
             // Only the attempt that starts the pause notifies the admins.
             if (pin.PauseStarted)
-                await RingAdminsAsync(db, request.TenantId, pin.Scope, request.ClientIp, ct);
+                await RingAdminsAsync(db, request.TenantId, pin.PausedFor, request.ClientIp, ct);
 
             // Rounds up and never shows less than one minute. For example, 61 seconds shows as 2
             // minutes and 5 seconds as 1.
-            var minutes = Math.Max(1, (int)Math.Ceiling(pin.PausedSeconds / 60d));
+            var minutes = Math.Max(1, (int)Math.Ceiling(pin.RetryAfterSeconds / 60d));
             // Machine-readable on top of the English sentence, so a client names what it knows about
             // rather than matching words: which lockout this is, and how long it is going to last.
             throw new DomainException(
@@ -91,7 +91,7 @@ public class PairTerminalCommandHandler(
                 Details = new
                 {
                     Minutes = minutes,
-                    Scope = pin.Scope == PairingPauseScope.Tenant
+                    Scope = pin.PausedFor == PairingPauseScope.Tenant
                         ? "tenant"
                         : "client"
                 }
@@ -100,7 +100,7 @@ public class PairTerminalCommandHandler(
 
         // Every outcome other than Granted or Paused gives the same error, so a caller cannot tell
         // a missing code from an expired or wrong one.
-        if (pin.Outcome != PairingPinOutcome.Granted)
+        if (pin.Outcome != PairingPinOutcome.Accepted)
             throw new DomainException("INVALID_PAIRING_PIN", "Pairing PIN is missing, expired, or does not match.");
 
         Terminal terminal;
@@ -108,12 +108,12 @@ public class PairTerminalCommandHandler(
         {
             terminal = await TerminalEnrollment.CreateAsync(
                 db, request.TenantId, request.BranchId, request.TerminalName,
-                request.BoundPrinterId, terminalId: null, ct, kind);
+                request.BoundPrinterId, id: null, ct, kind);
         }
         catch
         {
             // The till was not created: put the code back so it can still be used.
-            pinService.Restore(request.TenantId, pin.Consumed);
+            pinService.Restore(request.TenantId, pin.Pin!);
             // The original exception still reaches the caller once the code has been put back.
             throw;
         }

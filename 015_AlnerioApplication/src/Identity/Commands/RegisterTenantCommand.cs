@@ -5,6 +5,7 @@ using Alnerio.Domain.Common;
 using Alnerio.Domain.Identity.Entities;
 using Alnerio.Domain.Identity.Enums;
 using Alnerio.Mediation;
+using FluentValidation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -98,7 +98,7 @@ public class UpdateTenantSettingsCommandHandler : IRequestHandler<UpdateTenantSe
             // Every queued row of kind Event is loaded here, with no tenant filter written in this
             // query, and all of them are deleted. Rows of any other kind stay queued.
             var staleRows = await _db.TelemetryOutbox
-                .Where(e => (int)e.Kind == (int)Alnerio.Domain.Telemetry.Enums.TelemetryKind.Event)
+                .Where(e => (int)e.Kind == (int)Alnerio.Domain.Telemetry.Enums.TelemetryOutboxKind.Event)
                 .ToListAsync(ct);
             // These removals are only marked here. The rows are deleted at SaveChangesAsync, which
             // also writes the opt-out flag, so both changes land together.

@@ -45,8 +45,8 @@ public sealed class AuditReferenceResolver
     }
 
     /// <summary>
-    /// Builds the lookup key shared with callers. For example, kind "Sales.Ticket" with a Guid
-    /// gives "Sales.Ticket:" followed by the 36-character hyphenated form.
+    /// Builds the lookup key shared with callers. For example, kind "ticket" with a Guid
+    /// gives "ticket:" followed by the 36-character hyphenated form.
     /// </summary>
     public static string Key(string kind, Guid id) => $"{kind}:{id:D}";
 
@@ -58,107 +58,103 @@ public sealed class AuditReferenceResolver
     /// </summary>
     private async Task<List<Named>> LoadAsync(string kind, List<Guid> ids, CancellationToken ct) => kind switch
     {
-        "Sales.Ticket" => (await ndb.Tickets.IgnoreQueryFilters()
+        "ticket" => (await ndb.Tickets.IgnoreQueryFilters()
             .Where(x => ids.Contains(x.Id))
             .Select(t => new { t.Id, t.TicketNumber, t.DisplayNumber })
             .ToListAsync(ct))
             .Select(t => Same(t.Id, string.IsNullOrEmpty(t.DisplayNumber) ? t.TicketNumber.ToString() : t.DisplayNumber))
             .ToList(),
 
-        "Sales.TicketLine" => (await ndb.TicketLines.IgnoreQueryFilters()
+        "orderLine" => (await ndb.OrderLines.IgnoreQueryFilters()
             .Where(x => ids.Contains(x.Id))
             .Select(l => new { l.Id, l.ProductNameAr, l.ProductNameEn, l.Quantity })
             .ToListAsync(ct))
             .Select(l => new Named(l.Id, WithQuantity(l.ProductNameAr, l.Quantity), WithQuantity(l.ProductNameEn, l.Quantity)))
             .ToList(),
 
-        "Catalog.Product" => (await ndb.Products.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Select(p => new { p.Id, p.Name }).ToListAsync(ct)).Select(b => Same(b.Id, b.Name)).ToList(),
+        "product" => (await ndb.Products.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(p => new { p.Id, p.NameAr, p.NameEn }).ToListAsync(ct)).Select(b => new Named(b.Id, b.NameAr, b.NameEn)).ToList(),
 
-        "Identity.User" => (await ndb.TenantUsers.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "user" => (await ndb.UserProfiles.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(u => new { u.Id, u.FullName }).ToListAsync(ct)).Select(u => Same(u.Id, u.FullName)).ToList(),
 
-        "Pos.Register" => (await ndb.PosRegisters.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "terminal" => (await ndb.Terminals.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(r => new { r.Id, r.Name }).ToListAsync(ct)).Select(r => Same(r.Id, r.Name)).ToList(),
 
-        "Sales.Customer" => (await ndb.Customers.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "customer" => (await ndb.Customers.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(t => new { t.Id, t.Name }).ToListAsync(ct)).Select(t => Same(t.Id, t.Name)).ToList(),
 
-        "Pos.Shift" => (await ndb.PosShifts.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "shift" => (await ndb.Shifts.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(s => new { s.Id, s.OpenedAt }).ToListAsync(ct))
             .Select(s => Same(s.Id, DateTime.SpecifyKind(s.OpenedAt, DateTimeKind.Utc).ToString("o"))).ToList(),
 
-        "Inventory.Warehouse" => (await ndb.Warehouses.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "store" => (await ndb.Stores.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(c => new { c.Id, c.Name }).ToListAsync(ct)).Select(c => Same(c.Id, c.Name)).ToList(),
 
-        "Inventory.StockLocation" => (await ndb.StockLocations.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "branch" => (await ndb.Branches.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(e => new { e.Id, e.Name }).ToListAsync(ct)).Select(e => Same(e.Id, e.Name)).ToList(),
 
-        "Inventory.Lot" => (await ndb.Lots.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "batch" => (await ndb.BatchStocks.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(b => new { b.Id, b.BatchNumber }).ToListAsync(ct)).Select(b => Same(b.Id, b.BatchNumber)).ToList(),
 
-        "Inventory.Serial" => (await ndb.Serials.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "serial" => (await ndb.SerialNumbers.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(s => new { s.Id, s.SerialNumber }).ToListAsync(ct)).Select(s => Same(s.Id, s.SerialNumber)).ToList(),
 
-        "Inventory.Batch" => (await ndb.Batches.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "batchRecall" => (await ndb.BatchRecalls.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(l => new { l.Id, l.LotNumber }).ToListAsync(ct)).Select(l => Same(l.Id, l.LotNumber)).ToList(),
 
-        "Inventory.Rma" => (await ndb.Returns.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "rma" => (await ndb.RmaRequests.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(r => new { r.Id, r.RmaNumber }).ToListAsync(ct)).Select(r => Same(r.Id, r.RmaNumber)).ToList(),
 
-        "Procurement.Vendor" => (await ndb.Vendors.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Select(r => new { r.Id, r.Name }).ToListAsync(ct)).Select(r => Same(r.Id, r.Name)).ToList(),
+        "supplier" => (await ndb.Suppliers.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(r => new { r.Id, r.NameAr, r.NameEn }).ToListAsync(ct)).Select(r => new Named(r.Id, r.NameAr, r.NameEn)).ToList(),
 
-        "Procurement.PurchaseOrder" => (await ndb.PurchaseOrders.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "purchaseOrder" => (await ndb.PurchaseOrders.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(p => new { p.Id, p.PoNumber }).ToListAsync(ct)).Select(p => Same(p.Id, p.PoNumber)).ToList(),
 
-        "Procurement.PurchaseOrderLine" => (await ndb.PurchaseOrderLines.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "purchaseOrderLine" => (await ndb.PurchaseOrderLines.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Join(ndb.PurchaseOrders.IgnoreQueryFilters(),
                 l => l.PurchaseOrderId, p => p.Id,
                 (l, p) => new { l.Id, l.LineNumber, p.PoNumber })
             .ToListAsync(ct)).Select(l => Same(l.Id, $"{l.PoNumber} #{l.LineNumber}")).ToList(),
 
-        "Procurement.GoodsReceipt" => (await ndb.GoodsReceipts.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "purchaseInvoice" => (await ndb.PurchaseInvoices.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(p => new { p.Id, p.Number }).ToListAsync(ct)).Select(p => Same(p.Id, p.Number)).ToList(),
 
-        "Procurement.GoodsReceiptLine" => (await ndb.GoodsReceiptLines.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Join(ndb.GoodsReceipts.IgnoreQueryFilters(),
-                l => l.GoodsReceiptId, g => g.Id,
+        "purchaseInvoiceLine" => (await ndb.PurchaseInvoiceLines.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Join(ndb.PurchaseInvoices.IgnoreQueryFilters(),
+                l => l.PurchaseInvoiceId, g => g.Id,
                 (l, g) => new { l.Id, l.LineNumber, g.Number })
             .ToListAsync(ct)).Select(l => Same(l.Id, $"{l.Number} #{l.LineNumber}")).ToList(),
 
-        "Procurement.StockCount" => (await ndb.StockCounts.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Select(r => new { r.Id, r.Number }).ToListAsync(ct)).Select(r => Same(r.Id, r.Number)).ToList(),
+        "stockCount" => (await ndb.StockCounts.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(r => new { r.Id, r.CountNumber }).ToListAsync(ct)).Select(r => Same(r.Id, r.CountNumber)).ToList(),
 
-        "Attachments.Attachment" => (await ndb.Attachments.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Select(s => new { s.Id, s.FileName }).ToListAsync(ct)).Select(s => Same(s.Id, s.FileName)).ToList(),
+        "printer" => (await ndb.Printers.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(s => new { s.Id, s.Name }).ToListAsync(ct)).Select(s => Same(s.Id, s.Name)).ToList(),
 
-        "Pos.ShiftHandover" => (await ndb.PosShiftHandovers.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Join(ndb.Branches.IgnoreQueryFilters(),
-                h => h.StoreBranchId, s => s.Id, (h, s) => new { h.Id, Branch = s.Name, s.StoreId })
-            .Join(ndb.Stores.IgnoreQueryFilters(),
-                p => p.StoreId, s => s.Id, (p, s) => new { p.Id, Store = s.Name, p.Branch })
-            .ToListAsync(ct)).Select(s => Same(s.Id, s.Store + " — " + s.Branch)).ToList(),
+        "department" => (await ndb.Departments.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(d => new { d.Id, d.NameAr, d.NameEn }).ToListAsync(ct)).Select(d => new Named(d.Id, d.NameAr, d.NameEn)).ToList(),
 
-        "Documents.NumberingScheme" => (await ndb.NumberingSchemes.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Select(t => new { t.Id, t.Number }).ToListAsync(ct)).Select(t => Same(t.Id, t.Number)).ToList(),
-
-        "Documents.DocumentTemplate" => (await ndb.DocumentTemplates.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Select(d => new { d.Id, d.Name }).ToListAsync(ct)).Select(d => Same(d.Id, d.Name)).ToList(),
-
-        "Documents.TemplateCategory" => (await ndb.TemplateCategories.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+        "ticketNumerator" => (await ndb.TicketNumerators.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
             .Select(t => new { t.Id, t.Name }).ToListAsync(ct)).Select(t => Same(t.Id, t.Name)).ToList(),
 
-        "Documents.DocumentRevision" => (await ndb.DocumentRevisions.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Select(i => new { i.Id, i.Number, i.Revision, i.Kind })
-            .ToListAsync(ct)).Select(i => Same(i.Id, $"#{i.Number} · {i.Kind} r{i.Revision}")).ToList(),
+        "template" => (await ndb.PrintTemplates.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(d => new { d.Id, d.Name }).ToListAsync(ct)).Select(d => Same(d.Id, d.Name)).ToList(),
 
-        "Sales.TicketPayment" => (await ndb.TicketPayments.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Select(p => new { p.Id, p.PaymentMethodName, p.Amount })
-            .ToListAsync(ct)).Select(p => Same(p.Id, $"{p.PaymentMethodName} {p.Amount:0.00}")).ToList(),
+        "category" => (await ndb.Categories.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(t => new { t.Id, t.NameAr, t.NameEn }).ToListAsync(ct)).Select(t => new Named(t.Id, t.NameAr, t.NameEn)).ToList(),
 
-        "Sales.SalesOrder" => (await ndb.SalesOrders.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
-            .Select(r => new { r.Id, r.Number }).ToListAsync(ct)).Select(r => Same(r.Id, "#" + r.Number)).ToList(),
+        "ticketType" => (await ndb.TicketTypes.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(i => new { i.Id, i.NameAr, i.NameEn })
+            .ToListAsync(ct)).Select(i => new Named(i.Id, i.NameAr, i.NameEn)).ToList(),
+
+        "paymentMethod" => (await ndb.PaymentMethods.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(p => new { p.Id, p.NameAr, p.Name })
+            .ToListAsync(ct)).Select(p => new Named(p.Id, p.NameAr, p.Name)).ToList(),
+
+        "role" => (await ndb.Roles.IgnoreQueryFilters().Where(x => ids.Contains(x.Id))
+            .Select(r => new { r.Id, r.Name }).ToListAsync(ct)).Select(r => Same(r.Id, r.Name)).ToList(),
 
         _ => []
     };

@@ -1,6 +1,7 @@
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Identity.DTOs;
+using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -1,5 +1,6 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Identity.Entities;
+using Alnerio.Domain.Identity.Enums;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 

@@ -31,13 +31,13 @@ public sealed class GetTerminalShellPolicyQueryHandler : IRequestHandler<GetTerm
             {
                 // No terminal bound: the id is Guid.Empty and full screen is off, but the close
                 // permission still reflects the user.
-                return new TerminalShellPolicyDto(Guid.Empty, false, HasClosePermission: _tenant.HasPermission("pos:close_application"));
+                return new TerminalShellPolicyDto(Guid.Empty, false, CanClose: _tenant.HasPermission("pos:close_application"));
             }
 
             var terminal = await _db.Terminals.AsNoTracking()
                 .FirstOrDefaultAsync(t => t.Id == _tenant.TerminalId && t.TenantId == _tenant.TenantId && t.IsActive, ct)
                 ?? throw new ForbiddenException("An active paired terminal session is required.");
-            return new TerminalShellPolicyDto(terminal.Id, terminal.ForceFullscreen, HasClosePermission: _tenant.HasPermission("pos:close_application"));
+            return new TerminalShellPolicyDto(terminal.Id, terminal.ForceFullscreen, CanClose: _tenant.HasPermission("pos:close_application"));
         }
 
         // A token path still needs a signed-in user; a token from another tenant is rejected even
@@ -57,7 +57,7 @@ public sealed class GetTerminalShellPolicyQueryHandler : IRequestHandler<GetTerm
             // An unknown or inactive pending terminal yields no forced full screen instead of an
             // error, since the session is not paired yet.
             var pendingForceFullscreen = pending is not null && pending.IsActive && pending.ForceFullscreen;
-            return new TerminalShellPolicyDto(tokenTerminalId, pendingForceFullscreen, HasClosePermission: _tenant.HasPermission("pos:close_application"));
+            return new TerminalShellPolicyDto(tokenTerminalId, pendingForceFullscreen, CanClose: _tenant.HasPermission("pos:close_application"));
         }
 
         // Once the session is bound, the token must name that same terminal, so one terminal's
@@ -70,6 +70,6 @@ public sealed class GetTerminalShellPolicyQueryHandler : IRequestHandler<GetTerm
         var pairedTerminal = await _db.Terminals.AsNoTracking()
             .FirstOrDefaultAsync(t => t.Id == _tenant.TerminalId && t.TenantId == _tenant.TenantId && t.IsActive, ct)
             ?? throw new ForbiddenException("An active paired terminal session is required.");
-        return new TerminalShellPolicyDto(pairedTerminal.Id, pairedTerminal.ForceFullscreen, HasClosePermission: _tenant.HasPermission("pos:close_application"));
+        return new TerminalShellPolicyDto(pairedTerminal.Id, pairedTerminal.ForceFullscreen, CanClose: _tenant.HasPermission("pos:close_application"));
     }
 }

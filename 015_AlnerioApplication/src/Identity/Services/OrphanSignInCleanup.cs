@@ -8,7 +8,7 @@ using Alnerio.Domain.Identity.Enums;
 namespace Alnerio.Application.Identity.Services;
 
 /// <summary>
-/// Sweeps "zombie" sign-in accounts: a <c>UserIdentity</c> linked as Admin to a company but
+/// Sweeps "zombie" sign-in accounts: a <c>UserIdentity</c> linked as Member to a company but
 /// without a <c>UserProfile</c> there, left behind when a registration was interrupted after
 /// the account was written. Such an account is unusable, yet its username and email stay taken.
 /// </summary>
@@ -23,7 +23,7 @@ public static class OrphanSignInCleanup
     private const int BatchSize = 200;
 
     /// <summary>
-    /// Bounded sweep over every account older than <see cref="Grace"/> that is linked as Admin
+    /// Bounded sweep over every account older than <see cref="Grace"/> that is linked as Member
     /// to this company and has no profile. Returns how many were removed.
     /// </summary>
     public static async Task<int> SweepAsync(
@@ -37,7 +37,7 @@ public static class OrphanSignInCleanup
         // Ordering by id and taking one batch keeps each sweep bounded; accounts beyond the first
         // 200 wait for a later sweep.
         var candidates = await catalog.TenantUsers.AsNoTracking()
-            .Where(l => l.TenantId == tenantId && l.Role == TenantUserRole.Admin)
+            .Where(l => l.TenantId == tenantId && l.Role == TenantUserRole.Member)
             .Join(catalog.Users.AsNoTracking().Where(u => u.CreatedAt < cutoff),
                 l => l.UserId, u => u.Id, (l, u) => u.Id)
             .OrderBy(id => id)
@@ -57,7 +57,7 @@ public static class OrphanSignInCleanup
         foreach (var userId in candidates.Where(id => !withProfile.Contains(id)))
         {
             // Each candidate is re-checked before deletion, because the batch query only knows
-            // about its Admin link to this tenant, not about other links or sign-ins.
+            // about its Member link to this tenant, not about other links or sign-ins.
             if (await RemoveIfOrphanAsync(catalog, tenantId, userId, ct))
             {
                 removed++;
@@ -70,18 +70,42 @@ public static class OrphanSignInCleanup
     }
 
     /// <summary>
+    /// Removes one account right away, without the grace period, when the request that wrote it
+    /// failed before its profile was saved. Never throws: the caller rethrows its own failure, and
+    /// an account this misses is left for <see cref="SweepAsync"/>.
+    /// </summary>
+    public static async Task TryRemoveNowAsync(
+        ICatalogDbContext catalog, ITenantDbContext db, Guid tenantId, Guid userId, ILogger logger)
+    {
+        try
+        {
+            if (await db.UserProfiles.AsNoTracking().AnyAsync(p => p.Id == userId))
+                return;
+            if (await RemoveIfOrphanAsync(catalog, tenantId, userId, CancellationToken.None))
+                logger.LogWarning(
+                    "Removed sign-in account {UserId}: its tenant {TenantId} profile was never written (D775)",
+                    userId, tenantId);
+        }
+        catch (Exception ex)
+        {
+            logger.LogWarning(ex,
+                "Could not remove sign-in account {UserId} of tenant {TenantId}; the sweep will retry", userId, tenantId);
+        }
+    }
+
+    /// <summary>
     /// Removes the <c>TenantUser</c> and the account in one transaction (two separate writes
     /// would leave another username-holding orphan behind if the second write died). Only an
-    /// account whose sole link is Admin of this tenant and that has no refresh tokens is removed.
+    /// account whose sole link is Member of this tenant and that has no refresh tokens is removed.
     /// </summary>
     private static async Task<bool> RemoveIfOrphanAsync(
         ICatalogDbContext catalog, Guid tenantId, Guid userId, CancellationToken ct)
     {
         var links = await catalog.TenantUsers.AsNoTracking()
             .Where(l => l.UserId == userId).ToListAsync(ct);
-        // An account linked to any other tenant, or with a non-Admin role here, is in use
+        // An account linked to any other tenant, or with a non-Member role here, is in use
         // elsewhere and must be kept.
-        if (links.Count != 1 || links[0].TenantId != tenantId || links[0].Role != TenantUserRole.Admin)
+        if (links.Count != 1 || links[0].TenantId != tenantId || links[0].Role != TenantUserRole.Member)
             return false;
         // An account with refresh tokens has been signed in with, so it is not a zombie.
         if (await catalog.RefreshTokens.AsNoTracking().AnyAsync(r => r.UserId == userId, ct))

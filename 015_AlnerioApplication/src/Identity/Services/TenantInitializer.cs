@@ -189,7 +189,7 @@ public static class TenantInitializer
             tenantId,
             ticketType.NameAr, ticketType.NameEn, ticketType.Color, ticketType.Icon,
             ticketType.Id,
-            entryMode: Alnerio.Domain.Settings.Enums.DepartmentEntryMode.PickTypeAndCreate,
+            entryMode: Alnerio.Domain.Settings.Enums.DepartmentEntryMode.Pos,
             displayOrder: 0,
             requiresCustomer: ticketType.RequiresCustomer,
             // Tagged with the well-known key for the ticket type.

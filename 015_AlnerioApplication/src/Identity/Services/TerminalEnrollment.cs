@@ -150,8 +150,8 @@ public static class TerminalEnrollment
             terminal.LastSeenAt,
             terminal.IsActive,
             terminal.AppVersion,
-            IsOnline: true, // just heard from them — this seat is occupied
-            IsStale: false,
+            Online: true, // just heard from them — this seat is occupied
+            HostConnected: false,
             terminal.HasDrawer,
             terminal.DrawerTerminalId,
             terminal.Kind,

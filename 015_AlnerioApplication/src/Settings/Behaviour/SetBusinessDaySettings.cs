@@ -12,7 +12,7 @@ namespace Alnerio.Application.Settings.Behaviour;
 /// ExpectedVersion is meant to be compared with VersionOf of the stored row; null appears to skip
 /// that check.
 /// </summary>
-public record SetBusinessDaySettingsCommand(
+public partial record SetBusinessDaySettingsCommand(
     int CutoffMinutes,
     string TimeZoneId,
     bool ConfirmNextBusinessDay = false,
@@ -67,7 +67,7 @@ public static class BusinessDaySettingsRules
         var eff = TenantMetadata.EffectiveBusinessDay(tz, cutoff,
             m?.PendingBusinessTimeZoneId, m?.PendingBusinessDayCutoffMinutes, m?.PendingBusinessDayFromUtc, utcNow);
         var today = Alnerio.Domain.POS.Services.BusinessDay.DateOf(utcNow,
-            Alnerio.Domain.POS.Services.BusinessDay.ResolveZone(eff.Tz), eff.Cutoff);
+            Alnerio.Domain.POS.Services.BusinessDay.ResolveZone(eff.ZoneId), eff.CutoffMinutes);
         // A pending change is reported only while its switch time is still ahead and all three
         // pending fields are set.
         if (m?.PendingBusinessDayFromUtc is { } from && from > utcNow
@@ -75,11 +75,11 @@ public static class BusinessDaySettingsRules
         {
             // The trading date at the switch instant, computed under the settings in force now.
             var eitherSide = Alnerio.Domain.POS.Services.BusinessDay.DateOf(from,
-                Alnerio.Domain.POS.Services.BusinessDay.ResolveZone(eff.Tz), eff.Cutoff);
-            return new BusinessDaySettingsDto(eff.Cutoff, eff.Tz, pc, ptz, from,
+                Alnerio.Domain.POS.Services.BusinessDay.ResolveZone(eff.ZoneId), eff.CutoffMinutes);
+            return new BusinessDaySettingsDto(eff.CutoffMinutes, eff.ZoneId, pc, ptz, from,
                 Iso(eitherSide), Iso(today), VersionOf(m));
         }
-        return new BusinessDaySettingsDto(eff.Cutoff, eff.Tz, null, null, null, null, Iso(today), VersionOf(m));
+        return new BusinessDaySettingsDto(eff.CutoffMinutes, eff.ZoneId, null, null, null, null, Iso(today), VersionOf(m));
     }
 
     private static string Iso(DateOnly d) => d.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);

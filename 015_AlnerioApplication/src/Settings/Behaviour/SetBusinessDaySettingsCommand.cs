@@ -2,7 +2,6 @@ using System.Globalization;
 
 using Microsoft.EntityFrameworkCore;
 
-using Alnerio.Application.Audit;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Time;
@@ -28,11 +27,7 @@ namespace Alnerio.Application.Settings.Behaviour;
 /// version token the admin was looking at. When another admin saved since, the save is refused
 /// with code BUSINESS_DAY_STALE and Details carries the CURRENT settings so the screen shows what
 /// happened before asking again (CASHIER_0081). Optional; null skips the check.</param>
-public sealed record SetBusinessDaySettingsCommand(
-    string TimeZoneId,
-    int CutoffMinutes,
-    bool ConfirmNextBusinessDay = false,
-    string? ExpectedVersion = null) : IRequest<BusinessDaySettingsDto>;
+public sealed partial record SetBusinessDaySettingsCommand;
 
 public class SetBusinessDaySettingsCommandHandler
     : IRequestHandler<SetBusinessDaySettingsCommand, BusinessDaySettingsDto>

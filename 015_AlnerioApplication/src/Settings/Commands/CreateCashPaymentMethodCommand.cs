@@ -30,8 +30,8 @@ internal static class PaymentMethodTenderInput
         Domain.POS.Enums.PaymentType? tenderType, bool isOnAccount, Domain.POS.Enums.PaymentType? current)
         => tenderType
            ?? (isOnAccount
-               ? Domain.POS.Enums.PaymentType.OnAccount
-               : current is { } currentType && currentType != Domain.POS.Enums.PaymentType.OnAccount
+               ? Domain.POS.Enums.PaymentType.Credit
+               : current is { } currentType && currentType != Domain.POS.Enums.PaymentType.Credit
                    ? currentType
                    : Domain.POS.Enums.PaymentType.Cash);
 }

@@ -78,7 +78,7 @@ public class CreateDepartmentCommandHandler : IRequestHandler<CreateDepartmentCo
             // The department's RequiresCustomer mirrors its ticket
             // type — the ticket type is what knows whether a customer
             // is mandatory; the department just forwards the answer.
-            requiresCustomer:  ticketType.RequiresCustomer,
+            ticketTypeRequiresCustomer: ticketType.RequiresCustomer,
             ticketNumeratorId: request.TicketNumeratorId);
 
         // The department must be added before the screen links are replaced, since those links

@@ -16,10 +16,7 @@ namespace Alnerio.Application.Settings.Commands;
 /// Permission and audit behaviours in the pipeline pick this command up through its marker
 /// interfaces, so dropping one silently removes that check or audit entry.
 /// </summary>
-public record CreateTicketTypeCommand : CreateTicketTypeInput, IRequest<TicketTypeDto>, IRequirePermission, IAuditableCommand
-{
-    public string RequiredPermission => TorvidorPermissions.TicketTypesManage;
-}
+public partial record CreateTicketTypeCommand : IRequest<TicketTypeDto>, IRequirePermission, IAuditableCommand;
 
 public class CreateTicketTypeCommandHandler : IRequestHandler<CreateTicketTypeCommand, TicketTypeDto>
 {

@@ -10,7 +10,7 @@ namespace Alnerio.Application.Settings.Commands;
 /// Only carries data; the optional required-entity list and mode default to null, so callers can
 /// leave them out.
 /// </summary>
-public record CreateTicketTypeCommand(
+public partial record CreateTicketTypeCommand(
     string Code,
     string NameAr,
     string NameEn,

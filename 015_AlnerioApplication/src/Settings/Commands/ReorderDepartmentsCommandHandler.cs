@@ -1,6 +1,5 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Common;
-using Alnerio.Domain.Exceptions;
 using Alnerio.Domain.Settings.Entities;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;

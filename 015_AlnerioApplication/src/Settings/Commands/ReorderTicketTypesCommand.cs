@@ -2,7 +2,6 @@ using FluentValidation;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Common;
-using Alnerio.Domain.Exceptions;
 using Alnerio.Domain.Settings.Entities;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;

@@ -23,7 +23,7 @@ public record UpdatePaymentMethodCommand(
     int SortOrder,
     bool IsOnAccount = false,
     PaymentType? TenderType = null
-) : IRequest<PaymentMethodDto>, IAuditableCommand
+) : IRequest<PaymentMethodDto>, IRequirePermission, IAuditableCommand
 {
     /// <summary>
     /// Editing payment methods requires the "settings:manage" permission.

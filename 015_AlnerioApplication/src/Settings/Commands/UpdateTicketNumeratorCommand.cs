@@ -22,7 +22,7 @@ public record UpdateTicketNumeratorCommand(
     string Prefix,
     int PadWidth,
     NumeratorResetPolicy ResetPolicy
-) : IRequest<TicketNumeratorDto>, IAuditableCommand
+) : IRequest<TicketNumeratorDto>, IRequirePermission, IAuditableCommand
 {
     /// <summary>
     /// Ticket numbering schemes use their own permission, separate from the general settings

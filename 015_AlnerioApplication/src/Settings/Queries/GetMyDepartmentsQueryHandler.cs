@@ -139,7 +139,7 @@ public class GetMyDepartmentsQueryHandler : IRequestHandler<GetMyDepartmentsQuer
     {
         // Screen ids are only needed for Screen entry mode; with none present an empty set is
         // returned and the query is skipped.
-        if (!departments.Any(d => d.EntryMode == DepartmentEntryMode.Screen))
+        if (!departments.Any(d => d.EntryMode == DepartmentEntryMode.EntityScreen))
             return [];
 
         return (await _db.EntityScreens.AsNoTracking()

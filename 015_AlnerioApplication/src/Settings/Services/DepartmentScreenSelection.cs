@@ -18,12 +18,12 @@ public static class DepartmentScreenSelection
             .Where(s => s.TenantId == tenantId && s.DepartmentId == departmentId)
             .ToListAsync(ct);
 
-        // Outside Restricted mode the wanted set is empty, so every existing link is removed.
-        var wanted = entryMode == DepartmentEntryMode.Restricted ? screenIds.Distinct().ToList() : new List<Guid>();
+        // Outside EntityScreen mode the wanted set is empty, so every existing link is removed.
+        var wanted = entryMode == DepartmentEntryMode.EntityScreen ? screenIds.Distinct().ToList() : new List<Guid>();
 
-        // Clearing the links of a department that is Restricted and already has screens would
+        // Clearing the links of a department that is EntityScreen and already has screens would
         // widen it to every screen. An empty request for a department with no links yet passes.
-        if (wanted.Count == 0 && existing.Count > 0 && entryMode == DepartmentEntryMode.Restricted)
+        if (wanted.Count == 0 && existing.Count > 0 && entryMode == DepartmentEntryMode.EntityScreen)
             throw new DomainException(
                 "SELECT_AT_LEAST_ONE_SCREEN",
                 "This department is restricted to specific screens. Clearing the selection would widen it to every screen. Pick at least one screen, or change the entry mode.");

@@ -25,7 +25,7 @@ public static class DepartmentUsability
     public static (string? Permission, string? Feature) RequirementsFor(DepartmentEntryMode mode) =>
         mode switch
         {
-            DepartmentEntryMode.Checkup =>
+            DepartmentEntryMode.Customers =>
                 (Permission: "customers:view", Feature: null),
             _ => (Permission: null, Feature: null),
         };
@@ -37,7 +37,7 @@ public static class DepartmentUsability
         Func<string, bool> isFeatureEnabled,
         bool hasDrawableEntityScreen)
     {
-        // Checkup needs "customers:view" and no feature; every other mode needs neither.
+        // Customers needs "customers:view" and no feature; every other mode needs neither.
         var (permission, feature) = RequirementsFor(mode);
 
         // Checks run in a fixed order, so a department failing several reports the permission code
@@ -46,8 +46,8 @@ public static class DepartmentUsability
             return MissingPermission;
         if (feature is not null && !isFeatureEnabled(feature))
             return FeatureDisabled;
-        // Only NewTicket needs a drawable screen.
-        if (mode == DepartmentEntryMode.NewTicket && !hasDrawableEntityScreen)
+        // Only EntityScreen needs a drawable screen.
+        if (mode == DepartmentEntryMode.EntityScreen && !hasDrawableEntityScreen)
             return NoEntityScreen;
         return null;
     }
@@ -69,9 +69,9 @@ public static class DepartmentUsability
                 f => f.TenantId == tenantId && f.FeatureName == feature && f.IsEnabled, ct)
             || entitlements.IsGranted(feature);
 
-        // Short-circuits so the screen queries run only for NewTicket, the one mode whose verdict
+        // Short-circuits so the screen queries run only for EntityScreen, the one mode whose verdict
         // depends on them.
-        var hasDrawable = department.EntryMode != DepartmentEntryMode.NewTicket
+        var hasDrawable = department.EntryMode != DepartmentEntryMode.EntityScreen
             || await HasDrawableScreenAsync(db, tenantId, department.Id, ct);
 
         // The feature answer is already resolved, so the delegate ignores its argument and returns

@@ -1,7 +1,6 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Automation.Entities;
 using Alnerio.Domain.Automation.Enums;
-using Alnerio.Domain.Automation.ValueObjects;
 using Alnerio.Domain.Common.Entities;
 using Alnerio.Domain.Identity.Entities;
 

@@ -40,7 +40,7 @@ public static class WorkflowBundleCatalog
         new[] { TableType }, FloorScreen, true,
         NumeratorSeed: null,
         TicketType: new WorkflowBundleTicketTypeRow("wf:dine_in:type", DineInKey, "تناول داخلي", "Dine-In", "#10b981", "utensils", ScheduledAtMode.None, false, false),
-        Department: new WorkflowBundleDepartmentRow("wf:dine_in:dept", "صالة", "Dine-In", "#10b981", "utensils", DepartmentEntryMode.Table),
+        Department: new WorkflowBundleDepartmentRow("wf:dine_in:dept", "صالة", "Dine-In", "#10b981", "utensils", DepartmentEntryMode.EntityScreen),
         StatusGroup: null,
         Rules: System.Array.Empty<WorkflowBundleRuleRow>());
 
@@ -49,7 +49,7 @@ public static class WorkflowBundleCatalog
         System.Array.Empty<WorkflowBundleEntityTypeRow>(), null, false,
         NumeratorSeed: null,
         TicketType: new WorkflowBundleTicketTypeRow("wf:takeaway:type", TakeawayKey, "خارجي", "Takeaway", "#f59e0b", "shopping-bag", ScheduledAtMode.None, false, false),
-        Department: new WorkflowBundleDepartmentRow("wf:takeaway:dept", "خارجي", "Takeaway", "#f59e0b", "shopping-bag", DepartmentEntryMode.None),
+        Department: new WorkflowBundleDepartmentRow("wf:takeaway:dept", "خارجي", "Takeaway", "#f59e0b", "shopping-bag", DepartmentEntryMode.Pos),
         StatusGroup: null,
         Rules: System.Array.Empty<WorkflowBundleRuleRow>());
 
@@ -58,7 +58,7 @@ public static class WorkflowBundleCatalog
         System.Array.Empty<WorkflowBundleEntityTypeRow>(), null, false,
         NumeratorSeed: new("wf:delivery:numerator", "توصيل D-", "D-", 4, NumeratorResetPolicy.Daily),
         TicketType: new WorkflowBundleTicketTypeRow("wf:delivery:type", DeliveryKey, "توصيل", "Delivery", "#ef4444", "truck", ScheduledAtMode.Optional, true, true),
-        Department: new WorkflowBundleDepartmentRow("wf:delivery:dept", "توصيل", "Delivery", "#ef4444", "truck", DepartmentEntryMode.CustomerRequired),
+        Department: new WorkflowBundleDepartmentRow("wf:delivery:dept", "توصيل", "Delivery", "#ef4444", "truck", DepartmentEntryMode.Customers),
         StatusGroup: new WorkflowBundleStatusGroupRow(
             "wf:delivery:statuses", "delivery", "التوصيل", "Delivery", 1,
             new[]
@@ -94,7 +94,7 @@ public static class WorkflowBundleCatalog
             "wf:captain:type", CaptainKey, "كابتن", "Captain",
             "#8b5cf6", "users", ScheduledAtMode.None, false, false,
             new[] { CaptainEntityTypeKey, TableEntityTypeKey }),
-        Department: new WorkflowBundleDepartmentRow("wf:captain:dept", "كابتن", "Captain", "#8b5cf6", "users", DepartmentEntryMode.Table),
+        Department: new WorkflowBundleDepartmentRow("wf:captain:dept", "كابتن", "Captain", "#8b5cf6", "users", DepartmentEntryMode.EntityScreen),
         StatusGroup: null,
         Rules: System.Array.Empty<WorkflowBundleRuleRow>());
 
@@ -173,7 +173,7 @@ public static class WorkflowBundleCatalog
         {
             EntityTypes = new[] { new WorkflowBundleEntityTypeRow("wf:aggregator:entity:platform", "منصة", "Platform", "Available", "[{\"name\":\"Available\",\"color\":\"#22C55E\",\"icon\":\"\",\"sortOrder\":1}]") },
             TicketType = Bundle("aggregator", "طلبات المنصات", "Aggregator orders", "T-", 4, NumeratorResetPolicy.Daily, ScheduledAtMode.Optional, true, false, pickupFlow, "shopping-bag").TicketType with { RequiredEntityTypeKeys = new[] { "wf:aggregator:entity:platform" } },
-            Department = Bundle("aggregator", "طلبات المنصات", "Aggregator orders", "T-", 4, NumeratorResetPolicy.Daily, ScheduledAtMode.Optional, true, false, pickupFlow, "shopping-bag").Department with { EntryMode = Alnerio.Domain.Settings.Enums.DepartmentEntryMode.None },
+            Department = Bundle("aggregator", "طلبات المنصات", "Aggregator orders", "T-", 4, NumeratorResetPolicy.Daily, ScheduledAtMode.Optional, true, false, pickupFlow, "shopping-bag").Department with { EntryMode = Alnerio.Domain.Settings.Enums.DepartmentEntryMode.Pos },
             Rules = PickupRules(Bundle("aggregator", "طلبات المنصات", "Aggregator orders", "T-", 4, NumeratorResetPolicy.Daily, ScheduledAtMode.Optional, true, false, pickupFlow, "shopping-bag"), pickupFlow.Code),
         };
 
@@ -201,7 +201,7 @@ public static class WorkflowBundleCatalog
     /// entry mode is None. All keys follow "wf:&lt;key&gt;:&lt;kind&gt;".
     /// </summary>
     private static WorkflowBundleDefinition Bundle(string key, string ar, string en, string prefix, int pad, NumeratorResetPolicy reset, ScheduledAtMode scheduled, bool customer, bool address, WorkflowBundleStatusGroupRow flow, string icon) => new(key, ar, en, System.Array.Empty<WorkflowBundleEntityTypeRow>(), null, false, new WorkflowBundleNumeratorRow("wf:" + key + ":numerator", ar, prefix, pad, reset),
-        new WorkflowBundleTicketTypeRow("wf:" + key + ":type", key, ar, en, "#0ea5e9", icon, scheduled, customer, address), new WorkflowBundleDepartmentRow("wf:" + key + ":dept", ar, en, "#0ea5e9", icon, customer ? DepartmentEntryMode.CustomerRequired : DepartmentEntryMode.None), flow, System.Array.Empty<WorkflowBundleRuleRow>());
+        new WorkflowBundleTicketTypeRow("wf:" + key + ":type", key, ar, en, "#0ea5e9", icon, scheduled, customer, address), new WorkflowBundleDepartmentRow("wf:" + key + ":dept", ar, en, "#0ea5e9", icon, customer ? DepartmentEntryMode.Customers : DepartmentEntryMode.Pos), flow, System.Array.Empty<WorkflowBundleRuleRow>());
 
     private static WorkflowBundleStatusGroupRow Flow(string code, string ar, string en, params (string c, string a, string e)[] steps)
     {

@@ -49,20 +49,7 @@ public static class WorkflowBundleTables
     ];
 }
 
-/// <summary>
-/// What to do with one row of an incoming bundle, decided per (kind, row-key) in the natural-key
-/// merge. <b>Replace is never an option</b>, upstream or downstream.
-/// </summary>
-public enum WorkflowBundleRowOutcome
-{
-    /// <summary>Natural key not present locally → a new row is inserted.</summary>
-    Created,
-    /// <summary>Natural key present with field-identical content → reused in place, no write.</summary>
-    Reused,
-    /// <summary>Natural key present but the content differs customer-side → nothing is overwritten;
-    /// the existing row stays as it is (edit it directly, or retire it and import).</summary>
-    Kept
-}
+// WorkflowBundleRowOutcome: declared once, in WorkflowBundleRowOutcome.cs (the values callers use).
 
 /// <summary>Dry-run outcome for one (kind, row-key) pair.</summary>
 /// <param name="ExistingId">The customer's row id when it already exists locally; null for Created.</param>
