@@ -16,6 +16,7 @@ using Alnerio.Infrastructure.Persistence;
 using Alnerio.Infrastructure.Sqlite.Backup;
 using Alnerio.Infrastructure.Sqlite.Persistence;
 using Alnerio.Infrastructure.Sqlite.Persistence.Repositories;
+using Alnerio.Infrastructure.Sqlite.Security;
 using Alnerio.Infrastructure.Sqlite.Workers;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -57,6 +58,7 @@ public static class DependencyInjection
             options.UseSqlite(connectionString)
                    .AddInterceptors(
                        new SqliteConnectionInterceptor(),
+                       new SqliteRowVersionInterceptor(),
                        sp.GetRequiredService<DomainEventDispatchInterceptor>(),
                        sp.GetRequiredService<NotificationPushInterceptor>());
         }, ServiceLifetime.Scoped, ServiceLifetime.Scoped);
@@ -66,6 +68,17 @@ public static class DependencyInjection
         // the EF/IRepository path itself has no SQLite coupling. Dialect mechanics that
         // genuinely differ (numbering collision, pragmas) stay on the concrete context.
         services.AddScoped<ITenantDbContext>(sp => sp.GetRequiredService<SqliteDbContext>());
+
+        // The desktop catalog (users, tenants, memberships, refresh tokens) lives in the same file.
+        services.AddDbContext<DesktopCatalogDbContext>(options => options.UseSqlite(connectionString)
+            .AddInterceptors(new SqliteConnectionInterceptor()));
+        services.AddScoped<ICatalogDbContext>(sp => sp.GetRequiredService<DesktopCatalogDbContext>());
+        services.TryAddSingleton<IPasswordHasher, BCryptPasswordHasher>();
+
+        // Every tenant resolves to this one database.
+        services.AddSingleton<ITenantConnectionResolver>(new SqliteTenantConnectionResolver(connectionString));
+        services.AddSingleton<ITenantDbContextFactory>(sp =>
+            new SqliteTenantDbContextFactory(sp.GetRequiredService<NotificationPushInterceptor>()));
 
         // Domain repositories (concrete adapters injected straight into handlers).
         services.AddScoped<IShiftRepository, SqliteShiftRepository>();
@@ -90,7 +103,13 @@ public static class DependencyInjection
         services.AddSingleton<IDatabaseBusyDetector, SqliteBusyDetector>();
         services.AddScoped<IReadSnapshot, SqliteReadSnapshot>();
 
+        // Backups of the one database file, replacing the application's no-op defaults
+        // (AddSqliteInfrastructure runs after AddApplication).
+        services.AddSingleton<IBackupVerifier, SqliteBackupVerifier>();
+        services.AddScoped<IBackupService, SqliteBackupService>();
+
         // Background workers.
+        services.AddHostedService<SqliteDailyBackupWorker>();
         services.AddHostedService<SqliteKdsAutoBumpWorker>();
         services.AddHostedService<SqliteKdsCleanupWorker>();
         return services;

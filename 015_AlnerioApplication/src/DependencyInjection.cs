@@ -28,6 +28,9 @@ using FluentValidation;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Alnerio.Application.Inventory.Stores;
 using Alnerio.Application.Catalog.DailyAvailability;
+using TicketStateChanged = Alnerio.Application.Automation.Events.TicketStateChangedEvent;
+using TicketVoided = Alnerio.Application.Automation.Events.TicketVoidedEvent;
+using TicketCreated = Alnerio.Application.Automation.Events.TicketCreatedEvent;
 
 namespace Alnerio.Application;
 

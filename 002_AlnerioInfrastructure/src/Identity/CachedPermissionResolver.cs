@@ -110,12 +110,12 @@ public sealed class CachedPermissionResolver : IPermissionResolver
         {
             // An unknown user is cached with an empty permission set, so a profile created later
             // shows up only after the TTL or an invalidation.
-            return new EffectivePermissions(Array.Empty<string>());
+            return new EffectivePermissions(Array.Empty<string>(), null, null);
         }
 
         if (!profile.IsActive)
         {
-            return new EffectivePermissions(Array.Empty<string>(), null, null, null, InactiveProfile: true);
+            return new EffectivePermissions(Array.Empty<string>(), null, null, null, Deactivated: true);
         }
 
         Role? role = null;

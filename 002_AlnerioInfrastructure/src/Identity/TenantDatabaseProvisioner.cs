@@ -40,7 +40,7 @@ public sealed class TenantDatabaseProvisioner
 		var tenant = await provisioningDb.Tenants.FirstAsync(t => t.Id == tenantId, ct);
 
 		var ownerMembership = await provisioningDb.TenantUsers
-			.FirstAsync(tu => tu.TenantId == tenantId && tu.Role == Domain.SharedKernel.Enums.UserRole.Owner, ct);
+			.FirstAsync(tu => tu.TenantId == tenantId && tu.Role == Domain.Identity.Enums.TenantUserRole.Owner, ct);
 
 		var ownerUser = await provisioningDb.Users.FirstAsync(u => u.Id == ownerMembership.UserId, ct);
 

@@ -107,7 +107,7 @@ public sealed class TerminalPairingPinService : ITerminalPairingPinService
     }
 
     public bool TryConsume(Guid tenantId, string? pin)
-        => Attempt(tenantId, pin).Outcome == PairingPinOutcome.Verified;
+        => Attempt(tenantId, pin).Outcome == PairingPinOutcome.Accepted;
 
     public int TenantPausedSeconds(Guid tenantId)
     {
@@ -187,7 +187,7 @@ public sealed class TerminalPairingPinService : ITerminalPairingPinService
                 // A success forgets only this client's misses; tenant-wide Misses are kept, so
                 // misses from other clients still count toward a tenant pause.
                 state.ClientMisses.Remove(client);
-                return new PairingPinResult(PairingPinOutcome.Verified, active.Pin, PauseStarted: false, RetryAfterSeconds: 0, PausedFor: PairingPauseScope.Tenant);
+                return new PairingPinResult(PairingPinOutcome.Accepted, active.Pin, PauseStarted: false, RetryAfterSeconds: 0, PausedFor: PairingPauseScope.Tenant);
             }
 
             // A miss — wrong pin, no live pin, or a blank one. Count it against this client, always
@@ -249,7 +249,7 @@ public sealed class TerminalPairingPinService : ITerminalPairingPinService
                 return Paused(until, now, PairingPauseScope.Client, started: true);
             }
 
-            return new PairingPinResult(PairingPinOutcome.Mismatch, null, PauseStarted: false, RetryAfterSeconds: 0, PausedFor: PairingPauseScope.Tenant);
+            return new PairingPinResult(PairingPinOutcome.Rejected, null, PauseStarted: false, RetryAfterSeconds: 0, PausedFor: PairingPauseScope.Tenant);
         }
     }
 

@@ -280,7 +280,52 @@ public class TenantDbContext : DbContext, Application.Common.Interfaces.ITenantD
         // this context.
         modelBuilder.ApplyConfigurationsFromAssembly(typeof(TenantDbContext).Assembly,
             type => type.Namespace?.Contains("Configurations.Tenant") == true);
+
+        // Shapes EF cannot infer by convention, for the entities no configuration class maps.
+        modelBuilder.Entity<TenantMetadata>().HasKey(m => m.TenantId);
+        modelBuilder.Entity<ProductImage>(b =>
+        {
+            // One image per product, keyed by the product and removed with it.
+            b.HasKey(i => i.ProductId);
+            b.HasOne<Product>().WithOne().HasForeignKey<ProductImage>(i => i.ProductId).OnDelete(DeleteBehavior.Cascade);
+            b.HasIndex(i => i.TenantId);
+        });
+
+        var setNames = GetType().GetProperties()
+            .Where(p => p.PropertyType.IsGenericType && p.PropertyType.GetGenericTypeDefinition() == typeof(DbSet<>))
+            .ToDictionary(p => p.PropertyType.GetGenericArguments()[0], p => p.Name);
+
+        foreach (var entity in modelBuilder.Model.GetEntityTypes().Where(e => !e.IsOwned()).ToList())
+        {
+            // A table named by a configuration class stays; the rest take the snake_case of
+            // their DbSet name.
+            if (setNames.TryGetValue(entity.ClrType, out var setName) && entity.GetTableName() == setName)
+                entity.SetTableName(TableNameExceptions.TryGetValue(setName, out var table) ? table : ToSnakeCase(setName));
+
+            // Optimistic concurrency on PostgreSQL's xmin system column, as the configured
+            // entities map it.
+            var rowVersion = entity.FindProperty("RowVersion");
+            if (rowVersion is not null && rowVersion.ClrType == typeof(uint) && rowVersion.GetColumnName() == "RowVersion")
+            {
+                rowVersion.SetColumnName("xmin");
+                rowVersion.SetColumnType("xid");
+                rowVersion.ValueGenerated = Microsoft.EntityFrameworkCore.Metadata.ValueGenerated.OnAddOrUpdate;
+                rowVersion.IsConcurrencyToken = true;
+            }
+        }
     }
+
+    /// <summary>Tables whose names are not the snake_case of their DbSet name.</summary>
+    private static readonly Dictionary<string, string> TableNameExceptions = new()
+    {
+        [nameof(TenantMetadata)] = "_tenant_metadata",
+        [nameof(BatchStocks)] = "batch_stock",
+        [nameof(BranchStocks)] = "branch_stock",
+        [nameof(DestructionLogs)] = "destruction_log",
+    };
+
+    private static string ToSnakeCase(string name) =>
+        System.Text.RegularExpressions.Regex.Replace(name, "(?<!^)(?=[A-Z])", "_").ToLowerInvariant();
 
     /// <summary>
     /// Tenant ids and audit times are stamped on tracked entries before the base save writes them.

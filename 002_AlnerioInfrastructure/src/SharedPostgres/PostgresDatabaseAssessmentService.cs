@@ -124,7 +124,7 @@ public sealed class PostgresDatabaseAssessmentService : IDatabaseAssessmentServi
             var state = m.State;
             var compatibility = initialized
                 ? SharedInstallationManifest.Compare(m.SchemaVersion, m.MinimumAppCompatVersion, 12, 25)
-                : SharedCompatibility.Unknown;
+                : (SharedCompatibility?)null;
 
             res = res with
             {
@@ -201,14 +201,14 @@ public sealed class PostgresDatabaseAssessmentService : IDatabaseAssessmentServi
 
     private static DatabaseAssessmentOverall DeriveOverall(
         DatabaseConnectionTestRequest request, bool initialized, string state, bool matchesExpected,
-        Guid? manifestTenantId, SharedCompatibility compatibility)
+        Guid? manifestTenantId, SharedCompatibility? compatibility)
     {
         // wrong / mismatched identity fails closed for every intent
         if (initialized && manifestTenantId is not null && !matchesExpected) return DatabaseAssessmentOverall.Required;
         // FailClosed compatibility rejects an initialized DB for every intent, before intent is
         // considered.
-        if (initialized && compatibility == SharedCompatibility.FailClosed) return DatabaseAssessmentOverall.Required;
-        if (initialized && state == "Ready" && compatibility == SharedCompatibility.ReadyExact) return DatabaseAssessmentOverall.Ready;
+        if (initialized && compatibility == SharedCompatibility.ServerUpgradeRequired) return DatabaseAssessmentOverall.Required;
+        if (initialized && state == "Ready" && compatibility == SharedCompatibility.Compatible) return DatabaseAssessmentOverall.Ready;
         // Reached only when no rule above applied; an uninitialized DB under JoinShared, or a
         // non-Ready state, ends as Required.
         return request.Intent switch

@@ -73,7 +73,7 @@ public sealed class SharedBootOrchestrator
             // for the operator to retry or repair.
             _logger.LogError(ex, "Shared database boot failed during {Intent}; starting in maintenance mode", intent);
             // Ids are empty because no initialization result exists after a thrown failure.
-            return new SharedBootResult(false, SharedInitializationResult.Failed(SharedInitFailureCode.DatabaseUnavailable),
+            return new SharedBootResult(false, SharedInitializationResult.Failed(SharedInitFailureCode.DatabaseUnreachable),
                 null, Guid.Empty, Guid.Empty);
         }
 
@@ -99,9 +99,9 @@ public sealed class SharedBootOrchestrator
             // Failing to take the single-server lease is recoverable too --
             // maintenance mode with retry, never success (NEXUS section 6.1).
             _logger.LogError(ex, "Shared database boot could not take the server lease; starting in maintenance mode");
-            // The init result is replaced by a DatabaseUnavailable failure, so AnotherServerActive
+            // The init result is replaced by a DatabaseUnreachable failure, so AnotherServerActive
             // stays false for a lease error, while the known ids are kept.
-            return new SharedBootResult(false, SharedInitializationResult.Failed(SharedInitFailureCode.DatabaseUnavailable),
+            return new SharedBootResult(false, SharedInitializationResult.Failed(SharedInitFailureCode.DatabaseUnreachable),
                 null, init.InstallationId, init.TenantId);
         }
     }

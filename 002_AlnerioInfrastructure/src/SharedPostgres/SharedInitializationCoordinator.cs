@@ -1,3 +1,4 @@
+using Alnerio.Domain.SharedDatabase;
 using Npgsql;
 
 namespace Alnerio.Infrastructure.SharedPostgres;
@@ -20,6 +21,8 @@ public sealed record SharedInitializationResult
     public Guid InstallationId { get; init; }
     public Guid TenantId { get; init; }
     public SharedInitFailureCode FailureCode { get; init; }
+    /// <summary>The manifest's state when the outcome is NotInitialized.</summary>
+    public SharedInitializationState InitializationState { get; init; }
     /// <summary>
     /// AlreadyInitialized also counts as ready, so callers can treat repeat initialization as
     /// success.
@@ -44,13 +47,13 @@ public sealed record SharedInitializationResult
 
     // No manifest row yet: not an error.
     public static SharedInitializationResult NotInitialized(SharedInitializationState state) =>
-        new() { Outcome = SharedInitializationOutcome.NotInitialized, FailureCode = SharedInitFailureCode.None };
+        new() { Outcome = SharedInitializationOutcome.NotInitialized, FailureCode = SharedInitFailureCode.None, InitializationState = state };
 
     /// <summary>
     /// This is the only non-Failed outcome that sets a failure code.
     /// </summary>
     public static SharedInitializationResult UpgradeRequired() =>
-        new() { Outcome = SharedInitializationOutcome.ServerUpgradeRequired, FailureCode = SharedInitFailureCode.ServerTooOld };
+        new() { Outcome = SharedInitializationOutcome.ServerUpgradeRequired, FailureCode = SharedInitFailureCode.CompatibilityRefused };
     public static SharedInitializationResult MigrationRequired() =>
         new() { Outcome = SharedInitializationOutcome.MigrationRequired };
 }

@@ -1,4 +1,3 @@
-using Alnerio.Application.Auth;
 using Alnerio.Application.Identity;
 using Alnerio.Infrastructure.Identity;
 using Alnerio.Infrastructure.Persistence;

@@ -100,7 +100,7 @@ public sealed class SharedPostgresInitializer
 
         // The shared database holds exactly one tenant. Zero or several are treated as a failure.
         if (await catalog.Tenants.CountAsync(ct) != 1)
-            return await FailAsync(repository, manifest, SharedInitFailureCode.TenantCountMismatch, ct);
+            return await FailAsync(repository, manifest, SharedInitFailureCode.MultipleTenants, ct);
 
         await using (var tenant = BuildTenant(request.MigratorConnectionString))
         {
@@ -108,7 +108,7 @@ public sealed class SharedPostgresInitializer
             // two databases belong to different installations.
             var metadata = await tenant.TenantMetadata.FirstOrDefaultAsync(ct);
             if (metadata is null || metadata.TenantId != tenantId)
-                return await FailAsync(repository, manifest, SharedInitFailureCode.ManifestConflict, ct);
+                return await FailAsync(repository, manifest, SharedInitFailureCode.TenantPairingMismatch, ct);
         }
 
         // The schema version is set before the manifest is marked ready, and both are persisted by
@@ -139,11 +139,11 @@ public sealed class SharedPostgresInitializer
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Shared database join could not read the installation manifest");
-            return SharedInitializationResult.NotInitialized(SharedInitializationState.NotStarted);
+            return SharedInitializationResult.NotInitialized(SharedInitializationState.Uninitialized);
         }
 
         if (manifest is null)
-            return SharedInitializationResult.NotInitialized(SharedInitializationState.NotStarted);
+            return SharedInitializationResult.NotInitialized(SharedInitializationState.Uninitialized);
 
         if (manifest.InitializationState != SharedInitializationState.Ready)
             return SharedInitializationResult.NotInitialized(manifest.InitializationState);
@@ -157,13 +157,13 @@ public sealed class SharedPostgresInitializer
             return checkResult;
 
         if (await catalog.Tenants.CountAsync(ct) != 1)
-            return SharedInitializationResult.Failed(SharedInitFailureCode.TenantCountMismatch);
+            return SharedInitializationResult.Failed(SharedInitFailureCode.MultipleTenants);
 
         await using (var tenant = BuildTenant(request.RuntimeConnectionString))
         {
             var metadata = await tenant.TenantMetadata.FirstOrDefaultAsync(ct);
             if (metadata is null || metadata.TenantId != manifest.TenantId)
-                return SharedInitializationResult.Failed(SharedInitFailureCode.ManifestConflict);
+                return SharedInitializationResult.Failed(SharedInitFailureCode.TenantPairingMismatch);
         }
 
         return SharedInitializationResult.Ready(manifest.InstallationId, manifest.TenantId);
@@ -202,8 +202,8 @@ public sealed class SharedPostgresInitializer
     private SharedInitializationResult CheckReadyManifest(SharedInstallationManifest manifest)
         => _compatibility.CheckManifest(manifest) switch
         {
-            SharedCompatibility.UpgradeableMigrationsPending => SharedInitializationResult.MigrationRequired(),
-            SharedCompatibility.UpgradeableRuntimeVersion => SharedInitializationResult.UpgradeRequired(),
+            SharedCompatibility.MigrationRequired => SharedInitializationResult.MigrationRequired(),
+            SharedCompatibility.ServerUpgradeRequired => SharedInitializationResult.UpgradeRequired(),
             _ => SharedInitializationResult.AlreadyInitialized(manifest.InstallationId, manifest.TenantId),
         };
 
@@ -234,11 +234,11 @@ public sealed class SharedPostgresInitializer
         {
             // Any read failure is reported as not started, including cancellation, because this
             // catch has no filter.
-            return SharedInitializationResult.NotInitialized(SharedInitializationState.NotStarted);
+            return SharedInitializationResult.NotInitialized(SharedInitializationState.Uninitialized);
         }
 
         if (manifest is null)
-            return SharedInitializationResult.NotInitialized(SharedInitializationState.NotStarted);
+            return SharedInitializationResult.NotInitialized(SharedInitializationState.Uninitialized);
 
         // An upgrade runs only from a ready installation.
         if (manifest.InitializationState != SharedInitializationState.Ready)
@@ -261,7 +261,7 @@ public sealed class SharedPostgresInitializer
         // which server owns the upgrade through the manifest repository.
         var lease = await leases.TryAcquireAsync(request.MigratorConnectionString, request.ServerId, _clock(), ct);
         if (lease is null)
-            return SharedInitializationResult.Failed(SharedInitFailureCode.LeaseUnavailable);
+            return SharedInitializationResult.Failed(SharedInitFailureCode.AnotherServerActive);
 
         try
         {
@@ -305,9 +305,9 @@ public sealed class SharedPostgresInitializer
 
                 // Recording the failure on the manifest keeps a half-migrated database from
                 // looking like a normal ready installation to the next server that joins.
-                manifest.RecordUpgradeFailure(SharedInitFailureCode.PartialUpgrade, _clock());
+                manifest.RecordUpgradeFailure(SharedInitFailureCode.MigrationFailed, _clock());
                 await repository.SaveAsync(ct);
-                return SharedInitializationResult.Failed(SharedInitFailureCode.PartialUpgrade);
+                return SharedInitializationResult.Failed(SharedInitFailureCode.MigrationFailed);
             }
 
             manifest.MarkUpgraded(25, 12, null, _clock());

@@ -6,7 +6,7 @@ namespace Alnerio.Infrastructure.SharedPostgres;
 public enum SharedSetupIntent
 {
     /// <summary>Begin a new installation.</summary>
-    SetUpNew,
+    NewInstallation,
 
     /// <summary>
     /// Connect this copy to an existing installation.

@@ -12,13 +12,13 @@ public enum SharedUpgradeOutcome
     Upgraded,
 
     /// <summary>Nothing to do.</summary>
-    NotRequired,
+    AlreadyCurrent,
 
     /// <summary>The database is a PostgreSQL alnerio version this build does not support.</summary>
-    ServerUpgradeRequired,
+    SchemaTooNew,
 
     /// <summary>The shared database has not been initialised yet.</summary>
-    NotInitialized,
+    NotInitialised,
 
     /// <summary>
     /// Another server is active and performing the upgrade; the caller should poll again.
@@ -29,7 +29,7 @@ public enum SharedUpgradeOutcome
     /// An upgrade is in progress without another server being identifiable; the caller should
     /// re-observe later.
     /// </summary>
-    InProgress,
+    UpgradeInProgress,
 
     /// <summary>A backup could not be taken, so the upgrade was declined.</summary>
     BackupUnavailable,

@@ -110,13 +110,13 @@ public sealed class KdsCleanupWorker : BackgroundService
     {
         var totalDeleted = 0;
 
-        // Delete Served/Cancelled tickets older than 3 days in batches of 500
+        // Delete Served/Voided tickets older than 3 days in batches of 500
         int deleted;
         do
         {
             deleted = await db.KdsTickets
                 .Where(kt =>
-                    (kt.State == KdsTicketState.Served || kt.State == KdsTicketState.Cancelled) &&
+                    (kt.State == KdsTicketState.Served || kt.State == KdsTicketState.Voided) &&
                     kt.CreatedAt < cutoff)
                 .Take(BatchSize)
                 .ExecuteDeleteAsync(ct);

@@ -1,6 +1,6 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Identity.Enums;
-using Alnerio.Infrastructure.Provisioning;
+using Alnerio.Infrastructure.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

@@ -96,7 +96,7 @@ public sealed class SetupCodeStore : ISetupCodeVerifier
 
         // Both strings are exactly Length ASCII characters here, so the fixed-time compare never
         // short-circuits on length.
-        return ok ? SetupCodeCheck.Ok : SetupCodeCheck.Mismatch;
+        return ok ? SetupCodeCheck.Match : SetupCodeCheck.Mismatch;
     }
 
     /// <summary>A fresh code: <see cref="Length"/> characters from <see cref="Alphabet"/>.</summary>

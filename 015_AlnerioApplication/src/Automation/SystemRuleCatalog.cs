@@ -1,6 +1,5 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Automation.Aggregates;
-using Alnerio.Domain.Printing.Triggers;
 using Microsoft.EntityFrameworkCore;
 
 namespace Alnerio.Application.Automation;

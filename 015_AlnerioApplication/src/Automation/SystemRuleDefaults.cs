@@ -129,12 +129,12 @@ public static class SystemRuleDefaults
             name: DeductInventoryRuleName,
             eventType: "TicketStateChanged",
             conditionsJson: DeductInventoryCondition,
-            priority: 1,
-            withTransaction: true,
-            systemKey: DeductInventoryKey);
-        // A Transactional action inside a rule created with withTransaction true.
+            sortOrder: 1,
+            isSystem: true,
+            bootstrapKey: DeductInventoryKey);
+        // A Transactional action inside a system rule.
         rule.AddAction(tenantId, "DeductInventory", "{}", sortOrder: 1,
-            executionMode: "Transactional", withTransaction: true);
+            executionMode: "Transactional");
         return rule;
     }
 
@@ -145,11 +145,11 @@ public static class SystemRuleDefaults
             name: PrintReceiptRuleName,
             eventType: "TicketStateChanged",
             conditionsJson: PrintReceiptConditionLegacy,
-            priority: 2,
-            withTransaction: true,
-            systemKey: PrintReceiptKey);
+            sortOrder: 2,
+            isSystem: true,
+            bootstrapKey: PrintReceiptKey);
         rule.AddAction(tenantId, "Print", "{}", sortOrder: 1,
-            executionMode: "Transactional", withTransaction: true);
+            executionMode: "Transactional");
         return rule;
     }
 
@@ -160,11 +160,11 @@ public static class SystemRuleDefaults
             name: ReverseInventoryReopenRuleName,
             eventType: "TicketStateChanged",
             conditionsJson: ReverseInventoryReopenCondition,
-            priority: 3,
-            withTransaction: true,
-            systemKey: ReverseInventoryReopenKey);
+            sortOrder: 3,
+            isSystem: true,
+            bootstrapKey: ReverseInventoryReopenKey);
         rule.AddAction(tenantId, "ReverseInventory", "{}", sortOrder: 1,
-            executionMode: "Transactional", withTransaction: true);
+            executionMode: "Transactional");
         return rule;
     }
 
@@ -177,13 +177,13 @@ public static class SystemRuleDefaults
             name: EntityOccupiedFirstOrderRuleName,
             eventType: "OrderLineAdded",
             conditionsJson: EntitySeatCondition,   // seat on ANY order attach
-            priority: 4,
-            withTransaction: true,
-            systemKey: EntityOccupiedFirstOrderKey);
+            sortOrder: 4,
+            isSystem: true,
+            bootstrapKey: EntityOccupiedFirstOrderKey);
         // Shares its parameters with the seat and station-seat rules, so editing
         // EntityOccupiedActionParameters changes all three.
         rule.AddAction(tenantId, "UpdateEntityState", EntityOccupiedActionParameters,
-            sortOrder: 1, executionMode: "Transactional", withTransaction: true);
+            sortOrder: 1, executionMode: "Transactional");
         return rule;
     }
 
@@ -194,18 +194,18 @@ public static class SystemRuleDefaults
             name: EntityReleaseRuleName,
             eventType: "TicketStateChanged",
             conditionsJson: EntityReleaseCondition,
-            priority: 5,
-            withTransaction: true,
-            systemKey: EntityReleaseKey);
+            sortOrder: 5,
+            isSystem: true,
+            bootstrapKey: EntityReleaseKey);
         rule.AddAction(tenantId, "UpdateEntityState",
             "{\"entityType\":\"*\",\"newState\":\"Available\"}",
-            sortOrder: 1, executionMode: "Transactional", withTransaction: true);
+            sortOrder: 1, executionMode: "Transactional");
         return rule;
     }
 
     /// <summary>
-    /// Sends the order to KDS when it is submitted. WithTransaction is false on the rule;
-    /// the single SendToKds action runs transactionally.
+    /// Sends the order to KDS when it is submitted; the single SendToKds action runs
+    /// transactionally.
     /// </summary>
     public static RuleDefinition CreateKdsSendRule(Guid tenantId)
     {
@@ -216,11 +216,11 @@ public static class SystemRuleDefaults
             name: KdsSendRuleName,
             eventType: "OrderSubmitted",
             conditionsJson: KdsSendCondition,
-            priority: 11,                  // after the transactional rules (1-10)
-            withTransaction: false,
-            systemKey: KdsSendKey);
+            sortOrder: 11,                  // after the transactional rules (1-10)
+            isSystem: true,
+            bootstrapKey: KdsSendKey);
         rule.AddAction(tenantId, "SendToKds", "{}", sortOrder: 1,
-            executionMode: "Transactional", withTransaction: true);
+            executionMode: "Transactional");
         return rule;
     }
 
@@ -233,11 +233,11 @@ public static class SystemRuleDefaults
             name: EntitySeatRuleName,
             eventType: "TicketEntityLinked",
             conditionsJson: EntitySeatCondition,
-            priority: 6,
-            withTransaction: true,
-            systemKey: EntitySeatKey);
+            sortOrder: 6,
+            isSystem: true,
+            bootstrapKey: EntitySeatKey);
         rule.AddAction(tenantId, "UpdateEntityState", EntityOccupiedActionParameters,
-            sortOrder: 1, executionMode: "Transactional", withTransaction: true);
+            sortOrder: 1, executionMode: "Transactional");
         return rule;
     }
 
@@ -254,22 +254,22 @@ public static class SystemRuleDefaults
             name: StationSeatRuleName,
             eventType: "TicketTimerChanged",
             conditionsJson: StationSeatCondition,
-            priority: 8,
-            withTransaction: true,
-            systemKey: StationSeatKey);
+            sortOrder: 8,
+            isSystem: true,
+            bootstrapKey: StationSeatKey);
         stationSeat.AddAction(tenantId, "UpdateEntityState", EntityOccupiedActionParameters,
-            sortOrder: 1, executionMode: "Transactional", withTransaction: true);
+            sortOrder: 1, executionMode: "Transactional");
 
         var stationRelease = RuleDefinition.Create(
             tenantId,
             name: StationReleaseRuleName,
             eventType: "TicketTimerChanged",
             conditionsJson: StationReleaseCondition,
-            priority: 9,
-            withTransaction: true,
-            systemKey: StationReleaseKey);
+            sortOrder: 9,
+            isSystem: true,
+            bootstrapKey: StationReleaseKey);
         stationRelease.AddAction(tenantId, "UpdateEntityState", StationReleaseActionParameters,
-            sortOrder: 1, executionMode: "Transactional", withTransaction: true);
+            sortOrder: 1, executionMode: "Transactional");
 
         // Seat comes first and release second. Callers that index this list depend on that order.
         return [stationSeat, stationRelease];
@@ -282,20 +282,20 @@ public static class SystemRuleDefaults
             name: ClosedVoidReverseRuleName,
             eventType: "TicketStateChanged",
             conditionsJson: ClosedVoidReverseCondition,
-            priority: 10,
-            withTransaction: true,
-            systemKey: ClosedVoidReverseKey);
+            sortOrder: 10,
+            isSystem: true,
+            bootstrapKey: ClosedVoidReverseKey);
         // Same action as the reopen rule; the previousState Closed check limits reversal to
         // tickets whose stock was deducted on close.
         rule.AddAction(tenantId, "ReverseInventory", "{}", sortOrder: 1,
-            executionMode: "Transactional", withTransaction: true);
+            executionMode: "Transactional");
         return rule;
     }
 
     /// <summary>
     /// The generated kitchen ticket set and the send slip are separate
     /// documents, printed in order by one action each. Both are
-    /// Transactional with WithTransaction.
+    /// Transactional.
     /// </summary>
     public static RuleDefinition CreateKitchenSendPrintRule(Guid tenantId, Guid kitchenSlipId, Guid sendSlipId)
     {
@@ -306,17 +306,17 @@ public static class SystemRuleDefaults
             name: KitchenSendPrintRuleName,
             eventType: "OrdersSent",
             conditionsJson: KdsSendCondition,      // always-true, node-tree shape
-            priority: 7,
-            withTransaction: true,
-            systemKey: KitchenSendPrintKey);
+            sortOrder: 7,
+            isSystem: true,
+            bootstrapKey: KitchenSendPrintKey);
         // The Guid is written in its default hyphenated "D" format. Both slip ids are required, so
         // this factory needs the document ids up front.
         rule.AddAction(tenantId, "ExecutePrintDocument", $"{{\"documentId\":\"{kitchenSlipId}\"}}",
-            sortOrder: 1, executionMode: "Transactional", withTransaction: true);
+            sortOrder: 1, executionMode: "Transactional");
         // sortOrder 2 prints the send slip after the kitchen ticket set. The shape check compares
         // actions in SortOrder sequence.
         rule.AddAction(tenantId, "ExecutePrintDocument", $"{{\"documentId\":\"{sendSlipId}\"}}",
-            sortOrder: 2, executionMode: "Transactional", withTransaction: true);
+            sortOrder: 2, executionMode: "Transactional");
         return rule;
     }
 }

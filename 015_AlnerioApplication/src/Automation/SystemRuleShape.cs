@@ -24,7 +24,7 @@ public static class SystemRuleShape
         IEnumerable<RuleAction> actions,
         string expectedEventType,
         string? expectedConditionsJson,
-        IEnumerable<ActionShape> expectedActions)
+        params IEnumerable<ActionShape> expectedActions)
     {
         // Ordinal comparison, so a stored event type that differs only in case counts as
         // hand-edited.

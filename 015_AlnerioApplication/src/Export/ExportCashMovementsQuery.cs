@@ -3,7 +3,7 @@ using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Export;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Time;
-using Alnerio.Domain.Finance.Entities;
+using Alnerio.Domain.Shifts.Entities;
 using Alnerio.Domain.Identity.Entities;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;

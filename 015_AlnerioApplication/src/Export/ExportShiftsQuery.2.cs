@@ -10,9 +10,7 @@ namespace Alnerio.Application.Export;
 
 /// <summary>Exports shift (session) audit rows as CSV for the tenant, optionally bounded by an ISO date range
 /// on <c>OpenedAt</c>. Permission: reports:export.</summary>
-public sealed record ExportShiftsQuery(
-    DateOnly? From = null, DateOnly? To = null, Guid? StoreId = null) : IRequest<CsvFileDto>, IRequirePermission
-{ public string RequiredPermission => "reports:export"; }
+public sealed partial record ExportShiftsQuery : IRequest<CsvFileDto>, IRequirePermission;
 
 public sealed class ExportShiftsQueryHandler : IRequestHandler<ExportShiftsQuery, CsvFileDto>
 {

@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Alnerio.Application.Export;
 
 /// <summary>Downloads shifts in range as CSV (parity).</summary>
-public sealed record ExportShiftsQuery(DateOnly? From = null, DateOnly? To = null) : IRequest<CsvFileDto>, IRequirePermission
+public sealed partial record ExportShiftsQuery(DateOnly? From = null, DateOnly? To = null) : IRequest<CsvFileDto>, IRequirePermission
 {
     /// <summary>
     /// Shares the permission used by the products export, so one grant enables both downloads.

@@ -15,8 +15,8 @@ public static class PrinterDtoMapping
     {
         // The reason answers why; the boolean is what callers branch on.
         var reason = PrinterUsability.ReasonFor(p, discovered);
-        // IsUsable and UnavailableReason both come from a single reason value, so they always
-        // agree: usable exactly when there is no reason.
+        // IsUnusable and UnusableReason both come from a single reason value, so they always
+        // agree: unusable exactly when there is a reason.
         return new PrinterDto(
             p.Id, p.BranchId, p.Name, p.DisplayNameAr, p.DisplayNameEn, p.PrinterType,
             p.PaperWidth, p.HasCutter, p.HasCashDrawer,
@@ -24,7 +24,7 @@ public static class PrinterDtoMapping
             ConnectionTarget: p.ConnectionTarget,
             PrintMode: p.PrintMode.ToString(),
             IsDefault: p.IsDefault, IsActive: p.IsActive,
-            IsUsable: reason is null, UnavailableReason: reason,
+            IsUnusable: reason is not null, UnusableReason: reason,
             FallbackPrinterId: p.FallbackPrinterId,
             DrawerKickPolicy: p.DrawerKickPolicy);
     }

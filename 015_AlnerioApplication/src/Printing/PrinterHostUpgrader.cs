@@ -7,7 +7,7 @@ public static class PrinterHostUpgrader
 {
     /// True when <paramref name="hostId"/> is neither the server's host nor a terminal's.
     public static bool IsOrphanHost(string hostId)
-        => DeviceHostIds.ForPrinter(hostId) != DeviceHostIds.ForServer()
+        => DeviceHostIds.ForPrinter(hostId) != DeviceHostIds.Server
            && !DeviceHostIds.IsTerminal(hostId, out _);
 
     /// The host the printer belongs on, or <c>null</c> when its id is fine: the server for an
@@ -23,6 +23,6 @@ public static class PrinterHostUpgrader
         }
 
         // An id that is neither terminal nor orphan is left as it is.
-        return IsOrphanHost(hostId) ? DeviceHostIds.ForServer() : null;
+        return IsOrphanHost(hostId) ? DeviceHostIds.Server : null;
     }
 }

@@ -58,17 +58,17 @@ public static class PrinterUsability
         DeviceConnectionKind kind,
         string? connectionTarget,
         string? name,
-        PrintDispatchMode printMode,
+        PrintMode printMode,
         DiscoveredTargets discovered,
         bool isSeededSample = false)
     {
         // Revocation wins over every other reason, including label mode.
-        if (discovered.IsRevoked(hostId)) return UsabilityReasonCodes.HostRevoked;
-        // Label printing skips queue checks entirely, so a label printer with no target is still
+        if (discovered.IsRevoked(hostId)) return PrinterUnusableReasons.HostRevoked;
+        // Client-side (Local) printing skips queue checks entirely, so such a printer with no target is still
         // usable.
-        if (printMode == PrintDispatchMode.Labels) return null;
+        if (printMode == PrintMode.Local) return null;
 
-        if (PrintQueueNames.IsNetworkPath(connectionTarget)) return UsabilityReasonCodes.NetworkShare;
+        if (PrintQueueNames.IsNetworkPath(connectionTarget)) return PrinterUnusableReasons.NetworkShare;
 
         // Hosts that are neither the server nor a terminal have no reported queues to check
         // against, so they pass.
@@ -85,10 +85,10 @@ public static class PrinterUsability
             // With no inventory for the host, an empty target is tolerated only when a name exists
             // and the printer is not a seeded sample.
             if (inventory is null)
-                return isSeededSample || queueName.Length == 0 ? UsabilityReasonCodes.NoTarget : null;
+                return isSeededSample || queueName.Length == 0 ? PrinterUnusableReasons.NoTarget : null;
             // With an inventory, the name must be one of the reported queues; matching ignores
             // case.
-            return queueName.Length > 0 && inventory.Contains(queueName) ? null : UsabilityReasonCodes.NoTarget;
+            return queueName.Length > 0 && inventory.Contains(queueName) ? null : PrinterUnusableReasons.NoTarget;
         }
 
         // Network targets are never checked against the reported queues.
@@ -98,7 +98,7 @@ public static class PrinterUsability
         // the doubt.
         if (inventory is null || inventory.Contains(target)) return null;
 
-        return UsabilityReasonCodes.NotDiscovered;
+        return PrinterUnusableReasons.NotDiscovered;
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ public static class SeededSamplePrinters
     public static bool IsSampleShape(Printer p) =>
         (p.Name == ReceiptName || p.Name == KitchenName)
         && string.IsNullOrWhiteSpace(p.ConnectionTarget)
-        && Devices.Abstractions.DeviceHostIds.ForPrinter(p.ScopedToServer ? null : p.HostId) == "server";
+        && Alnerio.Devices.Abstractions.DeviceHostIds.ForPrinter(p.ScopedToServer ? null : p.HostId) == "server";
 
     /// <summary>A sample the user never touched: active, with the seeder's
     /// exact display values. Edit → <c>ModifiedAt</c> set → no longer pristine.</summary>

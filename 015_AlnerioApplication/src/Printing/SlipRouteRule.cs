@@ -49,7 +49,7 @@ public static class SlipRouteRule
     /// </summary>
     public static bool TurnsSlipOn(
         PrinterRouting row, IReadOnlySet<Guid> livePrinters) =>
-        row.PrintFormat == PrintFormat.Slip
+        row.PrintFormat == PrintFormat.Receipt
         && (row.PrinterId == PrinterRouting.SendingTillPrinterId
             || livePrinters.Contains(row.PrinterId));
 }

@@ -1,6 +1,7 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Common.Entities;
 using Alnerio.Domain.Printing.Entities;
+using Alnerio.Domain.Printing.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
@@ -64,7 +65,7 @@ public static class SlipRoutingUpgrader
             // The orphan routes were queued for removal but are not saved yet, so the query still
             // returns them; they are filtered out here so they are not collapsed or recreated.
             var all = (await db.PrinterRoutings
-                .Where(r => r.TenantId == tenant.TenantId && r.PrintFormat == PrintType.Receipt)
+                .Where(r => r.TenantId == tenant.TenantId && r.PrintFormat == PrintFormat.Receipt)
                 .ToListAsync(ct))
                 .Where(r => !orphanIds.Contains(r.Id)).ToList();
 

@@ -1,6 +1,5 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Printing.Documents;
-using Alnerio.Domain.Common.Exceptions;
 using Alnerio.Domain.Identity.Entities;
 using Alnerio.Domain.KDS.Entities;
 using Alnerio.Domain.Printing.Entities;
@@ -70,7 +69,7 @@ public static class FnbWorkflowSeeder
     {
         // Works on a copy of the targets so the count comparison below can tell whether anything
         // was added.
-        var doc = (await PrintDocumentsBootstrap.EnsureDocumentsAsync(db, tenantId, ct)).kitchenOrder;
+        var doc = (await PrintDocumentsBootstrap.EnsureDocumentsAsync(db, tenantId, ct)).Kitchen;
         var targets = doc.Targets.ToList();
 
         // Only add a target for a category that doesn't already have one for the
@@ -90,7 +89,7 @@ public static class FnbWorkflowSeeder
                     tenantId: tenantId,
                     destination: "Printer",
                     printerId: kitchenPrinterId,
-                    priority: 1,
+                    copies: 1,
                     categoryId: catId));
             }
         }
@@ -106,7 +105,7 @@ public static class FnbWorkflowSeeder
         {
             // Each of the three categories gets its own routing row to the same printer in 80 mm
             // thermal format.
-            db.PrinterRoutings.Add(PrinterRouting.Create(tenantId, kitchenPrinterId, catId, PrintFormat.Thermal80mm));
+            db.PrinterRoutings.Add(PrinterRouting.Create(tenantId, kitchenPrinterId, catId, PrintFormat.KitchenTicket));
         }
     }
 
@@ -114,9 +113,9 @@ public static class FnbWorkflowSeeder
     {
         // Each station carries an English and an Arabic name; the hot kitchen is the default
         // station.
-        var hotKitchen = KdsStation.Create(tenantId, branchId, "Hot Kitchen", "المطبخ الساخن", displayOrder: 1, isDefault: true);
-        var coldStation = KdsStation.Create(tenantId, branchId, "Cold Station", "المحطة الباردة", displayOrder: 2);
-        var bar = KdsStation.Create(tenantId, branchId, "Bar", "البار", displayOrder: 3);
+        var hotKitchen = KdsStation.Create(tenantId, branchId, "Hot Kitchen", "المطبخ الساخن", sortOrder: 1, isDefault: true);
+        var coldStation = KdsStation.Create(tenantId, branchId, "Cold Station", "المحطة الباردة", sortOrder: 2);
+        var bar = KdsStation.Create(tenantId, branchId, "Bar", "البار", sortOrder: 3);
 
         db.KdsStations.AddRange(hotKitchen, coldStation, bar);
 

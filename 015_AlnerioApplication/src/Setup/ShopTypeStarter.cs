@@ -30,8 +30,8 @@ public static class ShopTypeStarter
     /// </summary>
     public static ShopTypeStart DevSampleStart(string businessType) =>
         businessType == "fnb"
-            ? new ShopTypeStart("fnb", ServingModeKeys.InOrder, TableCount: 8)
-            : new ShopTypeStart(businessType);
+            ? new ShopTypeStart("fnb", ServingModeKeys.InOrder, TableCount: 8, ActorUserId: null)
+            : new ShopTypeStart(businessType, Array.Empty<string>(), TableCount: null, ActorUserId: null);
 
     /// <summary>
     /// Entry point for both setup triggers. Validation happens before any transaction opens, so a

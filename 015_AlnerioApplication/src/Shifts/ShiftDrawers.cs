@@ -38,7 +38,7 @@ public static class ShiftDrawers
         // and there is nothing to lock or read.
         return locked
             ? await ScopeOfAsync(db, branchId, ct)
-            : ShiftScope.BranchWide;
+            : ShiftScope.Branch;
     }
 
     /// The branch's scope, read without taking the lock; branch-wide when the branch is not found.
@@ -51,7 +51,7 @@ public static class ShiftDrawers
             .FirstOrDefaultAsync(ct);
         // The cast to a nullable scope in the query is what lets a missing branch come back as
         // null here instead of the enum's default value.
-        return scope ?? ShiftScope.BranchWide;
+        return scope ?? ShiftScope.Branch;
     }
 
     /// <summary>
@@ -62,7 +62,7 @@ public static class ShiftDrawers
         ITenantDbContext db, ICurrentTenantService tenant, Guid branchId, ShiftScope scope,
         Guid? requestedDrawerTerminalId, CancellationToken ct)
     {
-        if (scope == ShiftScope.BranchWide)
+        if (scope == ShiftScope.Branch)
         {
             return ShiftDrawer.BranchWide;
         }
@@ -109,7 +109,7 @@ public static class ShiftDrawers
         Guid? requestedDrawerTerminalId, CancellationToken ct, bool drawerOptional = false)
     {
         var branchScope = await ScopeOfAsync(db, branchId, ct);
-        if (branchScope == ShiftScope.BranchWide)
+        if (branchScope == ShiftScope.Branch)
         {
             // A branch-wide branch may have no open shift; the entry is then posted with a null
             // shift id rather than refused.
@@ -178,7 +178,7 @@ public static class ShiftDrawers
     {
         // Non-cash tenders, branch-wide branches and entries that already found an open shift need
         // no drawer.
-        if (!isCash || drawer.Scope != ShiftScope.PerTerminal || drawer.ShiftId is not null)
+        if (!isCash || drawer.Scope != ShiftScope.Terminal || drawer.ShiftId is not null)
         {
             return;
         }
@@ -212,7 +212,7 @@ public static class ShiftDrawers
         EnsureCashCanBeTaken(drawer, isCash);
         // Unlike taking cash, a pay-out is refused with no open shift even for a venue account,
         // since the cash has to come out of some drawer.
-        if (isCash && drawer.Scope == ShiftScope.PerTerminal && drawer.ShiftId is null)
+        if (isCash && drawer.Scope == ShiftScope.Terminal && drawer.ShiftId is null)
         {
             throw new DomainException(
                 "CASH_REFUND_REQUIRES_DRAWER",
@@ -230,7 +230,7 @@ public static class ShiftDrawers
     {
         var branchScope = await ScopeOfAsync(db, branchId, ct);
         // The per-till check comes first so that a branch-wide branch skips both terminal queries.
-        var hasNoDrawerOfItsOwn = branchScope == ShiftScope.PerTerminal
+        var hasNoDrawerOfItsOwn = branchScope == ShiftScope.Terminal
             && await OwnDrawerAsync(db, tenant, branchId, ct) is null;
         return hasNoDrawerOfItsOwn
             && await IsActiveTillOfBranchAsync(db, tenant, branchId, ct);
@@ -257,7 +257,7 @@ public static class ShiftDrawers
     public static async Task EnsureSessionMayUseShiftAsync(
         ITenantDbContext db, ICurrentTenantService tenant, Shift shift, CancellationToken ct)
     {
-        if (shift.Scope != ShiftScope.PerTerminal)
+        if (shift.Scope != ShiftScope.Terminal)
         {
             return; // a branch-wide shift is everyone's
         }

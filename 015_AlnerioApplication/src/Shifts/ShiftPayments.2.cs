@@ -28,7 +28,7 @@ public static partial class ShiftPayments
         var own = db.Payments.Where(p => p.ShiftId == shiftId);
         // A day shift reports only payments recorded on it; its payments without a shift come from
         // NoDrawerPaymentsAsync.
-        if (shift.Scope != ShiftScope.Single)
+        if (shift.Scope != ShiftScope.Terminal)
             return own;
 
         var tenantId = shift.TenantId;
@@ -50,7 +50,7 @@ public static partial class ShiftPayments
     {
         // Only day shifts report no-drawer payments; per-till shifts pick up their shiftless
         // payments in ForShift.
-        if (shift.Scope != ShiftScope.Day) return [];
+        if (shift.Scope != ShiftScope.Branch) return [];
         var shiftId = shift.Id;
         // Once closed, the claimed set is fixed, so later unclaimed payments stay out of this
         // shift's report.
@@ -68,7 +68,7 @@ public static partial class ShiftPayments
         ITenantDbContext db, Shift shift, CancellationToken ct)
     {
         // Only day shifts claim; a per-till shift returns zero without touching the database.
-        if (shift.Scope != ShiftScope.Day) return Task.FromResult(0);
+        if (shift.Scope != ShiftScope.Branch) return Task.FromResult(0);
         var shiftId = shift.Id;
         var unclaimed = Unclaimed(db, shift.BranchId);
         // Runs straight against the database, so it neither waits for SaveChanges nor updates
@@ -85,7 +85,7 @@ public static partial class ShiftPayments
         db.Payments.Where(p => p.ShiftId == null && p.NoDrawerShiftId == null
             && db.Tickets.Any(t => t.Id == p.TicketId && t.BranchId == branchId
                 && (t.ShiftId == null
-                    || !db.Shifts.Any(s => s.Id == t.ShiftId && s.Scope == ShiftScope.Single))));
+                    || !db.Shifts.Any(s => s.Id == t.ShiftId && s.Scope == ShiftScope.Terminal))));
 
     /// <summary>
     /// Cash physically in a shift's drawer: cash payments, plus cash account
@@ -109,7 +109,7 @@ public static partial class ShiftPayments
     /// customer account recorded with no ticket.
     /// </summary>
     public static IQueryable<CustomerTransaction> StandaloneCollections(ITenantDbContext db) =>
-        db.CustomerTransactions.Where(t => t.Type == CustomerTransactionType.Payment && t.TicketId == null);
+        db.CustomerTransactions.Where(t => t.Type == Alnerio.Domain.Customers.Enums.TransactionType.Payment && t.TicketId == null);
 
     /// <summary>
     /// Cash account collections credited to a shift — the cash half of
@@ -132,7 +132,7 @@ public static partial class ShiftPayments
             .Join(db.PaymentMethods.AsNoTracking(),
                 t => t.PaymentMethodId, pm => pm.Id,
                 (t, pm) => new { t, pm })
-            .Where(x => x.pm.TenderType == TenderType.Cash)
+            .Where(x => x.pm.TenderType == Alnerio.Domain.POS.Enums.PaymentType.Cash)
             .Select(x => x.t.Amount)
             .ToListAsync(ct);
 

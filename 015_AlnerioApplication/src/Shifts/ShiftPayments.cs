@@ -24,7 +24,7 @@ public static partial class ShiftPayments
     {
         // A shift that is not per-till reports the per-till changes it owns; unclaimed sales are
         // added only when includeUnclaimed is true.
-        if (shift.Scope != ShiftScope.Single)
+        if (shift.Scope != ShiftScope.Terminal)
             return PerTillChanges(db, shift.BranchId, shift.Id, includeUnclaimed);
 
         // Copied to a local so the query captures a plain value rather than the shift entity.
@@ -49,6 +49,15 @@ public static partial class ShiftPayments
         => db.Tickets.Where(t => t.BranchId == branchId && t.SalesChanged);
 
     /// <summary>
+    /// Changed sales a day shift accounts for: those rung on the owning shift, plus (when
+    /// includeUnclaimed) those no Z report has carried yet.
+    /// </summary>
+    private static IQueryable<Ticket> PerTillChanges(
+        ITenantDbContext db, Guid branchId, Guid? owner, bool includeUnclaimed)
+        => ChangedSales(db, branchId).Where(t =>
+            (owner != null && t.ShiftId == owner) || (includeUnclaimed && !t.ReportedInZ));
+
+    /// <summary>
     /// The voided tickets a shift's report accounts for. A day shift takes the
     /// voids charged to it. A per-till shift also takes the voids on its own
     /// tickets that carry no void time, and every void on the branch that no
@@ -61,7 +70,7 @@ public static partial class ShiftPayments
         var voids = db.Tickets.Where(t => t.State == "Voided");
 
         // A day shift takes only the voids already charged to it.
-        if (shift.Scope != ShiftScope.Single)
+        if (shift.Scope != ShiftScope.Terminal)
             return voids.Where(t => t.VoidShiftId == shiftId);
 
         var branchId = shift.BranchId;
@@ -104,7 +113,7 @@ public static partial class ShiftPayments
     public static async Task<DateTime?> PerTillVoidClaimFromAsync(
         ITenantDbContext db, Guid branchId, CancellationToken ct)
         => await db.Shifts.AsNoTracking()
-            .Where(s => s.BranchId == branchId && s.Scope == ShiftScope.Single
+            .Where(s => s.BranchId == branchId && s.Scope == ShiftScope.Terminal
                         && s.Status == "Closed" && s.ClosedAt != null)
             .MaxAsync(s => s.ClosedAt, ct);
 
@@ -118,7 +127,7 @@ public static partial class ShiftPayments
     {
         // A day shift claims from the last per-till close; with no such close the start is null
         // and it takes the whole backlog.
-        var claimFrom = shift.Scope == ShiftScope.Single
+        var claimFrom = shift.Scope == ShiftScope.Terminal
             ? (DateTime?)shift.OpenedAt
             : await PerTillVoidClaimFromAsync(db, shift.BranchId, ct);
         var claimed = await UnclaimedVoids(db, shift.BranchId, claimFrom).ToListAsync(ct);

@@ -125,24 +125,24 @@ public static class ZReportCalculator
 
         // The day's whole-desk collections, for a day-scoped shift. EOD has to count them;
         // Close's own preview asks for only the by-this-shift one.
-        var noDrawerPayments = shift.Scope == Domain.Shifts.ShiftScope.Day && includeNoDrawer
+        var noDrawerPayments = shift.Scope == Domain.Shifts.ShiftScope.Branch && includeNoDrawer
             ? await ShiftPayments.NoDrawerPaymentsAsync(db, shift, ct)
             : [];
 
         // Those collections by tender, reported on their own.
-        var dayCollected = shift.Scope == Domain.Shifts.ShiftScope.Day && includeNoDrawer
+        var dayCollected = shift.Scope == Domain.Shifts.ShiftScope.Branch && includeNoDrawer
             ? (decimal?)noDrawerPayments.Where(p => p.PaymentType == "Electronic").Sum(p => p.Amount)
             : null;
-        var dayCollectedCash = shift.Scope == Domain.Shifts.ShiftScope.Day && includeNoDrawer
+        var dayCollectedCash = shift.Scope == Domain.Shifts.ShiftScope.Branch && includeNoDrawer
             ? (decimal?)noDrawerPayments.Where(p => p.PaymentType == "Cash").Sum(p => p.Amount)
             : null;
-        var dayCollectedOther = shift.Scope == Domain.Shifts.ShiftScope.Day && includeNoDrawer
+        var dayCollectedOther = shift.Scope == Domain.Shifts.ShiftScope.Branch && includeNoDrawer
             ? (decimal?)noDrawerPayments.Where(p => p.PaymentType is not ("Cash" or "Electronic")).Sum(p => p.Amount)
             : null;
 
         // Day-level electronic and other collections join the shift tender totals, but day-level
         // cash does not, because it never entered this drawer.
-        if (shift.Scope == Domain.Shifts.ShiftScope.Day && includeNoDrawer)
+        if (shift.Scope == Domain.Shifts.ShiftScope.Branch && includeNoDrawer)
         {
             electronicCollected += dayCollected!.Value;
             otherCollected += dayCollectedOther!.Value;

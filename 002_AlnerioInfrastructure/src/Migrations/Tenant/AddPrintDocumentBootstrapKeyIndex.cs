@@ -15,7 +15,7 @@ namespace Alnerio.Infrastructure.Migrations.Tenant
     /// </summary>
     [Microsoft.EntityFrameworkCore.Infrastructure.DbContextAttribute(typeof(Alnerio.Infrastructure.Persistence.TenantDbContext))]
     [Microsoft.EntityFrameworkCore.Migrations.MigrationAttribute("20261019074355_AddPrintDocumentBootstrapKeyIndex")]
-    public class AddPrintDocumentBootstrapKeyIndex : Migration
+    public partial class AddPrintDocumentBootstrapKeyIndex : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

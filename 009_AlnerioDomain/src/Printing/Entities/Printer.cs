@@ -4,6 +4,7 @@ using Alnerio.Domain.Common.Interfaces;
 using Alnerio.Domain.Devices.Common;
 using Alnerio.Domain.Printing.Enums;
 using Alnerio.Domain.Printing.Issuance;
+using Alnerio.Printing.Transport;
 
 namespace Alnerio.Domain.Printing.Entities;
 
@@ -110,7 +111,7 @@ public class Printer : Entity, ITenantScoped, IPhysicalDevice
     /// out — `PrintIssuanceLayoutMapper` — so whether it arrives is not a
     /// question about this printer's driver.
     /// </summary>
-    public PrintDispatchMode PrintMode { get; private set; } = PrintDispatchMode.Driver;
+    public PrintMode PrintMode { get; private set; } = PrintMode.Driver;
 
     private Printer() { }
     private Printer(Guid id) : base(id) { }
@@ -121,7 +122,7 @@ public class Printer : Entity, ITenantScoped, IPhysicalDevice
         string? hostId = null, bool isDefault = false, bool scopedToServer = false,
         DeviceConnectionKind connectionKind = default,
         string connectionTarget = "",
-        PrintDispatchMode printMode = PrintDispatchMode.Driver,
+        PrintMode printMode = PrintMode.Driver,
         Guid? id = null)
     {
         // A known id is kept so that a recreated printer keeps its identity. Every new printer
@@ -153,7 +154,7 @@ public class Printer : Entity, ITenantScoped, IPhysicalDevice
     /// </summary>
     public void UpdateConfig(string name, string displayNameAr, string displayNameEn,
         string printerType, int paperWidth, bool hasCutter, bool hasCashDrawer, string? hostId, bool isActive,
-        PrintDispatchMode printMode)
+        PrintMode printMode)
     {
         Name = name;
         DisplayNameAr = displayNameAr;

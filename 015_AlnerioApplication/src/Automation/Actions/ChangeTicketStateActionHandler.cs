@@ -35,10 +35,10 @@ public class ChangeTicketStateActionHandler : IRuleActionHandler
     public string ActionType => "ChangeTicketState";
 
     /// <summary>
-    /// Deferred mode, so this action runs later rather than inside the triggering event's own
+    /// Fire-and-forget mode, so this action runs later rather than inside the triggering event's own
     /// processing.
     /// </summary>
-    public ActionExecutionMode ExecutionMode => ActionExecutionMode.Deferred;
+    public ActionExecutionMode ExecutionMode => ActionExecutionMode.FireAndForget;
 
     public async Task ExecuteAsync(RuleActionContext context, CancellationToken ct)
     {
@@ -100,7 +100,7 @@ public class ChangeTicketStateActionHandler : IRuleActionHandler
 
         // Void is refused whatever event fired the rule. Close is refused only on OrdersSent, so a
         // closing state is still allowed from any other event.
-        if (target.MoneyEffect == StatusMoneyEffect.Void)
+        if (target.MoneyEffect == StatusMoneyEffect.VoidsTicket)
         {
             context.Logger.LogWarning(
                 "ChangeTicketState skipped — {Group}/{State} voids the ticket, " +
@@ -111,7 +111,7 @@ public class ChangeTicketStateActionHandler : IRuleActionHandler
         }
 
         // The event type is compared as an exact, case-sensitive string.
-        if (target.MoneyEffect == StatusMoneyEffect.Close &&
+        if (target.MoneyEffect == StatusMoneyEffect.ClosesTicket &&
             context.Event.EventType == "OrdersSent")
         {
             context.Logger.LogWarning(

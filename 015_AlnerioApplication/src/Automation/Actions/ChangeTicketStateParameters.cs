@@ -199,7 +199,7 @@ public readonly record struct ChangeTicketStateParameters(
 
             // A rule must never void a ticket — void needs a person and a reason; only a
             // human on the ticket can do that.
-            if (effect == StatusMoneyEffect.Void)
+            if (effect == StatusMoneyEffect.VoidsTicket)
             {
                 throw new DomainException(
                     "RULE_ACTION_STATUS_VOIDS",
@@ -210,7 +210,7 @@ public readonly record struct ChangeTicketStateParameters(
             }
 
             // On orders-sent a rule may not move the ticket into a closing status.
-            if (effect == StatusMoneyEffect.Close && eventType == "OrdersSent")
+            if (effect == StatusMoneyEffect.ClosesTicket && eventType == "OrdersSent")
             {
                 throw new DomainException(
                     "RULE_ACTION_STATUS_CLOSES_ON_SEND",

@@ -12,9 +12,9 @@ public class ExecutePrintDocumentActionHandler : IRuleActionHandler
 {
     public string ActionType => "ExecutePrintDocument";
     /// <summary>
-    /// FailOnError applies only to what RunAsync raises. Both early returns above end quietly.
+    /// Transactional: only what RunAsync raises fails the action. Both early returns above end quietly.
     /// </summary>
-    public ActionExecutionMode ExecutionMode => ActionExecutionMode.FailOnError;
+    public ActionExecutionMode ExecutionMode => ActionExecutionMode.Transactional;
 
     public async Task ExecuteAsync(RuleActionContext context, CancellationToken ct)
     {

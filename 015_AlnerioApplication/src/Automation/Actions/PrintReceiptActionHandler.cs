@@ -8,8 +8,8 @@ namespace Alnerio.Application.Automation.Actions;
 public class PrintReceiptActionHandler : IRuleActionHandler
 {
     public string ActionType => "Print";
-    public ActionExecutionMode ExecutionMode => ActionExecutionMode.BestEffort;
-    public RuleActionReplay Replay => RuleActionReplay.ReplayInPreview;
+    public ActionExecutionMode ExecutionMode => ActionExecutionMode.FireAndForget;
+    public RuleActionReplay Replay => RuleActionReplay.NeedsReview;
 
     public async Task ExecuteAsync(RuleActionContext context, CancellationToken ct)
     {

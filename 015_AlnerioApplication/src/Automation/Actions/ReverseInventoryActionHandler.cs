@@ -16,7 +16,7 @@ namespace Alnerio.Application.Automation.Actions;
 public class ReverseInventoryActionHandler : IRuleActionHandler
 {
     public string ActionType => "ReverseInventory";
-    public ActionExecutionMode ExecutionMode => ActionExecutionMode.Inline;
+    public ActionExecutionMode ExecutionMode => ActionExecutionMode.Transactional;
 
     public bool RequiresSynchronousExecution => true;
 

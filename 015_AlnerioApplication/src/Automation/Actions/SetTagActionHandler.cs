@@ -26,7 +26,7 @@ namespace Alnerio.Application.Automation.Actions;
 public class SetTagActionHandler : IRuleActionHandler
 {
     public string ActionType => "SetTag";
-    public ActionExecutionMode ExecutionMode => ActionExecutionMode.Sequential;
+    public ActionExecutionMode ExecutionMode => ActionExecutionMode.Transactional;
 
     public async Task ExecuteAsync(RuleActionContext context, CancellationToken ct)
     {

@@ -20,8 +20,8 @@ namespace Alnerio.Application.Automation.Actions;
 public class ShowMessageActionHandler : IRuleActionHandler
 {
     public string ActionType => "ShowMessage";
-    public ActionExecutionMode ExecutionMode => ActionExecutionMode.Parallel;
-    public RuleActionReplay Replay => RuleActionReplay.WithDependentEvents;
+    public ActionExecutionMode ExecutionMode => ActionExecutionMode.FireAndForget;
+    public RuleActionReplay Replay => RuleActionReplay.RerunIfRecent;
 
     public async Task ExecuteAsync(RuleActionContext context, CancellationToken ct)
     {

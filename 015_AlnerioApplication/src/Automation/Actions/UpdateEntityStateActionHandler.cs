@@ -39,10 +39,10 @@ public partial class UpdateEntityStateActionHandler : IRuleActionHandler
     public string ActionType => "UpdateEntityState";
 
     /// <inheritdoc />
-    public ActionExecutionMode ExecutionMode => ActionExecutionMode.Inline;
+    public ActionExecutionMode ExecutionMode => ActionExecutionMode.Transactional;
 
     /// <inheritdoc />
-    public RuleActionReplay Replay => RuleActionReplay.Once;
+    public RuleActionReplay Replay => RuleActionReplay.Skip;
 
     /// <inheritdoc />
     public async Task ExecuteAsync(RuleActionContext context, CancellationToken ct)

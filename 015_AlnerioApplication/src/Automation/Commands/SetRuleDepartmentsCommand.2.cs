@@ -16,11 +16,7 @@ namespace Alnerio.Application.Automation.Commands;
 /// Replaces a rule's department scope. Requires settings:manage and is audited, like the other rule
 /// commands.
 /// </summary>
-public record SetRuleDepartmentsCommand(Guid RuleId, List<Guid> DepartmentIds)
-    : IRequest<RuleDto>, IRequirePermission, IAuditableCommand
-{
-    string IRequirePermission.RequiredPermission => "settings:manage";
-}
+public partial record SetRuleDepartmentsCommand : IRequest<RuleDto>, IRequirePermission, IAuditableCommand;
 
 public class SetRuleDepartmentsCommandHandler : IRequestHandler<SetRuleDepartmentsCommand, RuleDto>
 {
@@ -105,7 +101,7 @@ public class SetRuleDepartmentsCommandHandler : IRequestHandler<SetRuleDepartmen
                     a.SortOrder,
                     a.ExecutionMode,
                     a.ContinueOnError))
-                .ToList());
+                .ToList(), []);
 
         // Departments are reloaded from the database rather than echoed from the request, so the
         // response shows what was stored.
@@ -114,8 +110,8 @@ public class SetRuleDepartmentsCommandHandler : IRequestHandler<SetRuleDepartmen
         return result with
         {
             BootstrapKey = rule.BootstrapKey,
-            WireKind = SystemRuleCatalog.WireKindOf(rule.IsSystem, rule.BootstrapKey),
-            DepartmentIds = departments
+            SystemKind = SystemRuleCatalog.WireKindOf(rule.IsSystem, rule.BootstrapKey),
+            Departments = departments
         };
     }
 }

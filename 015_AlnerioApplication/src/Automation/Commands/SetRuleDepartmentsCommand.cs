@@ -9,7 +9,7 @@ namespace Alnerio.Application.Automation.Commands;
 /// <summary>
 /// Sets a rule's target-departments scope to the given set of department ids.
 /// </summary>
-public record SetRuleDepartmentsCommand(Guid RuleId, List<Guid> DepartmentIds)
+public partial record SetRuleDepartmentsCommand(Guid RuleId, List<Guid> DepartmentIds)
     : IRequest<RuleDto>, IRequirePermission, IAuditableCommand
 {
     string IRequirePermission.RequiredPermission => "settings:manage";

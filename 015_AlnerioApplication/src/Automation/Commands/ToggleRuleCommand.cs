@@ -58,7 +58,7 @@ public class ToggleRuleCommandHandler : IRequestHandler<ToggleRuleCommand, RuleD
             rule.IsSystem,
             rule.CreatedAt,
             rule.ModifiedAt,
-            rule.Actions.Select(a => new RuleActionDto(a.Id, a.ActionType, a.ParametersJson, a.SortOrder, a.ExecutionMode, a.ContinueOnError)).ToList());
+            rule.Actions.Select(a => new RuleActionDto(a.Id, a.ActionType, a.ParametersJson, a.SortOrder, a.ExecutionMode, a.ContinueOnError)).ToList(), []);
 
         // Department scope lives outside the rule aggregate, so it is loaded separately for the
         // response.
@@ -66,8 +66,8 @@ public class ToggleRuleCommandHandler : IRequestHandler<ToggleRuleCommand, RuleD
         return result with
         {
             BootstrapKey = rule.BootstrapKey,
-            WireKind = SystemRuleCatalog.WireKindOf(rule.IsSystem, rule.BootstrapKey),
-            DepartmentIds = departments
+            SystemKind = SystemRuleCatalog.WireKindOf(rule.IsSystem, rule.BootstrapKey),
+            Departments = departments
         };
     }
 }

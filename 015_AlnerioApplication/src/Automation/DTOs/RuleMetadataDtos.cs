@@ -1,4 +1,3 @@
-using Alnerio.Domain.Enums;
 using System.ComponentModel;
 
 namespace Alnerio.Application.Automation.DTOs;

@@ -17,9 +17,9 @@ public class ChangeTicketStateActionDescriptor : IActionTypeDescriptor
     /// </summary>
     public IReadOnlyList<ActionParameterDescriptor> Parameters { get; } = new List<ActionParameterDescriptor>
     {
-        new("groupCode", "مجموعة الحالات", "Status Group", ActionParameterType.EntityRef, required: true),
-        new("stateCode", "الحالة", "Status", ActionParameterType.EntityRef, required: true),
-        new("onlyFromCodes", "من هذه الحالات فقط", "Only From Statuses", ActionParameterType.String),
-        new("forwardOnly", "إلى الأمام فقط", "Forward Only", ActionParameterType.Bool, DefaultValue: false)
+        new("groupCode", "مجموعة الحالات", "Status Group", ActionParameterType.EntityReference, IsRequired: true),
+        new("stateCode", "الحالة", "Status", ActionParameterType.EntityReference, IsRequired: true),
+        new("onlyFromCodes", "من هذه الحالات فقط", "Only From Statuses", ActionParameterType.String, false),
+        new("forwardOnly", "إلى الأمام فقط", "Forward Only", ActionParameterType.Boolean, false, DefaultValue: false)
     };
 }

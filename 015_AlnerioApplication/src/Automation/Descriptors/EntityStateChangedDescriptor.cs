@@ -12,6 +12,7 @@ public class EntityStateChangedDescriptor : IEventTypeDescriptor
     public string EventType => "EntityStateChanged";
     public string DisplayNameAr => "تغيير حالة طاولة أو عنصر ربط";
     public string DisplayNameEn => "Entity State Changed";
+    public IReadOnlyList<EventFieldDescriptor> Fields { get; }
 
     public EntityStateChangedDescriptor()
     {

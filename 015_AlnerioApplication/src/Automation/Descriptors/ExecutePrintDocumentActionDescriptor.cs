@@ -14,6 +14,6 @@ public class ExecutePrintDocumentActionDescriptor : IActionTypeDescriptor
     /// </summary>
     public IReadOnlyList<ActionParameterDescriptor> Parameters { get; } = new List<ActionParameterDescriptor>
     {
-        new("documentId", "مستند الطباعة", "Print Document", ActionParameterType.DocumentRef, required: true)
+        new("documentId", "مستند الطباعة", "Print Document", ActionParameterType.EntityReference, IsRequired: true)
     };
 }

@@ -11,6 +11,8 @@ public class OrderSubmittedDescriptor : IEventTypeDescriptor
     public string EventType => "OrderSubmitted";
     public string DisplayNameAr => "إرسال صنف إلى المطبخ (لكل صنف)";
     public string DisplayNameEn => "Item sent to the kitchen (per item)";
+    public IReadOnlyCollection<string> TicketStates { get; }
+    public IReadOnlyList<EventFieldDescriptor> Fields { get; }
 
     public OrderSubmittedDescriptor()
     {

@@ -26,7 +26,7 @@ public partial class PaymentAddedDescriptor : IEventTypeDescriptor
             new("ticket.id",         "الفاتورة (رقم داخلي)", "Ticket ID",      EventFieldType.Number),
             new("payment.amount",    "مبلغ الدفعة", "Payment Amount", EventFieldType.Decimal),
             new("payment.methodName","طريقة الدفع", "Payment Method", EventFieldType.Text),
-            new("payment.tenderType","نوع الدفع", "Tender type", EventFieldType.Text, Values: ["Cash", "Electronic", "Credit"]),
+            new("payment.tenderType","نوع الدفع", "Tender type", EventFieldType.Text, Options: ["Cash", "Electronic", "Credit"]),
             new("ticket.grandTotal", "الإجمالي الكلي", "Grand Total", EventFieldType.Decimal),
             new("ticket.totalPaid",  "إجمالي المدفوع", "Total Paid", EventFieldType.Decimal),
             new("ticket.remainingBalance", "المبلغ المتبقي", "Remaining Balance", EventFieldType.Decimal),

@@ -27,11 +27,11 @@ public partial class ProductAvailabilityChangedDescriptor : IEventTypeDescriptor
             new("product.id",              "الصنف", "Product", EventFieldType.Number),
             new("branch.id",               "الفرع", "Branch", EventFieldType.Number),
             new("terminal.id",             "جهاز الكاشير", "Till", EventFieldType.Number),
-            new("availability.action",     "ما حدث", "What Happened", EventFieldType.Text, Values: AvailabilityActions.All),
+            new("availability.action",     "ما حدث", "What Happened", EventFieldType.Text, Options: AvailabilityActions.All),
             new("availability.remaining",  "المتبقي", "Remaining", EventFieldType.Decimal),
             new("availability.businessDate","يوم العمل", "Business Day", EventFieldType.Text),
             new("availability.policy",     "سياسة اليوم", "Day Policy", EventFieldType.Text,
-                Values: AvailabilityPolicies.All),
+                Options: AvailabilityPolicies.All),
         };
     }
 }

@@ -13,7 +13,7 @@ public class SetTagActionDescriptor : IActionTypeDescriptor
     /// </summary>
     public IReadOnlyList<ActionParameterDescriptor> Parameters { get; } = new List<ActionParameterDescriptor>
     {
-        new("tagName", "اسم العلامة", "Tag Name", ActionParameterType.String, required: true),
-        new("tagValue", "قيمة العلامة", "Tag Value", ActionParameterType.String, required: true)
+        new("tagName", "اسم العلامة", "Tag Name", ActionParameterType.String, IsRequired: true),
+        new("tagValue", "قيمة العلامة", "Tag Value", ActionParameterType.String, IsRequired: true)
     };
 }

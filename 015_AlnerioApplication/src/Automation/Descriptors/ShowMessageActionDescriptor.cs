@@ -10,7 +10,7 @@ public class ShowMessageActionDescriptor : IActionTypeDescriptor
 
     public IReadOnlyList<ActionParameterDescriptor> Parameters { get; } = new List<ActionParameterDescriptor>
     {
-        new("message", "نص الرسالة", "Message Text", ActionParameterType.String, required: true),
-        new("severity", "النوع", "Severity", ActionParameterType.EntityRef, false, "info")
+        new("message", "نص الرسالة", "Message Text", ActionParameterType.String, IsRequired: true),
+        new("severity", "النوع", "Severity", ActionParameterType.EntityReference, false, "info")
     };
 }

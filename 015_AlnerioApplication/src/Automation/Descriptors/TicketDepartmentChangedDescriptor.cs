@@ -31,7 +31,7 @@ public partial class TicketDepartmentChangedDescriptor : IEventTypeDescriptor
             new("ticket.productIds",  "منتجات الفاتورة", "Ticket Products", EventFieldType.StringList, false, true),
             // the order kind rides with the department
             new("ticket.oldTypeId", "النوع السابق", "Previous Type ID", EventFieldType.Number),
-            new("ticket.newTypeId", "النوع الجديد", "New Type ID", EventFieldType.Number, Searchable: true),
+            new("ticket.newTypeId", "النوع الجديد", "New Type ID", EventFieldType.Number),
         };
     }
 }

@@ -23,7 +23,7 @@ public partial class TicketKitchenReadyDescriptor : IEventTypeDescriptor
         Fields = new List<EventFieldDescriptor>
         {
             new("ticket.id",        "الفاتورة (رقم داخلي)",   "Ticket ID",   EventFieldType.Number),
-            new("ticket.typeId",    "نوع الفاتورة", "Ticket Type", EventFieldType.Number, Searchable: true),
+            new("ticket.typeId",    "نوع الفاتورة", "Ticket Type", EventFieldType.Number, IsLegacy: true),
             new("ticket.departmentId","القسم",        "Department", EventFieldType.Number),
             new("ticket.ticketTypeId","نوع الفاتورة", "Ticket Type", EventFieldType.Number),
             new("ticket.categoryIds", "تصنيفات الفاتورة", "Ticket Categories", EventFieldType.StringList, false, true),

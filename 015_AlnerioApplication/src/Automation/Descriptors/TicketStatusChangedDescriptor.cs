@@ -24,15 +24,15 @@ public partial class TicketStatusChangedDescriptor : IEventTypeDescriptor
             new("ticket.state", "حالة الدفع", "Payment State",
                 EventFieldType.String),
             new("ticket.typeId", "نوع الفاتورة", "Ticket Type",
-                EventFieldType.Number, IsContextual: true),
+                EventFieldType.Number, IsLegacy: true),
             new("ticket.departmentId", "القسم", "Department",
                 EventFieldType.Number),
             new("ticket.ticketTypeId", "نوع الفاتورة", "Ticket Type",
                 EventFieldType.Number),
             new("ticket.categoryIds", "تصنيفات الفاتورة", "Ticket Categories",
-                EventFieldType.IdList, IsMulti: true),
+                EventFieldType.IdList, IsDerived: true),
             new("ticket.productIds", "منتجات الفاتورة", "Ticket Products",
-                EventFieldType.IdList, IsMulti: true),
+                EventFieldType.IdList, IsDerived: true),
             new("terminal.id", "جهاز الكاشير", "Terminal",
                 EventFieldType.Number),
             new("status.groupCode", "مجموعة الحالات", "Status Group",
@@ -44,7 +44,7 @@ public partial class TicketStatusChangedDescriptor : IEventTypeDescriptor
             new("status.isTerminal", "حالة تُنهي الفاتورة", "Ends the ticket",
                 EventFieldType.Boolean),
             new("status.source", "من غيّر الحالة", "Changed by",
-                EventFieldType.String, EnumValues: new[] { "User", "Rule", "Kitchen", "Initial", "System" }),
+                EventFieldType.String, Options: new[] { "User", "Rule", "Kitchen", "Initial", "System" }),
         };
     }
 }

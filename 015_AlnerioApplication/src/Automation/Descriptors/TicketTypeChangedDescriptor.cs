@@ -23,7 +23,7 @@ public partial class TicketTypeChangedDescriptor : IEventTypeDescriptor
             new("ticket.id", "الفاتورة (رقم داخلي)", "Ticket ID", EventFieldType.Number),
             new("ticket.oldTypeId", "النوع السابق", "Previous Type ID", EventFieldType.Number),
             new("ticket.oldTypeCode", "رمز النوع السابق", "Previous Type Code", EventFieldType.Text),
-            new("ticket.newTypeId", "النوع الجديد", "New Type ID", EventFieldType.Number, Searchable: true),
+            new("ticket.newTypeId", "النوع الجديد", "New Type ID", EventFieldType.Number),
             new("ticket.newTypeCode", "رمز النوع الجديد", "New Type Code", EventFieldType.Text),
             new("ticket.departmentId","القسم", "Department", EventFieldType.Number),
             new("ticket.ticketTypeId","نوع الفاتورة", "Ticket Type", EventFieldType.Number),

@@ -32,9 +32,9 @@ public partial class TicketVoidedDescriptor : IEventTypeDescriptor
             new("ticket.ticketTypeId", "نوع الفاتورة", "Ticket Type",
                 EventFieldType.Number),
             new("ticket.categoryIds", "تصنيفات الفاتورة", "Ticket Categories",
-                EventFieldType.IdList, IsMulti: true),
+                EventFieldType.IdList, IsDerived: true),
             new("ticket.productIds", "منتجات الفاتورة", "Ticket Products",
-                EventFieldType.IdList, IsMulti: true),
+                EventFieldType.IdList, IsDerived: true),
         };
     }
 }

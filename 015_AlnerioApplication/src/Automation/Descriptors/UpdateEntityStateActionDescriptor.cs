@@ -15,7 +15,7 @@ public class UpdateEntityStateActionDescriptor : IActionTypeDescriptor
 
     public IReadOnlyList<ActionParameterDescriptor> Parameters { get; } = new List<ActionParameterDescriptor>
     {
-        new("entityType", "نوع عنصر الربط", "Entity Type", ActionParameterType.EntityRef, required: true),
-        new("newState", "الحالة الجديدة", "New State", ActionParameterType.String, required: true),
+        new("entityType", "نوع عنصر الربط", "Entity Type", ActionParameterType.EntityReference, IsRequired: true),
+        new("newState", "الحالة الجديدة", "New State", ActionParameterType.String, IsRequired: true),
     };
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Entities.Enums;
+using Alnerio.Domain.POS.Enums;
 using Alnerio.Mediation;
 
 namespace Alnerio.Application.Automation.Events;

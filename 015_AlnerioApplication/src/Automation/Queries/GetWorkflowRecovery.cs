@@ -23,8 +23,4 @@ public record WorkflowRecoveryDto(
 /// <summary>
 /// Page is one-based, with 20 rows per page by default.
 /// </summary>
-public record ListWorkflowRecoveryQuery(int Page = 1, int PageSize = 20)
-    : IRequest<PagedResult<WorkflowRecoveryDto>>, IRequirePermission
-{
-    string IRequirePermission.RequiredPermission => "settings:manage";
-}
+public partial record ListWorkflowRecoveryQuery : IRequest<PagedResult<WorkflowRecoveryDto>>, IRequirePermission;

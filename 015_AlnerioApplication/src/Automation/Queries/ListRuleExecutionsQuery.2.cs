@@ -15,14 +15,7 @@ namespace Alnerio.Application.Automation.Queries;
 /// permission. Includes each rule's recorded
 /// [`RuleExecutionLogActionDto`] array decoded from the ActionsResultJson column.
 /// </summary>
-public record ListRuleExecutionsQuery(
-    Guid? RuleId = null,
-    string? Status = null,
-    int Page = 1,
-    int PageSize = 50) : IRequest<PagedResult<RuleExecutionLogDto>>, IRequirePermission
-{
-    string IRequirePermission.RequiredPermission => "settings:manage";
-}
+public partial record ListRuleExecutionsQuery : IRequest<PagedResult<RuleExecutionLogDto>>, IRequirePermission;
 
 /// <summary>
 /// Every query is restricted to the current tenant's rows before the optional rule and status

@@ -6,7 +6,7 @@ using Alnerio.Mediation;
 namespace Alnerio.Application.Automation.Queries;
 
 /// <summary>Paginated, filterable view of rule runs.</summary>
-public record ListRuleExecutionsQuery(
+public partial record ListRuleExecutionsQuery(
     int Page = 1, int PageSize = 50, Guid? RuleId = null, string? Status = null)
     : IRequest<PagedResult<RuleExecutionLogDto>>, IRequirePermission
 {

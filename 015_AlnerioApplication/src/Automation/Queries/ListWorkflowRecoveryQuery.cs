@@ -13,7 +13,7 @@ namespace Alnerio.Application.Automation.Queries;
 /// status is Pending (they can run) or Failed (needs review - an unknown outcome), newest
 /// first, ticket references resolved to display numbers in one extra query.
 /// </summary>
-public record ListWorkflowRecoveryQuery(int Page = 1, int PageSize = 20) : IRequest<PagedResult<WorkflowRecoveryDto>>, IRequirePermission
+public partial record ListWorkflowRecoveryQuery(int Page = 1, int PageSize = 20) : IRequest<PagedResult<WorkflowRecoveryDto>>, IRequirePermission
 {
     /// <summary>
     /// Only holders of settings:manage may list deferred work.

@@ -233,14 +233,14 @@ public class GetTicketStatusBoardQueryHandler
                             CustomerPhone: Blank(f.CustomerPhone),
                             DeliveryAddress: Blank(f.DeliveryAddress),
                             EntityName: Blank(f.EntryEntityName) ?? Blank(f.FirstEntityName),
-                            FromPreviousDay: t.CreatedAt < fromUtc)
+                            EarlierDay: t.CreatedAt < fromUtc)
                         : new TicketStatusBoardCardDto(
                             Ticket: t,
                             CustomerName: null,
                             CustomerPhone: null,
                             DeliveryAddress: null,
                             EntityName: null,
-                            FromPreviousDay: t.CreatedAt < fromUtc))
+                            EarlierDay: t.CreatedAt < fromUtc))
                     .ToList()))
             .ToList();
 

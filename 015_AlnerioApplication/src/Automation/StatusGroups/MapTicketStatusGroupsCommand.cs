@@ -63,9 +63,9 @@ public static class TicketStatusQueries
                 .Select(l => l.TicketTypeId).Order().ToList(),
             // Money-effect picks — single-state picks per group.
             StatusEffectPicks.Pick(states.Where(s => s.GroupKey == g.Id),
-                Alnerio.Domain.Automation.Enums.StatusMoneyEffect.Charged)?.Id,
+                Alnerio.Domain.Automation.Enums.StatusMoneyEffect.ClosesTicket)?.Id,
             StatusEffectPicks.Pick(states.Where(s => s.GroupKey == g.Id),
-                Alnerio.Domain.Automation.Enums.StatusMoneyEffect.InstallmentsStarted)?.Id)).ToList();
+                Alnerio.Domain.Automation.Enums.StatusMoneyEffect.VoidsTicket)?.Id)).ToList();
     }
 }
 

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Automation.Entities;
-using Alnerio.Domain.Automation.Services;
 using Alnerio.Domain.POS.Aggregates;
 using Alnerio.Domain.POS.Entities;
 using Microsoft.EntityFrameworkCore;
@@ -68,13 +67,15 @@ public static class MoneyGroup
                     row.Color, name == "Open", IsFinal(name), IsActive: true, i + 1, "None");
         }).ToArray();
 
+        // The money group is the empty id (see TicketStatusWriter), engine-owned (IsSystem) and
+        // always in use.
         return new TicketStatusGroupDto(
-            Code, NameAr, NameEn,
+            Guid.Empty, Code, NameAr, NameEn, SortOrder: 0, IsActive: true, InUse: true,
             States: states,
             Transitions: [],
-            AppliesToTicketTypeIds: [],
-            IsDefaultForAppliedTypes: true,
-            UsesEngineMoneyLifecycle: true);
+            TicketTypeIds: [],
+            MainForTicketTypeIds: [],
+            IsSystem: true);
     }
 
     /// <summary>

@@ -7,7 +7,6 @@ using Alnerio.Application.POS.Services;
 
 using Alnerio.Domain.Automation.Entities;
 using Alnerio.Domain.Automation.Enums;
-using Alnerio.Domain.Automation.ValueObjects;
 
 using Alnerio.Mediation;
 using Alnerio.Domain.Common;
@@ -67,7 +66,7 @@ public class SetTicketStatusCommandHandler(
             request.StatusGroupId,
             request.StatusStateId,
             request.ExpectedStatusStateId,
-            TicketStatusSource.Manual,
+            TicketStatusSource.User,
             tenant.UserId,
             tenant.HasPermission,
             request.Reason,

@@ -10,6 +10,7 @@ using Alnerio.Domain.Automation.Entities;
 using Alnerio.Domain.Automation.Enums;
 using Alnerio.Domain.Identity.Entities;
 using Alnerio.Domain.POS.Aggregates;
+using Alnerio.Domain.POS.Enums;
 using Alnerio.Domain.Settings.Entities;
 
 namespace Alnerio.Application.Automation.StatusGroups;

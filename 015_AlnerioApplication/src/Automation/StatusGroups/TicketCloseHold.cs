@@ -1,5 +1,4 @@
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.POS.Sales.Ticket.Dto;
 using Alnerio.Domain.Automation.Enums;
 using Microsoft.EntityFrameworkCore;
 
@@ -51,11 +50,11 @@ public static class TicketCloseHold
         // so groups keep their loaded order within each side.
         foreach (var g in groups.OrderByDescending(g => g.IsMain))
         {
-            var pick = StatusEffectPicks.Pick(g.States, StatusMoneyEffect.Hold);
+            var pick = StatusEffectPicks.Pick(g.States, StatusMoneyEffect.ClosesTicket);
             // A group with a hold status is skipped when its current state already holds, so the
             // next group gets a chance; if every group holds or has no pick, the result stays
             // null.
-            if (pick is not null && !StatusEffectPicks.HoldsAny(g.States, g.CurrentStateId, StatusMoneyEffect.Hold))
+            if (pick is not null && !StatusEffectPicks.HoldsAny(g.States, g.CurrentStateId, StatusMoneyEffect.ClosesTicket))
             {
                 closeOnStatus = new TicketCloseOnStatusDto(g.Group.Id, pick.Id, pick.Name, pick.DisplayNameAr, pick.DisplayNameEn);
                 break;

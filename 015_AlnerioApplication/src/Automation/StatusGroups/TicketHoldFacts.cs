@@ -1,4 +1,3 @@
-using Alnerio.Application.POS.Sales.Ticket.Dto;
 
 namespace Alnerio.Application.Automation.StatusGroups;
 

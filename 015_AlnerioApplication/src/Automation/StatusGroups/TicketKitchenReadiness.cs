@@ -27,10 +27,10 @@ public static class TicketKitchenReadiness
             .ToListAsync(ct);
 
         // A ticket with no live kitchen steps is never ready, because All on an empty list would
-        // return true. Served and Console both count as finished. Three steps across two stations
+        // return true. Served and Ready both count as finished. Three steps across two stations
         // give a count of 2.
         return (steps.Count > 0 && steps.All(s =>
-                    s.State is KdsTicketState.Served or KdsTicketState.Console),
+                    s.State is KdsTicketState.Served or KdsTicketState.Ready),
                 steps.Select(s => s.StationId).Distinct().Count());
     }
 

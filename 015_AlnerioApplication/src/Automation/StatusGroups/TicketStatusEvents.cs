@@ -63,9 +63,9 @@ public class TicketStatusEvents
             var chip = result.Current;
             await _deferred.WriteAsync(new TicketStatusChangedPayloadV1(
                 Scope: new DeferredScope(facts.TenantId, facts.BranchId, userId, terminalId),
-                TicketId: ticketId, State: facts.State, TicketTypeId: facts.TicketTypeId, DepartmentId: facts.DepartmentId,
-                GroupId: chip.GroupId, StateId: chip.StateId, GroupCode: chip.GroupCode, StateCode: chip.StateCode,
-                FromStateCode: result.PreviousCode, IsTerminal: chip.IsTerminal,
+                TicketGuid: ticketId, TicketState: facts.State, TicketTypeId: facts.TicketTypeId, DepartmentId: facts.DepartmentId,
+                GroupId: chip.GroupId, StateId: chip.StateId, GroupCode: chip.GroupCode, Code: chip.StateCode,
+                PreviousCode: result.PreviousCode, IsTerminal: chip.IsTerminal,
                 Source: result.Source, ChangedAt: chip.ChangedAt), ct);
             // Returning skips both the push and the publish, so a deferred change is never
             // delivered twice.

@@ -78,7 +78,7 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
         if (!await db.TicketStatusValues.AsNoTracking()
                 .AnyAsync(v => v.TicketId == ticketId
                     && db.TicketStateDefinitions.Any(s => s.Id == v.StateId
-                        && (s.MoneyEffect == StatusMoneyEffect.Owing || s.MoneyEffect == StatusMoneyEffect.Settled)), ct))
+                        && (s.MoneyEffect == StatusMoneyEffect.RequiresPaid || s.MoneyEffect == StatusMoneyEffect.ClosesTicket)), ct))
         {
             return FollowOutcome.None(ticketId);
         }
@@ -99,25 +99,25 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
                 // Close skips groups that have no settled state, and groups whose current state
                 // already counts as settled.
                 return (false, (groups, _, _) => groups
-                    .Select(g => (g, Target: StatusEffectPicks.Pick(g.States, StatusMoneyEffect.Settled)))
+                    .Select(g => (g, Target: StatusEffectPicks.Pick(g.States, StatusMoneyEffect.ClosesTicket)))
                     .Where(x => x.Target != null
-                        && !StatusEffectPicks.HoldsAny(x.g.States, x.g.CurrentStateId, StatusMoneyEffect.Settled))
+                        && !StatusEffectPicks.HoldsAny(x.g.States, x.g.CurrentStateId, StatusMoneyEffect.ClosesTicket))
                     .Select(x => new FollowMove(x.g.Group.Id, x.Target!.Id))
                     .ToList());
             case "Void":
                 // Void skips groups that have no void state, and groups whose current state
                 // already counts as void.
                 return (false, (groups, _, _) => groups
-                    .Select(g => (g, Target: StatusEffectPicks.Pick(g.States, StatusMoneyEffect.Void)))
+                    .Select(g => (g, Target: StatusEffectPicks.Pick(g.States, StatusMoneyEffect.VoidsTicket)))
                     .Where(x => x.Target != null
-                        && !StatusEffectPicks.HoldsAny(x.g.States, x.g.CurrentStateId, StatusMoneyEffect.Void))
+                        && !StatusEffectPicks.HoldsAny(x.g.States, x.g.CurrentStateId, StatusMoneyEffect.VoidsTicket))
                     .Select(x => new FollowMove(x.g.Group.Id, x.Target!.Id))
                     .ToList());
             case "Reopen":
-                // Reopen only walks back groups sitting in a settled or refunded state. The owing
+                // Reopen only walks back groups sitting in a closing (settled) state. The owing
                 // flag comes from the remaining balance.
                 return (true, (groups, history, owing) => groups
-                    .Where(g => g.Current?.MoneyEffect is StatusMoneyEffect.Settled or StatusMoneyEffect.Refunded)
+                    .Where(g => g.Current?.MoneyEffect is StatusMoneyEffect.ClosesTicket)
                     .Select(g => WalkBack(g, history, owing))
                     .OfType<FollowMove>()
                     .ToList());
@@ -125,7 +125,7 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
                 // Refund and BalanceRaised always plan as owing, so a walk-back never lands on an
                 // owing state, whatever the balance.
                 return (true, (groups, history, _) => groups
-                    .Where(g => g.Current?.MoneyEffect is StatusMoneyEffect.Owing or StatusMoneyEffect.Settled)
+                    .Where(g => g.Current?.MoneyEffect is StatusMoneyEffect.RequiresPaid or StatusMoneyEffect.ClosesTicket)
                     .Select(g => WalkBack(g, history, owing: true))
                     .OfType<FollowMove>()
                     .ToList());
@@ -166,8 +166,8 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
     // an owing state while the ticket still owes money.
     private static bool IsTarget(TicketStateDefinition state, Guid? currentStateId, bool owing) =>
         state.IsActive && state.Id != currentStateId
-        && state.MoneyEffect is not (StatusMoneyEffect.Settled or StatusMoneyEffect.Void)
-        && (!owing || state.MoneyEffect != StatusMoneyEffect.Owing);
+        && state.MoneyEffect is not (StatusMoneyEffect.ClosesTicket or StatusMoneyEffect.VoidsTicket)
+        && (!owing || state.MoneyEffect != StatusMoneyEffect.RequiresPaid);
 
     private async Task<List<FollowMove>> PlanMovesAsync(Guid ticketId, Guid? exceptGroupId, string operation,
         CancellationToken ct)
@@ -181,7 +181,7 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
 
         // The excepted group is dropped before history is loaded, so it is never moved by this
         // follow.
-        var groups = (await TicketApplicableGroups.LoadAsync(db, ticketId, ticket.TicketTypeId, ct, owing: owing))
+        var groups = (await TicketApplicableGroups.LoadAsync(db, ticketId, ticket.TicketTypeId, ct, includeHidden: owing))
             .Where(g => exceptGroupId == null || g.Group.Id != exceptGroupId)
             .ToList();
         if (groups.Count == 0) return [];
@@ -350,6 +350,23 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
         // A null PendingOutcome is passed through unchanged, and AfterCommitAsync returns
         // immediately for it.
         await AfterCommitAsync(outcome!, tenant.TerminalId, ct);
+    }
+
+    // Runs a follow retry from the outbox: the target states are planned again for the payload's
+    // groups and applied; a failure propagates so the dispatcher records it through
+    // RecordDeferredFailureAsync. The moves that landed are published.
+    public async Task RetryDeferredAsync(FollowRetryPayloadV1 p, CancellationToken ct)
+    {
+        var moves = (await PlanMovesAsync(p.TicketGuid, null, p.Operation, ct))
+            .Where(m => p.GroupIds.Contains(m.GroupId)).ToList();
+        var moved = new List<TicketStatusChangeResult>();
+        foreach (var move in moves)
+        {
+            var result = await writer.ApplyFollowAsync(p.TicketGuid, move.GroupId, move.StateId, p.FollowUserId, null, ct);
+            if (result != null) moved.Add(result);
+        }
+        foreach (var result in moved)
+            await events.PublishAsync(p.TicketGuid, result, p.FollowUserId ?? Guid.Empty, p.Scope.TerminalId, ct);
     }
 
     // Records a deferred retry that failed for good, one failure per group of the payload.

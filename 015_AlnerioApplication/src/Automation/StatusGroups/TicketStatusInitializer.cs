@@ -84,13 +84,13 @@ public class TicketStatusInitializer(ITenantDbContext db, TimeProvider clock)
         var history = new List<TicketStatusHistory>();
 
         // DistinctBy: a backstop that keeps a single group from ever getting two value rows.
-        foreach (var (groupId, stateId) in initial.Where(i => !held.Contains(i.GroupId)).DistinctBy(i => i.GroupId))
+        foreach (var (groupId, stateId) in initial.Where(i => !held.Contains(i.GroupId)).DistinctBy(i => i.GroupId).Select(i => (i.GroupId, i.StateId)))
         {
-            TicketStatusValue value = TicketStatusValue.Create(tenantId, ticketId, groupId, stateId, TicketStatusSource.Initialized, userId, now);
+            TicketStatusValue value = TicketStatusValue.Create(tenantId, ticketId, groupId, stateId, TicketStatusSource.Initial, userId, now);
 
             // The history entry has no previous state (null), marking it as the first status for
             // this group, and it shares the value row's timestamp and source.
-            TicketStatusHistory entry = TicketStatusHistory.Create(tenantId, ticketId, groupId, null, stateId, TicketStatusSource.Initialized, userId, now);
+            TicketStatusHistory entry = TicketStatusHistory.Create(tenantId, ticketId, groupId, null, stateId, TicketStatusSource.Initial, userId, now);
 
             // Rows are only added to the tracker here; nothing is saved, so the caller's save
             // commits them alongside the ticket.

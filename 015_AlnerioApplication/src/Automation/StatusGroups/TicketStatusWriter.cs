@@ -137,9 +137,9 @@ public class TicketStatusWriter
         }
 
         // A closed ticket held in a closing status keeps it until reopened.
-        if (current?.MoneyEffect == StatusMoneyEffect.CloseTicket
+        if (current?.MoneyEffect == StatusMoneyEffect.ClosesTicket
             && ticket.State == "Closed"
-            && change.Source is TicketStatusSource.Report or TicketStatusSource.Direct)
+            && change.Source is TicketStatusSource.User or TicketStatusSource.Rule)
         {
             throw new DomainException(
                 "TICKET_STATUS_LOCKED_CLOSED",
@@ -165,10 +165,10 @@ public class TicketStatusWriter
         // already closed, so the switch uses its answer rather than target.MoneyEffect.
         switch (MoneyGate(ticket, target))
         {
-            case StatusMoneyEffect.CloseTicket:
+            case StatusMoneyEffect.ClosesTicket:
                 return await CloseThroughStatusAsync(
                     change, applicable, states, target, current, ct);
-            case StatusMoneyEffect.VoidTicket:
+            case StatusMoneyEffect.VoidsTicket:
                 return await VoidThroughStatusAsync(
                     change, applicable, target, current, ct);
             default:
@@ -185,8 +185,8 @@ public class TicketStatusWriter
         bool onClosedTicket = ticket.State == "Closed";
         switch (target.MoneyEffect)
         {
-            case StatusMoneyEffect.MarkPaid:
-            case StatusMoneyEffect.CloseTicket:
+            case StatusMoneyEffect.RequiresPaid:
+            case StatusMoneyEffect.ClosesTicket:
                 if (onClosedTicket)
                 {
                     // A closed ticket runs no second close or paid check; the status is written
@@ -223,12 +223,12 @@ public class TicketStatusWriter
                         }
                     };
                 }
-                // MarkPaid only gates on payment; after the checks it writes like a plain status.
-                return target.MoneyEffect == StatusMoneyEffect.CloseTicket
-                    ? StatusMoneyEffect.CloseTicket
+                // RequiresPaid only gates on payment; after the checks it writes like a plain status.
+                return target.MoneyEffect == StatusMoneyEffect.ClosesTicket
+                    ? StatusMoneyEffect.ClosesTicket
                     : StatusMoneyEffect.None;
-            case StatusMoneyEffect.VoidTicket:
-                return StatusMoneyEffect.VoidTicket;
+            case StatusMoneyEffect.VoidsTicket:
+                return StatusMoneyEffect.VoidsTicket;
             default:
                 return StatusMoneyEffect.None;
         }
@@ -245,12 +245,12 @@ public class TicketStatusWriter
         {
             return;
         }
-        // Only close and void carry a permission here. MarkPaid and plain statuses need none
+        // Only close and void carry a permission here. RequiresPaid and plain statuses need none
         // beyond the transition's own permission.
         var key = target.MoneyEffect switch
         {
-            StatusMoneyEffect.CloseTicket => "pos:receive_payment",
-            StatusMoneyEffect.VoidTicket => "pos:void_ticket",
+            StatusMoneyEffect.ClosesTicket => "pos:receive_payment",
+            StatusMoneyEffect.VoidsTicket => "pos:void_ticket",
             _ => null
         };
         if (key is not null && !authorize(key))
@@ -373,17 +373,17 @@ public class TicketStatusWriter
             {
                 value = TicketStatusValue.Create(
                     tenantId, ticketId, groupId, stateId,
-                    TicketStatusSource.Follow, userId, now);
+                    TicketStatusSource.System, userId, now);
                 _db.TicketStatusValues.Add(value);
             }
             else
             {
-                value.MoveTo(stateId, TicketStatusSource.Follow, userId, now);
+                value.MoveTo(stateId, TicketStatusSource.System, userId, now);
             }
 
             var history = TicketStatusHistory.Create(
                 tenantId, ticketId, groupId, fromStateId, stateId,
-                TicketStatusSource.Follow, userId, now);
+                TicketStatusSource.System, userId, now);
             _db.TicketStatusHistory.Add(history);
             // The caller's list receives the rows written so it can act on them; null skips this.
             touched?.Add(value);
@@ -394,7 +394,7 @@ public class TicketStatusWriter
                 await _db.SaveChangesAsync(ct);
                 return new TicketStatusChangeResult(
                     true, Chip(group, target, now), previousCode,
-                    TicketStatusSource.Follow, null);
+                    TicketStatusSource.System, null);
             }
             catch (DbUpdateConcurrencyException) when (attempt == 1)
             {
@@ -615,7 +615,7 @@ public class TicketStatusWriter
             ct);
 
         // Non-null because VoidAsync returned without throwing only after the callback ran.
-        return requested!.Value with
+        return requested! with
         {
             MoneyEffectApplied = "Voided",
             EffectRun = new StatusEffectRun { Void = validation, Follow = followed }

@@ -1,6 +1,5 @@
 using FluentValidation;
 using Alnerio.Application.Catalog.DTOs;
-using Alnerio.Application.Catalog.Specifications;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;

@@ -127,7 +127,7 @@ public class BulkImportProductsCommandHandler : IRequestHandler<BulkImportProduc
                 _tenant.TenantId,
                 row.NameAr.Trim(),
                 (row.NameEn ?? string.Empty).Trim(),
-                ProductType.Single,
+                ProductType.Simple,
                 row.Price ?? 0m,
                 "EGP",
                 categoryId,

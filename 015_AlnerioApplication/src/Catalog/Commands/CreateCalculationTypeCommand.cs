@@ -68,8 +68,7 @@ public class CreateCalculationTypeCommandHandler : IRequestHandler<CreateCalcula
 
         _logger.LogInformation("Calculation type {CalculationTypeId} created", calcType.Id);
 
-        // DefaultManagedBySection is always false for a newly created type, whatever the request
-        // says.
+        // IsInUse is always false for a newly created type: no ticket references it yet.
         return new CalculationTypeDto(
             calcType.Id, calcType.NameAr, calcType.NameEn,
             calcType.Method, calcType.Basis, calcType.Rate,
@@ -77,7 +76,7 @@ public class CreateCalculationTypeCommandHandler : IRequestHandler<CreateCalcula
             calcType.SortOrder, calcType.IsActive,
             calcType.IsQuickAccess,
             calcType.MaxDiscountPercent,
-            DefaultManagedBySection: false,
+            IsInUse: false,
             calcType.IsSurcharge);
     }
 }

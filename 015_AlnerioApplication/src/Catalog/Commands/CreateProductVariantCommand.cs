@@ -1,7 +1,6 @@
 using Alnerio.Application.Catalog.DTOs;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Domain.Common.Constants;
 using Alnerio.Mediation;
 
 namespace Alnerio.Application.Catalog.Commands;

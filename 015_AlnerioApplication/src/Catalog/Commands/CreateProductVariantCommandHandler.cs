@@ -1,7 +1,5 @@
 using Alnerio.Domain.Catalog.Entities;
 using Alnerio.Domain.Common;
-using Alnerio.Domain.Common.Constants;
-using Alnerio.Domain.Common.Exceptions;
 using Alnerio.Application.Catalog.DTOs;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;

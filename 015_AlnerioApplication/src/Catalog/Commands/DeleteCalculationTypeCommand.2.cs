@@ -10,11 +10,7 @@ using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
-/// <summary>
-/// Marked as permission-guarded and audited, but declares no explicit permission string here,
-/// unlike the category delete command.
-/// </summary>
-public record DeleteCalculationTypeCommand(Guid Id) : IRequest<Unit>, IRequirePermission, IAuditableCommand;
+// The request record (settings:manage, audited) is declared in DeleteCalculationTypeCommand.cs.
 
 public class DeleteCalculationTypeCommandHandler : IRequestHandler<DeleteCalculationTypeCommand, Unit>
 {

@@ -1,7 +1,6 @@
 namespace Alnerio.Application.Catalog.Commands;
 
 using Alnerio.Application.Common.Behaviors;
-using Alnerio.Application.Common.Caching;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Catalog.Aggregates;

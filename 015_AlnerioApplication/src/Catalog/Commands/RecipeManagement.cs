@@ -1,5 +1,4 @@
 using FluentValidation;
-using Alnerio.Application.Catalog.Specifications;
 using Alnerio.Application.Catalog.Queries;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using FluentValidation;
 using Alnerio.Application.Catalog.DTOs;
+using Alnerio.Application.Common.Attributes;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
@@ -12,8 +13,12 @@ using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.Catalog.Commands;
 
-public record SetProductImageCommand(Guid ProductId, string ImageData)
-    : IRequest<ProductImageInfoDto>, IRequirePermission, IAuditableCommand;
+public record SetProductImageCommand(Guid ProductId, [property: AuditRedact("***IMAGE***")] string ImageData)
+    : IRequest<ProductImageInfoDto>, IRequirePermission, IAuditableCommand
+{
+    // Image replacement is content editing → catalog:edit.
+    string IRequirePermission.RequiredPermission => "catalog:edit";
+}
 
 public class SetProductImageCommandValidator : AbstractValidator<SetProductImageCommand>
 {
@@ -73,6 +78,6 @@ public class SetProductImageCommandHandler(
 
         // HasImage is always true here, because every path that reaches this line has just created
         // or replaced the image.
-        return new ProductImageInfoDto(request.ProductId, HasImage: true, ImageVersion: image.Version);
+        return new ProductImageInfoDto(request.ProductId, HasImage: true, Version: image.Version);
     }
 }

@@ -1,5 +1,6 @@
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
+using Alnerio.Application.Settings.Commands;
 using Alnerio.Domain.Catalog.Aggregates;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;

@@ -73,7 +73,7 @@ public class UpdateCalculationTypeCommandHandler
         calcType.Configure(
             method: request.Method ?? calcType.Method,
             basis: request.Basis ?? calcType.Basis,
-            rounding: request.RoundingRule ?? calcType.RoundingRule,
+            roundingRule: request.RoundingRule ?? calcType.RoundingRule,
             rate: request.Rate,
             isTax: request.IsTax,
             isSurcharge: request.IsSurcharge ?? calcType.IsSurcharge

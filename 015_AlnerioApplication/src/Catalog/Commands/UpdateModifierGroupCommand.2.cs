@@ -2,44 +2,13 @@ using FluentValidation;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Domain.Catalog.Constants;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 
 namespace Alnerio.Application.Catalog.Commands;
 
-/// <summary>
-/// Changes one add-on group of a product. Every editable field is replaced, so a caller must send
-/// the full set, not only the changed values.
-/// </summary>
-public record UpdateModifierGroupCommand(
-    Guid ProductId,
-    Guid GroupId,
-    string NameAr,
-    string? NameEn,
-    bool IsRequired,
-    bool AllowMultiple,
-    int MinSelections,
-    int? MaxSelections,
-    int SortOrder
-) : IRequest, IRequirePermission
-{
-    string IRequirePermission.RequiredPermission => Permissions.ProductsEdit;
-}
-
-public class UpdateModifierGroupCommandValidator : AbstractValidator<UpdateModifierGroupCommand>
-{
-    public UpdateModifierGroupCommandValidator()
-    {
-        RuleFor(x => x.ProductId).NotEmpty();
-        RuleFor(x => x.GroupId).NotEmpty();
-        // NameEn may be null or empty; only the Arabic name is mandatory. Min and max selections
-        // are not checked against each other here.
-        RuleFor(x => x.NameAr).NotEmpty().MaximumLength(300);
-        RuleFor(x => x.NameEn).MaximumLength(300);
-        RuleFor(x => x.SortOrder).GreaterThanOrEqualTo(0);
-    }
-}
+// The request record and its validator (catalog:edit, audited; max selections checked against min)
+// are declared in UpdateModifierGroupCommand.cs.
 
 public class UpdateModifierGroupCommandHandler(
     ICurrentTenantService tenant,

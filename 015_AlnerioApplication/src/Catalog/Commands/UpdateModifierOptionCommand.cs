@@ -2,7 +2,6 @@ using FluentValidation;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Domain.Catalog.Constants;
 using Alnerio.Mediation;
 
 namespace Alnerio.Application.Catalog.Commands;

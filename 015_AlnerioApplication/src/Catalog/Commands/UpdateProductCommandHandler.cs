@@ -1,13 +1,9 @@
 using Alnerio.Application.Common.Audit;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Common.Tenancy;
-using Alnerio.Application.Import;
-using Alnerio.Application.Inventory.Mapping;
+using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Inventory.Services;
 using Alnerio.Domain.Common;
-using Alnerio.Domain.Common.Enums;
 using Microsoft.EntityFrameworkCore;
-using Alnerio.Domain.Inventory.Enums;
 using Alnerio.Application.Catalog.DTOs;
 using Alnerio.Domain.Catalog.Aggregates;
 using Alnerio.Mediation;
@@ -19,26 +15,59 @@ public class UpdateProductCommandHandler(
     ICurrentTenantService tenant,
     ITenantDbContext db,
     ILogger<UpdateProductCommandHandler> logger,
-    IAuditOutcome audit,
-    ISender sender,
-    IImportWriteFailureClassifier failures) : IRequestHandler<UpdateProductCommand, ProductDto>
+    IAuditOutcome audit) : IRequestHandler<UpdateProductCommand, ProductDto>
 {
     public async Task<ProductDto> Handle(UpdateProductCommand request, CancellationToken ct)
     {
-        var product = await CategoryRequestProjection.LoadProductAsync(db, request.Id, ct, ProductSaleSettings.IncludeSaleSettings);
+        logger.LogInformation("Updating product {ProductId} for tenant {TenantId}", request.ProductId, tenant.TenantId);
 
-        product.Update(request.Name, request.Description, request.ImageUrl);
-        product.ApplyEdit(request.Sizes, request.Colors, request.MixAndMatch,
-            request.ImagesPerVariant, request.RequireImageUpload);
-        var reordering = request.Variants != null;
-        if (reordering) product.SetVariants(request.Variants);
-        if (request.F == true) product.EnableFefo(); else if (request.F == false) product.DisableFefo();
-        if (request.A == true) product.EnableFlexibleWorkflow(); else if (request.A == false) product.DisableFlexibleWorkflow();
+        var product = await db.Products
+            .FirstOrDefaultAsync(p => p.Id == request.ProductId && p.TenantId == tenant.TenantId, ct)
+            ?? throw new NotFoundException(nameof(Product), request.ProductId);
+        // A stale version from the caller means someone saved since it loaded the product.
+        if (request.ExpectedRowVersion is { } expectedRowVersion && expectedRowVersion != product.RowVersion)
+            throw new ConflictException("PRODUCT_CHANGED", "This product was changed elsewhere. Reload it and save again.");
+
+        // Same rule as on create: only another active product of this tenant holds a barcode.
+        if (!string.IsNullOrWhiteSpace(request.Barcode) && await db.Products.AsNoTracking()
+                .AnyAsync(p => p.TenantId == tenant.TenantId && p.IsActive && p.Id != product.Id
+                            && p.Barcode == request.Barcode, ct))
+            throw new DomainException("BARCODE_TAKEN", "This barcode is already used by another active product.");
+
+        var originalUnitCode = product.UnitCode;
+        var saleWayBefore = ProductSaleSettings.SaleWay.Of(product);
+
+        product.Update(request.NameAr, request.NameEn, request.CategoryId, request.Barcode, request.EtaItemCode);
+        if (request.Price is { } price)
+        {
+            if (product.Price != price) audit.Before("price", product.Price);
+            product.UpdatePrice(price, request.Currency ?? product.Currency);
+        }
+        if (request.IsReturnable is { } isReturnable) product.IsReturnable = isReturnable;
+        if (request.TileColor is not null) product.SetTileColor(request.TileColor);
+
+        ProductSaleSettings.Apply(product, request.SoldBy, request.UnitCode, request.QuantityDecimals, request.InventoryUnitFactor);
+        ProductSaleSettings.AuditSaleWay(audit, product, request.SoldBy, request.UnitCode, request.QuantityDecimals, saleWayBefore);
+
+        if (request.ClearInventoryLink) product.UnlinkInventoryItem();
+        else if (request.InventoryItemId is { } inventoryItemId && inventoryItemId != product.InventoryItemId)
+        {
+            var exists = await db.InventoryItems.AsNoTracking()
+                .AnyAsync(i => i.Id == inventoryItemId && i.TenantId == tenant.TenantId && i.IsActive, ct);
+            if (!exists) throw new NotFoundException("InventoryItem", inventoryItemId);
+            product.LinkInventoryItem(inventoryItemId);
+        }
+
+        await ProductSaleSettings.ApplyScaleCodeAsync(db, product, request.ScaleCode, ct);
+        await ProductSaleSettings.ApplyTimingAsync(db, product, request.TimedBlockMinutes, request.TimedMinimumMinutes, request.TimedGraceMinutes, ct);
+        await ProductSaleSettings.ApplyStationTypeAsync(db, product, request.StationEntityTypeId, ct);
+        await ProductSaleSettings.EnsureDailyAvailabilityAllowsAsync(db, product, originalUnitCode, ct);
+        product.ModifiedAt = DateTime.UtcNow;
 
         // Read once after the edits above, so the recipe checks see the product as edited by this
         // request.
-        var linksItem = product.RecipeLinksItem;
-        var turnsTimed = product.TurnsTimed;
+        var linksItem = product.InventoryItemId.HasValue;
+        var turnsTimed = product.IsTimed;
 
         async Task ClearRecipesAsync()
         {
@@ -57,6 +86,7 @@ public class UpdateProductCommandHandler(
                 audit.Before("recipeLines", recipeLineCount);
             await ProductRecipeWriter.ReplaceAsync(db, tenant.TenantId, product.Id,
                 [], ct);
+            await ProductSaleSettings.EnsureNotSerialAsync(db, product, Array.Empty<Guid>(), ct);
             await tx.CommitAsync(ct);
         }
 
@@ -85,52 +115,45 @@ public class UpdateProductCommandHandler(
 
         try
         {
-            // An empty recipe list clears the recipe, while a null list keeps the lines and only
-            // validates them against the edited product.
-            if (request.Recipes is { Count: 0 })
+            // ClearRecipe clears the recipe, otherwise the lines are kept and only validated
+            // against the edited product.
+            if (request.ClearRecipe)
                 await ClearRecipesAsync();
             else
                 await ValidateRecipesAsync();
         }
-        catch (DbUpdateConcurrencyException ex)
+        catch (DbUpdateConcurrencyException)
         {
             // A concurrency failure on save is rethrown as a stale write.
-            throw new StaleWriteException(ex);
-        }
-        catch (RecipeClosureException ex)
-        {
-            // Recipe closure failures become a conflict-phase domain error; whether it can be
-            // retried is left to the failure classifier.
-            throw new DomainException("INVENTORY_RECIPE_CONFLICT",
-                $"Product {product.Id}: {ex.Message}",
-                source: LineSource.Core, originalException: ex)
-            { Phase = FaultPhase.Conflict, Retryable = failures.IsRetryable(ex) };
+            throw new ConflictException("PRODUCT_CHANGED", "This product was changed elsewhere. Reload it and save again.");
         }
 
-        return new ProductDto
-        {
-            Id = product.Id,
-            Code = product.Code,
-            Version = product.Version,
-            Name = request.Name.Trim(),
-            Description = request.Description,
-            CategoryId = product.CategoryId,
-            BrandId = product.BrandId,
-            ImageUrl = product.ImageUrl,
-            HasVariants = product.HasVariants,
-            Sizes = request.Sizes is { Length: > 0 } sizes
-                ? string.Join(',', sizes.Select(s => s.Trim()).Where(s => s.Length > 0))
-                : null,
-            Colors = request.Colors is { Length: > 0 } colors
-                ? string.Join(',', colors.Select(s => s.Trim()).Where(s => s.Length > 0))
-                : null,
-            MixAndMatch = request.MixAndMatch,
-            ImagesPerVariant = request.ImagesPerVariant,
-            RequireImageUpload = request.RequireImageUpload,
-            F = product.NeedsFefo,
-            A = product.IsFlexible,
-            BarcodeManagement = product.BarcodeManagement.ToDomainValue(),
-            Links = request.Links
-        };
+        logger.LogInformation("Product {ProductId} updated", product.Id);
+
+        string? trackingMode = product.InventoryItemId is { } linkedItemId
+            ? await db.InventoryItems.AsNoTracking().Where(i => i.Id == linkedItemId)
+                .Select(i => i.TrackingMode).FirstOrDefaultAsync(ct)
+            : null;
+        var requiresSerial = trackingMode == "Serial";
+        var hasRecipe = await db.ProductRecipes.AsNoTracking()
+            .AnyAsync(r => r.ProductId == product.Id && r.TenantId == tenant.TenantId, ct);
+
+        // Built after saving so RowVersion is the stored one and can be sent back as the next
+        // expected version.
+        return new ProductDto(
+            product.Id, product.NameAr, product.NameEn, product.ProductType,
+            product.Price, product.Currency, product.CategoryId,
+            product.Barcode, product.EtaItemCode, product.IsActive,
+            product.InventoryItemId, trackingMode!, requiresSerial,
+            requiresSerial ? product.InventoryItemId : null,
+            hasRecipe,
+            product.IsReturnable,
+            TileColor: product.TileColor,
+            SoldBy: product.SoldBy, UnitCode: product.UnitCode, QuantityDecimals: product.QuantityDecimals,
+            InventoryUnitFactor: product.InventoryUnitFactor, ScaleCode: product.ScaleCode,
+            TimedBlockMinutes: product.TimedBlockMinutes, TimedMinimumMinutes: product.TimedMinimumMinutes,
+            TimedGraceMinutes: product.TimedGraceMinutes,
+            StationEntityTypeId: product.StationEntityTypeId,
+            RowVersion: product.RowVersion);
     }
 }

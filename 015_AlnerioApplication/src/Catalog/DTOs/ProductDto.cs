@@ -8,7 +8,7 @@ namespace Alnerio.Application.Catalog.DTOs;
 /// attributed optional ones are dropped from JSON when null, and the three timed-billing minutes
 /// when zero, so clients must treat an absent field as its default. RowVersion is only written when
 /// set, so a payload without it carries no concurrency version. Existing comments are Arabic;
-/// SoldBy defaults to Packaged with unit "EA", zero quantity decimals and factor 1.
+/// SoldBy defaults to Unit with unit "EA", zero quantity decimals and factor 1.
 /// </summary>
 public record ProductDto(
     Guid Id,
@@ -38,7 +38,7 @@ public record ProductDto(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     List<OtherStoreStockDto>? OtherStores = null,
     // ─── وضع البيع بالكيلو/بالوحدة ───
-    ProductSoldBy SoldBy = ProductSoldBy.Packaged,
+    ProductSoldBy SoldBy = ProductSoldBy.Unit,
     string UnitCode = "EA",
     int QuantityDecimals = 0,
     decimal InventoryUnitFactor = 1m,

@@ -195,7 +195,7 @@ public sealed class DailyAvailabilityLedger(
     /// <summary>Closes a day — by the daily reset or a deactivation — and, when
     /// <paramref name="openFor"/> is given, opens the day of that date in the same save.</summary>
     public async Task<bool> CloseDayAsync(DailyAvailabilityDay open, ProductDailyAvailability config,
-        string? closeKind, DateOnly? openFor, CancellationToken ct)
+        string? closeKind = null, DateOnly? openFor = null, CancellationToken ct = default)
     {
         // A write-off the domain refuses is dropped and the day closes without it, but only when
         // the close runs in its own transaction; inside a caller's one the refusal propagates.
@@ -333,7 +333,7 @@ public sealed class DailyAvailabilityLedger(
     /// False when the day moved since it was read, or another day of the product is already open.</summary>
     /// <remarks>Runs only outside any transaction, in one of its own.</remarks>
     public async Task<bool> ReopenDayAsync(DailyAvailabilityDay closed, ProductDailyAvailability config,
-        decimal? recountTo, CancellationToken ct)
+        decimal? recountTo = null, CancellationToken ct = default)
     {
         if (db.Database.CurrentTransaction is not null)
             throw new InvalidOperationException("A day is reopened in its own transaction.");

@@ -90,7 +90,7 @@ public static class DailyAvailabilityQueries
 
     /// <inheritdoc cref="RowsAsync(ITenantDbContext,DailyAvailabilityLedger,Guid,IReadOnlyCollection{Guid}?,CancellationToken)"/>
     public static async Task<List<DailyAvailabilityRowDto>> RowsAsync(
-        ITenantDbContext db, DateOnly today, Guid branchId, IReadOnlyCollection<Guid>? productIds, CancellationToken ct)
+        ITenantDbContext db, DateOnly today, Guid branchId, IReadOnlyCollection<Guid>? productIds = null, CancellationToken ct = default)
     {
         var configQuery = db.ProductDailyAvailabilities.AsNoTracking()
             .Where(a => a.BranchId == branchId && a.IsActive);
@@ -128,7 +128,7 @@ public static class DailyAvailabilityQueries
             // A product without a unit code is shown in "EA". The opening quantity is also the
             // remaining quantity, because nothing was added, corrected, sold or given back.
             return new DailyAvailabilityRowDto(c.ProductId, units.GetValueOrDefault(c.ProductId) ?? "EA",
-                c.Policy, c.OverSell, today, opening, 0, 0, 0, 0, opening, Closed: false, Projected: true);
+                c.Policy, c.OverSell, today, opening, 0, 0, 0, 0, opening, DayClosed: false, Projected: true);
         }).ToList();
     }
 
@@ -138,5 +138,5 @@ public static class DailyAvailabilityQueries
     /// </summary>
     public static DailyAvailabilityRowDto RowOf(DailyAvailabilityDay day, ProductDailyAvailability config, bool projected)
         => new(day.ProductId, day.UnitCode, config.Policy, config.OverSell, day.BusinessDate, day.Opening, day.Added,
-            day.Corrected, day.Sold, day.GivenBack, day.Remaining, Closed: !day.IsOpen, projected);
+            day.Corrected, day.Sold, day.GivenBack, day.Remaining, DayClosed: !day.IsOpen, projected);
 }

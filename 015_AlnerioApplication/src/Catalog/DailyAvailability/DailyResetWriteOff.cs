@@ -98,7 +98,7 @@ public static class DailyResetWriteOff
         // gave up, so the movements can be split per batch.
         if (BatchLedger.KeepsBatches(item))
             slices = BatchLedger.Slices((await BatchLedger.RemoveAsync(db, item, tenantId, store,
-                quantity, stock.CostPrice, ct)).Moved, quantity);
+                quantity, stock.CostPrice, ct)).Allocations, quantity);
 
         var movements = new List<StockMovement>();
         if (slices.Count > 0)

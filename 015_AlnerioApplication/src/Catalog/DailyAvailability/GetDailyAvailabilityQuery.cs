@@ -1,4 +1,5 @@
 using Alnerio.Application.Common.Interfaces;
+using Alnerio.Mediation;
 
 namespace Alnerio.Application.Catalog.DailyAvailability;
 

@@ -1,5 +1,6 @@
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
+using Alnerio.Mediation;
 
 namespace Alnerio.Application.Catalog.DailyAvailability;
 

@@ -1,4 +1,3 @@
-using Alnerio.Application.Catalog.Interfaces;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Inventory.Stores;
@@ -21,7 +20,7 @@ public sealed class CreateMenuCommandHandler(
     {
         Menu menu = Menu.Create(tenant.TenantId, request.NameAr, request.NameEn, clock.GetUtcNow().UtcDateTime);
         // Checked after Create so the name tested is the one the menu actually stores.
-        await MenuWriter.EnsureNameFreeAsync(db, menu.NameAr, exceptId: null, ct);
+        await MenuWriter.EnsureNameFreeAsync(db, menu.NameAr, self: null, ct);
         db.Menus.Add(menu);
         await MenuWriter.ReplaceEntriesAsync(db, tenant.TenantId, menu, request.CategoryIds, request.ProductIds, ct);
         // Entries are replaced before this single save, so the menu and its entries are written
@@ -44,7 +43,7 @@ public sealed class UpdateMenuCommandHandler(
             ?? throw new NotFoundException(nameof(Menu), request.Id);
         menu.Rename(request.NameAr, request.NameEn, clock.GetUtcNow().UtcDateTime);
         // The menu's own id is excluded, so keeping the current name does not count as a clash.
-        await MenuWriter.EnsureNameFreeAsync(db, menu.NameAr, exceptId: menu.Id, ct);
+        await MenuWriter.EnsureNameFreeAsync(db, menu.NameAr, self: menu.Id, ct);
         await MenuWriter.ReplaceEntriesAsync(db, tenant.TenantId, menu, request.CategoryIds, request.ProductIds, ct);
         await PriceListWriter.SaveAsync(db, collisions, ct);
         return await MenuWriter.ReadAsync(db, menu.Id, ct);

@@ -31,8 +31,8 @@ internal static class PriceListWriter
 
         var rows = entries.Select(e =>
         {
-            // Current is null when the catalogue no longer knows the item. Basis is then null and
-            // the price is not flagged as differing.
+            // Current is null when the catalogue no longer knows the item. The current base price is
+            // then null and the row reads as inactive.
             var current = bases.Of(e.ProductId, e.VariantId, e.ModifierId);
             // A product missing from the catalogue yields empty names rather than failing the
             // read.
@@ -43,7 +43,7 @@ internal static class PriceListWriter
             var childName = child == Guid.Empty ? null : bases.NameOf(child);
             return new PriceListEntryDto(e.ProductId, NullIfEmpty(e.VariantId),
                 NullIfEmpty(e.ModifierId), e.Price, e.BasePriceAtWrite,
-                current?.Basis, current?.PriceDiffers ?? false,
+                current?.Price, current?.Active ?? false,
                 product.Item1, product.Item2, childName?.Item1, childName?.Item2);
         }).ToList();
 
@@ -118,7 +118,7 @@ internal static class PriceListWriter
                 // catalogue check above. The base price is re-captured, so drift is measured from
                 // this save.
                 existing.Reprice(kept.Price, bases.Of(existing.ProductId,
-                        existing.VariantId, existing.ModifierId)!.Value.Basis);
+                        existing.VariantId, existing.ModifierId)!.Value.Price);
             }
             else
             {
@@ -131,7 +131,7 @@ internal static class PriceListWriter
             db.PriceListEntries.Add(PriceListEntry.Create(
                 tenantId, list.Id, product,
                 NullIfEmpty(variant), NullIfEmpty(modifier),
-                r.Price, bases.Of(product, variant, modifier)!.Value.Basis, now));
+                r.Price, bases.Of(product, variant, modifier)!.Value.Price, now));
         }
     }
 

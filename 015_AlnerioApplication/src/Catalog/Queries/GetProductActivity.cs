@@ -4,7 +4,6 @@ using FluentValidation;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Common.Validation;
 using Alnerio.Domain.Catalog;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;

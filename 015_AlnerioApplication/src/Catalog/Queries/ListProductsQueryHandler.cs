@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Alnerio.Application.Catalog.DTOs;
-using Alnerio.Application.Catalog.Enums;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Models;
 using Alnerio.Mediation;

@@ -5,8 +5,6 @@ using FluentValidation;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Common.Validation;
-using Alnerio.Domain.Auditing;
 using Alnerio.Domain.Catalog;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
@@ -18,11 +16,7 @@ namespace Alnerio.Application.Catalog.ScaleBarcodes;
 /// activating, the prefix must stay free of the rest of the set; the rule itself is
 /// excluded from that check.
 /// </summary>
-public sealed record SetScaleBarcodeRuleActiveCommand(Guid Id, bool IsActive)
-    : IRequest<ScaleBarcodeRuleDto>, IRequirePermission
-{
-    string IRequirePermission.RequiredPermission => Permissions.CatalogProducts;
-}
+// The request record (settings:manage, audited) is declared in ScaleBarcodeCommands.cs.
 
 /// <summary>
 /// Handles both directions of the toggle and returns the rule as saved.
@@ -55,7 +49,7 @@ public sealed class SetScaleBarcodeRuleActiveCommandHandler
         if (request.IsActive && !item.IsActive)
         {
             await ScaleBarcodeRuleMapping.EnsurePrefixFreeAsync(
-                db, tenant.TenantId, item.Prefix, excludeId: item.Id, ct);
+                db, tenant.TenantId, item.Prefix, self: item.Id, ct);
         }
 
         // The timestamp comes from the injected TimeProvider, so tests can fix the clock.

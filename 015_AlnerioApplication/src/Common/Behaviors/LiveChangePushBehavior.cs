@@ -1,5 +1,6 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Notifications;
+using Alnerio.Application.POS;
 using Alnerio.Application.POS.Commands;
 using Alnerio.Application.POS.DTOs;
 using Alnerio.Application.POS.Queries;

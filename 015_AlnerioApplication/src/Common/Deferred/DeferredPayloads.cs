@@ -1,6 +1,5 @@
 using Alnerio.Application.Automation.Events;
 using Alnerio.Domain.Common;
-using Alnerio.Domain.Enums;
 
 namespace Alnerio.Application.Common.Deferred;
 

@@ -1,4 +1,3 @@
-using Alnerio.Application.Common.Logging;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Common;
 using Alnerio.RuleEngine.Abstractions;

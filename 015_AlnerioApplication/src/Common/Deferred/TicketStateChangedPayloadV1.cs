@@ -43,18 +43,18 @@ public sealed record TicketStateChangedPayloadV1(
     /// including CloseWasHeld, so rules can tell a close that was held apart from a direct one.
     /// </summary>
     public IRuleEvent ToEvent() => new TicketStateChangedEvent(
-        TicketGuid:     TicketGuid,
-        TenantId:       Scope.TenantId,
-        BranchId:       Scope.BranchId,
-        UserId:         Scope.UserId,
-        PreviousState:  PreviousState,
-        NewState:       NewState,
-        GrandTotal:     GrandTotal,
-        TotalPaid:      TotalPaid,
-        Currency:       Currency,
-        HasEntityLinks: HasEntityLinks,
-        TerminalId:     Scope.TerminalId,
-        DepartmentId:   DepartmentId,
-        TicketTypeId:   TicketTypeId,
-        CloseWasHeld:   CloseWasHeld);
+        ticketId:     TicketGuid,
+        tenantId:       Scope.TenantId,
+        branchId:       Scope.BranchId,
+        userId:         Scope.UserId,
+        previousState:  PreviousState,
+        newState:       NewState,
+        grandTotal:     GrandTotal,
+        totalPaid:      TotalPaid,
+        currency:       Currency,
+        hasEntityLinks: HasEntityLinks,
+        terminalId:     Scope.TerminalId,
+        departmentId:   DepartmentId,
+        ticketTypeId:   TicketTypeId,
+        closeWasHeld:   CloseWasHeld);
 }

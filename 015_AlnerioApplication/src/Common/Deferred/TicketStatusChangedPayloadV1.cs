@@ -42,17 +42,17 @@ public sealed record TicketStatusChangedPayloadV1(
     // rules cannot match on them; adding them means extending TicketStatusChangedEvent as well.
     // Tenant, branch, user and terminal are read from Scope.
     public IRuleEvent ToEvent() => new TicketStatusChangedEvent(
-        TicketGuid:   TicketGuid,
-        TenantId:     Scope.TenantId,
-        BranchId:     Scope.BranchId,
-        UserId:       Scope.UserId,
-        TicketState:  TicketState,
-        TicketTypeId: TicketTypeId,
-        DepartmentId: DepartmentId,
-        TerminalId:   Scope.TerminalId,
-        GroupCode:    GroupCode,
-        Code:         Code,
-        PreviousCode: PreviousCode,
-        IsTerminal:   IsTerminal,
-        Source:       Source);
+        ticketId:   TicketGuid,
+        tenantId:     Scope.TenantId,
+        branchId:     Scope.BranchId,
+        userId:       Scope.UserId,
+        ticketState:  TicketState,
+        ticketTypeId: TicketTypeId,
+        departmentId: DepartmentId,
+        terminalId:   Scope.TerminalId,
+        groupCode:    GroupCode,
+        code:         Code,
+        previousCode: PreviousCode,
+        isTerminal:   IsTerminal,
+        source:       Source);
 }

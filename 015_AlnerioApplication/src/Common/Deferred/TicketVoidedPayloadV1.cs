@@ -39,14 +39,14 @@ public sealed record TicketVoidedPayloadV1(
     /// the ticket's own total is zeroed.
     /// </summary>
     public IRuleEvent ToEvent() => new TicketVoidedEvent(
-        TicketGuid:          TicketGuid,
-        TenantId:            Scope.TenantId,
-        BranchId:            Scope.BranchId,
-        UserId:              Scope.UserId,
-        PreviousState:       PreviousState,
-        GrandTotalBeforeVoid: GrandTotalBeforeVoid,
-        VoidReason:          VoidReason,
-        Currency:            Currency,
-        DepartmentId:        DepartmentId,
-        TicketTypeId:        TicketTypeId);
+        ticketId:          TicketGuid,
+        tenantId:            Scope.TenantId,
+        branchId:            Scope.BranchId,
+        userId:              Scope.UserId,
+        previousState:       PreviousState,
+        grandTotalBeforeVoid: GrandTotalBeforeVoid,
+        voidReason:          VoidReason,
+        currency:            Currency,
+        departmentId:        DepartmentId,
+        ticketTypeId:        TicketTypeId);
 }

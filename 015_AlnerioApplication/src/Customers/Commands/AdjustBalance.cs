@@ -43,9 +43,9 @@ public class AdjustBalanceCommandHandler(
         // The domain method applies the signed delta and returns the ledger entry; nothing is
         // persisted until SaveChanges below.
         var tx = customer.AdjustBalance(
-            signedAmount: request.Amount,
+            amount:       request.Amount,
             notes:        request.Notes,
-            recordedBy:   tenant.UserId,
+            userId:       tenant.UserId,
             branchId:     request.BranchId);
 
         // The balance change and its transaction row are saved together in one SaveChanges, so the

@@ -60,7 +60,7 @@ public class CollectPaymentCommandHandler(
                 nameof(PaymentMethod), request.PaymentMethodId);
 
         // A debt collection never grows AR.
-        if (paymentMethod.TenderType == PaymentType.OnAccount)
+        if (paymentMethod.TenderType == PaymentType.Credit)
         {
             throw new DomainException(
                 "COLLECTION_ON_ACCOUNT_NOT_ALLOWED",
@@ -103,7 +103,7 @@ public class CollectPaymentCommandHandler(
             amount:          request.Amount,
             paymentMethodId: request.PaymentMethodId,
             branchId:        request.BranchId,
-            createdBy:       tenant.UserId,
+            userId:          tenant.UserId,
             shiftId:         shiftId,
             notes:           request.Notes);
 

@@ -126,7 +126,7 @@ public class CustomerStatementQueryHandler
             TicketId:      t.TicketId,
             TicketNumber:  t.TicketId.HasValue && ticketNumbers.TryGetValue(t.TicketId.Value, out var nums)
                            ? nums.TicketNumber : null,
-            DisplayNumber: t.TicketId.HasValue && ticketNumbers.TryGetValue(t.TicketId.Value, out var nums2)
+            TicketDisplayNumber: t.TicketId.HasValue && ticketNumbers.TryGetValue(t.TicketId.Value, out var nums2)
                            ? nums2.DisplayNumber : null,
             ShiftId:       t.ShiftId,
             PaymentMethodId: t.PaymentMethodId,
@@ -141,14 +141,14 @@ public class CustomerStatementQueryHandler
 
         // Refunds are subtracted from debits. Example: debits 700 and 200 with a refund of 150
         // give 750. Only rows on the current page are summed.
-        var totalDebits  = transactions.Where(t => t.Type == TransactionType.Debit)
+        var totalDebits  = transactions.Where(t => t.Type == TransactionType.Charge)
                                        .Sum(t => t.Amount)
                          - transactions.Where(t => t.Type == TransactionType.Refund)
                                        .Sum(t => t.Amount);
-        var totalRepayments = transactions.Where(t => t.Type == TransactionType.Repayment)
+        var totalRepayments = transactions.Where(t => t.Type == TransactionType.Payment)
                                           .Sum(t => t.Amount);
-        // paylate_out is internal accounting - reported as its own net
-        // column, never folded into refunds (SCOPE-2026-14 §8.1).
+        // Adjustments are internal accounting - reported as their own net
+        // column, never folded into refunds.
         long paylateOut = 0;
         // Starts from the opening balance, so the first row on the page is compared with the
         // balance before the range.
@@ -158,7 +158,7 @@ public class CustomerStatementQueryHandler
             // The sign comes from the balance movement, not from the row itself. If the balance
             // rose or stayed the same since the previous row, the amount adds; if it fell, it
             // subtracts. Example: previous balance 500, BalanceAfter 300, Amount 200 gives -200.
-            if (t.Type == TransactionType.PaylateOut)
+            if (t.Type == TransactionType.Adjustment)
                 paylateOut += t.BalanceAfter - runningBalance >= 0
                     ? t.Amount : -t.Amount;
             runningBalance = t.BalanceAfter;

@@ -1,11 +1,13 @@
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Devices.Services;
+using Alnerio.Application.Printing;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Printing.Entities;
 using Alnerio.Domain.Printing.Enums;
 using Alnerio.Devices.Abstractions;
 using Alnerio.Mediation;
+using Alnerio.Printing.Transport;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -77,7 +79,8 @@ public sealed class MoveServerPrintersToTillCommandHandler
 
         // A server terminal cannot receive server printers, and a deleted one has no host left to
         // drive them.
-        if (till is null || till.IsServerTerminal || till.IsDeleted)
+        if (till is null || !till.IsActive ||
+            (await ServerMachineTill.FindAsync(_db, _tenant.TenantId, _serverMachine.MachineKey, ct))?.Id == till.Id)
             throw new DomainException(
                 "TERMINAL_NOT_FOUND", "العميل غير موجود — ليس جهازاً فعلياً");
 
@@ -95,7 +98,7 @@ public sealed class MoveServerPrintersToTillCommandHandler
             .ToList();
 
         var snapshots = await _db.DeviceSnapshots.AsNoTracking()
-            .Where(s => s.TerminalId == till.Id && s.TenantId == _tenant.TenantId)
+            .Where(s => s.HostId == tillHost && s.TenantId == _tenant.TenantId)
             .ToListAsync(ct);
 
         // No snapshot from the till means the till has told us nothing yet.
@@ -108,8 +111,9 @@ public sealed class MoveServerPrintersToTillCommandHandler
             tillSees = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var snapshot in snapshots)
             {
-                if (!string.IsNullOrWhiteSpace(snapshot.Locator))
-                    tillSees.Add(snapshot.Locator.Trim());
+                foreach (var device in System.Text.Json.JsonSerializer.Deserialize<List<DiscoveredDevice>>(snapshot.DiscoveredJson) ?? [])
+                    if (!string.IsNullOrWhiteSpace(device.ConnectionTarget))
+                        tillSees.Add(device.ConnectionTarget.Trim());
             }
         }
 
@@ -123,7 +127,7 @@ public sealed class MoveServerPrintersToTillCommandHandler
                 continue;
             }
 
-            printer.Relocate(tillHost);
+            printer.ConfigureConnection(false, printer.ConnectionKind, printer.ConnectionTarget, tillHost);
             moved.Add(new MovedPrinterDto(printer.Id, printer.DisplayNameAr, printer.DisplayNameEn));
         }
 
@@ -135,8 +139,8 @@ public sealed class MoveServerPrintersToTillCommandHandler
             // stranded on the server. This update goes straight to the database, ahead of
             // SaveChangesAsync, and is not rolled back if that save fails.
             await _db.PrintJobs
-                .Where(j => j.PrinterId != null && movedIds.Contains(j.PrinterId.Value) &&
-                            (j.Status == PrintJobStatus.Queued || j.Status == PrintJobStatus.Claimed))
+                .Where(j => movedIds.Contains(j.PrinterId) &&
+                            (j.Status == PrintJobStatuses.Queued || j.Status == PrintJobStatuses.Sent))
                 .ExecuteUpdateAsync(s => s.SetProperty(j => j.TerminalId, tillHost), ct);
         }
 
@@ -158,7 +162,7 @@ public sealed class MoveServerPrintersToTillCommandHandler
     {
         // Browser-mode printing does not depend on the till reaching the device, so it is always
         // movable, even without a target.
-        if (printer.PrintMode == PrintDispatchMode.Browser)
+        if (printer.PrintMode == PrintMode.Local)
         {
             return null;
         }

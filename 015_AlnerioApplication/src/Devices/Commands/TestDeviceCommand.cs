@@ -2,6 +2,7 @@ using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Devices.Abstractions;
 using Alnerio.Mediation;
+using FluentValidation;
 
 namespace Alnerio.Application.Devices.Commands;
 

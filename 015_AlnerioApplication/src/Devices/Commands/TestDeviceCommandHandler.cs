@@ -35,10 +35,10 @@ public sealed class TestDeviceCommandHandler(
         // Deactivated printers can't be tested.
         if (!printer.IsActive)
         {
-            // An inactive printer gives a normal failed result with StatusCode 0, not an
+            // An inactive printer gives a normal failed result, not an
             // exception, so the caller can show the message.
-            return new DeviceTestResult(Ok: false, StatusCode: 0, Code: "PRINTER_INACTIVE",
-                Message: $"Printer '{printer.Name}' is deactivated. Reactivate it before " +
+            return new DeviceTestResult(Success: false, ElapsedMs: 0, ErrorCode: "PRINTER_INACTIVE",
+                ErrorDetail: $"Printer '{printer.Name}' is deactivated. Reactivate it before " +
                          "running a device test.");
         }
 
@@ -49,8 +49,8 @@ public sealed class TestDeviceCommandHandler(
         // till is not reachable right now.
         var host = registry.GetForTenant(targetHostId, tenant.TenantId);
         if (host is null)
-            return new DeviceTestResult(Ok: false, StatusCode: 0, Code: "HOST_OFFLINE",
-                Message: $"No print host is connected for this printer (host '{targetHostId}'). " +
+            return new DeviceTestResult(Success: false, ElapsedMs: 0, ErrorCode: "HOST_OFFLINE",
+                ErrorDetail: $"No print host is connected for this printer (host '{targetHostId}'). " +
                          "Make sure the till app on that PC is open and connected.");
 
         // Connection details come from the stored printer, never from the request; the caller

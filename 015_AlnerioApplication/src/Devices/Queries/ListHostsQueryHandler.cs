@@ -115,12 +115,12 @@ public sealed class ListHostsQueryHandler : IRequestHandler<ListHostsQuery, IRea
             return new HostDto(
                 HostId: id,
                 DisplayName: name,
-                SourcePlatform: snap?.AgentPlatform ?? (id == "server" ? "embedded" : "unknown"),
-                AgentVersion: snap?.AgentVersion,
+                Platform: snap?.AgentPlatform ?? (id == "server" ? "embedded" : "unknown"),
+                Version: snap?.AgentVersion!,
                 IsOnline: isOnline,
-                SnapshotCapturedAt: snap?.CapturedAt,
+                LastSeenUtc: snap?.CapturedAt,
                 RegisteredPrinterCount: registeredCount,
-                DiscoveredPrinterCount: discoveredCount,
+                DiscoveredDeviceCount: discoveredCount,
                 IsServerMachine: isServerTill,
                 SameMachineAsHostId: id == "server" ? serverTillHost : null,
                 ActivePrinterCount: activeCount);

@@ -1,8 +1,6 @@
 using Alnerio.Application.Automation.Events;
-using Alnerio.Application.Batches.DTOs;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Documents.DTOs;
 using Alnerio.Application.Entities.DTOs;
 using Alnerio.Application.Notifications;
 using Alnerio.Domain.Entities.Aggregates;

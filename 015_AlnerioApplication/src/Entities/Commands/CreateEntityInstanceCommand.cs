@@ -59,7 +59,7 @@ public class CreateEntityInstanceCommandHandler : IRequestHandler<CreateEntityIn
             tenantId: _tenant.TenantId,
             entityTypeId: request.EntityTypeId,
             name: request.Name,
-            currentState: entityType.DefaultState);
+            initialState: entityType.DefaultState);
 
         // The instance is only added after the tenant-scoped type lookup succeeds, so no instance
         // is created for another tenant's type.

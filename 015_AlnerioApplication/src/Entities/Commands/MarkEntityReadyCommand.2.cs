@@ -10,7 +10,7 @@ namespace Alnerio.Application.Entities.Commands;
 /// Refused while an open ticket or a running session holds the entity.
 /// Idempotent — an already-ready entity is a success with no write and no announcement.
 /// </summary>
-public record MarkEntityReadyCommand(Guid EntityInstanceId, string FromState) : IRequest<EntityInstanceDto>, IAuditableCommand;
+public partial record MarkEntityReadyCommand : IRequest<EntityInstanceDto>, IAuditableCommand;
 public class MarkEntityReadyCommandValidator : AbstractValidator<MarkEntityReadyCommand>
 {
     public MarkEntityReadyCommandValidator()

@@ -9,7 +9,7 @@ namespace Alnerio.Application.Entities.Commands;
 /// Marking an instance ready needs "pos:create_ticket" rather than "entities:manage"; FromState is
 /// the state the caller expects the instance to be in.
 /// </summary>
-public record MarkEntityReadyCommand(Guid EntityInstanceId, string FromState) : IRequest<EntityInstanceDto>, IRequirePermission, IAuditableCommand
+public partial record MarkEntityReadyCommand(Guid EntityInstanceId, string FromState) : IRequest<EntityInstanceDto>, IRequirePermission, IAuditableCommand
 {
     string IRequirePermission.RequiredPermission => "pos:create_ticket";
 }

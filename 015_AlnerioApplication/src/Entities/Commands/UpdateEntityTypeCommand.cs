@@ -64,6 +64,6 @@ public class UpdateEntityTypeCommandHandler : IRequestHandler<UpdateEntityTypeCo
         _logger.LogInformation("Entity type {EntityTypeId} updated successfully", request.Id);
 
         // The DTO is built after saving, so it reflects the stored state.
-        return entityType.ToDto();
+        return EntityTypeMapping.ToDto(entityType);
     }
 }

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.Entities.Queries;
 
-public record GetFeaturesQuery() : IRequest<List<FeatureFlagDto>>;
+public partial record GetFeaturesQuery : IRequest<List<FeatureFlagDto>>;
 
 public class GetFeaturesQueryHandler(
     ICurrentTenantService tenant,

@@ -6,4 +6,4 @@ namespace Alnerio.Application.Entities.Queries;
 /// <summary>
 /// The tenant's feature flags.
 /// </summary>
-public record GetFeaturesQuery : IRequest<List<FeatureFlagDto>>;
+public partial record GetFeaturesQuery : IRequest<List<FeatureFlagDto>>;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Models;
-using Alnerio.Application.Common.Tenancy;
 using Alnerio.Application.Common.Time;
 using Alnerio.Application.Financials.DTOs;
 using Alnerio.Domain.Customers.Enums;

@@ -1,6 +1,7 @@
 using FluentValidation;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
+using Alnerio.Application.Inventory.Commands;
 using Alnerio.Application.Inventory.Stores;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Identity.Entities;

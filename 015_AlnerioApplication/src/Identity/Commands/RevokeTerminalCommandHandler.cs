@@ -51,7 +51,7 @@ public class RevokeTerminalCommandHandler : IRequestHandler<RevokeTerminalComman
             var conflict = await _db.Shifts
                 .AsNoTracking()
                 .Where(s => s.BranchId == terminal.BranchId
-                         && s.Scope == ShiftScope.PerTerminal
+                         && s.Scope == ShiftScope.Terminal
                          && s.DrawerTerminalKey == terminal.Id
                          && s.Status == "Open")
                 .GroupJoin(

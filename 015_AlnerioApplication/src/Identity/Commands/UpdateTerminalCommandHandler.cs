@@ -133,7 +133,7 @@ public class UpdateTerminalCommandHandler(
         // Checks only per-terminal shifts keyed to this till in its branch; shifts of other scopes
         // do not hold the drawer.
         var taken = await db.Shifts.AsNoTracking().AnyAsync(
-            s => s.BranchId == terminal.BranchId && (int)s.Scope == (int)ShiftScope.PerTerminal
+            s => s.BranchId == terminal.BranchId && (int)s.Scope == (int)ShiftScope.Terminal
                  && s.DrawerTerminalKey == terminal.Id && s.Status == "Open", ct);
         if (taken)
             throw new DomainException("TERMINAL_HAS_OPEN_SHIFT",

@@ -10,14 +10,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Alnerio.Application.Identity.Queries;
 
-/// <summary>
-/// Listing terminals requires the user-management permission, the same one the user listing
-/// declares.
-/// </summary>
-public record ListTerminalsQuery() : IRequest<List<TerminalDto>>, IRequirePermission
-{
-    string IRequirePermission.RequiredPermission => Permissions.UsersManage;
-}
+// ListTerminalsQuery: declared once, in ListTerminalsQuery.cs (settings:manage, like the other terminal requests).
 
 public class ListTerminalsQueryHandler : IRequestHandler<ListTerminalsQuery, List<TerminalDto>>
 {
@@ -45,13 +38,13 @@ public class ListTerminalsQueryHandler : IRequestHandler<ListTerminalsQuery, Lis
             .OrderByDescending(t => t.LastSeenAt ?? t.CreatedAt)
             .ToListAsync(ct);
 
-        // HubManaged is true only when the registry returns a host for this terminal's host id
+        // HostConnected is true only when the registry returns a host for this terminal's host id
         // within the current tenant.
         return terminals.Select(t => new TerminalDto(
             t.Id, t.TenantId, t.BranchId, t.Name, t.BoundPrinterId, t.CreatedAt, t.LastSeenAt, t.IsActive,
             t.AppVersion,
-            IsOnline: t.LastSeenAt is { } ls && ls >= since,
-            HubManaged: hosts.GetForTenant(DeviceHostIds.ForTerminal(t.Id), tenant.TenantId) is not null,
+            Online: t.LastSeenAt is { } ls && ls >= since,
+            HostConnected: hosts.GetForTenant(DeviceHostIds.ForTerminal(t.Id), tenant.TenantId) is not null,
             t.HasDrawer,
             t.DrawerTerminalId,
             t.Kind,

@@ -14,6 +14,7 @@ using Alnerio.Domain.Inventory.Entities;
 using Alnerio.Domain.POS.Enums;
 using Alnerio.Domain.Settings;
 using Alnerio.Domain.Settings.Entities;
+using Alnerio.Printing.Transport;
 using Microsoft.EntityFrameworkCore;
 using BranchEntity = Alnerio.Domain.Identity.Entities.BranchEntity;
 
@@ -169,8 +170,8 @@ public static class TenantInitializer
             color: "#0ea5e9", icon: "store",
             scheduledAtMode: ScheduledAtMode.Hidden,
             requiresCustomer: false,
-            openingRequiresApproval: false,
-            displayOrder: 0);
+            requiresAddress: false,
+            sortOrder: 0);
         // Exactly one type is marked default here. Any further seeded type would need to leave
         // this flag off to keep a single default.
         inStoreType.MarkDefault();
@@ -190,8 +191,8 @@ public static class TenantInitializer
             ticketType.NameAr, ticketType.NameEn, ticketType.Color, ticketType.Icon,
             ticketType.Id,
             entryMode: Alnerio.Domain.Settings.Enums.DepartmentEntryMode.Pos,
-            displayOrder: 0,
-            requiresCustomer: ticketType.RequiresCustomer,
+            sortOrder: 0,
+            ticketTypeRequiresCustomer: ticketType.RequiresCustomer,
             // Tagged with the well-known key for the ticket type.
             bootstrapKey: WellKnownDepartments.BootstrapKeyFor(ticketType.Id));
         // The department is the default entry point paired with the default ticket type marked in
@@ -204,7 +205,7 @@ public static class TenantInitializer
     {
         // The caller supplies branchId, so the same id can be reused for the store, the user
         // profile and the printer. All of them must refer to this branch.
-        var branch = BranchEntity.Create(tenantId, "الفرع الرئيسي", isMain: true, id: branchId);
+        var branch = BranchEntity.Create(tenantId, "الفرع الرئيسي", isDefault: true, id: branchId);
 
         db.Branches.Add(branch);
 
@@ -220,11 +221,11 @@ public static class TenantInitializer
         // is expected to come from the role's Permission.All list.
         var profile = UserProfile.Create(
             tenantId: tenantId,
-            displayName: fullName,
+            fullName: fullName,
             branchId: branchId,
             permissions: new List<string> { "*" }, // backward compat field
             createdBy: "system",
-            identityUserId: userId);
+            id: userId);
 
         // Assign Admin role
         profile.AssignRole(adminRoleId);
@@ -234,22 +235,22 @@ public static class TenantInitializer
 
     private static void SeedTicketStates(ITenantDbContext db, Guid tenantId)
     {
-        // Every state is flagged isInitial, but only "New" is active. The transitions below define
+        // Every state is a system state; only "New" is initial. The transitions below define
         // the reachable flow, starting from New.
         var states = new[]
         {
             TicketStateDefinition.Create(tenantId, "New", "جديد", "New", "#9CA3AF",
-                isActive: true, isFinal: false, isInitial: true, displayOrder: 1),
+                isInitial: true, isTerminal: false, isSystem: true, sortOrder: 1),
             TicketStateDefinition.Create(tenantId, "Open", "مفتوح", "Open", "#3B82F6",
-                isActive: false, isFinal: false, isInitial: true, displayOrder: 2),
+                isInitial: false, isTerminal: false, isSystem: true, sortOrder: 2),
             TicketStateDefinition.Create(tenantId, "Locked", "مقفل", "Locked", "#F59E0B",
-                isActive: false, isFinal: false, isInitial: true, displayOrder: 3),
+                isInitial: false, isTerminal: false, isSystem: true, sortOrder: 3),
             TicketStateDefinition.Create(tenantId, "Paid", "مدفوع", "Paid", "#10B981",
-                isActive: false, isFinal: false, isInitial: true, displayOrder: 4),
+                isInitial: false, isTerminal: false, isSystem: true, sortOrder: 4),
             TicketStateDefinition.Create(tenantId, "Closed", "مغلق", "Closed", "#6B7280",
-                isActive: false, isFinal: true, isInitial: true, displayOrder: 5),
+                isInitial: false, isTerminal: true, isSystem: true, sortOrder: 5),
             TicketStateDefinition.Create(tenantId, "Voided", "ملغي", "Voided", "#EF4444",
-                isActive: false, isFinal: true, isInitial: true, displayOrder: 6)
+                isInitial: false, isTerminal: true, isSystem: true, sortOrder: 6)
         };
 
         db.TicketStateDefinitions.AddRange(states);
@@ -312,13 +313,13 @@ public static class TenantInitializer
     private static void SeedCalculationTypes(ITenantDbContext db, Guid tenantId, DateTime now)
     {
         // The VAT percentage appears both in NameEn and in Rate, so a change to one must be
-        // matched in the other. Round2Half applies to every seeded rate. For example, 14% of a
+        // matched in the other. NearestPiaster applies to every seeded rate. For example, 14% of a
         // 99.99 subtotal is 13.9986, which is stored as 14.00.
         var vat = new CalculationType
         {
             Id = Guid.NewGuid(), TenantId = tenantId, NameAr = "ضريبة القيمة المضافة", NameEn = "VAT 14%",
-            Method = CalculationMethod.Percentage, Basis = CalculationBasis.Subtotal,
-            Rate = 14m, IsTax = true, RoundingRule = RoundingRule.Round2Half,
+            Method = CalculationMethod.Percentage, Basis = CalculationBasis.OnSubtotal,
+            Rate = 14m, IsTax = true, RoundingRule = RoundingRule.NearestPiaster,
             SortOrder = 1, IsActive = true, CreatedAt = now
         };
         db.CalculationTypes.AddRange(
@@ -326,29 +327,29 @@ public static class TenantInitializer
             new CalculationType
             {
                 Id = Guid.NewGuid(), TenantId = tenantId, NameAr = "خدمة", NameEn = "Service 12%",
-                Method = CalculationMethod.Percentage, Basis = CalculationBasis.Subtotal,
-                Rate = 12m, IsTax = false, IsSurcharge = true, RoundingRule = RoundingRule.Round2Half,
+                Method = CalculationMethod.Percentage, Basis = CalculationBasis.OnSubtotal,
+                Rate = 12m, IsTax = false, IsSurcharge = true, RoundingRule = RoundingRule.NearestPiaster,
                 SortOrder = 2, IsActive = true, IsQuickAccess = true, CreatedAt = now
             },
             new CalculationType
             {
                 Id = Guid.NewGuid(), TenantId = tenantId, NameAr = "خصم 10%", NameEn = "10% Discount",
-                Method = CalculationMethod.Percentage, Basis = CalculationBasis.Subtotal,
-                Rate = 10m, IsTax = false, RoundingRule = RoundingRule.Round2Half,
+                Method = CalculationMethod.Percentage, Basis = CalculationBasis.OnSubtotal,
+                Rate = 10m, IsTax = false, RoundingRule = RoundingRule.NearestPiaster,
                 SortOrder = 10, IsActive = true, IsQuickAccess = true, CreatedAt = now
             },
             new CalculationType
             {
                 Id = Guid.NewGuid(), TenantId = tenantId, NameAr = "خصم 20%", NameEn = "20% Discount",
-                Method = CalculationMethod.Percentage, Basis = CalculationBasis.Subtotal,
-                Rate = 20m, IsTax = false, RoundingRule = RoundingRule.Round2Half,
+                Method = CalculationMethod.Percentage, Basis = CalculationBasis.OnSubtotal,
+                Rate = 20m, IsTax = false, RoundingRule = RoundingRule.NearestPiaster,
                 SortOrder = 11, IsActive = true, IsQuickAccess = true, CreatedAt = now
             },
             new CalculationType
             {
                 Id = Guid.NewGuid(), TenantId = tenantId, NameAr = "خصم موظفين", NameEn = "Staff Discount",
-                Method = CalculationMethod.Percentage, Basis = CalculationBasis.Subtotal,
-                Rate = 50m, IsTax = false, RoundingRule = RoundingRule.Round2Half,
+                Method = CalculationMethod.Percentage, Basis = CalculationBasis.OnSubtotal,
+                Rate = 50m, IsTax = false, RoundingRule = RoundingRule.NearestPiaster,
                 SortOrder = 12, IsActive = true, IsQuickAccess = true, MaxDiscountPercent = 50m, CreatedAt = now
             }
         );
@@ -459,19 +460,19 @@ public static class TenantInitializer
         var printer = Printer.Create(
             tenantId: tenantId,
             branchId: branchId,
-            code: "default-receipt",
-            nameAr: "طابعة الإيصالات",
-            nameEn: "Receipt Printer",
+            name: "default-receipt",
+            displayNameAr: "طابعة الإيصالات",
+            displayNameEn: "Receipt Printer",
             printerType: "Receipt",
             paperWidth: 80,
-            isDefault: true,
-            isActive: true,
+            hasCutter: true,
+            hasCashDrawer: true,
             hostId: hostId,
             true,
             false,
             DeviceConnectionKind.None,
             "",
-            PrintDispatchMode.Agent);
+            PrintMode.Driver);
         db.Printers.Add(printer);
     }
 
@@ -481,8 +482,8 @@ public static class TenantInitializer
         var receiptTemplate = PrintTemplate.Create(
             tenantId: tenantId,
             name: "receipt-thermal-80mm",
-            documentType: "Receipt",
-            layoutConfigJson: """
+            templateType: "Receipt",
+            content: """
                 {"blocks":[
                   {"id":"hdr","type":"header","order":0,"alignment":"center","fontSize":12,"fontWeight":"bold","config":{"showBusinessName":true,"showBranchName":true,"showAddress":false,"showPhone":false,"showTaxId":true}},
                   {"id":"div1","type":"divider","order":1,"config":{"style":"dashed"}},
@@ -506,8 +507,8 @@ public static class TenantInitializer
         var kitchenTemplate = PrintTemplate.Create(
             tenantId: tenantId,
             name: "kitchen-ticket",
-            documentType: "KitchenTicket",
-            layoutConfigJson: """
+            templateType: "KitchenTicket",
+            content: """
                 {"blocks":[
                   {"id":"title","type":"text","order":0,"alignment":"center","fontSize":14,"fontWeight":"bold","config":{"content":"** تذكرة مطبخ **"}},
                   {"id":"div1","type":"divider","order":1,"config":{"style":"solid"}},
@@ -534,7 +535,7 @@ public static class TenantInitializer
 
         // Admin — full access including user/role management and updates
         db.Roles.Add(Role.Create(tenantId,
-            name: "Admin", permissions: Permission.All.ToList(), isSystem: true, id: adminRoleId));
+            name: "Admin", permissions: Permission.All.ToList(), isSystemRole: true, id: adminRoleId));
 
         // Manager — all except role/user management, updates and closing the application
         var managerPermissions = Permission.All
@@ -546,7 +547,7 @@ public static class TenantInitializer
                      && p != "pos:close_application")
             .ToList();
         db.Roles.Add(Role.Create(tenantId,
-            name: "Manager", permissions: managerPermissions, isSystem: true));
+            name: "Manager", permissions: managerPermissions, isSystemRole: true));
 
         // Cashier — POS operations, shifts, reports, returns and customer accounts
         db.Roles.Add(Role.Create(tenantId, name: "Cashier", permissions: new List<string>
@@ -560,7 +561,7 @@ public static class TenantInitializer
             "reports:view", "returns:create",
             "customers:view", "customers:manage",
             "customers:collect_payment", "customers:adjust_balance"
-        }, isSystem: true));
+        }, isSystemRole: true));
 
         // Viewer — read-only access
         db.Roles.Add(Role.Create(tenantId,
@@ -568,20 +569,20 @@ public static class TenantInitializer
         {
             "catalog:view", "reports:view", "inventory:view",
             "navigation:home"
-        }, isSystem: true));
+        }, isSystemRole: true));
 
         return adminRoleId;
     }
 
     private static void SeedPaymentMethods(ITenantDbContext db, Guid tenantId)
     {
-        // The numbers give the display order. The wallet methods are seeded with the Card payment
+        // The numbers give the display order. The wallet methods are seeded with the Electronic payment
         // type.
         db.PaymentMethods.AddRange(
             PaymentMethod.Create(tenantId, "Cash", "نقدي", 1, PaymentType.Cash),
-            PaymentMethod.Create(tenantId, "Credit/Debit Card", "بطاقة ائتمان", 2, PaymentType.Card),
-            PaymentMethod.Create(tenantId, "Vodafone Cash", "فودافون كاش", 3, PaymentType.Card),
-            PaymentMethod.Create(tenantId, "InstaPay", "إنستاباي", 4, PaymentType.Card),
+            PaymentMethod.Create(tenantId, "Credit/Debit Card", "بطاقة ائتمان", 2, PaymentType.Electronic),
+            PaymentMethod.Create(tenantId, "Vodafone Cash", "فودافون كاش", 3, PaymentType.Electronic),
+            PaymentMethod.Create(tenantId, "InstaPay", "إنستاباي", 4, PaymentType.Electronic),
             PaymentMethod.Create(tenantId, "On Account", "آجل", 5, PaymentType.Credit)
         );
     }

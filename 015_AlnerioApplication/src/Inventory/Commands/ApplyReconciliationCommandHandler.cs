@@ -163,7 +163,7 @@ public class ApplyReconciliationCommandHandler : IRequestHandler<ApplyReconcilia
                     // quantity, at the recorded cost price where a lot has none of its own.
                     batchSlices = BatchLedger.Slices(
                         BatchLedger.Remove(item,
-                            batchesByKey[(store.StoreId, item.Id)], -variance, stock.CostPrice).Slices,
+                            batchesByKey[(store.StoreId, item.Id)], -variance, stock.CostPrice).Allocations,
                         -variance);
                 }
                 else
@@ -199,7 +199,7 @@ public class ApplyReconciliationCommandHandler : IRequestHandler<ApplyReconcilia
                     _tenant.UserId,
                     ReconciliationReasonCode,
                     ReconciliationReasonCode,
-                    batchId: batch?.Id,
+                    batchStockId: batch?.Id,
                     batchNumber: batch?.BatchNumber ?? createdBatch?.BatchNumber,
                     expiryDate: batch?.ExpiryDate));
             }

@@ -1,9 +1,6 @@
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Inventory.Models;
 using Alnerio.Domain.Entities;
-using Alnerio.Domain.Enums;
-using Alnerio.Domain.Exceptions;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 

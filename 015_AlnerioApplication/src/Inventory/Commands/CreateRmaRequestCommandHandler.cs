@@ -1,10 +1,8 @@
 using System.Globalization;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Common.Persistence;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Identity.Entities;
 using Alnerio.Domain.Inventory.Entities;
-using Alnerio.Domain.Management.Enums;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

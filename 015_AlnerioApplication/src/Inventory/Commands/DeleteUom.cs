@@ -9,11 +9,8 @@ using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.Inventory.Commands;
 
-/// <summary>
-/// Carries only the unit's id; the tenant always comes from the current tenant service, never from
-/// the request.
-/// </summary>
-public record DeleteUomCommand(Guid Id) : IRequest;
+// The request record (carrying only the unit's id; inventory:manage, Inventory feature, audited) is
+// declared in DeleteUomCommand.cs.
 
 public class DeleteUomCommandHandler : IRequestHandler<DeleteUomCommand>
 {

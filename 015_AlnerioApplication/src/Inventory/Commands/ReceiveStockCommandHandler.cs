@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
-using Alnerio.Application.Common.Behaviours;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Inventory.DTOs;

@@ -105,7 +105,7 @@ public class RecordWasteCommandHandler
         List<BatchLedger.LotSlice> slices = [];
         // Lots are drawn only for batch-keeping items. Otherwise no slices are made and a single
         // unbatched row follows.
-        if (item.KeepsBatches())
+        if (BatchLedger.KeepsBatches(item))
         {
             var walked = await BatchLedger.RemoveAsync(
                 _db, item, _tenant.TenantId, storeRef, quantityInBaseUnit, stock.CostPrice, ct);
@@ -123,7 +123,7 @@ public class RecordWasteCommandHandler
                 var lotCost = BatchLedger.SliceCost(item, slice.Batch, stock.CostPrice);
                 allocations.Add(StockMovement.CreateWaste(
                     tenantId: _tenant.TenantId,
-                    storeRef: storeRef,
+                    store: storeRef,
                     inventoryItemId: request.InventoryItemId,
                     quantity: slice.Quantity,
                     uomId: item.BaseUomId,
@@ -131,7 +131,7 @@ public class RecordWasteCommandHandler
                     costPerUnit: lotCost,
                     createdByUserId: _tenant.UserId,
                     reason: request.Reason,
-                    batchId: slice.Batch?.Id,
+                    batchStockId: slice.Batch?.Id,
                     reasonCode: request.ReasonCode,
                     batchNumber: slice.Batch?.BatchNumber,
                     expiryDate: slice.Batch?.ExpiryDate));
@@ -146,7 +146,7 @@ public class RecordWasteCommandHandler
             var lotCost = BatchLedger.SliceCost(item, batch, stock.CostPrice);
             allocations.Add(StockMovement.CreateWaste(
                 tenantId: _tenant.TenantId,
-                storeRef: storeRef,
+                store: storeRef,
                 inventoryItemId: request.InventoryItemId,
                 quantity: request.Quantity,
                 uomId: request.UomId,
@@ -154,7 +154,7 @@ public class RecordWasteCommandHandler
                 costPerUnit: lotCost,
                 createdByUserId: _tenant.UserId,
                 reason: request.Reason,
-                batchId: batch?.Id,
+                batchStockId: batch?.Id,
                 reasonCode: request.ReasonCode,
                 batchNumber: batch?.BatchNumber,
                 expiryDate: batch?.ExpiryDate));

@@ -10,13 +10,8 @@ using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.Inventory.Commands;
 
-/// <summary>
-/// Sets opening stock for products in one additive step.
-/// </summary>
-public sealed record SetOpeningStockCommand(
-    IReadOnlyList<OpeningStockRowDto> Rows,
-    Guid? StoreId = null
-) : ICommand<ImportResultDto>;
+// The request record (sets opening stock for products in one additive step; inventory:receive, Inventory
+// feature, audited) is declared in SetOpeningStockCommand.cs.
 
 /// <summary>
 /// Applies opening stock row by row.

@@ -4,24 +4,8 @@ using FluentValidation;
 using Alnerio.Application.Inventory.DTOs;
 using Alnerio.Mediation;
 
-/// <summary>
-/// A single line entry within a product recipe.
-/// </summary>
-public record RecipeLineRequest(
-    Guid InventoryItemId,
-    decimal Quantity,
-    Guid UomId,
-    string? Notes
-);
-
-/// <summary>
-/// Represents a command to define or update a product's Bill of Materials (BoM) / recipe.
-/// Replaces any existing recipe lines with the provided set.
-/// </summary>
-public record SetProductRecipeCommand(
-    Guid ProductId,
-    List<RecipeLineRequest> Lines
-) : IRequest;
+// RecipeLineRequest and the request record (inventory:manage, Inventory feature, audited) are declared
+// in SetProductRecipe.cs.
 
 /// <summary>
 /// Validates the SetProductRecipeCommand.

@@ -1,6 +1,5 @@
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Rma.DTOs;
 using Alnerio.Mediation;
 
 namespace Alnerio.Application.Inventory.Commands;

@@ -14,8 +14,7 @@ namespace Alnerio.Application.Inventory.Queries;
 /// returns just the count — no need to ship the full list for a yes/no
 /// decision.
 /// </summary>
-public record CountAvailableSerialsQuery(Guid InventoryItemId, Guid BranchId, Guid StoreId)
-    : IRequest<int>;
+// The request record (inventory:view, Inventory feature; StoreId optional) is declared in CountAvailableSerialsQuery.cs.
 
 public class CountAvailableSerialsQueryHandler : IRequestHandler<CountAvailableSerialsQuery, int>
 {

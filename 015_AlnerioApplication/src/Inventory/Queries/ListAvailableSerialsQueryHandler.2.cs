@@ -2,7 +2,6 @@ using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Inventory.Stores;
 using Alnerio.Domain.Procurement.Aggregates;
-using Alnerio.Domain.Sales;
 using Alnerio.Domain.Inventory.Entities;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;

@@ -11,20 +11,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.Inventory.Queries;
 
-public record ListBatchStocksQuery(
-    Guid? BranchId = null,
-    Guid? StoreId = null,
-    Guid? ItemId = null,
-    // Only rows with remaining_quantity > 0. Fully drained batches are
-    // bookkeeping, not stock. Clear it for the full historical read.
-    bool ActiveOnly = false,
-    // Eligible for dispensing: remaining > 0 and an expiry date after
-    // the business day's today.
-    bool UsableOnly = false,
-    // ExpiryDate on or before this date. Undated rows are excluded.
-    DateOnly? ExpiringBefore = null,
-    int Page = 1,
-    int PageSize = 100) : IRequest<PagedResult<BatchStockDetailDto>>;
+// The request record (inventory:view, Inventory feature) is declared in ListBatchStocksQuery.cs.
 
 // Tenant-visible rows across branches → explicit filter (not AsNoTracking-as-isolation).
 public class ListBatchStocksQueryHandler : IRequestHandler<ListBatchStocksQuery, PagedResult<BatchStockDetailDto>>

@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Alnerio.Application.Common.Interfaces;
+using Alnerio.Mediation;
 using Alnerio.Application.Inventory.DTOs;
 
 namespace Alnerio.Application.Inventory.Queries;

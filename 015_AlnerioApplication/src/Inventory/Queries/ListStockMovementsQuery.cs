@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
+using Alnerio.Mediation;
 using Alnerio.Application.Common.Models;
 using Alnerio.Application.Inventory.DTOs;
 

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Time;
 using Alnerio.Application.Inventory.Stores;
@@ -335,7 +336,7 @@ public static class InventoryDeductionService
                         "Ticket",
                         ticketId);
                     movements.Add(movement);
-                    costSlices.GetOrAdd(itemId).Add((1m, unitCost));
+                    (CollectionsMarshal.GetValueRefOrAddDefault(costSlices, itemId, out _) ??= new()).Add((1m, unitCost));
 
                     // Link serial to movement for warranty tracking and reclamation eligibility
                     markedSerials.Add((serial, movement.Id));
@@ -399,7 +400,7 @@ public static class InventoryDeductionService
                         allocation.Quantity, batchCost, userId, allocation.Batch.Id,
                         "Ticket", ticketId,
                         allocation.Batch.BatchNumber, allocation.Batch.ExpiryDate));
-                    costSlices.GetOrAdd(itemId).Add((allocation.Quantity, batchCost));
+                    (CollectionsMarshal.GetValueRefOrAddDefault(costSlices, itemId, out _) ??= new()).Add((allocation.Quantity, batchCost));
                     remainder -= allocation.Quantity;
                 }
 
@@ -408,7 +409,7 @@ public static class InventoryDeductionService
                     movements.Add(StockMovement.CreateDeduction(
                         tenantId, store, itemId, remainder, item.BaseUomId, remainder,
                         fallbackCost, userId, null, "Ticket", ticketId));
-                    costSlices.GetOrAdd(itemId).Add((remainder, fallbackCost));
+                    (CollectionsMarshal.GetValueRefOrAddDefault(costSlices, itemId, out _) ??= new()).Add((remainder, fallbackCost));
                 }
 
                 // Only the drawn batches leave the shelf: the rest stay selling.
@@ -480,7 +481,7 @@ public static class InventoryDeductionService
                 null,
                 "Ticket",
                 ticketId));
-            costSlices.GetOrAdd(itemId).Add((quantity, localUnitCost));
+            (CollectionsMarshal.GetValueRefOrAddDefault(costSlices, itemId, out _) ??= new()).Add((quantity, localUnitCost));
 
             if (stockByItem.TryGetValue(itemId, out var stockToUpdateFifo))
             {

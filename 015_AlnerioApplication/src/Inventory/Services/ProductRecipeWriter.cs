@@ -118,7 +118,7 @@ public static class ProductRecipeWriter
         // deducting a serial item's "quantity" has no defined meaning (nothing to
         // move). So a MEASURED product on a SERIAL recipe item is unsellable by
         // construction. Refused up front, before a single line lands.
-        if (productHydration.SoldBy != ProductSoldBy.Count)
+        if (productHydration.SoldBy != ProductSoldBy.Unit)
         {
             // Distinct keeps the IN list short when the request repeats an item.
             List<Guid> itemIds = lines.Select(l => l.InventoryItemId).Distinct().ToList();

@@ -46,12 +46,12 @@ public static class StockReceipt
         var batchNumber = string.IsNullOrWhiteSpace(line.BatchNumber) ? null : line.BatchNumber!.Trim();
 
         // Tracking-mode validation (fail fast, before any writes).
-        if (item.TrackingMode == TrackingMode.Batch && batchNumber is null)
+        if (item.TrackingMode == TrackingModes.Batch && batchNumber is null)
             throw new DomainException("BATCH_NUMBER_REQUIRED", "Batch number is required for batch-tracked items.");
 
         // All tracking checks throw before any row is added, so a rejected line leaves the context
         // unchanged.
-        if (item.TrackingMode == TrackingMode.Serial)
+        if (item.TrackingMode == TrackingModes.Serial)
         {
             if (line.SerialNumbers is not { Count: > 0 })
                 throw new DomainException("SERIAL_NUMBERS_REQUIRED", "Serial numbers are required for serial-tracked items.");
@@ -69,7 +69,7 @@ public static class StockReceipt
 
         // A basic weighted-average item keeps no lots, so a batch or expiry given here would have
         // nowhere to be recorded.
-        if (item.TrackingMode == TrackingMode.Basic && item.CostingMethod == CostingMethod.WeightedAverage
+        if (item.TrackingMode == TrackingModes.Basic && item.CostingMethod == CostingMethods.WeightedAverage
             && (batchNumber is not null || expiry.HasValue))
             throw new DomainException("BATCH_NOT_ALLOWED", "Batch number and expiry date are not applicable for basic-tracked items with WeightedAverage costing.");
 
@@ -90,7 +90,7 @@ public static class StockReceipt
 
         var movements = new List<StockMovement>();
 
-        if (item.TrackingMode == TrackingMode.Serial)
+        if (item.TrackingMode == TrackingModes.Serial)
         {
             // One ledger movement per serial: physical units are individual, not lot-pooled.
             var found = await SerialLedger.LoadFoundForReceiveAsync(
@@ -101,7 +101,7 @@ public static class StockReceipt
             foreach (var serial in line.SerialNumbers)
             {
                 var movement = StockMovement.CreateReceive(tenantId, line.Store, item.Id,
-                    quantity: 1m, uomId: line.Uom.Id, quantityInBase: unitBaseQty, costPerUnit: line.CostPerUnit, userId,
+                    quantity: 1m, uomId: line.Uom.Id, quantityInBaseUnit: unitBaseQty, costPerUnit: line.CostPerUnit, userId,
                     referenceType: line.ReferenceType, referenceId: line.ReferenceId, reason: line.Reason, reasonCode: line.ReasonCode);
                 db.StockMovements.Add(movement);
                 movements.Add(movement);
@@ -128,12 +128,12 @@ public static class StockReceipt
         {
             // Looked up before the movement is built so the movement can point at an existing lot;
             // null means the lot is created by ReceiveIntoLot.
-            var batchStock = item.TrackingMode == TrackingMode.Batch
+            var batchStock = item.TrackingMode == TrackingModes.Batch
                 ? await BatchLedger.FindLotAsync(db, tenantId, line.Store, item.Id, batchNumber!, ct)
                 : null;
 
             var movement = StockMovement.CreateReceive(tenantId, line.Store, item.Id,
-                quantity: line.Quantity, uomId: line.Uom.Id, quantityInBase: quantityInBase,
+                quantity: line.Quantity, uomId: line.Uom.Id, quantityInBaseUnit: quantityInBase,
                 costPerUnit: line.CostPerUnit, userId,
                 batchNumber: batchNumber, expiryDate: expiry, batchStockId: batchStock?.Id,
                 referenceType: line.ReferenceType, referenceId: line.ReferenceId,
@@ -141,14 +141,14 @@ public static class StockReceipt
             db.StockMovements.Add(movement);
             movements.Add(movement);
 
-            if (item.TrackingMode == TrackingMode.Batch)
+            if (item.TrackingMode == TrackingModes.Batch)
             {
                 // The pre-receipt branch stock is passed so the lot can account for any negative
                 // balance this receipt covers.
                 BatchLedger.ReceiveIntoLot(db, batchStock, tenantId, item.Id, line.Store, batchNumber!, expiry,
                     movement.Id, quantityInBase, costPerBase, branchStock.CurrentStock);
             }
-            else if (item.CostingMethod is CostingMethod.FIFO or CostingMethod.FEFO)
+            else if (item.CostingMethod is CostingMethods.FIFO or CostingMethods.FEFO)
             {
                 // A basic item has no real batch: it gets an auto lot per receipt.
                 var autoIn = BatchStock.Create(tenantId, item.Id, line.Store,

@@ -142,7 +142,7 @@ public static class TicketItemDraws
                 Guid itemId = recipe.InventoryItemId;
                 if (customization != null)
                 {
-                    if (customization.Action == RecipeCustomizationAction.Exclude)
+                    if (customization.Action == RecipeCustomizationAction.Remove)
                         continue;
                     // A substitute action without a substitute item id falls back to the recipe's
                     // own item rather than skipping the ingredient.

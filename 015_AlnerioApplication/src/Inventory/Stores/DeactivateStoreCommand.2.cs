@@ -10,16 +10,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Alnerio.Application.Inventory.Stores;
 
-[UsedImplicitly(ImplicitUseTargetFlags.WithMembers)]
-public sealed record DeactivateStoreCommand(Guid StoreId)
-    : ICommand<StoreDto>, IAuditable, ITransactionalCommand
-{
-    public string? AuditOperation => null;
-    public string? AuditResource => nameof(Store);
-    public Guid? AuditResourceId => StoreId;
-}
+// The request record (branches:manage, audited) is declared in DeactivateStoreCommand.cs.
 
-[UsedImplicitly]
 public sealed class DeactivateStoreCommandHandler(
     ICurrentTenantService tenant,
     ITenantDbContext db)

@@ -58,7 +58,7 @@ public sealed class UpdateStoreCommandHandler(ICurrentTenantService tenant, ITen
         store.ModifiedBy = tenant.UserId.ToString();
 
         // The store's own id is excluded, so keeping the current name does not count as a clash.
-        await StoreNames.EnsureFreeAsync(db, tenant.TenantId, store.BranchId, store.Name, excludeStoreId: store.Id, ct);
+        await StoreNames.EnsureFreeAsync(db, tenant.TenantId, store.BranchId, store.Name, exceptId: store.Id, ct);
         await StoreNames.SaveAsync(db, tenant.TenantId, store.BranchId, store.Id, store.Name, ct);
 
         return await StoreReader.ReadAsync(db, tenant.TenantId, store.Id, ct);

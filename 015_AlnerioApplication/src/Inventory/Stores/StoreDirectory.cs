@@ -43,7 +43,7 @@ public static class StoreDirectory
     /// </remarks>
     /// <exception cref="DomainException">Not found, foreign to the branch, or deactivated.</exception>
     public static async Task<StoreRef> ResolveAsync(
-        ITenantDbContext db, Guid tenantId, Guid branchId, Guid? storeId, CancellationToken ct)
+        ITenantDbContext db, Guid tenantId, Guid branchId, Guid? storeId = null, CancellationToken ct = default)
     {
         // An explicit id is looked up by tenant only, not by branch, so a store of another branch
         // is still found and then refused as foreign below instead of reported as missing.

@@ -1,7 +1,6 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Common.Entities;
 using Alnerio.Domain.Inventory.Entities;
-using Alnerio.Domain.Inventory.ValueObjects;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;

@@ -4,7 +4,7 @@ using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.KDS.Entities;
-using Alnerio.Domain.KDS.ValueObjects;
+using Alnerio.Domain.KDS.Enums;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -47,8 +47,8 @@ public class DeleteKdsStationCommandHandler : IRequestHandler<DeleteKdsStationCo
         // tickets never do.
         var hasActiveTickets = await _db.KdsTickets.AnyAsync(t => t.StationId == request.Id
             && t.TenantId == _tenant.TenantId
-            && t.State != KdsTicketState.Completed
-            && t.State != KdsTicketState.Cancelled, ct);
+            && t.State != KdsTicketState.Served
+            && t.State != KdsTicketState.Voided, ct);
         if (hasActiveTickets)
             throw new DomainException("STATION_HAS_ACTIVE_TICKETS", "Cannot delete a station that has active KDS tickets.");
 

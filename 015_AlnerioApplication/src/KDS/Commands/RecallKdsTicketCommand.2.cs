@@ -12,14 +12,7 @@ namespace Alnerio.Application.KDS.Commands;
 
 // ==================== RECALL KDS TICKET ====================
 
-public record RecallKdsTicketCommand(Guid Id) : IRequest<KdsTicketDto>, IRequireFeature
-{
-    /// <summary>
-    /// Ticket recall is gated only on the kitchen-display feature, with no permission check, unlike
-    /// the rush and routing commands.
-    /// </summary>
-    public string RequiredFeature => "KitchenDisplay";
-}
+public partial record RecallKdsTicketCommand;
 
 public class RecallKdsTicketCommandHandler : IRequestHandler<RecallKdsTicketCommand, KdsTicketDto>
 {

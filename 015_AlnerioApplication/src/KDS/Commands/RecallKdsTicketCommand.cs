@@ -9,7 +9,7 @@ namespace Alnerio.Application.KDS.Commands;
 /// Recall returns the ticket as a DTO and needs the same feature and permission as station
 /// management.
 /// </summary>
-public record RecallKdsTicketCommand(Guid Id) : IRequest<KdsTicketDto>, IRequireFeature, IRequirePermission
+public partial record RecallKdsTicketCommand(Guid Id) : IRequest<KdsTicketDto>, IRequireFeature, IRequirePermission
 {
     string IRequireFeature.RequiredFeature => "KitchenDisplay";
     string IRequirePermission.RequiredPermission => "kds:manage";

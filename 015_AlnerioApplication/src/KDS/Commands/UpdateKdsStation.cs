@@ -5,6 +5,7 @@ using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.KDS.DTOs;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.KDS.Entities;
+using Alnerio.Domain.KDS.Enums;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -61,7 +62,7 @@ public class UpdateKdsStationCommandHandler : IRequestHandler<UpdateKdsStationCo
             var hasActiveTickets = await _db.KdsTickets.AnyAsync(
                 t => t.StationId == station.Id
                 && t.TenantId == _tenant.TenantId
-                && t.State != KdsTicketState.Served && t.State != KdsTicketState.Cancelled, ct);
+                && t.State != KdsTicketState.Served && t.State != KdsTicketState.Voided, ct);
             // Only Served and Cancelled count as finished; a ticket in any other state blocks
             // deactivation.
             if (hasActiveTickets)

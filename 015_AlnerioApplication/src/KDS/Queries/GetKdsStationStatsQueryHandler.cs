@@ -1,6 +1,7 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Time;
 using Alnerio.Application.KDS.DTOs;
+using Alnerio.Domain.KDS.Enums;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 

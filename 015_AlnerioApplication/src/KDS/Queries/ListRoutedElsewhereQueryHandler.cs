@@ -22,7 +22,7 @@ public class ListRoutedElsewhereQueryHandler(
         // at the SAME branch (cross-branch isn't a thing for routing).
         var branchId = await db.KdsStations.AsNoTracking()
             .Where(s => s.Id == request.StationId && s.TenantId == tenant.TenantId)
-            .Select(s => s.BranchId)
+            .Select(s => (Guid?)s.BranchId)
             .FirstOrDefaultAsync(ct)
             ?? throw new NotFoundException(nameof(KdsStation), request.StationId);
 

@@ -7,7 +7,6 @@ using Alnerio.Application.Automation.Events;
 using Alnerio.Domain.Catalog.Pricing;
 using Alnerio.Application.Automation.StatusGroups;
 using Alnerio.Application.Common.Exceptions;
-using Alnerio.Application.Catalog.Services;
 using Alnerio.Application.Inventory.Services;
 using Alnerio.Application.Inventory.Stores;
 using Alnerio.Domain.Catalog;
@@ -19,7 +18,6 @@ using Alnerio.Domain.Catalog.Entities;
 using Alnerio.Domain.Inventory.Aggregates;
 using Alnerio.Domain.POS.Aggregates;
 using Alnerio.Domain.POS.Entities;
-using Alnerio.Domain.POS.Lifecycle;
 using Alnerio.Domain.POS.Events;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
@@ -390,7 +388,7 @@ public class AddOrderCommandHandler : IRequestHandler<AddOrderCommand, TicketDto
         var existingLine = (hasModifiers || hasSerial || hasRecipeCustom || hasVariant || isMeasured) ? null
             : await _db.OrderLines.FirstOrDefaultAsync(ol =>
                 ol.TicketId == request.TicketId && ol.ProductId == request.ProductId &&
-                ol.State == OrderLineState.New && ol.SentAt == null &&
+                ol.State == WellKnownStates.OrderLine.New && ol.SentAt == null &&
                 ol.UnitPrice == effectiveUnitPrice &&
                 ol.ModifierTotal == 0 && !ol.Modifiers.Any() && !ol.RecipeCustomizations.Any() &&
                 ol.SerialNumber == null && ol.TimerId == null && ol.UnitCode == product.UnitCode &&
@@ -516,7 +514,7 @@ public class AddOrderCommandHandler : IRequestHandler<AddOrderCommand, TicketDto
             addedLine = orderLine;
         }
 
-        var newState = ticketInfo.State == "New" ? TicketState.Open : ticketInfo.State;
+        var newState = ticketInfo.State == "New" ? WellKnownStates.Ticket.Open : ticketInfo.State;
         // This clears any outcome left by an earlier attempt, so only the committing attempt's
         // outcome is acted on after commit.
         _follow.PendingOutcome = null;
@@ -536,7 +534,7 @@ public class AddOrderCommandHandler : IRequestHandler<AddOrderCommand, TicketDto
                 // The line is re-read inside the transaction. If another till sent it, changed its
                 // state or changed its note since the match, merging would alter a line that no
                 // longer qualifies.
-                if (existingLine.State != OrderLineState.New || existingLine.SentAt is not null || existingLine.Notes != addNote)
+                if (existingLine.State != WellKnownStates.OrderLine.New || existingLine.SentAt is not null || existingLine.Notes != addNote)
                     throw new ConflictException(
                         "CONCURRENCY_CONFLICT",
                         "The line changed on another till; try again.");
@@ -568,7 +566,7 @@ public class AddOrderCommandHandler : IRequestHandler<AddOrderCommand, TicketDto
             if (ticketInfo.State == "Paid" &&
                 taxResult.GrandTotal - ticketInfo.TotalPaid > 0.01m)
             {
-                newState = TicketState.Open;
+                newState = WellKnownStates.Ticket.Open;
             }
 
             // The update only matches if State and TotalPaid still equal what was read at the

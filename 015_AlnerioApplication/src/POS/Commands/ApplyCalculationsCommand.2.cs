@@ -20,14 +20,7 @@ namespace Alnerio.Application.POS.Commands;
 /// The handler looks up each calculation type, computes the amount,
 /// creates TicketCalculation records, and recalculates the ticket total.
 /// </summary>
-public record ApplyCalculationsCommand : IRequest<TicketDto>
-{
-    /// <summary>Ticket to apply calculations to.</summary>
-    public Guid TicketId { get; init; }
-
-    /// <summary>Calculations to apply.</summary>
-    public List<CalculationRequest> Calculations { get; init; } = new();
-}
+public partial record ApplyCalculationsCommand;
 
 /// <summary>
 /// Handles <see cref="ApplyCalculationsCommand"/>.
@@ -120,7 +113,7 @@ public class ApplyCalculationsCommandHandler : IRequestHandler<ApplyCalculations
 
         await TicketOperations.PersistRecalculatedTotalsAsync(
             _db, _autoTaxService, ticket, ticket.Subtotal, ct,
-            firePendingStatusEvents: false, follow: _follow);
+            zeroTotalSettles: false, follow: _follow);
 
         await tx.CommitAsync(ct);
         _logger.LogInformation("Calculations applied to ticket {TicketId}", request.TicketId);

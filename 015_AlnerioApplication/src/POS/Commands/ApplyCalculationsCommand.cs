@@ -8,7 +8,7 @@ namespace Alnerio.Application.POS.Commands;
 /// <summary>
 /// Calculations are applied to the ticket and the updated ticket is returned.
 /// </summary>
-public record ApplyCalculationsCommand(Guid TicketId, List<CalculationRequest> Calculations)
+public partial record ApplyCalculationsCommand(Guid TicketId, List<CalculationRequest> Calculations)
     : IRequest<TicketDto>, IRequirePermission, IAuditableCommand
 {
     /// <summary>

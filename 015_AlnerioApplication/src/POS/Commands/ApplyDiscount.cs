@@ -19,19 +19,9 @@ namespace Alnerio.Application.POS.Commands;
 /// <summary>
 /// Apply a discount to a ticket (whole ticket or specific order line).
 /// </summary>
-public record ApplyDiscountCommand(
-    Guid TicketId,
-    Guid? OrderLineId,      // null = discount whole ticket
-    Guid? CalculationTypeId, // select a named discount/surcharge calc type
-    decimal? Percentage,    // e.g. 10 = 10%
-    decimal? FixedAmount    // fixed off the subtotal (or line total for a line discount)
-) : IRequest<TicketDto>, IValidatableRequest<ApplyDiscountCommand>
-{
-    static void IValidatableRequest<ApplyDiscountCommand>.Validate(AbstractValidator<ApplyDiscountCommand> v)
-    {
-        v.RuleFor(x => x.TicketId).NotEmpty();
-    }
-}
+// Declared in ApplyDiscountCommand.cs (permission, audit and till-write markers); validated by
+// ApplyDiscountCommandValidator.
+public partial record ApplyDiscountCommand;
 
 // ── Handler ────────────────────────────────────────────────────────────────────
 
@@ -131,13 +121,13 @@ public class ApplyDiscountCommandHandler : IRequestHandler<ApplyDiscountCommand,
                 baseForDiscount = ticket.Subtotal;
             }
 
-            // A preset with Method Amount takes Rate as a flat value, whatever the base is. Any
-            // method other than Amount is treated as a percentage of the base. Example: Rate 15 on
+            // A preset with Method FixedAmount takes Rate as a flat value, whatever the base is. Any
+            // method other than FixedAmount is treated as a percentage of the base. Example: Rate 15 on
             // a base of 200 gives 30.
             discountAmount = calcType.Method switch
             {
                 CalculationMethod.Percentage => baseForDiscount * (calcType.Rate / 100m),
-                CalculationMethod.Amount => calcType.Rate,
+                CalculationMethod.FixedAmount => calcType.Rate,
                 _ => baseForDiscount * (calcType.Rate / 100m),
             };
             appliedCalcTypeId = calcType.Id;
@@ -240,7 +230,7 @@ public class ApplyDiscountCommandHandler : IRequestHandler<ApplyDiscountCommand,
             // Recompute the subtotal from scratch (not `+=` onto a stale
             // in-memory Subtotal) so a line discount stops double-deducting.
             var activeSubtotal = await TicketOperations.RecalculateActiveSubtotalAsync(_db, request.TicketId, ct);
-            await TicketOperations.PersistRecalculatedTotalsAsync(_db, _autoTaxService, ticket, activeSubtotal, ct, isTaxable: false, changeLog: _follow);
+            await TicketOperations.PersistRecalculatedTotalsAsync(_db, _autoTaxService, ticket, activeSubtotal, ct, zeroTotalSettles: false, follow: _follow);
         }
         else
         {
@@ -277,7 +267,7 @@ public class ApplyDiscountCommandHandler : IRequestHandler<ApplyDiscountCommand,
             // A ticket-level discount leaves the line totals unchanged, so the stored Subtotal is
             // passed as it is. The new negative row is already saved, so the recalculation
             // includes it.
-            await TicketOperations.PersistRecalculatedTotalsAsync(_db, _autoTaxService, ticket, ticket.Subtotal, ct, isTaxable: false, changeLog: _follow);
+            await TicketOperations.PersistRecalculatedTotalsAsync(_db, _autoTaxService, ticket, ticket.Subtotal, ct, zeroTotalSettles: false, follow: _follow);
         }
 
         // The commit comes before the follow-up and the reload. Automation then sees only
@@ -337,7 +327,7 @@ public class ApplyDiscountCommandHandler : IRequestHandler<ApplyDiscountCommand,
         await _db.SaveChangesAsync(ct);
 
         // Runs the ticket-level recalc with the surcharge row now in place.
-        await TicketOperations.PersistRecalculatedTotalsAsync(_db, _autoTaxService, ticket, ticket.Subtotal, ct, isTaxable: false, changeLog: _follow);
+        await TicketOperations.PersistRecalculatedTotalsAsync(_db, _autoTaxService, ticket, ticket.Subtotal, ct, zeroTotalSettles: false, follow: _follow);
 
         await tx.CommitAsync(ct);
 

@@ -10,7 +10,7 @@ using Alnerio.Mediation;
 /// Cashier request to discount a ticket by percentage or fixed amount; a null OrderLineId targets
 /// the whole ticket. Passing IdempotencyKey prevents repeated application.
 /// </summary>
-public record ApplyDiscountCommand(
+public partial record ApplyDiscountCommand(
     Guid TicketId,
     Guid? CalculationTypeId,
     decimal? Percentage,

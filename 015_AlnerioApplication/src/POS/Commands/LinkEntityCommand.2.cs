@@ -12,7 +12,6 @@ using Alnerio.Domain.POS.Entities;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using static Alnerio.Application.Localization.Translations.TranslationKeys;
 
 namespace Alnerio.Application.POS.Commands;
 
@@ -20,26 +19,16 @@ namespace Alnerio.Application.POS.Commands;
 /// Links one tracked item to an open ticket. TicketId and IsEntryLink are hidden from JSON, so they
 /// are set by the caller rather than read from the request body.
 /// </summary>
-public record LinkEntityCommand : IRequest<TicketDto>, IRequirePermission, IAuditableCommand
-{
-    [JsonIgnore]
-    public Guid TicketId { get; init; }
-    [JsonIgnore]
-    public bool IsEntryLink { get; init; }
-    public Guid EntityId { get; init; }
-    public string EntityTypeName { get; init; } = null!;
-    public string EntityName { get; init; } = null!;
-    public string RequiredPermission => EnginePolicies.PosCreateTicket;
-}
+public partial record LinkEntityCommand;
 
 public class LinkEntityCommandValidator : AbstractValidator<LinkEntityCommand>
 {
     public LinkEntityCommandValidator()
     {
-        RuleFor(x => x.TicketId).NotEmpty().WithMessage(POS_VALIDATION_TICKET_ID_REQUIRED);
-        RuleFor(x => x.EntityId).NotEmpty().WithMessage(POS_VALIDATION_ENTITY_ID_REQUIRED);
-        RuleFor(x => x.EntityTypeName).NotEmpty().WithMessage(POS_VALIDATION_ENTITY_TYPE_REQUIRED).MaximumLength(200).WithMessage(POS_VALIDATION_ENTITY_TYPE_MAX_LENGTH);
-        RuleFor(x => x.EntityName).NotEmpty().WithMessage(POS_VALIDATION_ENTITY_NAME_REQUIRED).MaximumLength(200).WithMessage(POS_VALIDATION_ENTITY_NAME_MAX_LENGTH);
+        RuleFor(x => x.TicketId).NotEmpty().WithMessage("Ticket ID is required.");
+        RuleFor(x => x.EntityId).NotEmpty().WithMessage("Entity ID is required.");
+        RuleFor(x => x.EntityTypeName).NotEmpty().WithMessage("Entity type is required.").MaximumLength(200).WithMessage("Entity type must not exceed 200 characters.");
+        RuleFor(x => x.EntityName).NotEmpty().WithMessage("Entity name is required.").MaximumLength(200).WithMessage("Entity name must not exceed 200 characters.");
     }
 }
 

@@ -6,7 +6,6 @@ using Alnerio.Application.POS.DTOs;
 using Alnerio.Application.POS.Services;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.POS.Aggregates;
-using Alnerio.Domain.POS.Repositories;
 using Alnerio.Domain.POS.ValueObjects;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
@@ -17,7 +16,7 @@ namespace Alnerio.Application.POS.Commands;
 /// <summary>
 /// IsEntryLink defaults to false when the caller omits it.
 /// </summary>
-public record LinkEntityCommand(
+public partial record LinkEntityCommand(
     Guid TicketId,
     Guid EntityId,
     string EntityTypeName,

@@ -12,6 +12,7 @@ using Alnerio.Mediation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Alnerio.Domain.Common;
+using Alnerio.Domain.KDS.Enums;
 
 namespace Alnerio.Application.POS.Commands;
 

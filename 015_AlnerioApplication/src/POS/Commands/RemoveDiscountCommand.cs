@@ -3,7 +3,6 @@ using Alnerio.Application.Common;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Payment.PaymentDesk;
 using Alnerio.Application.POS.DTOs;
 using Alnerio.Application.POS.Services;
 using Alnerio.Domain.Common;

@@ -3,7 +3,6 @@ using Alnerio.Application.Common;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Payment.PaymentDesk;
 using Alnerio.Application.POS.DTOs;
 using Alnerio.Application.POS.Services;
 using Alnerio.Domain.Common;
@@ -96,7 +95,7 @@ public class RemoveOrderCommandHandler(
         var subtotal = await TicketOperations.RecalculateActiveSubtotalAsync(db, request.TicketId, ct);
         // History recording is turned off for this recalculation.
         await TicketOperations.PersistRecalculatedTotalsAsync(
-            db, autoTaxService, ticket, subtotal, ct, recordHistory: false);
+            db, autoTaxService, ticket, subtotal, ct, zeroTotalSettles: false);
 
         await tx.CommitAsync(ct);
 

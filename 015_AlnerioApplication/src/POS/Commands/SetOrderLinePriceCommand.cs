@@ -104,7 +104,7 @@ public class SetOrderLinePriceCommandHandler : IRequestHandler<SetOrderLinePrice
 
         await TicketOperations.PersistRecalculatedTotalsAsync(
             _db, _autoTaxService, ticketInfo, newSubtotal, ct,
-            invoiceDiscountIsAbsolute: false, follow: _follow);
+            zeroTotalSettles: false, follow: _follow);
 
         await tx.CommitAsync(ct);
         _logger.LogInformation(

@@ -4,7 +4,6 @@ using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.POS.DTOs;
 using Alnerio.Application.POS.Services;
 using Alnerio.Application.Catalog.DailyAvailability;
-using Alnerio.Application.Catalog.Services;
 using Alnerio.Application.Inventory.Services;
 using Alnerio.Application.Automation.StatusGroups;
 using Alnerio.Mediation;
@@ -129,7 +128,7 @@ public class SetOrderLineQuantityCommandHandler(
         var computedSubtotal = await TicketOperations.RecalculateActiveSubtotalAsync(db, request.TicketId, ct);
         // The follow-up is not run here. It runs after commit instead.
         await TicketOperations.PersistRecalculatedTotalsAsync(db, autoTaxService, ticket, computedSubtotal, ct,
-            evaluateFollow: false, follow: follow);
+            zeroTotalSettles: false, follow: follow);
         await transaction.CommitAsync(ct);
 
         logger.LogInformation("Order line {OrderLineId} quantity set; ticket {TicketId} subtotal {Subtotal}",

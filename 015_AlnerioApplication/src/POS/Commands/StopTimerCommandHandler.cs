@@ -2,7 +2,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.POS.DTOs;
-using Alnerio.Application.POS.Ports;
 using Alnerio.Application.POS.Services;
 using Alnerio.Domain.POS;
 using Alnerio.Domain.POS.Aggregates;
@@ -24,7 +23,7 @@ public sealed class StopTimerCommandHandler(
         TicketTimer timer = await writer.LoadTimerAsync(request.TicketId, request.TimerId, ct);
         // Already stopped (the remote clock auto-stopped it first, or a retry) → 204
         // no-op, so a till Stop never 409s when the clock already ended the session.
-        if (timer.State != TimerState.Running)
+        if (timer.State != TicketTimerStates.Running)
             return await TicketOperations.ReloadAndMapAsync(db, request.TicketId, ct);
 
         Ticket ticket = await writer.LoadTicketAsync(request.TicketId, ct);

@@ -82,7 +82,7 @@ public static class TicketRefunds
 
         var methodIds = refunds.Select(r => r.PaymentMethodId).Distinct().ToList();
         var onAccountMethods = await db.PaymentMethods.AsNoTracking()
-            .Where(pm => pm.TenderType == TenderType.OnAccount)
+            .Where(pm => pm.TenderType == PaymentType.Credit)
             .Select(pm => pm.Id)
             .ToListAsync(ct);
         // Method ids are stored as strings on payments, so the on-account Guid ids are compared as
@@ -107,7 +107,7 @@ public static class TicketRefunds
         // in piasters like total; the debt sum above is converted to EGP instead.
         var ledger = await db.CustomerTransactions.AsNoTracking()
             .Where(t => t.TicketId == ticket.Id
-                     && (t.Type == TransactionType.Purchase || t.Type == TransactionType.Refund))
+                     && (t.Type == TransactionType.Charge || t.Type == TransactionType.Refund))
             .Select(t => new { t.CustomerId, t.Type, t.Amount, t.CreatedAt })
             .ToListAsync(ct);
 
@@ -117,9 +117,9 @@ public static class TicketRefunds
         var shares = ledger
             .GroupBy(t => t.CustomerId)
             .Select(g => (CustomerId: g.Key,
-                          Outstanding: g.Where(t => t.Type == TransactionType.Purchase).Sum(t => t.Amount)
+                          Outstanding: g.Where(t => t.Type == TransactionType.Charge).Sum(t => t.Amount)
                                      - g.Where(t => t.Type == TransactionType.Refund).Sum(t => t.Amount),
-                          LastCharged: g.Where(t => t.Type == TransactionType.Purchase)
+                          LastCharged: g.Where(t => t.Type == TransactionType.Charge)
                                         .Select(t => t.CreatedAt)
                                         .DefaultIfEmpty()
                                         .Max()))

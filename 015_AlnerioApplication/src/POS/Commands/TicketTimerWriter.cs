@@ -208,7 +208,7 @@ public sealed class TicketTimerWriter
         // Saves first so the segment lines just added are counted by the database subtotal query.
         await kma.SaveChangesAsync(ct);
         decimal subtotalAfter = await TicketOperations.RecalculateActiveSubtotalAsync(kma, ticket.Id, ct);
-        await TicketOperations.PersistRecalculatedTotalsAsync(kma, kmc, ticket, subtotalAfter, ct, isReturn: false, follow: kmf);
+        await TicketOperations.PersistRecalculatedTotalsAsync(kma, kmc, ticket, subtotalAfter, ct, zeroTotalSettles: false, follow: kmf);
     }
 
     public Task AfterCommitAsync(CancellationToken ct) => kmf.AfterCommitPendingAsync(ct);

@@ -3,12 +3,10 @@ using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.POS.DTOs;
 using Alnerio.Application.POS.Queries;
-using Alnerio.Domain.Exceptions;
 using Alnerio.Domain.POS;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Alnerio.Domain.Shared;
 
 namespace Alnerio.Application.POS.Commands;
 

@@ -12,14 +12,14 @@ public static class TicketMapper
 {
     public static TicketDto ToDto(Ticket ticket)
     {
-        // An unrecognised or null state string falls back to Draft rather than throwing, so a bad
+        // An unrecognised or null state string falls back to New rather than throwing, so a bad
         // stored value still maps.
-        var state = Enum.TryParse<TicketState>(ticket.State, out var s) ? s : TicketState.Draft;
+        var state = Enum.TryParse<TicketState>(ticket.State, out var s) ? s : TicketState.New;
 
         var orderLines = ticket.OrderLines.Select(o => new OrderLineDto(
             o.Id, o.ProductId, o.ProductNameAr, o.ProductNameEn, o.UnitPrice, o.Currency,
             o.Quantity, o.TotalPrice,
-            Enum.TryParse<OrderLineState>(o.State, out var os) ? os : OrderLineState.Draft,
+            Enum.TryParse<OrderLineState>(o.State, out var os) ? os : OrderLineState.New,
             o.Modifiers.Select(m => new OrderLineModifierDto(m.ModifierId, m.NameAr, m.NameEn, m.PriceAdjustment)).ToList(),
             o.RecipeCustomizations.Select(c => new OrderRecipeCustomizationDto(
                 c.ProductRecipeId, c.OriginalInventoryItemId, c.OriginalNameAr, c.OriginalNameEn,
@@ -31,7 +31,7 @@ public static class TicketMapper
 
         var payments = ticket.Payments.Select(p => new PaymentDto(
             p.Id, p.PaymentMethodId, p.PaymentMethodName, p.Amount, p.Currency,
-            Enum.TryParse<PaymentType>(p.PaymentType, out var pt) ? pt : PaymentType.Payment,
+            Enum.TryParse<PaymentType>(p.PaymentType, out var pt) ? pt : PaymentType.Cash,
             p.PaidAt, p.ChangeAmount, p.Reason)).ToList();
 
         // Discounts and charges come before taxes. Within each group, negative amounts come first,
@@ -58,9 +58,9 @@ public static class TicketMapper
             ticket.CustomerId, ticket.CustomerName, ticket.SentToKitchenAt, ticket.TicketTypeId,
             ScheduledAt: ticket.Details.ScheduledAt,
             DeliveryAddress: ticket.Details.DeliveryAddress,
-            RequiresCustomerSnapshot: ticket.Details.RequiresCustomerSnapshot,
-            RequiresAddressSnapshot: ticket.Details.RequiresAddressSnapshot,
-            RequiresScheduledAtSnapshot: ticket.Details.RequiresScheduledAtSnapshot,
+            RequiresCustomer: ticket.Details.RequiresCustomerSnapshot,
+            RequiresAddress: ticket.Details.RequiresAddressSnapshot,
+            RequiresScheduledAt: ticket.Details.RequiresScheduledAtSnapshot,
             DepartmentId: ticket.DepartmentId,
             EntryEntityLinkId: ticket.EntryEntityLinkId,
             RowVersion: ticket.RowVersion,

@@ -18,7 +18,7 @@ public record DailySalesDto(
 /// <summary>
 /// Query for sales report for a range of dates (defaults to single day).
 /// </summary>
-public record GetDailySalesQuery(DateOnly Date, DateOnly? ToDate = null)
+public partial record GetDailySalesQuery(DateOnly Date, DateOnly? ToDate = null)
     : IRequest<DailySalesDto>, IRequirePermission
 {
     /// <summary>

@@ -1,7 +1,4 @@
 using Alnerio.Application.Common.Behaviors;
-using Alnerio.Domain.Enums;
-using Alnerio.Domain.Models;
-using Alnerio.Domain.Repositories;
 using Alnerio.Mediation;
 using Microsoft.Extensions.Logging;
 

@@ -13,16 +13,7 @@ namespace Alnerio.Application.POS.Queries;
 /// <summary>
 /// Gets the business-day sales summary for a date, or a date range, for the daily sales report.
 /// </summary>
-public record GetDailySalesQuery(DateOnly Date, DateOnly? ToDate = null) : IRequest<DailySalesDto>;
-
-public record DailySalesDto(
-    decimal TotalSales,
-    int TicketCount,
-    decimal AverageTicketValue,
-    decimal CashSales,
-    decimal CardSales,
-    string Currency,
-    DateOnly ReportDate);
+public partial record GetDailySalesQuery;
 
 /// <summary>
 /// Returns revenue / tickets / averages plus cash-vs-card totals

@@ -1,4 +1,8 @@
-using Alnerio.Application.POS.ShiftClose;
+using Alnerio.Application.Common.Interfaces;
+using Alnerio.Application.Common.Time;
+using Alnerio.Mediation;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.POS.Queries;
 

@@ -98,21 +98,21 @@ public class GetPaymentMethodReportQueryHandler
         var totalAmount = grouped.Sum(x => x.TotalAmount);
 
         var items = grouped.Select(x => new PaymentMethodItemDto(
-            PaymentMethodName: x.Method?.Name ?? x.PaymentMethodName,
+            MethodName: x.Method?.Name ?? x.PaymentMethodName,
             PaymentType: x.PaymentType,
             TransactionCount: x.TransactionCount,
             TotalAmount: x.TotalAmount,
             Percentage: totalAmount > 0 ? Math.Round((x.TotalAmount / totalAmount) * 100, 2) : 0,
-            PaymentMethodId: x.Method?.Id,
-            PaymentMethodNameAr: x.Method?.NameAr ?? x.PaymentMethodName,
-            PaymentMethodNameEn: x.Method?.Name ?? x.PaymentMethodName
+            MethodId: x.Method?.Id,
+            MethodNameAr: x.Method?.NameAr ?? x.PaymentMethodName,
+            MethodNameEn: x.Method?.Name ?? x.PaymentMethodName
         )).ToList();
 
         // Currency is always reported as EGP.
         return new PaymentMethodReportDto(
             Items: items,
             TotalAmount: totalAmount,
-            CurrencyCode: "EGP"
+            Currency: "EGP"
         );
     }
 }

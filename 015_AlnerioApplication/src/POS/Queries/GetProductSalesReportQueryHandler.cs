@@ -56,7 +56,7 @@ public class GetProductSalesReportQueryHandler
         if (request.BranchId.HasValue)
             tickets = tickets.Where(t => t.BranchId == request.BranchId.Value);
 
-        var lines = await ProductSalesLines.ReadAsync(_db, tickets, ct: ct);
+        var lines = await ProductSalesLines.ReadAsync(_db, tickets, productId: null, ct: ct);
 
         // Aggregate: one row per (product, unit) — selling a case of 12 shouldn't
         // blend with 12 individual cans. Sort by revenue.
@@ -123,7 +123,7 @@ public class GetProductSalesReportQueryHandler
                     x.MinutesSold);
             }).ToList(),
             TotalRevenue: totalRevenue,
-            TotalSales: totalSales,
+            TotalQuantity: totalSales,
             Currency: "EGP");
     }
 }

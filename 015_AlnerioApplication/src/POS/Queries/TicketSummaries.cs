@@ -102,12 +102,12 @@ internal static class TicketSummaries
             // on the ticket, mainChip stays null.
             var mainChip = main is { } m && ticketChips is not null ? ticketChips.FirstOrDefault(c => c.GroupId == m) : null;
 
-            // A state string that does not parse as TicketState falls back to Draft, while the
+            // A state string that does not parse as TicketState falls back to New, while the
             // money chip still gets the raw string.
             return new TicketSummaryDto(
                 t.Id, t.TenantId, t.BranchId,
                 t.TicketNumber, t.DisplayNumber,
-                Enum.TryParse<TicketState>(t.State, out var parsedState) ? parsedState : TicketState.Draft, t.CreatedByUserId,
+                Enum.TryParse<TicketState>(t.State, out var parsedState) ? parsedState : TicketState.New, t.CreatedByUserId,
                 t.GrandTotal, t.TotalPaid, t.RemainingBalance, t.Currency,
                 t.OrderLineCount, t.CreatedAt,
                 t.TicketTypeId,

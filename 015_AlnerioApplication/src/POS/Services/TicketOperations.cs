@@ -366,38 +366,38 @@ public static class TicketOperations
             ServerNow = DateTime.UtcNow,
         };
 
-        dto.Availability = withAvailability
+        dto = dto with { Availability = withAvailability
             ? await AvailabilityAsync(db, ticket, businessToday, alsoProductIds, ct)
-            : new();
+            : new() };
 
-        dto.Money = TicketMoneyChip.From(
-            ticket.State, ticket.TotalPaid, ticket.RemainingBalance, runningTimers);
-        dto.MainStatusGroupId = hold.MainGroupId;
-        dto.CloseOnStatus = hold.CloseOnStatus;
-        dto.Receipt = await TicketReceiptChips.ForTicketAsync(db, ticket, ct);
+        dto = dto with { Money = TicketMoneyChip.From(
+            ticket.State, ticket.TotalPaid, ticket.RemainingBalance, runningTimers) };
+        dto = dto with { MainStatusGroupId = hold.MainGroupId };
+        dto = dto with { CloseOnStatus = hold.CloseOnStatus };
+        dto = dto with { Receipt = await TicketReceiptChips.ForTicketAsync(db, ticket, ct) };
 
         var debtCollectedSum = debtCollected.Values.Sum();
-        dto.DebtCollected = debtCollectedSum;
+        dto = dto with { DebtCollected = debtCollectedSum };
         // SalePaid is the net sum of payments, which may include negative refund rows, minus the
         // cash collected as debt.
-        dto.SalePaid = ticket.Payments.Sum(p => p.Amount) - debtCollectedSum;
+        dto = dto with { SalePaid = ticket.Payments.Sum(p => p.Amount) - debtCollectedSum };
         // The tender-keyed map of what can still be refunded, netted per
         // method against the debt each method has collected.
-        dto.RefundableTenders = ticket.Payments.Count == 0
+        dto = dto with { RefundableTenders = ticket.Payments.Count == 0
             ? new()
             : ticket.RefundableTenders(debtCollected)
                 .Where(t => t.Remaining > 0m)
                 .Select(t => new RefundableTenderDto(
                     t.PaymentMethodId, TenderName(ticket, t.PaymentMethodId), t.PaymentType, t.Remaining))
-                .ToList();
+                .ToList() };
         // The ticket type's required-entities mode; null when the ticket
         // requires no entities.
-        dto.RequiredEntitiesMode = ticket.Details.RequiredEntityTypeIds.Count == 0
+        dto = dto with { RequiredEntitiesMode = ticket.Details.RequiredEntityTypeIds.Count == 0
             ? null
             : (await db.TicketTypes.AsNoTracking()
                 .Where(t => t.Id == ticket.TicketTypeId)
                 .Select(t => t.RequiredEntitiesMode)
-                .FirstOrDefaultAsync(ct)) ?? "Confirm";
+                .FirstOrDefaultAsync(ct)) ?? "Confirm" };
         return dto;
     }
 

@@ -1,5 +1,4 @@
 using Alnerio.Application.Catalog.DailyAvailability;
-using Alnerio.Application.Catalog.Services;
 using Alnerio.Application.Common.Deferred;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;

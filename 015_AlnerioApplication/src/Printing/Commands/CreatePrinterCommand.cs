@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using FluentValidation;
 using Alnerio.Mediation;
+using Alnerio.Printing.Transport;
 
 namespace Alnerio.Application.Printing.Commands;
 
@@ -73,11 +74,11 @@ public class CreatePrinterCommandHandler : IRequestHandler<CreatePrinterCommand,
         var connectionKind = Enum.TryParse<DeviceConnectionKind>(request.ConnectionKind, out var parsedKind)
             ? parsedKind
             : default;
-        // An unrecognised print mode falls back to Agent, so the validator's File and queue target
+        // An unrecognised print mode falls back to Driver, so the validator's File and queue target
         // rules can apply to a mode the printer never actually receives.
-        var printMode = Enum.TryParse<PrintDispatchMode>(request.PrintMode, out var parsedMode)
+        var printMode = Enum.TryParse<PrintMode>(request.PrintMode, out var parsedMode)
             ? parsedMode
-            : PrintDispatchMode.Agent;
+            : PrintMode.Driver;
 
         var printer = Printer.Create(
             _tenant.TenantId, request.BranchId, request.Name, request.DisplayNameAr,

@@ -7,6 +7,7 @@ using Alnerio.Domain.Printing.Entities;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using ValidationException = Alnerio.Application.Common.Exceptions.ValidationException;
 
 namespace Alnerio.Application.Printing.Commands;
 

@@ -5,13 +5,11 @@ using Alnerio.Application.Printing.DTOs;
 using Alnerio.Domain.Printing.Entities;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.Printing.Commands;
 
-public record DuplicateTemplateCommand(
-    Guid Id,
-    string? Name = null
-) : IRequest<PrintTemplateDto>;
+public partial record DuplicateTemplateCommand;
 
 public class DuplicateTemplateCommandHandler(
     ICurrentTenantService tenant,

@@ -8,7 +8,7 @@ namespace Alnerio.Application.Printing.Commands;
 /// <summary>
 /// Copies a print template, optionally under a new name.
 /// </summary>
-public record DuplicateTemplateCommand(Guid Id, string? Name = null) : IRequest<PrintTemplateDto>, IRequirePermission, IRequireFeature, IAuditableCommand
+public partial record DuplicateTemplateCommand(Guid Id, string? Name = null) : IRequest<PrintTemplateDto>, IRequirePermission, IRequireFeature, IAuditableCommand
 {
     string IRequirePermission.RequiredPermission => "settings:manage";
     string IRequireFeature.RequiredFeature => "Printing";

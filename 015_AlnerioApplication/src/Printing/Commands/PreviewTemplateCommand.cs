@@ -7,6 +7,7 @@ using Alnerio.Application.Printing.Services;
 using Alnerio.Mediation;
 using Alnerio.Printing.Core.Rendering;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using Alnerio.Printing.Core.Models;
 
 namespace Alnerio.Application.Printing.Commands;

@@ -7,6 +7,7 @@ using Alnerio.Application.Printing.Interfaces;
 using Alnerio.Application.Printing.Services;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Printing.Entities;
+using Alnerio.Devices.Abstractions;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -61,7 +62,7 @@ public class TestPrintTemplateCommandHandler : IRequestHandler<TestPrintTemplate
             existing = PrintTemplate.Create(
                 _tenant.TenantId,
                 name: "__test_print__",
-                documentType: "Receipt",
+                templateType: "Receipt",
                 content: request.Content,
                 paperWidth: printer.PaperWidth);
             _db.PrintTemplates.Add(existing);
@@ -82,13 +83,13 @@ public class TestPrintTemplateCommandHandler : IRequestHandler<TestPrintTemplate
             printer.BranchId,
             printer.Id,
             existing.Id,
-            transactionId: null,
-            hostId: printer.HostId,
+            ticketId: null,
+            terminalId: DeviceHostIds.ForPrinter(printer.HostId),
             status: "Queued",
             dataJson: dataJson,
-            copies: 2,
-            printedBy: _tenant.UserId,
-            terminalId: _tenant.TerminalId);
+            priority: 2,
+            createdByUserId: _tenant.UserId,
+            originTerminalId: _tenant.TerminalId);
         _db.PrintJobs.Add(job);
 
         // Without a host the job is only saved as Queued; the push is skipped rather than

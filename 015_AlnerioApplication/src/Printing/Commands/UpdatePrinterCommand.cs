@@ -6,6 +6,7 @@ using Alnerio.Application.Printing.DTOs;
 using Alnerio.Domain.Printing.Enums;
 using Alnerio.Devices.Abstractions;
 using Alnerio.Mediation;
+using Alnerio.Printing.Transport;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -96,10 +97,10 @@ public class UpdatePrinterCommandHandler
         await PrinterNames.EnsureFreeAsync(
             _db, _tenant.TenantId, printer.BranchId, request.Name, printer.Id, ct);
 
-        // An unparseable print mode silently falls back to FileBased instead of failing.
+        // An unparseable print mode silently falls back to File instead of failing.
         // Enum.TryParse here is case-sensitive and also accepts numeric strings.
-        var printMode = System.Enum.TryParse<PrintDispatchMode>(request.PrintMode, out var mode)
-            ? mode : PrintDispatchMode.FileBased;
+        var printMode = System.Enum.TryParse<PrintMode>(request.PrintMode, out var mode)
+            ? mode : PrintMode.File;
         // Detect a printer type change before the config is overwritten.
         var printerTypeChanged = !string.Equals(printer.PrinterType, request.PrinterType, StringComparison.Ordinal);
         printer.UpdateConfig(

@@ -10,16 +10,7 @@ namespace Alnerio.Application.Printing.Commands;
 /// <summary>
 /// Null Name, Content or PaperWidth are passed through to UpdateContent unchanged.
 /// </summary>
-public record UpdateTemplateCommand : IRequest<Alnerio.Application.Printing.DTOs.PrintTemplateDto>
-{
-	public Guid Id { get; init; } = default(Guid);
-
-	public string? Name { get; init; }
-
-	public string? Content { get; init; }
-
-	public int? PaperWidth { get; init; }
-}
+public partial record UpdateTemplateCommand;
 
 public class UpdateTemplateCommandHandler : IRequestHandler<UpdateTemplateCommand, Alnerio.Application.Printing.DTOs.PrintTemplateDto>
 {

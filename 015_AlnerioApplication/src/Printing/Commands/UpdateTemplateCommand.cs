@@ -6,7 +6,7 @@ using Alnerio.Mediation;
 
 namespace Alnerio.Application.Printing.Commands;
 
-public record UpdateTemplateCommand(Guid Id, string Name, string Content, int PaperWidth) : IRequest<PrintTemplateDto>, IRequirePermission, IRequireFeature, IAuditableCommand
+public partial record UpdateTemplateCommand(Guid Id, string Name, string Content, int PaperWidth) : IRequest<PrintTemplateDto>, IRequirePermission, IRequireFeature, IAuditableCommand
 {
     string IRequirePermission.RequiredPermission => "settings:manage";
 

@@ -77,7 +77,7 @@ public class PrintDocumentCommandHandlers(ITenantDbContext db, ICurrentTenantSer
             // edited.
             var slips = await PrintDocumentsBootstrap.EnsureDocumentsAsync(db, tenant.TenantId, ct);
             await PrinterRoutingProjection.RewriteAsync(db, tenant.TenantId,
-                slips.KitchenSlip, slips.SendSlip, ct);
+                slips.Kitchen, slips.Send, ct);
         }
 
         // One save commits the rename, the mode, the targets and any routing rewrite together.

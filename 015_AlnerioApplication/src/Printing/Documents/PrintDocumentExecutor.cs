@@ -548,10 +548,10 @@ public sealed class PrintDocumentExecutor
     {
         var job = Alnerio.Domain.Printing.Entities.PrintJob.Create(
             tenantId, branchId, printer.Id, template?.Id,
-            ticketId: ticketId, hostId: hostId, status: "Queued",
-            dataJson: dataJson, priority: priority, createdBy: request.UserId, waiterId: null,
-            terminalId: request.TerminalId, printDocumentId: document.Id == Guid.Empty ? null : document.Id, copy: copy,
-            movedFrom: movedFrom, issuanceId: issuanceId, dispatchGeneration: dispatchGeneration,
+            ticketId: ticketId, terminalId: DeviceHostIds.ForPrinter(hostId), status: "Queued",
+            dataJson: dataJson, priority: priority, createdByUserId: request.UserId,
+            originTerminalId: request.TerminalId, documentId: document.Id == Guid.Empty ? null : document.Id, copyNumber: copy,
+            movedFromPrinterId: movedFrom, issuanceId: issuanceId, dispatchGeneration: dispatchGeneration,
             opensDrawer: opensDrawer);
         // The job is only added to the context; saving is left to the caller, so a failed save
         // drops every job from this execution.

@@ -68,7 +68,7 @@ public sealed class PrintDocumentPlanner
             {
                 if (!PrintDocumentExecutor.ServesTicket(target, input.DepartmentId, input.TicketTypeId))
                 {
-                    skips.Add(new PrintPlanSkip(target.Id, PrintPlanSkipReason.ServesOtherTicketType));
+                    skips.Add(new PrintPlanSkip(target.Id, PrintPlanSkipReason.TicketFiltered));
                     continue;
                 }
 
@@ -122,7 +122,7 @@ public sealed class PrintDocumentPlanner
 
                 // Whole-ticket jobs carry every line of the ticket and no kind.
                 jobs.Add(new PlannedPrintJob(target, printer, movedFrom, template, Kind: null, ticketLineIds, resolved.Source,
-                    AwayTill: IsAwayTill(printer, tenantId), false));
+                    HostAway: IsAwayTill(printer, tenantId), false));
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -134,7 +134,7 @@ public sealed class PrintDocumentPlanner
             }
         }
 
-        return new PrintPlan(jobs, problems, skips, ticketType, Discovered: _discovered);
+        return new PrintPlan(jobs, problems, skips, ticketType, Usability: _discovered);
     }
 
     // ---------------------------------------------------------------
@@ -151,7 +151,7 @@ public sealed class PrintDocumentPlanner
         // With no lines there is nothing to group, so the plan is returned before any query and
         // carries no ticket type.
         if (input.Lines.Count == 0)
-            return new PrintPlan(jobs, problems, skips, null, Discovered: _discovered);
+            return new PrintPlan(jobs, problems, skips, null, Usability: _discovered);
 
         // The store's own send order, so a slip lists the lines in the order
         // they were given and not in the order a dictionary gave the keys.
@@ -175,7 +175,7 @@ public sealed class PrintDocumentPlanner
             {
                 if (!PrintDocumentExecutor.ServesTicket(target, input.DepartmentId, input.TicketTypeId))
                 {
-                    skips.Add(new PrintPlanSkip(target.Id, PrintPlanSkipReason.ServesOtherTicketType));
+                    skips.Add(new PrintPlanSkip(target.Id, PrintPlanSkipReason.TicketFiltered));
                     continue;
                 }
 
@@ -355,8 +355,8 @@ public sealed class PrintDocumentPlanner
                     destination.Kind,
                     destination.Lines,
                     destination.Source,
-                    AwayTill: IsAwayTill(destination.Printer, tenantId),
-                    NamedTemplate: destination.Template is not null));
+                    HostAway: IsAwayTill(destination.Printer, tenantId),
+                    TemplateNamed: destination.Template is not null));
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -368,7 +368,7 @@ public sealed class PrintDocumentPlanner
             }
         }
 
-        return new PrintPlan(jobs, problems, skips, null, Discovered: _discovered);
+        return new PrintPlan(jobs, problems, skips, null, Usability: _discovered);
     }
 
     // ---------------------------------------------------------------

@@ -92,7 +92,7 @@ public static class PrintDocumentsBootstrap
         if (overwrite || Untouched(kitchen))
         {
             var kitchenRoutes = routes
-                .Where(r => r.PrintFormat == PrintFormat.NewLines).ToList();
+                .Where(r => r.PrintFormat == PrintFormat.KitchenTicket).ToList();
             var printerIds = kitchenRoutes
                 .Select(r => r.PrinterId).Distinct().ToList();
             // This skips the query when there are no kitchen routes. The result is then an empty
@@ -168,7 +168,7 @@ public static class PrintDocumentsBootstrap
             // Only WholeTicket routes can turn on the send slip. NewLines routes feed the kitchen
             // document above.
             var kitchenRoutes = routes
-                .Where(r => r.PrintFormat == PrintFormat.WholeTicket).ToList();
+                .Where(r => r.PrintFormat == PrintFormat.Receipt).ToList();
             var live = await SlipRouteRule.LivePrintersAsync(
                 db, tenantId, kitchenRoutes, ct);
             // Distinct keeps a single terminal-printer target per category, even when several

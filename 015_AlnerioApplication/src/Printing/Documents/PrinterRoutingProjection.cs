@@ -77,7 +77,7 @@ public static class PrinterRoutingProjection
         {
             // A non-kitchen row survives only when it sits on the sending-till marker printer and
             // a slip rule names its category.
-            var withRule = row.PrintFormat == PrintFormat.KotOnly
+            var withRule = row.PrintFormat == PrintFormat.KitchenTicket
                 ? kitchen.Remove((row.PrinterId, row.CategoryId))
                 : row.PrinterId == PrinterRouting.SendingTillPrinterId && slips.Remove(row.CategoryId);
 
@@ -90,7 +90,7 @@ public static class PrinterRoutingProjection
         // Nothing is saved here; the caller commits these adds and removals together.
         foreach (var (printerId, categoryId) in kitchen)
         {
-            db.PrinterRoutings.Add(PrinterRouting.Create(tenantId, printerId, categoryId, PrintFormat.KotOnly));
+            db.PrinterRoutings.Add(PrinterRouting.Create(tenantId, printerId, categoryId, PrintFormat.KitchenTicket));
         }
 
         foreach (var categoryId in slips)

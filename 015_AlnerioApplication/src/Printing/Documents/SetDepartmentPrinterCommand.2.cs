@@ -18,8 +18,7 @@ namespace Alnerio.Application.Printing.Documents;
 /// document (<see cref="SetDepartmentPrinterCommandHandler.SetKitchenSlipTargetAsync"/>):
 /// <c>Destination = "DepartmentPrinter"</c> for the department, no category, no ticket type.</para>
 /// </summary>
-public sealed record SetDepartmentPrinterCommand(
-    Guid DepartmentId, Guid? PrinterId, bool AlsoKitchenSlip) : ICommand<DepartmentDto>;
+public partial record SetDepartmentPrinterCommand;
 
 /// <summary>
 /// Validates the printer, sets the department's receipt printer, and — when asked — points the

@@ -9,7 +9,7 @@ using Alnerio.Mediation;
 /// Sets the printer a department's kitchen tickets reach (<see cref="DepartmentDto.PrinterId"/>),
 /// and optionally repeats the kitchen slip on receipt paper.
 /// </summary>
-public record SetDepartmentPrinterCommand(
+public partial record SetDepartmentPrinterCommand(
     Guid DepartmentId,
     Guid? PrinterId,
     bool AlsoKitchenSlip = false) : IRequest<DepartmentDto>, IRequirePermission, IRequireFeature, IAuditableCommand

@@ -55,11 +55,11 @@ public class GetReceiptPreviewQueryHandler : IRequestHandler<GetReceiptPreviewQu
             string? orig0 = SnapshotCodec.Decode(orig.Snapshot, orig.SnapshotEncoding, orig.SnapshotBytes);
             IssuanceBlock? core = IssuancePayload.Read(orig0);
             snap = core is not null
-                ? IssuancePayload.Stamp(orig0!, core.Value with
+                ? IssuancePayload.Stamp(orig0!, core with
                 {
                     Kind = issuance.Kind,
-                    CopyOfKind = core.Value.Kind,
-                    CopyOfIssuedAt = core.Value.IssuedAt,
+                    CopyOfKind = core.Kind,
+                    CopyOfIssuedAt = core.IssuedAt,
                     IssuedAt = issuance.CreatedAt
                 })
                 : orig0;
@@ -88,6 +88,7 @@ public class GetReceiptPreviewQueryHandler : IRequestHandler<GetReceiptPreviewQu
         byte[] pdf = renderer.RenderFromBlocks(content, snap, fallbackPaper);
         ReceiptWidth width = ReceiptRenderer.ResolveWidth(content, fallbackPaper);
         string base64 = Convert.ToBase64String(pdf);
-        return new TemplatePreviewDto(base64, width.WidthMm, width.Dots, width.TemplateWidthMm);
+        return new TemplatePreviewDto(base64, width.WidthMm, width.Dots, width.TemplateWidthMm,
+            null, null, null, width.Clamped);
     }
 }

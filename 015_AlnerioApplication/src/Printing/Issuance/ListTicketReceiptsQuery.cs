@@ -9,7 +9,7 @@ namespace Alnerio.Application.Printing.Issuance;
 /// <summary>
 /// Sale-scoped receipt-chain slice for the Browse-and-Print receipt row's latest-document chip. Read-only.
 /// </summary>
-public record ListTicketReceiptsQuery(Guid TicketId)
+public partial record ListTicketReceiptsQuery(Guid TicketId)
     : IRequest<List<ReceiptIssuanceDto>>, IRequirePermission, IRequireFeature
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Common.Mediation;
 using Alnerio.Domain.POS.Aggregates;
 using Alnerio.Domain.Printing.Issuance;
 using Alnerio.Mediation;
@@ -12,7 +11,7 @@ namespace Alnerio.Application.Printing.Issuance;
 // newest first — the purpose-selected historical archive `register-print-correctness.md`
 // specifies (history lists receipts by `ticket_id` + accepted delivery). Tenant scoped by
 // the ticket's branch; an unknown ticket surfaces `NotFound`.
-public record ListTicketReceiptsQuery(Guid TicketId) : IQuery<List<ReceiptIssuanceDto>>;
+public partial record ListTicketReceiptsQuery;
 
 /// <summary>
 /// Answers with the ticket's receipt list, throwing `NotFoundException` rather than returning an

@@ -54,8 +54,10 @@ public class ListPrintJobsQueryHandler : IRequestHandler<ListPrintJobsQuery, Pag
             .OrderByDescending(j => j.CreatedAt)
             .Skip((page - 1) * size)
             .Take(size)
-            .Select(j => new PrintJobDto(j.Id, j.PrinterId, j.PrintFormat, j.Status, j.Payload,
-                j.AttemptsMade, j.LastError, j.CreatedAt, j.LastAttemptAt, j.CompletedAt))
+            .Select(j => new PrintJobDto(j.Id, j.BranchId, j.PrinterId, j.TemplateId, j.TicketId, j.TerminalId, j.Status,
+                j.ErrorMessage, j.RetryCount, j.Priority, j.CreatedAt, j.SentAt, j.CompletedAt,
+                null, j.OriginTerminalId, null, j.MovedFromPrinterId, null, null, j.CopyNumber,
+                j.IssuanceId, null, j.SupersededAt != null, j.DeliveryUncertain))
             .ToListAsync(ct);
 
         return new PagedResult<PrintJobDto>(items, page, size, totalCount);

@@ -192,12 +192,12 @@ public static class PrintService
             printerId: printer.Id,
             templateId: template.Id,
             ticketId: ticketId,
-            hostId: printer.HostId,
+            terminalId: DeviceHostIds.ForPrinter(printer.HostId),
             status: "Queued",
-            content: ticketData,
+            dataJson: ticketData,
             priority: 0,
-            createdBy: userId,
-            terminalId: terminalId);
+            createdByUserId: userId,
+            originTerminalId: terminalId);
         db.PrintJobs.Add(receiptJob);
         createdJobs.Add(receiptJob);
 
@@ -578,7 +578,7 @@ public static class PrintService
         var discovered = await PrinterUsability.LoadAsync(db, tenantId, ct);
 
         var kitchenRoutings = routings
-            .Where(r => r.PrintFormat == PrintFormat.Kitchen)
+            .Where(r => r.PrintFormat == PrintFormat.KitchenTicket)
             .ToList();
 
         var kitchenPrinterIds = kitchenRoutings
@@ -621,7 +621,7 @@ public static class PrintService
         // Slip routes. A legacy printer keeps the implicit slip until it is
         // differentiated, so old tenants do not silently lose slips on upgrade.
         var slipRoutings = routings
-            .Where(r => r.PrintFormat == PrintFormat.Slip)
+            .Where(r => r.PrintFormat == PrintFormat.Receipt)
             .ToList();
         var liveLegacySlipPrinters = await SlipRouteRule.LivePrintersAsync(db, tenantId, slipRoutings, ct);
         var slipCategories = slipRoutings
@@ -672,12 +672,12 @@ public static class PrintService
         {
             // Every printer id in categoryToKitchenPrinter came from candidates, which were built
             // from kitchenPrinters, so this lookup always finds its printer.
-            printJobsToSend.Add((printerById[group.Key], PrintFormat.Kitchen, group.ToList()));
+            printJobsToSend.Add((printerById[group.Key], PrintFormat.KitchenTicket, group.ToList()));
         }
 
         if (slipFallbackPrinter is not null)
         {
-            printJobsToSend.Add((slipFallbackPrinter, PrintFormat.Slip, unroutedLines));
+            printJobsToSend.Add((slipFallbackPrinter, PrintFormat.Receipt, unroutedLines));
         }
 
         if (printJobsToSend.Count == 0)
@@ -744,7 +744,7 @@ public static class PrintService
             Alnerio.Domain.Printing.Entities.PrintTemplate? jobTemplate;
             string ticketData;
 
-            if (format == PrintFormat.Kitchen)
+            if (format == PrintFormat.KitchenTicket)
             {
                 jobTemplate = template;
 
@@ -785,12 +785,12 @@ public static class PrintService
                 printerId: printer.Id,
                 templateId: jobTemplate?.Id,
                 ticketId: ticketId,
-                hostId: printer.ScopedToServer ? null : printer.HostId,
+                terminalId: DeviceHostIds.ForPrinter(printer.ScopedToServer ? null : printer.HostId),
                 status: "Queued",
-                content: ticketData,
+                dataJson: ticketData,
                 priority: 1,
-                createdBy: userId,
-                terminalId: terminalId);
+                createdByUserId: userId,
+                originTerminalId: terminalId);
             db.PrintJobs.Add(job);
 
             // The server host and terminal-scoped hosts pick their jobs up

@@ -51,7 +51,7 @@ public class AddStockCountLineCommandHandler : IRequestHandler<AddStockCountLine
         // treated as zero.
         var expected = await _db.BranchStocks.AsNoTracking()
             .Where(bs => bs.StoreId == count.StoreId && bs.InventoryItemId == request.InventoryItemId && bs.TenantId == _tenant.TenantId)
-            .Select(bs => bs.CurrentStock)
+            .Select(bs => (decimal?)bs.CurrentStock)
             .FirstOrDefaultAsync(ct);
 
         // Serial-tracked items may be counted at or below expected but never above, so a serial

@@ -104,7 +104,7 @@ public class ApproveStockCountCommandHandler(
                     {
                         // Remove takes a positive quantity, so the variance is negated; a variance
                         // of -5 drains 5 units across the item's lots that still have stock.
-                        var (drain, _, _) = BatchLedger.Remove(item, batchesByItem[item.Id], -line.VarianceQuantity, recomputedCost);
+                        var (drain, _) = BatchLedger.Remove(item, batchesByItem[item.Id], -line.VarianceQuantity, recomputedCost);
                         slices = BatchLedger.Slices(drain, -line.VarianceQuantity);
                     }
                     else
@@ -131,7 +131,7 @@ public class ApproveStockCountCommandHandler(
                         deltaQuantity, item.BaseUomId, deltaQuantity,
                         BatchLedger.SliceCost(item, batch, recomputedCost),
                         tenant.UserId, count.CountNumber, "StockCount", count.Id,
-                        sourceDocumentLineId: batch?.Id,
+                        batchStockId: batch?.Id,
                         batchNumber: batch?.BatchNumber ?? createdBatch?.BatchNumber,
                         expiryDate: batch?.ExpiryDate));
                 }

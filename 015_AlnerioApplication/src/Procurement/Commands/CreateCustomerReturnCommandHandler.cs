@@ -5,6 +5,7 @@ using Alnerio.Application.Common.Time;
 using Alnerio.Application.Inventory.Stores;
 using Alnerio.Application.Procurement.DTOs;
 using Alnerio.Application.Procurement.Queries;
+using Alnerio.Application.Sales.ReturnTickets;
 using Alnerio.Domain.Catalog;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Inventory;

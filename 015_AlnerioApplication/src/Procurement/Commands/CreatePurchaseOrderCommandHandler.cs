@@ -78,7 +78,7 @@ public class CreatePurchaseOrderCommandHandler
                 throw new DomainException(
                     "PO_NUMBER_DUPLICATE",
                     $"Purchase order number '{typed}' already exists.")
-                { Details = [typed] };
+                { Details = new[] { typed } };
         }
 
         // An expected delivery date without a kind is taken as UTC.

@@ -6,7 +6,7 @@ using Alnerio.Domain.Common;
 using Alnerio.Domain.Inventory.Entities;
 using Alnerio.Domain.Inventory.Enums;
 using Alnerio.Domain.Procurement.Entities;
-using Alnerio.Domain.Procurement.Enums;
+using Alnerio.Domain.Procurement.Aggregates;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -9,6 +9,7 @@ using Alnerio.Application.POS.Commands;
 using Alnerio.Application.Printing.Issuance;
 using Alnerio.Application.Procurement.DTOs;
 using Alnerio.Application.Procurement.Queries;
+using Alnerio.Application.Sales.ReturnTickets;
 using Alnerio.Application.Shifts;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Inventory;
@@ -236,7 +237,7 @@ public class ProcessCustomerReturnCommandHandler : IRequestHandler<ProcessCustom
                     _tenant.TenantId, target, r.InventoryItemId,
                     quantity, item.BaseUomId, quantity,
                     stock.CostPrice, _tenant.UserId, r.OriginalBatchNumber,
-                    ReferenceSource: "CustomerReturn", ReferenceId: r.Id);
+                    referenceType: "CustomerReturn", referenceId: r.Id);
                 _db.StockMovements.Add(movement);
                 movementId = movement.Id;
             }
@@ -354,7 +355,7 @@ public class ProcessCustomerReturnCommandHandler : IRequestHandler<ProcessCustom
         if (Guid.TryParse(method, out var id))
         {
             var type = await _db.PaymentMethods.AsNoTracking()
-                .Where(m => m.Id == id).Select(m => m.TenderType).FirstOrDefaultAsync(ct);
+                .Where(m => m.Id == id).Select(m => (PaymentType?)m.TenderType).FirstOrDefaultAsync(ct);
             var tendered = type == PaymentType.Cash
                            || (type is null && await _db.Payments.AsNoTracking().AnyAsync(p =>
                                    p.TicketId == r.TicketId && p.PaymentMethodId == method

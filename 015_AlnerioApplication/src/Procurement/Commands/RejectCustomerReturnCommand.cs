@@ -2,7 +2,7 @@ using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Procurement.Entities;
-using Alnerio.Domain.Procurement.Interfaces;
+using Alnerio.Domain.Procurement.Aggregates;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

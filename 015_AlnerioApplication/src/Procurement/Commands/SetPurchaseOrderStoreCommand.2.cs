@@ -15,8 +15,7 @@ namespace Alnerio.Application.Procurement.Commands;
 /// <c>null</c> uses the default receiving store. Rewrites every line, recomputes branch stock and
 /// the perpetual weighted average-cost ledger from line 1.
 /// </summary>
-public sealed record SetPurchaseOrderStoreCommand(Guid PurchaseOrderId, Guid? StoreId)
-    : IRequest<PurchaseOrderDto>;
+public sealed partial record SetPurchaseOrderStoreCommand : IRequest<PurchaseOrderDto>;
 
 public sealed class SetPurchaseOrderStoreCommandHandler
     : IRequestHandler<SetPurchaseOrderStoreCommand, PurchaseOrderDto>
@@ -38,7 +37,7 @@ public sealed class SetPurchaseOrderStoreCommandHandler
         // or owned by another tenant gives NotFound.
         var branchId = await _db.PurchaseOrders.AsNoTracking()
             .Where(p => p.Id == request.PurchaseOrderId && p.TenantId == _tenant.TenantId)
-            .Select(p => p.BranchId)
+            .Select(p => (Guid?)p.BranchId)
             .FirstOrDefaultAsync(ct)
             ?? throw new NotFoundException(nameof(PurchaseOrder), request.PurchaseOrderId);
 

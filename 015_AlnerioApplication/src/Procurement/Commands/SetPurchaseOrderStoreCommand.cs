@@ -3,7 +3,7 @@ using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Procurement.DTOs;
-using Alnerio.Domain.Procurement.Interfaces;
+using Alnerio.Domain.Procurement.Aggregates;
 using Alnerio.Mediation;
 using Microsoft.Extensions.Logging;
 
@@ -13,7 +13,7 @@ namespace Alnerio.Application.Procurement.Commands;
 /// Needs both the procurement:manage permission and the Procurement feature, and returns the
 /// updated order as a PurchaseOrderDto.
 /// </summary>
-public sealed record SetPurchaseOrderStoreCommand(Guid PurchaseOrderId, Guid StoreId)
+public sealed partial record SetPurchaseOrderStoreCommand(Guid PurchaseOrderId, Guid StoreId)
     : IRequest<PurchaseOrderDto>, IRequirePermission, IRequireFeature, IAuditableCommand
 {
     string IRequirePermission.RequiredPermission => "procurement:manage";

@@ -20,13 +20,13 @@ public record UpdateSupplierCommand(
 internal static class SupplierNames
 {
     public static async Task EnsureFreeAsync(
-        ITenantDbContext db, Guid tenantId, string nameAr, Guid? exceptSupplierId, CancellationToken ct)
+        ITenantDbContext db, Guid tenantId, string nameAr, Guid? exceptId = null, CancellationToken cancellationToken = default)
     {
         // Match is exact on NameAr within one tenant; the same name under another tenant is
         // allowed.
         var taken = await db.Suppliers.AnyAsync(
             s => s.TenantId == tenantId && s.NameAr == nameAr
-                 && (exceptSupplierId == null || s.Id != exceptSupplierId), ct);
+                 && (exceptId == null || s.Id != exceptId), cancellationToken);
 
         // Details repeats the rejected name for the caller.
         if (taken)

@@ -1,6 +1,6 @@
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Models;
-using Alnerio.Application.Inventory.Items;
+using Alnerio.Application.Inventory.Services;
 using Alnerio.Application.Procurement.Returns;
 using Alnerio.Application.Procurement.DTOs;
 using Alnerio.Domain.Inventory.Aggregates;

@@ -334,7 +334,7 @@ public sealed class PostPurchaseInvoiceCommandHandler : IRequestHandler<PostPurc
         if (payFromDrawer)
             await ShiftPayments.PinOpenShiftAsync(_db, shiftId, ct);
 
-        await StoreDirectory.LockForWriteAsync(_db, _tenant.TenantId, store, ct: ct);
+        await StoreDirectory.LockForWriteAsync(_db, _tenant.TenantId, store, false, ct);
 
         // The number is the count of today's invoices plus one, for example a fifth invoice gets
         // PI-yyyyMMdd-0005. Two concurrent posts can draw the same number, and the unique index
@@ -428,7 +428,7 @@ public sealed class PostPurchaseInvoiceCommandHandler : IRequestHandler<PostPurc
             await StockReceipt.ReceiveAsync(_db, _tenant.TenantId, _tenant.UserId,
                 new StockReceiptLine(item, uom, baseUom, store,
                     line.Quantity + line.BonusQuantity, line.UnitCost, line.BatchNumber, line.ExpiryDate, line.SerialNumberList,
-                    Source: "PurchaseInvoice", SourceId: invoice.Id, Reference: invoice.Number), ct);
+                    ReferenceType: "PurchaseInvoice", ReferenceId: invoice.Id, Reason: invoice.Number), ct);
 
             // The received quantity in base units, bonus included, is recorded on the line.
             line.RecordReceivedBase(InventoryCalculations.ToBaseQuantity(line.Quantity + line.BonusQuantity, uom.ConversionFactor, baseUom.ConversionFactor));
@@ -447,8 +447,8 @@ public sealed class PostPurchaseInvoiceCommandHandler : IRequestHandler<PostPurc
         if (netPiasters > 0)
         {
             ledgerEntries.Add(new SupplierLedgerEntry(
-                "Purchase", netPiasters, SourceType: "PurchaseInvoice", SourceId: invoice.Id,
-                Reference: supplierNumber));
+                "Purchase", netPiasters, DocumentType: "PurchaseInvoice", DocumentId: invoice.Id,
+                SupplierReference: supplierNumber));
         }
 
         // Paid at once: its own ledger entry, and for a drawer the cash out of it.
@@ -472,8 +472,8 @@ public sealed class PostPurchaseInvoiceCommandHandler : IRequestHandler<PostPurc
             }
 
             ledgerEntries.Add(new SupplierLedgerEntry(
-                "Payment", -paidNow, SourceType: "PurchaseInvoice", SourceId: invoice.Id,
-                Reference: request.PaymentReference, PaymentSource: request.PaymentSource,
+                "Payment", -paidNow, DocumentType: "PurchaseInvoice", DocumentId: invoice.Id,
+                SupplierReference: request.PaymentReference, PaymentSource: request.PaymentSource,
                 PaymentMethodId: paymentMethod?.Id, ShiftId: shiftId, CashMovementId: cashMovement?.Id));
         }
 

@@ -59,7 +59,7 @@ public class GetSupplierQueryHandler : Alnerio.Mediation.IRequestHandler<GetSupp
             supplier.PaymentTerms,
             supplier.IsActive,
             supplier.CreatedAt,
-            supplier.CurrentBalance.ToEgp(),
+            Piasters.ToEgp(supplier.CurrentBalance),
             lastPaymentAt.HasValue
                 ? DateTime.SpecifyKind(lastPaymentAt.Value, DateTimeKind.Utc)
                 : (DateTime?)null);

@@ -132,8 +132,8 @@ public class ListCustomerReturnsQueryHandler : IRequestHandler<ListCustomerRetur
                 r.RefundMethod, r.RefundAmount, r.RmaRequestId,
                 ProductNameAr: pn.ProductNameAr, ProductNameEn: pn.ProductNameEn, r.StoreId,
                 StoreName: storeNames.GetValueOrDefault(r.StoreId) ?? string.Empty,
-                RefundMethodNameAr: r.RefundMethod is not null && refundNames.TryGetValue(r.RefundMethod, out var refundNamesValue) ? refundNamesValue.NameAr : null,
-                RefundMethodNameEn: r.RefundMethod is not null && refundNames.TryGetValue(r.RefundMethod, out var refundNamesValue2) ? refundNamesValue2.NameEn : null,
+                RefundMethodNameAr: r.RefundMethod is not null && refundNames.TryGetValue(r.RefundMethod, out var refundNamesValue) ? refundNamesValue.Ar : null,
+                RefundMethodNameEn: r.RefundMethod is not null && refundNames.TryGetValue(r.RefundMethod, out var refundNamesValue2) ? refundNamesValue2.En : null,
                 pn.UnitCode ?? "EA");
         }).ToList();
 

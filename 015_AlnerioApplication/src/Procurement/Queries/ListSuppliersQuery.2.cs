@@ -13,12 +13,7 @@ namespace Alnerio.Application.Procurement.Queries;
 /// Paged, searchable supplier list. Last-payment date is the latest
 /// SupplierTransaction (Type='Payment', filtered by tenant) of each supplier.
 /// </summary>
-public record ListSuppliersQuery(
-    int Page = 1,
-    int PageSize = 20,
-    string? Search = null,
-    bool ActiveOnly = true
-) : IQuery<PagedResult<SupplierDto>>;
+public partial record ListSuppliersQuery : IRequest<PagedResult<SupplierDto>>;
 
 public class ListSuppliersQueryHandler : IRequestHandler<ListSuppliersQuery, PagedResult<SupplierDto>>
 {

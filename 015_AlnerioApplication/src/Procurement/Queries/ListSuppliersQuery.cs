@@ -11,7 +11,7 @@ namespace Alnerio.Application.Procurement.Queries;
 /// This request needs the same procurement view permission as the stock count listing. Its page and
 /// size default to 1 and 50.
 /// </summary>
-public record ListSuppliersQuery(
+public partial record ListSuppliersQuery(
     int Page = 1,
     int PageSize = 50,
     string? Search = null,

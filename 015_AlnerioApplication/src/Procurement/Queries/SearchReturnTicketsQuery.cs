@@ -1,7 +1,7 @@
 using Alnerio.Application.Procurement.DTOs;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Domain.Procurement.Entities;
-using Alnerio.Domain.Procurement.Enums;
+using Alnerio.Application.Sales.ReturnTickets;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Alnerio.Application.Common.Interfaces;
@@ -9,8 +9,8 @@ using Alnerio.Application.Common.Interfaces;
 namespace Alnerio.Application.Procurement.Queries;
 
 /// <summary>
-/// Búsqueda de candidatas para "Crear Factura de Devolución".
-/// Devuelve únicamente tickets que ya tienen contraparte fiscal cerrada.
+/// Searches the tickets a customer return can be made against: closed tickets of the tenant,
+/// by display number, sold serial number and creation date.
 /// </summary>
 public record SearchReturnTicketsQuery(
     string? DisplayNumber = null,
@@ -46,18 +46,26 @@ public class SearchReturnTicketsQueryHandler
         // 100.
         var limit = Math.Clamp(request.Limit, 1, SearchReturnTicketsQuery.MaxLimit);
 
-        // Results are always scoped to the current tenant's company, before any optional filter is
-        // applied.
-        var query = _db.Entities<PurchaseReceiptDeviceTicket>()
-            .Where(t => t.CompanyId == _tenant.CompanyId);
+        // Results are always scoped to the current tenant, and only tickets in a state that can
+        // take a return are candidates.
+        var query = _db.Tickets.AsNoTracking()
+            .Where(t => t.TenantId == _tenant.TenantId && ReturnTicketEligibility.States.Contains(t.State));
 
         var displayNumber = Normalize(request.DisplayNumber);
         if (displayNumber is not null)
             query = query.Where(t => t.DisplayNumber == displayNumber);
 
+        // A serial number finds the ticket whose sale issued that serial.
         var serialNumber = Normalize(request.SerialNumber);
         if (serialNumber is not null)
-            query = query.Where(t => t.SerialNumber == serialNumber);
+        {
+            var soldOn = from s in _db.SerialNumbers
+                         join m in _db.StockMovements on s.IssuedMovementId equals m.Id
+                         where s.TenantId == _tenant.TenantId && s.SerialNumber == serialNumber
+                               && m.ReferenceType == "Ticket" && m.ReferenceId != null
+                         select m.ReferenceId!.Value;
+            query = query.Where(t => soldOn.Contains(t.Id));
+        }
 
         // Both date bounds are inclusive. A ToDate given as midnight excludes tickets created
         // later that same day.
@@ -66,32 +74,18 @@ public class SearchReturnTicketsQueryHandler
         if (request.ToDate is { } to)
             query = query.Where(t => t.CreatedAt <= to);
 
-        // Only tickets whose receipt and supplier invoice both exist survive the inner joins. Of
-        // those, only tickets with a reverse serial, a receipt whose complementary status is not
-        // NotApplicable, and an invoice with nothing paid are candidates. Ordering happens before
-        // Take, so the newest matches are the ones kept.
-        var candidates = await (
-            from t in query
-            join r in _db.Entities<PurchaseReceipt>() on t.PurchaseReceiptId equals r.Id
-            join s in _db.Entities<SupplierInvoice>() on r.SupplierInvoiceId equals s.Id
-            where t.ReverseSerialNumber != null                          // contraparte fiscal cerrada
-               && r.ComplementaryFiscalStatus != ComplementaryPaymentStatus.NotApplicable  // PPD
-               && s.PaidAmount == 0m                                     // aún sin pagos
-            orderby t.CreatedAt descending
-            select new ReturnTicketCandidateDto(
-                t.Id,
-                t.DisplayNumber,
-                t.SerialNumber,
-                t.ReverseSerialNumber!,
-                t.ReverseSerialAliasNumber,
-                r.ReceiptNumber ?? string.Empty,
-                r.ComplementaryFiscalUuid,
-                t.Product!.InternalCode,
-                t.Product!.FullDescription,
-                t.WarehouseStatus.ToString(),
-                t.CreatedAt)).Take(limit).ToListAsync(ct);
+        // Ordering happens before Take, so the newest matches are the ones kept; one extra row
+        // tells whether more exist.
+        var candidates = await query
+            .OrderByDescending(t => t.CreatedAt)
+            .Take(limit + 1)
+            .Select(t => new ReturnTicketCandidateDto(
+                t.Id, t.DisplayNumber, t.TicketNumber, t.CreatedAt, t.ClosedAt, t.GrandTotal, t.State))
+            .ToListAsync(ct);
 
-        return new ReturnTicketSearchResultDto(candidates);
+        var hasMore = candidates.Count > limit;
+        if (hasMore) candidates.RemoveAt(candidates.Count - 1);
+        return new ReturnTicketSearchResultDto(candidates, hasMore);
     }
 
     /// <summary>

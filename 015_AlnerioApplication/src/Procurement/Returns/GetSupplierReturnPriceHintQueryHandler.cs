@@ -40,7 +40,7 @@ public sealed class GetSupplierReturnPriceHintQueryHandler : IRequestHandler<Get
         // Base UoM — needed to express the per-base-unit landing cost and the branch cost.
         var baseUomId = await _db.InventoryItems.AsNoTracking()
             .Where(i => i.Id == request.InventoryItemId && i.TenantId == _tenant.TenantId)
-            .Select(i => i.BaseUomId)
+            .Select(i => (Guid?)i.BaseUomId)
             .FirstOrDefaultAsync(ct)
             ?? throw new NotFoundException(nameof(InventoryItem), request.InventoryItemId);
 

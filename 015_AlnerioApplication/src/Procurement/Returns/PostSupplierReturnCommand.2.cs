@@ -3,21 +3,7 @@ using Alnerio.Domain.Procurement.Aggregates;
 
 namespace Alnerio.Application.Procurement.Returns;
 
-public sealed record PostSupplierReturnCommand(
-    Guid SupplierId,
-    Guid BranchId,
-    string Reason,
-    List<SupplierReturnLineInput> Lines,
-    decimal? DiscountAmount = null,
-    decimal? VatAmount = null,
-    DateOnly? EntryDate = null,
-    decimal RefundNow = 0m,
-    string? RefundSource = null,
-    string? BankAccountId = null,
-    string? RepresentativeName = null,
-    string? Notes = null,
-    string? CreditNoteReference = null,
-    string? IdempotencyKey = null) : IRequest<MoneyResultResponse<SupplierReturnResponse>>;
+public sealed partial record PostSupplierReturnCommand;
 
 public sealed class PostSupplierReturnCommandValidator : AbstractValidator<PostSupplierReturnCommand>
 {

@@ -8,7 +8,7 @@ namespace Alnerio.Application.Procurement.Returns;
 /// <summary>
 /// Supplier return — header + lines, with optional refund and credit-note details.
 /// </summary>
-public sealed record PostSupplierReturnCommand(
+public sealed partial record PostSupplierReturnCommand(
     Guid SupplierId,
     Guid BranchId,
     string Reason,

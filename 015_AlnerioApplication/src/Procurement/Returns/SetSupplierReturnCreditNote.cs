@@ -96,12 +96,12 @@ public sealed class SetSupplierReturnCreditNoteCommandHandler
                 _db, _tenant.TenantId, sr.SupplierId, sr.BranchId, _tenant.UserId, calendar.UtcNow(),
                 [
                     new SupplierLedgerEntry(
-                        Kind: "Adjustment",
-                        AmountPiasters: difference,
+                        Type: "Adjustment",
+                        Amount: difference,
                         DocumentType: nameof(SupplierReturn),
                         DocumentId: sr.Id,
-                        DocumentNumber: sr.CreditNoteReference,
-                        Note: "فرق إشعار الخصم")
+                        SupplierReference: sr.CreditNoteReference,
+                        Notes: "فرق إشعار الخصم")
                 ],
                 ct);
         }

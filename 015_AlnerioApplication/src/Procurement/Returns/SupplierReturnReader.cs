@@ -103,7 +103,7 @@ public static class SupplierReturnReader
                             && t.DocumentType == "SupplierReturn" && t.DocumentId == ret.Id)
                 .OrderBy(t => t.Sequence).ToListAsync(ct))
             .Select(t => new SupplierReturnLedgerRowDto(
-                t.Id, t.Sequence, t.Type, t.Amount.ToEgp(), t.PaymentSource,
+                t.Id, t.Sequence, t.Type, Piasters.ToEgp(t.Amount), t.PaymentSource,
                 DateTime.SpecifyKind(t.CreatedAt, DateTimeKind.Utc), t.Notes)).ToList();
 
         // SupplierBalanceAfter is the supplier's current balance at read time, so reprinting an
@@ -112,7 +112,7 @@ public static class SupplierReturnReader
             Id: ret.Id, Number: ret.Number, SupplierId: ret.SupplierId,
             SupplierNameAr: supplier.NameAr, SupplierNameEn: supplier.NameEn, SupplierPhone: supplier.Phone,
             BranchId: ret.BranchId, BranchName: branchName, StoreId: ret.StoreId, StoreName: storeName,
-            PurchaseInvoiceId: ret.PurchaseInvoiceId, InvoiceNumber: invoiceNumber, InvoiceSupplierInvoiceNumber: invoiceSupplierInv,
+            PurchaseInvoiceId: ret.PurchaseInvoiceId, PurchaseInvoiceNumber: invoiceNumber, SupplierInvoiceNumber: invoiceSupplierInv,
             Reason: ret.Reason, Notes: ret.Notes, RepresentativeName: ret.RepresentativeName,
             Subtotal: ret.Subtotal, DiscountAmount: ret.DiscountAmount, VatAmount: ret.VatAmount,
             NetTotal: ret.NetTotal, CarryingCost: ret.CarryingCost, RefundNow: ret.RefundNow,
@@ -122,11 +122,11 @@ public static class SupplierReturnReader
             CreditNoteDate: ret.CreditNoteDate is { } cn ? DateTime.SpecifyKind(cn, DateTimeKind.Utc) : null,
             CreditedAmount: ret.CreditedAmount, Status: ret.Status,
             CreatedAt: DateTime.SpecifyKind(ret.CreatedAt, DateTimeKind.Utc),
-            CreatedByUserName: createdByName,
-            SupplierBalanceAfter: supplier.CurrentBalance.ToEgp(),
-            BusinessName: settings?.BusinessName ?? string.Empty, BusinessNameAr: settings?.BusinessNameAr,
+            CreatedByName: createdByName,
+            SupplierBalance: Piasters.ToEgp(supplier.CurrentBalance),
+            ShopName: settings?.BusinessName ?? string.Empty, ShopNameAr: settings?.BusinessNameAr,
             TimeZone: timeZone,
             Lines: lines,
-            Ledger: ledger);
+            LedgerRows: ledger);
     }
 }

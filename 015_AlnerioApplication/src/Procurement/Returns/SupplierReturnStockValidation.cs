@@ -72,7 +72,7 @@ public static class SupplierReturnStock
 
         // A missing stock row counts as zero, so the sufficiency check fails before the row is
         // used below.
-        StockValidation.EnsureSufficientStock(branchStock?.CurrentStock ?? 0m, quantityBase);
+        StockValidation.EnsureSufficientStock(branchStock?.CurrentStock ?? 0m, quantityBase, allowNegativeStock: false);
 
         // Carried cost defaults to the shelf's current average cost.
         var average = branchStock!.CostPrice;

@@ -3,7 +3,7 @@ using Alnerio.Mediation;
 
 namespace Alnerio.Application.Procurement.Statement;
 
-public readonly record struct GetSupplierStatementQuery(Guid SupplierId, DateOnly? From, DateOnly? To, int Page = 1, bool All = false) : IRequest<SupplierStatementDto>;
+public sealed partial record GetSupplierStatementQuery : IRequest<SupplierStatementDto>;
 
 public sealed class GetSupplierStatementQueryValidator : AbstractValidator<GetSupplierStatementQuery>
 {

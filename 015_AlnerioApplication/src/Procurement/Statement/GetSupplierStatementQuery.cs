@@ -8,7 +8,7 @@ namespace Alnerio.Application.Procurement.Statement;
 /// Page picks which page of lines the screen gets; All presumably asks for every line at once,
 /// though its handling is not in these files.
 /// </summary>
-public sealed record GetSupplierStatementQuery(
+public sealed partial record GetSupplierStatementQuery(
     Guid SupplierId,
     DateOnly? From = null,
     DateOnly? To = null,

@@ -83,15 +83,7 @@ public sealed class AdjustSupplierBalanceCommandHandler :
                 new SupplierLedgerEntry(
                     Type: "Adjustment",
                     Amount: Piasters.From(request.Amount), // signed
-                    Description: null,
-                    PurchaseOrderId: null,
-                    ReferenceNumber: null,
-                    PaymentMethod: null,
-                    ExpenseId: null,
-                    TransferId: null,
-                    ReceiptAttachmentId: null,
-                    EntryAudioSha256: null,
-                    Reason: request.Reason)
+                    Notes: request.Reason)
             ],
             ct);
 

@@ -49,7 +49,7 @@ public sealed class PaySupplierCommandHandler(
         {
             return await PayOnceAsync(request, ct);
         }
-        catch (Exception ex) when (db.IsUniqueViolation(ex))
+        catch (DbUpdateException)
         {
             // A lost key race replays the payment that won it.
             var replayed = await ExistingAsync(request, ct)

@@ -21,24 +21,7 @@ namespace Alnerio.Application.Procurement.Suppliers;
 /// The refund lands either in the drawer (CashIn on the open shift) or on an
 /// external payment account, and is booked on the supplier's ledger.
 /// </summary>
-public sealed record ReceiveSupplierRefundCommand(
-    Guid SupplierId,
-    Guid BranchId,
-    decimal Amount,
-    // Where the refund comes back to.
-    string Source,
-    // An account outside the drawer (Account / Card / Wallet); null when the
-    // refund comes straight into the drawer.
-    Guid? PaymentMethodId = null,
-    // The reference printed on the counterpart's statement line.
-    string? Reference = null,
-    string? Notes = null,
-    // The till resolved on this device; when it carries a shift, the CashIn lands
-    // on that shift rather than newly resolving "current" here.
-    Guid? DrawerTerminalId = null,
-    // The click's own key: a repeated delivery of the same refund returns the
-    // entry it already booked, instead of taking the money twice.
-    string? IdempotencyKey = null) : ICommand<SupplierPaymentDto>;
+public sealed partial record ReceiveSupplierRefundCommand : IRequest<SupplierPaymentDto>;
 
 public sealed class ReceiveSupplierRefundCommandHandler : IRequestHandler<ReceiveSupplierRefundCommand, SupplierPaymentDto>
 {
@@ -152,12 +135,10 @@ public sealed class ReceiveSupplierRefundCommandHandler : IRequestHandler<Receiv
         var entries = await SupplierLedger.AppendAsync(
             _db, _tenant.TenantId, supplier.Id, request.BranchId, _tenant.UserId, calendar.UtcNow(),
             [new SupplierLedgerEntry(
-                Kind: "Refund",
-                AmountPiasters: amountPiasters,
-                MetalItemId: null,
-                MetalWeight: null,
-                Reference: request.Reference,
-                Source: request.Source,
+                Type: "Refund",
+                Amount: amountPiasters,
+                SupplierReference: request.Reference,
+                PaymentSource: request.Source,
                 PaymentMethodId: account?.Id,
                 ShiftId: inShiftId,
                 CashMovementId: movement?.Id,

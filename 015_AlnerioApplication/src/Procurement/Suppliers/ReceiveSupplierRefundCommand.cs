@@ -9,7 +9,7 @@ namespace Alnerio.Application.Procurement.Suppliers;
 /// Records a refund received from a supplier on their account. It requires the
 /// <c>suppliers:pay</c> permission and is an auditable command.
 /// </summary>
-public sealed record ReceiveSupplierRefundCommand(
+public sealed partial record ReceiveSupplierRefundCommand(
     Guid SupplierId, Guid BranchId, decimal Amount, string Source,
     Guid? PaymentMethodId = null, string? Reference = null, string? Notes = null,
     string? IdempotencyKey = null, Guid? DrawerTerminalId = null)

@@ -48,7 +48,7 @@ public static class SupplierPaymentMethods
 
         // An on-account tender records a debt rather than a payment, so it cannot settle a
         // supplier payment made outside the drawer.
-        if (method.TenderType == Alnerio.Domain.POS.Enums.PaymentType.OnAccount)
+        if (method.TenderType == Alnerio.Domain.POS.Enums.PaymentType.Credit)
         {
             throw new DomainException(
                 "SUPPLIER_PAYMENT_METHOD_ON_ACCOUNT",
@@ -66,7 +66,7 @@ public static class SupplierPaymentMethods
     /// The name is what identifies the supplier to whoever reads the shift's outflows. The reason
     /// is cut at <see cref="ReasonMaxLength"/>.
     /// </remarks>
-    public static string CashOutReason(Supplier supplier, string? documentNumber)
+    public static string CashOutReason(Supplier supplier, string? documentNumber = null)
     {
         var reason = documentNumber is null
             ? $"{CashOutPrefix}: {supplier.NameAr}"
@@ -80,7 +80,7 @@ public static class SupplierPaymentMethods
     /// Same shape as <see cref="CashOutReason"/>, cut the same way.
     /// <paramref name="prefix"/> is one of the <c>*CashInPrefix</c> constants.
     /// </summary>
-    public static string CashInReason(string prefix, Supplier supplier, string? documentNumber)
+    public static string CashInReason(string prefix, Supplier supplier, string? documentNumber = null)
     {
         // With no document number, the reason ends at the supplier name with no trailing
         // separator.

@@ -18,16 +18,16 @@ public class ApplyWorkflowBundleCommandHandler(
         ApplyWorkflowBundleCommand request,
         CancellationToken ct)
     {
-        // CreateTables is always false here, so tables are never created through this command even
-        // when TableCount is non-zero. The calling user is recorded as CreatedBy.
+        // MakeDefault is always false here, so the bundle never becomes the default through this
+        // command. The calling user is recorded as ActorUserId.
         var result = await applier.ApplyAsync(
             db,
             tenant.TenantId,
             request.BundleKey,
             new WorkflowBundleApplyOptions(
                 request.TableCount,
-                CreateTables: false,
-                CreatedBy: tenant.UserId),
+                MakeDefault: false,
+                ActorUserId: tenant.UserId),
             ct);
 
         // Copied onto the command after the apply so the created, reused and kept rows travel with

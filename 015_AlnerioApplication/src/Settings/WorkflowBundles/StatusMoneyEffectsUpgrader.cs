@@ -20,7 +20,7 @@ namespace Alnerio.Application.Settings.WorkflowBundles;
 /// (2) the bundle's delivery print-out rule, ensured when the tenant does not hold it yet.
 ///
 /// FAIL-CLOSED guards, per tenant, leaving the workflow exactly as is when ANY fails:
-/// * ANY state of the Delivery group already carries a non-Normal effect;
+/// * ANY state of the Delivery group already carries a non-None effect;
 /// * "delivered" or "cancelled" is missing, hidden or not final, or "delivered" is the initial status;
 /// * the Delivery department is gone;
 /// * the print-out rule cannot be created.
@@ -99,7 +99,7 @@ public static class StatusMoneyEffectsUpgrader
         // Checks run in this order and the first failing one names the reason, so a group that
         // already has an effect is reported as such even if statuses are also missing.
         var reason =
-            states.Any(s => s.MoneyEffect != StatusMoneyEffect.Normal) ? "an effect is already set" :
+            states.Any(s => s.MoneyEffect != StatusMoneyEffect.None) ? "an effect is already set" :
             delivered is null || cancelled is null ? "delivered or cancelled is missing" :
             delivered.IsActive == false || cancelled.IsActive == false ? "delivered or cancelled is hidden" :
             delivered.IsTerminal == false || cancelled.IsTerminal == false ? "delivered or cancelled is not final" :

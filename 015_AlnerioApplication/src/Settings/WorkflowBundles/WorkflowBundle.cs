@@ -35,7 +35,13 @@ public sealed record WorkflowBundleTicketTypeRow(
     ScheduledAtMode ScheduledAtMode,
     bool RequiresCustomer,
     bool RequiresAddress,
-    IReadOnlyList<string> RequiredEntityTypeKeys);
+    IReadOnlyList<string> RequiredEntityTypeKeys)
+{
+    /// <summary>A ticket type that requires no entity type.</summary>
+    public WorkflowBundleTicketTypeRow(string BootstrapKey, string Code, string NameAr, string NameEn, string? Color, string? Icon,
+        ScheduledAtMode ScheduledAtMode, bool RequiresCustomer, bool RequiresAddress)
+        : this(BootstrapKey, Code, NameAr, NameEn, Color, Icon, ScheduledAtMode, RequiresCustomer, RequiresAddress, System.Array.Empty<string>()) { }
+}
 
 public sealed record WorkflowBundleDepartmentRow(
     string BootstrapKey,

@@ -86,14 +86,14 @@ public sealed class WorkflowBundleApplier
                 x.Kind, x.RowKey, x.NameAr, x.NameEn, x.PreviewOutcome, x.Id))
             .ToList();
 
-        // AlreadySetUp when nothing would be created. ReadyToSetUp only when both the ticket type
-        // and the department would be new. Any other mix is PartlySetUp.
+        // Applied when nothing would be created. NotApplied only when both the ticket type
+        // and the department would be new. Any other mix is Partial.
         var summary = rows.All(x => x.Outcome != WorkflowBundleRowOutcome.WillCreate)
-            ? WorkflowBundleState.AlreadySetUp
+            ? WorkflowBundleState.Applied
             : r.TicketType.Outcome == WorkflowBundleRowOutcome.WillCreate
               && r.Department.Outcome == WorkflowBundleRowOutcome.WillCreate
-                ? WorkflowBundleState.ReadyToSetUp
-                : WorkflowBundleState.PartlySetUp;
+                ? WorkflowBundleState.NotApplied
+                : WorkflowBundleState.Partial;
 
         return new WorkflowBundlePreview(
             definition.Key, definition.NameAr, definition.NameEn, summary, rows);
@@ -314,7 +314,7 @@ public sealed class WorkflowBundleApplier
                 tenantId, typeRow.Code, typeRow.NameAr, typeRow.NameEn, typeRow.Color, typeRow.Icon,
                 typeRow.ScheduledAtMode, typeRow.RequiresCustomer, typeRow.RequiresAddress,
                 sortOrder + 1,
-                numeratorId: numeratorId, bootstrapKey: typeRow.BootstrapKey);
+                ticketNumeratorId: numeratorId, bootstrapKey: typeRow.BootstrapKey);
             type.SetRequiredEntityTypes(required);
 
             db.TicketTypes.Add(type);
@@ -888,7 +888,7 @@ public sealed class WorkflowBundleApplier
             return true;
 
         return await db.TicketStateDefinitions.AsNoTracking()
-            .AnyAsync(s => s.GroupKey == groupId && s.IsActive && s.MoneyEffect == StatusMoneyEffect.Hold, ct);
+            .AnyAsync(s => s.GroupKey == groupId && s.IsActive && s.MoneyEffect == StatusMoneyEffect.ClosesTicket, ct);
     }
 
     // The name itself, or the name with the first free "(n)" after it.

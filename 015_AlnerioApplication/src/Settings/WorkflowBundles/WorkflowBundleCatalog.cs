@@ -38,8 +38,8 @@ public static class WorkflowBundleCatalog
     public static readonly WorkflowBundleDefinition DineIn = new(
         DineInKey, "تناول داخلي", "Dine-In",
         new[] { TableType }, FloorScreen, true,
-        NumeratorSeed: null,
-        TicketType: new WorkflowBundleTicketTypeRow("wf:dine_in:type", DineInKey, "تناول داخلي", "Dine-In", "#10b981", "utensils", ScheduledAtMode.None, false, false),
+        Numerator: null,
+        TicketType: new WorkflowBundleTicketTypeRow("wf:dine_in:type", DineInKey, "تناول داخلي", "Dine-In", "#10b981", "utensils", ScheduledAtMode.Hidden, false, false),
         Department: new WorkflowBundleDepartmentRow("wf:dine_in:dept", "صالة", "Dine-In", "#10b981", "utensils", DepartmentEntryMode.EntityScreen),
         StatusGroup: null,
         Rules: System.Array.Empty<WorkflowBundleRuleRow>());
@@ -47,8 +47,8 @@ public static class WorkflowBundleCatalog
     public static readonly WorkflowBundleDefinition Takeaway = new(
         TakeawayKey, "خارجي", "Takeaway",
         System.Array.Empty<WorkflowBundleEntityTypeRow>(), null, false,
-        NumeratorSeed: null,
-        TicketType: new WorkflowBundleTicketTypeRow("wf:takeaway:type", TakeawayKey, "خارجي", "Takeaway", "#f59e0b", "shopping-bag", ScheduledAtMode.None, false, false),
+        Numerator: null,
+        TicketType: new WorkflowBundleTicketTypeRow("wf:takeaway:type", TakeawayKey, "خارجي", "Takeaway", "#f59e0b", "shopping-bag", ScheduledAtMode.Hidden, false, false),
         Department: new WorkflowBundleDepartmentRow("wf:takeaway:dept", "خارجي", "Takeaway", "#f59e0b", "shopping-bag", DepartmentEntryMode.Pos),
         StatusGroup: null,
         Rules: System.Array.Empty<WorkflowBundleRuleRow>());
@@ -56,7 +56,7 @@ public static class WorkflowBundleCatalog
     public static readonly WorkflowBundleDefinition Delivery = new(
         DeliveryKey, "توصيل", "Delivery",
         System.Array.Empty<WorkflowBundleEntityTypeRow>(), null, false,
-        NumeratorSeed: new("wf:delivery:numerator", "توصيل D-", "D-", 4, NumeratorResetPolicy.Daily),
+        Numerator: new("wf:delivery:numerator", "توصيل D-", "D-", 4, NumeratorResetPolicy.Daily),
         TicketType: new WorkflowBundleTicketTypeRow("wf:delivery:type", DeliveryKey, "توصيل", "Delivery", "#ef4444", "truck", ScheduledAtMode.Optional, true, true),
         Department: new WorkflowBundleDepartmentRow("wf:delivery:dept", "توصيل", "Delivery", "#ef4444", "truck", DepartmentEntryMode.Customers),
         StatusGroup: new WorkflowBundleStatusGroupRow(
@@ -66,8 +66,8 @@ public static class WorkflowBundleCatalog
                 new WorkflowBundleStateRow("new", "جديد", "New", "#9CA3AF", true, false, 1),
                 new WorkflowBundleStateRow("ready", "جاهز", "Ready", "#10B981", false, false, 2),
                 new WorkflowBundleStateRow("out_for_delivery", "خرج للتوصيل", "Out for delivery", "#3B82F6", false, false, 3),
-                new WorkflowBundleStateRow("delivered", "تم التوصيل", "Delivered", "#6B7280", false, true, 4, StatusMoneyEffect.Sale),
-                new WorkflowBundleStateRow("cancelled", "ملغى", "Cancelled", "#EF4444", false, true, 5, StatusMoneyEffect.Doesnt)
+                new WorkflowBundleStateRow("delivered", "تم التوصيل", "Delivered", "#6B7280", false, true, 4, StatusMoneyEffect.ClosesTicket),
+                new WorkflowBundleStateRow("cancelled", "ملغى", "Cancelled", "#EF4444", false, true, 5, StatusMoneyEffect.VoidsTicket)
             },
             new[] { ("new", "ready"), ("ready", "out_for_delivery"), ("out_for_delivery", "delivered"), ("new", "cancelled"), ("ready", "cancelled"), ("out_for_delivery", "cancelled") }),
         Rules: new[]
@@ -89,10 +89,10 @@ public static class WorkflowBundleCatalog
     public static readonly WorkflowBundleDefinition Captain = new(
         CaptainKey, "كابتن", "Captain",
         new[] { CaptainType, TableType }, FloorScreen, false,
-        NumeratorSeed: null,
+        Numerator: null,
         TicketType: new WorkflowBundleTicketTypeRow(
             "wf:captain:type", CaptainKey, "كابتن", "Captain",
-            "#8b5cf6", "users", ScheduledAtMode.None, false, false,
+            "#8b5cf6", "users", ScheduledAtMode.Hidden, false, false,
             new[] { CaptainEntityTypeKey, TableEntityTypeKey }),
         Department: new WorkflowBundleDepartmentRow("wf:captain:dept", "كابتن", "Captain", "#8b5cf6", "users", DepartmentEntryMode.EntityScreen),
         StatusGroup: null,
@@ -125,7 +125,7 @@ public static class WorkflowBundleCatalog
             "home_delivery", "التوصيل للمنازل", "Home delivery",
             ("new", "جديد", "New"), ("picking", "قيد التجهيز", "Picking"),
             ("out_for_delivery", "خرج للتوصيل", "Out for delivery"), ("delivered", "تم التوصيل", "Delivered"));
-        var counter = Bundle("counter_pickup", "استلام من الكاونتر", "Counter pickup", "", 3, NumeratorResetPolicy.Daily, ScheduledAtMode.None, false, false, pickupFlow, "shopping-bag");
+        var counter = Bundle("counter_pickup", "استلام من الكاونتر", "Counter pickup", "", 3, NumeratorResetPolicy.Daily, ScheduledAtMode.Hidden, false, false, pickupFlow, "shopping-bag");
         // PickupRules needs the bundle's key and names for rule keys and labels, so it runs once
         // the bundle exists.
         counter = counter with { Rules = PickupRules(counter, pickupFlow.Code) };
@@ -137,18 +137,18 @@ public static class WorkflowBundleCatalog
         retail = WithRiders(retail, "picking");
         var pharmacy = Bundle("pharmacy_delivery", "توصيل أدوية", "Pharmacy delivery", "RX-", 4, NumeratorResetPolicy.Daily, ScheduledAtMode.Optional, true, true, deliveryFlow, "truck");
         pharmacy = WithRiders(pharmacy, "picking");
-        var preOrder = Bundle("pre_order", "طلب مسبق / تورتة", "Pre-order / cake", "ح-", 4, NumeratorResetPolicy.YearOnly, ScheduledAtMode.Required, true, false,
+        var preOrder = Bundle("pre_order", "طلب مسبق / تورتة", "Pre-order / cake", "ح-", 4, NumeratorResetPolicy.Never, ScheduledAtMode.Required, true, false,
             Flow("preorder", "الطلبات المسبقة", "Pre-orders", ("new", "جديد", "New"), ("confirmed", "مؤكد", "Confirmed"), ("in_production", "قيد الإنتاج", "In production"), ("ready", "جاهز", "Ready"), ("collected", "تم الاستلام", "Collected")), "calendar");
         preOrder = preOrder with { Rules = new[] { DepositRule(preOrder.Key, "preorder") } };
-        var special = Bundle("special_order", "طلب نواقص", "Special order", "N-", 4, NumeratorResetPolicy.YearOnly, ScheduledAtMode.Optional, true, false,
+        var special = Bundle("special_order", "طلب نواقص", "Special order", "N-", 4, NumeratorResetPolicy.Never, ScheduledAtMode.Optional, true, false,
             Flow("special_order", "طلبات النواقص", "Special orders", ("requested", "مطلوب", "Requested"), ("ordered", "تم الطلب", "Ordered"), ("arrived", "وصل", "Arrived"), ("collected", "تم الاستلام", "Collected")), "package");
         var repairFlow = Flow("repair", "الصيانة", "Repair", ("received", "تم الاستلام", "Received"), ("diagnosing", "قيد الفحص", "Diagnosing"), ("awaiting_approval", "بانتظار الموافقة", "Awaiting approval"), ("in_repair", "قيد الصيانة", "In repair"), ("ready", "جاهز", "Ready"), ("collected", "تم التسليم", "Collected"));
         // The repair flow has 6 steps plus "cancelled" at sortOrder 7, so this extra terminal
         // state takes 8. The transition filter runs on the states before the new one is added.
         // That gives the 5 non-terminal steps, "received" through "ready", each a way out to
         // returned_unrepaired.
-        repairFlow = repairFlow with { States = repairFlow.States.Concat(new[] { new WorkflowBundleStateRow("returned_unrepaired", "أعيد دون إصلاح", "Returned unrepaired", "#6B7280", false, true, 8, StatusMoneyEffect.Sale) }).ToArray(), Transitions = repairFlow.Transitions.Concat(repairFlow.States.Where(s => !s.IsTerminal).Select(s => (s.Code, "returned_unrepaired"))).ToArray() };
-        var repairIntake = Bundle("repair_intake", "صيانة", "Repair intake", "R-", 5, NumeratorResetPolicy.YearOnly, ScheduledAtMode.Optional, true, false, repairFlow, "wrench");
+        repairFlow = repairFlow with { States = repairFlow.States.Concat(new[] { new WorkflowBundleStateRow("returned_unrepaired", "أعيد دون إصلاح", "Returned unrepaired", "#6B7280", false, true, 8, StatusMoneyEffect.ClosesTicket) }).ToArray(), Transitions = repairFlow.Transitions.Concat(repairFlow.States.Where(s => !s.IsTerminal).Select(s => (s.Code, "returned_unrepaired"))).ToArray() };
+        var repairIntake = Bundle("repair_intake", "صيانة", "Repair intake", "R-", 5, NumeratorResetPolicy.Never, ScheduledAtMode.Optional, true, false, repairFlow, "wrench");
         repairIntake = repairIntake with
         {
             Rules = new[]
@@ -157,13 +157,13 @@ public static class WorkflowBundleCatalog
                     new[] { new WorkflowBundleRuleActionRow("ShowMessage", JsonSerializer.Serialize(new Dictionary<string, string> { ["message"] = "الجهاز جاهز؛ اتصل بالعميل", ["type"] = "info" }), 1, "FireAndForget", null) })
             }
         };
-        var laundry = Bundle("laundry", "مغسلة / مكوجي", "Laundry / ironing", "L-", 4, NumeratorResetPolicy.YearOnly, ScheduledAtMode.Required, true, false, Flow("laundry", "الغسيل والكي", "Laundry", ("received", "تم الاستلام", "Received"), ("in_process", "قيد التنفيذ", "In process"), ("ready", "جاهز", "Ready"), ("collected", "تم التسليم", "Collected")), "shirt");
-        var alteration = Bundle("alteration", "تعديل / ترزي", "Alterations / tailoring", "A-", 4, NumeratorResetPolicy.YearOnly, ScheduledAtMode.Required, true, false, Flow("alteration", "التعديلات", "Alterations", ("received", "تم الاستلام", "Received"), ("in_work", "قيد العمل", "In work"), ("ready", "جاهز", "Ready"), ("collected", "تم التسليم", "Collected")), "scissors");
+        var laundry = Bundle("laundry", "مغسلة / مكوجي", "Laundry / ironing", "L-", 4, NumeratorResetPolicy.Never, ScheduledAtMode.Required, true, false, Flow("laundry", "الغسيل والكي", "Laundry", ("received", "تم الاستلام", "Received"), ("in_process", "قيد التنفيذ", "In process"), ("ready", "جاهز", "Ready"), ("collected", "تم التسليم", "Collected")), "shirt");
+        var alteration = Bundle("alteration", "تعديل / ترزي", "Alterations / tailoring", "A-", 4, NumeratorResetPolicy.Never, ScheduledAtMode.Required, true, false, Flow("alteration", "التعديلات", "Alterations", ("received", "تم الاستلام", "Received"), ("in_work", "قيد العمل", "In work"), ("ready", "جاهز", "Ready"), ("collected", "تم التسليم", "Collected")), "scissors");
         var lFlow = Flow("layaway", "الحجز بعربون", "Layaway", ("reserved", "محجوز", "Reserved"), ("collected", "تم الاستلام", "Collected"));
         // The layaway flow has 2 steps and "cancelled" at 3, so "expired" takes sortOrder 4. Only
         // "reserved" can move to it.
-        lFlow = lFlow with { States = lFlow.States.Concat(new[] { new WorkflowBundleStateRow("expired", "انتهت المهلة", "Expired", "#EF4444", false, true, 4, StatusMoneyEffect.Doesnt) }).ToArray(), Transitions = lFlow.Transitions.Concat(new[] { ("reserved", "expired") }).ToArray() };
-        var layaway = Bundle("layaway", "حجز بعربون", "Layaway", "LA-", 4, NumeratorResetPolicy.YearOnly, ScheduledAtMode.Required, true, false, lFlow, "package");
+        lFlow = lFlow with { States = lFlow.States.Concat(new[] { new WorkflowBundleStateRow("expired", "انتهت المهلة", "Expired", "#EF4444", false, true, 4, StatusMoneyEffect.VoidsTicket) }).ToArray(), Transitions = lFlow.Transitions.Concat(new[] { ("reserved", "expired") }).ToArray() };
+        var layaway = Bundle("layaway", "حجز بعربون", "Layaway", "LA-", 4, NumeratorResetPolicy.Never, ScheduledAtMode.Required, true, false, lFlow, "package");
         layaway = layaway with { Rules = new[] { DepositRule(layaway.Key, null) } };
         // All four Bundle calls here use the same arguments. Only the first result is kept whole;
         // the others lend just their ticket type, department and pickup rules. The ticket type
@@ -206,12 +206,12 @@ public static class WorkflowBundleCatalog
     private static WorkflowBundleStatusGroupRow Flow(string code, string ar, string en, params (string c, string a, string e)[] steps)
     {
         // Each step gets its position as sortOrder. The first step is the initial state, and the
-        // last is terminal with a Sale money effect. For example, 4 steps give sortOrders 1 to 4,
+        // last is terminal with a ClosesTicket money effect. For example, 4 steps give sortOrders 1 to 4,
         // and step 4 is terminal.
-        var states = steps.Select((s, i) => new WorkflowBundleStateRow(s.c, s.a, s.e, i == steps.Length - 1 ? "#6B7280" : "#0EA5E9", i == 0, i == steps.Length - 1, i + 1, i == steps.Length - 1 ? StatusMoneyEffect.Sale : StatusMoneyEffect.None)).ToList();
+        var states = steps.Select((s, i) => new WorkflowBundleStateRow(s.c, s.a, s.e, i == steps.Length - 1 ? "#6B7280" : "#0EA5E9", i == 0, i == steps.Length - 1, i + 1, i == steps.Length - 1 ? StatusMoneyEffect.ClosesTicket : StatusMoneyEffect.None)).ToList();
         // "cancelled" always comes after the steps. With 4 steps it gets sortOrder 5 and the
-        // Doesnt money effect.
-        states.Add(new WorkflowBundleStateRow("cancelled", "ملغى", "Cancelled", "#EF4444", false, true, steps.Length + 1, StatusMoneyEffect.Doesnt));
+        // VoidsTicket money effect.
+        states.Add(new WorkflowBundleStateRow("cancelled", "ملغى", "Cancelled", "#EF4444", false, true, steps.Length + 1, StatusMoneyEffect.VoidsTicket));
         // Pairs each step with the next one, so 4 steps give 3 forward transitions: 1→2, 2→3, 3→4.
         var transitions = steps.Zip(steps.Skip(1), (a, b) => (a.c, b.c)).ToList();
         // Every step except the last can be cancelled. With 4 steps that adds 3 transitions, so

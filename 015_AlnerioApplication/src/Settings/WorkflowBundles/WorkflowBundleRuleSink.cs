@@ -5,7 +5,7 @@ public sealed record WorkflowBundleRuleActionRow(
     string ActionType,
     string ParametersJson,
     int SortOrder,
-    string ExecutionMode,
+    string ExecutionMode = "Transactional",
     // مفتاح مستند الطباعة، اختياري.
     string? PrintDocumentKey = null);
 
@@ -18,5 +18,5 @@ public sealed record WorkflowBundleRuleRow(
     string ConditionsJson,
     int SortOrder,
     IReadOnlyList<WorkflowBundleRuleActionRow> Actions,
-    bool ScopedToDepartment,
+    bool ScopedToDepartment = true,
     bool NeedsHeldClose = false);

@@ -99,12 +99,12 @@ public class CloseShiftCommandHandler : IRequestHandler<CloseShiftCommand, Shift
             throw new DomainException("SHIFT_CLOSED", "Cannot modify a closed shift.");
 
         // Closing a shared-drawer shift takes the branch drawer lock.
-        if (shift.Scope == ShiftScope.BranchSharedDrawer)
+        if (shift.Scope == ShiftScope.Branch)
             await ShiftDrawers.LockBranchAsync(_db, shift.BranchId, ct);
 
         // Only the terminal holding the drawer may close the shift without
         // explicit confirmation; another terminal must confirm it.
-        var drawerTill = shift.Scope == ShiftScope.BranchSharedDrawer
+        var drawerTill = shift.Scope == ShiftScope.Branch
             ? shift.DrawerTerminalKey
             : shift.TerminalId;
         // A null drawer till skips the check, so any terminal may close such a shift without
@@ -143,7 +143,7 @@ public class CloseShiftCommandHandler : IRequestHandler<CloseShiftCommand, Shift
         // Snapshot the Z figures BEFORE the final save, so closing and the
         // persisted report occur in one write.
         var report = await ZReportCalculator.ComputeAsync(_db, shift, ct,
-            includeAdjustingTickets: true, includeClaimedOverflow: true);
+            markReported: true, includeUnclaimed: true);
         shift.RecordZReport(ZReportCalculator.WriteSnapshot(report));
 
         // Events are copied and cleared before the save so they are published once, only after the

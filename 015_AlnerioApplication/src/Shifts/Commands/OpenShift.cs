@@ -121,7 +121,7 @@ public class OpenShiftCommandHandler : IRequestHandler<OpenShiftCommand, ShiftDt
         _logger.LogInformation("Shift {ShiftId} opened by user {UserId} on drawer {DrawerKey} ({Scope})",
             shift.Id, _tenant.UserId, drawer.Key, scope);
 
-        return shift.ToDto();
+        return Mapping.ShiftMapper.ToDto(shift);
     }
 
     /// <summary>

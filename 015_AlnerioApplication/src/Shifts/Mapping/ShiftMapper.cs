@@ -59,7 +59,7 @@ public static class ShiftMapper
             model.Notes,
             movements,
             DrawerFiguresRedacted: false,
-            IsOverShort: model.Status == "Closed" && model.ExpectedCash < 0,
+            ExpectedCashNegative: model.Status == "Closed" && model.ExpectedCash < 0,
             model.Scope,
             model.DrawerTerminalId,
             DrawerName: null); // resolved by the query from Terminals

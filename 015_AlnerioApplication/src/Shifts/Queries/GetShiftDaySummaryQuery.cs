@@ -1,13 +1,9 @@
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Orders.DTOs;
 using Alnerio.Application.Shifts.DTOs;
-using Alnerio.Domain.Catalog.Attributes;
 using Alnerio.Domain.Catalog.Entities;
 using Alnerio.Domain.Identity.Entities;
 using Alnerio.Domain.Shifts.Entities;
-using Alnerio.Domain.Sales.Entities;
-using Alnerio.Domain.Sales.ValueObjects;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 

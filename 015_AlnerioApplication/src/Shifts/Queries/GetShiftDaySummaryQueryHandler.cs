@@ -73,7 +73,7 @@ public class GetShiftDaySummaryQueryHandler(
         {
             // stampLegacy is false here, since an open shift's figures are still moving and
             // nothing should be stamped on them yet.
-            var z = await ZReportCalculator.ComputeAsync(_db, shift, ct, stampLegacy: false);
+            var z = await ZReportCalculator.ComputeAsync(_db, shift, ct, markReported: false);
             rows.Add(Row(z, isLive: true));
         }
 
@@ -122,7 +122,7 @@ public class GetShiftDaySummaryQueryHandler(
         // Sales and tax subtract what was already reported, so a ticket partly counted in an
         // earlier Z only adds its difference, and a reduced total can come out negative.
         return new ShiftDayUnclaimedDto(
-            Tickets: changed.Count(t => !t.ReportedInZ && Ticket.CountsAsSale(t.State)),
+            TicketCount: changed.Count(t => !t.ReportedInZ && Ticket.CountsAsSale(t.State)),
             Sales: changed.Sum(t => TicketSales(t) - t.ReportedSales),
             Tax: changed.Sum(t => TicketTax(t) - t.ReportedTax),
             VoidCount: claimedVoids.Count,

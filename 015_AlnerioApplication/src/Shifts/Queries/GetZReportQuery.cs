@@ -1,5 +1,6 @@
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
+using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Shifts.DTOs;
 using Alnerio.Domain.Shifts;
 using Alnerio.Domain.Shifts.Aggregates;
@@ -57,6 +58,6 @@ public class GetZReportQueryHandler : IRequestHandler<GetZReportQuery, ZReportDt
         // compute it now (never persisted).
         return shift.Status == "Closed"
             ? await ZReportCalculator.ComputeLegacyAsync(_db, shift, ct)
-            : await ZReportCalculator.ComputeAsync(_db, shift, ct, includePrinted: true);
+            : await ZReportCalculator.ComputeAsync(_db, shift, ct, includeUnclaimed: true);
     }
 }

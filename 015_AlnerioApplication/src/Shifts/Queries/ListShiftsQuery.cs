@@ -53,7 +53,7 @@ public class ListShiftsQueryHandler : IRequestHandler<ListShiftsQuery, PagedResu
         // A drawer filter keeps only Local-scoped shifts, so shifts of any other scope never match
         // even when their key equals the drawer id.
         if (request.DrawerTerminalId is { } drawer)
-            query = query.Where(s => s.Scope == ShiftScope.Local && s.DrawerTerminalKey == drawer);
+            query = query.Where(s => s.Scope == ShiftScope.Terminal && s.DrawerTerminalKey == drawer);
 
         // The total is counted after all filters but before paging, so it reflects every matching
         // shift.

@@ -12,48 +12,8 @@ using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.Inventory.Queries.Reports;
 
-// ── Query ──────────────────────────────────────────────────────────────
-
-/// <summary>
-/// Query to retrieve a Cost of Goods Sold (COGS) report.
-/// Analyzes closed/paid tickets within a date range to calculate
-/// quantity, revenue, and COGS per product, plus gross profit margins.
-/// </summary>
-public record CogsReportQuery(DateTime FromDate, DateTime ToDate, Guid? BranchId, Guid? CategoryId) : IRequest<CogsReportDto>;
-
-// ── DTOs ───────────────────────────────────────────────────────────────
-
-/// <summary>Aggregated COGS data for an entire report period.</summary>
-public record CogsReportDto(
-    IReadOnlyList<CogsItemDto> Items,
-    decimal TotalRevenue,
-    decimal TotalCogs,
-    decimal TotalGrossProfit,
-    decimal OverallMarginPercent,
-    IReadOnlyList<CogsCategoryDto> ByCategory,
-    string Currency);
-
-/// <summary>COGS analysis for a single product.</summary>
-public record CogsItemDto(
-    Guid ProductId,
-    string ProductNameAr,
-    string ProductNameEn,
-    string? CategoryNameAr,
-    string? CategoryNameEn,
-    decimal QuantitySold,
-    decimal Revenue,
-    decimal TotalCogs,
-    decimal GrossProfit,
-    decimal MarginPercent,
-    string UnitCode);
-
-/// <summary>COGS summary grouped by product category.</summary>
-public record CogsCategoryDto(
-    string CategoryNameAr,
-    string CategoryNameEn,
-    decimal Revenue,
-    decimal TotalCogs,
-    decimal GrossProfit);
+// The query record (DateOnly range; reports:view, Inventory feature), CogsReportDto and CogsCategoryDto are
+// declared in CogsReportQuery.cs, CogsItemDto in CogsItemDto.cs.
 
 // ── Handler ────────────────────────────────────────────────────────────
 

@@ -1,6 +1,4 @@
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Reports;
-using Alnerio.Domain.Common.ValueTypes;
 using Alnerio.Domain.Inventory.Aggregates;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -1,0 +1,45 @@
+using Alnerio.Domain.Printing.Entities;
+
+namespace Alnerio.Application.Printing.Documents;
+
+/// <summary>
+/// What a print document is planned against: the ticket's tenant, branch, department, type and
+/// till, and the lines to print (every line of the ticket, or one send's new lines).
+/// </summary>
+public sealed record PrintPlanInput(
+    Guid TenantId,
+    Guid BranchId,
+    Guid? DepartmentId,
+    Guid TicketTypeId,
+    Guid? TerminalId,
+    IReadOnlyList<PrintPlanLine> Lines,
+    Guid? TicketId = null);
+
+/// <summary>One line handed to the planner; the category, when known, saves a product lookup.</summary>
+public sealed record PrintPlanLine(Guid Id, Guid? ProductId, Guid? CategoryId = null);
+
+/// <summary>
+/// One planned job: the printer a target resolved to (and the printer it was moved from), the
+/// template, the lines it prints, and whether its host is away.
+/// </summary>
+public sealed record PlannedPrintJob(
+    PrintDocumentTarget FirstTarget,
+    Printer Printer,
+    Printer? MovedFrom,
+    PrintTemplate? Template,
+    NewLinesKind? Kind,
+    IReadOnlyList<Guid> LineIds,
+    PrintPlanPrinterSource Source,
+    bool HostAway,
+    bool TemplateNamed)
+{
+    /// <summary>The copies the target asks for.</summary>
+    public int Copies => FirstTarget.Copies;
+}
+
+/// <summary>A target that produced no job, and why.</summary>
+public sealed record PrintPlanSkip(
+    Guid TargetId,
+    PrintPlanSkipReason Reason,
+    Guid? PrinterId = null,
+    string? PrinterName = null);
