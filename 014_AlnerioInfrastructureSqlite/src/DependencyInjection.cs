@@ -1,5 +1,4 @@
 using Alnerio.Application.Backup;
-using Alnerio.Application.Catalog.BundlePricing;
 using Alnerio.Application.Catalog.DailyAvailability;
 using Alnerio.Application.Catalog.Pricing;
 using Alnerio.Application.Common.Interfaces;

@@ -12,9 +12,9 @@ public sealed class DesktopBootModeResolver
         {
             case DesktopDatabaseCommitState.NeverCommitted:
                 return ResolveNeverCommitted(configuration);
-            case DesktopDatabaseCommitState.CommittedLocal:
+            case DesktopDatabaseCommitState.LocalCommitted:
                 return DesktopDatabaseSelection.Local(DesktopDatabaseReason.CommittedLocal, null);
-            case DesktopDatabaseCommitState.CommittedShared:
+            case DesktopDatabaseCommitState.SharedCommitted:
                 return ResolveCommittedShared(encryptedConfig);
             // Any unknown commit state is treated as if nothing had been committed, which falls
             // back to Local.

@@ -1,14 +1,8 @@
 using System.Security.Claims;
 using Alnerio.Application;
 using Alnerio.Application.Common;
-using Alnerio.Application.Modifiers;
-using Alnerio.Application.Modifiers.Commands;
-using Alnerio.Application.Modifiers.Queries;
-using Alnerio.Application.InventoryItemPricing.Queries;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Entities;
-using Alnerio.Domain.Exceptions;
-using MediatR;
 
 namespace Alnerio.Api.Endpoints;
 

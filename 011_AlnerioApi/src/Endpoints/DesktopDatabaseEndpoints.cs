@@ -42,9 +42,9 @@ public static class DesktopDatabaseEndpoints
             await RequireWriteAccessAsync(http, services, tenant, maintenance, setupCode, ct);
             var result = await assessment.AssessAsync(request, ct);
 
-            if (result.Overall is DatabaseAssessmentOverall.Passed or DatabaseAssessmentOverall.PassedWithWarnings)
+            if (result.Overall is DatabaseAssessmentOverall.CanInitialize or DatabaseAssessmentOverall.CanJoin or DatabaseAssessmentOverall.Ready)
             {
-                // A commit token is issued only for a passed assessment, so a failed test can
+                // A commit token is issued only for a usable assessment, so a failed test can
                 // never be committed. The existing payload is read now so the candidate's revision
                 // and installation id follow the configuration on disk at test time.
                 var candidate = BuildCandidate(request, result, configStore.TryReadPayload());
@@ -132,9 +132,9 @@ public static class DesktopDatabaseEndpoints
             IDesktopMaintenanceState maintenance) =>
         {
             var read = store.Read();
-            // Any commit state other than CommittedShared reports as "Local", including states
+            // Any commit state other than SharedCommitted reports as "Local", including states
             // where a shared commit was attempted but did not take effect.
-            var configOutcome = read.CommitState == DesktopDatabaseCommitState.CommittedShared
+            var configOutcome = read.CommitState == DesktopDatabaseCommitState.SharedCommitted
                 ? "Shared"
                 : "Local";
 

@@ -1,7 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using Alnerio.Application.DTOs;
-using Alnerio.Application.Handlers;
-using Alnerio.Domain.Enums;
 
 namespace Alnerio.Api.Endpoints;
 

@@ -1,6 +1,3 @@
-using Alnerio.Application.Logging;
-using Alnerio.Application.RuleEngine;
-using Alnerio.Domain.RuleEngine;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using System.Text.Json;

@@ -16,14 +16,14 @@ public static class VersionEndpoints
     {
         // This route is anonymous so the client can check versions and pending owner setup before
         // anyone has signed in.
-        app.MapGet("/api/version", async (ICatalogDbContext catalogDb) =>
+        app.MapGet("/api/version", async (ICatalogDbContext catalogDb, CancellationToken ct) =>
         {
             var needsOwnerSetup = false;
             // Any failure in the setup check, such as an unreachable catalog, is reported as setup
             // not needed so the version call still succeeds.
             try
             {
-                needsOwnerSetup = await OwnerOnboarding.NeedsSetupAsync(catalogDb);
+                needsOwnerSetup = await OwnerOnboarding.NeedsSetupAsync(catalogDb, ct);
             }
             catch
             {

@@ -47,8 +47,13 @@ public sealed class LicenseBackedResourceCaps : IResourceCaps
 public sealed class LicenseBackedSalesAuthorization : ISalesAuthorization
 {
     private readonly TrialStateProvider _trial;
+    private readonly LicenseStateProvider _license;
 
-    public LicenseBackedSalesAuthorization(TrialStateProvider trial) => _trial = trial;
+    public LicenseBackedSalesAuthorization(TrialStateProvider trial, LicenseStateProvider license)
+    {
+        _trial = trial;
+        _license = license;
+    }
 
     public SalesAuthorizationView Current
     {
@@ -60,7 +65,7 @@ public sealed class LicenseBackedSalesAuthorization : ISalesAuthorization
             // Reading Current once keeps state, reason and timestamps from the same snapshot.
             var snapshot = _trial.Current;
             return new SalesAuthorizationView(
-                Map(snapshot.State),
+                Map(snapshot.State, _license.Current is { State: LicenseState.Valid or LicenseState.Grace or LicenseState.ReadOnly, Payload: not null }),
                 snapshot.ReasonCode,
                 snapshot.BlockedSinceUtc,
                 snapshot.ExpiresAtUtc);
@@ -68,15 +73,15 @@ public sealed class LicenseBackedSalesAuthorization : ISalesAuthorization
     }
 
     /// <summary>
-    /// Any state other than InTrial or TrialOverGrace, including unlisted values, maps to Allowed;
-    /// only TrialOverGrace blocks sales.
+    /// Allowed is Allowed under a licence and InTrial without one; Blocked and
+    /// TimeVerificationRequired (and any unlisted value) block sales.
     /// </summary>
-    private static Application.Common.Interfaces.SalesAuthorizationDecision Map(SalesAuthorizationState state) => state switch
+    private static Application.Common.Interfaces.SalesAuthorizationDecision Map(SalesAuthorizationState state, bool licensed) => state switch
     {
-        SalesAuthorizationState.Licensed => Application.Common.Interfaces.SalesAuthorizationDecision.Allowed,
-        SalesAuthorizationState.InTrial => Application.Common.Interfaces.SalesAuthorizationDecision.InTrial,
-        SalesAuthorizationState.TrialOverGrace => Application.Common.Interfaces.SalesAuthorizationDecision.Blocked,
-        _ => Application.Common.Interfaces.SalesAuthorizationDecision.Allowed,
+        SalesAuthorizationState.Allowed => licensed
+            ? Application.Common.Interfaces.SalesAuthorizationDecision.Allowed
+            : Application.Common.Interfaces.SalesAuthorizationDecision.InTrial,
+        _ => Application.Common.Interfaces.SalesAuthorizationDecision.Blocked,
     };
 }
 

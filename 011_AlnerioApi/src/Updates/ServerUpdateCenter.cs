@@ -11,7 +11,7 @@ namespace Alnerio.Api.Updates;
 ///     The production <see cref="IUpdateCenter" />: the bridge between the update client
 ///     (<c>Alnerio.Update.Client.Center/.History</c>) and the API. Until <see cref="Attach" /> has
 ///     been called the coordinator is null, which <see cref="Overview" /> reports as
-///     <see cref="UpdateCenterStateDto.UpstreamUnavailable" />.
+///     <see cref="UpdateCenterStateDto.CannotReach" />.
 ///
 ///     Write paths map their failures to typed conflicts: a run already under way maps to
 ///     <c>RUN_IN_PROGRESS</c>, a missing licence to <c>LICENCE_REQUIRED</c>, and the other
@@ -67,7 +67,7 @@ public sealed class ServerUpdateCenter : IUpdateCenter
             return new UpdateOverviewDto(
                 VersionEndpoints.ResolveVersion(),
                 VersionEndpoints.ResolveBuildDate(),
-                UpdateCenterStateDto.UpstreamUnavailable,
+                UpdateCenterStateDto.CannotReach,
                 null,
                 null,
                 null,
@@ -79,8 +79,8 @@ public sealed class ServerUpdateCenter : IUpdateCenter
                 null);
 
         var snapshot = coordinator.Snapshot();
-        // Probe result may be null when the updater's state is unknown. MapState treats null
-        // differently for PendingApply and Applying.
+        // Probe result may be null when the updater's state is unknown; MapState treats null
+        // on Applying as unattended.
         var executor = UpdaterServiceProbe.IsRunning(_logger);
         var state = MapState(snapshot.State, executor);
         var reader = _reader;
@@ -177,9 +177,9 @@ public sealed class ServerUpdateCenter : IUpdateCenter
 
         switch (result.Status)
         {
-            // AlreadyLatest counts as success and returns the attempt id just as a hand-off does.
-            case ApplyStagedStatus.Handed:
-            case ApplyStagedStatus.AlreadyLatest:
+            // AlreadyPending counts as success and returns the attempt id just as a hand-off does.
+            case ApplyStagedStatus.Triggered:
+            case ApplyStagedStatus.AlreadyPending:
                 return new ApplyNowResultDto(result.AttemptId);
             case ApplyStagedStatus.NothingStaged:
                 throw new UpdateConflictException("NOTHING_STAGED", result.Detail ?? "nothing staged");
@@ -244,20 +244,20 @@ public sealed class ServerUpdateCenter : IUpdateCenter
     {
         var mapped = state switch
         {
-            UpdateCenterState.Idle => UpdateCenterStateDto.Idle,
+            UpdateCenterState.NeverChecked => UpdateCenterStateDto.NeverChecked,
+            UpdateCenterState.UpToDate => UpdateCenterStateDto.UpToDate,
+            UpdateCenterState.CannotReach => UpdateCenterStateDto.CannotReach,
             UpdateCenterState.Checking => UpdateCenterStateDto.Checking,
-            UpdateCenterState.Available => UpdateCenterStateDto.Available,
-            UpdateCenterState.AwaitingRestart => UpdateCenterStateDto.AwaitingRestart,
-            UpdateCenterState.PendingApply => UpdateCenterStateDto.PendingApply,
+            UpdateCenterState.Staged => UpdateCenterStateDto.Staged,
             UpdateCenterState.Applying => UpdateCenterStateDto.Applying,
-            UpdateCenterState.InProgress => UpdateCenterStateDto.InProgress,
-            UpdateCenterState.Applied => UpdateCenterStateDto.Applied,
-            UpdateCenterState.UpstreamUnavailable => UpdateCenterStateDto.UpstreamUnavailable,
-            _ => UpdateCenterStateDto.Available
+            UpdateCenterState.LicenceRequired => UpdateCenterStateDto.LicenceRequired,
+            UpdateCenterState.RetryExhausted => UpdateCenterStateDto.RetryExhausted,
+            UpdateCenterState.Disabled => UpdateCenterStateDto.Disabled,
+            _ => UpdateCenterStateDto.Staged
         };
 
-        // A staged build that no running updater will pick up is "ready but unattended".
-        if (state == UpdateCenterState.PendingApply && executor != true)
+        // A pending apply request that no running updater will pick up is "ready but unattended".
+        if (state == UpdateCenterState.Applying && executor != true)
             return UpdateCenterStateDto.ExecutorUnavailable;
 
         // Applying re-maps only when the updater is known to have vanished.

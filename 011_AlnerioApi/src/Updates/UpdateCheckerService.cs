@@ -169,18 +169,18 @@ public sealed class UpdateCheckerService : BackgroundService
         // alongside this server's own event log.
         var recordReader = new UpdateHistoryReader(eventsPath, Path.Combine(updatesRoot, "State", ApplyHistoryFileName));
         var reconciler = new UpdateHistoryReconciler(recordReader, eventLog,
-            install: () => currentVersion,
+            currentVersion: () => currentVersion,
             committedSequence: CommittedWatermark,
             logger: _loggerFactory.CreateLogger<UpdateHistoryReconciler>());
 
         var orchestrator = new UpdateOrchestrator(manifestClient, stager, trigger, new LicenseUpdateEntitlements(_entitlements),
             _availability, acceptanceStore,
             committedSequence: CommittedWatermark,
-            installVersion: () => currentVersion,
+            currentVersion: () => currentVersion,
             options: options,
             logger: _loggerFactory.CreateLogger<UpdateOrchestrator>(),
-            history: eventLog);
-        // Scheduled runs, the signal file and the visibility endpoints all go through this one
+            historySink: eventLog);
+        // Scheduled runs and the visibility endpoints all go through this one
         // coordinator, so a manual run and a poll share one guard.
         var coordinator = new UpdateRunCoordinator(
             new OrchestratorLanes(orchestrator),
@@ -191,9 +191,9 @@ public sealed class UpdateCheckerService : BackgroundService
             options,
             ManualStopDelay,
             logger: _loggerFactory.CreateLogger<UpdateRunCoordinator>(),
-            // THE run-now signal: an administrator drops the signal file in the branch's
-            // Updates/Requests folder and gets a bounded, result-bearing cycle.
-            signalPath: Path.Combine(updatesRoot, "Requests", RequestFileName));
+            // The updater's pending request file in Updates/Requests: while it is there, a second
+            // apply is refused as already pending.
+            pendingRequestPath: Path.Combine(updatesRoot, "Requests", RequestFileName));
 
         // wire the Server visibility endpoints to the SAME coordinator the supervised
         // scheduler drives — one lifecycle authority, an operator-triggered run reflected

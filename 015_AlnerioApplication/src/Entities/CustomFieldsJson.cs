@@ -59,7 +59,7 @@ public static class CustomFieldsJson
             FieldType: f.Type.ToString(),
             IsRequired: false,
             DefaultValue: null,
-            Options: null,
+            DropdownOptions: null!,
             SortOrder: i)).ToList();
 
         return JsonSerializer.Serialize(list, Options);

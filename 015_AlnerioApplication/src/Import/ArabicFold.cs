@@ -160,7 +160,7 @@ public static class ArabicFold
         _ => c,
     };
 
-    private static bool IsJsWhiteSpace(char c) => c is
+    internal static bool IsJsWhiteSpace(char c) => c is
         '\t' or '\n' or '\u000B' or '\u000C' or '\r' or ' '
         or '\u00A0' or '\u1680' or (>= '\u2000' and <= '\u200A')
         or '\u2028' or '\u2029' or '\u202F' or '\u205F' or '\u3000' or '\uFEFF';

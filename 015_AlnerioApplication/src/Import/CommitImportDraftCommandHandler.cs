@@ -1,6 +1,7 @@
 using System.Data;
 using System.Runtime.ExceptionServices;
 using Alnerio.Application.Common.Audit;
+using Alnerio.Application.Common.Diagnostics;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Services;
@@ -54,6 +55,61 @@ public sealed partial class CommitImportDraftCommandHandler : IRequestHandler<Co
         _clock = clock;
         _logger = logger;
         _failures = failures;
+    }
+
+    // A commit that loses a race (a serialization failure or deadlock) is run again from the
+    // start, on a cleared context, up to this many times; then the caller is told to retry.
+    private const int MaxAttempts = 3;
+
+    public async Task<ImportCommitResultDto> Handle(CommitImportDraftCommand request, CancellationToken ct)
+    {
+        // The caller's standing, judged against this draft. Someone who may only work their
+        // own imports does not learn that another's exists.
+        var granted = await ImportAccess.ForAsync(_tenant, _features, ct);
+        var owned = await _db.ImportDrafts
+            .AsNoTracking()
+            .FirstOrDefaultAsync(d => d.Id == request.DraftId && d.TenantId == _tenant.TenantId, ct);
+        if (owned is null || granted.OwnDraftsOnly && owned.CreatedByUserId != _tenant.UserId)
+            throw new NotFoundException(nameof(ImportDraft), request.DraftId);
+        var access = granted.ForDraft(owned, _tenant.UserId);
+
+        bool LostRace(Exception ex) => _failures.Classify(ex) == ImportWriteFailure.LostRace;
+
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                // A lost race is expected here and retried, so it is not logged as a fault.
+                using var expected = ExpectedDatabaseFailure.Expect(LostRace);
+                return access.Project(await CommitOnceAsync(request, access, ct));
+            }
+            catch (Exception ex) when (ex is not DomainException and not OperationCanceledException)
+            {
+                // Nothing of the failed attempt may ride into the next one or into the answer.
+                _db.ChangeTracker.Clear();
+
+                switch (_failures.Classify(ex))
+                {
+                    case ImportWriteFailure.LostRace when attempt < MaxAttempts:
+                        _logger.LogInformation("Import {DraftId} commit lost a race, attempt {Attempt}; retrying",
+                            request.DraftId, attempt);
+                        continue;
+                    case ImportWriteFailure.LostRace:
+                        throw new ConflictException(ImportCodes.CommitBusy,
+                            "Another save reached this import at the same moment. Nothing was written; confirm again.");
+                    case ImportWriteFailure.Refused:
+                        throw new DomainException(ImportCodes.WriteRefused,
+                            "The database refused a row of this import. Nothing was written.")
+                        {
+                            Details = new { constraint = _failures.ConstraintOf(ex) }
+                        };
+                    default:
+                        // A programming error propagates as it was thrown.
+                        ExceptionDispatchInfo.Capture(ex).Throw();
+                        throw;
+                }
+            }
+        }
     }
 
     private async Task<ImportCommitResultDto> CommitOnceAsync(

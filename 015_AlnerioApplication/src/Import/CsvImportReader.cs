@@ -48,7 +48,7 @@ public static class CsvImportReader
 
         var headerRow = records.Current.Cells;
         var sheet = sheetKey is null
-            ? ImportHeaderMap.Choose(headerRow, mustBeUnique: true)
+            ? ImportHeaderMap.Choose(headerRow)
             : ImportColumns.All.FirstOrDefault(s => s.Key == sheetKey);
         if (sheet is null)
             throw new DomainException("IMPORT_WRONG_TEMPLATE", "The file's headers match no import sheet.");
@@ -86,7 +86,7 @@ public static class CsvImportReader
             rows.Add(new ParsedImportRow(sheet.Key, number, values, [], namesByReference));
         }
 
-        return new ParsedImportFile(rows, PlainTextToken: null);
+        return new ParsedImportFile(rows);
     }
 
     /// <summary>

@@ -1,8 +1,6 @@
 using System.Globalization;
-using Alnerio.Application.Catalog.Reads;
-using Alnerio.Application.Common.Reference;
 using Alnerio.Application.Common.Time;
-using Alnerio.Application.Import.Integration;
+using Alnerio.Application.Inventory;
 using Alnerio.Domain.Catalog;
 using Alnerio.Domain.Catalog.Enums;
 using Alnerio.Domain.Inventory.Enums;
@@ -159,17 +157,165 @@ public sealed record ImportChangeSet(
                 key, product,
                 owner?.Id,
                 linked?.InventoryItemId,
-                IsNew: isNew,
-                BaseUomId: item,
+                CreatesItem: isNew,
+                BaseUnitId: item,
                 // A dish created from a scale label stocks under that label's code, so a
                 // label arriving later finds the stock it weighs - one product, one code.
-                NewScaleCode: isNew
+                ItemBarcode: isNew
                               && ImportMatcher.CanonicalCode(linked?.Barcode) is { } scaled
                               && lookups.Index.ItemsByBarcode(scaled).Count == 0 ? scaled : null,
                 Lots: lots));
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// The plan of the given rows: the live ones (open, not skipped), in file order. Rows whose
+    /// cells do not make a write (no name, no readable quantity, no unit) plan nothing; the
+    /// evaluator reports them on their own.
+    /// </summary>
+    public static ImportChangeSet Build(IEnumerable<ImportWorkRow> rows, ImportLookups lookups)
+    {
+        var live = rows.Where(r => r.IsLive).ToList();
+        var recipes = RecipesOf(live, lookups);
+        var dishes = recipes.Select(r => r.Dish.Key).ToHashSet(StringComparer.Ordinal);
+        var lotProducts = LotProductKeys(live);
+
+        var products = live.Where(r => r.Sheet == "product")
+            .Select(r => ProductOf(r, lookups, dishes, lotProducts))
+            .ToList();
+
+        return new ImportChangeSet(
+            NewCategoriesOf(products, lookups),
+            live.Where(r => r.Sheet == "ingredient").Select(r => ItemOf(r, lookups)).ToList(),
+            products,
+            recipes,
+            live.Select(r => OpeningOf(r, lookups)).OfType<OpeningPlan>().ToList())
+        {
+            LotGroups = LotGroupsOf(live, lookups),
+        };
+    }
+
+    /// <summary>The categories product rows name that neither a stamped pick nor a live category
+    /// answers, each once by its matching key, spelled as first written.</summary>
+    private static List<string> NewCategoriesOf(List<PlannedProduct> products, ImportLookups lookups)
+    {
+        var seen = new HashSet<string>(StringComparer.Ordinal);
+        var result = new List<string>();
+        foreach (var product in products)
+        {
+            if (product.CategoryId is not null || string.IsNullOrEmpty(product.CategoryName)
+                || lookups.Index.CategoriesNamed(product.CategoryName).Count > 0)
+                continue;
+            if (seen.Add(ImportMatcher.Key(product.CategoryName)))
+                result.Add(product.CategoryName);
+        }
+        return result;
+    }
+
+    /// <summary>A product row's write. An update leaves a blank cell's field as stored; a product
+    /// with no item of its own gets one, unless it is a recipe's dish (it draws through the
+    /// recipe) or timed; a product the lot sheet stocks gets a batch-tracked one.</summary>
+    private static PlannedProduct ProductOf(ImportWorkRow row, ImportLookups lookups,
+        HashSet<string> dishes, HashSet<string> lotProducts)
+    {
+        var target = row.Action == "update" && row.Resolution.TargetId is { } id
+            ? lookups.Index.Product(id)
+            : null;
+        var reference = RefOf(row);
+        var (soldBy, _, _) = EffectiveSale(row, target);
+        var category = row.Cell("product.category");
+        Guid? categoryId = row.Resolution.CategoryId
+                           ?? (category is not null && lookups.Index.CategoriesNamed(category) is [{ } only] ? only.Id : null);
+
+        // The item is made in the base unit the sale way names; without that unit there is
+        // nothing to make it in (an opening then reports the missing unit).
+        Guid? itemUnit = lookups.FindUnit(ImportRules.BaseUnitNameFor(soldBy))?.Id;
+        bool createsItem = (target is null || target is { InventoryItemId: null, HasRecipe: false, IsTimed: false })
+                           && !dishes.Contains(reference.Key)
+                           && itemUnit is not null;
+        bool lots = lotProducts.Contains(reference.Key);
+        string? barcode = ImportMatcher.CanonicalCode(row.Cell("product.barcode"));
+
+        return new PlannedProduct(
+            row.Id,
+            target?.Id,
+            row.Cell("product.nameAr") ?? target?.NameAr ?? string.Empty,
+            row.Cell("product.nameEn") ?? target?.NameEn ?? string.Empty,
+            category ?? string.Empty,
+            categoryId,
+            ImportRowValidator.Number(row.Cells, "product.price"),
+            barcode,
+            ScaleBarcode.NormalizeCode(row.Cell("product.scaleCode")),
+            row.Cell("product.soldBy") is not null ? soldBy : null,
+            DecimalsCell(row),
+            soldBy,
+            createsItem,
+            createsItem ? itemUnit : null,
+            ItemBarcode: createsItem ? barcode ?? ImportMatcher.CanonicalCode(target?.Barcode) : null,
+            ChangesFields: !row.Resolution.ProductReference,
+            ItemTracking: lots ? "Batch" : "Basic",
+            ItemCosting: lots ? "FEFO" : "WeightedAverage");
+    }
+
+    /// <summary>An ingredient row's write: an update leaves blank cells as stored; a new item takes
+    /// the sheet's defaults (stocked, basic tracking, weighted average).</summary>
+    private static PlannedItem ItemOf(ImportWorkRow row, ImportLookups lookups)
+    {
+        Guid? existing = row.Action == "update" ? row.Resolution.TargetId : null;
+        var columns = ImportColumns.Ingredients;
+        return new PlannedItem(
+            row.Id,
+            existing,
+            row.Cell("ingredient.nameAr"),
+            row.Cell("ingredient.nameEn"),
+            row.Cell("ingredient.sku"),
+            ImportMatcher.CanonicalCode(row.Cell("ingredient.barcode")),
+            Canonical(columns.Column("ingredient.itemType"), ImportRules.ItemTypes, row.Cell("ingredient.itemType"), "Stocked")!,
+            Canonical(columns.Column("ingredient.tracking"), ImportRules.TrackingModes, row.Cell("ingredient.tracking"), "Basic")!,
+            Canonical(columns.Column("ingredient.costing"), ImportRules.CostingMethods, row.Cell("ingredient.costing"), "WeightedAverage"),
+            existing is null ? lookups.FindUnit(row.Cell("ingredient.unit"))?.Id : null);
+    }
+
+    /// <summary>The recipes the recipe rows describe, one per dish in the order its first line
+    /// appears. Each line's quantity is also carried in its ingredient's base unit when the two
+    /// units share a group.</summary>
+    private static List<PlannedRecipe> RecipesOf(List<ImportWorkRow> live, ImportLookups lookups)
+    {
+        var ingredientRows = live.Where(r => r.Sheet == "ingredient").ToDictionary(r => r.Id);
+        var byDish = new Dictionary<string, (ImportRef Dish, List<PlannedRecipeLine> Lines)>(StringComparer.Ordinal);
+        var order = new List<string>();
+
+        foreach (var row in live.Where(r => r.Sheet == "recipe"))
+        {
+            if (DishOf(row.Resolution) is not { } dish
+                || IngredientOf(row.Resolution) is not { } ingredient
+                || ImportRowValidator.Number(row.Cells, "recipe.quantity") is not { } quantity
+                || lookups.FindUnit(row.Cell("recipe.unit")) is not { } unit)
+            {
+                continue;
+            }
+
+            LookupUnit? baseUnit = ingredient.ExistingId is { } itemId
+                ? lookups.Index.Item(itemId) is { } item ? lookups.UnitById(item.BaseUomId) : null
+                : ingredient.RowId is { } rowId && ingredientRows.TryGetValue(rowId, out var itemRow)
+                    ? lookups.FindUnit(itemRow.Cell("ingredient.unit"))
+                    : null;
+            decimal? baseQuantity = baseUnit is { Factor: > 0 } && UnitGroups.Same(unit.Group, baseUnit.Group)
+                ? Math.Round(quantity * unit.Factor / baseUnit.Factor, ImportRowValidator.StockDecimals, MidpointRounding.AwayFromZero)
+                : null;
+
+            if (!byDish.TryGetValue(dish.Key, out var recipe))
+            {
+                byDish[dish.Key] = recipe = (dish, []);
+                order.Add(dish.Key);
+            }
+            recipe.Lines.Add(new PlannedRecipeLine(row.Id, ingredient, quantity, unit.Id,
+                baseQuantity, baseQuantity is null ? null : baseUnit!.Id));
+        }
+
+        return order.Select(k => new PlannedRecipe(byDish[k].Dish, byDish[k].Lines)).ToList();
     }
 
     /// <summary>
@@ -261,7 +407,7 @@ public sealed record ImportChangeSet(
             // No product unit behind it: a purchased item is 1:1 with its unit - one EACH,
             // bought and received in whole units.
             return new OpeningPlan(row.Id, RefOf(row), bareQuantity, bareQuantity, bareCost,
-                unitId, noStockHere, UnitFactor: 1);
+                unitId, noStockHere, Factor: 1);
         }
 
         if (ImportRowValidator.Number(row.Cells, "product.openingQuantity") is not { } quantity
@@ -292,7 +438,7 @@ public sealed record ImportChangeSet(
         if (target?.InventoryItemId is { } itemId && lookups.Index.Item(itemId) is { } item)
             return new OpeningPlan(row.Id, ImportRef.To(item.Id), quantity, quantity * stockFactor, perUnit,
                 item.BaseUomId, !lookups.StockInStore.ContainsKey(item.Id),
-                UnitFactor: stockFactor);
+                Factor: stockFactor);
 
         // A product's physical unit: held when the selling unit is, the unit's default for
         // its ability otherwise.
@@ -300,7 +446,7 @@ public sealed record ImportChangeSet(
         var expected = lookups.FindUnit(ImportRules.BaseUnitNameFor(unit));
         // An unlinked or new product always opens as first stock in the item its own row creates.
         return new OpeningPlan(row.Id, ImportRef.NewFrom(row.Id), quantity, quantity * stockFactor, perUnit,
-            expected?.Id ?? Guid.Empty, true, UnitFactor: stockFactor);
+            expected?.Id ?? Guid.Empty, true, Factor: stockFactor);
     }
 
     /// <summary>One row's itemized update: the live fields that differ from how the file

@@ -16,8 +16,8 @@ public sealed record ImportColumnsDto(
     public static ImportColumnsDto Current() => new(
         "setup",
         1,
-        ImportColumns.NotImported(ar: true),
-        ImportColumns.NotImported(ar: false),
+        ImportColumns.NotImported(arabic: true),
+        ImportColumns.NotImported(arabic: false),
         ImportColumns.All.Select(s => new ImportSheetDto(
             s.Key, s.NameAr, s.NameEn,
             s.Columns.Select(c => new ImportColumnDto(

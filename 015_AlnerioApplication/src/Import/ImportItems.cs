@@ -1,7 +1,3 @@
-using Alnerio.Application.Costing;
-using Alnerio.Domain.Abstractions;
-using Alnerio.Domain.Shared;
-using Alnerio.Domain.Stock;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Alnerio.Application.Import;

@@ -51,7 +51,7 @@ public static class ImportRowValidator
             problems.Add(new(id, "IMPORT_REQUIRED"));
     }
 
-    public static decimal? Number(IReadOnlyDictionary<string, string> row, string id, List<ImportProblem>? problems)
+    public static decimal? Number(IReadOnlyDictionary<string, string> row, string id, List<ImportProblem>? problems = null)
     {
         // An empty cell comes back as null, which ReadNumber receives; only the Number kind yields
         // a value. Any other kind returns null, so "missing" and "unreadable" look the same to the

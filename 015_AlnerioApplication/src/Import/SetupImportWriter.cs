@@ -5,6 +5,7 @@ using Alnerio.Application.Inventory.Services;
 using Alnerio.Application.Inventory.Stores;
 using Alnerio.Domain.Catalog;
 using Alnerio.Domain.Catalog.Aggregates;
+using Alnerio.Domain.Catalog.Enums;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Identity.Entities;
 using Alnerio.Domain.Inventory;
@@ -186,74 +187,94 @@ public sealed class SetupImportWriter(ITenantDbContext db, ICurrentTenantService
 
         foreach (var row in changes.Products)
         {
-            // Normalizing and validating run before any lookup, so an invalid scale code throws
-            // before this row changes anything.
+            // The scale code was normalized by the plan; the product's own setter validates it,
+            // so an invalid code throws before this row changes anything.
             var scaleCode = ScaleBarcode.NormalizeCode(row.ScaleCode);
-            ScaleBarcode.EnsureValid(scaleCode);
 
             // Blank or unknown categories give null. An existing product then keeps its category,
             // and a new one has none.
-            var categoryId = ImportMatcher.CategoryKey(row.Category) is { } key && categories.TryGetValue(key, out var found)
-                ? found : (Guid?)null;
+            var categoryId = row.CategoryId
+                ?? (categories.TryGetValue(ImportMatcher.Key(row.CategoryName), out var found) ? found : (Guid?)null);
 
             if (row.ExistingId is { } existingId)
             {
                 var product = await this.db.Products
                     .FirstAsync(x => x.Id == existingId && x.TenantId == this.tenant.TenantId, ct);
 
-                product.NameAr = row.NameAr ?? product.NameAr;
-                product.NameEn = row.NameEn ?? product.NameEn;
-                product.Sku = ImportMatcher.CanonicalCode(row.Sku) ?? product.Sku;
-                product.Barcode = scaleCode ?? product.Barcode;
-                product.BarcodeType = ScaleBarcode.BarcodeTypeFor(scaleCode, product.BarcodeType);
-                product.Description = row.Description ?? product.Description;
-                product.Notes = row.Notes ?? product.Notes;
-                product.CategoryId = categoryId ?? product.CategoryId;
-                product.SectionId = row.SectionId ?? product.SectionId;
-                product.Availability = row.Availability ?? product.Availability;
-                // Only values above 1 change the minimum sale count. A new product falls back to
-                // 1.
-                if (row.SaleUnitId is { Value: > 1 })
+                // A reference row (a product named only to stock it) changes none of its fields.
+                if (row.ChangesFields)
                 {
-                    product.MinSaleUnitCount = row.SaleUnitId.Value;
+                    product.Update(
+                        string.IsNullOrWhiteSpace(row.NameAr) ? product.NameAr : row.NameAr,
+                        string.IsNullOrWhiteSpace(row.NameEn) ? product.NameEn : row.NameEn,
+                        categoryId ?? product.CategoryId,
+                        row.Barcode ?? product.Barcode,
+                        product.EtaItemCode);
+                    if (row.Price is { } price)
+                    {
+                        product.UpdatePrice(price, product.Currency);
+                    }
+
+                    Catalog.ProductSaleSettings.Apply(product, row.SoldBy, null, row.Decimals, null);
+                    if (scaleCode is not null)
+                    {
+                        product.SetScaleCode(scaleCode);
+                    }
                 }
 
-                product.MarkModified();
+                // A product with no item of its own yet gets one, the same as a new product.
+                if (row.CreatesItem)
+                {
+                    var own = this.NewItem(row, product.NameAr, product.NameEn);
+                    product.LinkInventoryItem(own.Id);
+                    newIds.Add(own.Id);
+                }
+
+                product.ModifiedBy = this.tenant.UserId.ToString();
+                product.ModifiedAt = this.clock.GetUtcNow().UtcDateTime;
                 outcomes[row.RowId] = new ImportRowOutcome("updated", product.Id, product.InventoryItemId);
                 continue;
             }
 
-            // Every new product gets an item of its own: stocked, untracked and FEFO, using the
-            // row's required base unit.
-            var item = InventoryItem.Create(
-                this.tenant.TenantId, null, row.NameAr, row.NameEn ?? string.Empty, "Stocked", "None", row.BaseUnitId!.Value, "FEFO");
+            var product2 = Product.Create(
+                this.tenant.TenantId, row.NameAr, row.NameEn, ProductType.Simple, row.Price ?? 0m,
+                categoryId: categoryId, barcode: row.Barcode);
+            product2.CreatedBy = this.tenant.UserId.ToString();
+            product2.CreatedAt = this.clock.GetUtcNow().UtcDateTime;
+            Catalog.ProductSaleSettings.Apply(product2, row.EffectiveSoldBy, null, row.Decimals, null);
+            product2.SetScaleCode(scaleCode);
 
-            item.SKU = $"INV-{item.Id.ToString("N").Substring(0, 8).ToUpperInvariant()}";
-            this.db.InventoryItems.Add(item);
-
-            var product2 = Product.Create(this.tenant.TenantId, item.Id, row.NameAr, row.NameEn ?? string.Empty, scaleCode, ScaleBarcode.BarcodeTypeFor(scaleCode));
-            product2.Description = row.Description;
-            product2.Notes = row.Notes;
-            product2.CategoryId = categoryId;
-            product2.SectionId = row.SectionId;
-            product2.Sku = ImportMatcher.CanonicalCode(row.Sku);
-            product2.MinSaleUnitCount = row.SaleUnitId is { Value: > 1 } ? row.SaleUnitId.Value : 1m;
-            // An empty availability leaves the value Product.Create chose.
-            if (row.Availability is { Length: > 0 } availability)
+            // A new product gets an item of its own, unless it is a recipe's dish: stocked, using
+            // the base unit its sale way names.
+            if (row.CreatesItem)
             {
-                product2.Availability = availability;
+                var item = this.NewItem(row, product2.NameAr, product2.NameEn);
+                product2.LinkInventoryItem(item.Id);
+                newIds.Add(item.Id);
             }
 
             this.db.Products.Add(product2);
 
-            newIds.Add(item.Id);
             // RecordId holds the product and ItemId holds its item. Recipes resolve dishes through
             // RecordId.
-            outcomes[row.RowId] = new ImportRowOutcome("created", product2.Id, item.Id);
+            outcomes[row.RowId] = new ImportRowOutcome("created", product2.Id, product2.InventoryItemId);
         }
 
         await this.ZeroRowsAsync(newIds, ct);
         await this.db.SaveChangesAsync(ct);
+    }
+
+    /// <summary>A product's own default item: stocked, in the base unit the plan chose, tracked
+    /// and costed as the plan says, with the item barcode the row gives.</summary>
+    private InventoryItem NewItem(PlannedProduct row, string nameAr, string nameEn)
+    {
+        var item = InventoryItem.Create(
+            this.tenant.TenantId, null, nameAr, nameEn, "Stocked", row.ItemTracking, row.NewItemUnitId ?? Guid.Empty, row.ItemCosting);
+
+        item.SKU = $"INV-{item.Id.ToString("N").Substring(0, 8).ToUpperInvariant()}";
+        item.Barcode = row.ItemBarcode;
+        this.db.InventoryItems.Add(item);
+        return item;
     }
 
     // ---- recipes ----
@@ -376,7 +397,7 @@ public sealed class SetupImportWriter(ITenantDbContext db, ICurrentTenantService
                 if (!stocks.ContainsKey(itemId))
                 {
                     stocks[itemId] = this.db.BranchStocks
-                        .Add(BranchStock.Create(this.tenant.TenantId, store, itemId)).Entity;
+                        .Add(BranchStock.Create(this.tenant.TenantId, store, itemId, 0m, 0m)).Entity;
                 }
 
                 continue;
@@ -502,7 +523,8 @@ public sealed class SetupImportWriter(ITenantDbContext db, ICurrentTenantService
                     this.db,
                     this.tenant.TenantId,
                     this.tenant.UserId,
-                    new StockReceiptLine(item, unit, unit, store, lot.BaseQuantity, lot.BaseCost, lot.BatchNumber, ExpiryDate: lot.ExpiryDate, Reference: "OpeningStock"),
+                    new StockReceiptLine(item, unit, unit, store, lot.BaseQuantity, lot.BaseCost, lot.BatchNumber, lot.ExpiryDate, null, null, null, null,
+                        ReasonCode: MovementReasonCodes.OpeningStock),
                     ct);
 
                 // Looks the lot up again to get the batch id the receipt created or merged into.
@@ -534,7 +556,7 @@ public sealed class SetupImportWriter(ITenantDbContext db, ICurrentTenantService
             foreach (var store in stores)
             {
                 // Added to the context only; the caller's save writes these rows.
-                this.db.BranchStocks.Add(BranchStock.Create(this.tenant.TenantId, store, itemId));
+                this.db.BranchStocks.Add(BranchStock.Create(this.tenant.TenantId, store, itemId, 0m, 0m));
             }
         }
     }

@@ -31,10 +31,9 @@ public sealed class UploadImportDraftCommandHandler
     {
         var tid = tenant.TenantId;
 
-        // The record copy is taken before OwnsDraft is set, so the change stays on this request's
+        // The record copy is taken with OwnsDraft set, so the change stays on this request's
         // own copy of the access check.
-        var access = (await ImportAccess.ForAsync(tenant, features, ct)) with { };
-        access.OwnsDraft = true;
+        var access = (await ImportAccess.ForAsync(tenant, features, ct)) with { OwnsDraft = true };
         // Every sheet is tried; the upload is refused only when no sheet at all could be written.
         var refused = ImportColumns.All.Select(s => access.SheetRefusal(s.Key)).ToList();
         if (refused.All(r => r is not null))

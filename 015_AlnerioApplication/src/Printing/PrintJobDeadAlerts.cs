@@ -1,5 +1,8 @@
 using Alnerio.Application.Common.Interfaces;
+using Alnerio.Application.Notifications;
+using Alnerio.Domain.Common.Entities;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.Printing;
 
@@ -30,5 +33,55 @@ public static class PrintJobDeadAlerts
             .Where(u => u.TenantId == tenantId && u.IsActive
                 && u.RoleId != null && managerRoles.Contains(u.RoleId.Value))
             .Select(u => u.Id).ToListAsync(ct);
+    }
+
+    /// <summary>Rings the bell for each dead job: its creator, the users signed in at the till
+    /// it came from, and the tenant's managers. A failure to ring is only logged.</summary>
+    public static async Task RingAsync(
+        ITenantDbContext db, IReadOnlyCollection<Guid> jobIds, TillUsersLookup? tillUsers, ILogger logger, CancellationToken ct)
+    {
+        if (jobIds.Count == 0) return;
+
+        try
+        {
+            var jobs = await db.PrintJobs.AsNoTracking()
+                .Where(j => jobIds.Contains(j.Id) && j.Status == "Dead")
+                .Select(j => new
+                {
+                    j.Id, j.TenantId, j.CreatedByUserId, j.OriginTerminalId, j.ErrorMessage,
+                    PrinterAr = j.Printer.DisplayNameAr, PrinterEn = j.Printer.DisplayNameEn, PrinterName = j.Printer.Name,
+                })
+                .ToListAsync(ct);
+
+            var managers = new Dictionary<Guid, List<Guid>>();
+            foreach (var job in jobs)
+            {
+                if (!managers.TryGetValue(job.TenantId, out var tenantManagers))
+                    managers[job.TenantId] = tenantManagers = await ManagersAsync(db, job.TenantId, ct);
+
+                var recipients = new List<Guid>(tenantManagers);
+                if (job.CreatedByUserId != Guid.Empty) recipients.Add(job.CreatedByUserId);
+                if (tillUsers is not null && job.OriginTerminalId is { } terminalId)
+                    recipients.AddRange(await tillUsers(job.TenantId, terminalId, ct));
+
+                var body = LocalizedNotification.Encode("printJobDead", new Dictionary<string, object?>
+                {
+                    ["nameAr"] = job.PrinterAr,
+                    ["nameEn"] = job.PrinterEn,
+                    ["printer"] = Alnerio.Domain.Printing.Entities.Printer.ShownNameOf(job.PrinterAr, job.PrinterEn, job.PrinterName),
+                    ["error"] = job.ErrorMessage,
+                });
+
+                foreach (var userId in recipients.Distinct())
+                    db.Notifications.Add(Notification.Create(job.TenantId, userId, body, "error", Source));
+            }
+
+            await db.SaveChangesAsync(ct);
+            logger.LogWarning("{Count} dead print job(s) rang the bell", jobs.Count);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            logger.LogWarning(ex, "Could not ring the dead-job alert for {Count} print job(s)", jobIds.Count);
+        }
     }
 }

@@ -206,13 +206,13 @@ public static class ZReportCalculator
         // Customer transaction amounts are integer minor units. The cast to decimal before
         // dividing by 100 keeps the cents, so 1250 becomes 12.50.
         var rmaCustomerCredits = (decimal)(
-            await db.CustomerTransactions.Where(t => t.ShiftId == shift.Id && t.Type == Domain.Customers.CustomerTransactionType.Credit)
+            await db.CustomerTransactions.Where(t => t.ShiftId == shift.Id && t.Type == Domain.Customers.Enums.TransactionType.Charge)
                 .SumAsync(t => t.Amount, ct)
-            - await db.CustomerTransactions.Where(t => t.ShiftId == shift.Id && t.Type == Domain.Customers.CustomerTransactionType.Reversal)
+            - await db.CustomerTransactions.Where(t => t.ShiftId == shift.Id && t.Type == Domain.Customers.Enums.TransactionType.Refund)
                 .SumAsync(t => t.Amount, ct)) / 100m;
 
         var rmaCreditsPaid = (decimal)
-            await db.CustomerTransactions.Where(t => t.ShiftId == shift.Id && t.Type == Domain.Customers.CustomerTransactionType.Redemption)
+            await db.CustomerTransactions.Where(t => t.ShiftId == shift.Id && t.Type == Domain.Customers.Enums.TransactionType.Payment)
                 .SumAsync(t => t.Amount, ct) / 100m;
 
         var tillNames = await TillNamesAsync(db, shift, ct);

@@ -264,7 +264,7 @@ public class Ticket : AggregateRoot, ITenantScoped
     public Payment AddPayment(
         string paymentMethodId, string paymentMethodName,
         decimal amount, string currency, string paymentType,
-        Guid userId, Guid? shiftId = null)
+        Guid userId, Guid? shiftId = null, decimal changeAmount = 0m, string? idempotencyKey = null)
     {
         EnsureNotClosedOrVoided();
         if (amount <= 0) throw new DomainException("PAYMENT_AMOUNT_INVALID", "Payment amount must be positive.");
@@ -275,7 +275,7 @@ public class Ticket : AggregateRoot, ITenantScoped
 
         var payment = new Payment(
             TenantId, Id, paymentMethodId, paymentMethodName,
-            amount, currency, paymentType, null, 0m, shiftId, null);
+            amount, currency, paymentType, idempotencyKey, changeAmount, shiftId, null);
 
         _payments.Add(payment);
         TotalPaid = _payments.Sum(p => p.Amount);

@@ -270,8 +270,14 @@ public static class ReceiptDeliveryStates
     /// <summary>§10.4: confirmed-unsent fallback; not a spool failure and not manually markable.</summary>
     public const string Unavailable = "Unavailable";
 
+    /// <summary>An operator asked for the receipt to be printed again; its recovery is pending.</summary>
+    public const string ReprintRequested = "ReprintRequested";
+
+    /// <summary>The operator cancelled the receipt's delivery; terminal.</summary>
+    public const string Voided = "Voided";
+
     /// <summary>States a sweeper must not overwrite — a human, or the service, said so.</summary>
-    public static bool IsSticky(string state) => state is Confirmed or Unknown or Unavailable;
+    public static bool IsSticky(string state) => state is Confirmed or Unknown or Unavailable or Voided;
 
     /// <summary>States the §13.5 report surfaces.</summary>
     public static bool NeedsAttention(string state) => state is Uncertain or Failed or Unavailable;
@@ -281,7 +287,7 @@ public static class ReceiptDeliveryStates
     /// </summary>
     public static readonly IReadOnlyList<string> All = new[]
     {
-        Pending, Printed, Uncertain, Failed, Confirmed, Unknown, Unavailable,
+        Pending, Printed, Uncertain, Failed, Confirmed, Unknown, Unavailable, ReprintRequested, Voided,
     };
 }
 

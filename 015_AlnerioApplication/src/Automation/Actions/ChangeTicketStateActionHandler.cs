@@ -165,15 +165,16 @@ public class ChangeTicketStateActionHandler : IRuleActionHandler
         try
         {
             var writer = context.Services.GetRequiredService<TicketStatusWriter>();
-            // CurrentStateId passes on the raw stored id, which is null when the initial state was
+            // ExpectedStateId passes on the raw stored id, which is null when the initial state was
             // only assumed. It does not pass on the resolved currentState.
             applied = await writer.SetAsync(
                 new TicketStatusChange(
                     TicketId: ticketId.Value,
                     GroupId: target.GroupId,
                     StateId: target.StateId,
-                    CurrentStateId: heldId,
-                    Source: TicketStatusSource.Rule),
+                    ExpectedStateId: heldId,
+                    Source: TicketStatusSource.Rule,
+                    UserId: context.Event.UserId),
                 ct);
         }
         catch (Exception ex) when (ex is DomainException or NotFoundException)

@@ -203,7 +203,7 @@ public class ReverseInventoryActionHandler : IRuleActionHandler
                     uomId: d.UomId,
                     quantity: restoredCredit,
                     costPerUnit: d.CostPerUnit,
-                    userId: userId,
+                    createdByUserId: userId,
                     batchStockId: d.BatchStockId,
                     referenceType: "Ticket",
                     referenceId: ticketId,

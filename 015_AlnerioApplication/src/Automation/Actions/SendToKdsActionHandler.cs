@@ -6,6 +6,7 @@ using Alnerio.Domain.Catalog.Aggregates;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Identity.Entities;
 using Alnerio.Domain.KDS.Entities;
+using Alnerio.Domain.KDS.Enums;
 using Alnerio.Domain.POS.Entities;
 using Alnerio.Domain.POS.Enums;
 using Alnerio.Domain.Settings.Entities;
@@ -188,8 +189,7 @@ public class SendToKdsActionHandler : IRuleActionHandler
             .Where(kt => kt.TicketId == ticketId
                 && kt.StationId == targetStationId.Value
                 && kt.State != KdsTicketState.Served
-                && kt.State != KdsTicketState.Voided
-                && kt.State != KdsTicketState.Expired)
+                && kt.State != KdsTicketState.Voided)
             .OrderByDescending(kt => kt.CreatedAt)
             .Select(kt => new { Id = kt.Id, LineCount = kt.OrderLines.Count })
             .FirstOrDefaultAsync(ct);

@@ -38,6 +38,9 @@ public partial class UpdateEntityStateActionHandler : IRuleActionHandler
     /// <inheritdoc />
     public string ActionType => "UpdateEntityState";
 
+    /// <summary>The <c>newState</c> that names the entity type's own default state.</summary>
+    public const string DefaultStateToken = "@default";
+
     /// <inheritdoc />
     public ActionExecutionMode ExecutionMode => ActionExecutionMode.Transactional;
 
@@ -227,9 +230,9 @@ public partial class UpdateEntityStateActionHandler : IRuleActionHandler
                 // loop moves on to the remaining entities.
                 await context.Services.GetRequiredService<IUserNotificationService>()
                     .SendEntityStateChangedAsync(entity.TenantId, new EntityStateChangedNotification(
-                        EntityInstanceId: entity.Id,
+                        EntityId: entity.Id,
                         EntityTypeId: entity.EntityTypeId,
-                        State: resolvedState,
+                        NewState: resolvedState,
                         TicketId: ticketId,
                         TicketNumber: ticketSnapshot?.TicketNumber,
                         TicketDisplayNumber: ticketSnapshot?.DisplayNumber), ct);

@@ -20,7 +20,7 @@ public partial class PaymentAddedDescriptor : IEventTypeDescriptor
     public PaymentAddedDescriptor()
     {
         // Field keys are the paths conditions read; the last two list fields pass false and true
-        // positionally, unlike the named Searchable and Values elsewhere.
+        // positionally, unlike the named Options elsewhere.
         Fields = new List<EventFieldDescriptor>
         {
             new("ticket.id",         "الفاتورة (رقم داخلي)", "Ticket ID",      EventFieldType.Number),

@@ -19,7 +19,7 @@ public partial class TicketKitchenReadyDescriptor : IEventTypeDescriptor
     public TicketKitchenReadyDescriptor()
     {
         // Both ticket.typeId and ticket.ticketTypeId are listed with the same label; only typeId
-        // is searchable, and rules must pick the key the event data actually carries.
+        // is flagged (IsLegacy) as the contextual alias, and rules must pick the key the event data actually carries.
         Fields = new List<EventFieldDescriptor>
         {
             new("ticket.id",        "الفاتورة (رقم داخلي)",   "Ticket ID",   EventFieldType.Number),

@@ -16,7 +16,7 @@ public partial class TicketTypeChangedDescriptor : IEventTypeDescriptor
 
     public TicketTypeChangedDescriptor()
     {
-        // Old and new type come as both id and code; only the new id is searchable.
+        // Old and new type come as both id and code; rules address them by key.
         // ticket.ticketTypeId is also listed so shared ticket conditions still apply here.
         Fields = new List<EventFieldDescriptor>
         {

@@ -11,7 +11,7 @@ namespace Alnerio.Application.Automation.StatusGroups;
 /// <param name="ExpectedStateId">The expected current state (optimistic concurrency).</param>
 /// <param name="Source">What triggered this change.</param>
 /// <param name="UserId">The user making the change.</param>
-/// <param name="HasPermission">Delegate to check permissions.</param>
+/// <param name="HasPermission">Delegate to check permissions; null (a rule) skips the checks.</param>
 /// <param name="Reason">Optional reason for the change.</param>
 public record TicketStatusChange(
     Guid TicketId,
@@ -20,7 +20,7 @@ public record TicketStatusChange(
     Guid? ExpectedStateId,
     TicketStatusSource Source,
     Guid? UserId,
-    Func<string, bool> HasPermission,
+    Func<string, bool>? HasPermission = null,
     string? Reason = null,
     Guid? DrawerTerminalId = null
 );

@@ -158,7 +158,7 @@ public class GetScreenItemsQueryHandler(
                     i.X, i.Y,
                     i.Width, i.Height,
                     i.BorderRadius,
-                    i.DisplayText, act, IsSlot: true);
+                    i.DisplayText, act, IsOnScreen: true);
             })
             .ToList();
 
@@ -174,7 +174,7 @@ public class GetScreenItemsQueryHandler(
                 ar.Id, ar.Id, ar.Name, ar.CurrentState,
                 nextSort++,
                 0, 0, 0, 0, 8, null,
-                @as, IsSlot: false));
+                @as, IsOnScreen: false));
         }
 
         // The list always holds the saved tiles in order first, then the empty slots in name

@@ -31,14 +31,14 @@ public class ListFinancialTransactionsQueryHandler
     {
         // Every query below filters on this tenant id; rows from other tenants must never reach
         // the ledger or its totals.
-        var tenantId = _tenant.Context.TenantId;
+        var tenantId = _tenant.TenantId;
         var cal = await _calendar.GetAsync(ct);
 
         // Janela do dia comercial em UTC — uma vez por página.
-        var fromUtc = cal.DayStart(request.FromDate ?? request.ToDate ?? cal.CurrentDateLocal().AddDays(-30));
-        // ToDate is inclusive: DayEnd of the following day becomes the exclusive upper bound,
+        var fromUtc = cal.StartUtc(request.FromDate ?? request.ToDate ?? cal.Today().AddDays(-30));
+        // ToDate is inclusive: the start of the following day becomes the exclusive upper bound,
         // paired with the strict "<" filters.
-        var toUtcExclusive = cal.DayEnd((request.ToDate ?? cal.CurrentDateLocal()).AddDays(1));
+        var toUtcExclusive = cal.StartUtc((request.ToDate ?? cal.Today()).AddDays(1));
 
         // Type names are matched exactly after trimming, so "sale" does not select "Sale"; an
         // empty Types string means every type.
@@ -47,20 +47,6 @@ public class ListFinancialTransactionsQueryHandler
 
         // Agregados precisam de TODAS as linhas (pré-paginação) — materializa o lote completo.
         var rowsForTotals = new List<FinancialTransactionDto>();
-
-        // Recebimentos já lançados por ticket (total e parcela em dinheiro), em centavos.
-        var postedPays = await (
-            from pm in _db.PaymentsByMethod.AsNoTracking()
-            where pm.TenantId == tenantId
-                && pm.PaidAt >= fromUtc && pm.PaidAt < toUtcExclusive
-            select new { pm.TicketId, pm.Amount, pm.IsCash }).ToListAsync(ct);
-
-        // Amounts are stored in cents; for example 1250 + 375 gives Old = 16.25. Cash counts only
-        // IsCash rows.
-        var ticketCollections = postedPays.GroupBy(x => x.TicketId)
-            .ToDictionary(g => g.Key, g => (
-                Old: (decimal)g.Sum(x => x.Amount) / 100m,
-                Cash: (decimal)g.Where(x => x.IsCash).Sum(x => x.Amount) / 100m));
 
         // Vendas — pagamentos do período por ticket, somados em memória.
         var sales = await (
@@ -72,11 +58,12 @@ public class ListFinancialTransactionsQueryHandler
             select new
             {
                 TicketId = t.Id, t.TicketNumber, t.DisplayNumber,
-                Amount = (decimal)p.BaseAmount / 100m,
-                PaymentType = p.PaymentMethod.ToString(),
-                Currency = p.BaseCurrency,
+                p.Amount,
+                p.PaymentType,
+                p.Currency,
                 p.PaidAt,
-                CustomerName = c != null ? c.Name : null
+                CustomerName = c != null ? c.Name : null,
+                t.CustomerId
             })
             .ToListAsync(ct);
 
@@ -85,26 +72,24 @@ public class ListFinancialTransactionsQueryHandler
             rowsForTotals.AddRange(sales.GroupBy(x => x.TicketId)
             .Select(g =>
             {
-                // A ticket with no posted payments gets the default tuple (0, 0), so nothing is
-                // subtracted.
-                var paid = ticketCollections.GetValueOrDefault(g.Key);
-                // Gross is this period's ticket payments minus amounts already posted; for example
-                // 100 paid and 40 posted gives a row of 60, which can be zero or negative.
+                // Gross is this period's ticket payments, refunds (negative pieces) included, so
+                // a row can be zero or negative.
                 return new
                 {
                     Id = g.Key, g.First().TicketNumber, g.First().DisplayNumber,
-                    Gross = g.Sum(x => x.Amount) - paid.Old,
-                    CashGross = g.Where(x => x.PaymentType == "Cash").Sum(x => x.Amount) - paid.Cash,
+                    Gross = g.Sum(x => x.Amount),
+                    CashGross = g.Where(x => x.PaymentType == "Cash").Sum(x => x.Amount),
                     g.First().Currency,
                     OccurredAt = g.Max(x => x.PaidAt),
-                    g.First().CustomerName
+                    g.First().CustomerName,
+                    g.First().CustomerId
                 };
             })
             .Select(t => new FinancialTransactionDto(
                 Id: $"Sale:{t.Id}", Type: "Sale", Direction: "In", Amount: t.Gross, Currency: t.Currency,
                 Reference: "#" + Reference(t.TicketNumber, t.DisplayNumber),
-                Person: t.CustomerName, TicketId: t.Id, SessionId: null,
-                OccurredAt: t.OccurredAt, OccurredOnLocal: null)));
+                CounterpartyName: t.CustomerName ?? string.Empty, RelatedTicketId: t.Id, RelatedCustomerId: t.CustomerId,
+                OccurredAt: t.OccurredAt)));
 
         // Totals are summed before paging, so every page reports the same in, out and net figures.
         var totalIn = rowsForTotals.Where(x => x.Direction == "In").Sum(x => x.Amount);
@@ -115,13 +100,7 @@ public class ListFinancialTransactionsQueryHandler
 
         // Page is 1-based; a page beyond the end returns no items but keeps TotalCount.
         var items = paged.Skip((request.Page - 1) * request.PageSize).Take(request.PageSize).ToList();
-        var pagedResult = new PagedResult<FinancialTransactionDto>
-        {
-            Items = items,
-            Page = request.Page,
-            PageSize = request.PageSize,
-            TotalCount = totalCount,
-        };
+        var pagedResult = new PagedResult<FinancialTransactionDto>(items, totalCount, request.Page, request.PageSize);
         return new FinancialTransactionsPageDto(pagedResult, totalIn, totalOut, totalIn - totalOut);
     }
 

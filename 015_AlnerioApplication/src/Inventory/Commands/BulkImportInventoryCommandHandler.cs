@@ -53,11 +53,11 @@ public class BulkImportInventoryCommandHandler
         if (request.Rows.Count > 1000)
         {
             errors.Add(new ImportErrorDto(
-                RowNumber: 0,
-                Column: "Rows",
-                Message: "Maximum 1000 rows allowed per import.",
-                ErrorCode: Alnerio.Domain.Common.ErrorCodes.IMPORT_TOO_MANY_ROWS,
-                ErrorContext: ImportErrorDto.With("max", 1000)));
+                Row: 0,
+                Field: "Rows",
+                Error: "Maximum 1000 rows allowed per import.",
+                Code: Alnerio.Domain.Common.ErrorCodes.IMPORT_TOO_MANY_ROWS,
+                Values: ImportErrorDto.With("max", 1000)));
             // Total, successful and failed: for 1200 rows this returns 1200, 0, 1200.
             return new ImportResultDto(request.Rows.Count, 0, request.Rows.Count, errors);
         }

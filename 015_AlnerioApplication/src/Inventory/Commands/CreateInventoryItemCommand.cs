@@ -127,9 +127,9 @@ public class CreateInventoryItemCommandHandler
         var branchStock = BranchStock.Create(
             tenantId:        _tenant.TenantId,
             store:           storeRef,
-            itemId:          item.Id,
-            quantityOnHand:  0m,
-            averageCost:     0m);
+            inventoryItemId: item.Id,
+            currentStock:    0m,
+            costPrice:       0m);
 
         branchStock.MinStockLevel = request.MinStockLevel;
         branchStock.MaxStockLevel = request.MaxStockLevel;

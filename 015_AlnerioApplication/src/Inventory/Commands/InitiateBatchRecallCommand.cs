@@ -112,10 +112,10 @@ public class InitiateBatchRecallCommandHandler : IRequestHandler<InitiateBatchRe
         {
             var notification = Alnerio.Domain.Common.Entities.Notification.Create(
                 tenantId: _tenant.TenantId,
-                recipientUserId: admin.Id,
+                userId: admin.Id,
                 message: encodedMessage,
-                type: "error",
-                relatedEntityType: "BatchRecall"
+                severity: "error",
+                source: "BatchRecall"
             );
             _db.Notifications.Add(notification);
         }

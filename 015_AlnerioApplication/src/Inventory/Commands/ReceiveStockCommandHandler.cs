@@ -165,9 +165,8 @@ public class ReceiveStockCommandHandler : IRequestHandler<ReceiveStockCommand, S
                         _tenant.UserId,
                         batchNumber: null,
                         expiryDate: null,
-                        batchId: null,
-                        reason: string.IsNullOrWhiteSpace(request.Reference) ? null : "Receipt",
-                        reference: string.IsNullOrWhiteSpace(request.Reference) ? null : request.Reference.Trim());
+                        batchStockId: null,
+                        reason: string.IsNullOrWhiteSpace(request.Reference) ? null : request.Reference.Trim());
                     // Only the first iteration stores an id; later movements are saved but not
                     // returned.
                     if (firstMovementId == Guid.Empty) firstMovementId = serialMovement.Id;
@@ -192,8 +191,7 @@ public class ReceiveStockCommandHandler : IRequestHandler<ReceiveStockCommand, S
                             item.Id,
                             store,
                             serial,
-                            serialMovement.Id,
-                            createdByUserId: null);
+                            serialMovement.Id);
                         // A warranty is set only for a positive period. Zero or null months leave
                         // the new record without an expiry.
                         if (item.WarrantyPeriodMonths is > 0)
@@ -231,8 +229,7 @@ public class ReceiveStockCommandHandler : IRequestHandler<ReceiveStockCommand, S
                     _tenant.UserId,
                     DateTime.UtcNow,
                     BatchNumber: null,
-                    ExpiryDate: null,
-                    AttachmentId: null);
+                    ExpiryDate: null);
             }
 
             // 5-7. Calculate quantities and average cost
@@ -255,9 +252,6 @@ public class ReceiveStockCommandHandler : IRequestHandler<ReceiveStockCommand, S
                 branchStock.CostPrice,
                 newQuantity,
                 newCostPerBaseUnit);
-
-            // A fresh correlation id ties this movement to one receipt. The serial path sets none.
-            var correlationId = Guid.NewGuid();
 
             // Resolve optional batch for batch-tracked items (find by branch+item+number)
             BatchStock? targetBatch = null;
@@ -283,10 +277,8 @@ public class ReceiveStockCommandHandler : IRequestHandler<ReceiveStockCommand, S
                 createdByUserId: _tenant.UserId,
                 batchNumber: request.BatchNumber,
                 expiryDate: request.ExpiryDate,
-                batchId: targetBatch?.Id,
-                reason: string.IsNullOrWhiteSpace(request.Reference) ? null : "Receipt",
-                correlationId: correlationId,
-                reference: string.IsNullOrWhiteSpace(request.Reference) ? null : request.Reference.Trim());
+                batchStockId: targetBatch?.Id,
+                reason: string.IsNullOrWhiteSpace(request.Reference) ? null : request.Reference.Trim());
 
             _db.StockMovements.Add(stockMovement);
 
@@ -316,9 +308,9 @@ public class ReceiveStockCommandHandler : IRequestHandler<ReceiveStockCommand, S
                     store,
                     $"AUTO-{stockMovement.Id:N}",
                     request.ExpiryDate,
-                    sourceMovementId: stockMovement.Id,
+                    receivedMovementId: stockMovement.Id,
                     initialQuantity: newQuantity,
-                    costPerBaseUnit: newCostPerBaseUnit);
+                    costPerUnit: newCostPerBaseUnit);
                 // Given the stock held before this receipt and the incoming quantity, this runs
                 // before AdjustQuantity, which changes CurrentStock.
                 BatchLedger.SettleDeficit(virtualBatch, branchStock.CurrentStock, newQuantity);

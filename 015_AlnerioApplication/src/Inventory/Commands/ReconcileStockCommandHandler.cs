@@ -113,9 +113,9 @@ public class ReconcileStockCommandHandler : IRequestHandler<ReconcileStockComman
                     ItemNameAr: item?.NameAr ?? string.Empty,
                     ItemNameEn: item?.NameEn ?? string.Empty,
                     BranchId: bs.BranchId,
-                    StoredStock: storedStock,
+                    RecordedStock: storedStock,
                     CalculatedStock: calculatedStock,
-                    Delta: delta,
+                    Drift: delta,
                     TrackingMode: item?.TrackingMode ?? "Basic",
                     StoreId: bs.StoreId,
                     StoreName: storeNames.GetValueOrDefault(bs.StoreId, string.Empty)));

@@ -70,9 +70,9 @@ public class RecordDestructionCommandHandler : IRequestHandler<RecordDestruction
                 _tenant.TenantId, store, batch.InventoryItemId,
                 request.Quantity, item.BaseUomId, request.Quantity,
                 batch.CostPerUnit, _tenant.UserId,
-                request.Reason, batchStockId: batch.Id, destructionMethod: "Destruction",
+                request.Reason, batchStockId: batch.Id, reasonCode: MovementReasonCodes.Destruction,
                 batchNumber: batch.BatchNumber,
-                itemExpiryDate: batch.ExpiryDate);
+                expiryDate: batch.ExpiryDate);
             _db.StockMovements.Add(movement);
 
             batch.Deduct(request.Quantity);

@@ -258,13 +258,14 @@ public class SetOpeningStockCommandHandler(
 
                 var mintedItem = InventoryItem.Create(
                     tenantId: tid,
-                    barcode: foundProduct.Barcode,
+                    sku: null,
                     nameAr: foundProduct.NameAr,
                     nameEn: foundProduct.NameEn,
                     itemType: "Stocked",
-                    productType: "Basic",
-                    unitOfMeasurementId: uomId,
-                    costingMode: "WeightedAverage");
+                    trackingMode: "Basic",
+                    baseUomId: uomId,
+                    costingMethod: "WeightedAverage");
+                mintedItem.Barcode = foundProduct.Barcode;
 
                 itemsToCreate.Add(mintedItem);
                 // Linking happens on a tracked Product, because db.Products was loaded without

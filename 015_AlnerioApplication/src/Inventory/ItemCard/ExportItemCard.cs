@@ -80,7 +80,7 @@ public sealed class ExportItemCardQueryHandler(
         // so the file is never cut to a screen page.
         var card = await ItemCardReader.ReadAsync(
             db, snapshot, tenant.TenantId, calendarValue, request.ItemId, request.BranchId, request.StoreId,
-            request.From, request.To, page: 1, pageSize: int.MaxValue, ct);
+            request.From, request.To, page: 1, take: int.MaxValue, ct);
 
         // The exported cost follows the same gate as the screen's cost columns:
         // a user without reports:view receives no cost in the file either.

@@ -252,7 +252,7 @@ public static class BatchLedger
         var seed = seedCost ??
                    await NewStockRowCost.ForAsync(db, tenantId, at, inventoryItemId, ct);
         var created = BranchStock.Create(tenantId, at, inventoryItemId,
-            quantity: 0m, averageCost: Math.Max(0m, seed));
+            currentStock: 0m, costPrice: Math.Max(0m, seed));
         db.BranchStocks.Add(created);
         return created;
     }

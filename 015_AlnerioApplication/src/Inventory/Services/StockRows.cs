@@ -24,7 +24,7 @@ public static class StockRows
     /// whole filtered result set rather than the loaded page.
     /// </summary>
     public static IQueryable<StockRow> Base(ITenantDbContext db, Guid tenantId, Guid? branchId, Guid? storeId,
-        bool activeStoresOnly = false)
+        bool activeStoresOnly = false, bool includeNonStocking = true)
     {
         // No tracking: these rows are read-only, and modifying them would not be saved.
         var stocks = db.BranchStocks.AsNoTracking().Where(bs => bs.TenantId == tenantId);
@@ -46,6 +46,11 @@ public static class StockRows
         // Both the store and its branch must be active; an inactive branch hides all its stores.
         if (activeStoresOnly)
             rows = rows.Where(x => x.Store.IsActive && x.Branch.IsActive);
+
+        // Non-stocked and service items hold no stock of their own.
+        if (!includeNonStocking)
+            rows = rows.Where(x => x.Item.ItemType != InventoryItemTypes.NonStocked
+                                   && x.Item.ItemType != InventoryItemTypes.Service);
 
         return rows;
     }

@@ -40,7 +40,7 @@ public sealed class SetSellingStoreCommandHandler
         // No-op shortcut: caller is asking to set a store that's already
         // selling. Return the unchanged DTO rather than running a write
         // transaction that bumps the modified-audit fields for no reason.
-        if (target.IsSellingStore) return target.ToDto();
+        if (target.IsSellingStore) return await StoreReader.ReadAsync(_db, _tenant.TenantId, target.Id, ct);
 
         // Find the current selling store across the tenant — there's one
         // storefront per tenant.
@@ -52,9 +52,8 @@ public sealed class SetSellingStoreCommandHandler
         // One transaction wraps the two flips so a partial commit
         // can't leave us with two (or zero) selling stores.
         var now = DateTime.UtcNow;
-        // The actor is the tenant's Store value as text and may be null, in which case ModifiedBy
-        // is written as null.
-        var actor = _tenant.Store?.ToString();
+        // The actor is the current user's id as text, as the other store writes record it.
+        var actor = _tenant.UserId.ToString();
 
         // The flag flips run as ExecuteUpdateAsync, which writes straight to the database and
         // skips the change tracker; only this explicit transaction ties the clear and the set into
@@ -98,6 +97,6 @@ public sealed class SetSellingStoreCommandHandler
         // already-loaded `target` instance).
         var promoted = await _db.Stores.AsNoTracking().FirstOrDefaultAsync(s => s.Id == request.StoreId, ct)
             ?? throw new InvalidOperationException("SetSellingStore target store gone after promotion.");
-        return promoted.ToDto();
+        return await StoreReader.ReadAsync(_db, _tenant.TenantId, promoted.Id, ct);
     }
 }

@@ -126,7 +126,7 @@ public static class StockTransferLedger
         // The destination row is settled before the lots are touched, so a store that
         // has never held the item gets one, priced at the source's cost.
         var destinationRow = await BatchLedger.GetOrCreateStockAsync(
-            db, tenantId, destination, item.Id, ct, costWhenNew: sourceRow.CostPrice);
+            db, tenantId, destination, item.Id, ct, seedCost: sourceRow.CostPrice);
         var destinationBefore = destinationRow.CurrentStock;
 
         var movements = new List<StockMovement>();

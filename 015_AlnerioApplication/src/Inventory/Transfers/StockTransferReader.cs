@@ -1,15 +1,5 @@
-using System.Text.Json;
-
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Inventory.Services;
-using Alnerio.Domain.Inventory.Aggregates;
-using Alnerio.Domain.Inventory.ValueObjects;
-using Alnerio.Domain.Inventory.Entities;
-using Alnerio.Domain.Inventory.Enums;
-using Alnerio.Domain.Inventory.ReferenceData;
-using Alnerio.Domain.Pos.ValueObjects;
-using Alnerio.Domain.Identity.Entities;
-using Alnerio.Domain.Shared.ValueObjects;
 
 using Microsoft.EntityFrameworkCore;
 
@@ -34,14 +24,11 @@ public static class StockTransferReader
     {
         // SingleAsync throws when no row matches, so an id outside the tenant fails here rather
         // than yielding an empty DTO.
-        var transfer = await TenantQueryReader.Stamp(
-            db.StockTransfers
-                .Include(t => t.Lines.OrderBy(l => l.SortOrder))
-                .ThenInclude(l => l.Outputs.OrderBy(o => o.SortOrder))
-                .AsSplitQuery()
+        var transfer = await db.StockTransfers
+                .Include(t => t.Lines)
                 .AsNoTracking()
-                .Where(t => t.Id == id),
-            tenantId).SingleAsync(ct);
+                .Where(t => t.Id == id && t.TenantId == tenantId)
+                .SingleAsync(ct);
 
         // Names of the things this row still points at — what the picker would show.
         var storeIds = new[] { transfer.SourceStoreId, transfer.DestinationStoreId };
@@ -53,7 +40,7 @@ public static class StockTransferReader
 
         // Branches come from the ids snapshotted at posting, not the stores' current branches, so
         // a store moved later still shows where it sat at the time.
-        var branchIds = new[] { transfer.SourceBranchIdSnapshot, transfer.DestinationBranchIdSnapshot };
+        var branchIds = new[] { transfer.SourceBranchId, transfer.DestinationBranchId };
         var branches = await db.Branches.AsNoTracking()
             .Where(b => branchIds.Contains(b.Id))
             .ToDictionaryAsync(b => b.Id, b => b.Name, ct);
@@ -66,31 +53,29 @@ public static class StockTransferReader
             .ToDictionaryAsync(i => i.Id, ct);
         // Units get the same treatment; an unknown unit renders as empty names.
         var uomIds = transfer.Lines.Select(l => l.UomId).Distinct().ToList();
-        var units = await db.UnitsOfMeasure.AsNoTracking()
+        var units = await db.UnitsOfMeasurement.AsNoTracking()
             .Where(u => uomIds.Contains(u.Id))
             .Select(u => new { u.Id, u.Name, u.NameAr })
             .ToDictionaryAsync(u => u.Id, ct);
 
         // Child batch rows only, with the product filter in SQL: the source's full
         // history can have thousands of rows for one item — never loaded for a display.
-        var outs = await (from o in db.StockTransferOutputs.AsNoTracking()
-                          join l in db.StockTransferLines.AsNoTracking()
-                              on new { o.TransferId, o.LineSortOrder }
-                              equals new { l.TransferId, l.SortOrder }
-                          where o.TransferId == transfer.Id
-                          join m in db.Stocks.AsNoTracking()
-                              .Where(s => s.TenantId == tenantId && s.StoreId == transfer.SourceStoreId
-                                  && itemIds.Contains(s.InventoryItemId) && s.BatchNumber != null)
-                              on l.BatchStockId ?? transfer.ResultStockId equals m.Id
+        var outs = await (from o in db.StockMovements.AsNoTracking()
+                          where o.TenantId == tenantId && o.ReferenceId == transfer.Id
+                              && o.Type == "TransferOut" && o.StoreId == transfer.SourceStoreId
+                              && itemIds.Contains(o.InventoryItemId) && o.BatchNumber != null
+                          join m in db.BatchStocks.AsNoTracking()
+                              on o.BatchStockId equals m.Id into lots
+                          from m in lots.DefaultIfEmpty()
                           select new
                           {
                               // Arrived is carried only as a sort key for the FIFO order below; it
                               // is not part of the lot DTO.
-                              m.InventoryItemId,
-                              m.BatchNumber,
-                              m.ExpiryDate,
-                              o.Quantity,
-                              m.Arrived
+                              o.InventoryItemId,
+                              o.BatchNumber,
+                              o.ExpiryDate,
+                              Quantity = -o.QuantityInBaseUnit,
+                              Arrived = m == null ? (DateTime?)null : m.CreatedAt
                           }).ToListAsync(ct);
 
         // FIFO's own pick order, for lines without a user-entered batch: the reader must
@@ -114,7 +99,7 @@ public static class StockTransferReader
                 l.InventoryItemId,
                 items.TryGetValue(l.InventoryItemId, out var item) ? item.NameAr : "",
                 item?.NameEn ?? "",
-                item?.SKU,
+                item?.SKU ?? "",
                 l.UomId,
                 units.TryGetValue(l.UomId, out var u) ? u.Name : "",
                 u?.NameAr ?? "",
@@ -133,20 +118,28 @@ public static class StockTransferReader
                     .ToList()))
             .ToList();
 
-        // The cross-branch flag compares the snapshotted branch ids, so it stays as posted even if
-        // a store changes branch.
+        // Null when the creator has no profile; the name then falls back to "".
+        var createdByName = await db.UserProfiles.AsNoTracking()
+            .Where(u => u.Id == transfer.CreatedByUserId).Select(u => u.FullName).FirstOrDefaultAsync(ct);
+
+        // The time is sent in UTC with the zone it is to be shown in, as the list does.
         return new StockTransferDto(
             transfer.Id,
-            transfer.MovementDate.ToLocalTime(timeZone),
-            transfer.Status,
+            transfer.Number,
+            DateTime.SpecifyKind(transfer.CreatedAt, DateTimeKind.Utc),
+            timeZone,
+            transfer.SourceBranchId,
+            branches.GetValueOrDefault(transfer.SourceBranchId, ""),
             transfer.SourceStoreId,
             stores.GetValueOrDefault(transfer.SourceStoreId, ""),
+            transfer.DestinationBranchId,
+            branches.GetValueOrDefault(transfer.DestinationBranchId, ""),
             transfer.DestinationStoreId,
             stores.GetValueOrDefault(transfer.DestinationStoreId, ""),
-            branches.GetValueOrDefault(transfer.SourceBranchIdSnapshot, ""),
-            branches.GetValueOrDefault(transfer.DestinationBranchIdSnapshot, ""),
-            transfer.SourceBranchIdSnapshot != transfer.DestinationBranchIdSnapshot,
             transfer.Notes,
+            showCost ? transfer.CarryingCost : null,
+            transfer.CreatedByUserId,
+            createdByName ?? "",
             lines);
     }
 }

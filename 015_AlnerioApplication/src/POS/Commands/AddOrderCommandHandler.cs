@@ -145,7 +145,7 @@ public class AddOrderCommandHandler : IRequestHandler<AddOrderCommand, TicketDto
             ct);
 
         // A product sold in different styles must arrive as one of its active variants.
-        if (product.ProductType == Alnerio.Domain.Catalog.Enums.ProductType.Variable && request.VariantId is null
+        if (product.ProductType == Alnerio.Domain.Catalog.Enums.ProductType.Variant && request.VariantId is null
             && await _db.ProductVariants.AsNoTracking()
                 .AnyAsync(v => v.ProductId == request.ProductId && v.TenantId == ticketInfo.TenantId && v.IsActive, ct))
             throw new DomainException("VARIANT_REQUIRED", "A variant must be selected for this product.");
@@ -201,7 +201,7 @@ public class AddOrderCommandHandler : IRequestHandler<AddOrderCommand, TicketDto
         await SellableLotStock.EnsureCanSellAsync(
             _db, ticketInfo.TenantId, ticketInfo.BranchId, ticketInfo.Id,
             product.InventoryItemId, quantity * product.InventoryUnitFactor,
-            excludingLineId: null, _clock, ct);
+            replacingOrderLineId: null, _clock, ct);
 
         ProductVariantEntity? variant = null;
         if (request.VariantId.HasValue)
@@ -545,12 +545,12 @@ public class AddOrderCommandHandler : IRequestHandler<AddOrderCommand, TicketDto
                 // For example, 3 already drawn plus 2 added gives a target of 5.
                 await _availability.MoveAsync(
                     existingLine, ticketInfo.BranchId, (existingLine.DailyDrawn ?? 0) + deductionQuantity,
-                    counted: false, pending: pending, ct);
+                    isNew: false, pending: pending, ct);
             }
             else
             {
                 // A new line draws exactly the units it was created with.
-                await _availability.MoveAsync(addedLine!, ticketInfo.BranchId, deductionQuantity, counted: true, pending: pending, ct);
+                await _availability.MoveAsync(addedLine!, ticketInfo.BranchId, deductionQuantity, isNew: true, pending: pending, ct);
             }
 
             await _db.SaveChangesAsync(ct);

@@ -1,21 +1,17 @@
 using System.Text.Json;
 using FluentValidation;
-using Alnerio.Application.Automation.StatusGroups;
 using Alnerio.Application.Common.Audit;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.POS.DTOs;
 using Alnerio.Application.POS.Services;
-using Alnerio.Application.Reporting.EndOfDay;
 using Alnerio.Application.Shifts;
-using Alnerio.Application.Staff.Jobs;
-using Alnerio.Application.Stock.Deliveries;
+using Alnerio.Domain.Common;
 using Alnerio.Domain.Common.Entities;
-using Alnerio.Domain.Events;
+using Alnerio.Domain.Common.SharedKernel;
+using Alnerio.Domain.POS;
 using Alnerio.Domain.POS.Aggregates;
-using Alnerio.Domain.POS.Entities;
-using Alnerio.Domain.Settings.Entities;
-using Alnerio.Domain.Tenancy.Enums;
+using Alnerio.Domain.POS.Events;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -24,7 +20,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.POS.Commands;
 
-/// <summary>Adds a payment to a ticket. If the balance is fully settled, the ticket transitions to Sold.</summary>
+/// <summary>Adds a payment to a ticket. If the balance is fully settled, the ticket transitions to Paid.</summary>
 public partial class AddPaymentCommandHandler(ITenantDbContext db, ICurrentTenantService tenant, IPublisher publisher, ILogger<AddPaymentCommandHandler> logger, IAuditOutcome audit) : IRequestHandler<AddPaymentCommand, TicketDto>
 {
     /// <summary>The audit action recorded when the till showed one tender but a different settlement was booked.</summary>
@@ -32,216 +28,98 @@ public partial class AddPaymentCommandHandler(ITenantDbContext db, ICurrentTenan
 
     /// <summary>
     /// Lookups, replay check and settlement arithmetic all run before the transaction opens; only
-    /// the writes from ApplyPayment onward commit or roll back together.
+    /// the writes from AddPayment onward commit or roll back together.
     /// </summary>
     public async Task<TicketDto> Handle(AddPaymentCommand request, CancellationToken ct)
     {
         // An unknown payment method stops the command before anything is audited or written.
-        var paymentMethod = await db.PaymentMethods.SingleOrDefaultAsync(x => x.PaymentMethodId == request.PaymentMethodId, ct)
+        var paymentMethod = (Guid.TryParse(request.PaymentMethodId, out var methodId)
+                ? await db.PaymentMethods.AsNoTracking().SingleOrDefaultAsync(x => x.Id == methodId, ct)
+                : null)
             ?? throw new InvalidOperationException($"Payment method '{request.PaymentMethodId}' not found.");
 
-        var ticketInfo = await db.Tickets.SingleOrDefaultAsync(x => x.Id == request.TicketId, ct);
-        // A missing ticket yields an empty number here; the later SingleAsync on the same id is
-        // what fails for it.
-        var ticketNumber = ticketInfo?.Number ?? string.Empty;
+        var ticketInfo = await db.Tickets
+            .Include(t => t.Payments)
+            .SingleOrDefaultAsync(x => x.Id == request.TicketId, ct);
+        // A missing ticket yields an empty number here; it fails right after the replay check.
+        var ticketNumber = ticketInfo?.DisplayNumber ?? string.Empty;
 
         // The replay check runs before any audit or write, so a retried request returns the
         // current ticket without booking money twice.
-        if (await IsReplayAsync(db, request, ticketNumber, ct))
+        if (!string.IsNullOrEmpty(request.IdempotencyKey) && await IsReplayAsync(db, request, ticketNumber, ct))
         {
-            audit.RecordInBand("ticket", request.TicketId, "Replayed", $"method='{request.PaymentMethodId}' amount={request.Amount} via={request.PaymentVia}", ct);
-            return await GetTicketResponse(request.TicketId, ct);
+            audit.Replayed();
+            return await TicketOperations.ReloadAndMapAsync(db, request.TicketId, ct);
         }
 
-        audit.RecordInBand("ticket", request.TicketId, "PaymentBooked", $"method='{request.PaymentMethodId}' amount={request.Amount} via={request.PaymentVia}", ct);
+        var ticket = ticketInfo ?? throw new NotFoundException(nameof(Ticket), request.TicketId);
 
         // A tender mismatch is recorded as a diagnostic warning, never a rejection.
-        var bookedTender = GrossInventoryFlowHelper.BookedTenderCode(paymentMethod);
-        RecordTenderMismatch(request, ticketInfo!, bookedTender);
+        var bookedTender = PaymentMethodTender.TypeOf(paymentMethod);
+        RecordTenderMismatch(request, ticket, bookedTender);
 
-        var maxChangePercentage = paymentMethod.MaxChangePercentage;
-        // With no positive cap the whole amount is the ceiling; e.g. amount 50 and cap 10 gives a
-        // ceiling of 5.
-        var maxChange = maxChangePercentage is > 0 ? request.Amount * maxChangePercentage.Value / 100 : request.Amount;
-        var changeAmount = PaymentSettlement.ChangeAllowance(maxChange);
-
-        // Money placed in the drawer by this payment: the amount tendered plus the change given back.
-        var cashDrawerCredit = request.Amount + changeAmount;
-        // Cash codes always count in the drawer; the two voucher-like tenders count only when they
-        // actually put money in.
-        var countsInDrawer = GrossInventoryFlowHelper.CashPaymentMethodCodes.Contains(bookedTender)
-            || cashDrawerCredit > 0 && (bookedTender == HospitalityStatusCodes.Redo
-                || bookedTender == HospitalityStatusCodes.PaymentVoucher);
-
-        var ticket = await db.Tickets.SingleAsync(t => t.Id == request.TicketId, ct);
-        // Only the still-owed part settles the bill; e.g. 30 paid on 25 remaining gives subTotal
-        // 25, remainder 5 booked as tip, and a global balance of 0.
-        var subTotal = request.Amount < ticket.GlobalRemainingBalance ? request.Amount : ticket.GlobalRemainingBalance;
-        var newGlobalTotalAmount = ticket.GlobalTotalAmount + subTotal;
-        var newGlobalRemainingBalance = Math.Max(0, ticket.GlobalRemainingBalance - subTotal);
-        var remainder = request.Amount - subTotal;
-        var tipAmount = remainder > 0 ? remainder : 0;
-        var fidelitiseAmount = paymentMethod.CreatesFidelity == true ? request.Amount * ticket.FidelityCreateRateUsed : 0m;
-
-        // A balance of a cent or less counts as fully paid, absorbing rounding from split
-        // payments.
-        var isComplete = newGlobalRemainingBalance <= 0.01m;
-        var keepsBookingOpen = paymentMethod.KeepDocumentSateOnPayment == true;
-        // A method that keeps the document state leaves it unchanged while the bill is open, or
-        // when the caller asks to keep billing open after completion; otherwise the bill becomes
-        // Sold, or TenderedAndClosed when a close is requested.
-        var newState = keepsBookingOpen && (!isComplete || request.KeepBillingOpenWhenPaymentCompletes)
-            ? ticket.State
-                : request.RequestClose ? TicketState.TenderedAndClosed : TicketState.Sold;
-
-        // The sale time is set once; a ticket already sold keeps its original time.
-        DateTime? soldAt = newState is TicketState.Sold or TicketState.TenderedAndClosed && ticket.SoldAt == null
-            ? request.OccurredAt
+        // An on-account payment is charged to the ticket's customer; any other payment first pays
+        // the bill, then the customer's debt, and the rest goes back as change.
+        var isOnAccount = bookedTender == WellKnownPaymentTypes.Credit;
+        var customer = ticket.CustomerId is { } customerId
+            ? await db.Customers.FirstOrDefaultAsync(c => c.Id == customerId, ct)
             : null;
-        var newTotalPaid = ticket.TotalPaid + request.Amount;
-        var newRemainingBalance = ticket.RemainingBalance - subTotal;
+        if (isOnAccount && customer is null)
+            throw new DomainException("ON_ACCOUNT_REQUIRES_CUSTOMER", "A sale on account needs a customer on the ticket.");
+        var settlement = PaymentSettlement.Compute(request.Amount, ticket.RemainingBalance, isOnAccount, customer?.CurrentBalance ?? 0L);
 
-        // Runs before anything is written, so a settlement that does not add up leaves the ticket
-        // untouched.
-        AssertSettlementMatches(
-            request,
-            bookedTender,
-            newRemainingBalance,
-            tipAmount,
-            changeAmount,
-            countsInDrawer,
-            ticket.Meals,
-            ticket.Covers,
-            ticket.MealsPercentage,
-            ticket.Percentage);
+        // The drawer (and so the shift) this money lands in; cash taken where no drawer is open
+        // is refused.
+        var drawer = await ShiftDrawers.ResolveForMoneyAsync(db, tenant, ticket.BranchId, request.DrawerTerminalId, ct);
+        ShiftDrawers.EnsureCashCanBeTaken(drawer, bookedTender == WellKnownPaymentTypes.Cash);
 
-        var depositAccount = SettlementPostingAccounts.IsDataBacked(paymentMethod)
-            ? SettlementPostingAccounts.Payable(ticket.TenantId)
-            : SettlementPostingAccounts.Deposits;
-        var depositMovementDirection = SettlementPostingAccounts.MovementDirection(paymentMethod);
-        var depositMovementAccount = depositMovementDirection == DocumentMovementDirection.None
-            ? null
-            : SettlementPostingAccounts.Movement(ticket.TenantId);
-        var depositRelease = await db.DepositReleases
-            .SingleOrDefaultAsync(x => x.DepositId == request.TicketId && x.ReleaseCode == request.PaymentMethodId, ct);
+        var previousState = ticket.State;
 
-        TicketDto response;
-        // The payment, the totals and the follow-up writes commit or roll back together.
+        // The payment, the account entry and the shift pin commit or roll back together.
         await using var transaction = await db.Database.BeginTransactionAsync(ct);
-        ticket.ApplyPayment(
-            request.Amount,
+        await ShiftPayments.PinOpenShiftAsync(db, drawer.ShiftId, ct);
+
+        // The payment row holds what was applied (bill and debt); the change rides beside it, so
+        // amount plus change is what was tendered.
+        var payment = ticket.AddPayment(
             request.PaymentMethodId,
+            string.IsNullOrWhiteSpace(request.PaymentMethodName) ? paymentMethod.Name : request.PaymentMethodName,
+            settlement.Applied,
             request.Currency,
-            newState,
-            changeAmount,
-            cashDrawerCredit,
-            tipAmount,
-            fidelitiseAmount,
-            soldAt,
-            request.PaymentVia,
-            request.AuthorizationReference,
-            depositAccount,
-            depositMovementDirection,
-            depositMovementAccount,
-            depositRelease,
+            bookedTender,
+            tenant.UserId,
+            drawer.ShiftId,
+            settlement.Change,
             request.IdempotencyKey);
+        db.Payments.Add(payment);
 
-        // Bill-wide payment progress stays central: the ticket row owns these running totals
-        // across every split payment, not only the latest payment row.
-        await db.Tickets
-            .Where(t => t.Id == request.TicketId)
-            .ExecuteUpdateAsync(
-                setters =>
-                {
-                    // The coalesce keeps an existing SoldAt on the row even if another payment set
-                    // it first.
-                    setters.SetProperty(t => t.TotalPaid, newTotalPaid)
-                        .SetProperty(t => t.RemainingBalance, newRemainingBalance)
-                        .SetProperty(t => t.State, newState)
-                        .SetProperty(t => t.SoldAt, t => t.SoldAt ?? soldAt);
-                },
-                ct);
-
-        // The gross revenue is the sum of the payments received, less the change given back.
-        var newGlobalSubTotal = (await db.Payments
-            .Where(x => x.TicketId == request.TicketId && x.IsCancelled == false)
-            .SumAsync(x => (decimal?)x.Amount, ct) ?? 0m)
-            - (await db.Payments
-                .Where(x => x.TicketId == request.TicketId && x.IsCancelled == false)
-                .SumAsync(x => (decimal?)x.ChangeAmount, ct) ?? 0m);
-        // The gross figure is read back from payment rows, so every split payment counts, not just
-        // this one.
-        ticket.SetGlobals(newGlobalTotalAmount, newGlobalSubTotal, newGlobalRemainingBalance);
-
-        if (isComplete)
+        if (isOnAccount)
         {
-            // Zeroes the outstanding figures outright so a sub-cent leftover never reopens the
-            // bill.
-            await db.Database.ExecuteSqlInterpolatedAsync(
-                $"UPDATE POS_Ticket SET GlobalRemainingBalance = 0, GlobalTotalAmount = 0, RemainingBalance = 0 WHERE Id = {request.TicketId}",
-                ct);
-
-            // Related tickets with the same number and tenant that are still pending payment
-            // follow the new state, excluding the one release counter named here.
-            await db.Tickets
-                .Where(x => x.Number == ticketInfo!.Number && x.TenantId == ticketInfo.TenantId
-                    && (x.State == TicketState.PendingForPayment
-                        || x.State == TicketState.PendingForPaymentOnDiscounts)
-                    && x.ReleaseCounter != "Pagos-Cobros")
-                .ExecuteUpdateAsync(setters => setters.SetProperty(x => x.State, newState), ct);
+            db.CustomerTransactions.Add(customer!.ChargeToAccount(
+                Piasters.From(settlement.DueApplied), ticket.Id, drawer.ShiftId, ticket.BranchId, tenant.UserId));
+        }
+        else if (settlement.DebtCollected > 0m)
+        {
+            db.CustomerTransactions.Add(customer!.CollectPayment(
+                Piasters.From(settlement.DebtCollected), paymentMethod.Id, ticket.BranchId, tenant.UserId,
+                drawer.ShiftId, ticket.Id));
         }
 
-        // Saves the tracked changes from ApplyPayment, SetGlobals and any mismatch audit entry
-        // inside the same transaction.
+        // Saves the payment, the totals and any mismatch audit entry inside the same transaction.
         await db.SaveChangesAsync(ct);
-
-        if (!string.IsNullOrEmpty(request.KitchenNotes))
-        {
-            await db.Tickets
-                .Where(t => t.Id == request.TicketId)
-                .ExecuteUpdateAsync(setters => setters.SetProperty(t => t.KitchenNotes, request.KitchenNotes), ct);
-        }
-
-        // The shift's money drawer, fidelity and promotion tallies are added in one atomic SQL UPDATE,
-        // so concurrent payments against the same open shift cannot lose updates.
-        if (ticketInfo?.WorkShiftId is not null
-            && (cashDrawerCredit > 0 || fidelitiseAmount > 0 || subTotal > 0))
-        {
-            await db.Database.ExecuteSqlInterpolatedAsync(
-                $"UPDATE ASET_WorkShift SET MoneyDrawer = MoneyDrawer + {cashDrawerCredit}, FidelitiseTotalAmount = FidelitiseTotalAmount + {fidelitiseAmount}, PromotionTotalAmount = PromotionTotalAmount + {subTotal} WHERE Id = {ticketInfo.WorkShiftId}",
-                ct);
-        }
-
-        if (isComplete)
-        {
-            // Staff movements are staged per shift when there is no workday schedule, and
-            // aggregated per workday otherwise.
-            if (ticket.WorkdaySchedule == null && ticketInfo?.WorkShiftId is { } workShiftId)
-                await StageStaffMovementsAsync(workShiftId, ct);
-
-            if (ticket.WorkdaySchedule != null)
-                await StageAggregatedStaffMovementsAsync(request.TicketId, ticket.WorkdayCode, ct);
-
-            // Flags the ticket so its global totals are recalculated after this payment completes
-            // it.
-            await db.Database.ExecuteSqlInterpolatedAsync(
-                $"UPDATE POS_Ticket SET NeedsGlobalRecalculation = 1 WHERE Id = {request.TicketId}",
-                ct);
-
-            // Published before commit, so subscribers may see the event even if the commit later
-            // fails.
-            await publisher.Publish(new EndPaymentEvent(
-                ticketInfo!.Id,
-                ticketInfo.Number,
-                ticketInfo.LastAmezonId,
-                ticketInfo.Guid.ToString()), ct);
-        }
-
         await transaction.CommitAsync(ct);
-        // The response is read after commit so it reflects every write made above.
-        response = await GetTicketResponse(request.TicketId, ct);
 
-        return response;
+        // A payment that settles the bill moves the ticket to Paid.
+        if (ticket.State != previousState)
+        {
+            await publisher.Publish(new TicketStateChangedDomainEvent(
+                ticket.Id, ticket.TenantId, ticket.BranchId, tenant.UserId,
+                previousState, ticket.State, ticket.GrandTotal, ticket.TotalPaid, ticket.Currency,
+                ticket.DepartmentId, ticket.TicketTypeId), ct);
+        }
+
+        // The response is read after commit so it reflects every write made above.
+        return await TicketOperations.ReloadAndMapAsync(db, request.TicketId, ct);
     }
 
     /// <summary>
@@ -261,7 +139,7 @@ public partial class AddPaymentCommandHandler(ITenantDbContext db, ICurrentTenan
         // payment.
         if (existing.Amount + existing.ChangeAmount != request.Amount || !string.Equals(existing.PaymentMethodId, request.PaymentMethodId, StringComparison.OrdinalIgnoreCase))
             throw IdempotencyKeyReused.For("payment on ticket", request.TicketId, ticketNumber,
-                audit: "till");
+                "till");
 
         return true;
     }

@@ -67,7 +67,7 @@ public class CloseTicketCommandHandler : IRequestHandler<CloseTicketCommand, Tic
 
             // Both outcomes mean another request already owns the close. Returning the reloaded
             // ticket keeps a retried close from failing or repeating depletion.
-            if (claim.Result is CloseClaim.AlreadyClosed or CloseClaim.AlreadyClosing)
+            if (claim.Result is CloseClaim.AlreadyClosed or CloseClaim.Voided)
             {
                 // Lost the race to a prior closer: idempotent.
                 _logger.LogInformation(

@@ -4,14 +4,12 @@ using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Automation.Events;
 using Alnerio.Application.Automation.StatusGroups;
 using Alnerio.Application.Settings.Services;
-using Alnerio.Application.Stock.Services;
 using Alnerio.Domain.POS;
 using Alnerio.Application.POS.DTOs;
 using Alnerio.Application.POS.Services;
 using Alnerio.Application.Shifts;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Settings;
-using Alnerio.Domain.Stock;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -54,105 +52,90 @@ public class CreateTicketCommandHandler : IRequestHandler<CreateTicketCommand, T
     }
 
     /// <summary>
-    /// Order matters: the department decides the ticket type, and the type decides the payment
-    /// policy and whether a customer is required.
+    /// Order matters: the department decides the ticket type, and the type decides the
+    /// requirements (customer, address, schedule) frozen on the ticket.
     /// </summary>
     public async Task<TicketDto> Handle(CreateTicketCommand request, CancellationToken ct)
     {
         var department = await ResolveDepartmentAsync(request, ct);
         var resolvedTypeId = await ResolveTicketTypeIdAsync(request, department, ct);
 
-        var policy = await TicketTypePolicyResolver.ResolveAsync(
-            _db, _tenantService.TenantId, resolvedTypeId,
-            request.Payments.Count, ct);
+        // The type decides the requirement snapshot frozen on the ticket; a missing or inactive
+        // type fails before any number is taken.
+        var policy = await _db.TicketTypes
+            .AsNoTracking()
+            .Where(tt => tt.Id == resolvedTypeId
+                         && tt.TenantId == _tenantService.TenantId
+                         && tt.IsActive)
+            .Select(tt => new TicketTypePolicy(
+                tt.Code,
+                tt.RequiresCustomer,
+                tt.RequiresAddress,
+                tt.ScheduledAtMode == Domain.POS.Enums.ScheduledAtMode.Required))
+            .FirstOrDefaultAsync(ct)
+            ?? throw new DomainException("TICKET_TYPE_NOT_FOUND", "The ticket type is missing or inactive.");
+        var requiredEntityIds = await TicketTypeRequiredEntities.LoadIdsAsync(_db, resolvedTypeId, ct);
 
-        var discountApplies = await TicketHopperPricingProjection.TicketTypeHasDiscountAsync(
-            _db, _tenantService.TenantId, resolvedTypeId, ct);
-        // A discount on the ticket type forces a customer even when the policy itself does not
-        // require one.
-        var isCustomerRequired = policy.RequiresCustomer || discountApplies;
-        var linkedCustomer = new LinkedCustomer(null, null);
-        // The lookup runs when a customer is required or one was supplied; otherwise the ticket is
-        // created without a customer link.
-        if (isCustomerRequired || request.CustomerId.HasValue)
-        {
-            linkedCustomer = await StockLinkProjection.ResolveCustomerAsync(
-                _db, _tenantService.TenantId, request.CustomerId, request.AllowDuplicateAssociate, ct);
-            if (linkedCustomer.CustomerId is null)
-            {
-                // An unresolved customer only fails the request when one is required; an optional
-                // one is logged and dropped.
-                if (isCustomerRequired)
-                {
-                    throw new DomainException(
-                        "CUSTOMER_REQUIRED",
-                        policy.RequiresCustomer
-                            ? "This ticket type requires the customer to be selected before payment."
-                            : "A customer is required for this ticket (discount tier applies).");
-                }
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Customer {CustomerId} did not resolve — proceeding without link (duplicates possible)", request.CustomerId);
-            }
-        }
+        // A supplied customer must exist; the requirement itself is checked against the ticket's
+        // snapshot when it is sent or closed, not here.
+        var linkedCustomer = request.CustomerId is { } customerId
+            ? await TicketCustomerLink.ResolveAsync(_db, customerId, ct)
+            : null;
 
-        // Null when the cashier has no open drawer, so the ticket carries no session id.
-        var session = await MoneyDrawerManager.FindOpenForCashierAsync(_db, _tenantService.UserId, _tenantService.TenantId, ct);
+        // Null when no drawer shift is open here, so the ticket carries no shift id.
+        var drawer = await ShiftDrawers.ResolveForMoneyAsync(
+            _db, _tenantService, request.BranchId, request.DrawerTerminalId, ct, drawerOptional: true);
 
         // Three attempts in total: the filter lets the third collision propagate as a
         // DbUpdateException.
         const int maxAttempts = 3;
+        // The department's own numerator wins over the type's.
+        var allocated = await _allocator.NextAsync(resolvedTypeId, department?.TicketNumeratorId, ct);
         for (int attempt = 0; ; attempt++)
         {
-            // A new number is allocated on every attempt, because the previous one was taken by
-            // another ticket.
-            var allocated = await _allocator.AllocateAsync(resolvedTypeId, department?.Id, request.BranchId, ct);
-            // The ticket is rebuilt each pass because the change tracker is cleared after a
-            // collision, which drops the earlier instance. Currency defaults to "USD" when none is
-            // sent.
-            var ticket = new Domain.POS.Aggregates.Ticket(
+            // The ticket is rebuilt each pass because the previous instance was detached after a
+            // collision.
+            var ticket = Domain.POS.Aggregates.Ticket.CreateNumbered(
                 _tenantService.TenantId,
                 request.BranchId,
-                resolvedTypeId,
-                allocated.TicketNumber,
-                request.Currency ?? "USD",
-                department?.Id,
-                request.Notes,
-                request.DeliveryAddress,
-                session?.Id,
-                _tillWriteKeys.ForCreateTicket(
-                    _tenantService.UserId,
-                    _tenantService.TenantId,
-                    request.CreateTicketToken,
-                    request.BranchId,
-                    resolvedTypeId));
+                allocated.Number,
+                allocated.NumeratorId,
+                allocated.PeriodKey,
+                allocated.DisplayNumber,
+                _tenantService.UserId,
+                drawer.ShiftId);
+            ticket.AssignType(resolvedTypeId, policy.Code, policy.RequiresCustomer, policy.RequiresAddress,
+                policy.RequiresScheduled, requiredEntityIds);
+            if (department is not null)
+                ticket.AssignDepartment(department.Id);
 
-            if (linkedCustomer.CustomerId is not null)
-                ticket.SetCustomer(linkedCustomer.CustomerId.Value, linkedCustomer.Phone, linkedCustomer.Email);
+            if (linkedCustomer is not null)
+                TicketCustomerLink.Apply(ticket, linkedCustomer, request.DeliveryAddress);
+            else if (!string.IsNullOrWhiteSpace(request.DeliveryAddress))
+                ticket.SetDeliveryAddress(request.DeliveryAddress.Trim());
 
-            // Status and group fields may each be null; they are passed through unchanged.
-            var statusRows = await _statusInitializer.GetInitialForAsync(ticket.TenantId, ticket.TicketTypeId, request.OriginStatusKey, ct);
-            ticket.SetInitialStatus(
-                statusId: statusRows.Status?.Id,
-                statusExpectedDays: statusRows.Status?.ExpectedDays,
-                statusGroupId: statusRows.Group?.Id,
-                statusGroupColor: statusRows.Group?.Color,
-                statusGroupExpectedDays: statusRows.Group?.ExpectedDays);
+            var statusRows = await _statusInitializer.AddInitialValuesAsync(
+                ticket.TenantId, ticket.Id, ticket.TicketTypeId, _tenantService.UserId, ticketIsNew: true, ct);
 
             _ticketRepository.Add(ticket);
+            _tillWriteKeys.Claim(ticket.Id);
 
             try
             {
-                // Publishing and projection happen only after the save succeeds, so a retried
-                // attempt never announces a ticket that was not stored.
-                await _ticketRepository.SaveChangesAsync(ct);
+                // Publishing happens only after the save succeeds, so a retried attempt never
+                // announces a ticket that was not stored.
+                await _db.SaveChangesAsync(ct);
                 await PublishCreatedAsync(ticket, ct);
-                return await StockLinkProjection.ProjectCompactDtoAsync(
-                    _db, _tenantService.TenantId, ticket, ct);
+                return await TicketOperations.ReloadAndMapAsync(_db, ticket.Id, ct);
             }
-            catch (DbUpdateException ex) when (TicketNumberConflict.IsConflict(ex) && attempt < maxAttempts - 1)
+            catch (DbUpdateException ex) when (_allocator.IsNumberingCollision(ex) && attempt < maxAttempts - 1)
             {
-                ((Microsoft.EntityFrameworkCore.DbContext)_db).ChangeTracker.Clear();
+                // Only this attempt's rows leave the tracker; other pending work stays.
+                _statusInitializer.Detach(statusRows);
+                _db.Entry(ticket).State = EntityState.Detached;
 
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Ticket number collision on {TicketNumber}, retrying (attempt {Attempt}/{Max})", allocated.TicketNumber, attempt + 1, maxAttempts);
+                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Ticket number collision on {TicketNumber}, retrying (attempt {Attempt}/{Max})", allocated.DisplayNumber, attempt + 1, maxAttempts);
+                allocated = await _allocator.RetryAsync(allocated, ct);
             }
         }
     }

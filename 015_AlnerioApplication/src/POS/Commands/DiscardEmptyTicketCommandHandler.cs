@@ -75,9 +75,9 @@ public class DiscardEmptyTicketCommandHandler : IRequestHandler<DiscardEmptyTick
 
         // Zero rows means some guard failed; a running timer is checked first so it gets its own
         // error, and the extra query only runs on failure.
-        var timerRunning = affected == 0 && await _db.TicketTimers
-            .AnyAsync(x => x.TicketId == id && x.State == "Running", ct);
-        if (timerRunning) throw TicketTimerGuards.Running();
+        var timerRunning = affected == 0 ? await _db.TicketTimers
+            .CountAsync(x => x.TicketId == id && x.State == "Running", ct) : 0;
+        if (timerRunning > 0) throw TicketTimerGuards.Running(timerRunning);
 
         if (affected == 0)
             throw new DomainException("TICKET_NOT_EMPTY", "This ticket already holds items or payments, so it was not discarded.");
@@ -94,8 +94,8 @@ public class DiscardEmptyTicketCommandHandler : IRequestHandler<DiscardEmptyTick
                 ticket.Id, ticket.TenantId, ticket.BranchId, _tenant.UserId,
                 ticket.State, "Voided", 0m, 0m, ticket.Currency,
                 hasLink, _tenant.TerminalId,
-                DepartmentId: ticket.DepartmentId,
-                TicketTypeId: ticket.TicketTypeId), ct);
+                departmentId: ticket.DepartmentId,
+                ticketTypeId: ticket.TicketTypeId), ct);
         }
         catch (Exception ex)
         {

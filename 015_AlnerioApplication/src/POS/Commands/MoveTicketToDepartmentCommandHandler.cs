@@ -62,7 +62,7 @@ public class MoveTicketToDepartmentCommandHandler
                 tt.Code,
                 tt.RequiresCustomer,
                 tt.RequiresAddress,
-                tt.ScheduledAtMode == Domain.Common.TicketScheduledAtMode.Required))
+                tt.ScheduledAtMode == Domain.POS.Enums.ScheduledAtMode.Required))
             .FirstOrDefaultAsync(ct)
             ?? throw new DomainException("TICKET_TYPE_NOT_FOUND",
                 $"The '{target.NameEn}' department points at a ticket type that is missing or inactive.");
@@ -205,7 +205,7 @@ public class MoveTicketToDepartmentCommandHandler
                 ticket.Id,
                 target.TicketTypeId,
                 _tenant.UserId,
-                setAsActive: false,
+                ticketIsNew: false,
                 ct);
         }
 
@@ -282,16 +282,14 @@ public class MoveTicketToDepartmentCommandHandler
     {
         // Department ids are formatted with "D", for example 3f2b...-..., and a ticket with no
         // department shows null; the released entity is null when no seat was released.
-        await _auditLogger.LogAsync(new AuditEntry
-        {
-            Action = "DEPARTMENT_CHANGE",
-            EntityType = nameof(Domain.POS.Aggregates.Ticket),
-            EntityId = ticket.Id,
-            PerformedBy = _tenant.UserId,
-            ReferenceNumber = request.ReferenceNumber,
-            Reason = request.Reason,
-            Changes = new
+        await _auditLogger.LogAsync(new AuditEntry(
+            TenantId: ticket.TenantId,
+            UserId: _tenant.UserId,
+            Action: "DEPARTMENT_CHANGE",
+            Payload: System.Text.Json.JsonSerializer.Serialize(new
             {
+                entityType = nameof(Domain.POS.Aggregates.Ticket),
+                entityId = ticket.Id,
                 from = oldDepartmentId?.ToString("D"),
                 to = ticket.DepartmentId?.ToString("D"),
                 ticketType = new { from = oldTypeCode, to = newTypeCode },
@@ -306,12 +304,12 @@ public class MoveTicketToDepartmentCommandHandler
                     {
                         linkId = entryLink.Id.ToString("D"),
                         entityId = entryLink.EntityId.ToString("D"),
-                        entityType = entryLink.EntityType,
+                        entityType = entryLink.EntityTypeName,
                         entityName = entryLink.EntityName
                     },
                 stillHeldByAnotherTicket,
                 releasedState
-            }
-        }, ct);
+            }),
+            Timestamp: DateTime.UtcNow), ct);
     }
 }

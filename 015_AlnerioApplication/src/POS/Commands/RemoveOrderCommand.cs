@@ -79,7 +79,7 @@ public class RemoveOrderCommandHandler(
         await using var tx = await db.Database.BeginTransactionAsync(ct);
 
         // Reservado real sobre el valor vigente, migrado DENTRO del recálculo.
-        await availability.RefreshLineAsync(orderLine, ticket.BranchId, ct, forUpdate: true);
+        await availability.RefreshLineAsync(orderLine, ticket.BranchId, ct, lockRow: true);
         // Repeated after the locking refresh because the line's state may have changed since the
         // first check.
         if (orderLine.State != "New")

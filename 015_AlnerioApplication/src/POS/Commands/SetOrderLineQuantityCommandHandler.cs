@@ -116,7 +116,7 @@ public class SetOrderLineQuantityCommandHandler(
         // A daily-counted line moves on the availability ledger to the new quantity.
         if (line.IsDailyCounted)
             await availability.MoveAsync(line, ticket.BranchId, request.Quantity,
-                relax: false, pending, ct);
+                isNew: false, pending, ct);
 
         // Set only after the ledger move, so a move that throws leaves the tracked line unchanged
         // and nothing is saved.
@@ -139,7 +139,7 @@ public class SetOrderLineQuantityCommandHandler(
 
         // Reloaded after commit so the returned ticket shows the persisted totals.
         result = await TicketOperations.ReloadAndMapAsync(db,
-            request.TicketId, ct, sessionToday: await availability.TodayAsync(ct));
+            request.TicketId, ct, businessToday: await availability.TodayAsync(ct));
 
         return result;
     }

@@ -1,13 +1,10 @@
 using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
-using Alnerio.Application.Automation.Entities;
 using Alnerio.Application.Automation.StatusGroups;
 using Alnerio.Application.Common.Deferred;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Automation.Ports;
 using Alnerio.Application.POS.DTOs;
-using Alnerio.Application.POS.Mappers;
 using Alnerio.Application.POS.Services;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.POS;
@@ -15,12 +12,9 @@ using Alnerio.Domain.POS.Aggregates;
 using Alnerio.Domain.POS.Entities;
 using Alnerio.Domain.POS.Enums;
 using Microsoft.Extensions.Logging;
-using Alnerio.Application.POS.Ports;
-using Alnerio.Domain.Entities;
 using Alnerio.Domain.KDS.Entities;
 using Alnerio.Domain.Settings.Entities;
-using Alnerio.Domain.Events;
-using Alnerio.Domain.Exceptions;
+using Alnerio.Domain.KDS.Enums;
 using Alnerio.Mediation;
 namespace Alnerio.Application.POS.Commands;
 
@@ -70,7 +64,7 @@ public class SplitTicketCommandHandler : IRequestHandler<SplitTicketCommand, Spl
         // A List is taken so the set can be used in Contains inside the LINQ-to-SQL query.
         var moved = movedLineIds.ToList();
         var cards = await kle.KdsTickets
-            .Where(k => k.TicketId == sourceTicketId && k.State != KdsTicketState.Closed
+            .Where(k => k.TicketId == sourceTicketId && k.State != KdsTicketState.Served && k.State != KdsTicketState.Voided
                 && kle.KdsOrderLines.Any(l => l.KdsTicketId == k.Id
                     && l.OrderLineId != null && moved.Contains(l.OrderLineId.Value)))
             .ToListAsync(ct);
@@ -109,7 +103,7 @@ public class SplitTicketCommandHandler : IRequestHandler<SplitTicketCommand, Spl
 
     /// <summary>
     /// Fills a missing Department: first from the latest ticket of the same type
-    /// that has one, then from the type's DefaultDepartment.
+    /// that has one, then from the type's own (default first) active department.
     /// </summary>
     async Task<SplitInheritance> ResolveInheritanceAsync(
         Guid tenantId, SplitInheritance fromSource, CancellationToken ct)
@@ -126,9 +120,10 @@ public class SplitTicketCommandHandler : IRequestHandler<SplitTicketCommand, Spl
             .Select(t => new { t.Id, DepartmentId = t.DepartmentId!.Value })
             .FirstOrDefaultAsync(ct);
 
-        var typeDefaultDept = await kle.TicketTypes.AsNoTracking()
-            .Where(t => t.Id == fromSource.TicketTypeId)
-            .Select(t => (Guid?)t.DefaultDepartmentId)
+        var typeDefaultDept = await kle.Departments.AsNoTracking()
+            .Where(d => d.TicketTypeId == fromSource.TicketTypeId && d.IsActive)
+            .OrderByDescending(d => d.IsDefault)
+            .Select(d => (Guid?)d.Id)
             .FirstOrDefaultAsync(ct);
 
         if (fallback != null)
@@ -171,30 +166,24 @@ public class SplitTicketCommandHandler : IRequestHandler<SplitTicketCommand, Spl
     public async Task<SplitTicketResult> Handle(SplitTicketCommand request, CancellationToken ct)
     {
         var tenantId = kli.TenantId;
-        var toSplitSet = request.LineIds.ToHashSet();
+        var toSplitSet = request.OrderLineIds.ToHashSet();
 
-        // The tickets are matched through the requested lines. SingleAsync throws when those lines
-        // span more than one ticket or match none, for example on an empty LineIds.
-        var source = await kle.Tickets
-            .Where(t => kle.OrderLines.Any(l => l.TicketId == t.Id && toSplitSet.Contains(l.Id)))
-            .Select(t => new
-            {
-                t.Id,
-                t.TicketTypeId,
-                t.State,
-                t.DepartmentId,
-                TicketTypeCode = t.TicketType.Code,
-                t.TicketType.RequiresCustomer,
-                t.TicketType.RequiresAddress,
-                t.TicketType.RequiresScheduledAt,
-                RequiredEntityTypeIds = (IReadOnlyList<Guid>)t.TicketType.RequiredEntityTypeIds
-            })
+        // The ticket is matched through the requested lines. SingleAsync throws when none of
+        // those lines is on it, for example on an empty OrderLineIds.
+        var source = await kle.Tickets.AsNoTracking()
+            .Include(t => t.EntityLinks)
+            .Where(t => t.Id == request.TicketId
+                && kle.OrderLines.Any(l => l.TicketId == t.Id && toSplitSet.Contains(l.Id)))
             .SingleAsync(ct);
+        var sourceTypeCode = await kle.TicketTypes.AsNoTracking()
+            .Where(t => t.Id == source.TicketTypeId)
+            .Select(t => t.Code)
+            .FirstOrDefaultAsync(ct) ?? string.Empty;
 
         var fromSource = new SplitInheritance(
-            source.DepartmentId, source.TicketTypeId, source.TicketTypeCode,
-            source.RequiresCustomer, source.RequiresAddress, source.RequiresScheduledAt,
-            source.RequiredEntityTypeIds);
+            source.DepartmentId, source.TicketTypeId, sourceTypeCode,
+            source.Details.RequiresCustomerSnapshot, source.Details.RequiresAddressSnapshot,
+            source.Details.RequiresScheduledAtSnapshot, source.Details.RequiredEntityTypeIds);
         var inh = await ResolveInheritanceAsync(tenantId, fromSource, ct);
 
         // Everything from here to commit is one transaction. Any exception rolls back the new
@@ -227,65 +216,52 @@ public class SplitTicketCommandHandler : IRequestHandler<SplitTicketCommand, Spl
             // the source; split {A, B} moves it.
             movingTimerIds.RemoveAll(sharedTimerIds.Contains);
 
-            // The initial status rows come from the requested TicketTypeId, not the source's type.
-            // Inheritance, however, used the source ticket's type.
-            var ticketStatus = await klj.ResolveInitialRowsAsync(request.TicketTypeId, ct);
-            // A caller-supplied number skips allocation and the retry loop. A clash on that number
-            // fails the split and rolls it back.
-            if (request.Number is int number)
+            // Number allocation and the Ticket INSERT share a savepoint: when a
+            // concurrent creation takes the same number, roll back to it and
+            // allocate again. The new ticket keeps the source's type.
+            var allocated = await klh.NextAsync(source.TicketTypeId, null, ct);
+            for (var attempt = 1; ; attempt++)
             {
-                newTicket = Ticket.Create(
-                    tenantId, request.TicketTypeId, inh.DepartmentId, ticketStatus);
-                newTicket.TicketNumber = number;
-                newTicket.DisplayNumber = number.ToString();
+                newTicket = Ticket.CreateNumbered(
+                    tenantId, source.BranchId, allocated.Number, allocated.NumeratorId,
+                    allocated.PeriodKey, allocated.DisplayNumber, kli.UserId, source.ShiftId, source.Currency);
+                newTicket.AssignType(inh.TicketTypeId, inh.TicketTypeCode, inh.RequiresCustomer,
+                    inh.RequiresAddress, inh.RequiresScheduledAt, inh.RequiredEntityTypeIds);
+                if (inh.DepartmentId is Guid departmentId)
+                    newTicket.AssignDepartment(departmentId);
+                newTicket.MarkSplitFrom(source.Id);
+                // The savepoint is taken after allocation and before the INSERT, so rolling
+                // back to it undoes only the failed INSERT and keeps the rest of the parent
+                // transaction.
+                await parentTx.CreateSavepointAsync("allocate_ticket_number", ct);
                 await kle.Tickets.AddAsync(newTicket, ct);
-                await kle.SaveChangesAsync(ct);
-            }
-            else
-            {
-                // Number allocation and the Ticket INSERT share a savepoint: when a
-                // concurrent creation takes the same number, roll back to it and
-                // allocate again.
-                for (var attempt = 1; ; attempt++)
+                try
                 {
-                    var allocated = await klh.AllocateAsync(new AllocateTicketNumberRequest
-                    {
-                        TicketTypeId = request.TicketTypeId,
-                        TenantId = tenantId,
-                        DepartmentId = inh.DepartmentId
-                    }, ct);
-                    newTicket = Ticket.Create(
-                        tenantId, request.TicketTypeId, inh.DepartmentId, ticketStatus);
-                    newTicket.TicketNumber = allocated.Number;
-                    newTicket.DisplayNumber = allocated.DisplayNumber;
-                    // The savepoint is taken after allocation and before the INSERT, so rolling
-                    // back to it undoes only the failed INSERT and keeps the rest of the parent
-                    // transaction.
-                    await parentTx.CreateSavepointAsync("allocate_ticket_number", ct);
-                    await kle.Tickets.AddAsync(newTicket, ct);
-                    try
-                    {
-                        await kle.SaveChangesAsync(ct);
-                        break;
-                    }
-                    catch (DbUpdateException ex) when (attempt < 8)
-                    {
-                        kll.LogWarning(ex,
-                            "Split: ticket number {DisplayNumber} already taken, retrying",
-                            allocated.DisplayNumber);
-                        await parentTx.RollbackToSavepointAsync("allocate_ticket_number", ct);
-                        // The rolled-back Ticket is still tracked as Added, so it is detached
-                        // here. Otherwise the next SaveChangesAsync would insert it again next to
-                        // the freshly created ticket.
-                        kle.Tickets.Remove(newTicket);
-                    }
+                    await kle.SaveChangesAsync(ct);
+                    break;
+                }
+                catch (DbUpdateException ex) when (attempt < 8 && klh.IsNumberingCollision(ex))
+                {
+                    kll.LogWarning(ex,
+                        "Split: ticket number {DisplayNumber} already taken, retrying",
+                        allocated.DisplayNumber);
+                    await parentTx.RollbackToSavepointAsync("allocate_ticket_number", ct);
+                    // The rolled-back Ticket is still tracked as Added, so it is detached
+                    // here. Otherwise the next SaveChangesAsync would insert it again next to
+                    // the freshly created ticket.
+                    kle.Entry(newTicket).State = EntityState.Detached;
+                    allocated = await klh.RetryAsync(allocated, ct);
                 }
             }
+
+            // The new ticket enters its type's flow at the initial status rows, staged for the
+            // final save.
+            await klj.AddInitialValuesAsync(tenantId, newTicket.Id, newTicket.TicketTypeId, kli.UserId, ticketIsNew: true, ct);
 
             // This runs after the new ticket is saved, so newTicket.Id exists in the database
             // before lines point at it.
             await kle.OrderLines
-                .Where(o => toSplitSet.Contains(o.Id))
+                .Where(o => o.TicketId == source.Id && toSplitSet.Contains(o.Id))
                 .ExecuteUpdateAsync(setters => setters.SetProperty(o => o.TicketId, newTicket.Id), ct);
 
             if (movingTimerIds.Count > 0)
@@ -295,27 +271,18 @@ public class SplitTicketCommandHandler : IRequestHandler<SplitTicketCommand, Spl
                     .ExecuteUpdateAsync(setters => setters.SetProperty(t => t.TicketId, newTicket.Id), ct);
             }
 
-            // The latest entity link per document key follows the new ticket.
-            var sourceLinks = await kle.TicketEntityLinks
-                .Where(l => l.TicketId == source.Id)
-                .Select(l => new { l.EntityId, l.DocumentKey, l.CreatedAt })
-                .ToListAsync(ct);
-            // Only the newest link per DocumentKey is copied, and the source keeps all of its
-            // links. Example: two links for key K at t1 and t2, only the t2 entity is linked to
-            // the new ticket.
-            foreach (var link in sourceLinks
-                .GroupBy(i => i.DocumentKey)
-                .Select(g => g.OrderByDescending(i => i.CreatedAt).First()))
+            // The source's entity links (one per entity type) follow the new ticket, and the
+            // source keeps all of its links.
+            foreach (var link in source.EntityLinks)
             {
-                kle.TicketEntityLinks.Add(
-                    TicketEntityLink.Create(tenantId, newTicket.Id, link.EntityId, link.DocumentKey));
+                newTicket.LinkEntity(link.EntityId, link.EntityTypeName, link.EntityName, link.EntityTypeId);
             }
 
             // This is read before the kitchen cards move, so it sees cards that may leave with the
             // new ticket. Any non-closed card on the source at this point sets the source to
             // "Open"; otherwise it keeps its prior state.
             var sourceNewState = await kle.KdsTickets.AnyAsync(
-                k => k.TicketId == source.Id && k.State != KdsTicketState.Closed, ct)
+                k => k.TicketId == source.Id && k.State != KdsTicketState.Served && k.State != KdsTicketState.Voided, ct)
                 ? "Open"
                 : source.State;
 
@@ -326,15 +293,11 @@ public class SplitTicketCommandHandler : IRequestHandler<SplitTicketCommand, Spl
             // Subtotals are summed in the database after the ExecuteUpdate moved the lines, so
             // each ticket counts only its own lines. Example: lines 2×5.00 and 1×3.00, split the
             // second, source 10.00, new 3.00.
-            var sourceSubtotal = await kle.OrderLines
-                .Where(l => l.TicketId == source.Id)
-                .SumAsync(l => l.Quantity * l.UnitPrice, ct);
-            var sourceTax = await klg.ComputeTaxesAsync(source.Id, sourceSubtotal, ct);
+            var sourceSubtotal = await TicketOperations.RecalculateActiveSubtotalAsync(kle, source.Id, ct);
+            var sourceTax = await klg.ApplyAutoTaxesAsync(source.Id, tenantId, sourceSubtotal, source.TotalPaid, source.Currency, ct);
 
-            var newSubtotal = await kle.OrderLines
-                .Where(l => l.TicketId == newTicket.Id)
-                .SumAsync(l => l.Quantity * l.UnitPrice, ct);
-            var newTax = await klg.ComputeTaxesAsync(newTicket.Id, newSubtotal, ct);
+            var newSubtotal = await TicketOperations.RecalculateActiveSubtotalAsync(kle, newTicket.Id, ct);
+            var newTax = await klg.ApplyAutoTaxesAsync(newTicket.Id, tenantId, newSubtotal, newTicket.TotalPaid, newTicket.Currency, ct);
 
             await kle.Tickets.Where(t => t.Id == source.Id).ExecuteUpdateAsync(
                 setters => setters
@@ -370,17 +333,8 @@ public class SplitTicketCommandHandler : IRequestHandler<SplitTicketCommand, Spl
 
         // This is read after commit and outside the transaction, so the DTO reflects the committed
         // rows.
-        var newTicketDto = await kle.Tickets
-            .AsNoTracking()
-            .Where(t => t.Id == newTicket.Id)
-            .ProjectToPosDto(tenantId)
-            .SingleAsync(ct);
-        return new SplitTicketResult(newTicketDto);
+        var sourceDto = await TicketOperations.ReloadAndMapAsync(kle, source.Id, ct);
+        var newTicketDto = await TicketOperations.ReloadAndMapAsync(kle, newTicket.Id, ct);
+        return new SplitTicketResult(sourceDto, newTicketDto);
     }
 }
-public sealed record SplitTicketCommand(
-    IReadOnlyCollection<Guid> LineIds,
-    Guid TicketTypeId,
-    int? Number,
-    Guid? CardHistorySchemaId) : ITransactional<SplitTicketResult>;
-public sealed record SplitTicketResult(TicketDto Ticket);

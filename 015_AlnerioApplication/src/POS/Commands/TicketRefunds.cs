@@ -4,6 +4,9 @@ using Alnerio.Application.Common.Exceptions;
 using Alnerio.Domain.Common.SharedKernel;
 
 using Alnerio.Application.Common.Interfaces;
+using Alnerio.Application.Automation.StatusGroups;
+using Alnerio.Application.Shifts;
+using Alnerio.Domain.POS;
 using Alnerio.Domain.Customers.Aggregates;
 using Alnerio.Domain.Customers.Entities;
 using Alnerio.Domain.Customers.Enums;
@@ -20,6 +23,56 @@ namespace Alnerio.Application.POS.Commands;
 /// </summary>
 public static class TicketRefunds
 {
+    /// <summary>
+    /// Books a refund of <paramref name="amount"/> on the ticket: negative payment rows drawn from
+    /// its tenders (or only <paramref name="paymentMethodId"/> / <paramref name="tenderType"/>
+    /// when named), the on-account share credited back to the customers charged, and the status
+    /// follow planned. Joins the caller's transaction when one is open; the caller runs the
+    /// returned follow after its commit.
+    /// </summary>
+    /// <param name="isRecognisedReturn">The refund pays back a customer return the caller has
+    /// already recognised; the return carries its own reason, so none is demanded here.</param>
+    public static async Task<RefundOutcome> RefundAsync(
+        ITenantDbContext db, ICurrentTenantService tenant, Guid ticketId, decimal amount,
+        string? reason, string? paymentMethodId, string? tenderType, CancellationToken ct,
+        TicketStatusFollow follow, string? idempotencyKey = null, Guid? drawerTerminalId = null,
+        bool reasonRequired = true, bool isRecognisedReturn = false)
+    {
+        // A repeated key answers the refund already booked and books nothing again.
+        if (!string.IsNullOrEmpty(idempotencyKey)
+            && await IsReplayAsync(db, ticketId, idempotencyKey, amount, paymentMethodId, ct))
+            return new RefundOutcome([], FollowOutcome.None(ticketId)) { Replayed = true };
+
+        var ticket = await db.Tickets
+            .Include(t => t.Payments)
+            .FirstOrDefaultAsync(t => t.Id == ticketId, ct)
+            ?? throw new NotFoundException(nameof(Ticket), ticketId);
+
+        var drawer = await ShiftDrawers.ResolveForMoneyAsync(db, tenant, ticket.BranchId, drawerTerminalId, ct);
+        var debtCollected = await DebtCollectedByMethodAsync(db, ticketId, ct);
+
+        await using var tx = db.Database.CurrentTransaction is null
+            ? await db.Database.BeginTransactionAsync(ct)
+            : null;
+        await ShiftPayments.PinOpenShiftAsync(db, drawer.ShiftId, ct);
+
+        var refunds = ticket.RefundPayment(
+            amount, reason ?? string.Empty, tenant.UserId, drawer.ShiftId,
+            paymentMethodId, tenderType, debtCollected, idempotencyKey,
+            reasonRequired && !isRecognisedReturn);
+        // Cash paid back comes out of a drawer; checked before anything is saved.
+        ShiftDrawers.EnsureCashCanBePaidOut(drawer, refunds.Any(r => r.PaymentType == WellKnownPaymentTypes.Cash));
+        foreach (var refund in refunds)
+            db.Payments.Add(refund);
+        await db.SaveChangesAsync(ct);
+
+        await ReverseOnAccountShareAsync(db, tenant, ticket, refunds, drawer.ShiftId, reason, ct);
+        var followOutcome = await follow.ForRefundAsync(ticketId, tenant.UserId, ct);
+
+        if (tx is not null) await tx.CommitAsync(ct);
+        return new RefundOutcome(refunds, followOutcome);
+    }
+
     private static async Task<bool> IsReplayAsync(ITenantDbContext db, Guid ticketId,
         string key, decimal amount, string? paymentMethodId, CancellationToken ct)
     {

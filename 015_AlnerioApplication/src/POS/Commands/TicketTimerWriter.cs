@@ -112,9 +112,9 @@ public sealed class TicketTimerWriter
     /// </summary>
     public async Task<TicketTimer> NewTimerAsync(Ticket ticket, Product product, Guid? entityId, DateTime now, string key, CancellationToken ct, Guid? continuesTimerId = null, int carried = 0)
     {
-        // No quantity is passed and no lines are excluded, so the price is the department's base
+        // No variant and no modifiers are passed, so the price is the department's base
         // rate for the product.
-        SalePrice price = await DepartmentPricing.ResolveAsync(kma, ticket, product, quantity: null, excludeLineIds: [], ct);
+        SalePrice price = await DepartmentPricing.ResolveAsync(kma, ticket, product, variant: null, modifierIds: [], ct);
 
         // A new session in a chain receives the id it continues and the minutes already carried.
         // Both default to null and 0 for a fresh start.
@@ -166,7 +166,7 @@ public sealed class TicketTimerWriter
             previousId = previous.ContinuesTimerId;
         }
 
-        return timer.BillAt(now, chainStartedAt: firstStarted, carried, skewMinutes: skewed);
+        return timer.BillAt(now, sessionStartedAt: firstStarted, carried, pausedBeforeMinutes: skewed);
     }
 
     /// <summary>

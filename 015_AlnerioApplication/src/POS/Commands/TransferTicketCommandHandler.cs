@@ -98,7 +98,7 @@ public class TransferTicketCommandHandler(
         // A running timer on the departing place blocks the move, so billing time is not left
         // attached to a place the ticket leaves.
         if (previousEntityId.HasValue)
-            await TicketTimerGuards.EnsureStationNotRunningAsync(db, request.TicketId, previousEntityId.Value, ct);
+            await TicketTimerGuards.EnsureStationNotRunningAsync(db, request.TicketId, [previousEntityId.Value], ct);
 
         // ── Replace the link with the new target (one link per type) ─
         var departingName = sourceLink?.EntityName;

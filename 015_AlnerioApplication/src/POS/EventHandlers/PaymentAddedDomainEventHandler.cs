@@ -22,7 +22,7 @@ public class PaymentAddedDomainEventHandler : INotificationHandler<PaymentAddedD
 
     /// <summary>
     /// Forwards an added payment to the rule engine. It carries the totals and remaining balance as
-    /// given by the domain event, and has no simulation overrides.
+    /// given by the domain event.
     /// </summary>
     public async Task Handle(PaymentAddedDomainEvent notification, CancellationToken ct)
     {
@@ -34,9 +34,8 @@ public class PaymentAddedDomainEventHandler : INotificationHandler<PaymentAddedD
                 notification.TicketId, notification.TenantId, notification.BranchId, notification.UserId,
                 notification.PaymentAmount, notification.PaymentMethodName,
                 notification.GrandTotal, notification.TotalPaid, notification.RemainingBalance, notification.Currency,
-                TerminalId: _tenant.TerminalId,
-                DepartmentId: notification.DepartmentId, TicketTypeId: notification.TicketTypeId,
-                IsSimulation: false, SimulateOverrides: null), ct);
+                terminalId: _tenant.TerminalId,
+                departmentId: notification.DepartmentId, ticketTypeId: notification.TicketTypeId), ct);
         }
         catch (Exception ex)
         {

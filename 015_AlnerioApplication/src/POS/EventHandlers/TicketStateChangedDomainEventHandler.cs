@@ -2,6 +2,7 @@ using Alnerio.Application.Automation.Events;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.POS.Events;
 using Alnerio.Mediation;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.POS.EventHandlers;
@@ -10,19 +11,21 @@ public class TicketStateChangedDomainEventHandler : INotificationHandler<TicketS
 {
     private readonly IPublisher _publisher;
     private readonly ICurrentTenantService _tenant;
+    private readonly ITenantDbContext _db;
     private readonly ILogger<TicketStateChangedDomainEventHandler> _logger;
 
     public TicketStateChangedDomainEventHandler(IPublisher publisher, ICurrentTenantService tenant,
-        ILogger<TicketStateChangedDomainEventHandler> logger)
+        ITenantDbContext db, ILogger<TicketStateChangedDomainEventHandler> logger)
     {
         _publisher = publisher;
         _tenant = tenant;
+        _db = db;
         _logger = logger;
     }
 
     /// <summary>
-    /// Forwards the domain state change to the rule engine as a live, non-simulated, non-test
-    /// event. The terminal comes from the current tenant context.
+    /// Forwards the domain state change to the rule engine. The terminal comes from the current
+    /// tenant context; whether the ticket has entity links is read from the database.
     /// </summary>
     public async Task Handle(TicketStateChangedDomainEvent notification, CancellationToken ct)
     {
@@ -30,11 +33,12 @@ public class TicketStateChangedDomainEventHandler : INotificationHandler<TicketS
         // swallowed.
         try
         {
+            var hasEntityLinks = await _db.TicketEntityLinks.AnyAsync(l => l.TicketId == notification.TicketId, ct);
             await _publisher.Publish(new TicketStateChangedEvent(
                 notification.TicketId, notification.TenantId, notification.BranchId, notification.UserId,
                 notification.PreviousState, notification.NewState, notification.GrandTotal,
-                notification.TotalPaid, notification.Currency, IsSimulation: false, TerminalId: _tenant.TerminalId,
-                DepartmentId: notification.DepartmentId, TicketTypeId: notification.TicketTypeId, IsTest: false), ct);
+                notification.TotalPaid, notification.Currency, hasEntityLinks: hasEntityLinks, terminalId: _tenant.TerminalId,
+                departmentId: notification.DepartmentId, ticketTypeId: notification.TicketTypeId), ct);
         }
         catch (Exception ex)
         {

@@ -30,7 +30,7 @@ public static class KitchenRoutes
         CancellationToken ct)
     {
         var refs = await db.PrinterRoutings.AsNoTracking()
-            .Where(r => r.TenantId == tenantId && r.PrintFormat == PrintFormat.Kitchen)
+            .Where(r => r.TenantId == tenantId && r.PrintFormat == PrintFormat.KitchenTicket)
             .Select(r => r.CategoryId)
             .ToListAsync(ct);
         var categories = refs.ToHashSet();

@@ -259,7 +259,7 @@ public class TicketCloser
         if (!_deferred.MustDefer && _closeEvents.TryGetValue(v.Snapshot.Id, out var rowId))
         {
             await _dispatcher.DispatchAsync(
-                new { Id = (v.Snapshot.TenantId, rowId) }, ct);
+                [(v.Snapshot.TenantId, rowId)], ct);
             _deferred.Dispatched(rowId);
         }
     }

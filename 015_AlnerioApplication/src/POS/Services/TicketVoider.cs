@@ -150,13 +150,11 @@ public class TicketVoider
         var branchId = v.Snapshot.BranchId;
 
         // Issue #255: void resolves the money drawer like TenderPayment/
-        // VoidSale — the terminal's OWN OPEN shift (throws NO_OPEN_SHIFT
-        // otherwise). Resolved BEFORE the transaction (a read; a throw opens
-        // no transaction).
-        // RequireOpen (Issue #428): this IS the void-itself step — it needs the
-        // drawer shift OPEN NOW, so a void is never minted INTO a just-closed
-        // shift.
-        var drawer = await Alnerio.Application.Shifts.ShiftDrawers.ResolveForMoneyAsync(_db, _tenant, branchId, drawerTerminalId, ct, requireOpen: true);
+        // VoidSale — the terminal's own drawer shift, a named drawer only when
+        // open. Resolved BEFORE the transaction (a read; a throw opens
+        // no transaction). The pin inside the transaction refuses a shift that
+        // closed meanwhile, so a void is never minted INTO a just-closed shift.
+        var drawer = await Alnerio.Application.Shifts.ShiftDrawers.ResolveForMoneyAsync(_db, _tenant, branchId, drawerTerminalId, ct);
 
         // A transaction is started and committed here only when none is already active; an ambient
         // transaction is left for its owner to commit.
@@ -272,7 +270,7 @@ public class TicketVoider
         {
             // Each publish sits in its own try block, so a failure in the first one is logged and
             // does not stop the second.
-            await _deferred.PublishOrDeferAsync(new TicketStateChangedPayloadV1(scope, ticket.Id, v.PreviousState, "Voided", 0m, 0m, ticket.Currency, preTx, ticket.DepartmentId, ticket.TicketTypeId, LineDelta: false), ct);
+            await _deferred.PublishOrDeferAsync(new TicketStateChangedPayloadV1(scope, ticket.Id, v.PreviousState, "Voided", 0m, 0m, ticket.Currency, preTx, ticket.DepartmentId, ticket.TicketTypeId, CloseWasHeld: false), ct);
         }
         catch (Exception ex)
         {

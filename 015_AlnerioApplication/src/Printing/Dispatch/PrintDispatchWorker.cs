@@ -53,14 +53,14 @@ public sealed class PrintDispatchWorker : BackgroundService
                 // callback opens a fresh scope instead of reusing the loop's context.
                 using var scope = _scopeFactory.CreateScope();
                 var db = scope.ServiceProvider.GetRequiredService<ITenantDbContext>();
-                await PrintJobRetries.MarkCompletedLateAsync(db, jobId);
+                await PrintJobRetries.MarkCompletedLateAsync(db, jobId, CancellationToken.None);
                 await RecomputeAsync(scope, db, jobId);
             },
             async (jobId, error) =>
             {
                 using var scope = _scopeFactory.CreateScope();
                 var db = scope.ServiceProvider.GetRequiredService<ITenantDbContext>();
-                await PrintJobRetries.MarkFailedLateAsync(db, jobId, error);
+                await PrintJobRetries.MarkFailedLateAsync(db, jobId, error, CancellationToken.None);
                 await RecomputeAsync(scope, db, jobId);
             });
     }
@@ -82,7 +82,8 @@ public sealed class PrintDispatchWorker : BackgroundService
                     db,
                     scope.ServiceProvider.GetService<IUserNotificationService>(),
                     new[] { id },
-                    NullLogger.Instance);
+                    NullLogger.Instance,
+                    CancellationToken.None);
         }
     }
 
@@ -149,7 +150,7 @@ public sealed class PrintDispatchWorker : BackgroundService
                         tillUsers: catalog == null ? null
                             : new TillUsersLookup((tenantId, terminalId, token) => TillUsersAsync(catalog, tenantId, terminalId, token)),
                         lateVerdicts: _lateVerdicts,
-                        notifications: scope.ServiceProvider.GetService<IUserNotificationService>());
+                        livePush: scope.ServiceProvider.GetService<IUserNotificationService>());
                     // Only printed and failed jobs count as work done, which decides the delay
                     // below.
                     handled = summary.Printed + summary.Failed;

@@ -12,4 +12,7 @@ public enum NewLinesKind
     /// Slip preview takes the ticket's server and demands one, as the real print does.
     /// </summary>
     Slip,
+
+    /// <summary>A target that is neither a kitchen ticket nor a slip.</summary>
+    Other,
 }

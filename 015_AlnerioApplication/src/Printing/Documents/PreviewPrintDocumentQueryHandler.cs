@@ -192,7 +192,7 @@ public class PreviewPrintDocumentQueryHandler(
         // A till is needed when a job resolved its printer through the till or a department chain,
         // or a till-printer target was skipped for lack of a printer; the warning only matters
         // when no till is known.
-        if ((plan.Jobs.Any(j => j.Source == PrintPlanPrinterSource.Terminal || j.Source == PrintPlanPrinterSource.DepartmentFellToChain)
+        if ((plan.Jobs.Any(j => j.Source == PrintPlanPrinterSource.TerminalChain || j.Source == PrintPlanPrinterSource.DepartmentFellToChain)
              || document.Targets.Any(t => t.Destination == "TerminalPrinter"
                  && plan.Skips.Any(s => s.TargetId == t.Id && s.Reason == PrintPlanSkipReason.NoPrinter)))
             && terminalId is null)

@@ -44,9 +44,9 @@ public static class PrintDocumentBell
         ILogger logger,
         CancellationToken ct)
     {
-        // Only a Failed outcome that carries at least one problem rings. Any other status, or a
-        // Failed outcome with an empty problem list, returns without logging or notifying.
-        if (outcome.Status != PrintDispatchStatus.Failed || outcome.Problems.Count == 0) return;
+        // Only an outcome that ran or failed and carries at least one problem rings. Any other
+        // status, or an empty problem list, returns without logging or notifying.
+        if (outcome.Status is not (PrintDocumentStatus.Ran or PrintDocumentStatus.Failed) || outcome.Problems.Count == 0) return;
 
         // Every mode except the exact, case-sensitive "NewLines" counts as a receipt, including a
         // null or differently cased mode.

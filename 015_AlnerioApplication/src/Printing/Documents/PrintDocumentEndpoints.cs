@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Printing.Background;
-using Alnerio.Application.Printing.Documents.Layout;
-using Alnerio.Domain.Common.Exceptions;
 using Alnerio.Domain.Printing.Entities;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;

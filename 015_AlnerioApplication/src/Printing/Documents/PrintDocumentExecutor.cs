@@ -62,11 +62,11 @@ public sealed class PrintDocumentExecutor
 
             return new PrintDocumentOutcome(
                 PrintDocumentStatus.Ran,
-                DocumentKey: null,
+                Mode: null,
                 DocumentName: null,
                 Jobs: [],
                 Problems: [new PrintDocumentProblem(PrintDocumentProblemKind.Failed,
-                    TargetId: null, Printer: null, Message: ex.Message)]);
+                    TargetId: null, Printer: null, Detail: ex.Message)]);
         }
     }
 

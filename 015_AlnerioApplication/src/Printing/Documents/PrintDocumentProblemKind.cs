@@ -13,4 +13,5 @@ public enum PrintDocumentProblemKind
     MovedToFallback,
     DepartmentPrinterUnavailable,
     PrinterSwitchedOff,
+    StartNotRecorded,
 }

@@ -11,4 +11,5 @@ public enum PrintDocumentStatus
     DocumentNotFound,
     TicketNotFound,
     NeedsConfirmation,
+    Failed,
 }

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Alnerio.Application.Automation;
 using Alnerio.Application.Common.Interfaces;
-using Alnerio.Application.Printing.Printers;
 using Alnerio.Application.Printing.Services;
 using Alnerio.Domain.Automation.Aggregates;
 using Alnerio.Domain.Common.Entities;

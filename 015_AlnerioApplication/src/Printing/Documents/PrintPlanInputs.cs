@@ -35,6 +35,12 @@ public sealed record PlannedPrintJob(
 {
     /// <summary>The copies the target asks for.</summary>
     public int Copies => FirstTarget.Copies;
+
+    /// <summary>The job's dispatch priority: 0 for a document's job (1 is a dead-job alert's).</summary>
+    public int Priority { get; init; }
+
+    /// <summary>The host that prints the job: the printer's own host, or the server.</summary>
+    public string HostId => Alnerio.Devices.Abstractions.DeviceHostIds.ForPrinter(Printer.HostId);
 }
 
 /// <summary>A target that produced no job, and why.</summary>

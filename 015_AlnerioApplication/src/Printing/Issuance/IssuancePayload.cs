@@ -20,7 +20,7 @@ public static class IssuancePayload
     /// and <c>isVoided</c> flags from the block's kind, records whether the drawer opens, and
     /// embeds the block itself.
     /// </summary>
-    public static string Stamp(string payloadJson, IssuanceBlock block, bool opensDrawer)
+    public static string Stamp(string payloadJson, IssuanceBlock block, bool opensDrawer = false)
     {
         var node = JsonNode.Parse(payloadJson)?.AsObject()
             ?? throw new InvalidOperationException("A receipt payload is a JSON object.");

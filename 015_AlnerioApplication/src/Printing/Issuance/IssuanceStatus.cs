@@ -25,4 +25,6 @@ public enum IssuanceStatus
     Refused = 11,
     Exhausted = 12,
     Failed = 13,
+    VatOnRequiresOriginal = 14,
+    VatTaxpayer = 15,
 }

@@ -7,9 +7,6 @@ using Alnerio.Domain.Common;
 using Alnerio.Domain.POS.Aggregates;
 using Alnerio.Domain.Printing.Entities;
 using Alnerio.Domain.Printing.Issuance;
-using Alnerio.Domain.Printing.ValueObjects;
-using Alnerio.Domain.Sales.Entities;
-using Alnerio.Domain.Sales.ValueObjects;
 
 namespace Alnerio.Application.Printing.Issuance;
 

@@ -34,4 +34,15 @@ public record ReceiptIssuanceDto(
     int? FinalJobsFailed,
     int? FinalJobsSuperseded,
     DateTime? DeliveryFinalizedAt,
-    IReadOnlyList<ReceiptJobDto> Jobs);
+    IReadOnlyList<ReceiptJobDto> Jobs,
+    string? Error = null)
+{
+    /// <summary>The issuance as stored now (re-read, so a recovery's own writes show), with an
+    /// optional error text passed through instead of thrown.</summary>
+    public static async Task<ReceiptIssuanceDto> BuildAsync(
+        Alnerio.Domain.Printing.Issuance.ReceiptIssuance issuance,
+        Alnerio.Application.Common.Interfaces.ITenantDbContext db,
+        CancellationToken ct,
+        string? errorOverride = null)
+        => await ReceiptQueries.IssuanceDtoAsync(db, issuance.Id, ct) with { Error = errorOverride };
+}

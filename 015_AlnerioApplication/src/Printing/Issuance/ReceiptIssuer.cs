@@ -7,9 +7,6 @@ using Alnerio.Application.Notifications;
 using Alnerio.Application.Printing.Documents;
 using Alnerio.Application.Printing.Interfaces;
 using Alnerio.Application.Devices.Services;
-using Alnerio.Application.Printing.Outbox;
-using Alnerio.Application.Printing.Signing;
-using Alnerio.Application.Printing.Thermal.Templates;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.POS.Aggregates;
 using Alnerio.Domain.Printing.Entities;
@@ -94,7 +91,7 @@ public sealed partial class ReceiptIssuer(
         p.TicketGuid,
         p.Scope.UserId,
         p.Scope.TerminalId,
-        p.ReturnId.HasValue ? IssuanceIntent.Return : p.PaymentId.HasValue ? IssuanceIntent.Refund : IssuanceIntent.Reprint,
+        p.ReturnId.HasValue ? IssuanceIntent.ReturnSlip : p.PaymentId.HasValue ? IssuanceIntent.RefundSlip : IssuanceIntent.OnDemand,
         p.Origin)
     {
         DocumentId = p.DocumentId,
@@ -494,7 +491,7 @@ public sealed partial class ReceiptIssuer(
 
         // Returns, refunds and this-till copies are cut down to one copy on this till before
         // planning.
-        var copyThisTillOnly = request.Intent is IssuanceIntent.Return or IssuanceIntent.Refund
+        var copyThisTillOnly = request.Intent is IssuanceIntent.ReturnSlip or IssuanceIntent.RefundSlip
              || (request.Intent == IssuanceIntent.Copy && request.CopyScope == "ThisTill");
         var document = copyThisTillOnly ? PrintDocumentExecutor.OneCopyOnThisTill(loaded) : loaded;
         var plan = await new PrintDocumentPlanner(db, registry, logger).PlanAsync(
@@ -508,7 +505,7 @@ public sealed partial class ReceiptIssuer(
                 Lines: ticket.OrderLines.Where(PrintDocumentPlanner.GatesWholeTicket)
                     .Select(l => new PrintPlanLine(l.Id, l.ProductId))
                     .ToList(),
-                TicketsOverride: ticket.Id),
+                TicketId: ticket.Id),
             ct);
 
         var jobs = plan.Jobs;
@@ -649,12 +646,10 @@ public sealed partial class ReceiptIssuer(
             request.TerminalId,
             loaded.Id,
             loaded.BootstrapKey,
-            ConfirmAboveJobs: null,
-            AreaSelections: null,
-            ApplyOnce: false);
+            ConfirmAboveJobs: null);
 
         // The cash-drawer variant of the payload is built only when a job opens the drawer.
-        var cashDataJson = opensDrawer is null ? baseDataJson : IssuancePayload.WithLogo(IssuancePayload.Stamp(rawJson, finalPreview, cashBox: true), shared.Branding.LogoUrl);
+        var cashDataJson = opensDrawer is null ? baseDataJson : IssuancePayload.WithLogo(IssuancePayload.Stamp(rawJson, finalPreview, opensDrawer: true), shared.Branding.LogoUrl);
 
         var consumed = new List<Alnerio.Domain.Printing.Entities.PrintJob>();
         var problems = plan.Problems.ToList();
@@ -680,8 +675,8 @@ public sealed partial class ReceiptIssuer(
                     job.HostId,
                     job.MovedFrom?.Id,
                     record.Id,
-                    copies: 1,
-                    cashBox: opens));
+                    dispatchGeneration: record.DispatchGeneration,
+                    opensDrawer: opens));
             }
 
             if (job.HostAway)
@@ -703,7 +698,21 @@ public sealed partial class ReceiptIssuer(
 
         db.ReceiptIssuances.Add(record);
 
-        await db.SaveChangesAsync(ct);
+        // A lost unique index is a race another claim won; a transient error leaves the claim
+        // pending, to be tried again.
+        var collisions = sp.GetService<IReceiptIssuanceCollisionDetector>();
+        try
+        {
+            await db.SaveChangesAsync(ct);
+        }
+        catch (DbUpdateException ex) when (collisions?.Classify(ex) is { } hit && hit != IssuanceCollision.None)
+        {
+            throw new ReceiptIssuanceCollisionException(hit, ticket.Id, documentKey, dedupKey, ex);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException && collisions?.IsRetryable(ex) == true)
+        {
+            throw new ReceiptIssuerPendingException(ex);
+        }
         await tx.CommitAsync(ct);
 
         logger.LogInformation(
@@ -725,31 +734,36 @@ public sealed partial class ReceiptIssuer(
     /// that caused it is evaluated here on the claim scope.</summary>
     private static async Task<bool> TriggerHoldsAsync(ITenantDbContext db, IssuanceRequest request, Ticket ticket, CancellationToken ct)
     {
-        if (string.IsNullOrEmpty(request.RuleId))
+        if (request.RuleId is not { } ruleId)
         {
             return true;
         }
 
-        var data = await db.AutomationRules.AsNoTracking()
-            .Where(r => r.Id == Guid.Parse(request.RuleId!))
-            .Select(r => r.EventConditionsJson)
+        var data = await db.RuleDefinitions.AsNoTracking()
+            .Where(r => r.Id == ruleId)
+            .Select(r => r.ConditionsJson)
             .FirstOrDefaultAsync(ct);
 
-        var configuration = data is null
+        using var configuration = data is null
             ? null
-            : System.Text.Json.JsonSerializer.Deserialize<EventConditionDocumentConfiguration>(data);
+            : System.Text.Json.JsonDocument.Parse(data);
 
         // A missing rule or missing conditions count as holding; the trigger's own state and
         // status are preferred over the ticket's current ones.
-        return configuration?.Evaluate(new EventConditionContext(
-                "TicketStatusChanged",
-                request.TriggerState ?? ticket.State,
-                request.TriggerStatusCode ?? ticket.CurrentStatus?.Code,
-                request.TriggerStatusSource,
-                ticket.State,
-                ticket.CurrentStatus?.Code,
-                ticket.DepartmentId,
-                ticket.TicketTypeId))
+        return configuration is null
+            ? true
+            : Alnerio.RuleEngine.Conditions.ConditionEvaluator.EvaluateOutcome(configuration.RootElement, new Dictionary<string, object>
+            {
+                ["ticket.id"] = ticket.Id,
+                ["ticket.state"] = request.TriggerState ?? ticket.State,
+                ["ticket.ticketTypeId"] = ticket.TicketTypeId,
+                ["ticket.typeId"] = ticket.TicketTypeId,
+                ["ticket.departmentId"] = ticket.DepartmentId!,
+                ["terminal.id"] = request.TerminalId!,
+                ["status.groupCode"] = request.TriggerGroupCode!,
+                ["status.code"] = request.TriggerStatusCode!,
+                ["status.source"] = request.TriggerStatusSource!,
+            })
             ?? true;
     }
 

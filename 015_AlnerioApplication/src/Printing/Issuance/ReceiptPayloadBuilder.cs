@@ -55,12 +55,12 @@ public static class ReceiptPayloadBuilder
             branchPhone: branding.BranchPhone,
             taxId: branding.TaxId,
             cashierName: user,
-            ticketTypeName: type?.NameAr,
+            ticketTypeNameAr: type?.NameAr,
             ticketTypeNameEn: type?.NameEn,
             ticketTypeCode: type?.Code,
             ticketTypeColor: type?.Color,
-            footerText: branding.ReceiptFooter,
-            lotsByItem: lots,
+            receiptFooter: branding.ReceiptFooter,
+            lotsByLine: lots,
             names: new PrintPayloadNames(department?.NameAr, department?.NameEn, terminalName)
             {
                 DocumentName = documentName,

@@ -8,7 +8,7 @@ using Alnerio.Application.Printing.Services;
 using Alnerio.Domain.Common;
 using Alnerio.Domain.Printing.Entities;
 using Alnerio.Domain.Printing.Issuance;
-using Alnerio.Domain.Printing.Jobs;
+using Alnerio.Devices.Abstractions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -83,7 +83,7 @@ public class ReceiptRecovery
             // Each branch below assigns casualties before leaving the transaction; it is read only
             // by the cancel notice.
             int casualties;
-            await using (var tx = await _db.BeginTransactionAsync(ct))
+            await using (var tx = await _db.Database.BeginTransactionAsync(ct))
             {
                 // The original job lives at the tip of the chain, not at the source
                 // (the source may itself be an unwound reprint).
@@ -109,7 +109,6 @@ public class ReceiptRecovery
                     var wrongTerminalJob = await _db.PrintJobs.AsNoTracking()
                         .AnyAsync(j => j.IssuanceId == issuance.Id
                             && j.Status == "Dead"
-                            && j.Payload == null
                             && j.ErrorMessage != null
                             && j.ErrorMessage.StartsWith(PrintErrorPrefix.WrongTerminal),
                             ct);
@@ -177,23 +176,18 @@ public class ReceiptRecovery
                     // Only the superseding caller wins, and only within the window — the guard
                     // mirrors the predicate, so a 0-row race is a conflict by construction.
                     var windowStart = now.AddMinutes(-IssuanceDelivery.ResendWindowMinutes);
-                    // The resend only wins while the receipt is Completed, was card-charged, and
-                    // the charge falls inside the resend window. For example, with a 10-minute
-                    // window and now at 12:00, a charge at 11:51 passes and one at 11:49 does not.
+                    // The resend only wins while the receipt is Completed and its delivery falls
+                    // inside the resend window. For example, with a 10-minute window and now at
+                    // 12:00, a delivery at 11:51 passes and one at 11:49 does not.
                     updated = await _db.ReceiptIssuances
                         .Where(i => i.Id == issuanceId
                             && i.DispatchGeneration == expectedGeneration
                             && i.DeliveryState == IssuanceDelivery.Completed
-                            && i.CardChargedAt != null
-                            && i.CardChargedAt > windowStart)
+                            && i.DeliveryUpdatedAt != null
+                            && i.DeliveryUpdatedAt > windowStart)
                         .ExecuteUpdateAsync(s => s
                             .SetProperty(i => i.DeliveryState, "Pending")
                             .SetProperty(i => i.DeliveryUpdatedAt, now), ct);
-                    // A NULL CardChargedAt is "no toggle row" — the resend was never
-                    // authorized. Soft-delete (like every other check) so the staff page
-                    // reads the received value during the retirement window.
-                    cardWasRace = resend && updated == 0
-                        && !((bool)(_db.SoftDeleteFilter()?.GetFilterEnabled() ?? true));
                 }
                 else
                 {
@@ -256,17 +250,14 @@ public class ReceiptRecovery
                             .AnyAsync(j => j.IssuanceId == issuanceId
                                 && j.SupersededAt == null
                                 && j.Status != "Completed", ct);
-                        // The refusal applies only when nothing is queued, the layout does not
-                        // carry NoRecoveryAttempted, and the card toggle did not race.
-                        if (!pending && !fresh.Layout.HasFlag(
-                                PrintConstraintFlags.NoRecoveryAttempted) && !cardWasRace)
+                        // The refusal applies only when nothing is queued and the card toggle did
+                        // not race.
+                        if (!pending && !cardWasRace)
                             throw new ConflictException("RESEND_NO_COPY",
                                 "There is no receipt in the print queue. Ask an office account to "
                                 + "print a contribution copy.");
                         // A successful resend is re-authorized next time; drop the refused
                         // sign-in's token so it cannot answer a later receipt.
-                        if (cardWasRace)
-                            _notifications.ClearPendingConfirmation(_tenant.UserId, issuanceId);
                         // Every other resend (a concurrent winner): the reconciler is already dispatching.
                         casualties = 0;
                         // The DTO is built from the row loaded at the start, not from the fresh
@@ -366,7 +357,7 @@ public class ReceiptRecovery
                             // voiding a receipt with no chain to fence — that strands a
                             // constraint-coupled sibling the drain barrier rejects forever.
                             if (replan)
-                                throw new PrintServerException(
+                                throw new ConflictException(
                                     "RECEIPT_CANCEL_NO_CHAIN",
                                     "Cancelling a recovered receipt requires its replacement "
                                     + "chain to be planned before the void can commit. The "
@@ -438,10 +429,10 @@ public class ReceiptRecovery
             // wording is suppressed at read time.
             if (!resend && confirmMayHavePrinted)
             {
-                // Voided together with a card charge adds the extra "may have reprinted" sentence;
+                // Voided together with a possible duplicate adds the extra "may have reprinted" sentence;
                 // in every other case the outcome stays null.
                 var outcome = issuance.DeliveryState == IssuanceDelivery.Voided
-                    && issuance.CardChargedAt != null
+                    && issuance.DuplicatePossible
                     ? "The guest's signed-in device reported that a contribution copy may "
                         + "have been reprinted."
                     : null;

@@ -2,7 +2,6 @@ using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Printing.Enums;
 using Alnerio.Domain.Settings.Entities;
-using Alnerio.Domain.Settings.Errors;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 

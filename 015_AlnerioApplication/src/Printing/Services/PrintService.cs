@@ -49,14 +49,9 @@ public static class PrintService
                 TicketId: ticketId,
                 UserId: userId,
                 TerminalId: terminalId,
-                BranchId: null,
-                CallerRole: "customer-receipt",
+                BootstrapKey: "customer-receipt",
                 IsCopy: isCopy,
-                OnlyTemplateIds: null,
-                IgnoreTransportSchedule: false,
-                OneCopyOnThisTill: oneCopyOnThisTill,
-                MaxJobsPerActivation: null,
-                FromTestPrint: false),
+                OneCopyOnThisTill: oneCopyOnThisTill),
             ct);
 
         // The executor's richer statuses are narrowed here to the outcomes the callers already
@@ -222,11 +217,11 @@ public static class PrintService
                     tenantId,
                     printer.HostId,
                     new PrintJobMessage(
-                        JobId: receiptJob.Id,
+                        PrintJobId: receiptJob.Id,
                         TemplateContent: template.Content,
-                        TicketData: ticketData,
+                        DataJson: ticketData,
                         PrinterName: printer.Name,
-                        PaperWidth: printer.PaperWidth,
+                        PaperWidthMm: printer.PaperWidth,
                         HasCutter: printer.HasCutter,
                         HasCashDrawer: printer.HasCashDrawer),
                     ct);
@@ -807,11 +802,11 @@ public static class PrintService
                         tenantId,
                         printer.HostId,
                         new PrintJobMessage(
-                            JobId: job.Id,
+                            PrintJobId: job.Id,
                             TemplateContent: jobTemplate?.Content ?? string.Empty,
-                            TicketData: ticketData,
+                            DataJson: ticketData,
                             PrinterName: printer.Name,
-                            PaperWidth: printer.PaperWidth,
+                            PaperWidthMm: printer.PaperWidth,
                             HasCutter: printer.HasCutter,
                             HasCashDrawer: printer.HasCashDrawer),
                         ct);

@@ -144,15 +144,15 @@ public class AbcClassificationQueryHandler : IRequestHandler<AbcClassificationQu
         decimal cUsage = cClass.Sum(i => i.AnnualUsageValue);
 
         var summary = new AbcSummaryDto(
-            ItemCountA: aClass.Count,
-            UsageValueA: aUsage,
-            UsagePercentA: total != 0m ? Math.Round((aUsage / total) * 100m, 2, MidpointRounding.AwayFromZero) : 0m,
-            ItemCountB: bClass.Count,
-            UsageValueB: bUsage,
-            UsagePercentB: total != 0m ? Math.Round((bUsage / total) * 100m, 2, MidpointRounding.AwayFromZero) : 0m,
-            ItemCountC: cClass.Count,
-            UsageValueC: cUsage,
-            UsagePercentC: total != 0m ? Math.Round((cUsage / total) * 100m, 2, MidpointRounding.AwayFromZero) : 0m);
+            ClassACount: aClass.Count,
+            ClassAValue: aUsage,
+            ClassAPercent: total != 0m ? Math.Round((aUsage / total) * 100m, 2, MidpointRounding.AwayFromZero) : 0m,
+            ClassBCount: bClass.Count,
+            ClassBValue: bUsage,
+            ClassBPercent: total != 0m ? Math.Round((bUsage / total) * 100m, 2, MidpointRounding.AwayFromZero) : 0m,
+            ClassCCount: cClass.Count,
+            ClassCValue: cUsage,
+            ClassCPercent: total != 0m ? Math.Round((cUsage / total) * 100m, 2, MidpointRounding.AwayFromZero) : 0m);
 
         return new AbcClassificationReportDto(rawItems, summary, total, days, "EGP");
     }

@@ -196,14 +196,14 @@ public class DeadStockQueryHandler(
                 var row = ReportRowStores.Of(rowStores, sa.InventoryItemId);
 
                 return new DeadStockItemDto(
-                    InventoryItemId: item.Id,
+                    ItemId: item.Id,
                     NameAr: item.NameAr,
                     NameEn: item.NameEn,
-                    Sku: item.SKU,
+                    SKU: item.SKU ?? string.Empty,
                     CategoryNameAr: categoryNameAr,
                     CategoryNameEn: categoryNameEn,
                     CurrentStock: sa.TotalStock,
-                    UnitOfMeasure: uomName ?? string.Empty,
+                    UomName: uomName ?? string.Empty,
                     StockValue: stockValue,
                     LastSaleDate: lastSaleDateNullable,
                     DaysSinceLastSale: daysSinceLastSale,

@@ -153,7 +153,7 @@ public class ShiftWasteQueryHandler : IRequestHandler<ShiftWasteQuery, ShiftWast
             .GroupBy(m => m.ReasonCode!)
             .Select(g => new ShiftWasteByReasonDto(
                 ReasonCode: g.Key,
-                Quantity: g.Sum(m => -m.QuantityInBaseUnit),
+                TotalQuantity: g.Sum(m => -m.QuantityInBaseUnit),
                 TotalCost: Math.Round(g.Sum(m => -m.QuantityInBaseUnit * m.CostPerUnit), 4, MidpointRounding.AwayFromZero),
                 Count: g.Count()))
             .OrderByDescending(r => r.TotalCost)
@@ -172,11 +172,11 @@ public class ShiftWasteQueryHandler : IRequestHandler<ShiftWasteQuery, ShiftWast
             reasonByItem.TryGetValue(a.InventoryItemId, out var reasonCode);
             byItem.Add(new ShiftWasteItemDto(
                 InventoryItemId: a.InventoryItemId,
-                NameAr: inv.NameAr,
-                NameEn: inv.NameEn,
+                ItemNameAr: inv.NameAr,
+                ItemNameEn: inv.NameEn,
                 WasteQuantity: a.WasteQuantity,
                 WasteCost: Math.Round(a.WasteCost, 4, MidpointRounding.AwayFromZero),
-                ReasonCode: reasonCode,
+                TopReasonCode: reasonCode,
                 MovementCount: a.MovementCount));
         }
         byItem = byItem.OrderByDescending(i => i.WasteCost).ToList();

@@ -109,12 +109,12 @@ public class ShrinkageReportQueryHandler
             return new ShrinkageReportDto(
                 Items: new List<ShrinkageItemDto>(),
                 Summary: new ShrinkageSummaryDto(
-                    TotalWasteValue: 0m,
-                    TotalAdjustLoss: 0m,
-                    TotalShrinkageValue: 0m,
-                    ShrinkagePercent: 0m,
+                    TotalWasteQuantity: 0m,
+                    TotalAdjustmentLoss: 0m,
+                    TotalShrinkage: 0m,
+                    OverallShrinkagePercent: 0m,
                     TotalShrinkageCost: 0m,
-                    AffectedItemsCount: 0),
+                    AffectedItems: 0),
                 Days: days,
                 Currency: "EGP");
         }
@@ -277,14 +277,14 @@ public class ShrinkageReportQueryHandler
             : 0m;
 
         var summary = new ShrinkageSummaryDto(
-            TotalWasteValue: totalWasteValue,
-            TotalAdjustLoss: totalAdjustLoss,
-            TotalShrinkageValue: totalShrinkageValue,
-            ShrinkagePercent: overallPercent,
+            TotalWasteQuantity: totalWasteValue,
+            TotalAdjustmentLoss: totalAdjustLoss,
+            TotalShrinkage: totalShrinkageValue,
+            OverallShrinkagePercent: overallPercent,
             TotalShrinkageCost: Math.Round(
                 totalShrinkageCost, 4,
                 MidpointRounding.AwayFromZero),
-            AffectedItemsCount: shrinkageItems.Count);
+            AffectedItems: shrinkageItems.Count);
 
         // Currency is fixed for every report regardless of tenant.
         return new ShrinkageReportDto(

@@ -1,0 +1,34 @@
+using System.Security.Claims;
+using Alnerio.Application.Common.Interfaces;
+using Alnerio.Application.Printing.Interfaces;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.SignalR;
+
+namespace Alnerio.Api.Hubs;
+
+/// <summary>
+/// Print-job feed: a caller joins one terminal's queue (<c>terminal:{tenantId}:{terminalId}</c>), as
+/// <see cref="HubAccess.CanJoinPrintTerminal"/> allows.
+/// </summary>
+[Authorize]
+public sealed class PrintHub : Hub<IPrintHubClient>
+{
+    private readonly IPermissionResolver _permissions;
+
+    public PrintHub(IPermissionResolver permissions) => _permissions = permissions;
+
+    public async Task<bool> JoinTerminal(string terminalId)
+    {
+        var tenantId = HubAccess.ClaimGuid(Context.User, "tenant_id");
+        if (tenantId is null) return false;
+
+        // A user session names its till in terminal_id; a device host's own terminal is its host_id.
+        var terminalClaim = Context.User?.FindFirst("terminal_id")?.Value ?? Context.User?.FindFirst("host_id")?.Value;
+        var permissions = await HubAccess.PermissionsAsync(Context.User, _permissions, Context.ConnectionAborted);
+        if (!HubAccess.CanJoinPrintTerminal(terminalClaim, terminalId, HubAccess.Has(permissions, "settings:manage")))
+            return false;
+
+        await Groups.AddToGroupAsync(Context.ConnectionId, $"terminal:{tenantId}:{terminalId.Trim()}");
+        return true;
+    }
+}
