@@ -1,11 +1,10 @@
 using Alnerio.Application.Backup;
+using Alnerio.Application;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Services;
-using Alnerio.Application.Notifications;
 using Alnerio.Infrastructure.MultiTenancy;
 using Alnerio.Infrastructure.Sqlite.Persistence;
 using Alnerio.Infrastructure.Sqlite.Seeding;
-using Alnerio.Mediation;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -36,12 +35,9 @@ public sealed class DesktopBoot : IDisposable
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(config);
         services.AddLogging();
-        services.AddMediation(typeof(DesktopBoot).Assembly);
-        services.AddSingleton<INotificationPush, NoNotificationPush>();
+        services.AddApplication();
         services.AddScoped<ICurrentTenantService, CurrentTenantService>();
         services.AddSingleton<DesktopFirstRunFlag>();
-        services.AddSingleton<RestoreMarker>();
-        services.AddSingleton<BackupStatusStore>();
         services.AddSqliteInfrastructure(DbPath);
         return services.BuildServiceProvider();
     }

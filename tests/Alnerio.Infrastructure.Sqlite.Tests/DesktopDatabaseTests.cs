@@ -93,6 +93,38 @@ public class DesktopDatabaseTests
             Assert.Equal(string.Empty, (await scope.ServiceProvider.GetRequiredService<DesktopCatalogDbContext>().Tenants.SingleAsync()).Name);
     }
 
+    [Fact]
+    public async Task Concurrent_update_of_the_same_row_is_refused()
+    {
+        using var install = new DesktopBoot();
+        await using var services = install.BuildServices();
+        await install.BootAsync(services);
+
+        Guid itemId;
+        using (var scope = services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ITenantDbContext>();
+            var tenantId = (await db.TenantMetadata.SingleAsync()).TenantId;
+            var item = InventoryItem.Create(tenantId, "RM-RACE", "سباق", "Race", "Stocked", "Basic",
+                (await db.UnitsOfMeasurement.FirstAsync()).Id, "WeightedAverage", Guid.NewGuid());
+            db.InventoryItems.Add(item);
+            await db.SaveChangesAsync();
+            itemId = item.Id;
+        }
+
+        using var first = services.CreateScope();
+        using var second = services.CreateScope();
+        var firstDb = first.ServiceProvider.GetRequiredService<ITenantDbContext>();
+        var secondDb = second.ServiceProvider.GetRequiredService<ITenantDbContext>();
+        var mine = await firstDb.InventoryItems.SingleAsync(i => i.Id == itemId);
+        var theirs = await secondDb.InventoryItems.SingleAsync(i => i.Id == itemId);
+
+        theirs.Deactivate();
+        await secondDb.SaveChangesAsync();
+        mine.ChangeCostingMethod("FIFO");
+        await Assert.ThrowsAsync<DbUpdateConcurrencyException>(() => firstDb.SaveChangesAsync());
+    }
+
     /// <summary>Every table's row count, from the file itself.</summary>
     private static async Task<Dictionary<string, long>> RowCountsAsync(string dbPath)
     {

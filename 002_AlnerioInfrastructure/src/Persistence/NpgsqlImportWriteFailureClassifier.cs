@@ -10,7 +10,7 @@ public sealed class NpgsqlImportWriteFailureClassifier : Alnerio.Application.Imp
 {
     /// <summary>
     /// The first PostgresException in the chain decides; an exception with none maps to
-    /// Unrecognized through the null SqlState.
+    /// None through the null SqlState.
     /// </summary>
     public Alnerio.Application.Import.ImportWriteFailure Classify(Exception ex) => Find(ex)?.SqlState switch
     {
@@ -18,7 +18,7 @@ public sealed class NpgsqlImportWriteFailureClassifier : Alnerio.Application.Imp
         "40001" or "40P01" => Alnerio.Application.Import.ImportWriteFailure.LostRace,
         // Unique, foreign key, check.
         "23505" or "23503" or "23514" => Alnerio.Application.Import.ImportWriteFailure.Refused,
-        _ => Alnerio.Application.Import.ImportWriteFailure.Unrecognized,
+        _ => Alnerio.Application.Import.ImportWriteFailure.None,
     };
 
     /// <summary>

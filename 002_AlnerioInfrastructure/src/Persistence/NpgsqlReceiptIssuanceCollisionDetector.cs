@@ -45,12 +45,12 @@ public class NpgsqlReceiptIssuanceCollisionDetector : IReceiptIssuanceCollisionD
             // decides the result.
             if (string.Equals(pg.ConstraintName, DedupIndex, StringComparison.Ordinal))
             {
-                return IssuanceCollision.SubmissionDuplicate;
+                return IssuanceCollision.Dedup;
             }
 
             if (string.Equals(pg.ConstraintName, RevisionIndex, StringComparison.Ordinal))
             {
-                return IssuanceCollision.RevisionLost;
+                return IssuanceCollision.Revision;
             }
         }
 

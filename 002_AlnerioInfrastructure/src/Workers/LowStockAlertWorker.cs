@@ -131,7 +131,7 @@ public sealed class LowStockAlertWorker : BackgroundService
 				// Catalog/tenant pair tenant-scoped sweep — bounded per tenant
 				// by the per-tenant try/catch above, like the two prunes.
 				await Application.Identity.Services.OrphanSignInCleanup
-					.SweepAsync(catalogDb, tenantDb, td.TenantId, DateTime.UtcNow, logger, ct);
+					.SweepAsync(scope.ServiceProvider.GetRequiredService<ICatalogDbContext>(), tenantDb, td.TenantId, DateTime.UtcNow, logger, ct);
 			}
 			catch (Exception ex)
 			{

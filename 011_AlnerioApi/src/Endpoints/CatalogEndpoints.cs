@@ -224,7 +224,7 @@ public static class CatalogEndpoints
 
         group.MapPatch("/products/{productId:guid}/recipe/{recipeId:guid}/removal", async (Guid productId, Guid recipeId, SetRecipeRemovalBody body, ISender sender, CancellationToken ct) =>
         {
-            await sender.Send(new Alnerio.Application.Catalog.Commands.SetRecipeRemovalCommand(productId, recipeId, body.RemovalPriceAdjustment), ct);
+            await sender.Send(new Alnerio.Application.Inventory.Commands.SetRecipeRemovalCommand(productId, recipeId, body.RemovalPriceAdjustment), ct);
             return Results.NoContent();
         }).WithName("SetRecipeRemoval");
 
@@ -291,7 +291,7 @@ public static class CatalogEndpoints
 
         group.MapPost("/calculation-types/{id:guid}/toggle-status", async (Guid id, ISender sender) =>
         {
-            await sender.Send(new ToggleCalculationTypeStatusCommand(id));
+            await sender.Send(new Alnerio.Application.Settings.Commands.ToggleCalculationTypeStatusCommand(id));
             return Results.NoContent();
         }).WithName("ToggleCalculationTypeStatus");
 
@@ -345,7 +345,7 @@ public static class CatalogEndpoints
 
         group.MapDelete("/branches/{id:guid}", async (Guid id, ISender sender) =>
         {
-            await sender.Send(new DeleteBranchCommand(id));
+            await sender.Send(new Alnerio.Application.Inventory.Commands.DeleteBranchCommand(id));
             return Results.NoContent();
         }).WithName("DeleteBranch");
 

@@ -24,4 +24,44 @@ namespace Alnerio.Api.Endpoints
         decimal Price,
         string Currency,
         uint? ExpectedRowVersion = null);
+
+    /// <summary>Payload for editing a product; the route id picks the product, null fields stay unchanged.</summary>
+    public record UpdateProductRequest(
+        string NameAr,
+        string NameEn,
+        decimal? Price,
+        string Currency,
+        Guid? CategoryId,
+        string? Barcode,
+        string? EtaItemCode,
+        Guid? InventoryItemId = null,
+        bool ClearInventoryLink = false,
+        bool? IsReturnable = null,
+        string? TileColor = null,
+        ProductSoldBy? SoldBy = null,
+        string? UnitCode = null,
+        int? QuantityDecimals = null,
+        decimal? InventoryUnitFactor = null,
+        string? ScaleCode = null,
+        int? TimedBlockMinutes = null,
+        int? TimedMinimumMinutes = null,
+        int? TimedGraceMinutes = null,
+        Guid? StationEntityTypeId = null,
+        uint? ExpectedRowVersion = null,
+        bool ClearRecipe = false);
+
+    /// <summary>Payload for deactivating a product.</summary>
+    public record DeactivateRequest(string? Reason);
+
+    /// <summary>Payload for reactivating a product.</summary>
+    public record ReactivateProductRequest(
+        IReadOnlyList<Guid>? RestoreDailyBranchIds = null,
+        bool ClearScaleCode = false);
+
+    /// <summary>Payload for updating a category.</summary>
+    public record UpdateCategoryRequest(
+        string NameAr,
+        string NameEn,
+        Guid? ParentCategoryId,
+        int SortOrder);
 }

@@ -730,7 +730,7 @@ public static class PosEndpoints
             ISender sender) =>
         {
             // Returns 204 with no body once the command finishes.
-            await sender.Send(new SetLastDepartmentCommand(request.DepartmentId));
+            await sender.Send(new Alnerio.Application.Settings.Commands.SetLastDepartmentCommand(request.DepartmentId));
             return Results.NoContent();
         })
         .WithName("SetLastDepartment");

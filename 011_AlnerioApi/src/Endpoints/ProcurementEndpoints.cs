@@ -87,7 +87,7 @@ public static class ProcurementEndpoints
             ISender sender) =>
         {
             var command = new UpdateSupplierCommand(
-                Id: id,
+                SupplierId: id,
                 NameAr: request.NameAr,
                 NameEn: request.NameEn,
                 ContactPerson: request.ContactPerson,

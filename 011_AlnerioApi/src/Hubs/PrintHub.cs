@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Security.Claims;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Printing.Interfaces;
@@ -13,6 +14,9 @@ namespace Alnerio.Api.Hubs;
 [Authorize]
 public sealed class PrintHub : Hub<IPrintHubClient>
 {
+    // The connections that joined a terminal's queue (the print agents taking jobs), by tenant.
+    private static readonly ConcurrentDictionary<string, string> AgentTenants = new(StringComparer.Ordinal);
+
     private readonly IPermissionResolver _permissions;
 
     public PrintHub(IPermissionResolver permissions) => _permissions = permissions;
@@ -29,6 +33,17 @@ public sealed class PrintHub : Hub<IPrintHubClient>
             return false;
 
         await Groups.AddToGroupAsync(Context.ConnectionId, $"terminal:{tenantId}:{terminalId.Trim()}");
+        AgentTenants[Context.ConnectionId] = tenantId.Value.ToString();
         return true;
     }
+
+    public override Task OnDisconnectedAsync(Exception? exception)
+    {
+        AgentTenants.TryRemove(Context.ConnectionId, out _);
+        return base.OnDisconnectedAsync(exception);
+    }
+
+    /// <summary>Whether any print agent of the tenant is connected to this hub.</summary>
+    public static bool IsAgentConnected(string tenantId) =>
+        AgentTenants.Values.Any(t => string.Equals(t, tenantId, StringComparison.OrdinalIgnoreCase));
 }

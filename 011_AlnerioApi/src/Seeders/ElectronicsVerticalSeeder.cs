@@ -94,7 +94,7 @@ public static class ElectronicsVerticalSeeder
         var product1 = new Product
         {
             Id = phone1Id, TenantId = tenantId, NameAr = "iPhone 15", NameEn = "iPhone 15",
-            Price = 45000m, CategoryId = catPhones, ProductType = ProductType.Physical,
+            Price = 45000m, CategoryId = catPhones, ProductType = ProductType.Simple,
             IsActive = true, CreatedBy = "system", CreatedAt = now,
         };
         product1.LinkInventoryItem(inv1Id);
@@ -125,7 +125,7 @@ public static class ElectronicsVerticalSeeder
         var product2 = new Product
         {
             Id = phone2Id, TenantId = tenantId, NameAr = "Samsung Galaxy S24", NameEn = "Samsung Galaxy S24",
-            Price = 35000m, CategoryId = catPhones, ProductType = ProductType.Physical,
+            Price = 35000m, CategoryId = catPhones, ProductType = ProductType.Simple,
             IsActive = true, CreatedBy = "system", CreatedAt = now,
         };
         product2.LinkInventoryItem(inv2Id);
@@ -150,7 +150,7 @@ public static class ElectronicsVerticalSeeder
         var product3 = new Product
         {
             Id = lt1Id, TenantId = tenantId, NameAr = "Laptop Lenovo", NameEn = "Laptop Lenovo",
-            Price = 28000m, CategoryId = catComputers, ProductType = ProductType.Physical,
+            Price = 28000m, CategoryId = catComputers, ProductType = ProductType.Simple,
             IsActive = true, CreatedBy = "system", CreatedAt = now,
         };
         product3.LinkInventoryItem(inv3Id);
@@ -175,7 +175,7 @@ public static class ElectronicsVerticalSeeder
         var product4 = new Product
         {
             Id = chargerId, TenantId = tenantId, NameAr = "شاحن Type-C", NameEn = "Type-C Charger",
-            Price = 250m, CategoryId = catAccessories, ProductType = ProductType.Physical,
+            Price = 250m, CategoryId = catAccessories, ProductType = ProductType.Simple,
             IsActive = true, CreatedBy = "system", CreatedAt = now,
         };
         product4.LinkInventoryItem(inv4Id);
@@ -196,7 +196,7 @@ public static class ElectronicsVerticalSeeder
         var product5 = new Product
         {
             Id = caseId, TenantId = tenantId, NameAr = "كفر موبايل", NameEn = "Phone Case",
-            Price = 150m, CategoryId = catAccessories, ProductType = ProductType.Physical,
+            Price = 150m, CategoryId = catAccessories, ProductType = ProductType.Simple,
             IsActive = true, CreatedBy = "system", CreatedAt = now,
         };
         product5.LinkInventoryItem(inv5Id);
@@ -214,7 +214,7 @@ public static class ElectronicsVerticalSeeder
         var product6 = new Product
         {
             Id = headId, TenantId = tenantId, NameAr = "سماعات بلوتوث", NameEn = "Bluetooth Headphones",
-            Price = 1200m, CategoryId = catAccessories, ProductType = ProductType.Physical,
+            Price = 1200m, CategoryId = catAccessories, ProductType = ProductType.Simple,
             IsActive = true, CreatedBy = "system", CreatedAt = now,
         };
         product6.LinkInventoryItem(inv6Id);

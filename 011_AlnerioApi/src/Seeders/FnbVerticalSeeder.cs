@@ -122,7 +122,7 @@ public static class FnbVerticalSeeder
             // as a receipt rather than as a sale adjustment.
             db.StockMovements.Add(StockMovement.CreateReceive(
                 tenantId, StoreRef.Main(branchId), i.Id, i.Qty, i.UomId, i.Qty, i.Cost, Guid.Empty,
-                movementType: "OpeningStock"));
+                reasonCode: Alnerio.Application.Inventory.MovementReasonCodes.OpeningStock));
         }
 
         // InventoryIds is filled by position, so this order must match the items array above.
@@ -207,8 +207,6 @@ public static class FnbVerticalSeeder
             true,
             false,
             SampleKitchenPrinterHostId,
-            safeMode: false,
-            legacyEscPosCutCommandAppended: false,
             connectionKind: default);
         db.Printers.Add(printer);
         return printer.Id;

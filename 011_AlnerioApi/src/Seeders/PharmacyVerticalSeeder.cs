@@ -139,7 +139,7 @@ public static class PharmacyVerticalSeeder
             NameEn = nameEn,
             Price = price,
             CategoryId = categoryId,
-            ProductType = ProductType.Standard,
+            ProductType = ProductType.Simple,
             IsActive = true,
             CreatedBy = "system",
             CreatedAt = now
@@ -189,8 +189,8 @@ public static class PharmacyVerticalSeeder
         // names, or the rule never fires.
         var rule = Alnerio.Domain.Automation.Aggregates.RuleDefinition.Create(
             tenantId, "Set prescription to Dispensed on ticket close", "TicketStateChanged",
-            conditionJson: "{\"type\":\"and\",\"children\":[{\"type\":\"compare\",\"field\":\"ticket.state\",\"operator\":\"eq\",\"value\":\"Closed\"},{\"type\":\"compare\",\"field\":\"ticket.entityTypeName\",\"operator\":\"eq\",\"value\":\"Prescription\"}]}",
-            priority: 10);
+            conditionsJson: "{\"type\":\"and\",\"children\":[{\"type\":\"compare\",\"field\":\"ticket.state\",\"operator\":\"eq\",\"value\":\"Closed\"},{\"type\":\"compare\",\"field\":\"ticket.entityTypeName\",\"operator\":\"eq\",\"value\":\"Prescription\"}]}",
+            sortOrder: 10);
         // "Dispensed" must be one of the states listed in the prescription type's StatesJson.
         rule.AddAction(tenantId, "UpdateEntityState", $$"""{"targetState":"Dispensed"}""", 1, "Transactional");
         db.RuleDefinitions.Add(rule);

@@ -34,7 +34,7 @@ public sealed class SqliteImportWriteFailureClassifier : IImportWriteFailureClas
         // SQLITE_BUSY (5) / SQLITE_LOCKED (6): a concurrent writer holds the write lock,
         // so a busy retry can succeed.
         if (sqlite.SqliteErrorCode is 5 or 6)
-            return ImportWriteFailure.Transient;
+            return ImportWriteFailure.LostRace;
 
         // The refined SQLITE_CONSTRAINT codes CHECK (275), FOREIGNKEY (787),
         // PRIMARYKEY (1555) and UNIQUE (2067) are deterministic data conflicts
@@ -42,8 +42,8 @@ public sealed class SqliteImportWriteFailureClassifier : IImportWriteFailureClas
         if (sqlite.SqliteExtendedErrorCode is 275 or 787 or 1555 or 2067)
         {
             // Any other constraint code, such as NOT NULL, falls through to None rather than
-            // Deterministic.
-            return ImportWriteFailure.Deterministic;
+            // Refused.
+            return ImportWriteFailure.Refused;
         }
 
         return ImportWriteFailure.None;

@@ -34,11 +34,11 @@ public class SqliteReceiptIssuanceCollisionDetector(IDatabaseBusyDetector busy) 
                 continue;
 
             // Dedup is checked before revision; a message naming both column sets is classified as
-            // DedupWinner.
+            // Dedup.
             if (DedupColumns.All(column => sqlite.Message.Contains(column, StringComparison.Ordinal)))
-                return IssuanceCollision.DedupWinner;
+                return IssuanceCollision.Dedup;
             if (RevisionColumns.All(column => sqlite.Message.Contains(column, StringComparison.Ordinal)))
-                return IssuanceCollision.RevisionLoss;
+                return IssuanceCollision.Revision;
         }
 
         // None also covers a UNIQUE failure on any other key.
