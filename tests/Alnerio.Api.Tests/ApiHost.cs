@@ -1,0 +1,94 @@
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+// The program keeps process-wide state (the Serilog static logger), so one host starts at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Alnerio.Api.Tests;
+
+/// <summary>
+/// The real Program over a fresh data folder (root/data/pos.db, secrets under root/secrets),
+/// started as an installed desktop server would be (Production, --db-path).
+/// </summary>
+public sealed class ApiHost : WebApplicationFactory<Program>
+{
+    public const string OwnerEmail = "owner@shop.test";
+    public const string OwnerPassword = "Owner#Pass123";
+
+    private HttpClient? _owner;
+
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "alnerio-api-" + Guid.NewGuid().ToString("N"));
+    public string DbPath => Path.Combine(Root, "data", "pos.db");
+
+    /// <summary>The first-run setup code, where the server writes it for the person at the machine.</summary>
+    public string SetupCode => File.ReadAllText(Path.Combine(Root, "secrets", "setup-code.txt")).Trim();
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment("Production");
+        builder.UseSetting("db-path", DbPath);
+    }
+
+    /// <summary>Creates the owner with the setup code (once).</summary>
+    public async Task<JsonElement> CreateOwnerAsync()
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Add("X-Alnerio-Setup-Code", SetupCode);
+        var response = await client.PostAsJsonAsync("/api/auth/create-owner",
+            new { email = OwnerEmail, password = OwnerPassword, fullName = "Shop Owner" });
+        return await DataAsync(response);
+    }
+
+    /// <summary>A client signed in as the owner of a shop whose first run is done.</summary>
+    public async Task<HttpClient> OwnerAsync()
+    {
+        if (_owner is not null) return _owner;
+        var auth = await CreateOwnerAsync();
+        var client = Bearer(auth.GetProperty("accessToken").GetString()!);
+        await DataAsync(await client.PostAsJsonAsync("/api/settings/setup", new
+        {
+            businessType = "retail", businessNameAr = "متجر", businessNameEn = "Corner Shop",
+            seedSampleData = false, telemetryOptIn = false,
+        }));
+        return _owner = client;
+    }
+
+    public async Task<JsonElement> LoginAsync(string email, string password)
+    {
+        var response = await CreateClient().PostAsJsonAsync("/api/auth/login", new { email, password });
+        return (await DataAsync(response)).GetProperty("auth");
+    }
+
+    public HttpClient Bearer(string token)
+    {
+        var client = CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
+    }
+
+    /// <summary>The "data" of a successful API response; fails the test with the body otherwise.</summary>
+    public static async Task<JsonElement> DataAsync(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {body}");
+        return JsonDocument.Parse(body).RootElement.GetProperty("data").Clone();
+    }
+
+    /// <summary>The errorCode of a refused API response.</summary>
+    public static async Task<string?> ErrorCodeAsync(HttpResponseMessage response)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.False(response.IsSuccessStatusCode, body);
+        return JsonDocument.Parse(body).RootElement.GetProperty("errorCode").GetString();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(Root, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
