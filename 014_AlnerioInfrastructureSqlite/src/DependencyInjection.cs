@@ -66,7 +66,13 @@ public static class DependencyInjection
         // ITenantDbContext. Repos and behaviors resolve this, NOT the concrete type —
         // the EF/IRepository path itself has no SQLite coupling. Dialect mechanics that
         // genuinely differ (numbering collision, pragmas) stay on the concrete context.
-        services.AddScoped<ITenantDbContext>(sp => sp.GetRequiredService<SqliteDbContext>());
+        // New rows are stamped with the signed-in tenant (the one tenant of this database).
+        services.AddScoped<ITenantDbContext>(sp =>
+        {
+            var db = sp.GetRequiredService<SqliteDbContext>();
+            db.CurrentTenantId = sp.GetService<ICurrentTenantService>()?.TenantId ?? Guid.Empty;
+            return db;
+        });
 
         // The desktop catalog (users, tenants, memberships, refresh tokens) lives in the same file.
         services.AddDbContext<DesktopCatalogDbContext>(options => options.UseSqlite(connectionString)

@@ -3,6 +3,8 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
 
 // The program keeps process-wide state (the Serilog static logger), so one host starts at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -83,6 +85,15 @@ public sealed class ApiHost : WebApplicationFactory<Program>
         var body = await response.Content.ReadAsStringAsync();
         Assert.False(response.IsSuccessStatusCode, body);
         return JsonDocument.Parse(body).RootElement.GetProperty("errorCode").GetString();
+    }
+
+    /// <summary>Extra configuration the server starts with (e.g. <c>Update:ManifestUrl</c>, <c>webroot</c>); set before the first client.</summary>
+    public Dictionary<string, string?> Settings { get; } = new();
+
+    protected override IHost CreateHost(IHostBuilder builder)
+    {
+        builder.ConfigureHostConfiguration(config => config.AddInMemoryCollection(Settings));
+        return base.CreateHost(builder);
     }
 
     protected override void Dispose(bool disposing)

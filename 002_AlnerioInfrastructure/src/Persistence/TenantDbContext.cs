@@ -283,6 +283,8 @@ public class TenantDbContext : DbContext, Application.Common.Interfaces.ITenantD
 
         // Shapes EF cannot infer by convention, for the entities no configuration class maps.
         modelBuilder.Entity<TenantMetadata>().HasKey(m => m.TenantId);
+        // The permission list is kept in its backing field (text[]), which the resolver reads.
+        modelBuilder.Entity<Role>().PrimitiveCollection<List<string>>("_permissions").HasColumnName("Permissions");
         modelBuilder.Entity<ProductImage>(b =>
         {
             // One image per product, keyed by the product and removed with it.

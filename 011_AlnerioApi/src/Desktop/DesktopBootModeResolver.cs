@@ -50,14 +50,17 @@ public sealed class DesktopBootModeResolver
         switch (config.Outcome)
         {
             case DesktopDatabaseConfigOutcome.Missing:
+            case DesktopDatabaseConfigOutcome.FileMissing:
                 // Once Shared is committed, the install never falls back to Local on a bad config;
                 // it goes to Maintenance so it cannot quietly run on different data.
                 return DesktopDatabaseSelection.Maintenance(DesktopDatabaseReason.SharedConfigMissing);
             case DesktopDatabaseConfigOutcome.Corrupt:
                 return DesktopDatabaseSelection.Maintenance(DesktopDatabaseReason.SharedConfigCorrupt);
             case DesktopDatabaseConfigOutcome.DecryptionFailed:
+            case DesktopDatabaseConfigOutcome.ProtectorUnavailable:
                 return DesktopDatabaseSelection.Maintenance(DesktopDatabaseReason.SharedConfigUnreadable);
             case DesktopDatabaseConfigOutcome.UnsupportedVersion:
+            case DesktopDatabaseConfigOutcome.UnsupportedFutureFormat:
                 return DesktopDatabaseSelection.Maintenance(DesktopDatabaseReason.SharedConfigUnsupported);
             // Reached only when the config read succeeded; credentials are checked after that.
             default:

@@ -49,6 +49,8 @@ public static class OpeningStockBooking
         // The store's average cost blends what it held with what opens: 4 at 10 and 6 at 5 come
         // to 7. A store holding nothing (or less) takes the opening cost as it stands.
         var before = existing.CurrentStock;
+        // A store below zero repays the deficit out of the new lot, as a receipt does.
+        if (batch is not null) BatchLedger.SettleDeficit(batch, before, baseQuantity);
         var after = before + baseQuantity;
         existing.SetCostPrice(before > 0 && after > 0
             ? Math.Round((before * existing.CostPrice + baseQuantity * cost) / after, 4, MidpointRounding.AwayFromZero)

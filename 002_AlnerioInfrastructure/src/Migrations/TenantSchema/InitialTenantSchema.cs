@@ -911,7 +911,8 @@ namespace Alnerio.Infrastructure.Migrations.TenantSchema
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
                     Name = table.Column<string>(type: "text", nullable: false),
                     TenantId = table.Column<Guid>(type: "uuid", nullable: false),
-                    IsSystemRole = table.Column<bool>(type: "boolean", nullable: false)
+                    IsSystemRole = table.Column<bool>(type: "boolean", nullable: false),
+                    Permissions = table.Column<List<string>>(type: "text[]", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -1828,6 +1828,11 @@ namespace Alnerio.Infrastructure.Migrations.TenantSchema
                         .IsRequired()
                         .HasColumnType("text");
 
+                    b.PrimitiveCollection<List<string>>("_permissions")
+                        .IsRequired()
+                        .HasColumnType("text[]")
+                        .HasColumnName("Permissions");
+
                     b.Property<Guid>("TenantId")
                         .HasColumnType("uuid");
 

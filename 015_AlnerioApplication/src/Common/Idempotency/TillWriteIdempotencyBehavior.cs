@@ -48,7 +48,8 @@ public sealed class TillWriteIdempotencyBehavior<TRequest, TResponse>(
         var booked = await FindAsync(db, key, ct);
         if (booked is not null) return await ReplayAsync(booked, scope, hash, actor, ct);
 
-        db.TillWriteKeys.Add(TillWriteKey.Create(key, scope, actor, hash, Guid.Empty, DateTime.UtcNow));
+        var claimed = TillWriteKey.Create(key, scope, actor, hash, Guid.Empty, DateTime.UtcNow);
+        db.TillWriteKeys.Add(claimed);
         try
         {
             // This save commits the claim on its own. A duplicate key fails here, before the
@@ -66,7 +67,12 @@ public sealed class TillWriteIdempotencyBehavior<TRequest, TResponse>(
             return await ReplayAsync(raced, scope, hash, actor, ct);
         }
 
-        var response = await next();
+        // The handler's TillWriteKeys.Claim binds the written document to this claim.
+        var tillWriteKeys = services.GetRequiredService<TillWriteKeys>();
+        tillWriteKeys.Push(key, scope, actor, hash, claimed);
+        TResponse response;
+        try { response = await next(); }
+        finally { tillWriteKeys.Pop(); }
         // The claim is still tracked on this context. The handler is expected to set ResultId on
         // it before returning.
         var claim = db.TillWriteKeys.Local.Single(k => k.Key == key);

@@ -10,7 +10,7 @@ namespace Alnerio.Application.Common.Idempotency;
 /// entity a save wrote:
 /// <list type="bullet">
 /// <item><see cref="Claim"/> — stage a new key row for the top level, or
-/// rebind an already staged row's ResultId.</item>
+/// rebind an already tracked row's ResultId.</item>
 /// <item><see cref="IsArmed"/> — whether the top level carries a key.</item>
 /// </list>
 /// </summary>
@@ -33,11 +33,11 @@ public sealed class TillWriteKeys
     private readonly ICurrentTenantService _tenant;
     private readonly TimeProvider _clock;
 
-    internal void Push(string key, string scope, Guid actor, string hash)
+    internal void Push(string key, string scope, Guid actor, string hash, TillWriteKey? claimed = null)
     {
         // A null key pushes an unarmed level, so nested operations without a key never claim the
-        // outer level's key.
-        _levels.Push(key == null ? null : new Armed(key, scope, actor, hash));
+        // outer level's key. A claim row already saved by the behaviour is the level's row.
+        _levels.Push(key == null ? null : new Armed(key, scope, actor, hash) { Row = claimed });
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ public sealed class TillWriteKeys
 
     /// <summary>
     /// Binds the top level's governed key to the entity this save wrote:
-    /// a row that is still staged gets its result rebound; otherwise a
+    /// a row that is still tracked gets its result rebound; otherwise a
     /// fresh row is staged.
     /// </summary>
     public void Claim(Guid resultId)
@@ -71,15 +71,14 @@ public sealed class TillWriteKeys
         // Unarmed or empty stack: the save writes no key row.
         if (!_levels.TryPeek(out var a) || a is null) return;
         var row = a.Row;
-        // A staged but unsaved row is rebound rather than duplicated, so several saves in one
-        // level leave one key row pointing at the last result.
-        if (row is not null && _db.Entry(row).State == EntityState.Added)
+        // A row still tracked (staged, or the behaviour's saved claim) is rebound rather than
+        // duplicated, so several saves in one level leave one key row pointing at the last result.
+        if (row is not null && _db.Entry(row).State != EntityState.Detached)
         {
             row.RebindResult(resultId);
             return;
         }
-        // A row already committed or detached is not reused; a fresh one is staged with the
-        // current clock time.
+        // A detached row is not reused; a fresh one is staged with the current clock time.
         a.Row = TillWriteKey.Create(a.Key, a.Scope, a.Actor, a.Hash,
             resultId, _clock.GetUtcNow().UtcDateTime);
         // Tenant is stamped from the current request so stored keys stay tenant-scoped.

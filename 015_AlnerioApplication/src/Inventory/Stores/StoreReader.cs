@@ -40,5 +40,5 @@ public static class StoreReader
                 x.s.Name,
                 x.s.IsSellingStore,
                 x.s.IsActive,
-                x.s.BranchId == x.b.Id));
+                x.s.Id == x.s.BranchId));
 }

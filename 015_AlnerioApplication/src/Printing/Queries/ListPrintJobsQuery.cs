@@ -60,6 +60,6 @@ public class ListPrintJobsQueryHandler : IRequestHandler<ListPrintJobsQuery, Pag
                 j.IssuanceId, null, j.SupersededAt != null, j.DeliveryUncertain))
             .ToListAsync(ct);
 
-        return new PagedResult<PrintJobDto>(items, page, size, totalCount);
+        return new PagedResult<PrintJobDto>(items, totalCount, page, size);
     }
 }

@@ -102,11 +102,12 @@ public class CloseShiftCommandHandler : IRequestHandler<CloseShiftCommand, Shift
         if (shift.Scope == ShiftScope.Branch)
             await ShiftDrawers.LockBranchAsync(_db, shift.BranchId, ct);
 
-        // Only the terminal holding the drawer may close the shift without
-        // explicit confirmation; another terminal must confirm it.
+        // Only the terminal holding the drawer (a per-till shift's drawer till, the till that
+        // opened a branch-wide shift) may close the shift without explicit confirmation; another
+        // terminal must confirm it.
         var drawerTill = shift.Scope == ShiftScope.Branch
-            ? shift.DrawerTerminalKey
-            : shift.TerminalId;
+            ? shift.TerminalId
+            : shift.DrawerTerminalKey;
         // A null drawer till skips the check, so any terminal may close such a shift without
         // confirming.
         if (drawerTill is not null && drawerTill != _tenant.TerminalId
