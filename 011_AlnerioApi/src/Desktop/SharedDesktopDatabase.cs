@@ -101,7 +101,6 @@ public sealed class SharedDesktopDatabase
         services.AddSingleton(Options);
         services.AddSingleton(State);
         services.AddSingleton<IDesktopMaintenanceState>(State);
-        services.AddSingleton<IImportWorkbook, ClosedXmlImportWorkbook>();
 
         // The tenant context on the runtime login, armed with the installation's tenant.
         services.AddScoped<DomainEventDispatchInterceptor>();
@@ -121,6 +120,25 @@ public sealed class SharedDesktopDatabase
         services.AddSingleton<ITenantConnectionResolver>(new SqliteTenantConnectionResolver(runtime));
         services.AddSingleton<ITenantDbContextFactory>(sp => new TenantDbContextFactory(sp.GetRequiredService<NotificationPushInterceptor>()));
 
+        AddPostgresDialect(services);
+
+        // Backups are pg_dump sets under the backup folder; the upgrade takes one first.
+        var appVersion = typeof(SharedDesktopDatabase).Assembly
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0";
+        services.AddSingleton<IPgBackupTool, PgDumpBackupTool>(_ => new PgDumpBackupTool());
+        services.AddScoped<IBackupService>(sp => new SharedPgBackupService(Options, State, sp.GetRequiredService<IPgBackupTool>(),
+            backupDir, config.GetValue("Backup:RetentionDays", 30), appVersion, () => DateTime.UtcNow,
+            sp.GetRequiredService<ILogger<SharedPgBackupService>>()));
+        services.AddSingleton(sp => new SharedUpgradeService(Initializer(sp.GetRequiredService<ILoggerFactory>()), Options, State,
+            sp.GetRequiredService<IPgBackupTool>(), backupDir, ServerId, () => DateTime.UtcNow,
+            sp.GetRequiredService<ILogger<SharedUpgradeService>>()));
+        services.AddHostedService<SharedDailyBackupWorker>();
+    }
+
+    /// <summary>The PostgreSQL repositories, collision detectors and read snapshot (shared and hosted modes).</summary>
+    public static void AddPostgresDialect(IServiceCollection services)
+    {
+        services.AddSingleton<IImportWorkbook, ClosedXmlImportWorkbook>();
         services.AddScoped<Alnerio.Domain.Shifts.IShiftRepository, ShiftRepository>();
         services.AddScoped<Alnerio.Domain.POS.ITicketRepository, TicketRepository>();
         services.AddScoped<Alnerio.Domain.Inventory.IInventoryItemRepository, InventoryItemRepository>();
@@ -134,18 +152,6 @@ public sealed class SharedDesktopDatabase
         services.AddScoped<Alnerio.Application.Settings.WorkflowBundles.IWorkflowBundleCollisionDetector, NpgsqlWorkflowBundleCollisionDetector>();
         services.AddScoped<IImportWriteFailureClassifier, NpgsqlImportWriteFailureClassifier>();
         services.AddScoped<IReadSnapshot, NpgsqlReadSnapshot>();
-
-        // Backups are pg_dump sets under the backup folder; the upgrade takes one first.
-        var appVersion = typeof(SharedDesktopDatabase).Assembly
-            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "0.0.0";
-        services.AddSingleton<IPgBackupTool, PgDumpBackupTool>(_ => new PgDumpBackupTool());
-        services.AddScoped<IBackupService>(sp => new SharedPgBackupService(Options, State, sp.GetRequiredService<IPgBackupTool>(),
-            backupDir, config.GetValue("Backup:RetentionDays", 30), appVersion, () => DateTime.UtcNow,
-            sp.GetRequiredService<ILogger<SharedPgBackupService>>()));
-        services.AddSingleton(sp => new SharedUpgradeService(Initializer(sp.GetRequiredService<ILoggerFactory>()), Options, State,
-            sp.GetRequiredService<IPgBackupTool>(), backupDir, ServerId, () => DateTime.UtcNow,
-            sp.GetRequiredService<ILogger<SharedUpgradeService>>()));
-        services.AddHostedService<SharedDailyBackupWorker>();
     }
 
     /// <summary>Lets go of the single-server lease, so another install can take the database.</summary>

@@ -69,7 +69,7 @@ public sealed class RegisterTenantCommandHandler
             Name = request.Name.Trim(),
             BaseCurrency = request.BaseCurrency,
             DefaultLanguage = request.DefaultLanguage,
-            Status = TenantStatus.Active,
+            Status = TenantStatus.Provisioning,
             OwnerUserId = userId,
             CreatedAt = DateTime.UtcNow,
         });
