@@ -1,3 +1,4 @@
+using Alnerio.Infrastructure.Tests;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -11,11 +12,11 @@ namespace Alnerio.Api.Tests;
 /// The hosted multi-tenant mode as a hosted server runs it: the real Program with a catalog database
 /// (ConnectionStrings:Catalog) and the TenantDatabase settings pointed at the test PostgreSQL.
 /// </summary>
-public sealed class HostedTenantTests : IClassFixture<SharedDatabaseTests.Postgres>
+public sealed class HostedTenantTests : IClassFixture<PostgresFixture>
 {
-    private readonly SharedDatabaseTests.Postgres _pg;
+    private readonly PostgresFixture _pg;
 
-    public HostedTenantTests(SharedDatabaseTests.Postgres pg) => _pg = pg;
+    public HostedTenantTests(PostgresFixture pg) => _pg = pg;
 
     [Fact]
     public async Task A_registered_shop_gets_its_own_database_and_its_owner_reaches_its_data()

@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using Alnerio.Infrastructure.Tests;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -16,12 +16,12 @@ namespace Alnerio.Api.Tests;
 /// The shared-PostgreSQL mode through /api/desktop/database/* and the next start, as an installed
 /// server runs it: each start of <see cref="SharedHost"/> is the real Program over one data folder.
 /// </summary>
-public sealed class SharedDatabaseTests : IClassFixture<SharedDatabaseTests.Postgres>, IDisposable
+public sealed class SharedDatabaseTests : IClassFixture<PostgresFixture>, IDisposable
 {
-    private readonly Postgres _pg;
+    private readonly PostgresFixture _pg;
     private readonly List<string> _roots = [];
 
-    public SharedDatabaseTests(Postgres pg) => _pg = pg;
+    public SharedDatabaseTests(PostgresFixture pg) => _pg = pg;
 
     [Fact]
     public async Task Testing_a_connection_passes_good_credentials_and_reports_why_others_fail()
@@ -223,61 +223,6 @@ public sealed class SharedDatabaseTests : IClassFixture<SharedDatabaseTests.Post
         {
             public bool Requested { get; private set; }
             public void RequestRestart() => Requested = true;
-        }
-    }
-
-    /// <summary>
-    /// The PostgreSQL server: ALNERIO_TEST_PG when CI set it, otherwise one started through
-    /// .ci/postgres.sh for these tests and stopped again after them.
-    /// </summary>
-    public sealed class Postgres : IDisposable
-    {
-        private readonly string? _startedDataDir;
-
-        public Postgres()
-        {
-            var cs = Environment.GetEnvironmentVariable("ALNERIO_TEST_PG");
-            if (string.IsNullOrEmpty(cs))
-            {
-                var dir = new DirectoryInfo(AppContext.BaseDirectory);
-                while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "Alnerio.slnx"))) dir = dir.Parent;
-                var script = Path.Combine(dir!.FullName, ".ci", "postgres.sh");
-                var run = Process.Start(new ProcessStartInfo("bash", $"-c \"source '{script}' >/dev/null && echo \\\"$ALNERIO_TEST_PG_DATA\\\" && echo \\\"$ALNERIO_TEST_PG\\\"\"")
-                {
-                    RedirectStandardOutput = true,
-                    UseShellExecute = false,
-                })!;
-                var lines = run.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
-                run.WaitForExit();
-                if (run.ExitCode != 0 || lines.Length < 2)
-                    throw new InvalidOperationException(".ci/postgres.sh did not start PostgreSQL");
-                _startedDataDir = lines[^2];
-                cs = lines[^1];
-            }
-            ServerConnectionString = cs;
-        }
-
-        public string ServerConnectionString { get; }
-
-        public string CreateDatabase()
-        {
-            var name = "alnerio_api_" + Guid.NewGuid().ToString("N")[..12];
-            using (var connection = new NpgsqlConnection(ServerConnectionString))
-            {
-                connection.Open();
-                using var cmd = new NpgsqlCommand($"CREATE DATABASE \"{name}\"", connection);
-                cmd.ExecuteNonQuery();
-            }
-            return new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = name }.ConnectionString;
-        }
-
-        public void Dispose()
-        {
-            if (_startedDataDir is null) return;
-            NpgsqlConnection.ClearAllPools();
-            using var stop = Process.Start("runuser", ["-u", "postgres", "--", "/usr/lib/postgresql/15/bin/pg_ctl",
-                "-D", _startedDataDir, "stop", "-m", "immediate"]);
-            stop?.WaitForExit();
         }
     }
 }

@@ -229,6 +229,12 @@ public class TenantDbContext : DbContext, Application.Common.Interfaces.ITenantD
     {
     }
 
+    /// <summary>For the desktop SQLite twin, which keeps these sets and this stamping.</summary>
+    protected TenantDbContext(DbContextOptions options)
+        : base(options)
+    {
+    }
+
     /// <summary>
     /// This is the tenant this database must belong to. Guid.Empty turns the canary check off.
     /// </summary>
@@ -326,7 +332,7 @@ public class TenantDbContext : DbContext, Application.Common.Interfaces.ITenantD
         [nameof(DestructionLogs)] = "destruction_log",
     };
 
-    private static string ToSnakeCase(string name) =>
+    protected static string ToSnakeCase(string name) =>
         System.Text.RegularExpressions.Regex.Replace(name, "(?<!^)(?=[A-Z])", "_").ToLowerInvariant();
 
     /// <summary>

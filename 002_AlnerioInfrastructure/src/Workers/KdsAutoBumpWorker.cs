@@ -87,7 +87,7 @@ public sealed class KdsAutoBumpWorker : BackgroundService
                 dbOptions.UseNpgsql(tenantConnStr);
 
                 await using var tenantDb = new TenantDbContext(dbOptions.Options);
-                var bumped = await BumpTenantAsync(tenantDb, ct);
+                var bumped = await BumpTenantAsync(tenantDb, _logger, ct);
                 totalBumped += bumped;
             }
             catch (Exception ex)
@@ -103,7 +103,8 @@ public sealed class KdsAutoBumpWorker : BackgroundService
         }
     }
 
-    private async Task<int> BumpTenantAsync(TenantDbContext db, CancellationToken ct)
+    /// <remarks>Also run by the desktop's single-database twin over its one database.</remarks>
+    public static async Task<int> BumpTenantAsync(TenantDbContext db, ILogger logger, CancellationToken ct)
     {
         var now = DateTime.UtcNow;
 
@@ -132,7 +133,7 @@ public sealed class KdsAutoBumpWorker : BackgroundService
             foreach (var ticket in tickets)
             {
                 ticket.Advance(null);
-                _logger.LogInformation(
+                logger.LogInformation(
                     "Auto-bumped KDS ticket {TicketId} to Served (station {StationId}, AutoBumpMinutes={Minutes})",
                     ticket.Id, station.Id, station.AutoBumpMinutes);
             }

@@ -88,7 +88,7 @@ public sealed class KdsCleanupWorker : BackgroundService
                 dbOptions.UseNpgsql(tenantConnStr);
 
                 await using var tenantDb = new TenantDbContext(dbOptions.Options);
-                var deleted = await CleanupTenantAsync(tenantDb, cutoff, ct);
+                var deleted = await CleanupTenantAsync(tenantDb, cutoff, _logger, ct);
                 totalDeleted += deleted;
             }
             catch (Exception ex)
@@ -106,7 +106,8 @@ public sealed class KdsCleanupWorker : BackgroundService
         }
     }
 
-    private async Task<int> CleanupTenantAsync(TenantDbContext db, DateTime cutoff, CancellationToken ct)
+    /// <remarks>Also run by the desktop's single-database twin over its one database.</remarks>
+    public static async Task<int> CleanupTenantAsync(TenantDbContext db, DateTime cutoff, ILogger logger, CancellationToken ct)
     {
         var totalDeleted = 0;
 
@@ -125,7 +126,7 @@ public sealed class KdsCleanupWorker : BackgroundService
 
             if (deleted > 0)
             {
-                _logger.LogInformation(
+                logger.LogInformation(
                     "Cleaned up {Count} old KDS tickets",
                     deleted);
             }

@@ -35,195 +35,10 @@ namespace Alnerio.Infrastructure.Sqlite.Persistence;
 /// <summary>
 /// EF Core context for the desktop's single SQLite database: the same tables as the PostgreSQL
 /// TenantDbContext, with snake_case table names, money as scaled INTEGER and an INTEGER
-/// <c>row_version</c>. On save it stamps tenant ids and audit times on tracked entries.
+/// <c>row_version</c>. The sets and the save stamping are TenantDbContext's; only the model differs.
 /// </summary>
-public class SqliteDbContext : DbContext, Application.Common.Interfaces.ITenantDbContext
+public class SqliteDbContext : Alnerio.Infrastructure.Persistence.TenantDbContext
 {
-    /// <summary>
-    /// New ITenantScoped entities are stamped with this id when they are saved.
-    /// </summary>
-    private Guid _currentTenantId;
-    public Guid CurrentTenantId { get => _currentTenantId; set => _currentTenantId = value; }
-
-    public DbSet<TenantMetadata> TenantMetadata => Set<TenantMetadata>();
-    public DbSet<BranchEntity> Branches => Set<BranchEntity>();
-    public DbSet<UserProfile> UserProfiles => Set<UserProfile>();
-    public DbSet<Product> Products => Set<Product>();
-    
-    // Pricing
-    public DbSet<PriceList> PriceLists => Set<PriceList>();
-    public DbSet<PriceListEntry> PriceListEntries => Set<PriceListEntry>();
-    public DbSet<Menu> Menus => Set<Menu>();
-    public DbSet<MenuEntry> MenuEntries => Set<MenuEntry>();
-    public DbSet<TicketTimer> TicketTimers => Set<TicketTimer>();
-
-    // Daily Availability
-    public DbSet<ProductDailyAvailability> ProductDailyAvailabilities => Set<ProductDailyAvailability>();
-    public DbSet<DailyAvailabilityDay> DailyAvailabilityDays => Set<DailyAvailabilityDay>();
-    public DbSet<DailyAvailabilityAdjustment> DailyAvailabilityAdjustments => Set<DailyAvailabilityAdjustment>();
-    
-    // Scale barcode rules
-    public DbSet<ScaleBarcodeRule> ScaleBarcodeRules => Set<ScaleBarcodeRule>();
-
-    // Product Categories
-    public DbSet<Category> Categories => Set<Category>();
-
-    // Calculation Types
-    public DbSet<CalculationType> CalculationTypes => Set<CalculationType>();
-
-    // POS
-    public DbSet<Ticket> Tickets => Set<Ticket>();
-    public DbSet<OrderLine> OrderLines => Set<OrderLine>();
-    public DbSet<OrderLineModifier> OrderLineModifiers => Set<OrderLineModifier>();
-
-    public DbSet<OrderLineRecipeCustomization> OrderLineRecipeCustomizations => Set<OrderLineRecipeCustomization>();
-    public DbSet<RecipeSubstituteOption> RecipeSubstituteOptions => Set<RecipeSubstituteOption>();
-    public DbSet<Payment> Payments => Set<Payment>();
-
-    // Entity Binding
-    public DbSet<EntityType> EntityTypes => Set<EntityType>();
-    public DbSet<EntityInstance> EntityInstances => Set<EntityInstance>();
-
-    // Settings
-    public DbSet<FeatureFlag> FeatureFlags => Set<FeatureFlag>();
-
-    // Audit
-    public DbSet<AuditLogEntry> AuditLog => Set<AuditLogEntry>();
-
-    // Calculations
-    public DbSet<TicketCalculation> TicketCalculations => Set<TicketCalculation>();
-
-    // Link POS to External Entities
-    public DbSet<TicketEntityLink> TicketEntityLinks => Set<TicketEntityLink>();
-    
-    // Generic Ticket Tags
-    public DbSet<TicketTag> TicketTags => Set<TicketTag>();
-
-    // Inventory
-    public DbSet<InventoryItem> InventoryItems => Set<InventoryItem>();
-    public DbSet<BranchStock> BranchStocks => Set<BranchStock>();
-    public DbSet<Store> Stores => Set<Store>();
-    public DbSet<StockTransfer> StockTransfers => Set<StockTransfer>();
-    public DbSet<StockTransferLine> StockTransferLines => Set<StockTransferLine>();
-    public DbSet<UnitOfMeasurement> UnitsOfMeasurement => Set<UnitOfMeasurement>();
-    public DbSet<StockMovement> StockMovements => Set<StockMovement>();
-    public DbSet<ProductRecipe> ProductRecipes => Set<ProductRecipe>();
-
-    // Product images
-    public DbSet<ProductImage> ProductImages => Set<ProductImage>();
-
-    // Bulk import drafts
-    public DbSet<ImportDraft> ImportDrafts => Set<ImportDraft>();
-    public DbSet<ImportDraftRow> ImportDraftRows => Set<ImportDraftRow>();
-    public DbSet<ImportDraftCommit> ImportDraftCommits => Set<ImportDraftCommit>();
-    public DbSet<BatchStock> BatchStocks => Set<BatchStock>();
-    public DbSet<SerialNumberRecord> SerialNumbers => Set<SerialNumberRecord>();
-
-    // Terminals
-    public DbSet<Terminal> Terminals => Set<Terminal>();
-
-    // Printers
-    public DbSet<Printer> Printers => Set<Printer>();
-
-    // Printer routing
-    public DbSet<PrinterRouting> PrinterRoutings => Set<PrinterRouting>();
-
-    // Print documents
-    public DbSet<PrintDocument> PrintDocuments => Set<PrintDocument>();
-    public DbSet<PrintDocumentTarget> PrintDocumentTargets => Set<PrintDocumentTarget>();
-    public DbSet<PrintTemplate> PrintTemplates => Set<PrintTemplate>();
-
-    public DbSet<PrintJob> PrintJobs => Set<PrintJob>();
-
-    // Rule Engine
-    public DbSet<RuleDefinition> RuleDefinitions => Set<RuleDefinition>();
-    public DbSet<RuleAction> RuleActions => Set<RuleAction>();
-    public DbSet<RuleDepartment> RuleDepartments => Set<RuleDepartment>();
-    public DbSet<TicketStateDefinition> TicketStateDefinitions => Set<TicketStateDefinition>();
-    public DbSet<TicketStateTransition> TicketStateTransitions => Set<TicketStateTransition>();
-    public DbSet<TicketStateGroup> TicketStateGroups => Set<TicketStateGroup>();
-    public DbSet<TicketStateGroupTicketType> TicketStateGroupTicketTypes => Set<TicketStateGroupTicketType>();
-    public DbSet<TicketStatusValue> TicketStatusValues => Set<TicketStatusValue>();
-    public DbSet<TicketStatusHistory> TicketStatusHistory => Set<TicketStatusHistory>();
-    public DbSet<RuleExecutionLog> RuleExecutionLog => Set<RuleExecutionLog>();
-
-    // Modifiers
-    public DbSet<ProductModifierGroup> ProductModifierGroups => Set<ProductModifierGroup>();
-    public DbSet<ProductModifierEntity> ProductModifiers => Set<ProductModifierEntity>();
-
-    // Product variants
-    public DbSet<ProductVariantEntity> ProductVariants => Set<ProductVariantEntity>();
-
-    // Shifts
-    public DbSet<Shift> Shifts => Set<Shift>();
-    public DbSet<CashMovement> CashMovements => Set<CashMovement>();
-
-    // Custom Screens
-    public DbSet<Alnerio.Domain.Entities.Entities.EntityScreen> EntityScreens => Set<Alnerio.Domain.Entities.Entities.EntityScreen>();
-    public DbSet<Alnerio.Domain.Entities.Entities.EntityScreenItem> EntityScreenItems => Set<Alnerio.Domain.Entities.Entities.EntityScreenItem>();
-
-    // Payment Methods
-    public DbSet<PaymentMethod> PaymentMethods => Set<PaymentMethod>();
-
-    // Ticket Types
-    public DbSet<TicketType> TicketTypes => Set<TicketType>();
-    public DbSet<TicketTypeRequiredEntityType> TicketTypeRequiredEntityTypes => Set<TicketTypeRequiredEntityType>();
-
-    public DbSet<TicketNumerator> TicketNumerators => Set<TicketNumerator>();
-    public DbSet<Department> Departments => Set<Department>();
-    public DbSet<DepartmentEntityScreen> DepartmentEntityScreens => Set<DepartmentEntityScreen>();
-    public DbSet<UserDepartment> UserDepartments => Set<UserDepartment>();
-    public DbSet<Role> Roles => Set<Role>();
-    public DbSet<TenantSettings> TenantSettings => Set<TenantSettings>();
-
-    // Kitchen Display System
-    public DbSet<Alnerio.Domain.KDS.Entities.KdsStation> KdsStations => Set<Alnerio.Domain.KDS.Entities.KdsStation>();
-    public DbSet<Alnerio.Domain.KDS.Entities.KdsStationRouting> KdsStationRoutings => Set<Alnerio.Domain.KDS.Entities.KdsStationRouting>();
-    public DbSet<Alnerio.Domain.KDS.Entities.KdsTicket> KdsTickets => Set<Alnerio.Domain.KDS.Entities.KdsTicket>();
-    public DbSet<Alnerio.Domain.KDS.Entities.KdsOrderLine> KdsOrderLines => Set<Alnerio.Domain.KDS.Entities.KdsOrderLine>();
-
-    // Notifications
-    public DbSet<Notification> Notifications => Set<Notification>();
-
-    // Procurement
-    public DbSet<Supplier> Suppliers => Set<Supplier>();
-    public DbSet<PurchaseOrder> PurchaseOrders => Set<PurchaseOrder>();
-    public DbSet<PurchaseOrderLine> PurchaseOrderLines => Set<PurchaseOrderLine>();
-    public DbSet<PurchaseInvoice> PurchaseInvoices => Set<PurchaseInvoice>();
-    public DbSet<PurchaseInvoiceLine> PurchaseInvoiceLines => Set<PurchaseInvoiceLine>();
-    public DbSet<SupplierTransaction> SupplierTransactions => Set<SupplierTransaction>();
-    public DbSet<SupplierReturn> SupplierReturns => Set<SupplierReturn>();
-    public DbSet<SupplierReturnLine> SupplierReturnLines => Set<SupplierReturnLine>();
-    public DbSet<CustomerReturn> CustomerReturns => Set<CustomerReturn>();
-    public DbSet<StockCount> StockCounts => Set<StockCount>();
-    public DbSet<StockCountLine> StockCountLines => Set<StockCountLine>();
-    public DbSet<BatchRecall> BatchRecalls => Set<BatchRecall>();
-    public DbSet<DestructionLog> DestructionLogs => Set<DestructionLog>();
-    public DbSet<RmaRequest> RmaRequests => Set<RmaRequest>();
-
-    // Customers
-    public DbSet<Customer> Customers => Set<Customer>();
-    public DbSet<CustomerTransaction> CustomerTransactions => Set<CustomerTransaction>();
-
-    // Device snapshots
-    public DbSet<DeviceSnapshot> DeviceSnapshots => Set<DeviceSnapshot>();
-
-    // Telemetry: delivery log + daily summary claims
-    public DbSet<TelemetryOutboxEntry> TelemetryOutbox => Set<TelemetryOutboxEntry>();
-    public DbSet<TelemetryDailyClaim> TelemetryDailyClaims => Set<TelemetryDailyClaim>();
-
-    // Issuance: sale revisions, receipt issuances, split receipt origins.
-    public DbSet<SaleRevision> SaleRevisions => Set<SaleRevision>();
-    public DbSet<ReceiptIssuance> ReceiptIssuances => Set<ReceiptIssuance>();
-    public DbSet<SplitReceiptOrigin> SplitReceiptOrigins => Set<SplitReceiptOrigin>();
-
-    // Deferred events
-    public DbSet<Alnerio.Domain.Common.Entities.DeferredEvent> DeferredEvents => Set<Alnerio.Domain.Common.Entities.DeferredEvent>();
-
-    // Till-write keys
-    public DbSet<Alnerio.Domain.Common.Entities.TillWriteKey> TillWriteKeys
-        => Set<Alnerio.Domain.Common.Entities.TillWriteKey>();
-
     /// <summary>
     /// Tables whose names are not the snake_case of their DbSet name (as the SQLite schema
     /// names them); entities with a configuration class name their table there.
@@ -254,17 +69,11 @@ public class SqliteDbContext : DbContext, Application.Common.Interfaces.ITenantD
     {
     }
 
-    protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
-    {
-        base.OnConfiguring(optionsBuilder);
-        // Silence the pending model changes warning.
-        optionsBuilder.ConfigureWarnings(w => w.Ignore(
-            Microsoft.EntityFrameworkCore.Diagnostics.RelationalEventId.PendingModelChangesWarning));
-    }
-
+    /// <summary>
+    /// Builds the SQLite model in place of the PostgreSQL one (the base's model is not applied).
+    /// </summary>
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        base.OnModelCreating(modelBuilder);
         modelBuilder.ApplyConfigurationsFromAssembly(typeof(SqliteDbContext).Assembly);
         // Entities with no SQLite port of their configuration take the PostgreSQL one; its jsonb
         // and xmin are turned into TEXT and row_version below.
@@ -361,60 +170,4 @@ public class SqliteDbContext : DbContext, Application.Common.Interfaces.ITenantD
         configuration.GetInterfaces()
             .Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEntityTypeConfiguration<>))
             .Select(i => i.GetGenericArguments()[0]);
-
-    private static string ToSnakeCase(string name) =>
-        System.Text.RegularExpressions.Regex.Replace(name, "(?<!^)(?=[A-Z])", "_").ToLowerInvariant();
-
-    /// <summary>
-    /// Tenant ids and audit times are stamped on tracked entries before the base save writes them.
-    /// </summary>
-    public override int SaveChanges()
-    {
-        ApplyTenantAndAuditFields();
-        return base.SaveChanges();
-    }
-
-    public override async Task<int> SaveChangesAsync(CancellationToken cancellationToken = default)
-    {
-        ApplyTenantAndAuditFields();
-        return await base.SaveChangesAsync(cancellationToken);
-    }
-
-    private void ApplyTenantAndAuditFields()
-    {
-        foreach (var entry in ChangeTracker.Entries())
-        {
-            // Tenant stamping applies only to newly added entries. Modified entries keep the
-            // TenantId they already carry.
-            if (entry.State == EntityState.Added)
-            {
-                // Stamp TenantId on ITenantScoped entities
-                if (entry.Entity is ITenantScoped tenantScoped)
-                {
-                    // An id already set on the entity is kept. While CurrentTenantId is
-                    // Guid.Empty, new entities are left with an empty TenantId.
-                    if (tenantScoped.TenantId == Guid.Empty && _currentTenantId != Guid.Empty)
-                        tenantScoped.TenantId = _currentTenantId;
-                }
-            }
-
-            if (entry.Entity is Domain.Common.Interfaces.IAuditable auditable)
-            {
-                if (entry.State == EntityState.Added)
-                {
-                    // Every insert overwrites CreatedAt with the current UTC time, so a value set
-                    // by the caller does not survive the save.
-                    auditable.CreatedAt = DateTime.UtcNow;
-                }
-                // ModifiedAt is not set on insert, so a new row keeps whatever ModifiedAt the
-                // entity had before saving.
-                if (entry.State == EntityState.Modified)
-                {
-                    // Only entries in the Modified state get a new time. Deleted and unchanged
-                    // entries are left as they are.
-                    auditable.ModifiedAt = DateTime.UtcNow;
-                }
-            }
-        }
-    }
 }

@@ -1,6 +1,4 @@
-using Alnerio.Domain.KDS.Enums;
 using Alnerio.Infrastructure.Sqlite.Persistence;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -54,40 +52,9 @@ public sealed class SqliteKdsAutoBumpWorker : BackgroundService
     {
         using var scope = _scopeFactory.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<SqliteDbContext>();
-        var now = DateTime.UtcNow;
-
-        var stations = await db.KdsStations
-            .AsNoTracking()
-            .Where(s => s.IsActive && s.AutoBumpMinutes != null && s.AutoBumpMinutes > 0)
-            .ToListAsync(ct);
-
-        var totalBumped = 0;
-        foreach (var station in stations)
-        {
-            var cutoff = now.AddMinutes(-station.AutoBumpMinutes!.Value);
-
-            var tickets = await db.KdsTickets
-                .Include(t => t.OrderLines)
-                .Where(t => t.StationId == station.Id &&
-                            t.State == KdsTicketState.Ready &&
-                            t.ReadyAt != null &&
-                            t.ReadyAt <= cutoff)
-                .ToListAsync(ct);
-
-            foreach (var ticket in tickets)
-            {
-                ticket.Advance(null);
-                _logger.LogInformation(
-                    "Auto-bumped KDS ticket {TicketId} to Served (station {StationId}, AutoBumpMinutes={Minutes})",
-                    ticket.Id, station.Id, station.AutoBumpMinutes);
-            }
-
-            totalBumped += tickets.Count;
-        }
-
+        var totalBumped = await Alnerio.Infrastructure.Workers.KdsAutoBumpWorker.BumpTenantAsync(db, _logger, ct);
         if (totalBumped > 0)
         {
-            await db.SaveChangesAsync(ct);
             _logger.LogInformation("KDS auto-bump complete: bumped {Total} tickets", totalBumped);
         }
     }

@@ -1,6 +1,4 @@
-using Alnerio.Domain.KDS.Enums;
 using Alnerio.Infrastructure.Sqlite.Persistence;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -9,13 +7,12 @@ namespace Alnerio.Infrastructure.Sqlite.Workers;
 
 /// <summary>
 /// Single-database twin of the PostgreSQL KdsCleanupWorker: every hour, served or voided KDS
-/// tickets older than 3 days are deleted from the desktop's SQLite database in batches of 500.
+/// tickets older than 3 days are deleted from the desktop's SQLite database by the PostgreSQL worker's own step.
 /// </summary>
 public sealed class SqliteKdsCleanupWorker : BackgroundService
 {
     private static readonly TimeSpan Interval = TimeSpan.FromHours(1);
     private static readonly TimeSpan RetentionPeriod = TimeSpan.FromDays(3);
-    private const int BatchSize = 500;
 
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly ILogger<SqliteKdsCleanupWorker> _logger;
@@ -57,20 +54,6 @@ public sealed class SqliteKdsCleanupWorker : BackgroundService
         var db = scope.ServiceProvider.GetRequiredService<SqliteDbContext>();
         var cutoff = DateTime.UtcNow.Subtract(RetentionPeriod);
 
-        int deleted;
-        do
-        {
-            deleted = await db.KdsTickets
-                .Where(kt =>
-                    (kt.State == KdsTicketState.Served || kt.State == KdsTicketState.Voided) &&
-                    kt.CreatedAt < cutoff)
-                .Take(BatchSize)
-                .ExecuteDeleteAsync(ct);
-
-            if (deleted > 0)
-            {
-                _logger.LogInformation("Cleaned up {Count} old KDS tickets", deleted);
-            }
-        } while (deleted == BatchSize && !ct.IsCancellationRequested);
+        await Alnerio.Infrastructure.Workers.KdsCleanupWorker.CleanupTenantAsync(db, cutoff, _logger, ct);
     }
 }
