@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Alnerio.Update.Client;
@@ -174,23 +172,16 @@ public sealed class UpdateClientTests : IDisposable
     /// <summary>A folder served over HTTP on 127.0.0.1: the signed manifest and the release zip.</summary>
     private sealed class Feed : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private readonly UpdateFeed.FolderFeed _server;
         private readonly string _folder;
 
         public Feed(string folder)
         {
-            _folder = Directory.CreateDirectory(folder).FullName;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(ServeAsync);
+            _server = new UpdateFeed.FolderFeed(folder);
+            _folder = _server.Folder;
         }
 
-        public string Url { get; }
+        public string Url => _server.Url;
 
         public void Publish(string version, long seq, string kind, byte[] signingKey)
         {
@@ -208,30 +199,6 @@ public sealed class UpdateClientTests : IDisposable
             File.WriteAllText(Path.Combine(_folder, "manifest.json"), ManifestSigner.Sign(manifest, signingKey).ToJson());
         }
 
-        private async Task ServeAsync()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
-
-                var path = Path.Combine(_folder, Path.GetFileName(context.Request.Url!.AbsolutePath));
-                if (File.Exists(path))
-                {
-                    var body = await File.ReadAllBytesAsync(path);
-                    context.Response.ContentLength64 = body.Length;
-                    await context.Response.OutputStream.WriteAsync(body);
-                }
-                else
-                {
-                    context.Response.StatusCode = 404;
-                }
-
-                context.Response.Close();
-            }
-        }
-
-        public void Dispose() => _listener.Close();
+        public void Dispose() => _server.Dispose();
     }
 }

@@ -1,33 +1,13 @@
 using Microsoft.EntityFrameworkCore;
 
-using Alnerio.Domain.Catalog;
 using Alnerio.Domain.Catalog.Aggregates;
-using Alnerio.Domain.Catalog.DailyAvailability;
 using Alnerio.Domain.Catalog.Entities;
 using Alnerio.Domain.Catalog.Pricing;
-using Alnerio.Domain.Common;
-using Alnerio.Domain.Common.Entities;
-using Alnerio.Domain.Common.Interfaces;
-using Alnerio.Domain.Entities.Aggregates;
 using Alnerio.Domain.Identity.Entities;
-using Alnerio.Domain.Inventory.Aggregates;
-using Alnerio.Domain.Inventory.Entities;
 using Alnerio.Domain.Printing.Entities;
 using Alnerio.Domain.Printing.Issuance;
-using Alnerio.Domain.Procurement.Aggregates;
-using Alnerio.Domain.Procurement.Entities;
-using Alnerio.Domain.Settings.Entities;
-using Alnerio.Domain.Shifts.Aggregates;
-using Alnerio.Domain.Shifts.Entities;
-using Alnerio.Domain.POS.Aggregates;
 using Alnerio.Domain.POS.Entities;
-using Alnerio.Domain.Automation.Aggregates;
 using Alnerio.Domain.Automation.Entities;
-using Alnerio.Domain.Customers.Aggregates;
-using Alnerio.Domain.Customers.Entities;
-using Alnerio.Domain.Devices.Snapshots;
-using Alnerio.Domain.Telemetry.Entities;
-using Alnerio.Domain.Import;
 using Alnerio.Infrastructure.Sqlite.Persistence.Converters;
 
 namespace Alnerio.Infrastructure.Sqlite.Persistence;
