@@ -15,14 +15,24 @@ namespace Alnerio.Api.Tests;
 /// The real Program over a fresh data folder (root/data/pos.db, secrets under root/secrets),
 /// started as an installed desktop server would be (Production, --db-path).
 /// </summary>
-public sealed class ApiHost : WebApplicationFactory<Program>
+public class ApiHost : WebApplicationFactory<Program>
 {
     public const string OwnerEmail = "owner@shop.test";
     public const string OwnerPassword = "Owner#Pass123";
 
+    private readonly bool _ownsRoot;
     private HttpClient? _owner;
 
-    public string Root { get; } = Path.Combine(Path.GetTempPath(), "alnerio-api-" + Guid.NewGuid().ToString("N"));
+    public ApiHost()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "alnerio-api-" + Guid.NewGuid().ToString("N"));
+        _ownsRoot = true;
+    }
+
+    /// <summary>One start over a data folder the caller keeps across starts (and deletes).</summary>
+    protected ApiHost(string root) => Root = root;
+
+    public string Root { get; }
     public string DbPath => Path.Combine(Root, "data", "pos.db");
 
     /// <summary>The first-run setup code, where the server writes it for the person at the machine.</summary>
@@ -34,12 +44,18 @@ public sealed class ApiHost : WebApplicationFactory<Program>
         builder.UseSetting("db-path", DbPath);
     }
 
-    /// <summary>Creates the owner with the setup code (once).</summary>
-    public async Task<JsonElement> CreateOwnerAsync()
+    /// <summary>A client proving presence with the setup code the server wrote for this machine.</summary>
+    public HttpClient PresentClient()
     {
         var client = CreateClient();
         client.DefaultRequestHeaders.Add("X-Alnerio-Setup-Code", SetupCode);
-        var response = await client.PostAsJsonAsync("/api/auth/create-owner",
+        return client;
+    }
+
+    /// <summary>Creates the owner with the setup code (once).</summary>
+    public async Task<JsonElement> CreateOwnerAsync()
+    {
+        var response = await PresentClient().PostAsJsonAsync("/api/auth/create-owner",
             new { email = OwnerEmail, password = OwnerPassword, fullName = "Shop Owner" });
         return await DataAsync(response);
     }
@@ -58,10 +74,23 @@ public sealed class ApiHost : WebApplicationFactory<Program>
         return _owner = client;
     }
 
-    public async Task<JsonElement> LoginAsync(string email, string password)
+    /// <summary>Signs in; with a till's registration token, as that till.</summary>
+    public async Task<JsonElement> LoginAsync(string email, string password, string? terminalRegistrationToken = null)
     {
-        var response = await CreateClient().PostAsJsonAsync("/api/auth/login", new { email, password });
+        object body = terminalRegistrationToken is null ? new { email, password } : new { email, password, terminalRegistrationToken };
+        var response = await CreateClient().PostAsJsonAsync("/api/auth/login", body);
         return (await DataAsync(response)).GetProperty("auth");
+    }
+
+    /// <summary>Pairs a till with the PIN the owner reads from the pairing info; returns the pairing answer (terminal, registrationToken).</summary>
+    public async Task<JsonElement> PairTillAsync(HttpClient owner, string terminalName = "Till 1")
+    {
+        var pairing = await DataAsync(await owner.GetAsync("/api/terminals/pairing-info"));
+        return await DataAsync(await CreateClient().PostAsJsonAsync("/api/terminals/pair", new
+        {
+            tenantId = pairing.GetProperty("tenantId").GetGuid(), pin = pairing.GetProperty("pin").GetString(),
+            terminalName, branchId = pairing.GetProperty("branchId").GetGuid(), boundPrinterId = (Guid?)null,
+        }));
     }
 
     public HttpClient Bearer(string token)
@@ -100,6 +129,7 @@ public sealed class ApiHost : WebApplicationFactory<Program>
     {
         base.Dispose(disposing);
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        if (!_ownsRoot) return;
         try { Directory.Delete(Root, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }

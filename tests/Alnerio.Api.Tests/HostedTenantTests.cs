@@ -1,9 +1,6 @@
 using Alnerio.Infrastructure.Tests;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Npgsql;
 
 namespace Alnerio.Api.Tests;
@@ -21,8 +18,12 @@ public sealed class HostedTenantTests : IClassFixture<PostgresFixture>
     [Fact]
     public async Task A_registered_shop_gets_its_own_database_and_its_owner_reaches_its_data()
     {
-        var root = Path.Combine(Path.GetTempPath(), "alnerio-hosted-" + Guid.NewGuid().ToString("N"));
-        using var host = new HostedHost(root, _pg.CreateDatabase(), new NpgsqlConnectionStringBuilder(_pg.ServerConnectionString).Port);
+        using var host = new ApiHost();
+        host.Settings["ConnectionStrings:Catalog"] = _pg.CreateDatabase();
+        host.Settings["TenantDatabase:DefaultServerHost"] = "127.0.0.1";
+        host.Settings["TenantDatabase:DefaultServerPort"] = new NpgsqlConnectionStringBuilder(_pg.ServerConnectionString).Port.ToString();
+        host.Settings["TenantDatabase:AllowedHosts:0"] = "127.0.0.1";
+        host.Settings["TenantDatabase:EncryptionKey"] = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         var client = host.CreateClient();
 
         var registered = await ApiHost.DataAsync(await client.PostAsJsonAsync("/api/auth/register", new
@@ -42,9 +43,7 @@ public sealed class HostedTenantTests : IClassFixture<PostgresFixture>
 
         var login = await ApiHost.DataAsync(await client.PostAsJsonAsync("/api/auth/login",
             new { email = "owner@cafe.test", password = "Passw0rd!1" }));
-        var owner = host.CreateClient();
-        owner.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer",
-            login.GetProperty("auth").GetProperty("accessToken").GetString());
+        var owner = host.Bearer(login.GetProperty("auth").GetProperty("accessToken").GetString()!);
         await ApiHost.DataAsync(await owner.PostAsJsonAsync("/api/catalog/categories",
             new { nameAr = "مشروبات", nameEn = "Drinks", sortOrder = 1 }));
         Assert.True((await ApiHost.DataAsync(await owner.GetAsync("/api/roles"))).GetArrayLength() > 0);
@@ -55,25 +54,5 @@ public sealed class HostedTenantTests : IClassFixture<PostgresFixture>
         await connection.OpenAsync();
         await using var cmd = new NpgsqlCommand("SELECT \"TenantId\" FROM categories WHERE \"NameEn\" = 'Drinks'", connection);
         Assert.Equal(Guid.Parse(tenantId!), await cmd.ExecuteScalarAsync());
-    }
-
-    private sealed class HostedHost(string root, string catalog, int port) : WebApplicationFactory<Program>
-    {
-        protected override void ConfigureWebHost(IWebHostBuilder builder)
-        {
-            builder.UseEnvironment("Production");
-            builder.UseSetting("db-path", Path.Combine(root, "data", "pos.db"));
-            builder.UseSetting("ConnectionStrings:Catalog", catalog);
-            builder.UseSetting("TenantDatabase:DefaultServerHost", "127.0.0.1");
-            builder.UseSetting("TenantDatabase:DefaultServerPort", port.ToString());
-            builder.UseSetting("TenantDatabase:AllowedHosts:0", "127.0.0.1");
-            builder.UseSetting("TenantDatabase:EncryptionKey", Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            base.Dispose(disposing);
-            try { Directory.Delete(root, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
     }
 }

@@ -120,12 +120,7 @@ public sealed class PrintDeviceTests : IDisposable
         var serverUrl = _host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         await OpenShopAsync();
 
-        var pairing = await ApiHost.DataAsync(await _owner.GetAsync("/api/terminals/pairing-info"));
-        var paired = await ApiHost.DataAsync(await _host.CreateClient().PostAsJsonAsync("/api/terminals/pair", new
-        {
-            tenantId = pairing.GetProperty("tenantId").GetGuid(), pin = pairing.GetProperty("pin").GetString(),
-            terminalName = "Till 1", branchId = _branchId, boundPrinterId = (Guid?)null,
-        }));
+        var paired = await _host.PairTillAsync(_owner);
         var terminalId = paired.GetProperty("terminal").GetProperty("id").GetGuid().ToString();
         var registrationToken = paired.GetProperty("registrationToken").GetString()!;
 
@@ -155,7 +150,7 @@ public sealed class PrintDeviceTests : IDisposable
 
             // A sale made at that till prints its receipt on the printer of the till's host.
             var printer = await CreatePrinterAsync("TillPrinter", terminalId, createQueue: false);
-            var till = _host.Bearer((await LoginAtTillAsync(registrationToken)).GetProperty("accessToken").GetString()!);
+            var till = _host.Bearer((await _host.LoginAsync(ApiHost.OwnerEmail, ApiHost.OwnerPassword, registrationToken)).GetProperty("accessToken").GetString()!);
             var departmentId = (await ApiHost.DataAsync(await till.GetAsync("/api/settings/departments")))[0].GetProperty("id").GetGuid();
             await ApiHost.DataAsync(await till.PostAsJsonAsync("/api/shifts", new { branchId = _branchId, openingBalance = 0 }));
             await SellAsync(till, departmentId, sendToKitchen: false);
@@ -235,15 +230,6 @@ public sealed class PrintDeviceTests : IDisposable
         }));
         await ApiHost.DataAsync(await client.PostAsync($"/api/pos/tickets/{ticketId}/close", null));
         return ticketId;
-    }
-
-    private async Task<JsonElement> LoginAtTillAsync(string registrationToken)
-    {
-        var response = await _host.CreateClient().PostAsJsonAsync("/api/auth/login", new
-        {
-            email = ApiHost.OwnerEmail, password = ApiHost.OwnerPassword, terminalRegistrationToken = registrationToken,
-        });
-        return (await ApiHost.DataAsync(response)).GetProperty("auth");
     }
 
     private async Task<JsonElement?> HostAsync(string hostId)

@@ -5,7 +5,6 @@ using System.Text.Json;
 using Alnerio.Application.Backup;
 using Alnerio.Application.Database;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -57,7 +56,8 @@ public sealed class SharedDatabaseTests : IClassFixture<PostgresFixture>, IDispo
         Assert.Equal(1L, await ScalarAsync(database, "SELECT count(*) FROM shared_installation_manifest WHERE \"InitializationState\" = 'Ready'"));
         Assert.Equal(1L, await ScalarAsync(database, "SELECT count(*) FROM tenants"));
 
-        var owner = await shared.SignedInOwnerAsync();
+        await shared.CreateOwnerAsync();
+        var owner = shared.Bearer((await shared.LoginAsync(ApiHost.OwnerEmail, ApiHost.OwnerPassword)).GetProperty("accessToken").GetString()!);
         var roles = await ApiHost.DataAsync(await owner.GetAsync("/api/roles"));
         Assert.True(roles.GetArrayLength() > 0);
     }
@@ -186,7 +186,7 @@ public sealed class SharedDatabaseTests : IClassFixture<PostgresFixture>, IDispo
     /// One start of the server over <paramref name="root"/> (kept across starts); the restart the
     /// server asks for (the service manager's job) is recorded instead of ending the test process.
     /// </summary>
-    private sealed class SharedHost(string root) : WebApplicationFactory<Program>
+    private sealed class SharedHost(string root) : ApiHost(root)
     {
         private readonly RecordingRestarter _restarter = new();
 
@@ -194,29 +194,8 @@ public sealed class SharedDatabaseTests : IClassFixture<PostgresFixture>, IDispo
 
         protected override void ConfigureWebHost(IWebHostBuilder builder)
         {
-            builder.UseEnvironment("Production");
-            builder.UseSetting("db-path", Path.Combine(root, "data", "pos.db"));
+            base.ConfigureWebHost(builder);
             builder.ConfigureTestServices(services => services.AddSingleton<IServerRestarter>(_restarter));
-        }
-
-        /// <summary>A client proving presence with the setup code the server wrote for this machine.</summary>
-        public HttpClient PresentClient()
-        {
-            var client = CreateClient();
-            client.DefaultRequestHeaders.Add("X-Alnerio-Setup-Code",
-                File.ReadAllText(Path.Combine(root, "secrets", "setup-code.txt")).Trim());
-            return client;
-        }
-
-        public async Task<HttpClient> SignedInOwnerAsync()
-        {
-            await ApiHost.DataAsync(await PresentClient().PostAsJsonAsync("/api/auth/create-owner",
-                new { email = ApiHost.OwnerEmail, password = ApiHost.OwnerPassword, fullName = "Shop Owner" }));
-            var login = await ApiHost.DataAsync(await CreateClient().PostAsJsonAsync("/api/auth/login",
-                new { email = ApiHost.OwnerEmail, password = ApiHost.OwnerPassword }));
-            var client = CreateClient();
-            client.DefaultRequestHeaders.Authorization = new("Bearer", login.GetProperty("auth").GetProperty("accessToken").GetString());
-            return client;
         }
 
         private sealed class RecordingRestarter : IServerRestarter

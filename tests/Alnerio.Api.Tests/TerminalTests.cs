@@ -18,11 +18,7 @@ public sealed class TerminalTests(ApiHost host) : IClassFixture<ApiHost>
         });
         Assert.False(wrongPin.IsSuccessStatusCode);
 
-        var paired = await ApiHost.DataAsync(await anonymous.PostAsJsonAsync("/api/terminals/pair", new
-        {
-            tenantId = pairing.GetProperty("tenantId").GetGuid(), pin = pairing.GetProperty("pin").GetString(),
-            terminalName = "Till 1", branchId = pairing.GetProperty("branchId").GetGuid(), boundPrinterId = (Guid?)null,
-        }));
+        var paired = await host.PairTillAsync(owner);
         var terminalId = paired.GetProperty("terminal").GetProperty("id").GetGuid();
         var registration = new { registrationToken = paired.GetProperty("registrationToken").GetString() };
 

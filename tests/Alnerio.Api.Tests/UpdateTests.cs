@@ -117,18 +117,9 @@ public sealed class UpdateTests : IDisposable
             manifest.GetProperty("platforms").GetProperty("windows-x86_64").GetProperty("url").GetString());
 
         // A paired till signs in with its registration token and reports its version on each call.
-        var pairing = await ApiHost.DataAsync(await owner.GetAsync("/api/terminals/pairing-info"));
-        var paired = await ApiHost.DataAsync(await _host.CreateClient().PostAsJsonAsync("/api/terminals/pair", new
-        {
-            tenantId = pairing.GetProperty("tenantId").GetGuid(), pin = pairing.GetProperty("pin").GetString(),
-            terminalName = "Till 1", branchId = pairing.GetProperty("branchId").GetGuid(), boundPrinterId = (Guid?)null,
-        }));
-        var login = await ApiHost.DataAsync(await _host.CreateClient().PostAsJsonAsync("/api/auth/login", new
-        {
-            email = ApiHost.OwnerEmail, password = ApiHost.OwnerPassword,
-            terminalRegistrationToken = paired.GetProperty("registrationToken").GetString(),
-        }));
-        var till = _host.Bearer(login.GetProperty("auth").GetProperty("accessToken").GetString()!);
+        var paired = await _host.PairTillAsync(owner);
+        var login = await _host.LoginAsync(ApiHost.OwnerEmail, ApiHost.OwnerPassword, paired.GetProperty("registrationToken").GetString());
+        var till = _host.Bearer(login.GetProperty("accessToken").GetString()!);
         till.DefaultRequestHeaders.Add("X-Alnerio-Terminal-Version", "2.3.4");
         await ApiHost.DataAsync(await till.GetAsync("/api/terminals"));
 

@@ -24,7 +24,8 @@ public sealed class DesktopBoot : IDisposable
 
     public DesktopBoot() => Directory.CreateDirectory(Path.Combine(Root, "data"));
 
-    public ServiceProvider BuildServices(int retentionDays = 30)
+    /// <summary>The desktop registration; <paramref name="configure"/> adds what a caller's program registers on top.</summary>
+    public ServiceProvider BuildServices(int retentionDays = 30, Action<IServiceCollection>? configure = null)
     {
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
@@ -39,6 +40,7 @@ public sealed class DesktopBoot : IDisposable
         services.AddScoped<ICurrentTenantService, CurrentTenantService>();
         services.AddSingleton<DesktopFirstRunFlag>();
         services.AddSqliteInfrastructure(DbPath);
+        configure?.Invoke(services);
         return services.BuildServiceProvider();
     }
 

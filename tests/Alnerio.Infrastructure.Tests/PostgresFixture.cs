@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using Alnerio.Infrastructure.Persistence;
+using Alnerio.Infrastructure.SharedPostgres;
+using Microsoft.EntityFrameworkCore;
 using Npgsql;
 
 namespace Alnerio.Infrastructure.Tests;
@@ -47,6 +50,22 @@ public sealed class PostgresFixture : IDisposable
             cmd.ExecuteNonQuery();
         }
         return new NpgsqlConnectionStringBuilder(ServerConnectionString) { Database = name }.ConnectionString;
+    }
+
+    /// <summary>The catalog context as the shared setup builds it over <paramref name="cs"/>.</summary>
+    public static CatalogDbContext Catalog(string cs)
+    {
+        var options = new DbContextOptionsBuilder<CatalogDbContext>();
+        options.UseSharedNpgsql(cs, o => o.MigrationsHistoryTable("__EFMigrationsHistory_Catalog"));
+        return new CatalogDbContext(options.Options);
+    }
+
+    public static async Task ExecAsync(string cs, string sql)
+    {
+        await using var connection = new NpgsqlConnection(cs);
+        await connection.OpenAsync();
+        await using var cmd = new NpgsqlCommand(sql, connection);
+        await cmd.ExecuteNonQueryAsync();
     }
 
     public void Dispose()

@@ -10,7 +10,7 @@ public sealed class SharedBackupTests(PostgresFixture pg)
     public async Task A_pg_dump_backup_set_verifies_and_restores_into_another_database()
     {
         var source = pg.CreateDatabase();
-        await ExecAsync(source, "CREATE TABLE notes (id int PRIMARY KEY, body text); INSERT INTO notes VALUES (1, 'kept')");
+        await PostgresFixture.ExecAsync(source, "CREATE TABLE notes (id int PRIMARY KEY, body text); INSERT INTO notes VALUES (1, 'kept')");
         var root = Path.Combine(Path.GetTempPath(), "alnerio-pgbackup-" + Guid.NewGuid().ToString("N"));
         var tool = new PgDumpBackupTool();
         try
@@ -45,13 +45,5 @@ public sealed class SharedBackupTests(PostgresFixture pg)
     {
         var b = new NpgsqlConnectionStringBuilder(cs);
         return new PgConnectionInfo(b.Host!, b.Port, b.Database!, b.Username!, b.Password!);
-    }
-
-    private static async Task ExecAsync(string cs, string sql)
-    {
-        await using var connection = new NpgsqlConnection(cs);
-        await connection.OpenAsync();
-        await using var cmd = new NpgsqlCommand(sql, connection);
-        await cmd.ExecuteNonQueryAsync();
     }
 }

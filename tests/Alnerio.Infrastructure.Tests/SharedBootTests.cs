@@ -32,7 +32,7 @@ public sealed class SharedBootTests(PostgresFixture pg)
         Assert.NotNull(boot.Lease);
         await using var lease = boot.Lease;
 
-        await using var catalog = Catalog(cs);
+        await using var catalog = PostgresFixture.Catalog(cs);
         await using var tenant = Tenant(cs);
         var tables = await TablesAsync(cs);
         foreach (DbContext db in new DbContext[] { catalog, tenant })
@@ -41,6 +41,7 @@ public sealed class SharedBootTests(PostgresFixture pg)
             var expected = db.Model.GetEntityTypes().Select(e => e.GetTableName()).OfType<string>().Distinct();
             Assert.Empty(expected.Except(tables));
         }
+        Assert.False(catalog.Database.HasPendingModelChanges());
 
         var manifest = await catalog.SharedInstallationManifests.SingleAsync();
         Assert.Equal(SharedInitializationState.Ready, manifest.InitializationState);
@@ -63,7 +64,7 @@ public sealed class SharedBootTests(PostgresFixture pg)
         Assert.False(whileHeld.Ready);
         Assert.True(whileHeld.AnotherServerActive);
 
-        await using (var catalog = Catalog(cs))
+        await using (var catalog = PostgresFixture.Catalog(cs))
             await new SharedServerLeaseService(new SharedInstallationRepository(catalog))
                 .ReleaseAsync(first.Lease!, DateTime.UtcNow);
 
@@ -90,13 +91,6 @@ public sealed class SharedBootTests(PostgresFixture pg)
         Assert.False(empty.Ready);
         Assert.Equal(SharedInitializationOutcome.NotInitialized, empty.Initialization.Outcome);
         Assert.Equal(SharedInitializationState.Uninitialized, empty.Initialization.InitializationState);
-    }
-
-    private static CatalogDbContext Catalog(string cs)
-    {
-        var options = new DbContextOptionsBuilder<CatalogDbContext>();
-        options.UseSharedNpgsql(cs, o => o.MigrationsHistoryTable("__EFMigrationsHistory_Catalog"));
-        return new CatalogDbContext(options.Options);
     }
 
     private static TenantDbContext Tenant(string cs)

@@ -18,7 +18,7 @@ public sealed class SharedUpgradeTests(PostgresFixture pg)
         SharedInitializationRequest Request() => new() { MigratorConnectionString = cs, RuntimeConnectionString = cs, ServerId = Guid.NewGuid() };
         var first = await new SharedBootOrchestrator(initializer, () => DateTime.UtcNow).BootAsync(Request(), SharedSetupIntent.NewInstallation);
         Assert.True(first.Ready);
-        await ExecAsync(cs, "UPDATE shared_installation_manifest SET \"SchemaVersion\" = 24");
+        await PostgresFixture.ExecAsync(cs, "UPDATE shared_installation_manifest SET \"SchemaVersion\" = 24");
 
         var backups = Path.Combine(Path.GetTempPath(), "alnerio-upgrade-" + Guid.NewGuid().ToString("N"));
         var service = new SharedUpgradeService(initializer,
@@ -29,7 +29,7 @@ public sealed class SharedUpgradeTests(PostgresFixture pg)
         {
             // The first server still holds the lease.
             Assert.Equal(SharedUpgradeOutcome.AnotherServerActive, (await service.UpgradeAsync(proceedWithoutBackup: true)).Outcome);
-            await using (var catalog = Catalog(cs))
+            await using (var catalog = PostgresFixture.Catalog(cs))
                 await new SharedServerLeaseService(new SharedInstallationRepository(catalog)).ReleaseAsync(first.Lease!, DateTime.UtcNow);
 
             var rejoin = await new SharedBootOrchestrator(initializer, () => DateTime.UtcNow).BootAsync(Request(), SharedSetupIntent.JoinExisting);
@@ -38,7 +38,7 @@ public sealed class SharedUpgradeTests(PostgresFixture pg)
             var upgraded = await service.UpgradeAsync(proceedWithoutBackup: false);
             Assert.Equal(SharedUpgradeOutcome.Upgraded, upgraded.Outcome);
             Assert.True(Directory.Exists(Path.Combine(backups, upgraded.BackupSetId!)));
-            await using (var catalog = Catalog(cs))
+            await using (var catalog = PostgresFixture.Catalog(cs))
             {
                 var manifest = await catalog.SharedInstallationManifests.AsNoTracking().SingleAsync();
                 Assert.Equal(25, manifest.SchemaVersion);
@@ -50,20 +50,5 @@ public sealed class SharedUpgradeTests(PostgresFixture pg)
         {
             if (Directory.Exists(backups)) Directory.Delete(backups, recursive: true);
         }
-    }
-
-    private static CatalogDbContext Catalog(string cs)
-    {
-        var options = new DbContextOptionsBuilder<CatalogDbContext>();
-        options.UseSharedNpgsql(cs, o => o.MigrationsHistoryTable("__EFMigrationsHistory_Catalog"));
-        return new CatalogDbContext(options.Options);
-    }
-
-    private static async Task ExecAsync(string cs, string sql)
-    {
-        await using var connection = new NpgsqlConnection(cs);
-        await connection.OpenAsync();
-        await using var cmd = new NpgsqlCommand(sql, connection);
-        await cmd.ExecuteNonQueryAsync();
     }
 }

@@ -7,18 +7,21 @@ namespace Alnerio.Printing.Tests;
 public class PrintJobTests
 {
     [Theory]
-    [InlineData(PrintingFixtures.SeededReceiptTemplate, 58)]
-    [InlineData(PrintingFixtures.SeededReceiptTemplate, 80)]
-    [InlineData("{}", 80)]
-    public async Task Renders_receipt_png_at_printer_width(string template, int paperWidth)
+    [InlineData(PrintingFixtures.SeededReceiptTemplate, 58, null, 58)]
+    [InlineData(PrintingFixtures.SeededReceiptTemplate, 80, null, 80)]
+    [InlineData("{}", 80, null, 80)]
+    [InlineData(PrintingFixtures.SeededReceiptTemplate, 58, 80, 58)] // designed wider than the paper: clamped
+    [InlineData(PrintingFixtures.SeededReceiptTemplate, 80, 58, 58)] // designed narrower: kept
+    public async Task Renders_receipt_png_at_printer_width(string template, int paperWidth, int? pageWidthMm, int expectedMm)
     {
         using var fx = new PrintingFixtures();
+        if (pageWidthMm is not null) template = template.Insert(1, $"\"page\":{{\"widthMm\":{pageWidthMm}}},");
 
         var image = await fx.Processor.RenderDriverImageAsync(PrintingFixtures.Job(template, "Till", PrintMode.Driver, paperWidth));
 
         using var bitmap = SKBitmap.Decode(image.PngBytes);
-        Assert.Equal(paperWidth, image.PaperWidthMm);
-        Assert.Equal(PaperSizes.DotsFor(paperWidth, 203), bitmap.Width);
+        Assert.Equal(expectedMm, image.PaperWidthMm);
+        Assert.Equal(PaperSizes.DotsFor(expectedMm, 203), bitmap.Width);
         Assert.True(bitmap.Height > bitmap.Width, "a receipt with lines and totals is taller than wide");
         var dark = 0;
         for (var y = 0; y < bitmap.Height; y += 2)

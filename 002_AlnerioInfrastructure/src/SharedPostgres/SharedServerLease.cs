@@ -8,20 +8,15 @@ public sealed class SharedServerLease : IAsyncDisposable
 {
     private readonly PostgresAdvisoryLock _lock;
 
-    internal SharedServerLease(Guid serverId, long generation, DateTime acquiredAtUtc, PostgresAdvisoryLock sessionLock)
+    internal SharedServerLease(Guid serverId, long generation, PostgresAdvisoryLock sessionLock)
     {
         ServerId = serverId;
         Generation = generation;
-        AcquiredAtUtc = acquiredAtUtc;
         _lock = sessionLock;
     }
 
     public Guid ServerId { get; }
     public long Generation { get; }
-    public DateTime AcquiredAtUtc { get; }
-
-    /// <summary>False once the lock session dropped; the lease can no longer be trusted.</summary>
-    public bool IsAlive => _lock.IsConnectionAlive;
 
     public ValueTask DisposeAsync() => _lock.DisposeAsync();
 }
@@ -57,7 +52,7 @@ public sealed class SharedServerLeaseService
             // The lock is ours, so any server still named on the manifest has lost its session.
             var generation = manifest.AcquireLease(serverId, nowUtc);
             await _repository.SaveAsync(ct);
-            return new SharedServerLease(serverId, generation, nowUtc, sessionLock);
+            return new SharedServerLease(serverId, generation, sessionLock);
         }
         catch
         {

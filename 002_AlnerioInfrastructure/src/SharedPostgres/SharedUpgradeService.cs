@@ -3,7 +3,6 @@ using Alnerio.Infrastructure.Persistence;
 using Alnerio.Infrastructure.SharedPostgres.Backup;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Npgsql;
 
 namespace Alnerio.Infrastructure.SharedPostgres;
 
@@ -50,10 +49,8 @@ public sealed class SharedUpgradeService
         {
             try
             {
-                var builder = new NpgsqlConnectionStringBuilder(migrator);
                 var manifest = await _backups.CreateAsync(
-                    new PgConnectionInfo(builder.Host ?? "localhost", builder.Port, builder.Database ?? "",
-                        builder.Username ?? "", builder.Password ?? ""),
+                    SharedPgBackupService.ParseConnection(migrator),
                     _backupRoot,
                     new BackupContext(_state.InstallationId, _state.TenantId, 25, "Ready", null, null),
                     ct);

@@ -23,9 +23,7 @@ public enum DatabaseAssessmentOverall
     Required,
     CanInitialize,
     CanJoin,
-    Ready,
-    Passed,
-    PassedWithWarnings
+    Ready
 }
 
 /// <summary>Local (SQLite) or shared (PostgreSQL) database.</summary>

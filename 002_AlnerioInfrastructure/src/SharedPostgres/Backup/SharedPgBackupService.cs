@@ -95,7 +95,7 @@ public sealed class SharedPgBackupService : IBackupService
         return infos.OrderByDescending(b => b.Date).ToList();
     }
 
-    private static PgConnectionInfo ParseConnection(string connectionString)
+    internal static PgConnectionInfo ParseConnection(string connectionString)
     {
         var builder = new NpgsqlConnectionStringBuilder(connectionString);
         // A missing host falls back to localhost. A missing database, user or password becomes an

@@ -6,5 +6,4 @@ public interface ITenantConnectionResolver
     string GetCurrentConnectionString();
     void SetCurrentConnectionString(string connectionString);
     Task<string> ResolveAsync(Guid tenantId, CancellationToken ct = default);
-    void InvalidateCache(Guid tenantId);
 }

@@ -71,7 +71,6 @@ public interface ITenantDbContext : IAsyncDisposable, IDisposable
     DbSet<BranchStock> BranchStocks { get; }
     DbSet<Store> Stores { get; }
     DbSet<StockTransfer> StockTransfers { get; }
-    DbSet<StockTransferLine> StockTransferLines { get; }
     DbSet<UnitOfMeasurement> UnitsOfMeasurement { get; }
     DbSet<StockMovement> StockMovements { get; }
     DbSet<ProductRecipe> ProductRecipes { get; }
@@ -148,6 +147,5 @@ public interface ITenantDbContext : IAsyncDisposable, IDisposable
     ChangeTracker ChangeTracker { get; }
     EntityEntry<TEntity> Entry<TEntity>(TEntity entity) where TEntity : class;
     DbSet<TEntity> Set<TEntity>() where TEntity : class;
-    int SaveChanges();
     Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
 }
