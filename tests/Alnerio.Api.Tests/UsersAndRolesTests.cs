@@ -20,6 +20,13 @@ public sealed class UsersAndRolesTests(ApiHost host) : IClassFixture<ApiHost>
             branchId = (Guid?)null, permissions = Array.Empty<string>(), roleId = cashier.GetProperty("id").GetGuid(),
         }));
         var userId = user.GetProperty("id").GetGuid();
+        var managerRole = (await ApiHost.DataAsync(await owner.GetAsync("/api/roles"))).EnumerateArray()
+            .Single(r => r.GetProperty("name").GetString() == "Manager").GetProperty("id").GetGuid();
+        await ApiHost.DataAsync(await owner.PostAsJsonAsync("/api/users", new
+        {
+            email = "manager@shop.test", fullName = "Manager One", password = "Manager#Pass123",
+            branchId = (Guid?)null, permissions = Array.Empty<string>(), roleId = managerRole,
+        }));
 
         // Signed in as the cashier: managing roles needs roles:manage, which the role lacks.
         var signedIn = await host.LoginAsync("cashier@shop.test", "Cashier#Pass123");
@@ -28,6 +35,7 @@ public sealed class UsersAndRolesTests(ApiHost host) : IClassFixture<ApiHost>
         Assert.Equal("Counter", mine.GetProperty("roleName").GetString());
         var forbidden = await asCashier.PostAsJsonAsync("/api/roles", new { name = "Boss", permissions = new[] { "roles:manage" } });
         Assert.Equal(HttpStatusCode.Forbidden, forbidden.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await asCashier.GetAsync("/api/users")).StatusCode);
 
         var changed = await ApiHost.DataAsync(await owner.PutAsJsonAsync($"/api/users/{userId}", new
         {
@@ -41,5 +49,13 @@ public sealed class UsersAndRolesTests(ApiHost host) : IClassFixture<ApiHost>
         var login = await host.CreateClient().PostAsJsonAsync("/api/auth/login",
             new { email = "cashier@shop.test", password = "Cashier#Pass123" });
         Assert.False(login.IsSuccessStatusCode);
+
+        // The list: every user of the shop, by name, with the role and active flag each has now.
+        var listed = (await ApiHost.DataAsync(await owner.GetAsync("/api/users"))).EnumerateArray()
+            .Select(u => (u.GetProperty("email").GetString(), u.GetProperty("roleName").GetString(), u.GetProperty("isActive").GetBoolean()));
+        Assert.Equal(new (string?, string?, bool)[]
+        {
+            ("cashier@shop.test", "Floor lead", false), ("manager@shop.test", "Manager", true), (ApiHost.OwnerEmail, "Admin", true),
+        }, listed);
     }
 }
