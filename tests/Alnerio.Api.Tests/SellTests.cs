@@ -138,7 +138,10 @@ public sealed class SellTests(ApiHost host) : IClassFixture<ApiHost>
             barcode = Guid.NewGuid().ToString("N")[..12], etaItemCode = "EG-C", timedBlockMinutes = 60, timedMinimumMinutes = 30, timedGraceMinutes = 5,
         }));
         var timed = $"/api/pos/tickets/{Id(await TicketAsync(s))}";
-        t = await Post(s.Owner, $"{timed}/timers", new { productId = console });
+        var start = new { productId = console, idempotencyKey = "timer-start" };
+        await Post(s.Owner, $"{timed}/timers", start);
+        // Sent again with its key and no entity, the start answers the booked session, not a second one.
+        t = await Post(s.Owner, $"{timed}/timers", start);
         var timer = t.GetProperty("timers").EnumerateArray().Single(x => x.GetProperty("productId").GetGuid() == console);
         Assert.Equal("Running", timer.GetProperty("state").GetString());
         t = await Post(s.Owner, $"{timed}/timers/{Id(timer)}/stop");
@@ -161,7 +164,11 @@ public sealed class SellTests(ApiHost host) : IClassFixture<ApiHost>
         await Post(s.Owner, url + "/cash-in", new { amount = 50, reason = "float" }, key: "shift-in");
         await Post(s.Owner, url + "/cash-out", new { amount = 20, reason = "supplies" });
 
+        // The day's sales count once, in the open shift's live row as in its closed one.
+        var day = $"/api/shifts/day-summary?branchId={s.Branch}";
+        var live = Money((await Get(s.Owner, day)).GetProperty("totals"), "totalSales");
         var closed = await Post(s.Owner, url + "/close", new { actualCash = 1000, notes = "counted" });
+        Assert.Equal(live, Money((await Get(s.Owner, day)).GetProperty("totals"), "totalSales"));
         var z = await Get(s.Owner, url + "/z-report");
         Assert.Equal(Money(closed, "expectedCash"), Money(z, "expectedCash"));
         Assert.Equal((50m, 20m), (Money(z, "cashIn"), Money(z, "cashOut")));

@@ -37,9 +37,8 @@ public sealed class StartTimerCommandHandler(
         if (replay is not null)
             return replay;
 
-        // When the request names no entity, a new one is generated. A replay of such a request
-        // compares a null EntityId against the stored one, so it does not count as the same
-        // session.
+        // When the request names no entity, a new one is generated; a replay naming none matches
+        // the stored one.
         Guid entityId = request.EntityId ?? Guid.NewGuid();
         Ticket ticket = await writer.LoadTicketAsync(request.TicketId, ct);
         TicketOperations.EnsureModifiableForSession(ticket);
@@ -83,7 +82,7 @@ public sealed class StartTimerCommandHandler(
         if (existing is null)
             return null;
         if (existing.TicketId != request.TicketId || existing.ProductId != request.ProductId
-            || existing.EntityId != request.EntityId)
+            || existing.EntityId != (request.EntityId ?? existing.EntityId))
         {
             string? number = await db.Tickets.AsNoTracking()
                 .Where(t => t.Id == existing.TicketId).Select(t => t.DisplayNumber)

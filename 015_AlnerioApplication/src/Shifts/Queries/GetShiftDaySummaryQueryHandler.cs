@@ -78,9 +78,10 @@ public class GetShiftDaySummaryQueryHandler(
         }
 
         // Sales still pending the next Z. A drawer shift doesn't claim branch
-        // reporting, so this bucket only applies on a branch day.
+        // reporting, so this bucket only applies on a branch day; an open branch
+        // shift's live row already counts these sales, leaving the bucket its voids.
         var unclaimed = scope == ShiftScope.Branch && isToday
-            ? await UnclaimedAsync(branchId, ct)
+            ? await UnclaimedAsync(branchId, open.Any(s => s.Scope == ShiftScope.Branch), ct)
             : new ShiftDayUnclaimedDto(0, 0m, 0m, 0, 0m);
 
         // Cash totals take no unclaimed share because unclaimed sales belong to no drawer count;
@@ -110,11 +111,11 @@ public class GetShiftDaySummaryQueryHandler(
 
     /// <summary>Sales taken since the last Z-count, resolved exactly as on the Z-report:
     /// net of credit notes and excluding anything an open drawer shift rang up.</summary>
-    private async Task<ShiftDayUnclaimedDto> UnclaimedAsync(Guid branchId, CancellationToken ct)
+    private async Task<ShiftDayUnclaimedDto> UnclaimedAsync(Guid branchId, bool salesLive, CancellationToken ct)
     {
         var claimFrom = await ShiftPayments.PerTillVoidClaimFromAsync(_db, branchId, ct);
 
-        var changed = await ShiftPayments.UnclaimedChanges(_db, branchId).AsNoTracking().ToListAsync(ct);
+        List<Ticket> changed = salesLive ? [] : await ShiftPayments.UnclaimedChanges(_db, branchId).AsNoTracking().ToListAsync(ct);
 
         var claimedVoids = await ShiftPayments.UnclaimedVoids(_db, branchId, claimFrom)
             .AsNoTracking().Select(t => t.VoidedTotal).ToListAsync(ct);
