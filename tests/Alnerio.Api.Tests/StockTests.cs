@@ -262,6 +262,10 @@ public sealed class StockTests(ApiHost host) : IClassFixture<ApiHost>
             .ToDictionary(b => b.GetProperty("batchNumber").GetString()!, b => b.GetProperty("remainingQuantity").GetDecimal());
         Assert.Equal(8m, lots["P-LATE"]);
         Assert.Equal(7m, lots["A-1"]);
+        var recall = await Post(c, "/api/pharmacy/recalls", new { lotNumber = "P-LATE", reason = "contaminated" });
+        Assert.Equal(8m, recall.GetProperty("affectedQuantity").GetDecimal());
+        await Post(c, $"/api/pharmacy/recalls/{Id(recall)}/resolve", new { notes = "sent back" });
+        Assert.Equal("Resolved", Items(await Get(c, "/api/pharmacy/recalls")).Single().GetProperty("status").GetString());
 
         // No endpoint flags an item as a controlled substance; the test sets the stored flag.
         await using (var db = new SqliteConnection($"Data Source={host.DbPath}"))

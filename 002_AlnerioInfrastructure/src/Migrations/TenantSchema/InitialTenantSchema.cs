@@ -61,7 +61,7 @@ namespace Alnerio.Infrastructure.Migrations.TenantSchema
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
                     TenantId = table.Column<Guid>(type: "uuid", nullable: false),
                     LotNumber = table.Column<string>(type: "character varying(100)", maxLength: 100, nullable: false),
-                    ManufacturerName = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: false),
+                    ManufacturerName = table.Column<string>(type: "character varying(300)", maxLength: 300, nullable: true),
                     Reason = table.Column<string>(type: "character varying(1000)", maxLength: 1000, nullable: false),
                     Status = table.Column<string>(type: "character varying(20)", maxLength: 20, nullable: false),
                     AffectedBatchCount = table.Column<int>(type: "integer", nullable: false),

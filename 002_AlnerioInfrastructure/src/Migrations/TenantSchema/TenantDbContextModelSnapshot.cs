@@ -2298,7 +2298,6 @@ namespace Alnerio.Infrastructure.Migrations.TenantSchema
                         .HasColumnType("character varying(100)");
 
                     b.Property<string>("ManufacturerName")
-                        .IsRequired()
                         .HasMaxLength(300)
                         .HasColumnType("character varying(300)");
 

@@ -12,7 +12,7 @@ public class BatchRecall : Entity, ITenantScoped
 {
     public Guid TenantId { get; set; }
     public string LotNumber { get; private set; } = string.Empty;
-    public string ManufacturerName { get; private set; } = string.Empty;
+    public string? ManufacturerName { get; private set; }
     public string Reason { get; private set; } = string.Empty;
     public string Status { get; private set; } = "Active";
     public int AffectedBatchCount { get; private set; }
@@ -28,7 +28,7 @@ public class BatchRecall : Entity, ITenantScoped
     public static BatchRecall Create(
         Guid tenantId,
         string lotNumber,
-        string manufacturerName,
+        string? manufacturerName,
         string reason,
         int affectedBatchCount,
         decimal affectedQuantity,
