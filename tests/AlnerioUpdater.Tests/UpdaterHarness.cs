@@ -130,14 +130,16 @@ public sealed class UpdaterHarness : IDisposable
         return $"alnerio-pos-{version}-seq{seq}";
     }
 
-    /// <summary>Drops a file into the request inbox and, when asked, waits until the updater has taken it.</summary>
+    /// <summary>Drops a file into the request inbox and, when asked, waits until the updater has taken it (a request: and finished it).</summary>
     public async Task DropAsync(string fileName, string content, bool waitTaken = true)
     {
         var path = Path.Combine(Requests, fileName);
+        var finished = History().Count(r => r.Phase == ExecutorApplyRecord.PhaseFinished);
         File.WriteAllText(path + ".tmp", content);
         File.Move(path + ".tmp", path);
         if (waitTaken)
-            await WaitUntilAsync(() => !File.Exists(path));
+            await WaitUntilAsync(() => !File.Exists(path)
+                && (fileName != "update-request.json" || History().Count(r => r.Phase == ExecutorApplyRecord.PhaseFinished) > finished));
     }
 
     public string Request(string updateId) => JsonSerializer.Serialize(new { updateId });

@@ -98,6 +98,8 @@ public class UpdaterProgramTests
         await h.DropAsync("update-request.json", h.Request(h.StageRelease("1.1.0", seq: 3, appVersion: "1.0.9")), waitTaken: false);
         // Interrupted after the tree was switched, while boot verification waits for health.
         await UpdaterHarness.WaitUntilAsync(() => h.ActiveVersion == "1.1.0");
+        // Taken before it runs, so a kill here leaves no drop to apply again.
+        Assert.False(File.Exists(Path.Combine(h.Requests, "update-request.json")));
         await first.StopAsync();
         Assert.Equal("started", h.History().Last().Phase);
 

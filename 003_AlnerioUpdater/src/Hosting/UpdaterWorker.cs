@@ -9,7 +9,7 @@ namespace Alnerio.Updater.Hosting;
 /// The service's work loop: first resolves whatever the journal says was left in progress, then
 /// polls the request drop directory for a relayed <c>keyset.json</c> (adopted first, so a rotated
 /// key applies to the request next to it) and for <c>update-request.json</c>, which runs the apply
-/// pipeline. Each drop is archived with its outcome and removed once it has been taken.
+/// pipeline. Each drop is archived and removed once it has been taken, a request before it runs.
 /// </summary>
 public sealed class UpdaterWorker : BackgroundService
 {
@@ -49,18 +49,12 @@ public sealed class UpdaterWorker : BackgroundService
             string? body = _inbox.TryRead(RequestInbox.RequestFileName, out var unsafeRequest);
             if (body is not null || unsafeRequest is not null)
             {
-                ApplyResult? result = null;
-                try
-                {
-                    result = await ApplyOrRejectAsync(body, unsafeRequest, stoppingToken).ConfigureAwait(false);
-                    _logger.LogInformation("Update request finished: {Outcome} ({Reason})", result.Outcome, result.Reason);
-                }
-                finally
-                {
-                    // Taken is taken: an apply interrupted here is resolved from the journal at the
-                    // next start, never re-run from the drop.
-                    _inbox.Consume(RequestInbox.RequestFileName, body ?? string.Empty, result?.Outcome.ToString() ?? "Interrupted");
-                }
+                // Taken is taken: the drop is removed before the apply runs, so an apply interrupted
+                // here, even by a kill, is resolved from the journal at the next start, never re-run
+                // from the drop.
+                _inbox.Consume(RequestInbox.RequestFileName, body ?? string.Empty, "Taken");
+                var result = await ApplyOrRejectAsync(body, unsafeRequest, stoppingToken).ConfigureAwait(false);
+                _logger.LogInformation("Update request finished: {Outcome} ({Reason})", result.Outcome, result.Reason);
             }
 
             await Task.Delay(PollInterval, stoppingToken).ConfigureAwait(false);
