@@ -121,8 +121,8 @@ public sealed class TrialStateProvider(
     public DateTime? ReadProvisionalStart() => provisional.Read();
 
     /// <summary>
-    /// Diagnostic re-anchor: the owner corrects a mis-anchored provisional start.
-    /// Deliberately not wired to any regular flow.
+    /// Re-anchor: the server's start-up trial-anchor guardian rewrites the provisional start
+    /// from the copy its policy keeps.
     /// </summary>
     public void ReanchorProvisionalStart(DateTime startUtc)
     {

@@ -32,4 +32,45 @@ public sealed class LicenseTests(ApiHost host) : IClassFixture<ApiHost>
         status = await ApiHost.DataAsync(await owner.GetAsync("/api/license"));
         Assert.Equal(("Missing", "Allowed"), (status.GetProperty("state").GetString(), status.GetProperty("salesState").GetString()));
     }
+
+    [Fact]
+    public async Task A_deleted_trial_state_file_is_rewritten_from_the_database_copy_and_the_trial_keeps_its_start()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "alnerio-api-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            string? expires;
+            using (var first = new StartOver(root))
+                expires = (await ApiHost.DataAsync(await (await first.OwnerAsync()).GetAsync("/api/license")))
+                    .GetProperty("effectiveExpiresAt").GetString();
+            // The next start writes the database copy from the file, with nothing to report.
+            using (var second = new StartOver(root))
+                Assert.Equal(0, (await RecreatedAsync(second)).GetProperty("totalCount").GetInt32());
+
+            File.Delete(Path.Combine(root, "state", "trial.state"));
+            // The start after the deletion rewrites the file and records it; the one after finds both copies agreeing.
+            for (var start = 0; start < 2; start++)
+            {
+                using var again = new StartOver(root);
+                Assert.Equal(1, (await RecreatedAsync(again)).GetProperty("totalCount").GetInt32());
+                var status = await ApiHost.DataAsync(await (await SignInAsync(again)).GetAsync("/api/license"));
+                Assert.Equal(("OK", expires), (status.GetProperty("salesReasonCode").GetString(), status.GetProperty("effectiveExpiresAt").GetString()));
+                Assert.True(File.Exists(Path.Combine(root, "state", "trial.state")));
+            }
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            try { Directory.Delete(root, recursive: true); } catch (IOException) { }
+        }
+    }
+
+    private static async Task<HttpClient> SignInAsync(ApiHost host) =>
+        host.Bearer((await host.LoginAsync(ApiHost.OwnerEmail, ApiHost.OwnerPassword)).GetProperty("accessToken").GetString()!);
+
+    private static async Task<System.Text.Json.JsonElement> RecreatedAsync(ApiHost host) =>
+        await ApiHost.DataAsync(await (await SignInAsync(host)).GetAsync("/api/settings/audit-log?actions=TrialAnchorRecreated"));
+
+    /// <summary>One start of the server over a data folder kept across starts.</summary>
+    private sealed class StartOver(string root) : ApiHost(root);
 }
