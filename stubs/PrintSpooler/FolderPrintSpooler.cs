@@ -2,7 +2,8 @@
 // machines other than Windows lack. Each queue is a sub-folder of a root folder; a job handed to
 // a queue lands there as a file holding exactly the bytes the printer would have received, so
 // tests and the host can read them back. The root comes from ALNERIO_PRINT_SPOOLER_DIR
-// (default: <temp>/alnerio-print-spooler); a queue exists when its folder exists.
+// (default: <temp>/alnerio-print-spooler); a queue exists when its folder exists, and the queues
+// listed to printer discovery (the spooler's EnumPrinters) are the root's sub-folders.
 // Outcomes are the spooler's own error numbers, so the transport maps both the same way.
 namespace PrintSpooler;
 
@@ -57,6 +58,12 @@ public sealed class FolderPrintSpooler
             ? Array.Empty<string>()
             : Directory.GetFiles(folder).OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal).ToList();
     }
+
+    /// <summary>The queues there are (the root's sub-folders), by name.</summary>
+    public IReadOnlyList<string> Queues()
+        => Directory.Exists(Root)
+            ? Directory.GetDirectories(Root).Select(f => Path.GetFileName(f)).Order(StringComparer.Ordinal).ToList()
+            : Array.Empty<string>();
 
     private string? QueueFolder(string queueName)
     {

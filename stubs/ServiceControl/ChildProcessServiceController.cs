@@ -2,9 +2,11 @@
 // WindowsProcessProbe, which only exist on Windows). The "service" is a real child process:
 // health_app.py, started with the install directory, serving /health on the configured port
 // with the version found in that install tree. Stop kills it; its state and pid are read from
-// the live process.
+// the live process. UpdaterServiceRecord stands in for the manager's record of the updater
+// service itself (AlnerioUpdater), which the server asks for before it hands an update over.
 using System.Diagnostics;
 using Alnerio.Updater.ServiceControl;
+using Microsoft.Extensions.Hosting;
 
 namespace ServiceControlStandIn;
 
@@ -86,5 +88,38 @@ public sealed class ChildProcessProbe : IProcessProbe
         {
             return false;
         }
+    }
+}
+
+/// <summary>
+/// The updater service's status as the stand-in manager knows it: StandInHost's updater marks
+/// itself running from its start to its stop in a file holding its process id, under
+/// ALNERIO_SERVICE_CONTROL_DIR (default: &lt;temp&gt;/alnerio-service-control).
+/// </summary>
+public sealed class UpdaterServiceRecord : IHostedService
+{
+    public const string RootVariable = "ALNERIO_SERVICE_CONTROL_DIR";
+
+    private static string RecordPath => Path.Combine(Environment.GetEnvironmentVariable(RootVariable) is { Length: > 0 } root
+        ? root : Path.Combine(Path.GetTempPath(), "alnerio-service-control"), "AlnerioUpdater.pid");
+
+    /// <summary>True while a recorded updater process is alive.</summary>
+    public static bool IsRunning()
+    {
+        try { return int.TryParse(File.ReadAllText(RecordPath), out var pid) && new ChildProcessProbe().IsAlive(pid); }
+        catch (IOException) { return false; }
+    }
+
+    public Task StartAsync(CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(RecordPath)!);
+        File.WriteAllText(RecordPath, Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken)
+    {
+        File.Delete(RecordPath);
+        return Task.CompletedTask;
     }
 }

@@ -1,5 +1,6 @@
 // Runs the updater (AlnerioUpdater's own Program.Run) off Windows with the ServiceControl
-// stand-in handed in where Program would use the Windows service controller and process probe.
+// stand-in handed in where Program would use the Windows service controller and process probe,
+// and records the updater as running while it runs (UpdaterServiceRecord).
 // Usage: ServiceControlStandIn [path/to/updater.appsettings.json]
 // (default: updater.appsettings.json beside this program). The stand-in's app process is
 // stopped when the updater exits.
@@ -25,6 +26,7 @@ public static class StandInHost
                     return app = new ChildProcessServiceController(config.Paths.InstallDir, config.HealthUrl);
                 });
                 services.AddSingleton<IProcessProbe>(new ChildProcessProbe());
+                services.AddHostedService<UpdaterServiceRecord>();
             });
         }
         finally

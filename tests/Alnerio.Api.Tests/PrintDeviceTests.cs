@@ -250,9 +250,9 @@ public sealed class PrintDeviceTests : IDisposable
         return Path.Combine(repo, "006_Host", "bin", testBin.Parent!.Name, testBin.Name, "Alnerio.Host.Exe.dll");
     }
 
-    private static Task WaitForAsync(Func<bool> condition) => WaitForAsync(() => Task.FromResult(condition()));
+    internal static Task WaitForAsync(Func<bool> condition) => WaitForAsync(() => Task.FromResult(condition()));
 
-    private static async Task WaitForAsync(Func<Task<bool>> condition)
+    internal static async Task WaitForAsync(Func<Task<bool>> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(30);
         while (!await condition())

@@ -1,11 +1,14 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Alnerio.Update.Contracts;
 using Alnerio.UpdateSigning;
+using ServiceControlStandIn;
 using UpdateFeed;
 
 namespace Alnerio.Api.Tests;
@@ -20,10 +23,16 @@ public sealed class UpdateTests : IDisposable
 {
     private readonly (byte[] Public, byte[] Private) _releaseKey = ManifestSigner.GenerateKeyPair();
     private readonly FolderFeed _feed = new(Path.Combine(Path.GetTempPath(), "alnerio-feed-" + Guid.NewGuid().ToString("N")));
+    private static readonly string Arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? ManifestArchitectures.Arm64 : ManifestArchitectures.X64;
     private readonly ApiHost _host = new();
+    private readonly string? _previousServiceControl = Environment.GetEnvironmentVariable(UpdaterServiceRecord.RootVariable);
+    private readonly string _serviceControl;
 
     public UpdateTests()
     {
+        // The server asks the service-control stand-in of this test alone whether the updater runs.
+        _serviceControl = Path.Combine(_host.Root, "service-control");
+        Environment.SetEnvironmentVariable(UpdaterServiceRecord.RootVariable, _serviceControl);
         _host.Settings["Update:Enabled"] = "true";
         _host.Settings["Update:ManifestUrl"] = _feed.Url + "manifest.json";
         _host.Settings["Update:TrustedKeys:0"] = Convert.ToBase64String(_releaseKey.Public);
@@ -32,6 +41,7 @@ public sealed class UpdateTests : IDisposable
     public void Dispose()
     {
         _host.Dispose();
+        Environment.SetEnvironmentVariable(UpdaterServiceRecord.RootVariable, _previousServiceControl);
         _feed.Dispose();
         Directory.Delete(_feed.Folder, recursive: true);
     }
@@ -63,19 +73,47 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task Apply_now_with_no_updater_service_in_sight_answers_EXECUTOR_UNAVAILABLE_and_hands_nothing_over()
+    public async Task Apply_now_hands_the_release_to_the_updater_on_the_stand_in_and_answers_EXECUTOR_UNAVAILABLE_without_one()
     {
         var owner = await _host.OwnerAsync();
         Publish("1.0.1", 5, UpdateKinds.Patch, _releaseKey.Private);
         await ApiHost.DataAsync(await owner.PostAsync("/api/update/check", null));
+        var requests = Directory.CreateDirectory(Path.Combine(_host.Root, "Updates", "Requests")).FullName;
 
-        // Off Windows the updater service cannot be asked for (UpdaterServiceProbe answers null).
+        // No updater runs: the service-control stand-in reports none.
         var refused = await owner.PostAsJsonAsync("/api/update/apply-now", new { releaseSequence = 5 });
 
         Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
         Assert.Equal("EXECUTOR_UNAVAILABLE", await ApiHost.ErrorCodeAsync(refused));
-        Assert.False(File.Exists(Path.Combine(_host.Root, "Updates", "Requests", "update-request.json")));
+        Assert.Empty(Directory.GetFiles(requests));
         Assert.Empty((await ApiHost.DataAsync(await owner.GetAsync("/api/backups"))).EnumerateArray());
+
+        // The updater on the stand-in, on the server's data root: the request is handed over and picked up.
+        var config = Path.Combine(_host.Root, "updater.appsettings.json");
+        File.WriteAllText(config, JsonSerializer.Serialize(new { Updater = new
+        {
+            DataRoot = _host.Root, InstallDir = Path.Combine(_host.Root, "install"), ServiceName = "AlnerioApi",
+            HealthUrl = $"http://127.0.0.1:{FreePort()}/health", Flavor = "server", Arch, ProductId = "alnerio-pos",
+            TrustedKeys = new[] { Convert.ToBase64String(_releaseKey.Public) },
+        } }));
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "ServiceControlStandIn.dll"), config]);
+        start.Environment[UpdaterServiceRecord.RootVariable] = _serviceControl;
+        using var updater = Process.Start(start)!;
+        try
+        {
+            await PrintDeviceTests.WaitForAsync(async () =>
+                (await ApiHost.DataAsync(await owner.GetAsync("/api/update/overview"))).GetProperty("executorRunning").GetBoolean());
+            var handedOver = await ApiHost.DataAsync(await owner.PostAsJsonAsync("/api/update/apply-now", new { releaseSequence = 5 }));
+
+            Assert.Equal("seq5-a1", handedOver.GetProperty("attemptId").GetString());
+            Assert.Single(Directory.GetFiles(Path.Combine(_host.Root, "data", "backups"), "*.db"));
+            var applyHistory = Path.Combine(_host.Root, "Updates", "State", "apply-history.jsonl");
+            await PrintDeviceTests.WaitForAsync(() => File.Exists(applyHistory) && File.ReadAllText(applyHistory).Contains("\"seq5-a1\""));
+        }
+        finally
+        {
+            updater.Kill(entireProcessTree: true);
+        }
     }
 
     [Fact]
@@ -129,6 +167,13 @@ public sealed class UpdateTests : IDisposable
             terminal.GetProperty("appVersion").GetString(), terminal.GetProperty("online").GetBoolean()));
     }
 
+    private static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
     /// <summary>Puts a release zip and its manifest, signed with the given key, on the feed.</summary>
     private void Publish(string version, long seq, string kind, byte[] signingKey)
     {
@@ -141,7 +186,7 @@ public sealed class UpdateTests : IDisposable
         var manifest = new UpdateManifest
         {
             SchemaVersion = 1, ProductId = "alnerio-pos", Flavor = ManifestFlavors.Server,
-            Arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? ManifestArchitectures.Arm64 : ManifestArchitectures.X64,
+            Arch = Arch,
             Channel = "stable", Kind = kind, ReleaseSequence = seq, Version = version,
             ArtifactUrl = _feed.Url + "app.zip", ArtifactLength = artifact.Length,
             ArtifactSha256 = Convert.ToHexStringLower(SHA256.HashData(artifact)),

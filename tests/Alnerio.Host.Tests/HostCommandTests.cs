@@ -109,14 +109,20 @@ public sealed class HostCommandTests : IAsyncDisposable
     [Fact]
     public async Task Enumerate_lists_what_discovery_finds()
     {
-        var found = await _device.EnumerateAsync(CancellationToken.None);
+        Directory.CreateDirectory(Path.Combine(_spooler.Root, "Kitchen"));
+        var previous = Environment.GetEnvironmentVariable(FolderPrintSpooler.RootVariable);
+        Environment.SetEnvironmentVariable(FolderPrintSpooler.RootVariable, _spooler.Root);
+        IReadOnlyList<DiscoveredDevice> found;
+        try { found = await _device.EnumerateAsync(CancellationToken.None); }
+        finally { Environment.SetEnvironmentVariable(FolderPrintSpooler.RootVariable, previous); }
 
-        // The discoverer reads the Windows spooler; elsewhere there is none to list.
+        // The discoverer reads the Windows spooler; elsewhere the queues of the folder spooler stand-in.
         if (OperatingSystem.IsWindows())
             Assert.Equal(Alnerio.Printing.Transport.Discovery.WindowsDeviceDiscoverer.Enumerate().Select(d => d.ConnectionTarget),
                 found.Select(d => d.ConnectionTarget));
         else
-            Assert.Empty(found);
+            Assert.Equal([("Printer", DeviceConnectionKind.UsbPort, "Kitchen"), ("Printer", DeviceConnectionKind.UsbPort, Queue)],
+                found.Select(d => (d.ProbedKind, d.Connection, d.ConnectionTarget)));
     }
 
     [Fact]

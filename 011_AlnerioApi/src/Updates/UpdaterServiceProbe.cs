@@ -17,13 +17,12 @@ public static class UpdaterServiceProbe
 
     /// <summary>
     /// True if the service is installed and running; false if not installed/stopped; null only
-    /// when the question cannot be asked at all (non-Windows, access denied, SCM unreachable),
-    /// which is logged loudly once.
+    /// when the question cannot be asked at all (access denied, SCM unreachable), which is logged
+    /// loudly once. Off Windows the service-control stand-in (stubs/ServiceControl) answers.
     /// </summary>
     public static bool? IsRunning(ILogger? logger = null)
     {
-        // Null, not false, so callers can tell "cannot ask" apart from "not running".
-        if (!OperatingSystem.IsWindows()) return null;
+        if (!OperatingSystem.IsWindows()) return ServiceControlStandIn.UpdaterServiceRecord.IsRunning();
         try
         {
             using var controller = new ServiceController(ServiceName);

@@ -27,13 +27,17 @@ public sealed class EmbeddedDeviceHost : IDeviceHost
 
     public Task<System.Collections.Generic.IReadOnlyList<DiscoveredDevice>> EnumerateAsync(CancellationToken ct)
     {
-        // Probe the OS installed printer queues. Non-Windows hosts can't see
-        // the Windows spooler; return empty rather than throw.
+        // Probe the OS installed printer queues. Non-Windows hosts have no Windows spooler; they
+        // list the queues of the folder spooler stand-in that KnownPrintQueues prints to.
         if (OperatingSystem.IsWindows())
         {
             return Task.FromResult(Alnerio.Printing.Transport.Discovery.WindowsDeviceDiscoverer.Enumerate());
         }
-        return Task.FromResult<System.Collections.Generic.IReadOnlyList<DiscoveredDevice>>(System.Array.Empty<DiscoveredDevice>());
+        var spooler = PrintSpooler.FolderPrintSpooler.FromEnvironment();
+        return Task.FromResult<System.Collections.Generic.IReadOnlyList<DiscoveredDevice>>(spooler.Queues()
+            .Select(queue => new DiscoveredDevice("Printer", DeviceConnectionKind.UsbPort, queue, null, null,
+                new Dictionary<string, string> { ["port"] = Path.Combine(spooler.Root, queue), ["driver"] = "", ["reachable"] = "true" }))
+            .ToList());
     }
 
     /// <summary>
