@@ -90,6 +90,31 @@ public sealed class PrintDeviceTests : IDisposable
         var receipts = await ApiHost.DataAsync(await _owner.GetAsync($"/api/pos/tickets/{ticketId}/receipts"));
         Assert.Equal(["Copy", "Original"], receipts.EnumerateArray().Select(r => r.GetProperty("kind").GetString()).Order());
 
+        // A resend within the window queues one more copy and moves the generation; a stale screen loses.
+        var resend = $"/api/pos/receipts/{receipts.EnumerateArray().Single(r => r.GetProperty("kind").GetString() == "Original").GetProperty("id")}/resend";
+        Assert.Equal("RECEIPT_RECOVERY_CHANGED", await ApiHost.ErrorCodeAsync(await _owner.PostAsJsonAsync(resend, new { expectedGeneration = 2, idempotencyKey = "stale" })));
+        var resent = await ApiHost.DataAsync(await _owner.PostAsJsonAsync(resend, new { expectedGeneration = 1, idempotencyKey = "resend" }));
+        Assert.Equal(2, resent.GetProperty("dispatchGeneration").GetInt32());
+        await WaitForAsync(() => Jobs("Front").Count == 3);
+
+        // A till's receipt stuck for its offline host is resolved: with the till's printer switched off, the
+        // replacement prints on the shop's default printer and the receipt reads Printed.
+        var paired = await _host.PairTillAsync(_owner);
+        var tillHost = paired.GetProperty("terminal").GetProperty("id").GetString()!;
+        var away = await CreatePrinterAsync("Away", tillHost, createQueue: false);
+        var till = _host.Bearer((await _host.LoginAsync(ApiHost.OwnerEmail, ApiHost.OwnerPassword, paired.GetProperty("registrationToken").GetString())).GetProperty("accessToken").GetString()!);
+        var stuckUrl = $"/api/pos/tickets/{await SellAsync(till, departmentId, sendToKitchen: false)}/receipts";
+        var stuck = (await ApiHost.DataAsync(await _owner.GetAsync(stuckUrl)))[0];
+        Assert.Equal("Pending", stuck.GetProperty("deliveryState").GetString());
+        await ApiHost.DataAsync(await _owner.PutAsJsonAsync($"/api/printing/printers/{away.GetProperty("id")}", new
+        {
+            name = "Away", displayNameAr = "Away", displayNameEn = "Away", printerType = "Receipt", paperWidth = 80, hasCutter = true,
+            hasCashDrawer = false, hostId = tillHost, connectionKind = "UsbPort", connectionTarget = "Away", printMode = "Raw", isActive = false,
+        }));
+        await ApiHost.DataAsync(await _owner.PostAsJsonAsync($"/api/pos/receipts/{stuck.GetProperty("id")}/resolve", new { expectedGeneration = 1, idempotencyKey = "resolve" }));
+        await WaitForAsync(async () => (await ApiHost.DataAsync(await _owner.GetAsync(stuckUrl)))[0].GetProperty("deliveryState").GetString() == "Printed");
+        Assert.Equal(4, Jobs("Front").Count);
+
         // The department's printer gets the kitchen slip of the lines sent.
         var kitchen = await CreatePrinterAsync("Kitchen", "server");
         await ApiHost.DataAsync(await _owner.PutAsJsonAsync($"/api/settings/departments/{departmentId}/printer",

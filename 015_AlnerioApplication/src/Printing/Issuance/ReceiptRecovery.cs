@@ -77,8 +77,7 @@ public class ReceiptRecovery
                 return await ReceiptIssuanceDto.BuildAsync(issuance, _db, ct);
         }
 
-        // ---- the reconcile itself (skipped when only resending) ---------------
-        if (!resend)
+        // ---- the reconcile itself (a resend runs it too) ---------------------
         {
             // Each branch below assigns casualties before leaving the transaction; it is read only
             // by the cancel notice.
@@ -137,7 +136,7 @@ public class ReceiptRecovery
                 // printed receipt is not the cancel's job).  NoRecoveryAttempted rows die too
                 // — the cancel supersedes recovery, and a draft constraint-coupled sibling is
                 // fenced against successor commits.
-                if (!resend && !confirmMayHavePrinted)
+                if (!resend && confirmMayHavePrinted)
                 {
                     // The clock is re-read so the supersede stamp reflects the time inside the
                     // transaction, not the time the request arrived.
@@ -309,9 +308,10 @@ public class ReceiptRecovery
                         .ToListAsync(ct);
 
                     // Replacements are stamped with the next generation, which matches the
-                    // increment applied to the issuance just before commit.
+                    // increment applied to the issuance just before commit. A resend has only
+                    // delivered jobs, so it plans its one new copy as the jobless plan does.
                     var replacements = await PlanReplacementsAsync(
-                        issuance, superseded, replan,
+                        issuance, superseded, replan || resend,
                         printerId, expectedGeneration + 1, ct);
 
                     // A Completed tip keeps its status and only gets a SupersededAt stamp, so a
@@ -396,12 +396,12 @@ public class ReceiptRecovery
                             .ExecuteUpdate(s => s
                                 .SetProperty(i => i.DeliveryState, "Pending")
                                 .SetProperty(i => i.DeliveryUpdatedAt, now));
-
-                        // The new jobs are only tracked here; they are written when the
-                        // transaction commits.
-                        foreach (var replacement in replacements)
-                            _db.PrintJobs.Add(replacement);
                     }
+
+                    // The new jobs are written inside the transaction, after the sweep.
+                    foreach (var replacement in replacements)
+                        _db.PrintJobs.Add(replacement);
+                    await _db.SaveChangesAsync(ct);
 
                     // Casualties counts the undelivered jobs read before the sweep, and it is what
                     // the cancel notice reports.
