@@ -51,8 +51,8 @@ public sealed class TenantDatabaseProvisioner
 		var shortSuffix = tenantId.ToString("N")[..12];
 		var dbName   = $"pos_tenant_{shortSuffix}";
 		var dbUser   = $"t_{shortSuffix}";
-		// A fresh password on every call; if the role already exists it keeps its old password, so
-		// a rerun would store credentials that no longer match.
+		// A fresh password on every call; if the role already exists its password is reset to this
+		// one, so a rerun stores credentials that match.
 		var dbPassword = Guid.NewGuid().ToString("N");
 
 		var adminBuilder = new NpgsqlConnectionStringBuilder(configuration.GetConnectionString("Catalog")!);
@@ -76,6 +76,14 @@ public sealed class TenantDatabaseProvisioner
 					$"CREATE ROLE \"{dbUser}\" WITH LOGIN PASSWORD '{escapedPassword}' NOSUPERUSER NOCREATEDB NOCREATEROLE",
 					adminConn);
 				await createRole.ExecuteNonQueryAsync(ct);
+			}
+			else
+			{
+				var escapedPassword = dbPassword.Replace("'", "''");
+				await using var alterRole = new NpgsqlCommand(
+					$"ALTER ROLE \"{dbUser}\" WITH PASSWORD '{escapedPassword}'",
+					adminConn);
+				await alterRole.ExecuteNonQueryAsync(ct);
 			}
 		}
 
