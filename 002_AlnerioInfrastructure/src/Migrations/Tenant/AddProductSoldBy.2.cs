@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Migrations.Tenant
 {
     /// <inheritdoc />
-    [DbContext(typeof(TenantDbContext))]
-    [Migration("20261016062353_AddProductSoldBy")]
     public partial class AddProductSoldBy : Migration
     {
         /// <inheritdoc />
