@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Alnerio.Infrastructure.Migrations.Tenant;
 
-[DbContext(typeof(TenantDbContext))]
-[Migration("20261013044532_AddStores")]
 public partial class AddStores : Migration
 {
     /// <summary>
