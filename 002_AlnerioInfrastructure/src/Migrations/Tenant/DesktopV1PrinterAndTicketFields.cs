@@ -75,8 +75,8 @@ namespace Alnerio.Infrastructure.Migrations.Tenant
                     TenantId = table.Column<System.Guid>(type: "uuid", nullable: false),
                     PrinterId = table.Column<System.Guid>(type: "uuid", nullable: false),
                     CategoryId = table.Column<System.Guid>(type: "uuid", nullable: false),
-                    CreatedAt = table.Column<int>(type: "integer", nullable: false),
-                    CreatedBy = table.Column<System.DateTime>(type: "timestamp with time zone", nullable: false)
+                    CreatedAt = table.Column<System.DateTime>(type: "timestamp with time zone", nullable: false),
+                    CreatedBy = table.Column<int>(type: "integer", nullable: false)
                 },
                 constraints: table =>
                 {
