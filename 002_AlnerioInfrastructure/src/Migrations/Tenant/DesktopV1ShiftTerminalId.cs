@@ -25,13 +25,15 @@ namespace Alnerio.Infrastructure.Migrations.Tenant
                 name: "TerminalId",
                 table: "shifts",
                 type: "uuid",
-                nullable: false);
+                nullable: false,
+                defaultValue: Guid.Empty);
 
             migrationBuilder.AddColumn<Guid>(
                 name: "TerminalId",
                 table: "cash_movements",
                 type: "uuid",
-                nullable: false);
+                nullable: false,
+                defaultValue: Guid.Empty);
 
             // Tenant comes first, so this index also serves lookups filtered by tenant alone.
             migrationBuilder.CreateIndex(
@@ -64,7 +66,8 @@ namespace Alnerio.Infrastructure.Migrations.Tenant
                 table: "shifts",
                 type: "character varying(100)",
                 maxLength: 100,
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
         }
     }
 }
