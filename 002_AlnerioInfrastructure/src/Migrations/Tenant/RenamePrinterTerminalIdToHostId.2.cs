@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Migrations.Tenant
 {
     /// <inheritdoc />
-    [DbContext(typeof(TenantDbContext))]
-    [Migration("20260504020631_RenamePrinterTerminalIdToHostId")]
     public partial class RenamePrinterTerminalIdToHostId : Migration
     {
     }
