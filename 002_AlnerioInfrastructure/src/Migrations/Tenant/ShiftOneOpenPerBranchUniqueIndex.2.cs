@@ -9,8 +9,6 @@ using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
 namespace Alnerio.Infrastructure.Migrations.Tenant
 {
     /// <inheritdoc />
-    [DbContext(typeof(TenantDbContext))]
-    [Migration("20260830150121_ShiftOneOpenPerBranchUniqueIndex")]
     public partial class ShiftOneOpenPerBranchUniqueIndex : Migration
     {
     }
