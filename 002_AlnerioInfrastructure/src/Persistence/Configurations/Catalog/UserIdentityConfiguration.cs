@@ -14,7 +14,7 @@ public class UserIdentityConfiguration : IEntityTypeConfiguration<UserIdentity>
         builder.Property(u => u.Email).IsRequired().HasMaxLength(255);
         builder.Property(u => u.FullName).IsRequired().HasMaxLength(200);
         builder.Property(u => u.PasswordHash).IsRequired().HasMaxLength(500);
-        builder.Property(u => u.IsActive).IsRequired().HasDefaultValue(true);
+        builder.Property(u => u.IsActive).IsRequired().HasDefaultValue(true).ValueGeneratedNever();
         builder.Property(u => u.LockoutEnd);
         // Starts at 0 for new users; LockoutEnd is null when no lockout applies.
         builder.Property(u => u.FailedLoginCount).IsRequired().HasDefaultValue(0);
