@@ -34,7 +34,7 @@ public class DepartmentConfiguration : IEntityTypeConfiguration<Department>
         builder.Property(d => d.SortOrder).IsRequired();
         // The database defaults apply only to rows inserted without a value for the column.
         builder.Property(d => d.IsDefault).IsRequired().HasDefaultValue(false);
-        builder.Property(d => d.IsActive).IsRequired().HasDefaultValue(true);
+        builder.Property(d => d.IsActive).IsRequired().HasDefaultValue(true).ValueGeneratedNever();
         builder.Property(d => d.BootstrapKey).HasMaxLength(50);
         // No IsRequired here, so the column's nullability follows the property's CLR type.
         builder.Property(d => d.ConfirmUnsentBeforePay);
