@@ -41,36 +41,52 @@ public sealed class PostgresAdvisoryLock : IAsyncDisposable
         // Pooling is turned off here, so disposing this connection ends the session and with it
         // any advisory lock it holds.
         var connection = OpenDedicated(connectionString);
-        await connection.OpenAsync(ct);
-        var handle = new PostgresAdvisoryLock(connection, key);
-        // pg_advisory_lock blocks until the key is free; ct can cancel the wait, but then the
-        // opened connection is never disposed.
-        await handle.ExecuteAsync("SELECT pg_advisory_lock(@k)", ct);
-        // _held is set only after the lock call returns, so a failed acquire never triggers an
-        // unlock in DisposeAsync.
-        handle._held = true;
-        return handle;
+        try
+        {
+            await connection.OpenAsync(ct);
+            var handle = new PostgresAdvisoryLock(connection, key);
+            // pg_advisory_lock blocks until the key is free; ct can cancel the wait, and then the
+            // opened connection is disposed before the exception propagates.
+            await handle.ExecuteAsync("SELECT pg_advisory_lock(@k)", ct);
+            // _held is set only after the lock call returns, so a failed acquire never triggers an
+            // unlock in DisposeAsync.
+            handle._held = true;
+            return handle;
+        }
+        catch
+        {
+            await connection.DisposeAsync();
+            throw;
+        }
     }
 
     /// <summary>Returns null when another process already holds the key.</summary>
     public static async Task<PostgresAdvisoryLock?> TryAcquireAsync(string connectionString, long key, CancellationToken ct = default)
     {
         var connection = OpenDedicated(connectionString);
-        await connection.OpenAsync(ct);
-        var handle = new PostgresAdvisoryLock(connection, key);
-        // pg_try_advisory_lock returns at once with true or false instead of waiting for the
-        // holder.
-        var acquired = await handle.ExecuteScalarBoolAsync("SELECT pg_try_advisory_lock(@k)", ct);
-        if (!acquired)
+        try
         {
-            // On failure the session is closed straight away, so no idle connection is left behind
-            // for a lock that was never taken.
-            await connection.DisposeAsync();
-            return null;
-        }
+            await connection.OpenAsync(ct);
+            var handle = new PostgresAdvisoryLock(connection, key);
+            // pg_try_advisory_lock returns at once with true or false instead of waiting for the
+            // holder.
+            var acquired = await handle.ExecuteScalarBoolAsync("SELECT pg_try_advisory_lock(@k)", ct);
+            if (!acquired)
+            {
+                // On failure the session is closed straight away, so no idle connection is left behind
+                // for a lock that was never taken.
+                await connection.DisposeAsync();
+                return null;
+            }
 
-        handle._held = true;
-        return handle;
+            handle._held = true;
+            return handle;
+        }
+        catch
+        {
+            await connection.DisposeAsync();
+            throw;
+        }
     }
 
     private static NpgsqlConnection OpenDedicated(string connectionString)
