@@ -99,6 +99,13 @@ public sealed class SharedDatabaseTests : IClassFixture<PostgresFixture>, IDispo
         Assert.True(waiting.RestartRequested);
         Assert.Equal(25L, await ScalarAsync(database, "SELECT \"SchemaVersion\"::bigint FROM shared_installation_manifest"));
         Assert.Equal(1L, await ScalarAsync(database, "SELECT count(*) FROM shared_installation_manifest WHERE \"ActiveServerId\" IS NULL"));
+
+        // A shop that lost its metadata row is incomplete: no install may join it.
+        await ScalarAsync(database, "DELETE FROM _tenant_metadata");
+        using var third = new SharedHost(NewRoot());
+        var incomplete = await TestAsync(third, database, DatabaseSetupIntent.JoinShared);
+        Assert.Equal((int)DatabaseAssessmentOverall.Required, incomplete.GetProperty("overall").GetInt32());
+        Assert.Equal(JsonValueKind.Null, incomplete.GetProperty("commitToken").ValueKind);
     }
 
     [Theory]

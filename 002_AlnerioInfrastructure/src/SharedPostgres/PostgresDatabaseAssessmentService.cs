@@ -143,7 +143,7 @@ public sealed class PostgresDatabaseAssessmentService : IDatabaseAssessmentServi
                 // manifest's tenant; a second tenant row fails the match.
                 catalogMatches = (await ScalarIntAsync(c, "SELECT count(*) FROM tenants", ct)) == 1
                     && await ScalarBoolAsync(c, $"SELECT exists(SELECT 1 FROM tenants WHERE \"Id\" = '{t}')", ct);
-                metaPresent = await ScalarBoolAsync(c, $"SELECT exists(SELECT 1 FROM _tenant_metadata WHERE \"TenantId\" = '{t}')", ct);
+                metaPresent = (await ScalarIntAsync(c, $"SELECT count(*) FROM _tenant_metadata WHERE \"TenantId\" = '{t}'", ct)) == 1;
             }
             // A null expected tenant accepts any manifest tenant, including none.
             var matchesExpected = request.ExpectedTenantId is null || request.ExpectedTenantId == manifestTenantId;
@@ -188,7 +188,9 @@ public sealed class PostgresDatabaseAssessmentService : IDatabaseAssessmentServi
 
             // Overall is derived from the facts gathered above, so the individual check results
             // never change it.
-            var overall = DeriveOverall(request, initialized, state, matchesExpected, manifestTenantId, compatibility);
+            var overall = initialized && !(catalogMatches && metaPresent)
+                ? DatabaseAssessmentOverall.Required
+                : DeriveOverall(request, initialized, state, matchesExpected, manifestTenantId, compatibility);
             return res with { Overall = overall };
         }
         finally
@@ -288,8 +290,8 @@ public sealed class PostgresDatabaseAssessmentService : IDatabaseAssessmentServi
         cmd.CommandText = "SELECT \"TenantId\", \"InitializationState\", \"SchemaVersion\", \"MinimumAppCompatVersion\" FROM shared_installation_manifest LIMIT 1";
         await using var r = await cmd.ExecuteReaderAsync(ct);
         if (!await r.ReadAsync(ct)) return ManifestRow.Absent;
-        // Only the first row is read; a null TenantId column would make GetGuid throw here.
-        return new ManifestRow(r.GetGuid(0), r.GetString(1), r.GetInt32(2), r.GetInt32(3));
+        // Only the first row is read; a null TenantId column is read as no tenant.
+        return new ManifestRow(r.IsDBNull(0) ? (Guid?)null : r.GetGuid(0), r.GetString(1), r.GetInt32(2), r.GetInt32(3));
     }
 
     private static async Task<bool> TryAdvisoryProbeAsync(NpgsqlConnection c, long key, CancellationToken ct)
