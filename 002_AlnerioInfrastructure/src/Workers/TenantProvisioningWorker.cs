@@ -61,9 +61,14 @@ public sealed class TenantProvisioningWorker : BackgroundService
 
                     // Looked up from the same context, so the job and the tenant status are saved
                     // together by the SaveChanges at the end.
-                    var tenant = await catalogDb.Tenants.FirstAsync(t => t.Id == job.TenantId, ct);
+                    var tenant = await catalogDb.Tenants.FirstAsync(t => t.Id == job.TenantId, CancellationToken.None);
                     tenant.Status = TenantStatus.Active;
                     tenant.ModifiedAt = DateTime.UtcNow;
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    // Shutdown: hand the job back so the next run picks it up again.
+                    job.Status = "Pending";
                 }
                 catch (Exception ex)
                 {
@@ -81,9 +86,21 @@ public sealed class TenantProvisioningWorker : BackgroundService
                     }
                 }
 
-                // If this save throws, the outer catch logs the error and waits; the job stays
-                // InProgress in the database.
-                await catalogDb.SaveChangesAsync(ct);
+                // If this save throws, it is retried after a delay so the job does not stay
+                // InProgress in the database; after five attempts the outer catch logs the error.
+                for (var attempt = 1; ; attempt++)
+                {
+                    try
+                    {
+                        await catalogDb.SaveChangesAsync(CancellationToken.None);
+                        break;
+                    }
+                    catch (Exception ex) when (!ct.IsCancellationRequested && attempt < 5)
+                    {
+                        _logger.LogError(ex, "Failed to save provisioning result for tenant {TenantId}", job.TenantId);
+                        await Task.Delay(TimeSpan.FromSeconds(10), ct);
+                    }
+                }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
