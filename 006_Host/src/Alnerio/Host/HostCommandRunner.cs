@@ -259,6 +259,11 @@ public sealed class HostCommandRunner : IAsyncDisposable
 
             return result;
         }
+        catch (OperationCanceledException) when (!work.IsCompleted)
+        {
+            MarkStuck(target, work);
+            throw;
+        }
         catch (TimeoutException)
         {
             // The printer is still working on it. Say so, and keep the job marked: the
@@ -314,6 +319,11 @@ public sealed class HostCommandRunner : IAsyncDisposable
         try
         {
             return await work.WaitAsync(left > TimeSpan.Zero ? left : TimeSpan.Zero, ct);
+        }
+        catch (OperationCanceledException) when (!work.IsCompleted)
+        {
+            MarkStuck(target, work);
+            throw;
         }
         catch (TimeoutException)
         {
