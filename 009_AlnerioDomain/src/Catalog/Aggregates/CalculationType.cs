@@ -57,13 +57,15 @@ public class CalculationType : AggregateRoot, ITenantScoped
     }
 
     /// <summary>
-    /// The rate here is not checked for sign or the percentage limit; Create and Configure do check
-    /// them.
+    /// The rate's sign is checked here; the percentage limit depends on the method, which
+    /// Configure may change in the same command, so Configure checks it.
     /// </summary>
     public void Update(string nameAr, string nameEn, decimal rate, bool isActive)
     {
         if (string.IsNullOrWhiteSpace(nameAr))
             throw new DomainException("CALC_NAME_AR_EMPTY", "Arabic calculation type name cannot be empty.");
+        if (rate < 0)
+            throw new DomainException("CALC_RATE_NEGATIVE", "Calculation type rate cannot be negative.");
 
         NameAr = nameAr;
         NameEn = nameEn;
