@@ -293,6 +293,8 @@ public class Product : AggregateRoot, ITenantScoped, IAuditable
             throw TimedInvalid("scaleCode", "A timed product has no scale code.");
         if (InventoryItemId != null)
             throw TimedInvalid("inventoryLink", "A timed product draws no stock — unlink the item first.");
+        if (_recipeLines.Count > 0)
+            throw TimedInvalid("recipe", "A timed product draws no stock — it has no recipe.");
 
         // Calling SetTimed again on a timed product replaces all three values; the station type is
         // kept.
