@@ -304,6 +304,12 @@ public  class RuleEngineHandler : INotificationHandler<IRuleEvent>
                     if (!action.ContinueOnError)
                     {
                         abortedRuleIds.Add(rule.RuleId);
+                        run.Stopped = true;
+                        if (unit != null)
+                        {
+                            refusal = (new InvalidOperationException(NoHandlerMessage(action.ActionType)), rule, action);
+                            break;
+                        }
                     }
                     continue;
                 }
