@@ -104,6 +104,13 @@ public sealed class StockTests(ApiHost host) : IClassFixture<ApiHost>
         await Post(c, $"/api/pos/daily-availability/{cake}/set", new { remaining = 2, branchId = branch });
         await AddLine(c, ticket, cake, 1);
         Assert.Equal(1m, await RemainingAsync(c, branch, cake));
+
+        // A till closes and reopens the day with no body: the branch is the tenant's.
+        foreach (var step in new[] { "close-day", "reopen-day" })
+        {
+            var r = await c.PostAsync($"/api/pos/daily-availability/{step}", null);
+            Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
+        }
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public static class DailyAvailabilityEndpoints
         })
         .WithName("SetDailyQuantity");
 
-        pos.MapPost("/close-day", async (CloseAvailabilityDayRequest request, ISender sender) =>
+        pos.MapPost("/close-day", async (CloseAvailabilityDayRequest? request, ISender sender) =>
         {
             // request?. guards a missing or null body, so BranchId passes as null and the command
             // decides which branch is meant.
@@ -100,7 +100,7 @@ public static class DailyAvailabilityEndpoints
         })
         .WithName("GetCloseDayPreview");
 
-        pos.MapPost("/reopen-day", async (ReopenAvailabilityDayRequest request, ISender sender) =>
+        pos.MapPost("/reopen-day", async (ReopenAvailabilityDayRequest? request, ISender sender) =>
         {
             // Both BranchId and ProductId are optional. A null body sends both as null, and the
             // command decides whether to reopen the whole day or a single product.

@@ -266,7 +266,7 @@ public static class InventoryEndpoints
 
         // Stocktake / Reconciliation
         inventory.MapPost("/reconcile", async (
-            ReconcileStockRequest request,
+            ReconcileStockRequest? request,
             ISender sender) =>
         {
             // The null-conditional lets a body that binds to null still run, sending null branch

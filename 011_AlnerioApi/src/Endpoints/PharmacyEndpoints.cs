@@ -25,7 +25,7 @@ public static class PharmacyEndpoints
 
         // The :guid constraint makes a non-GUID id fail route matching instead of reaching the
         // handler.
-        group.MapPost("/recalls/{id:guid}/resolve", async (Guid id, ResolveBatchRecallRequest body, ISender sender) =>
+        group.MapPost("/recalls/{id:guid}/resolve", async (Guid id, ResolveBatchRecallRequest? body, ISender sender) =>
         {
             // The null-conditional guards a missing body, so Notes becomes null rather than
             // throwing.
