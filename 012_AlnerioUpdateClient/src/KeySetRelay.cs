@@ -102,11 +102,30 @@ public sealed class KeySetRelay
             // able to make the machine buffer megabytes.
             if (response.Content.Headers.ContentLength is > 16 * 1024)
             {
-                // A response with no declared length passes this check and is read in full.
+                // A response with no declared length is read only up to the same limit below.
                 return KeySetRelayOutcome.Rejected;
             }
 
-            json = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            using var stream = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            var buffer = new byte[16 * 1024 + 1];
+            var total = 0;
+            int read;
+            while (total < buffer.Length
+                && (read = await stream.ReadAsync(buffer.AsMemory(total), ct).ConfigureAwait(false)) > 0)
+            {
+                total += read;
+            }
+
+            if (total > 16 * 1024)
+            {
+                return KeySetRelayOutcome.Rejected;
+            }
+
+            using var reader = new StreamReader(
+                new MemoryStream(buffer, 0, total),
+                System.Text.Encoding.UTF8,
+                detectEncodingFromByteOrderMarks: true);
+            json = await reader.ReadToEndAsync().ConfigureAwait(false);
         }
         catch (Exception ex) when (
             ex is HttpRequestException or TaskCanceledException or IOException)

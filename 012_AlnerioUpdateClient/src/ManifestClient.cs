@@ -108,13 +108,14 @@ public sealed class ManifestClient
             // Bounded read: a manifest is a few kilobytes; a hostile source must
             // not be able to make the tray buffer an unbounded body.
             const long maxManifestBytes = 256 * 1024;
-            // A missing Content-Length skips this check; the length check after the read is the
-            // backstop for chunked bodies.
+            // A missing Content-Length skips this check; the buffered read below stops at the same
+            // limit, so a chunked body is never buffered past it.
             if (response.Content.Headers.ContentLength is { } declared && declared > maxManifestBytes)
             {
                 return ManifestFetchResult.Rejected($"manifest too large: {declared} bytes");
             }
 
+            await response.Content.LoadIntoBufferAsync(maxManifestBytes, ct).ConfigureAwait(false);
             json = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (
@@ -124,8 +125,7 @@ public sealed class ManifestClient
             return ManifestFetchResult.Rejected("manifest source unreachable: " + ex.Message);
         }
 
-        // This second check counts characters after decoding, so it catches an undeclared or
-        // understated body but only after the body has been buffered.
+        // This second check counts characters after decoding.
         if (json.Length > 256 * 1024)
         {
             return ManifestFetchResult.Rejected($"manifest too large: {json.Length} chars");
