@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20261019063534_AddBoardAndPrintJobDocumentIndexes")]
     public partial class AddBoardAndPrintJobDocumentIndexes : Migration
     {
         /// <inheritdoc />
