@@ -6,8 +6,6 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations;
 /// <summary>
 /// Adds the IsSurcharge column to the CalculationTypes table
 /// </summary>
-[DbContext(typeof(Alnerio.Infrastructure.Sqlite.Persistence.SqliteDbContext))]
-[Migration("20261004090359_AddCalculationTypeIsSurcharge")]
 public partial class AddCalculationTypeIsSurcharge : Migration
 {
     /// <summary>
