@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 /// <inheritdoc />
-[DbContext(typeof(SqliteDbContext))]
-[Migration("20261018165854_AddStatusMoneyEffects")]
 public partial class AddStatusMoneyEffects : Migration
 {
     /// <summary>
