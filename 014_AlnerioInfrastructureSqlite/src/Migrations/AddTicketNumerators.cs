@@ -11,7 +11,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
     /// <inheritdoc />
     [DbContext(typeof(SqliteDbContext))]
     [Migration("20261001052950_AddTicketNumerators")]
-    public class AddTicketNumerators : Migration
+    public partial class AddTicketNumerators : Migration
     {
         /// <summary>
         /// The default numerator's GUID in text form, used as the
