@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 /// <inheritdoc />
-[DbContext(typeof(SqliteDbContext))]
-[Migration("20261016053741_AddTicketStatusGroups")]
 public partial class AddTicketStatusGroups : Migration
 {
     /// <summary>
