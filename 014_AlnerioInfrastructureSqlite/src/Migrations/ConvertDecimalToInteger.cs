@@ -20,9 +20,9 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // BatchStock: InitialQuantity/RemainingQuantity scale 6, CostPerUnit scale 4
             migrationBuilder.Sql("""
                 UPDATE "batch_stock" SET
-                    "InitialQuantity" = CAST(CAST("InitialQuantity" AS REAL) * 1000000 AS INTEGER),
-                    "RemainingQuantity" = CAST(CAST("RemainingQuantity" AS REAL) * 1000000 AS INTEGER),
-                    "CostPerUnit" = CAST(CAST("CostPerUnit" AS REAL) * 10000 AS INTEGER);
+                    "InitialQuantity" = CAST(ROUND(CAST("InitialQuantity" AS REAL) * 1000000) AS INTEGER),
+                    "RemainingQuantity" = CAST(ROUND(CAST("RemainingQuantity" AS REAL) * 1000000) AS INTEGER),
+                    "CostPerUnit" = CAST(ROUND(CAST("CostPerUnit" AS REAL) * 10000) AS INTEGER);
                 """);
             // SQLite cannot change a column's type in place, so EF Core rebuilds the table and
             // copies the rows across. The UPDATE above must run first. While the column still has
@@ -47,11 +47,11 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // BranchStock: CurrentStock/CostPrice scale 4, thresholds scale 4
             migrationBuilder.Sql("""
                 UPDATE "branch_stock" SET
-                    "CurrentStock" = CAST(CAST("CurrentStock" AS REAL) * 10000 AS INTEGER),
-                    "CostPrice" = CAST(CAST("CostPrice" AS REAL) * 10000 AS INTEGER),
-                    "MinStockLevel" = CAST(CAST("MinStockLevel" AS REAL) * 10000 AS INTEGER),
-                    "MaxStockLevel" = CAST(CAST("MaxStockLevel" AS REAL) * 10000 AS INTEGER),
-                    "ReorderPoint" = CAST(CAST("ReorderPoint" AS REAL) * 10000 AS INTEGER);
+                    "CurrentStock" = CAST(ROUND(CAST("CurrentStock" AS REAL) * 10000) AS INTEGER),
+                    "CostPrice" = CAST(ROUND(CAST("CostPrice" AS REAL) * 10000) AS INTEGER),
+                    "MinStockLevel" = CAST(ROUND(CAST("MinStockLevel" AS REAL) * 10000) AS INTEGER),
+                    "MaxStockLevel" = CAST(ROUND(CAST("MaxStockLevel" AS REAL) * 10000) AS INTEGER),
+                    "ReorderPoint" = CAST(ROUND(CAST("ReorderPoint" AS REAL) * 10000) AS INTEGER);
                 """);
             // Stock levels use scale 4. A reorder point of 12.5 is stored as 125000. Comparisons
             // against CurrentStock stay consistent only because every column in this table shares
@@ -75,9 +75,9 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // CalculationType: Rate scale 6, MaxDiscountPercent scale 4
             migrationBuilder.Sql("""
                 UPDATE "calculation_types" SET
-                    "Rate" = CAST(CAST("Rate" AS REAL) * 1000000 AS INTEGER),
+                    "Rate" = CAST(ROUND(CAST("Rate" AS REAL) * 1000000) AS INTEGER),
                     "MaxDiscountPercent" = CASE WHEN "MaxDiscountPercent" IS NOT NULL
-                        THEN CAST(CAST("MaxDiscountPercent" AS REAL) * 10000 AS INTEGER) END;
+                        THEN CAST(ROUND(CAST("MaxDiscountPercent" AS REAL) * 10000) AS INTEGER) END;
                 """);
             // Rate uses scale 6, which keeps six decimal places. A rate of 0.16 becomes 160000,
             // and 0.075 becomes 75000.
@@ -93,7 +93,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // CashMovement: Amount scale 4
             migrationBuilder.Sql("""
                 UPDATE "cash_movements" SET
-                    "Amount" = CAST(CAST("Amount" AS REAL) * 10000 AS INTEGER);
+                    "Amount" = CAST(ROUND(CAST("Amount" AS REAL) * 10000) AS INTEGER);
                 """);
             // Money amounts use scale 4. For example, 19.99 is stored as 199900. Negative amounts
             // keep their sign when multiplied.
@@ -104,7 +104,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // KdsOrderLine: Quantity scale 4
             migrationBuilder.Sql("""
                 UPDATE "kds_order_lines" SET
-                    "Quantity" = CAST(CAST("Quantity" AS REAL) * 10000 AS INTEGER);
+                    "Quantity" = CAST(ROUND(CAST("Quantity" AS REAL) * 10000) AS INTEGER);
                 """);
             // Quantities on kitchen display lines use scale 4, the same as order_lines.Quantity.
             // Values copied between the two tables therefore need no rescaling.
@@ -115,7 +115,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // OrderLineModifier: PriceAdjustment scale 4
             migrationBuilder.Sql("""
                 UPDATE "order_line_modifiers" SET
-                    "PriceAdjustment" = CAST(CAST("PriceAdjustment" AS REAL) * 10000 AS INTEGER);
+                    "PriceAdjustment" = CAST(ROUND(CAST("PriceAdjustment" AS REAL) * 10000) AS INTEGER);
                 """);
             // A price adjustment can be negative or zero. Zero stays 0, and -0.5 becomes -5000.
             migrationBuilder.AlterColumn<long>(
@@ -125,12 +125,12 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // OrderLine: UnitPrice/UnitCost/TotalPrice/ModifierTotal scale 4, Quantity scale 4
             migrationBuilder.Sql("""
                 UPDATE "order_lines" SET
-                    "UnitPrice" = CAST(CAST("UnitPrice" AS REAL) * 10000 AS INTEGER),
-                    "Quantity" = CAST(CAST("Quantity" AS REAL) * 10000 AS INTEGER),
-                    "ModifierTotal" = CAST(CAST("ModifierTotal" AS REAL) * 10000 AS INTEGER),
-                    "TotalPrice" = CAST(CAST("TotalPrice" AS REAL) * 10000 AS INTEGER),
+                    "UnitPrice" = CAST(ROUND(CAST("UnitPrice" AS REAL) * 10000) AS INTEGER),
+                    "Quantity" = CAST(ROUND(CAST("Quantity" AS REAL) * 10000) AS INTEGER),
+                    "ModifierTotal" = CAST(ROUND(CAST("ModifierTotal" AS REAL) * 10000) AS INTEGER),
+                    "TotalPrice" = CAST(ROUND(CAST("TotalPrice" AS REAL) * 10000) AS INTEGER),
                     "UnitCost" = CASE WHEN "UnitCost" IS NOT NULL
-                        THEN CAST(CAST("UnitCost" AS REAL) * 10000 AS INTEGER) END;
+                        THEN CAST(ROUND(CAST("UnitCost" AS REAL) * 10000) AS INTEGER) END;
                 """);
             // Every column in order_lines uses scale 4. Multiplying two scaled values, such as
             // UnitPrice by Quantity, yields a result scaled by 10,000 squared. That product must
@@ -159,7 +159,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // Payment: Amount scale 4
             migrationBuilder.Sql("""
                 UPDATE "payments" SET
-                    "Amount" = CAST(CAST("Amount" AS REAL) * 10000 AS INTEGER);
+                    "Amount" = CAST(ROUND(CAST("Amount" AS REAL) * 10000) AS INTEGER);
                 """);
             migrationBuilder.AlterColumn<long>(
                 name: "Amount", table: "payments", type: "INTEGER",
@@ -168,7 +168,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // ProductModifier: PriceAdjustment scale 4
             migrationBuilder.Sql("""
                 UPDATE "product_modifiers" SET
-                    "PriceAdjustment" = CAST(CAST("PriceAdjustment" AS REAL) * 10000 AS INTEGER);
+                    "PriceAdjustment" = CAST(ROUND(CAST("PriceAdjustment" AS REAL) * 10000) AS INTEGER);
                 """);
             // Uses the same scale 4 as order_line_modifiers.PriceAdjustment, so a modifier's
             // adjustment can be copied onto an order line unchanged.
@@ -179,7 +179,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // ProductRecipe: Quantity scale 6
             migrationBuilder.Sql("""
                 UPDATE "product_recipes" SET
-                    "Quantity" = CAST(CAST("Quantity" AS REAL) * 1000000 AS INTEGER);
+                    "Quantity" = CAST(ROUND(CAST("Quantity" AS REAL) * 1000000) AS INTEGER);
                 """);
             // Recipe quantities use scale 6 so that small ingredient amounts survive conversion.
             // For example, 0.0025 becomes 2500, whereas scale 4 would leave only 25.
@@ -190,7 +190,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // Product: Price scale 4
             migrationBuilder.Sql("""
                 UPDATE "products" SET
-                    "Price" = CAST(CAST("Price" AS REAL) * 10000 AS INTEGER);
+                    "Price" = CAST(ROUND(CAST("Price" AS REAL) * 10000) AS INTEGER);
                 """);
             // A product price of 4.50 is stored as 45000.
             migrationBuilder.AlterColumn<long>(
@@ -200,12 +200,12 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // Shift: OpeningBalance/ExpectedCash/ActualCash/Variance scale 4
             migrationBuilder.Sql("""
                 UPDATE "shifts" SET
-                    "OpeningBalance" = CAST(CAST("OpeningBalance" AS REAL) * 10000 AS INTEGER),
-                    "ExpectedCash" = CAST(CAST("ExpectedCash" AS REAL) * 10000 AS INTEGER),
+                    "OpeningBalance" = CAST(ROUND(CAST("OpeningBalance" AS REAL) * 10000) AS INTEGER),
+                    "ExpectedCash" = CAST(ROUND(CAST("ExpectedCash" AS REAL) * 10000) AS INTEGER),
                     "ActualCash" = CASE WHEN "ActualCash" IS NOT NULL
-                        THEN CAST(CAST("ActualCash" AS REAL) * 10000 AS INTEGER) END,
+                        THEN CAST(ROUND(CAST("ActualCash" AS REAL) * 10000) AS INTEGER) END,
                     "Variance" = CASE WHEN "Variance" IS NOT NULL
-                        THEN CAST(CAST("Variance" AS REAL) * 10000 AS INTEGER) END;
+                        THEN CAST(ROUND(CAST("Variance" AS REAL) * 10000) AS INTEGER) END;
                 """);
             // Variance can be negative and is nullable. Its CASE preserves NULL, and -1.25 becomes
             // -12500.
@@ -227,9 +227,9 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // StockMovement: Quantity/CostPerUnit scale 4, QuantityInBaseUnit scale 6
             migrationBuilder.Sql("""
                 UPDATE "stock_movements" SET
-                    "Quantity" = CAST(CAST("Quantity" AS REAL) * 10000 AS INTEGER),
-                    "CostPerUnit" = CAST(CAST("CostPerUnit" AS REAL) * 10000 AS INTEGER),
-                    "QuantityInBaseUnit" = CAST(CAST("QuantityInBaseUnit" AS REAL) * 1000000 AS INTEGER);
+                    "Quantity" = CAST(ROUND(CAST("Quantity" AS REAL) * 10000) AS INTEGER),
+                    "CostPerUnit" = CAST(ROUND(CAST("CostPerUnit" AS REAL) * 10000) AS INTEGER),
+                    "QuantityInBaseUnit" = CAST(ROUND(CAST("QuantityInBaseUnit" AS REAL) * 1000000) AS INTEGER);
                 """);
             // QuantityInBaseUnit uses scale 6 while Quantity uses scale 4. For example, 1.5 of a
             // unit with conversion factor 1000 is stored as Quantity 15000 and QuantityInBaseUnit
@@ -247,7 +247,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // TicketCalculation: Amount scale 4
             migrationBuilder.Sql("""
                 UPDATE "ticket_calculations" SET
-                    "Amount" = CAST(CAST("Amount" AS REAL) * 10000 AS INTEGER);
+                    "Amount" = CAST(ROUND(CAST("Amount" AS REAL) * 10000) AS INTEGER);
                 """);
             migrationBuilder.AlterColumn<long>(
                 name: "Amount", table: "ticket_calculations", type: "INTEGER",
@@ -256,12 +256,12 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // Ticket: Subtotal/TotalTax/TotalDiscount/GrandTotal/TotalPaid/RemainingBalance scale 4
             migrationBuilder.Sql("""
                 UPDATE "tickets" SET
-                    "Subtotal" = CAST(CAST("Subtotal" AS REAL) * 10000 AS INTEGER),
-                    "TotalTax" = CAST(CAST("TotalTax" AS REAL) * 10000 AS INTEGER),
-                    "TotalDiscount" = CAST(CAST("TotalDiscount" AS REAL) * 10000 AS INTEGER),
-                    "GrandTotal" = CAST(CAST("GrandTotal" AS REAL) * 10000 AS INTEGER),
-                    "TotalPaid" = CAST(CAST("TotalPaid" AS REAL) * 10000 AS INTEGER),
-                    "RemainingBalance" = CAST(CAST("RemainingBalance" AS REAL) * 10000 AS INTEGER);
+                    "Subtotal" = CAST(ROUND(CAST("Subtotal" AS REAL) * 10000) AS INTEGER),
+                    "TotalTax" = CAST(ROUND(CAST("TotalTax" AS REAL) * 10000) AS INTEGER),
+                    "TotalDiscount" = CAST(ROUND(CAST("TotalDiscount" AS REAL) * 10000) AS INTEGER),
+                    "GrandTotal" = CAST(ROUND(CAST("GrandTotal" AS REAL) * 10000) AS INTEGER),
+                    "TotalPaid" = CAST(ROUND(CAST("TotalPaid" AS REAL) * 10000) AS INTEGER),
+                    "RemainingBalance" = CAST(ROUND(CAST("RemainingBalance" AS REAL) * 10000) AS INTEGER);
                 """);
             // All ticket totals share scale 4, so sums such as Subtotal + TotalTax - TotalDiscount
             // can be taken directly on the stored integers.
@@ -287,7 +287,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // UnitOfMeasurement: ConversionFactor scale 6
             migrationBuilder.Sql("""
                 UPDATE "units_of_measurement" SET
-                    "ConversionFactor" = CAST(CAST("ConversionFactor" AS REAL) * 1000000 AS INTEGER);
+                    "ConversionFactor" = CAST(ROUND(CAST("ConversionFactor" AS REAL) * 1000000) AS INTEGER);
                 """);
             // ConversionFactor uses scale 6. Multiplying a scale 4 quantity by this factor yields
             // a value scaled by 10^10. Dividing by 10,000 then gives a scale 6 base-unit quantity.
