@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20260421084504_DesktopV1ShiftTerminalId")]
     public partial class DesktopV1ShiftTerminalId : Migration
     {
         /// <inheritdoc />
