@@ -71,88 +71,102 @@ public static class DesktopSeeder
             IsActive = !isFirstRun,
             CreatedAt = now
         };
-        catalogDb.Users.Add(user);
-        // Saved one step at a time so the user exists before the tenant that names it as owner,
-        // and both exist before the TenantUsers link.
-        await catalogDb.SaveChangesAsync();
-
-        var tenant = new TenantRecord
+        try
         {
-            Id = tenantId,
-            Name = isFirstRun ? string.Empty : "مطعم ومشروبات",
-            OwnerUserId = userId,
-            Status = TenantStatus.Active,
-            CreatedAt = now
-        };
-        catalogDb.Tenants.Add(tenant);
-        await catalogDb.SaveChangesAsync();
+            catalogDb.Users.Add(user);
+            // Saved one step at a time so the user exists before the tenant that names it as owner,
+            // and both exist before the TenantUsers link.
+            await catalogDb.SaveChangesAsync();
 
-        catalogDb.TenantUsers.Add(new TenantUser
-        {
-            UserId = userId,
-            TenantId = tenantId,
-            Role = TenantUserRole.Owner,
-            IsDefaultTenant = true,
-            CreatedAt = now
-        });
-        await catalogDb.SaveChangesAsync();
-
-        logger.LogInformation("Seeded catalog: user {Email}, tenant {TenantName}", ownerEmail, tenant.Name);
-
-        var tenantContext = scope.ServiceProvider.GetRequiredService<ICurrentTenantService>();
-        // The tenant context must be set before any tenantDb write; the "*" entry grants every
-        // permission to the seeding session.
-        tenantContext.SetTenant(tenantId, userId, branchId, new List<string> { "*" });
-
-        // TenantMetadata provides CurrencyCode for branch creation — create before initializer
-        tenantDb.TenantMetadata.Add(TenantMetadata.Create(tenantId, tenant.Name, "EGP", "ar-EG"));
-
-        // Must run before the dev-only steps below, which read the TenantSettings row, units of
-        // measurement and roles it is expected to create for the tenant.
-        await TenantInitializer.InitializeAsync(
-            tenantId, branchId, userId, user.FullName,
-            tenantDb,
-            tenant.Name,
-            "EGP",
-            "ar",
-            default,
-            null,
-            false);
-
-        if (!isFirstRun)
-        {
-            var tenantSettings = await tenantDb.TenantSettings
-                                               .FirstOrDefaultAsync(s => s.TenantId == tenantId);
-            // If the initializer produced no settings row, business type and setup completion are
-            // left unset but sample data is still seeded.
-            if (tenantSettings is not null)
+            var tenant = new TenantRecord
             {
-                tenantSettings.SetBusinessType("fnb");
-                tenantSettings.MarkSetupComplete();
-                await TenantInitializer.UpdateFeaturesForVerticalAsync(
-                    tenantDb, tenantId, "fnb", CancellationToken.None);
+                Id = tenantId,
+                Name = isFirstRun ? string.Empty : "مطعم ومشروبات",
+                OwnerUserId = userId,
+                Status = TenantStatus.Active,
+                CreatedAt = now
+            };
+            catalogDb.Tenants.Add(tenant);
+            await catalogDb.SaveChangesAsync();
+
+            catalogDb.TenantUsers.Add(new TenantUser
+            {
+                UserId = userId,
+                TenantId = tenantId,
+                Role = TenantUserRole.Owner,
+                IsDefaultTenant = true,
+                CreatedAt = now
+            });
+            await catalogDb.SaveChangesAsync();
+
+            logger.LogInformation("Seeded catalog: user {Email}, tenant {TenantName}", ownerEmail, tenant.Name);
+
+            var tenantContext = scope.ServiceProvider.GetRequiredService<ICurrentTenantService>();
+            // The tenant context must be set before any tenantDb write; the "*" entry grants every
+            // permission to the seeding session.
+            tenantContext.SetTenant(tenantId, userId, branchId, new List<string> { "*" });
+
+            // TenantMetadata provides CurrencyCode for branch creation — create before initializer
+            tenantDb.TenantMetadata.Add(TenantMetadata.Create(tenantId, tenant.Name, "EGP", "ar-EG"));
+
+            // Must run before the dev-only steps below, which read the TenantSettings row, units of
+            // measurement and roles it is expected to create for the tenant.
+            await TenantInitializer.InitializeAsync(
+                tenantId, branchId, userId, user.FullName,
+                tenantDb,
+                tenant.Name,
+                "EGP",
+                "ar",
+                default,
+                null,
+                false);
+
+            if (!isFirstRun)
+            {
+                var tenantSettings = await tenantDb.TenantSettings
+                                                   .FirstOrDefaultAsync(s => s.TenantId == tenantId);
+                // If the initializer produced no settings row, business type and setup completion are
+                // left unset but sample data is still seeded.
+                if (tenantSettings is not null)
+                {
+                    tenantSettings.SetBusinessType("fnb");
+                    tenantSettings.MarkSetupComplete();
+                    await TenantInitializer.UpdateFeaturesForVerticalAsync(
+                        tenantDb, tenantId, "fnb", CancellationToken.None);
+                }
+
+                // Seeds ticket states, rules, units and printers; SeedFnbDataAsync depends on the "g",
+                // "mL" and "pcs" units being present afterwards.
+                await Alnerio.Application.Setup.ShopTypeStarter.StartAsync(
+                    tenantDb, tenantId,
+                    Alnerio.Application.Setup.ShopTypeStarter.DevSampleStart("fnb"),
+                    new Alnerio.Application.Settings.WorkflowBundles.WorkflowBundleApplier(null, null, null),
+                    CancellationToken.None);
+                logger.LogInformation("Seeded tenant operational data (ticket states, rules, UoM, printers)");
+
+                // Runs before the demo users so the catalog is in place; the two steps write to
+                // separate contexts.
+                await SeedFnbDataAsync(tenantId, branchId, tenantDb);
+                logger.LogInformation("Seeded F&B sample data (products, inventory, recipes)");
+
+                await SeedDemoUsersAsync(catalogDb, tenantDb, passwordHasher, tenantId, branchId, now);
+                logger.LogInformation("Seeded demo users (manager/cashier/waiter/kitchen)");
+                return;
             }
 
-            // Seeds ticket states, rules, units and printers; SeedFnbDataAsync depends on the "g",
-            // "mL" and "pcs" units being present afterwards.
-            await Alnerio.Application.Setup.ShopTypeStarter.StartAsync(
-                tenantDb, tenantId,
-                Alnerio.Application.Setup.ShopTypeStarter.DevSampleStart("fnb"),
-                new Alnerio.Application.Settings.WorkflowBundles.WorkflowBundleApplier(null, null, null),
-                CancellationToken.None);
-            logger.LogInformation("Seeded tenant operational data (ticket states, rules, UoM, printers)");
-
-            // Runs before the demo users so the catalog is in place; the two steps write to
-            // separate contexts.
-            await SeedFnbDataAsync(tenantId, branchId, tenantDb);
-            logger.LogInformation("Seeded F&B sample data (products, inventory, recipes)");
-
-            await SeedDemoUsersAsync(catalogDb, tenantDb, passwordHasher, tenantId, branchId, now);
-            logger.LogInformation("Seeded demo users (manager/cashier/waiter/kitchen)");
-            return;
+            logger.LogInformation("Seeded admin user + empty tenant; wizard will set business type and catalog");
         }
-
-        logger.LogInformation("Seeded admin user + empty tenant; wizard will set business type and catalog");
+        catch
+        {
+            // Remove the catalog rows written so far so the next launch seeds again from scratch.
+            catalogDb.ChangeTracker.Clear();
+            var linkedUserIds = await catalogDb.TenantUsers.Where(tu => tu.TenantId == tenantId).Select(tu => tu.UserId).ToListAsync();
+            catalogDb.TenantUsers.RemoveRange(catalogDb.TenantUsers.Where(tu => tu.TenantId == tenantId));
+            catalogDb.Tenants.RemoveRange(catalogDb.Tenants.Where(t => t.Id == tenantId));
+            catalogDb.Users.RemoveRange(catalogDb.Users.Where(u => u.Id == userId || linkedUserIds.Contains(u.Id)));
+            await catalogDb.SaveChangesAsync();
+            throw;
+        }
     }
 
     /// <summary>
