@@ -381,6 +381,7 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
     // A failure here is only logged.
     private async Task RecordFailureAsync(FollowOutcome outcome, FollowMove move, Exception ex, CancellationToken ct)
     {
+        var added = new List<object>();
         try
         {
             var (ticketTenant, ticketNumber) = await db.Tickets.AsNoTracking().Where(t => t.Id == outcome.TicketId)
@@ -395,7 +396,7 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
             var at = clock.GetUtcNow().UtcDateTime;
             // The AuditLog row is the ticket's automation log, and carries the reason — the one
             // place that keeps the exception text rather than a localised notification key.
-            db.AuditLog.Add(AuditLogEntry.Create(Guid.Empty, FailedAuditAction, JsonSerializer.Serialize(
+            added.Add(db.AuditLog.Add(AuditLogEntry.Create(Guid.Empty, FailedAuditAction, JsonSerializer.Serialize(
                 new Dictionary<string, object?>
                 {
                     ["ticketId"] = outcome.TicketId,
@@ -403,7 +404,7 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
                     ["statusStateId"] = move.StateId,
                     ["reason"] = reason,
                     ["triggeredByUserId"] = outcome.UserId
-                }), at, ticketTenant));
+                }), at, ticketTenant)).Entity);
 
             var notification = new Dictionary<string, object?>
             {
@@ -415,7 +416,7 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
             // Managers are resolved for the ticket's own tenant, which may differ from the current
             // tenant.
             foreach (var manager in await PrintJobDeadAlerts.ManagersAsync(db, ticketTenant, ct))
-                db.Notifications.Add(Notification.Create(ticketTenant, manager, message, "warning", "StatusFollowFailed"));
+                added.Add(db.Notifications.Add(Notification.Create(ticketTenant, manager, message, "warning", "StatusFollowFailed")).Entity);
 
             // The log row and all manager notifications are saved together, so they either all
             // persist or none do.
@@ -423,6 +424,8 @@ public class TicketStatusFollow(ITenantDbContext db, TicketStatusWriter writer, 
         }
         catch (Exception saveException)
         {
+            foreach (var entity in added)
+                db.Entry(entity).State = EntityState.Detached;
             logger.LogError(saveException,
                 "Could not record the failed status follow of ticket {TicketId}", outcome.TicketId);
         }
