@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+
 namespace Alnerio.Api.Tests;
 
 public sealed class BackupTests(ApiHost host) : IClassFixture<ApiHost>
@@ -16,5 +18,10 @@ public sealed class BackupTests(ApiHost host) : IClassFixture<ApiHost>
         var status = await ApiHost.DataAsync(await owner.GetAsync("/api/backups/status"));
         Assert.Equal(fileName, status.GetProperty("lastSuccessFile").GetString());
         Assert.Equal(1, status.GetProperty("backupCount").GetInt32());
+
+        // A restore of a file that is not there is refused, and the server stays up.
+        Assert.Equal("VALIDATION_ERROR", await ApiHost.ErrorCodeAsync(
+            await owner.PostAsJsonAsync("/api/backups/restore", new { fileName = "pos-20000101.db" })));
+        Assert.True((await owner.GetAsync("/api/backups")).IsSuccessStatusCode);
     }
 }

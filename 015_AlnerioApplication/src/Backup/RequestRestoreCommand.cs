@@ -20,12 +20,13 @@ public sealed class RequestRestoreCommandHandler : IRequestHandler<RequestRestor
     private readonly IConfiguration _config;
     private readonly RestoreMarker _marker;
     private readonly IServerRestarter _restarter;
+    private readonly IBackupVerifier _verifier;
     private readonly ILogger<RequestRestoreCommandHandler> _logger;
 
     public RequestRestoreCommandHandler(
-        IConfiguration config, RestoreMarker marker, IServerRestarter restarter,
+        IConfiguration config, RestoreMarker marker, IServerRestarter restarter, IBackupVerifier verifier,
         ILogger<RequestRestoreCommandHandler> logger)
-        => (_config, _marker, _restarter, _logger) = (config, marker, restarter, logger);
+        => (_config, _marker, _restarter, _verifier, _logger) = (config, marker, restarter, verifier, logger);
 
     /// <summary>
     /// Only stages the restore and asks for a restart. The database file is not touched here, and
@@ -42,8 +43,10 @@ public sealed class RequestRestoreCommandHandler : IRequestHandler<RequestRestor
         // Resolving the file name inside backupDir keeps a request from pointing the restore at an
         // arbitrary path. A null result is reported as not found.
         var backupPath = BackupFiles.ResolveInside(backupDir, request.FileName);
-        if (backupPath is null)
+        if (backupPath is null || !File.Exists(backupPath))
             throw new ValidationException("BACKUP_NOT_FOUND", "No such backup: " + request.FileName);
+        if (!_verifier.Verify(backupPath))
+            throw new ValidationException("BACKUP_CORRUPT", "That backup is corrupt and cannot be restored: " + request.FileName);
 
         // The marker has to be written before the restart is requested, or the next boot would
         // find nothing to restore.
