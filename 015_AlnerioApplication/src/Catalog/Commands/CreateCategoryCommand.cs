@@ -1,9 +1,11 @@
 using FluentValidation;
 using Alnerio.Application.Catalog.DTOs;
 using Alnerio.Application.Common.Behaviors;
+using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Catalog.Aggregates;
 using Alnerio.Mediation;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
 namespace Alnerio.Application.Catalog.Commands;
@@ -38,6 +40,10 @@ public class CreateCategoryCommandHandler : IRequestHandler<CreateCategoryComman
         _logger.LogInformation(
             "Creating category {NameAr} for tenant {TenantId}",
             request.NameAr, _tenant.TenantId);
+
+        if (request.ParentCategoryId is Guid parentId
+            && !await _db.Categories.AnyAsync(c => c.Id == parentId && c.TenantId == _tenant.TenantId, ct))
+            throw new NotFoundException(nameof(Category), parentId);
 
         var category = Category.Create(
             _tenant.TenantId,

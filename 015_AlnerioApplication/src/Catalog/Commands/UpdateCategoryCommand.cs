@@ -53,6 +53,10 @@ public class UpdateCategoryCommandHandler : IRequestHandler<UpdateCategoryComman
         if (category is null)
             throw new NotFoundException(nameof(Domain.Catalog.Aggregates.Category), request.CategoryId);
 
+        if (request.ParentCategoryId is Guid parentId && parentId != category.ParentCategoryId
+            && !await _db.Categories.AnyAsync(c => c.Id == parentId && c.TenantId == _tenant.TenantId, ct))
+            throw new NotFoundException(nameof(Domain.Catalog.Aggregates.Category), parentId);
+
         // ParentCategoryId is passed as given; null clears the parent.
         category.Update(request.NameAr, request.NameEn, request.ParentCategoryId, request.SortOrder);
         // Stamped in UTC after the update so the modified time stays consistent across tenants and
