@@ -51,7 +51,7 @@ public class ReactivateProductCommandHandler : IRequestHandler<ReactivateProduct
             // The check runs only for a product that has a scale code, and compares against other
             // products that are already active.
             var taken = await _db.Products.AsNoTracking().AnyAsync(p =>
-                p.IsActive && p.Id != product.Id && p.ScaleCode == code, ct);
+                p.TenantId == _tenant.TenantId && p.IsActive && p.Id != product.Id && p.ScaleCode == code, ct);
             if (taken)
             {
                 // When the caller asks, the conflicting code is dropped from this product so
@@ -63,7 +63,7 @@ public class ReactivateProductCommandHandler : IRequestHandler<ReactivateProduct
                     // The holder's name is looked up only on the failure path, so the error can
                     // say which product owns the code.
                     var heldBy = await _db.Products.AsNoTracking()
-                        .Where(p => p.IsActive && p.Id != product.Id && p.ScaleCode == code)
+                        .Where(p => p.TenantId == _tenant.TenantId && p.IsActive && p.Id != product.Id && p.ScaleCode == code)
                         .Select(p => p.NameAr)
                         .FirstOrDefaultAsync(ct);
                     throw new DomainException("SCALE_CODE_TAKEN",
