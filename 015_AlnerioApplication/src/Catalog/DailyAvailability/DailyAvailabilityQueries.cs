@@ -25,8 +25,9 @@ public static class DailyAvailabilityQueries
             var own = await db.Terminals.AsNoTracking()
                 .Where(t => t.Id == terminalId).Select(t => t.BranchId).FirstOrDefaultAsync(ct);
             // An empty id means the terminal row was not found, so the request falls back to the
-            // branch it names or the tenant's branch.
+            // tenant's branch and never to the branch it names.
             if (own != Guid.Empty) return own;
+            requested = null;
         }
 
         // Without a requested branch or a tenant branch there is nothing to act for, and the
