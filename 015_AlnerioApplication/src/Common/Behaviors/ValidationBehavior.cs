@@ -28,12 +28,10 @@ public sealed class ValidationBehavior<TRequest, TResponse> : IPipelineBehavior<
             return await next(cancellationToken);
         }
 
-        var context = new ValidationContext<TRequest>(request);
-
-        // All validators run concurrently over one shared context, and every failure is gathered
+        // All validators run concurrently, each over its own context, and every failure is gathered
         // rather than stopping at the first.
         var validationResults = await Task.WhenAll(
-            _validators.Select(v => v.ValidateAsync(context, cancellationToken)));
+            _validators.Select(v => v.ValidateAsync(new ValidationContext<TRequest>(request), cancellationToken)));
 
         var errors = validationResults
             .SelectMany(r => r.Errors)
