@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Threading;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Domain.Common.Entities;
@@ -84,6 +85,18 @@ public sealed class DeferredEventDispatcher(
 
     private static string ClaimNote(DateTime now) =>
         $"{ClaimNotePrefix} by boot {BootId:N} at {now:O}; outcome is uncertain until completion. Do not replay without reconciliation.";
+
+    private static DateTime? ClaimedAt(string note)
+    {
+        var start = note.IndexOf(" at ", StringComparison.Ordinal);
+        var end = start < 0 ? -1 : note.IndexOf(';', start);
+        if (end < 0)
+        {
+            return null;
+        }
+
+        return DateTime.TryParse(note[(start + 4)..end], CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var at) ? at : null;
+    }
 
     internal static Func<Guid, Task>? AfterClaimForTests
     {
@@ -334,7 +347,8 @@ public sealed class DeferredEventDispatcher(
                 candidates = candidates.Where(e => e.TenantId == scoped);
             }
 
-            // A claim is treated as stale only once its row was created at least minClaimAge ago.
+            // A claim is treated as stale only once it was claimed at least minClaimAge ago, per the
+            // time in its claim note (creation time when the note carries none).
             var cutoff = clock.GetUtcNow().UtcDateTime - minClaimAge;
 
             // This is a recovery sweep, not a poll: the list is capped, and
@@ -347,7 +361,7 @@ public sealed class DeferredEventDispatcher(
 
             // A claim of the current boot may still be running in this process.
             stale = claims.Where(e => !e.LastError!.Contains(ownBoot, StringComparison.Ordinal)
-                                      && e.CreatedAt <= cutoff)
+                                      && (ClaimedAt(e.LastError!) ?? e.CreatedAt) <= cutoff)
                 .Select(e => (e.TenantId, e.Id, e.LastError!)).ToList();
         }
 
