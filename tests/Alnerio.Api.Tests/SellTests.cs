@@ -195,6 +195,11 @@ public sealed class SellTests(ApiHost host) : IClassFixture<ApiHost>
         Assert.Equal(8680, paid.GetProperty("currentBalance").GetInt64());
         Assert.Equal(Id(t), statement.GetProperty("transactions")[0].GetProperty("ticketId").GetGuid());
         Assert.Equal(8680, statement.GetProperty("transactions")[1].GetProperty("balanceAfter").GetInt64());
+
+        // A page after the first starts from the previous page's last balance, so a write-down shows as one.
+        await Post(s.Owner, $"/api/customers/{customer}/adjust-balance", new { amount = -1000, notes = "goodwill", branchId = s.Branch });
+        var third = await Get(s.Owner, $"/api/customers/{customer}/statement?page=3&pageSize=1");
+        Assert.Equal(-1000, third.GetProperty("totalAdjustments").GetInt64());
     }
 
     [Fact]

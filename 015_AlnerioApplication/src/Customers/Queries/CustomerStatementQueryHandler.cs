@@ -150,9 +150,15 @@ public class CustomerStatementQueryHandler
         // Adjustments are internal accounting - reported as their own net
         // column, never folded into refunds.
         long paylateOut = 0;
-        // Starts from the opening balance, so the first row on the page is compared with the
-        // balance before the range.
+        // Starts from the balance before the page's first row: the opening balance on the first
+        // page, otherwise the last row of the previous page.
         long runningBalance = openingBalance;
+        var pageOffset = (request.Page - 1) * request.PageSize;
+        if (pageOffset > 0)
+            runningBalance = await ordered
+                .Skip(pageOffset - 1)
+                .Select(t => t.BalanceAfter)
+                .FirstOrDefaultAsync(ct);
         foreach (var t in transactions)
         {
             // The sign comes from the balance movement, not from the row itself. If the balance
