@@ -66,7 +66,7 @@ public static class TerminalEnrollment
         // conflict; a deactivated row with the name is a tombstone we can
         // reclaim by giving it a unique suffix (keeping it, and any hardware
         // heartbeat history hanging off it, intact).
-        var existing = await db.Terminals.FirstOrDefaultAsync(
+        var existing = await db.Terminals.IgnoreQueryFilters().FirstOrDefaultAsync(
             t => t.TenantId == tenantId && t.Name == name, ct);
         // Only an active row blocks creation. It throws before anything is tracked or saved, so a
         // conflict changes nothing.
