@@ -121,7 +121,7 @@ public class AdjustStockCommandHandler : IRequestHandler<AdjustStockCommand, Sto
             {
                 // A single drawn lot (a decrease) or a new adjustment batch (an increase) goes on
                 // the one row; untracked items get no batch reference.
-                var adjustmentBatchId = slices.Count == 1 ? slices[0].Batch : null;
+                var adjustmentBatchId = slices.Count == 1 ? slices[0].Batch : adjustmentBatch;
                 // The single row keeps the caller's quantity and unit alongside the base quantity,
                 // so the summary can echo what was requested.
                 var movement = StockMovement.CreateAdjustment(

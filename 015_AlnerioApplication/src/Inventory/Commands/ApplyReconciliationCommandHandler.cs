@@ -199,7 +199,7 @@ public class ApplyReconciliationCommandHandler : IRequestHandler<ApplyReconcilia
                     _tenant.UserId,
                     ReconciliationReasonCode,
                     ReconciliationReasonCode,
-                    batchStockId: batch?.Id,
+                    batchStockId: batch?.Id ?? createdBatch?.Id,
                     batchNumber: batch?.BatchNumber ?? createdBatch?.BatchNumber,
                     expiryDate: batch?.ExpiryDate));
             }

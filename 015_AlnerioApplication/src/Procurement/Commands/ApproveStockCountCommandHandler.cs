@@ -131,7 +131,7 @@ public class ApproveStockCountCommandHandler(
                         deltaQuantity, item.BaseUomId, deltaQuantity,
                         BatchLedger.SliceCost(item, batch, recomputedCost),
                         tenant.UserId, count.CountNumber, "StockCount", count.Id,
-                        batchStockId: batch?.Id,
+                        batchStockId: batch?.Id ?? createdBatch?.Id,
                         batchNumber: batch?.BatchNumber ?? createdBatch?.BatchNumber,
                         expiryDate: batch?.ExpiryDate));
                 }
