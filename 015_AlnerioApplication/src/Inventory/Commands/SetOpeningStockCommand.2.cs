@@ -91,7 +91,7 @@ public class SetOpeningStockCommandHandler(
         // A second store is resolved only when a selling store exists and differs from the target.
         // Otherwise sellingStore stays null and no extra empty row is minted.
         StoreRef? sellingStore = sellingId is { } sid && sid != store.StoreId
-            ? await Alnerio.Application.Inventory.Stores.StoreDirectory.ResolveAsync(db, tid, branchId, null, ct)
+            ? await Alnerio.Application.Inventory.Stores.StoreDirectory.ResolveAsync(db, tid, branchId, sid, ct)
             : null;
 
         // Default unit for imported products
