@@ -101,8 +101,18 @@ public class UpdateUomCommandHandler : IRequestHandler<UpdateUomCommand, UomDto>
 
         uom.Name = name;
         uom.NameAr = request.NameAr;
-        // The factor is written without touching IsBaseUnit; the validator only guarantees it is
-        // above zero.
+        // The base unit anchors its group's scale: its factor may be saved again as it is or set
+        // back to one, never moved to another value; the validator only guarantees it is above zero.
+        if (uom.IsBaseUnit && request.ConversionFactor != 1m && request.ConversionFactor != uom.ConversionFactor)
+        {
+            throw new DomainException(
+                "UOM_BASE_FACTOR_FIXED",
+                $"The base unit of group '{uom.GroupName}' must keep a conversion factor of 1.")
+            {
+                Details = new { uom.GroupName, request.ConversionFactor }
+            };
+        }
+
         uom.ConversionFactor = request.ConversionFactor;
         await _db.SaveChangesAsync(ct);
         _logger.LogInformation("UOM {UomId} updated", uom.Id);
