@@ -219,7 +219,7 @@ public static class ItemCardReader
 
         return new ItemCardDto(
             itemDto, branchId,
-            branchId is { } bid ? branchNames[bid] : null,
+            branchId is { } bid ? branchNames.GetValueOrDefault(bid, "") : null,
             periodFrom, periodTo, calendar.IanaZoneId(),
             settings?.BusinessName ?? "", settings?.BusinessNameAr,
             openingBalance, periodIn, periodOut, openingBalance + periodIn - periodOut,
