@@ -36,9 +36,12 @@ public static class NewStockRowCost
 
         // Weighted mean example: 10 units at 2.00 and 30 at 4.00 give (20+120)/40 = 3.50.
         var sum = others.Sum(o => o.CurrentStock);
-        if (sum > 0)
-            return Math.Round(others.Sum(o => o.CurrentStock * o.CostPrice) / sum, 4,
-                MidpointRounding.AwayFromZero);
+        var mean = sum > 0
+            ? Math.Round(others.Sum(o => o.CurrentStock * o.CostPrice) / sum, 4,
+                MidpointRounding.AwayFromZero)
+            : 0m;
+        if (mean > 0)
+            return mean;
 
         // No stock cost at the branch's other stores — fall back to the last typed-cost receive.
         var last = await db.StockMovements.AsNoTracking()
