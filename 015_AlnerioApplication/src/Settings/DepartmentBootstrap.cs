@@ -39,17 +39,18 @@ public static class DepartmentBootstrap
     {
         if (await db.Departments.AnyAsync(d => d.TenantId == tenantId, ct)) return;
 
-        // The SortOrder order with Id as a tiebreaker is deterministic, so the fallback default at
-        // created[0] is stable across runs.
+        // The SortOrder order with Id as a tiebreaker is deterministic, so the fallback default, the
+        // first active department created, is stable across runs.
         var types = await db.TicketTypes
-            .Where(t => t.TenantId == tenantId && t.IsActive)
+            .Where(t => t.TenantId == tenantId && (t.IsActive
+                || db.Tickets.Any(k => k.TenantId == tenantId && k.DepartmentId == null && k.TicketTypeId == t.Id)))
             .OrderBy(t => t.SortOrder)
             .ThenBy(t => t.Id)
             .ToListAsync(ct);
 
-        // With no active types, nothing is created, and existing tickets stay without a
-        // department.
-        if (types.Count == 0) return;
+        // Inactive types are included only when unlinked tickets still use them, and their
+        // departments stay inactive. With no active type, nothing is created.
+        if (!types.Any(t => t.IsActive)) return;
 
         var anyScreen = await db.EntityScreens.AnyAsync(s => s.TenantId == tenantId, ct);
 
@@ -70,13 +71,14 @@ public static class DepartmentBootstrap
                     ticketTypeId: type.Id, entryMode: entryMode, sortOrder: type.SortOrder,
                     ticketTypeRequiresCustomer: type.RequiresCustomer,
                     bootstrapKey: WellKnownDepartments.BootstrapKeyFor(type.Id));
-                if (type.IsDefault) dept.MarkDefault();
+                if (!type.IsActive) dept.Deactivate();
+                else if (type.IsDefault) dept.MarkDefault();
                 db.Departments.Add(dept);
                 created.Add((dept, type.Id));
             }
 
             // Guarantee exactly one default even when no source type was flagged.
-            if (!created.Any(c => c.Dept.IsDefault)) created[0].Dept.MarkDefault();
+            if (!created.Any(c => c.Dept.IsDefault)) created.First(c => c.Dept.IsActive).Dept.MarkDefault();
 
             // The departments are saved before tickets are linked, because ExecuteUpdateAsync runs
             // straight against the database and needs the department rows to exist.
@@ -95,7 +97,7 @@ public static class DepartmentBootstrap
 
             if (tx is not null) await tx.CommitAsync(ct);
             logger.LogInformation(
-                "DepartmentBootstrap: created {Count} department(s) for tenant {TenantId} from its active ticket types",
+                "DepartmentBootstrap: created {Count} department(s) for tenant {TenantId} from its ticket types",
                 created.Count, tenantId);
         }
         finally
