@@ -125,6 +125,8 @@ public static class StatusMoneyEffectsUpgrader
         // disposes it; the caller's commit decides.
         if (db.Database.CurrentTransaction is null)
             tx = await db.Database.BeginTransactionAsync(ct);
+        else
+            await db.Database.CurrentTransaction.CreateSavepointAsync("StatusEffectsBackfill", ct);
         try
         {
             // Tracked reloads are needed because the earlier reads were no-tracking; the other
@@ -166,6 +168,9 @@ public static class StatusMoneyEffectsUpgrader
                 // The effects saved above are undone and the tracker cleared before the skip row
                 // is written, so that row is saved on its own and the caller's save does not
                 // resurrect the effects.
+                if (tx is null)
+                    await db.Database.CurrentTransaction!.RollbackToSavepointAsync(
+                        "StatusEffectsBackfill", CancellationToken.None);
                 await RollBackAsync(db, tx);
                 tx = null;
                 await SkipAsync(db, tenantId, group.Id, "the customer receipt document is gone", logger, ct);
@@ -192,6 +197,8 @@ public static class StatusMoneyEffectsUpgrader
         {
             // Any failure, including cancellation, undoes this tenant's effects and rule before
             // the error reaches the loop.
+            if (tx is null && db.Database.CurrentTransaction is { } outer)
+                await outer.RollbackToSavepointAsync("StatusEffectsBackfill", CancellationToken.None);
             await RollBackAsync(db, tx);
             throw;
         }
