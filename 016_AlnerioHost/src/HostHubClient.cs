@@ -189,7 +189,7 @@ public sealed class HostHubClient : BackgroundService
         // refused session.
         await SayHelloAsync(connection, ct);
 
-        var ended = await closed.Task;
+        var ended = await closed.Task.WaitAsync(ct);
         if (ended != null) _log.LogWarning("Device hub connection dropped: {Reason}", ended.Message);
 
         return flags.Revoked ? SessionOutcome.Revoked : SessionOutcome.Ended;
