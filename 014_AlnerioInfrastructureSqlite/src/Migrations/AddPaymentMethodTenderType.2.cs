@@ -7,8 +7,6 @@ using Alnerio.Infrastructure.Sqlite.Persistence;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations;
 
-[DbContext(typeof(SqliteDbContext))]
-[Migration("20261004114123_AddPaymentMethodTenderType")]
 public partial class AddPaymentMethodTenderType : Migration
 {
 }

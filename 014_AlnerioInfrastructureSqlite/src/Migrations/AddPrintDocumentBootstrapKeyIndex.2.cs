@@ -6,8 +6,6 @@ using Alnerio.Infrastructure.Sqlite.Persistence;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20261019074405_AddPrintDocumentBootstrapKeyIndex")]
     /// <inheritdoc />
     public partial class AddPrintDocumentBootstrapKeyIndex : Migration
     {

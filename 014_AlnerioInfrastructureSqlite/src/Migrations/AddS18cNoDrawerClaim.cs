@@ -12,8 +12,6 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
     // an already-settled tendered or refunded no-drawer Payment into the
     // closed shift through an additive claim column. NoDrawerShiftId is
     // reporting-only provenance on a no-drawer bucket.
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20261028202725_AddS18cNoDrawerClaim")]
     public partial class AddS18cNoDrawerClaim : Migration
     {
         // Backfill — additive nullable column + partial index; the backfill

@@ -11,8 +11,6 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations;
 /// Spalte <c>DrawnUnitFactor</c> an <c>order_lines</c> nachrüsten — nullable,
 /// Altdaten stehen auf NULL.
 /// </summary>
-[DbContext(typeof(SqliteDbContext))]
-[Migration("20261028224922_AddS18dDrawnUnitFactor")]
 public partial class AddS18dDrawnUnitFactor : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20261102045416_AddS18gSkewedReadIndexes")]
     public partial class AddS18gSkewedReadIndexes : Migration
     {
         /// <inheritdoc />

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations;
 
-[DbContext(typeof(SqliteDbContext))]
-[Migration("20261109000346_AddSetupOutcome")]
 public partial class AddSetupOutcome : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)

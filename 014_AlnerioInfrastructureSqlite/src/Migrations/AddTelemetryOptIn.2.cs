@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20260707134725_AddTelemetryOptIn")]
     public partial class AddTelemetryOptIn : Migration
     {
     }

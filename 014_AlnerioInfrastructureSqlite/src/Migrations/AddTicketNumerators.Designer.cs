@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20261001052950_AddTicketNumerators")]
     public partial class AddTicketNumerators : Migration
     {
         // ID estável do numerador padrão.

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20261005011202_AddTicketReportedInZ")]
     partial class AddTicketReportedInZ
     {
     }

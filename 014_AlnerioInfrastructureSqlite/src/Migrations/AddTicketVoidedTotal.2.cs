@@ -6,8 +6,6 @@ using Alnerio.Infrastructure.Sqlite.Persistence;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations;
 
-[DbContext(typeof(SqliteDbContext))]
-[Migration("20261004184103_AddTicketVoidedTotal")]
 public partial class AddTicketVoidedTotal : Migration
 {
 }

@@ -8,8 +8,6 @@ using Alnerio.Infrastructure.Sqlite.Persistence;
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20261005002723_AddTrialAnchor")]
     public partial class AddTrialAnchor : Migration
     {
     }

@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Sqlite.Infrastructure.Internal;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
-    [DbContext(typeof(Alnerio.Infrastructure.Sqlite.Persistence.SqliteDbContext))]
-    [Migration("20261017143046_AddWorkflowBundleKeys")]
     /// <inheritdoc />
     public partial class AddWorkflowBundleKeys : Migration
     {

@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20260330214041_ConvertDecimalToInteger")]
     /// <inheritdoc />
     public partial class ConvertDecimalToInteger : Migration
     {

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
-    [DbContext(typeof(SqliteDbContext))]
-    [Migration("20260914235240_PersistPaymentChange")]
     public partial class PersistPaymentChange : Migration
     {
     }

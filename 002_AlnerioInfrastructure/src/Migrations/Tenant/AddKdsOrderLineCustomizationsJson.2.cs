@@ -10,8 +10,6 @@ namespace Alnerio.Infrastructure.Migrations.Tenant;
 /// <summary>
 /// Adds the JSONB customizations_json column to kds_order_lines.
 /// </summary>
-[DbContext(typeof(TenantDbContext))]
-[Migration("20260506121005_AddKdsOrderLineCustomizationsJson")]
 public partial class AddKdsOrderLineCustomizationsJson : Migration
 {
     /// <inheritdoc />

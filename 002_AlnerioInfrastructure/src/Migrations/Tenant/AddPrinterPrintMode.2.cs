@@ -8,8 +8,6 @@ using Alnerio.Infrastructure.Persistence;
 
 namespace Alnerio.Infrastructure.Migrations.Tenant;
 
-[DbContext(typeof(TenantDbContext))]
-[Migration("20260504210630_AddPrinterPrintMode")]
 public partial class AddPrinterPrintMode : Migration
 {
 }

@@ -9,8 +9,6 @@ using NpgsqlTypes;
 
 namespace Alnerio.Infrastructure.Migrations.Tenant
 {
-    [DbContext(typeof(TenantDbContext))]
-    [Migration("20261028202723_AddS18cNoDrawerClaim")]
     public partial class AddS18cNoDrawerClaim : Migration
     {
     }

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Migrations.Tenant
 {
     /// <inheritdoc />
-    [DbContext(typeof(TenantDbContext))]
-    [Migration("20261102045353_AddS18gSkewedReadIndexes")]
     public partial class AddS18gSkewedReadIndexes : Migration
     {
         /// <inheritdoc />

@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Alnerio.Infrastructure.Migrations.Tenant
 {
-    [DbContext(typeof(TenantDbContext))]
-    [Migration("20261019120331_AddShopBehaviourSettings")]
     public partial class AddShopBehaviourSettings : Migration
     {
         public AddShopBehaviourSettings()

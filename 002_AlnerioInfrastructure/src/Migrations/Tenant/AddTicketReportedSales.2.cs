@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Alnerio.Infrastructure.Migrations.Tenant;
 
-[DbContext(typeof(TenantDbContext))]
-[Migration("20261004145920_AddTicketReportedSales")]
 public partial class AddTicketReportedSales : Migration
 {
 }

@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Alnerio.Infrastructure.Migrations.Tenant;
 
-[DbContext(typeof(Alnerio.Infrastructure.Persistence.TenantDbContext))]
-[Migration("20261005062557_AddWeakHardwareIndexes")]
 /// <inheritdoc />
 public partial class AddWeakHardwareIndexes : Migration
 {

@@ -11,8 +11,6 @@ namespace Alnerio.Infrastructure.Migrations.Tenant
     /// Widens the <c>PrintJobs</c> status check constraint to accept
     /// <see cref="Alnerio.Domain.PrintJobStatus.Dead"/>.
     /// </summary>
-    [DbContext(typeof(TenantDbContext))]
-    [Migration("20261004160308_AllowDeadPrintJobStatus")]
     public partial class AllowDeadPrintJobStatus : Migration
     {
         protected override void Up(MigrationBuilder migrationBuilder)

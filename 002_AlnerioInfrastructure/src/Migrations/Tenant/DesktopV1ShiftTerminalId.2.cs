@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Migrations.Tenant
 {
     /// <inheritdoc />
-    [DbContext(typeof(TenantDbContext))]
-    [Migration("20260421084421_DesktopV1ShiftTerminalId")]
     public partial class DesktopV1ShiftTerminalId : Migration
     {
         /// <inheritdoc />

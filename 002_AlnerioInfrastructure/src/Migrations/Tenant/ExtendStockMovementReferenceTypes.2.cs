@@ -6,6 +6,4 @@ using Alnerio.Infrastructure.Persistence;
 
 namespace Alnerio.Infrastructure.Migrations.Tenant;
 
-[DbContext(typeof(TenantDbContext))]
-[Migration("20261003095546_ExtendStockMovementReferenceTypes")]
 public partial class ExtendStockMovementReferenceTypes : Migration { }
