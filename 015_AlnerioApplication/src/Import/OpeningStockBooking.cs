@@ -10,7 +10,7 @@ namespace Alnerio.Application.Inventory.Services;
 /// context here; the caller adds what comes back.
 /// </summary>
 /// <remarks>Used by the setup import (Import/SetupImportWriter) and the opening-stock command
-/// (Inventory/Commands/SetOpeningStockCommand.2.cs).</remarks>
+/// (Inventory/Commands/SetOpeningStockCommandHandler.cs).</remarks>
 public static class OpeningStockBooking
 {
     /// <summary>What the booking made: a new stock row (null when an existing one was raised),
