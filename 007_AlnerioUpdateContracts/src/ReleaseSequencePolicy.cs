@@ -17,8 +17,8 @@ namespace Alnerio.Update.Contracts;
 /// signed first-contact bootstrap.
 ///
 /// <para>The <see cref="BuildBaseline"/> closes the ONE remaining tamper vector —
-/// wiping host-owned update state so the measured truth reads zero
-/// (pr-upstream-adversarial-review round 3): it is read from MSBuild-authored
+/// wiping host-owned update state so the measured truth reads zero:
+/// it is read from MSBuild-authored
 /// assembly metadata (<c>src/Directory.Build.props</c>), so deleting the
 /// updater's state cannot lower it; an empty baseline (manual/partial builds)
 /// degrades to the prior behavior. It is a <b>floor</b> on the un-forged-

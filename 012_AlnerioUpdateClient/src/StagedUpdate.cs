@@ -3,7 +3,7 @@ using Alnerio.Update.Contracts;
 namespace Alnerio.Update.Client;
 
 /// <summary>
-/// A verified update ready to hand to the hook-script and E5.2 trigger: the parsed manifest,
+/// A verified update ready to hand to the hook-script and its trigger: the parsed manifest,
 /// its signed envelope, and the directory the manifest, artifact and signature were downloaded
 /// into. Immutable snapshot — every field is set at stage time.
 /// </summary>

@@ -3,7 +3,7 @@ using Alnerio.Update.Contracts;
 namespace Alnerio.Update.Client;
 
 /// <summary>
-/// ADR-053 #4 — the signed "update available" notice received inside the
+/// ADR-053 — the signed "update available" notice received inside the
 /// check-in login stream. A plain immutable record.
 /// </summary>
 public sealed record AvailableUpdate(
@@ -13,10 +13,10 @@ public sealed record AvailableUpdate(
     DateTimeOffset NoticedAt);
 
 /// <summary>
-/// E5.1 — process-wide holder for the most recent signed "update available" notice (ADR-053 #4).
+/// Process-wide holder for the most recent signed "update available" notice (ADR-053).
 /// Singleton-registered; the bearer-protected status endpoint exposes it as a passive marker next
 /// to the imb signature (ADR-063 §6). Never downloads, stages, restarts, or touches any
-/// 5.1-9/5.1-11/5.1-13 component.
+/// update component.
 /// </summary>
 public sealed class UpdateAvailabilityState : IUpdateNotifier
 {

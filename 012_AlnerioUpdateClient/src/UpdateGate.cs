@@ -1,7 +1,7 @@
 namespace Alnerio.Update.Client;
 
 /// <summary>
-/// ADR-053 #10 — the idempotency/retry gate between download and trigger, as a pure function
+/// ADR-053 — the idempotency/retry gate between download and trigger, as a pure function
 /// over the persisted markers and probes. No I/O, no clock: the caller supplies the facts
 /// (from <c>update-committed.txt</c>, <c>update-triggered.txt</c>, and the signed manifest) and
 /// the gate says what the host should do.
@@ -16,7 +16,7 @@ namespace Alnerio.Update.Client;
 /// </remarks>
 public static class UpdateGate
 {
-    /// <summary>ADR-053 #10: the 3-attempts budget.</summary>
+    /// <summary>The 3-attempts budget.</summary>
     public const int DefaultMaxAttempts = 3;
 
     public static UpdateGateStatus Evaluate(

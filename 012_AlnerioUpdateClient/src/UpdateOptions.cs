@@ -2,8 +2,8 @@ namespace Alnerio.Update.Client;
 
 /// <summary>
 /// Bindable options for the <c>Update</c> configuration section. Declared here as the base of
-/// the E4.2 client updater: the configured keys are simply ignored by the E4.1 trust pipeline
-/// until E4.3 starts consuming them.
+/// the client updater: the configured keys are simply ignored by the trust pipeline
+/// until the opportunistic installer starts consuming them.
 /// </summary>
 public sealed class UpdateOptions
 {
@@ -13,14 +13,14 @@ public sealed class UpdateOptions
     public const string SectionName = "Update";
 
     /// <summary>
-    /// ADR-053 #1 — master switch for both the check-in piggyback and the out-of-band probe.
+    /// Master switch for both the check-in piggyback and the out-of-band probe.
     /// Default off: a deployment with no update channel stays inert.
     /// </summary>
     public bool Enabled { get; set; }
 
     /// <summary>
     /// The release-manifest URL (ADR-053 §2) — distributed to master, and through master to the
-    /// installations, over the same outbound mechanism as the mgroup list (ADR-053 #2). Empty
+    /// installations, over the same outbound mechanism as the mgroup list. Empty
     /// until that distribution carries it; together with a true <see cref="Enabled"/> this is the
     /// single activity switch the worker checks (<see cref="IsActive"/>) — there is no second knob.
     /// </summary>
@@ -36,7 +36,7 @@ public sealed class UpdateOptions
     /// <summary>Polling cadence; clamped to a minimum of one minute by <see cref="PollInterval"/>.</summary>
     public int CheckIntervalMinutes { get; set; } = 30;
 
-    /// <summary>Maintenance-window hour for the opportunistic installer (E4.3).</summary>
+    /// <summary>Maintenance-window hour for the opportunistic installer.</summary>
     public int MaintenanceWindowHour { get; set; } = 3;
 
     /// <summary>

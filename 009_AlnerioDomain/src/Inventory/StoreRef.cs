@@ -6,7 +6,7 @@ using Alnerio.Domain.Procurement.Entities;
 namespace Alnerio.Domain.Inventory;
 
 /// <summary>
-/// Store-aware location (§8.3 D1 → Store increment, S4): the (branch, store) pair every
+/// Store-aware location: the (branch, store) pair every
 /// stock / movement / document resolves to. A value object — <c>BranchId</c> is delegated,
 /// never a stored duplicate.
 /// Built only from a loaded aggregate (<see cref="Of"/> member-read overloads do NO repository

@@ -8,7 +8,7 @@ public sealed record TimedSegmentLine(int Quantity, decimal UnitPrice, int Minut
 
 /// <summary>
 /// Resultado da cobrança de um segmento (mesma <c>PeriodStartedAt</c>). Quando o operador cobra
-/// antes de terminar (F9), o segmento continua e as próximas chamadas descontam o mínimo já pago
+/// antes de terminar, o segmento continua e as próximas chamadas descontam o mínimo já pago
 /// via <c>TimedSessionStarted.PaidUpToMinutes</c>:
 /// <list type="bullet">
 /// <item><c>FirstPeriod</c> é nulo quando o mínimo já foi pago em cobrança anterior;</item>
@@ -25,7 +25,7 @@ public sealed record TimedBill(
     bool ClockSkew);
 
 /// <summary>
-/// Aritmética de cobrança por tempo do F9 — função pura e injetável (catálogo §7.7,
+/// Aritmética de cobrança por tempo — função pura e injetável (catálogo §7.7,
 /// appendix B.7 rule 2). Nova table_rate nunca muda o cálculo, por desenho.
 ///
 /// Minutos são piso inteiro do delta em segundos (B.8 rule 1); valores monetários
@@ -76,7 +76,7 @@ public static class TimedBilling
         // Negative while still inside the minimum already paid; no extra block is billed then.
         var coveredGlobal = elapsed - paid;
 
-        // F9.D16 / B.7 rule 4: carência única, ancorada no início da primeira cobrança.
+        // B.7 rule 4: carência única, ancorada no início da primeira cobrança.
         var extraBlocks = coveredGlobal <= graceMinutes
             ? 0
             : (int)Math.Ceiling((coveredGlobal - graceMinutes) / (double)blockMinutes);

@@ -1,7 +1,7 @@
 namespace Alnerio.Api.Endpoints;
 
 /// <summary>
-/// Body de PrintJobsEndpoints.CorrectReceipt (P-080): corrección de un recibo emitido.
+/// Body de PrintJobsEndpoints.CorrectReceipt: corrección de un recibo emitido.
 /// </summary>
 public sealed record ReceiptCorrectionBody(
     bool? ConfirmUnpaidCorrection);                // confirma corregir un recibo NoPagado

@@ -1,7 +1,7 @@
 namespace Alnerio.Api.Endpoints;
 
 /// <summary>
-/// Body de PrintJobsEndpoints.Recover (P-080): recovery human-in-the-loop de una emisión
+/// Body de PrintJobsEndpoints.Recover: recovery human-in-the-loop de una emisión
 /// atascada.
 /// </summary>
 public sealed record ReceiptRecoveryBody(

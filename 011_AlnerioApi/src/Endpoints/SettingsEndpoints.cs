@@ -27,7 +27,7 @@ public static class SettingsEndpoints
             .WithTags("Settings")
             .RequireAuthorization();
 
-        // F3: single read for the shared System Settings drawer — restaurant identity (incl. tax number
+        // Single read for the shared System Settings drawer — restaurant identity (incl. tax number
         // for the receipt footer).
         group.MapGet("/tenant", async (ISender sender) =>
         {
@@ -233,7 +233,7 @@ public static class SettingsEndpoints
             return Results.Ok(ApiResponse<Application.Settings.DTOs.DepartmentDto>.Ok(result));
         }).WithName("UpdateDepartment");
 
-        // Department → printer routing (R13): assign (or clear) the per-department receipt &
+        // Department → printer routing: assign (or clear) the per-department receipt &
         // kitchen-slip printer; "also print a kitchen slip here" makes this department also emit a KOT.
         group.MapPut("/departments/{id:guid}/printer", async (Guid id, SetDepartmentPrinterRequest request, ISender sender) =>
         {
@@ -243,14 +243,14 @@ public static class SettingsEndpoints
             return Results.Ok(ApiResponse<Application.Settings.DTOs.DepartmentDto>.Ok(result));
         }).WithName("SetDepartmentPrinter");
 
-        // R23.3: department → separate unsent-items check before Pay (bypassed for a KOT-less pick-up).
+        // Department → separate unsent-items check before Pay (bypassed for a KOT-less pick-up).
         group.MapPut("/departments/{id:guid}/unsent-question", async (Guid id, SetDepartmentUnsentQuestionRequest request, ISender sender) =>
         {
             var result = await sender.Send(new SetDepartmentUnsentQuestionCommand(id, request.ConfirmUnsentBeforePay));
             return Results.Ok(ApiResponse<Application.Settings.DTOs.DepartmentDto>.Ok(result));
         }).WithName("SetDepartmentUnsentQuestion");
 
-        // R23.3: department-level PriceList/Menu override.
+        // Department-level PriceList/Menu override.
         group.MapPut("/departments/{id:guid}/pricing", async (Guid id, SetDepartmentPricingRequest request, ISender sender) =>
         {
             var result = await sender.Send(new SetDepartmentPricingCommand(id, request.PriceListId, request.MenuId));

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
-    // S18c — adds Payment.NoDrawerShiftId so the Y-report reclaim can book
+    // Adds Payment.NoDrawerShiftId so the Y-report reclaim can book
     // an already-settled tendered or refunded no-drawer Payment into the
     // closed shift through an additive claim column. NoDrawerShiftId is
     // reporting-only provenance on a no-drawer bucket.
@@ -29,7 +29,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
         /// </summary>
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // The pre-S18c partial index is superseded by the narrower
+            // The earlier partial index is superseded by the narrower
             // NoDrawerUnclaimed index below.
             migrationBuilder.DropIndex(
                 name: "IX_payments_NoDrawer",
@@ -82,7 +82,7 @@ namespace Alnerio.Infrastructure.Sqlite.Migrations
             // no index left depending on it, this rebuild avoids failing.
             migrationBuilder.DropColumn(name: "NoDrawerShiftId", table: "payments");
 
-            // This restores the broader pre-S18c partial index, which covers every no-drawer
+            // This restores the earlier, broader partial index, which covers every no-drawer
             // payment whether or not it was claimed.
             migrationBuilder.CreateIndex(
                 name: "IX_payments_NoDrawer",

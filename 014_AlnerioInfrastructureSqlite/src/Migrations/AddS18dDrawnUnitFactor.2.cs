@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
     /// <summary>
-    /// 新增 S18d 抽出成分單位換算係數欄位。
+    /// 新增抽出成分單位換算係數欄位。
     /// 變動範圍：PrintLayoutSetupDrawnTypes 新增 DrawnUnitFactor（decimal? 可空）。
     /// </summary>
     [DbContext(typeof(SqliteDbContext))]

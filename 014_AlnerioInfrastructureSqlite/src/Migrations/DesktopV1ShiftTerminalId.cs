@@ -9,7 +9,7 @@ using Alnerio.Infrastructure.Sqlite.Persistence;
 namespace Alnerio.Infrastructure.Sqlite.Migrations
 {
     /// <summary>
-    /// M3.2 Schritt 2 (separate): ergänzt <c>cash_movements.TerminalId</c> + Index.
+    /// Ergänzt <c>cash_movements.TerminalId</c> + Index (als eigene Migration).
     /// </summary>
     [DbContext(typeof(SqliteDbContext))]
     [Migration("20260421084504_DesktopV1ShiftTerminalId")]

@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 namespace Alnerio.Infrastructure.Sqlite.Persistence;
 
 /// <summary>
-/// The SQLite <see cref="IImportWriteFailureClassifier"/> (D832): it walks the
+/// The SQLite <see cref="IImportWriteFailureClassifier"/>: it walks the
 /// exception chain for a <see cref="SqliteException"/> and classifies its
 /// <c>SQLITE_BUSY</c> / <c>SQLITE_CONSTRAINT</c>.
 /// </summary>

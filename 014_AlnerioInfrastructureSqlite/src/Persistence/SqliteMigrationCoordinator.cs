@@ -5,7 +5,7 @@ namespace Alnerio.Infrastructure.Sqlite.Persistence;
 
 /// <summary>
 /// How long SQLite migration coordination waits for the cross-process lock and
-/// how it treats a leftover <c>__EFMigrationsLock</c> row (D839).
+/// how it treats a leftover <c>__EFMigrationsLock</c> row.
 /// </summary>
 /// <remarks>
 /// Three knobs, so the dev-box proof needs no wall-clock wait and a pathological
@@ -32,7 +32,7 @@ public sealed record SqliteMigrationLockOptions
 
 /// <summary>
 /// Cross-process, cross-startup coordination for SQLite's non-transactional
-/// migrations (D839). <c>MigrateAsync</c> cannot take SQLite's native write lock
+/// migrations. <c>MigrateAsync</c> cannot take SQLite's native write lock
 /// (PRAGMA foreign_keys=0 / journal_mode are connection-global), so EF's
 /// "__EFMigrationsLock" row is the only write lock — and a startup that dies
 /// between the lock insert and its delete strands it, leaving the next startup
@@ -255,7 +255,7 @@ public static class SqliteMigrationCoordinator
 }
 
 /// <summary>
-/// The cross-process migration lock FILE (D839): one exclusive, delete-on-dispose
+/// The cross-process migration lock FILE: one exclusive, delete-on-dispose
 /// host marker per database. A second process waiting on the same lock sees
 /// the file busy and waits WITHOUT touching the db — that, not SQLite locking, is
 /// the cross-process safeguard.

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Alnerio.Infrastructure.Sqlite.Persistence;
 
 /// <summary>
-/// SQLite implementation of <see cref="IReceiptIssuanceCollisionDetector"/> (D821).
+/// SQLite implementation of <see cref="IReceiptIssuanceCollisionDetector"/>.
 /// An issuance ledger row saved under an existing logical key is a dedup win;
 /// under a new key but an existing (ticket, revision) pair, a revision loss.
 /// The busy signal stays the provider-agnostic <see cref="IDatabaseBusyDetector"/>.

@@ -52,8 +52,7 @@ public sealed class ExportProductsQueryHandler : IRequestHandler<ExportProductsQ
             .OrderBy(p => p.CreatedAt)
             .ToListAsync(ct);
 
-        // Category names without relying on Product.Category (enum type —
-        // quirk #17).
+        // Category names without relying on Product.Category (enum type).
         var categoryIds = products.Where(p => p.CategoryId.HasValue)
             .Select(p => p.CategoryId!.Value).Distinct().ToList();
         // Name lookup covers only categories referenced by the loaded products, in one query. With

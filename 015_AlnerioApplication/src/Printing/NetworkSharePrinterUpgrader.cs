@@ -8,8 +8,8 @@ using Microsoft.Extensions.Logging;
 namespace Alnerio.Application.Printing;
 
 /// <summary>
-/// Finds active printers saved as a network share, which this version refuses (D205), logs them,
-/// and notifies each tenant's managers once per tenant (see <see cref="PrinterHostUpgrader"/>, D99).
+/// Finds active printers saved as a network share, which this version refuses, logs them,
+/// and notifies each tenant's managers once per tenant (see <see cref="PrinterHostUpgrader"/>).
 /// </summary>
 public static class NetworkSharePrinterUpgrader
 {

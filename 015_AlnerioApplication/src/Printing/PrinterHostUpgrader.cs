@@ -2,7 +2,7 @@ using Alnerio.Devices.Abstractions;
 
 namespace Alnerio.Application.Printing;
 
-/// Works out where a printer whose host id no longer addresses anything belongs (D99).
+/// Works out where a printer whose host id no longer addresses anything belongs.
 public static class PrinterHostUpgrader
 {
     /// True when <paramref name="hostId"/> is neither the server's host nor a terminal's.

@@ -2,7 +2,7 @@ using Alnerio.Domain.Printing.Entities;
 
 namespace Alnerio.Application.Printing;
 
-/// Joins printer names for messages that mention more than one printer (D234).
+/// Joins printer names for messages that mention more than one printer.
 public static class PrinterNames
 {
     /// Between names in a joined list.

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Migrations.Tenant
 {
     /// <summary>
-    /// S18c-Lane-Schema. This is the schema-only migration for the S18c lane. It adds the
+    /// This is a schema-only migration. It adds the
     /// denormalized current-sales columns on tickets and their indexes. It also adds the
     /// tenant_settings.RefundReasonRequired column.
     ///
@@ -32,7 +32,7 @@ namespace Alnerio.Infrastructure.Migrations.Tenant
         /// </summary>
         protected override void Up(MigrationBuilder migrationBuilder)
         {
-            // The S17 changed-sales index is dropped. The stored SalesChanged flag and its
+            // The earlier changed-sales index is dropped. The stored SalesChanged flag and its
             // filtered BranchId index below supersede it.
             migrationBuilder.DropIndex(
                 name: "IX_tickets_ChangedSales",
@@ -124,7 +124,7 @@ namespace Alnerio.Infrastructure.Migrations.Tenant
                 name: "RefundReasonRequired",
                 table: "tenant_settings");
 
-            // Restore the S17 changed-sales index.
+            // Restore the earlier changed-sales index.
             migrationBuilder.CreateIndex(
                 name: "IX_tickets_ChangedSales",
                 table: "tickets",

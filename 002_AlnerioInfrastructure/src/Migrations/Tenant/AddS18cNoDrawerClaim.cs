@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Alnerio.Infrastructure.Migrations.Tenant
 {
     /// <summary>
-    /// S18c (no-drawer claim). Adds the <c>Payment.NoDrawerShiftId</c> claim column,
+    /// The no-drawer claim. Adds the <c>Payment.NoDrawerShiftId</c> claim column,
     /// replaces the index <c>IX_payments_NoDrawer</c> with the claim index <c>IX_payments_NoDrawerShiftId</c>
     /// (partial WHERE <c>"NoDrawerShiftId" IS NOT NULL</c>), and adds
     /// the unclaimed backlog index <c>IX_payments_NoDrawerUnclaimed</c>

@@ -7,7 +7,7 @@ using Alnerio.Domain.Common.Interfaces;
 /// describes (<c>ADR-010</c> D1.3 §5 — the reliable-queue contract). The
 /// projection drainer claims Pending rows, folds their payload, runs the effect
 /// port, and marks them Done — or parks them Failed with a reason. A row that
-/// never turns Done keeps its molecule OPEN (R4-16).
+/// never turns Done keeps its molecule OPEN.
 /// </summary>
 public class DeferredEvent : Entity, ITenantScoped
 {

@@ -14,7 +14,7 @@ public class Notification : Entity, ITenantScoped
     public string Severity { get; set; } = "info";
     public bool IsRead { get; set; }
     public DateTime CreatedAt { get; set; }
-    /// <summary>Producing feature slice (ADR-008 D6, bootstrap slice DoD "Rule notifications").</summary>
+    /// <summary>Producing feature slice (ADR-008 D6).</summary>
     public string? Source { get; set; }
 
     /// <summary>

@@ -30,7 +30,7 @@ public class TillWriteKey : Entity, ITenantScoped
     /// <summary>SHA-256 hex of the accepted request — the replay-vs-conflict test.</summary>
     public string RequestHash { get; private set; } = string.Empty;
 
-    /// <summary>The REST-PAY row the key produced (repointed to the pay — QA-GATE #3).</summary>
+    /// <summary>The REST-PAY row the key produced (repointed to the pay).</summary>
     public Guid ResultId { get; private set; }
 
     public DateTime CreatedAt { get; private set; }
@@ -46,7 +46,7 @@ public class TillWriteKey : Entity, ITenantScoped
         // EF Core only (ADR-007 Consequences).
     }
 
-    /// <summary>Rebinds the key to the replacement a COVER created (QA-GATE #3).</summary>
+    /// <summary>Rebinds the key to the replacement a COVER created.</summary>
     public void RebindResult(Guid resultId) => ResultId = resultId;
 
     public static TillWriteKey Create(

@@ -4,7 +4,7 @@ namespace Alnerio.Domain.Identity.Entities;
 
 /// <summary>
 /// A physical branch of the tenant. Tables and shifts are scoped to a branch.
-/// Kept deliberately small in Phase 1 (id/name/isDefault); fuller fields arrive with inventory.
+/// Kept deliberately small (id/name/isDefault); fuller fields arrive with inventory.
 /// </summary>
 public class Branch : Entity
 {

@@ -39,7 +39,7 @@ public static class InventoryDomainService
     }
 
     /// <summary>
-    /// PA4 fallback ordering when <see cref="Entities.BranchSettings.BatchSelectionStrategy"/>
+    /// Fallback ordering when <see cref="Entities.BranchSettings.BatchSelectionStrategy"/>
     /// is <c>FEFO</c>. Mirrors <see cref="SelectBatchesFifo"/> structure but orders by expiry
     /// first, with CreatedAt as a tiebreaker. Non-expiring / null-expiry batches fall to the
     /// end (treated as <see cref="DateTime.MaxValue"/> for ordering).

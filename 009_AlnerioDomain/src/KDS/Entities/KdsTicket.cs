@@ -11,7 +11,7 @@ public class KdsTicket : Entity, ITenantScoped
     public Guid StationId { get; private set; }
     public Guid TicketId { get; private set; }
     public int TicketNumber { get; private set; }
-    // Sequence-specific branch-canonical display number (Increment 2). Pure manifestation of
+    // Sequence-specific branch-canonical display number. Pure manifestation of
     // Ticket.DisplayNumber; maintained at split/move via MoveToTicket.
     public string DisplayNumber { get; private set; } = string.Empty;
     public KdsTicketState State { get; private set; }
@@ -50,7 +50,7 @@ public class KdsTicket : Entity, ITenantScoped
         string? entityTypeName = null,
         string? entityName = null,
         Guid? id = null,
-        // Branch-canonical display number from the owning OrderTicket (Increment 2).
+        // Branch-canonical display number from the owning OrderTicket.
         // Optional so the v4 singleton path can pass none → DisplayNumber stays empty.
         string? displayNumber = null)
     {
@@ -75,7 +75,7 @@ public class KdsTicket : Entity, ITenantScoped
         return ticket;
     }
 
-    // Re-points a ticket at its owning OrderTicket (Increment 2).
+    // Re-points a ticket at its owning OrderTicket.
     public void MoveToTicket(Guid ticketId, int ticketNumber, string? displayNumber)
     {
         TicketId = ticketId;

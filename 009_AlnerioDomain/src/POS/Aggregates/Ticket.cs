@@ -834,7 +834,7 @@ public class Ticket : AggregateRoot, ITenantScoped
     }
 
     /// <summary>
-    /// Void a ticket entirely. OD-T21.
+    /// Void a ticket entirely.
     /// Rejected when the payments on it sum above zero (payments must be refunded before
     /// voiding), when no reason is given, and when the ticket is already voided. Resets
     /// subtotal/totals to zero.
@@ -894,7 +894,7 @@ public class Ticket : AggregateRoot, ITenantScoped
 
     /// <summary>
     /// Reopen a previously closed (paid) ticket so the cashier can add more orders.
-    /// OD-T22. A reason is required for the audit trail — who, when, why.
+    /// A reason is required for the audit trail — who, when, why.
     /// </summary>
     public void Reopen(string reason, Guid userId)
     {

@@ -5,7 +5,7 @@ namespace Alnerio.Domain.POS.Services;
 /// <summary>
 /// Projeção de aceite sob as políticas de entrada do TicketType (TD-014): devolve os nomes
 /// externos dos campos obrigatórios ausentes no carrinho, contra o snapshot congelado em
-/// <see cref="Ticket"/>. Fonte única do check compartilhado pelo fechamento (F3.1).
+/// <see cref="Ticket"/>. Fonte única do check compartilhado pelo fechamento.
 /// </summary>
 public static class TicketTypeRequirementChecker
 {

@@ -6,7 +6,7 @@ namespace Alnerio.Domain.Printing.Issuance;
 /// <summary>
 /// One receipt document — an original, a correction, a standalone copy, a pre-bill,
 /// a void receipt, a return, a refund, or a reprint — recorded once and kept
-/// (spec §2, §4.3; G3).
+/// (spec §2, §4.3).
 ///
 /// <para>
 /// Every issuance says what it was created for. A nullable source link is still a
@@ -34,7 +34,7 @@ public class ReceiptIssuance : Entity, ITenantScoped
     /// </summary>
     public const int DocumentKeyMaxLength = 64;
     public const int DedupKeyMaxLength = 80;
-    /// <summary>H4: receipt snapshot schema epoch.</summary>
+    /// <summary>Receipt snapshot schema epoch.</summary>
     public const int CurrentSnapshotVersion = 1;
 
     /// <summary>
@@ -48,7 +48,7 @@ public class ReceiptIssuance : Entity, ITenantScoped
     public int Revision { get; private set; }
     /// <summary>
     /// The lane-generated fiscal identifier. Assigned when the identifier is acquired,
-    /// never sequentially by the coordinator (G1). Null until then, and for a receipt
+    /// never sequentially by the coordinator. Null until then, and for a receipt
     /// that types none.
     /// </summary>
     public Guid? DocumentId { get; private set; }
@@ -76,7 +76,7 @@ public class ReceiptIssuance : Entity, ITenantScoped
     /// <summary>For a Copy only: which part of the ticket it covers (§12, §10.5).</summary>
     public string? CopyScope { get; private set; }
     /// <summary>
-    /// The copy's own content id (H1/§12). Differs from the original's when a tax map
+    /// The copy's own content id (§12). Differs from the original's when a tax map
     /// fans one ticket into several copies with different content at the same moment.
     /// </summary>
     public string? CopyContent { get; private set; }
@@ -109,17 +109,17 @@ public class ReceiptIssuance : Entity, ITenantScoped
     /// </summary>
     public int DispatchGeneration { get; private set; } = 1;
 
-    /// H2/P10: optimistic version for terminal finalize/resolve.
+    /// Optimistic version for terminal finalize/resolve.
     public int StateVersion { get; private set; }
-    /// H2/P10: when delivery state left Pending (null = still Pending).
+    /// When delivery state left Pending (null = still Pending).
     public DateTime? DeliveryFinalizedAt { get; private set; }
-    /// H2/P10: job outcome tallies at finalize.
+    /// Job outcome tallies at finalize.
     public int? FinalJobsCompleted { get; private set; }
     public int? FinalJobsFailed { get; private set; }
     public int? FinalJobsSuperseded { get; private set; }
-    /// H2/P10: when the delivery state was last updated.
+    /// When the delivery state was last updated.
     public DateTime? DeliveryUpdatedAt { get; private set; }
-    /// H2/P10: user who finalized or resolved delivery.
+    /// User who finalized or resolved delivery.
     public Guid? ResolvedByUserId { get; private set; }
 
     /// <summary>How many jobs were recorded for this issuance.</summary>
@@ -128,7 +128,7 @@ public class ReceiptIssuance : Entity, ITenantScoped
 
     public bool DuplicatePossible { get; private set; }
 
-    /// <summary>H2: content-derived recovery identity.</summary>
+    /// <summary>Content-derived recovery identity.</summary>
     public string? LastRecoveryKey { get; private set; }
 
     // EF materialization only.
@@ -203,7 +203,7 @@ public static class ReceiptIssuanceKinds
     /// <summary>Supersedes an earlier issuance (§10.2).</summary>
     public const string Correction = "Correction";
 
-    /// <summary>A standalone copy; never "reprints" the original issuance (§10.5; G3).</summary>
+    /// <summary>A standalone copy; never "reprints" the original issuance (§10.5).</summary>
     public const string Copy = "Copy";
 
     public const string PreBill = "PreBill";

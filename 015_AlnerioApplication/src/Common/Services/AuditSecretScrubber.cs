@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace Alnerio.Application.Common.Services;
 
 /// <summary>
-/// Redacts <i>credential-bearing</i> audit payloads at rest (D731/D872).
+/// Redacts <i>credential-bearing</i> audit payloads at rest.
 ///
 /// <para>
 /// The sweep walks the audit log in id order, in batches, and rewrites every

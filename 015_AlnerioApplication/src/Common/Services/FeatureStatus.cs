@@ -10,7 +10,7 @@ namespace Alnerio.Application.Common.Services;
 /// the current tenant, or when the licence grants it.
 ///
 /// <para>
-/// <b>The cache is keyed by TENANT</b> (D867): the backend is reached by any
+/// <b>The cache is keyed by TENANT</b>: the backend is reached by any
 /// number of tenants at once, and an undiscriminated answer there would let one
 /// tenant's flags serve another. One TTL, no flush hook.
 /// </para>
@@ -38,7 +38,7 @@ public sealed class FeatureStatus : IFeatureStatus
 
     public async Task<bool> IsOnAsync(string feature, CancellationToken ct)
     {
-        // D867: the cache is tenant-scoped because this backend serves many.
+        // The cache is tenant-scoped because this backend serves many.
         var tenantId = _tenant.TenantId;
         // The key comes from FeatureFlagCache.Key, so the cache entry is tied to one tenant and is
         // never shared between tenants.

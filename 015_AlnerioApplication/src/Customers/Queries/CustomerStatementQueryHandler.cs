@@ -44,12 +44,12 @@ public class CustomerStatementQueryHandler
             ?? throw new NotFoundException("Customer", request.CustomerId);
 
         // The statement's date filter (and opening balance) use the *business
-        // day* (SCOPE-2026-10 §B2), not the UTC calendar boundary.
+        // day*, not the UTC calendar boundary.
         var (from, to) = (await _calendar.GetAsync(ct))
             .RangeUtc(request.FromDate, request.ToDate);
 
         // Opening balance = 0 when no `from`; otherwise the latest balance
-        // strictly before `from` (SCOPE-2026-07 §4.2 E2 - a single query
+        // strictly before `from` (a single query
         // instead of loading the whole earlier history).
         long openingBalance = 0;
         if (from.HasValue)

@@ -11,7 +11,7 @@ namespace Alnerio.Application.Devices.Commands;
 /// <paramref name="Action"/> is <c>TestPrint</c> or <c>DrawerPulse</c>.
 /// The handler asks whichever till app owns that device to perform the test and waits for the result.
 ///
-/// Phase 1 only supports DeviceType=Printer.
+/// Only DeviceType=Printer is supported.
 /// </summary>
 public sealed record TestDeviceCommand(Guid DeviceId, string DeviceType, string Action)
     : IRequest<DeviceTestResult>, IRequirePermission, IAuditableCommand
@@ -35,7 +35,7 @@ public sealed class TestDeviceCommandValidator : FluentValidation.AbstractValida
     public TestDeviceCommandValidator()
     {
         RuleFor(x => x.DeviceId).NotEmpty();
-        // Phase 1 accepts only the exact, case-sensitive string "Printer", matching the handler's
+        // Only the exact, case-sensitive string "Printer" is accepted, matching the handler's
         // own check.
         RuleFor(x => x.DeviceType)
             .Must(t => t == "Printer")

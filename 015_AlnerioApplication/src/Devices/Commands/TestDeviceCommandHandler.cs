@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Alnerio.Application.Devices.Commands;
 
 /// <summary>
-/// Runs a Phase-1 device test. Phase 1 only supports DeviceType=Printer.
+/// Runs a device test. Only DeviceType=Printer is supported.
 /// The printer is read from the tenant database. The test itself is sent through the
 /// registry to the till app that hosts the printer.
 /// </summary>
@@ -23,7 +23,7 @@ public sealed class TestDeviceCommandHandler(
     /// </summary>
     public async Task<DeviceTestResult> Handle(TestDeviceCommand req, CancellationToken ct)
     {
-        // Phase 1: printer-only.
+        // Printer-only.
         if (req.DeviceType != "Printer")
             throw new InvalidOperationException($"Phase 1 only supports DeviceType=Printer; got {req.DeviceType}");
 

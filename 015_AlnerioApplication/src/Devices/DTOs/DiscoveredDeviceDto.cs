@@ -3,7 +3,7 @@ namespace Alnerio.Application.Devices.DTOs;
 /// <summary>
 /// Slim projection of a single host-side discovery candidate, carried on the
 /// <c>host-discovered</c> binding (<see cref="HostDiscoveredDto"/>) — formerly the HTTP payload
-/// from <c>POST /host/discovered</c>, whose route+body now ride the WS pipe (Decision 68b F2).
+/// from <c>POST /host/discovered</c>, whose route+body now ride the WS pipe.
 /// Wire-stable with the agent's <c>DeviceConnection</c> JSON shape:
 /// <c>{ ProbedKind, ConnectionKind, ConnectionTarget, VendorName, ModelName, Hints }</c>.
 ///
@@ -25,7 +25,7 @@ namespace Alnerio.Application.Devices.DTOs;
 /// hints (USB vendorId/productId, printer firmware version, scanner family) without forcing
 /// a schema migration.
 ///
-/// The published snapshot's TTL and emptiness are the cloud's now ([D29], 2026-05-30): it resets the TTL on
+/// The published snapshot's TTL and emptiness are the cloud's now (since 2026-05-30): it resets the TTL on
 /// its publish interval (≈ the agent's 60s, overridable in dev), stamping the absolute
 /// <c>ExpiresAt</c>, and SUPPRESSES the publish when there are no candidates or the scan is
 /// still running; the device-registry's existing knownPrinterDtos path covers "always visible

@@ -7,7 +7,7 @@ namespace Alnerio.Application.Devices.DTOs;
 /// identifier (the same value the agent sends in <c>X-Alnerio-Host-Id</c>); Manage-Printer
 /// uses it to scope the rendered discovery section to the cards on this host.
 ///
-/// Empty Devices list = host hasn't published or its cached discovery is STALE ([D29]
+/// Empty Devices list = host hasn't published or its cached discovery is STALE (since
 /// 2026-05-30 — the cloud dropped the <c>HostDiscovered.IsStale</c> flag; the cloud now
 /// withholds stale/empty snapshots at the publish choke-point, so staleness is just a
 /// missing or past-<c>ExpiresAt</c> snapshot) — the Manage-Printer dialog hides the

@@ -49,7 +49,7 @@ namespace Alnerio.Application.Devices.DTOs;
 /// </param>
 /// <param name="ActivePrinterCount">
 /// How many of the host's <see cref="RegisteredPrinterCount"/> printers are ON the host (receiving
-/// Listener ON/OFF — Decision 69, per-printer only). The register is a SUPERSET of the ON set and
+/// Listener ON/OFF, per-printer only). The register is a SUPERSET of the ON set and
 /// has no other per-printer flag, so the ON subset is derived at query time: the count of
 /// registered printers this host has heartbeaten within
 /// <see cref="Alnerio.Application.Sync.Services.IHostDeviceRegistry"/>'s TTL (the host's

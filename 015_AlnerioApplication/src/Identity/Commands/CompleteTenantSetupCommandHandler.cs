@@ -19,7 +19,7 @@ using System.Text.Json;
 namespace Alnerio.Application.Identity.Commands;
 
 /// <summary>
-/// BG1-10 — one-shot finish of guided shop setup. Runs inside a
+/// One-shot finish of guided shop setup. Runs inside a
 /// transaction, asserting the tenant's IsSetupComplete flag is still
 /// false in the WHERE clause so a concurrent call from a second device
 /// can't rewrite the row. Every business-type-specific seeder runs
@@ -188,7 +188,7 @@ public class CompleteTenantSetupCommandHandler
         var settings = await _db.TenantSettings
             .FirstAsync(s => s.TenantId == tenantId, ct);
 
-        // BG1-16 / P1/P3: form values are UI-language-derived, so the
+        // Form values are UI-language-derived, so the
         // wizard's English and Arabic halves ride explicitly — a missing
         // half stores null instead of mislabeling the other language.
         settings.Update(

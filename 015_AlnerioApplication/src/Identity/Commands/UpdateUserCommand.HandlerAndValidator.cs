@@ -85,8 +85,8 @@ public class UpdateUserCommandHandler : IRequestHandler<UpdateUserCommand, UserD
 
         user.Update(request.FullName, request.BranchId, permissions, startupScreen);
 
-        // Feature 038 — reconcile department assignments when the payload
-        // carries the optional collection (preserves the 037 contract: omit
+        // Reconcile department assignments when the payload
+        // carries the optional collection (preserves the existing contract: omit
         // → unchanged).
         if (request.DepartmentIdsProvided)
         {

@@ -62,8 +62,7 @@ public static class AuditPayloadReferences
         ["drawerTerminalId"] = "terminal",
         ["departmentId"] = "department",
         ["departmentIds"] = "department",
-        // Widened with feature 125 per parent contract (R2/R3/R12/R18): the template
-        // admin audits two Department references; the generic-command switch below
+        // The template admin audits two Department references; the generic-command switch below
         // cannot see inside TemplateEditor's TemplateChanged envelope payload, so the
         // audited properties must be named explicitly.
         ["defaultDepartmentId"] = "department",
@@ -82,13 +81,12 @@ public static class AuditPayloadReferences
         ["entityInstanceId"] = "entity",
         ["targetEntityInstanceId"] = "entity",
         ["entityTypeId"] = "entityType",
-        // Widened with feature 117 per parent contract (R2/R3/R12): EntityTypeValidationRuleSet
+        // EntityTypeValidationRuleSet
         // audits two references of kind "entityType" under this name, and the generic-command
         // switch below cannot see inside the EntityAdmin envelope payload.
         ["stationEntityTypeId"] = "entityType",
         ["requiredEntityTypeIds"] = "entityType",
-        // Widened with feature 120 claim #18 per the parent contract: the 8F
-        // deletion/print/payment audits name these properties explicitly, because
+        // The ticket deletion/print/payment audits name these properties explicitly, because
         // the generic-command switch below cannot see inside the TicketCommand
         // envelope payload.
         ["ticketNumeratorId"] = "ticketNumerator",
@@ -100,7 +98,6 @@ public static class AuditPayloadReferences
         ["batchStockId"] = "batch",
         ["serialNumberRecordId"] = "serial",
         ["batchRecallId"] = "batchRecall",
-        // Feature 128 §D12.
         ["recallId"] = "batchRecall",
         ["rmaId"] = "rma",
         ["supplierId"] = "supplier",
@@ -118,7 +115,7 @@ public static class AuditPayloadReferences
         ["receiptPrinterId"] = "printer",
         ["fallbackPrinterId"] = "printer",
         ["stationId"] = "kdsStation",
-        // Feature 102's EntityScreenAdmin envelopes (rule-action ledger): the shared
+        // EntityScreenAdmin envelopes (rule-action ledger): the shared
         // RuleActionHandler/TerminalAwareActionHandler/TableJoinHandler/
         // StatusTransitionHandler/TicketTimerHandler command payloads name their
         // audited references under these keys (entity-screens/README.md §4.2).
@@ -136,18 +133,15 @@ public static class AuditPayloadReferences
         ["entityScreenIds"] = "entityScreen",
         ["screenId"] = "entityScreen",
         ["entityInstanceIds"] = "entity",
-        // End: feature 102 §8 / R12.
-        // Widened with feature 127 per parent contract R1 (Task 0): the
-        // restore-defaults envelope names its branch set under a list key.
+        // The restore-defaults envelope names its branch set under a list key.
         ["restoreDailyBranchIds"] = "branch",
-        // Feature 103 (Task 0, R1/R2): the kitchen bell path names its
+        // The kitchen bell path names its
         // announcer under the command's own key, and CollapseKitchenRoutes
         // names its audited references under these two envelope keys (see
         // KindForProperty's CollapseKitchenRoutes special case below).
         ["deviceId"] = "printer",
         ["issuanceId"] = "receiptIssuance",
-        // Widened with feature 123 per parent contract (§1.5 step 6 / R17): a
-        // payment-graph command names its payment id nested inside a transition
+        // A payment-graph command names its payment id nested inside a transition
         // envelope (e.g. PaymentCaptured { payment: { paymentId } }) or a
         // profile-envelope key (BankTransferProfileChanged { paymentMethodId }),
         // and the customer-return command names its return id.
@@ -168,7 +162,7 @@ public static class AuditPayloadReferences
         ("InventoryItem", "inventoryItem"),
         ("KdsStation", "kdsStation"),
         // "KdsStation" already catches the Controller's KDS-management commands; the
-        // scale-facade controller has its own needle (feature 101 Task 7, §17.2).
+        // scale-facade controller has its own needle.
         ("ScaleBarcodeRule", "scaleBarcodeRule"),
         ("PrintDocument", "printDocument"),
         ("PriceList", "priceList"),
@@ -230,7 +224,7 @@ public static class AuditPayloadReferences
     }
 
     /// <summary>
-    /// §9 flat-payload note (feature 103): exposed so the service can decide which
+    /// Exposed so the service can decide which
     /// FLAT payload properties are worth a closed-set table gating-set lookup —
     /// without it every string-GUID-valued property in every flat payload would
     /// trigger a query.
@@ -241,7 +235,7 @@ public static class AuditPayloadReferences
         // rules below, so "productId" stays "product" even inside a StockCount command.
         if (KindByProperty.TryGetValue(propertyName, out var exactKind))
             return exactKind;
-        // CollapseKitchenRoutes (feature 103 Task 0, R2): the payload names its
+        // CollapseKitchenRoutes: the payload names its
         // retained and released printers under "kept" and "dropped" (not the
         // generic "id"/"orderedIds" keys below) — scoped to exactly that action,
         // not a blanket name-keyed rule.
@@ -317,7 +311,7 @@ public static class AuditPayloadReferences
 
                     // Sibling `kind` (resource list rows): the page's resources are
                     // a mix of kinds, so the page row's own `kind` names `id`.
-                    // String-equals parse (feature 103): extend KindByRowKind, not
+                    // String-equals parse: extend KindByRowKind, not
                     // this mapping, when a new row kind needs auditing.
                     var childKindOverride = siblingKind is not null
                         && child.Name.Equals("id", StringComparison.OrdinalIgnoreCase)

@@ -13,8 +13,8 @@ public record PairingContextDto(Guid TenantId, Guid BranchId);
 
 /// <summary>
 /// Resolves the single Active tenant + its default active branch so the
-/// gateway can be paired with ZERO manual input (impliment.md §2.4.3
-/// non-negotiable). <c>IAnonymousRequest</c>: the operator has no session yet.
+/// gateway can be paired with ZERO manual input
+/// (non-negotiable). <c>IAnonymousRequest</c>: the operator has no session yet.
 /// </summary>
 public record GetPairingContextQuery : IRequest<PairingContextDto>, IAnonymousRequest;
 
@@ -43,8 +43,8 @@ public class GetPairingContextQueryHandler : IRequestHandler<GetPairingContextQu
 }
 
 /// <summary>
-/// Shared "only-active-tenant → its default branch" resolution (impliment.md
-/// §2.4.1, LOCKED: pure well-known-URL pairing, NO pairing UI — the Gateway
+/// Shared "only-active-tenant → its default branch" resolution (LOCKED:
+/// pure well-known-URL pairing, NO pairing UI — the Gateway
 /// auto-discovers on boot). Used by the anonymous query
 /// (<see cref="GetPairingContextQueryHandler"/>) AND the anonymous
 /// pre-auth Web POS manifest endpoint that synthesizes the

@@ -6,8 +6,8 @@ using Microsoft.EntityFrameworkCore;
 namespace Alnerio.Application.Identity.Services;
 
 /// <summary>
-/// PR-09 — Issues the tenant auth session tokens (short JWT + refresh) supporting profile
-/// switching. Terminal-model Pass 1: the device assertion is gone (pairing → POST /terminal/bootstrap).
+/// Issues the tenant auth session tokens (short JWT + refresh) supporting profile
+/// switching. In the terminal model the device assertion is gone (pairing → POST /terminal/bootstrap).
 /// Token issuance is shared by three interactive paths: login
 /// under a chosen/defaulted branch, explicit SwitchBranch, and refresh (which rotates BOTH access
 /// and refresh, bound to the user's CURRENT profile branch — a branch change therefore lands on
@@ -53,7 +53,7 @@ public sealed class TenantAuthService
 
     public Task<AuthResponse> IssueTenantTokensAsync(
         UserIdentity user, Guid tenantId, CancellationToken ct,
-        // PR-06 — terminal context. null for a user session.
+        // Terminal context. null for a user session.
         Guid? terminalId = null, Guid? boundPrinterId = null)
         => IssueAsync(user, tenantId, rotating: null, ct, terminalId, boundPrinterId);
 
@@ -70,7 +70,7 @@ public sealed class TenantAuthService
         var cs = await _connectionResolver.ResolveAsync(tenantId, ct);
         await using var tenantDb = _tenantDbFactory.Create(cs);
 
-        // Terminal-model Pass 1 (PR-10): the branch is the device's — sale tokens come from
+        // Terminal model: the branch is the device's — sale tokens come from
         // POST /terminal/bootstrap now, so the per-profile branch/role setup (UserBranch,
         // last-used, default-role override) is gone from this path.
         var profile = await tenantDb.UserProfiles.AsNoTracking()
@@ -154,7 +154,7 @@ public sealed class TenantAuthService
             // Pruning runs only for new sessions. A rotation keeps its row and so never changes
             // the count.
             sessionId = Guid.NewGuid();
-            // PR-16 — prune this user's sessions before adding: drop revoked/expired rows and
+            // Prune this user's sessions before adding: drop revoked/expired rows and
             // cap the total (incl. the new one). Bounds the append-only table; auth-side cost
             // only (no RLS concern).
             await PruneSessionsAsync(user.Id, tenantId, now, ct);
@@ -187,7 +187,7 @@ public sealed class TenantAuthService
             TerminalRevoked: terminalRevoked, TerminalIsPrintHost: terminalIsPrintHost);
     }
 
-    /// <summary>PR-16 — mark one session revoked (logout). Scoped to the owning user so a
+    /// <summary>Mark one session revoked (logout). Scoped to the owning user so a
     /// session id can't be killed cross-user. Already-revoked/unknown ids are a no-op.</summary>
     public async Task EndSessionAsync(Guid userId, Guid sessionId, CancellationToken ct)
     {
@@ -199,7 +199,7 @@ public sealed class TenantAuthService
             .ExecuteUpdateAsync(set => set.SetProperty(x => x.RevokedAt, now), ct);
     }
 
-    /// <summary>PR-16 — per-user session hygiene. Delete rows that are revoked or expired
+    /// <summary>Per-user session hygiene. Delete rows that are revoked or expired
     /// (can never authenticate again), then enforce a per-(user, tenant) cap of 20 sessions by
     /// dropping the oldest. Called on every new token issuance, so the in-scope table can't
     /// grow without bound. Cost is on the auth path only — token validation is untouched.</summary>

@@ -111,7 +111,7 @@ public static class TenantInitializer
         // on-load backfill doesn't re-run them on this fresh tenant.
         await SystemRolesUpgrader.MarkSeededBackfillsAsync(db, tenantId, ct);
 
-        // 19. Mark the already-shipped W6 data backfills as applied (same reasoning):
+        // 19. Mark the already-shipped data backfills as applied (same reasoning):
         // a fresh tenant is created with those corrections already seeded.
         await MarkSeededW6BackfillsAsync(db, tenantId, ct);
 
@@ -123,7 +123,7 @@ public static class TenantInitializer
 
     /// <summary>
     /// Looks up <see cref="TenantMetadata"/> (change tracker first, then the database) and
-    /// records every W6 data-backfill key as applied.
+    /// records every data-backfill key as applied.
     /// </summary>
     private static async Task MarkSeededW6BackfillsAsync(ITenantDbContext db, Guid tenantId, CancellationToken ct)
     {
@@ -139,7 +139,7 @@ public static class TenantInitializer
             return;
         }
 
-        // Stamping every key means the one-shot W6 backfills treat this tenant as already
+        // Stamping every key means the one-shot data backfills treat this tenant as already
         // corrected. The seed methods above already produce the corrected data, so a later run
         // would act on it a second time.
         foreach (var key in SeededW6Backfills)
@@ -607,12 +607,12 @@ public static class TenantInitializer
     }
 
     // =========================================================================
-    // W6 data backfills — named, one-shot, marked-applied.
+    // Data backfills — named, one-shot, marked-applied.
     // =========================================================================
     //
     // Every key below is stamped as applied for a fresh tenant by MarkSeededW6BackfillsAsync.
 
-    /// <summary>The full set of W6 backfill keys a fresh tenant is stamped with as applied.</summary>
+    /// <summary>The full set of data-backfill keys a fresh tenant is stamped with as applied.</summary>
     public static readonly string[] SeededW6Backfills =
     {
         "rules.system-keys-v1",

@@ -56,7 +56,7 @@ public static class UserDepartmentAssignment
     /// ones unlinked, already-selected ones left untouched. An empty collection
     /// clears every assignment — create has always treated "no departments
     /// supplied" as "unassigned", so edit matches rather than silently keeping
-    /// a department the edit form no longer shows (B1.6).
+    /// a department the edit form no longer shows.
     ///
     /// <para>
     /// Removal is a hard delete by design: <see cref="UserDepartment"/> has no

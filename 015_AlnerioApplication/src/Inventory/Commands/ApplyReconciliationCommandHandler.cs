@@ -90,7 +90,7 @@ public class ApplyReconciliationCommandHandler : IRequestHandler<ApplyReconcilia
             .Where(u => baseUomIds.Contains(u.Id))
             .ToDictionaryAsync(u => u.Id, ct);
 
-        // S1.3 — slice the count variance across the item's batch lots. Non-batch items never
+        // Slice the count variance across the item's batch lots. Non-batch items never
         // read or write BatchStock.
         var batchItemIds = itemsById.Values
             .Where(BatchLedger.KeepsBatches).Select(i => i.Id).ToList();
@@ -106,7 +106,7 @@ public class ApplyReconciliationCommandHandler : IRequestHandler<ApplyReconcilia
                     .ToListAsync(ct))
                 .ToLookup(b => (b.StoreId, b.InventoryItemId));
 
-        // S1.4 — serial-tracked items: preload the named serial records per store.
+        // Serial-tracked items: preload the named serial records per store.
         var serialItemIds = itemsById.Values
             .Where(i => i.TrackingMode == "Serial").Select(i => i.Id).ToList();
         var serialsByStore = new Dictionary<Guid, List<SerialNumberRecord>>();

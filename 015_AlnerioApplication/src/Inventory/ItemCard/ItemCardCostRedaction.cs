@@ -2,7 +2,7 @@ namespace Alnerio.Application.Inventory.ItemCard;
 
 /// <summary>
 /// Redacts the cost columns of an assembled card for a caller that lacks CanViewCost,
-/// at ANY projection (F7). Applied to the header's CurrentAverageCost and to every
+/// at ANY projection. Applied to the header's CurrentAverageCost and to every
 /// per-line UnitCost — so the on-screen grid, the PDF, the Excel and the share all
 /// read the same "not authorized" position instead of only the grid being honest
 /// (BR-007-11; NFR CON-001/005).

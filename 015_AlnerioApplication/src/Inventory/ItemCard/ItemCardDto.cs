@@ -5,9 +5,9 @@ namespace Alnerio.Application.Inventory.ItemCard;
 /// <summary>
 /// The assembled Item Card — header, per-location split, ledger integrity check and
 /// the paginated ledger. One value flows into every projection (on-screen, PDF,
-/// Excel, share), so totals cannot disagree with the lines (F9). Dates are in the
-/// BRANCH timezone, not culture time (F10). Cost is redacted by
-/// <see cref="ItemCardCostRedaction"/> when the caller lacks CanViewCost (F7).
+/// Excel, share), so totals cannot disagree with the lines. Dates are in the
+/// BRANCH timezone, not culture time. Cost is redacted by
+/// <see cref="ItemCardCostRedaction"/> when the caller lacks CanViewCost.
 /// </summary>
 public sealed record ItemCardDto(
     ItemCardItemDto Item,
@@ -27,6 +27,6 @@ public sealed record ItemCardDto(
     ItemCardLedgerCheckDto LedgerCheck,
     PagedResult<ItemCardLineDto> Lines,
     // The single location this card was filtered to, null when it covered the whole
-    // branch (F3).
+    // branch.
     Guid? StoreId = null,
     string? StoreName = null);

@@ -3,11 +3,11 @@ namespace Alnerio.Application.Inventory.ItemCard;
 /// <summary>
 /// The per-store ledger-integrity check: for every store of the branch, the stock
 /// ledger balance must equal the stock_level balance. Matches / Differs /
-/// NotEvaluated (BR-007-6); F6. Pure over its own inputs.
+/// NotEvaluated (BR-007-6). Pure over its own inputs.
 /// </summary>
 public static class ItemCardLedgerCheck
 {
-    /// <summary>NUMERIC(12,4) — exact equality is wrong once this sums many rows (BR-007-6, Q6).</summary>
+    /// <summary>NUMERIC(12,4) — exact equality is wrong once this sums many rows (BR-007-6).</summary>
     public const decimal Tolerance = 0.0001m;
 
     public static ItemCardLedgerCheckDto Evaluate(
@@ -51,7 +51,7 @@ public static class ItemCardLedgerCheck
                     StoreName: identity.StoreName);
             })
             .Where(d => Math.Abs(d.Difference) > Tolerance)
-            // K3: deterministic order — branch then store — so the breakdown never
+            // Deterministic order — branch then store — so the breakdown never
             // reshuffles between two refreshes of the same card and the drill-down
             // selection (S-07-05 / EC-07-06) is stable (BR-007-6f).
             .OrderBy(d => d.BranchName, StringComparer.Ordinal)

@@ -4,9 +4,9 @@ using Alnerio.Domain.Inventory.Entities;
 namespace Alnerio.Application.Inventory.Services;
 
 /// <summary>
-/// Micro-wave 9 — deterministic FIFO / FEFO batch selection.
+/// Deterministic FIFO / FEFO batch selection.
 ///
-/// PRONTO Q-PR1 resolution: this is a pure function over an already-loaded batch
+/// This is a pure function over an already-loaded batch
 /// list — no IO, no timestamps, no ambient state. Callers log the selected batch
 /// IDs and the running total in their handler results.
 ///
@@ -85,7 +85,7 @@ public static class BatchSelector
 
     /// <summary>
     /// Whether a batch can be sold: not expired, and (when a recall set is
-    /// supplied) not matching a recalled lot. Micro-wave 9.7.
+    /// supplied) not matching a recalled lot.
     /// </summary>
     public static bool IsSellable(BatchStock batch, DateOnly businessToday,
         IReadOnlySet<string>? recalledLots)

@@ -20,8 +20,8 @@ using Microsoft.Extensions.Logging;
 namespace Alnerio.Application.POS.Services;
 
 /// <summary>
-/// W6 §5: the single place a ticket becomes <c>Closed</c>. Two callers — the
-/// immediate full-payment close (8a) and the gateway-confirmation tail (8c) — so the §5.3 race-loss
+/// The single place a ticket becomes <c>Closed</c>. Two callers — the
+/// immediate full-payment close and the gateway-confirmation tail — so the §5.3 race-loss
 /// invariant lives here, once.
 ///
 /// <para>Shape — detector by <c>ValidateAsync</c>, claim by the conditional UPDATE, every side
@@ -66,7 +66,7 @@ public class TicketCloser
     internal Action BeforePublishForTests { get; set; }
 
     /// <summary>
-    /// The close detector (W6 §5.1): a plain read whose result drives the claim's compare-and-swap
+    /// The close detector: a plain read whose result drives the claim's compare-and-swap
     /// expectation — never a blind admin write. Callers have already contributed the load events
     /// covering <c>ticketId</c> (§5.0 item 1), which is what makes <c>TotalPaid</c> trustworthy
     /// here; the conditional claim remains the authoritative backstop. Already <c>Closed</c> is a
@@ -113,7 +113,7 @@ public class TicketCloser
         // "transfer the serial, or ring a different unit" — never leave the line/serial un-deducted.
         await EnsureSerialsInSellingStoreAsync(ticket, ct);
 
-        // TEST SEAM (6B-4 §5.3(b) cross-endpoint orchestration proof; null in production). A parallel
+        // TEST SEAM (cross-endpoint orchestration proof; null in production). A parallel
         // UpdateStockAsync transfer commits exactly a serial out of the selling store at the instant
         // the source-store settlement (InventoryDeductionService.FulfillAsync) has begun — the
         // interleaving window this check can never otherwise observe.
@@ -134,10 +134,10 @@ public class TicketCloser
     /// Transaction precondition (hard): <c>claimContext</c> is a caller-owned atomic unit —
     /// <c>IgnAsyncExecutionStrategy</c>' sibling/adjacent-transaction constraints
     /// (<c>WS_SQL_CONNECTION_POOLS.md</c> §3a) make nesting impossible. Both surviving callers
-    /// enrich inside their own transactions (W6 §5.2): the full-payment close via
+    /// enrich inside their own transactions: the full-payment close via
     /// <c>TakeFullPaymentCommand</c>' enrichment persist, the gateway tail via
     /// <c>Payment.ResolveAsync</c>' tenant <b>and</b> misroute transactions.
-    /// <c>ProcessingClaim</c> has no writer on this foundation (deviation note) — the expectation
+    /// <c>ProcessingClaim</c> has no writer on this foundation — the expectation
     /// set is <c>Paid</c>/<c>Open</c> only.
     /// <para>The caller must have already run every precondition read on
     /// <see cref="ValidateAsync"/> — this is the "detect, read, write" unit of §5.3.</para>
@@ -152,9 +152,9 @@ public class TicketCloser
 
         var ticketId = v.Snapshot.Id;
 
-        // ---- single CAS statistics (6D-1 plan §3) -------------------------------------------------
+        // ---- single CAS statistics ----------------------------------------------------------------
         // One read for the ticket_type → status_group bridge, BEFORE the write. It is deliberately
-        // PREFLIGHT (6D-1 security exception, documented here as required): a no-CAS
+        // PREFLIGHT (a security exception, documented here as required): a no-CAS
         // on_status automation must ride the close's CAS win, so its gateway — the §11 Stats state
         // fence — needs the live state BEFORE the close UPDATE lands. It runs on the caller's
         // transaction and makes authorization no weaker: the close CAS, the gateway tail and the
@@ -165,7 +165,7 @@ public class TicketCloser
         var sellingStatusOn = sellingStatus is not null;
         var closedAt = DateTime.UtcNow;
 
-        // ---- the claim: a conditional single-statement UPDATE (W6 §5.2) ---------------------------
+        // ---- the claim: a conditional single-statement UPDATE -------------------------------------
         var claimed = await _db.Tickets
             .Where(t => t.Id == ticketId
                         && (t.State == "Paid" || t.State == "Open")
@@ -208,8 +208,7 @@ public class TicketCloser
 
         // Lost the race (§5.3(a)): a concurrent close already claimed the row, or the payments
         // total moved under the expectation. Classify the loss — every outcome is side-effect-free,
-        // and the endpoint re-reads and answers 200/409/422 against the row it now sees
-        // (W6 §5.2/§5.3(a)).
+        // and the endpoint re-reads and answers 200/409/422 against the row it now sees.
         var current = await _db.Tickets
             .AsNoTracking()
             .Where(t => t.Id == v.Snapshot.Id)
@@ -248,7 +247,7 @@ public class TicketCloser
     /// After-commit dispatch of the close event the claim enqueued (if any).
     /// </summary>
     /// <param name="closeWasHeld">
-    /// W6 P8c-5 (brief §6): whether THIS close attempt released an automation hold.
+    /// Whether THIS close attempt released an automation hold.
     /// </param>
     public async Task PublishAsync(CloseValidation v, bool closeWasHeld, CancellationToken ct)
     {
@@ -271,8 +270,8 @@ public class TicketCloser
     /// WARNING-level name fallback) must still be <c>Available</c> in the ticket's selling store.
     /// The full-payment close's shared <c>TakeFullPaymentHandler</c> enrichment copy runs inside the
     /// close's transaction, so its INSERT↔UPDATE on the same SERIAL tuple is a same-transaction
-    /// self-wait fixed by the same enrichment-stage gap (Class B fast-follow); the gateway tail
-    /// copy is out of tx1's scope (W6 §1.1) and its own FIFO queue lands after tx2 commits, so no
+    /// self-wait fixed by the same enrichment-stage gap; the gateway tail
+    /// copy is out of tx1's scope and its own FIFO queue lands after tx2 commits, so no
     /// concurrent serial writer remains to race.
     /// <para>Full-draw only, like deduction itself (§4.3): a serial absent from the frames is the
     /// deduction layer's named <c>INVENTORY_WARNING_UNRESOLVED</c> skip, never a close blocker.

@@ -16,8 +16,7 @@ public static class TicketTimerGuards
     /// Rejects when ANY timer on the ticket is open. The timer-layer
     /// counterpart of <c>TicketLineGuards.EnsureNoneSendingAsync</c>: the
     /// engine settlement entry points ("all lines removed" semantics) reject
-    /// on a running session rather than letting a void sweep swallow it
-    /// (§9.7.1 step 2).
+    /// on a running session rather than letting a void sweep swallow it.
     /// Error code: <c>TIMER_RUNNING</c> (Details = running count).
     /// </summary>
     public static async Task EnsureNoneRunningAsync(
@@ -37,8 +36,7 @@ public static class TicketTimerGuards
 
     /// <summary>
     /// Rejects when an open timer is currently bound to any of the given
-    /// entities — the void-all-lines guard for timer entity types
-    /// (§9.7.1 step 2).
+    /// entities — the void-all-lines guard for timer entity types.
     /// </summary>
     public static async Task EnsureStationNotRunningAsync(
         ITenantDbContext db,

@@ -13,8 +13,8 @@ using Microsoft.Extensions.Logging;
 namespace Alnerio.Application.POS.Services;
 
 /// <summary>
-/// Issue #256: the shared ticket-void primitive, reused by the void and the
-/// cancel-sale flows so both run the exact same void logic. Preserves the #228
+/// The shared ticket-void primitive, reused by the void and the
+/// cancel-sale flows so both run the exact same void logic. Preserves the
 /// pool release, the SHIFT_CLOSED_CONCURRENTLY re-attribution retry, and the
 /// ExecuteUpdateAsync concurrency guard.
 /// </summary>
@@ -53,11 +53,11 @@ public class TicketVoider
         }
 
         await TicketTimerGuards.EnsureNoneRunningAsync(_db, ticketId, ct);
-        // Issue #365: guard on NET debt ΣAmount (a refund is a NEGATIVE
+        // Guard on NET debt ΣAmount (a refund is a NEGATIVE
         // Payment — SUM is the net), NOT on GROSS TotalPaid (so a manual
         // payment then an exact physical refund is still voidable).
         var netPaid = await _db.Payments.Where(p => p.TicketId == ticketId).SumAsync(p => p.Amount, ct);
-        // Issue #354: the refund's OWN cash outflow, resolved ONCE. The
+        // The refund's OWN cash outflow, resolved ONCE. The
         // debt-aware path refuses (deficit) a refund whose returns burn more
         // than the settled debt, so this is 0 whenever the refund reached
         // here; a direct VoidTicket keeps the historical block.
@@ -70,7 +70,7 @@ public class TicketVoider
             throw new DomainException("TICKET_HAS_PAYMENTS", "Cannot void a ticket with outstanding payments. Refund first.");
         }
 
-        // TEST-ONLY seam (#363): runs AFTER all unlocked validation reads, so a
+        // TEST-ONLY seam: runs AFTER all unlocked validation reads, so a
         // test mutating Payments / timers here settles the exact race the
         // re-check is written for.
         var hook = AfterValidateForTests;
@@ -103,7 +103,7 @@ public class TicketVoider
         }
         else
         {
-            // #244: retry the read-modify-availability tx on a SQL 40001
+            // Retry the read-modify-availability tx on a SQL 40001
             // deadlock (own short tx per attempt — voidOnce already no-ops
             // inside an ambient tx, so reuse is exact). Mirrors
             // DailyAvailabilityLedger.MoveManyAsync. No Polly dependency.
@@ -120,7 +120,7 @@ public class TicketVoider
                     await _availability.EnsureCurrentAsync(branchId, ids, ct);
                 }
 
-                // Issue #255: on the transient "shift closed concurrently"
+                // On the transient "shift closed concurrently"
                 // race, DROP the reading shift and RE-ATTRIBUTE to the shift
                 // now open rather than retrying against the closed shift.
                 try
@@ -149,7 +149,7 @@ public class TicketVoider
         var ticketId = v.Snapshot.Id;
         var branchId = v.Snapshot.BranchId;
 
-        // Issue #255: void resolves the money drawer like TenderPayment/
+        // Void resolves the money drawer like TenderPayment/
         // VoidSale — the terminal's own drawer shift, a named drawer only when
         // open. Resolved BEFORE the transaction (a read; a throw opens
         // no transaction). The pin inside the transaction refuses a shift that
@@ -162,12 +162,12 @@ public class TicketVoider
         var transaction = startedTransaction ? await _db.Database.BeginTransactionAsync(ct) : null;
         try
         {
-            // Issue #414: a tender visible to the cash till must pin a still-OPEN
+            // A tender visible to the cash till must pin a still-OPEN
             // shift.
             await Alnerio.Application.Shifts.ShiftPayments.PinOpenShiftAsync(_db, drawer.ShiftId, ct);
             // Void all lines first (OrderLine.Void is idempotent for already voided)
             var lines = await _db.OrderLines.Where(o => o.TicketId == ticketId && o.State != "Voided").ToListAsync(ct);
-            // Issue #226: RUNNING-DOMINATES — a gifted/cancelled-correction line
+            // RUNNING-DOMINATES — a gifted/cancelled-correction line
             // is NO LONGER neutralized out of the return map, so the still-held
             // drain keys what a return REALLY returned.
             var returned = await ProcessedReturnsByLineAsync(ticketId, ct);
@@ -184,8 +184,8 @@ public class TicketVoider
             // transaction.
             await _db.SaveChangesAsync(ct);
 
-            // Issue #228: the void's TotalReturned = VoidedTotal + capped
-            // ReturnedTotal (same formula as the aggregate). Issue #256 adds a
+            // The void's TotalReturned = VoidedTotal + capped
+            // ReturnedTotal (same formula as the aggregate). The UPDATE has a
             // CAS precondition (PreviousState + TotalPaid) so a concurrent
             // payment/state advance that landed between the before-tx
             // validation and this UPDATE can't be silently overwritten.
@@ -194,7 +194,7 @@ public class TicketVoider
                 .ExecuteUpdateAsync(setters => setters
                     .SetProperty(t => t.State, "Voided")
                     .SetProperty(t => t.VoidedAt, DateTime.UtcNow)
-                    // Issue #255: stamp the resolved drawer open shift as the
+                    // Stamp the resolved drawer open shift as the
                     // VOID-SHIFT signal.
                     .SetProperty(t => t.VoidShiftId, drawer.ShiftId)
                     .SetProperty(t => t.Subtotal, 0m)
@@ -208,12 +208,12 @@ public class TicketVoider
             if (affected == 0)
             {
                 // Concurrency conflict: discard EVERY tracked change from this
-                // attempt so nothing advances, and surface a typed 409 (#256).
+                // attempt so nothing advances, and surface a typed 409.
                 _db.ChangeTracker.Clear();
                 throw new ConflictException("CONCURRENCY_CONFLICT", "The ticket changed while it was being voided. Nothing was voided; refresh and try again.");
             }
 
-            // Issue #262: in the same tx, flip the ticket's KDS placement to
+            // In the same tx, flip the ticket's KDS placement to
             // Voided so no station keeps a cancelled order. Already-voided
             // placements are left untouched.
             await _db.KdsTickets
@@ -245,7 +245,7 @@ public class TicketVoider
     }
 
     /// <summary>
-    /// Issue #226: a voided line's still-held pool drain = the part of its
+    /// A voided line's still-held pool drain = the part of its
     /// daily draw not covered by the quantity left after processed returns.
     /// </summary>
     internal static decimal StillHeldAfterVoid(OrderLine line, decimal returned)
@@ -258,7 +258,7 @@ public class TicketVoider
         return Math.Max(0m, daily - Math.Min(daily, live));
     }
 
-    /// <summary>P2-2: lifecycle outbox (fail-safe — a failed publish is logged and skipped).</summary>
+    /// <summary>Lifecycle outbox (fail-safe — a failed publish is logged and skipped).</summary>
     public async Task PublishAsync(VoidValidation v, CancellationToken ct)
     {
         var ticket = v.Snapshot;

@@ -92,7 +92,7 @@ public class UpdatePrinterCommandHandler
         if (!printer.IsActive && request.IsActive)
             await ResourceCapGuard.EnsurePrinterSlotAsync(_caps, _db, _tenant.TenantId, ct);
 
-        // Name uniqueness is per branch (review #5) — check the printer's own
+        // Name uniqueness is per branch — check the printer's own
         // branch, skipping itself (renaming to its current name is fine).
         await PrinterNames.EnsureFreeAsync(
             _db, _tenant.TenantId, printer.BranchId, request.Name, printer.Id, ct);
@@ -147,7 +147,7 @@ public class UpdatePrinterCommandHandler
         catch (DbUpdateException ex) when (_collisions.IsPrinterNameCollision(ex))
         {
             // Concurrent edit raced past the pre-check above; the unique index
-            // is the authoritative guarantee (review #5).
+            // is the authoritative guarantee.
             throw PrinterNames.Taken(request.Name.Trim());
         }
 
@@ -156,7 +156,7 @@ public class UpdatePrinterCommandHandler
             printer.Id);
 
         // Mapped with this tenant's routing targets so the settings printer list
-        // renders the same "Location" column as the setup wizard (review #74).
+        // renders the same "Location" column as the setup wizard.
         var usability = await PrinterUsability.LoadAsync(_db, _tenant.TenantId, ct);
         return PrinterDtoMapping.ToDto(printer, usability);
     }

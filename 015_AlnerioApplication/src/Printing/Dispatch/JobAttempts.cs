@@ -153,7 +153,7 @@ public static class JobAttempts
     /// The 60 s reconciliation pass (document 10 §2.5a): any job still in flight whose
     /// lease is old enough that the agent cannot still be working on it (well past the
     /// host call timeout) is certainly uncertain and is marked so. Returns the
-    /// issuance ids it blocked (P0 #7). The scan is CAPPED at one small batch per pass.
+    /// issuance ids it blocked. The scan is CAPPED at one small batch per pass.
     /// </summary>
     public static async Task<List<Guid>> ReconcileAsync(
         ITenantDbContext db, TimeSpan hostCallTimeout, DateTime now, CancellationToken ct)
@@ -169,7 +169,7 @@ public static class JobAttempts
             .Take(100)
             .ToListAsync(ct);
 
-        // P0 #7: only jobs actually marked here count as affected issuances.
+        // Only jobs actually marked here count as affected issuances.
         var blockedIssuances = new List<Guid>();
         // Each job gets its own conditional update rather than one bulk update, so every match can
         // be counted individually.

@@ -5,7 +5,7 @@ using Alnerio.Mediation;
 
 namespace Alnerio.Application.Printing.Documents;
 
-/// <summary>Slice 5 (I8) — creates a brand-new PrintDocument profile with its initial ordered
+/// <summary>Creates a brand-new PrintDocument profile with its initial ordered
 /// target list in one shot.</summary>
 public record CreatePrintDocumentCommand(
     string Name,

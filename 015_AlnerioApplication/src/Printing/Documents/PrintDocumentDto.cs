@@ -3,9 +3,9 @@ using System.Collections.Generic;
 
 namespace Alnerio.Application.Printing.Documents;
 
-/// <summary>Slice 5 (I8) — a printing-profile target row returned to the client. The *Ref fields
-/// carry the REFERENCE data Slice 5's dynamic Documents-tab layout needs to render the right
-/// inputs + chips + the live I7 fallback line, and carry-through Slice 6's routing rules.</summary>
+/// <summary>A printing-profile target row returned to the client. The *Ref fields
+/// carry the REFERENCE data the dynamic Documents-tab layout needs to render the right
+/// inputs + chips + the live fallback line, and carry-through the routing rules.</summary>
 public sealed record PrintDocumentTargetDto
 {
     /// <summary>
@@ -139,7 +139,7 @@ public sealed record PrintDocumentTargetDto
     }
 }
 
-/// <summary>Slice 5 (I8) — one PrintDocument profile returned to the client, shaped for the
+/// <summary>One PrintDocument profile returned to the client, shaped for the
 /// Settings UI's per-type collapsible rows. <see cref="InUse"/> drives whether the client
 /// disables Mode + hides the Delete X, matching the existing locked-by-usage styling.</summary>
 public sealed record PrintDocumentDto

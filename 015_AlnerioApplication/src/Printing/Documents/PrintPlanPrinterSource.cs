@@ -18,7 +18,7 @@ public enum PrintPlanPrinterSource
 
     /// <summary>
     /// Labelled for Department with the printer pinned by Id on the definition. Never produced
-    /// here — explicit targeting moves to the effect's recipients (slice P7d) — but named so the
+    /// here — explicit targeting moves to the effect's recipients — but named so the
     /// reason a label cannot type is complete.
     /// </summary>
     Explicit,

@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Alnerio.Application.Printing.Issuance;
 
 /// <summary>
-/// Read-only needs-attention surface (PFIN-7).  Exactly the states a user still
+/// Read-only needs-attention surface.  Exactly the states a user still
 /// owes a decision on: Uncertain (a delivery may already have hit paper),
 /// Failed (genuinely did not print) and, on a cloud deployment, Unavailable (an
 /// agent-class printer cannot be reached from a server).  Awaiting - still in
@@ -51,7 +51,7 @@ public class ListReceiptIssuesQueryHandler(
         // subset.
         var query = unresolved.OrderByDescending(i => i.CreatedAt).Take(500);
 
-        // Correlated-projection join (PFIN-9 Part 2): DisplayNumber inline -
+        // Correlated-projection join: DisplayNumber inline -
         // no Ticket entity load.
         // Every output column is a mapped scalar: EF translates the whole shape
         // to one SQL statement.  Kept as a constructor call (not an object

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Alnerio.Application.Printing.Issuance;
 
-// The history the dialog lists (DEV-PLAN §D4.4): one ticket's accepted receipts,
+// The history the dialog lists: one ticket's accepted receipts,
 // newest first — the purpose-selected historical archive `register-print-correctness.md`
 // specifies (history lists receipts by `ticket_id` + accepted delivery). Tenant scoped by
 // the ticket's branch; an unknown ticket surfaces `NotFound`.

@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Alnerio.Application.Printing.Issuance;
 
-/// <summary>Shared query builders for the ADR-0024 P4 admin read surface — used by per-ticket history and the issuance detail so both expose the same evidence.</summary>
+/// <summary>Shared query builders for the ADR-0024 admin read surface — used by per-ticket history and the issuance detail so both expose the same evidence.</summary>
 public static class ReceiptQueries
 {
     /// <summary>A ticket's issuances oldest-first, each with its jobs and display names resolved in batched queries.</summary>

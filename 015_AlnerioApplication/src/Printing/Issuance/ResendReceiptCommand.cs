@@ -5,7 +5,7 @@ using Alnerio.Mediation;
 namespace Alnerio.Application.Printing.Issuance;
 
 /// <summary>
-/// PFIN-7 intent: put <c>Job(Resend)</c> in front of a printer.
+/// Intent: put <c>Job(Resend)</c> in front of a printer.
 ///
 /// <para>Carries the operator's explicit confirmation that a previous delivery
 /// may already have printed.</para>

@@ -5,7 +5,7 @@ using Alnerio.Mediation;
 namespace Alnerio.Application.Printing.Issuance;
 
 /// <summary>
-/// PFIN-5 Uncertain resolution, stamped with the exact
+/// Uncertain resolution, stamped with the exact
 /// <paramref name="ExpectedGeneration"/> the operator observed.
 ///
 /// <para><c>RequiredPermission</c> is the universal payment-decision gate for a

@@ -5,10 +5,10 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Alnerio.Application.Printing.Issuance;
 
-// The Ticket-header retained-receipt chip (plan.md §8.4a — present even after Sale State
+// The Ticket-header retained-receipt chip (present even after Sale State
 // is void; a receipt chip persists while any issuance or print job exists). Computed on the
 // Ticket-detail read alongside the transaction, but its own DTO — never re-enveloped as
-// `TicketDetailDto` (R3: the receipt read, the mixin/`GetReceiptStatus`, and the chip must
+// `TicketDetailDto` (the receipt read, the mixin/`GetReceiptStatus`, and the chip must
 // all resolve to one schema; a "status" field emitted as a mixin silently drops in arrays
 // and lets the web client compute its own tiered color — `docs/v3/web-ui.md` §13 rule 7).
 public static class TicketReceiptChips
@@ -20,7 +20,7 @@ public static class TicketReceiptChips
         ITenantDbContext db, Ticket ticket, CancellationToken ct)
     {
         // `i.Reconstructed` rides the projection (the TicketDetail batch-load
-        // precedent) for the chip + dropdown reconstructed marker (plan.md §12.1);
+        // precedent) for the chip + dropdown reconstructed marker;
         // never on the revision DTOs.
         var receipts = await db.ReceiptIssuances.AsNoTracking()
             .Where(i => i.TicketId == ticket.Id
@@ -52,7 +52,7 @@ public static class TicketReceiptChips
         var sale = receipts.FirstOrDefault(i => ReceiptIssuanceKinds.IsSaleReceipt(i.Kind));
 
         // The drift tier applies only to a live Sale State — a voided ticket's banner owns
-        // the guidance and the receipt history carries the variants (DEV-PLAN §D0.5).
+        // the guidance and the receipt history carries the variants.
         var drifted = false;
         // Drift is checked only against the newest sale receipt and is skipped for a `Voided`
         // ticket, leaving `drifted` false there.

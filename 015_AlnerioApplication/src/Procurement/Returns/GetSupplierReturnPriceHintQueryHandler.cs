@@ -13,7 +13,7 @@ namespace Alnerio.Application.Procurement.Returns;
 
 /// <summary>
 /// Resolves the supplier-return unit-cost default for an item: the last-purchase landing-cost rate
-/// per base unit (preferred), else the branch cost, else zero (POST-CB5 unit-cost model). The raw
+/// per base unit (preferred), else the branch cost, else zero (per-base unit-cost model). The raw
 /// values are exposed via CostSources so the client recomputes live when qty/UoM change.
 /// </summary>
 public sealed class GetSupplierReturnPriceHintQueryHandler : IRequestHandler<GetSupplierReturnPriceHintQuery, SupplierReturnPriceHintDto>
@@ -82,7 +82,7 @@ public sealed class GetSupplierReturnPriceHintQueryHandler : IRequestHandler<Get
             return new SupplierReturnPriceHintDto(request.InventoryItemId, perBase, LastPurchase, last.Number);
         }
 
-        // Branch cost fallback (raw per-base CostPrice — no effective-margin levels, POST-CB5).
+        // Branch cost fallback (raw per-base CostPrice — no effective-margin levels).
         var storeId = request.StoreId
             ?? await StoreDirectory.SellingStoreIdAsync(_db, _tenant.TenantId, request.BranchId, ct);
         // Both BranchId and StoreId must match, so stock held in another store of the branch is
