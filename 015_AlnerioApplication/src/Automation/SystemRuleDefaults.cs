@@ -50,7 +50,7 @@ public static class SystemRuleDefaults
     /// Adds ticket.closeWasHeld == false, so a close that was held would not print. No factory in
     /// this file uses it.
     /// </summary>
-    public const string PrintReceiptConditionW6 =
+    public const string PrintReceiptConditionUnlessHeld =
         "{\"type\":\"and\",\"children\":[{\"type\":\"compare\",\"field\":\"ticket.state\",\"operator\":\"eq\",\"value\":\"Closed\"},{\"type\":\"compare\",\"field\":\"ticket.closeWasHeld\",\"operator\":\"eq\",\"value\":false}]}";
 
     /// <summary>Alias for the current print-receipt-close condition.</summary>

@@ -113,7 +113,7 @@ public static class TenantInitializer
 
         // 19. Mark the already-shipped data backfills as applied (same reasoning):
         // a fresh tenant is created with those corrections already seeded.
-        await MarkSeededW6BackfillsAsync(db, tenantId, ct);
+        await MarkSeededDataBackfillsAsync(db, tenantId, ct);
 
         // Nothing is persisted until this single save, so every seeded row lands in one save or
         // none do. Any step that throws (a cancelled lookup, a failed bootstrap) leaves the tenant
@@ -125,7 +125,7 @@ public static class TenantInitializer
     /// Looks up <see cref="TenantMetadata"/> (change tracker first, then the database) and
     /// records every data-backfill key as applied.
     /// </summary>
-    private static async Task MarkSeededW6BackfillsAsync(ITenantDbContext db, Guid tenantId, CancellationToken ct)
+    private static async Task MarkSeededDataBackfillsAsync(ITenantDbContext db, Guid tenantId, CancellationToken ct)
     {
         // The tenant's metadata row may have been added earlier in this same unit of work and not
         // yet saved, so the change tracker is checked first. A plain database query would miss an
@@ -142,7 +142,7 @@ public static class TenantInitializer
         // Stamping every key means the one-shot data backfills treat this tenant as already
         // corrected. The seed methods above already produce the corrected data, so a later run
         // would act on it a second time.
-        foreach (var key in SeededW6Backfills)
+        foreach (var key in SeededDataBackfills)
         {
             metadata.MarkBackfillApplied(key);
         }
@@ -610,10 +610,10 @@ public static class TenantInitializer
     // Data backfills — named, one-shot, marked-applied.
     // =========================================================================
     //
-    // Every key below is stamped as applied for a fresh tenant by MarkSeededW6BackfillsAsync.
+    // Every key below is stamped as applied for a fresh tenant by MarkSeededDataBackfillsAsync.
 
     /// <summary>The full set of data-backfill keys a fresh tenant is stamped with as applied.</summary>
-    public static readonly string[] SeededW6Backfills =
+    public static readonly string[] SeededDataBackfills =
     {
         "rules.system-keys-v1",
         "rules.print-close-held-v1",

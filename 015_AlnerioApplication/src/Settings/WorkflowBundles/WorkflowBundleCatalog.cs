@@ -100,10 +100,10 @@ public static class WorkflowBundleCatalog
 
     /// <summary>
     /// Static fields initialize in text order, so this line must stay below DineIn, Takeaway,
-    /// Delivery and Captain. Placed above them, it would collect nulls. CreateWaveOne also reads
+    /// Delivery and Captain. Placed above them, it would collect nulls. CreateStatusFlowBundles also reads
     /// Delivery, which is set by then.
     /// </summary>
-    public static readonly IReadOnlyList<WorkflowBundleDefinition> All = new List<WorkflowBundleDefinition> { DineIn, Takeaway, Delivery, Captain }.Concat(CreateWaveOne()).ToList();
+    public static readonly IReadOnlyList<WorkflowBundleDefinition> All = new List<WorkflowBundleDefinition> { DineIn, Takeaway, Delivery, Captain }.Concat(CreateStatusFlowBundles()).ToList();
 
     /// <summary>
     /// Keys match ordinally and case-sensitively, so "Delivery" does not find "delivery". A null
@@ -112,7 +112,7 @@ public static class WorkflowBundleCatalog
     public static WorkflowBundleDefinition? Find(string key) =>
         All.FirstOrDefault(b => string.Equals(b.Key, key, StringComparison.Ordinal));
 
-    private static IReadOnlyList<WorkflowBundleDefinition> CreateWaveOne()
+    private static IReadOnlyList<WorkflowBundleDefinition> CreateStatusFlowBundles()
     {
         var pickupFlow = Flow(
             "pickup", "الاستلام", "Pickup",
