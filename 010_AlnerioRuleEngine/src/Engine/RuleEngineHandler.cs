@@ -634,7 +634,7 @@ public  class RuleEngineHandler : INotificationHandler<IRuleEvent>
             }
         }
 
-        return merged ?? (IReadOnlyDictionary<string, object>)evt.Properties;
+        return merged ?? evt.Properties;
     }
 
     private static string NoHandlerMessage(string actionType) =>

@@ -2,7 +2,6 @@ using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Inventory.DTOs;
 using Alnerio.Application.Inventory.Services;
-using Alnerio.Domain.Common;
 using Alnerio.Domain.Inventory.Aggregates;
 using Alnerio.Domain.Inventory.Entities;
 using Alnerio.Mediation;
@@ -203,7 +202,7 @@ public class ApplyReconciliationCommandHandler : IRequestHandler<ApplyReconcilia
                     batchNumber: batch?.BatchNumber ?? createdBatch?.BatchNumber,
                     expiryDate: batch?.ExpiryDate));
             }
-            ((Entity)created[0]).Id = groupId;
+            created[0].Id = groupId;
             var headline = created[0];
             _db.StockMovements.AddRange(created);
 

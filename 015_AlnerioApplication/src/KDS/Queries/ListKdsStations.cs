@@ -1,7 +1,6 @@
 using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.KDS.DTOs;
-using Alnerio.Domain.KDS.Entities;
 using Alnerio.Mediation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -45,9 +44,8 @@ public class ListKdsStationsQueryHandler : IRequestHandler<ListKdsStationsQuery,
             "Listing KDS stations for tenant {TenantId}",
             _tenant.TenantId);
 
-        // The cast lets the branch filter below reassign the query; the tenant filter always
-        // applies, so no other tenant's stations are returned.
-        var query = (IQueryable<KdsStation>)_db.KdsStations
+        // The tenant filter always applies, so no other tenant's stations are returned.
+        var query = _db.KdsStations
             .AsNoTracking()
             .Where(s => s.TenantId == _tenant.TenantId);
 

@@ -83,7 +83,7 @@ public static class DepartmentPricing
         // available to MenuMembership.
         var parents = await db.Categories.AsNoTracking()
             .Select(c => new { c.Id, c.ParentCategoryId })
-            .ToDictionaryAsync(c => c.Id, c => (Guid?)c.ParentCategoryId, ct);
+            .ToDictionaryAsync(c => c.Id, c => c.ParentCategoryId, ct);
 
         return new MenuMembership(
             rows.Where(e => e.ProductId != Guid.Empty).Select(e => e.ProductId),

@@ -122,7 +122,7 @@ public sealed class PrintDocumentExecutor
     {
         // Targets are ordered by SortOrder so "first" is stable; with no targets the template id
         // is null and the terminal printer uses no template.
-        var firstTarget = document.Targets.OrderBy(t => t.SortOrder).Select(t => (Guid?)t.TemplateId).FirstOrDefault();
+        var firstTarget = document.Targets.OrderBy(t => t.SortOrder).Select(t => t.TemplateId).FirstOrDefault();
 
         // A new document is built so the loaded one is not changed; the Id is kept so jobs still
         // reference the stored document.
