@@ -108,9 +108,8 @@ public sealed partial class RemoteAgentDeviceHost : ITenantBoundDeviceHost
     {
         try
         {
-            List<DiscoveredDevice> found = await CallAsync<List<DiscoveredDevice>>(
+            return await CallAsync<List<DiscoveredDevice>>(
                 (client, id) => client.Enumerate(id), ct);
-            return found;
         }
         catch (HostDisconnectedException disconnected)
         {
@@ -124,9 +123,8 @@ public sealed partial class RemoteAgentDeviceHost : ITenantBoundDeviceHost
     {
         try
         {
-            DeviceTestResult result = await CallAsync<DeviceTestResult>(
+            return await CallAsync<DeviceTestResult>(
                 (client, id) => client.Test(id, req), ct);
-            return result;
         }
         catch (TimeoutException)
         {
@@ -144,10 +142,9 @@ public sealed partial class RemoteAgentDeviceHost : ITenantBoundDeviceHost
     {
         try
         {
-            DeviceExecuteResult result = await CallAsync<DeviceExecuteResult>(
+            return await CallAsync<DeviceExecuteResult>(
                 (client, id) => client.Execute(HostCommandMapper.FromCommand(id, cmd)), ct,
                 Guid.TryParse(cmd.JobId, out Guid jobGuid) ? jobGuid : null, cmd.AttemptToken);
-            return result;
         }
         catch (TimeoutException)
         {

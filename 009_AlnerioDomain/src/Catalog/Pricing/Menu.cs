@@ -45,12 +45,11 @@ public class Menu : ITenantScoped
     {
         // Normalize returns null for an unusable pair. That null becomes the domain error here, so
         // the caller never sees a null.
-        var pair = PricingNames.Normalize(nameAr, nameEn, NameMaxLength)
+        return PricingNames.Normalize(nameAr, nameEn, NameMaxLength)
             ?? throw new DomainException("MENU_NAME_INVALID", $"A name needs 1–{NameMaxLength} characters.")
             {
                 Details = new { MaxLength = NameMaxLength },
             };
-        return pair;
     }
 
     /// <summary>
@@ -195,12 +194,11 @@ public class PriceList : ITenantScoped
     // The Arabic name is required; an empty English name takes the Arabic one.
     private static (string Ar, string En) Names(string nameAr, string nameEn)
     {
-        var pair = PricingNames.Normalize(nameAr, nameEn, NameMaxLength)
+        return PricingNames.Normalize(nameAr, nameEn, NameMaxLength)
             ?? throw new DomainException("PRICE_LIST_NAME_INVALID", $"A name needs 1–{NameMaxLength} characters.")
             {
                 Details = new { MaxLength = NameMaxLength },
             };
-        return pair;
     }
 
     /// <summary>

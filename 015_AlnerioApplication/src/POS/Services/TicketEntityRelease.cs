@@ -90,10 +90,8 @@ public static class TicketEntityRelease
             return true;
 
         // Any running timer on the entity keeps it held, whichever ticket it belongs to.
-        var openTimer = await db.TicketTimers.AsNoTracking()
+        return await db.TicketTimers.AsNoTracking()
             .AnyAsync(t => t.EntityId == entityId && t.State == "Running", ct);
-
-        return openTimer;
     }
 
     /// <summary>

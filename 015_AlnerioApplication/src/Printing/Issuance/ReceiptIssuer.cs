@@ -719,15 +719,13 @@ public sealed partial class ReceiptIssuer(
             "Issued {Kind} r{Revision} of {Document} for ticket {TicketId}: {Jobs} job(s)",
             kind, currentRevision.Revision, documentKey, ticket.Id, consumed.Count);
 
-        var outcome = new IssuanceOutcome(IssuanceStatus.Issued)
+        return new IssuanceOutcome(IssuanceStatus.Issued)
         {
             Issuance = record,
             Print = new PrintDocumentOutcome(
                 PrintDocumentStatus.Ran, loaded.Mode, PrintDocumentExecutor.DocumentName(loaded), consumed, problems),
             PlannedJobs = planned,
         };
-
-        return outcome;
     }
 
     /// <summary>A queued rule receipt is a candidate. Before it claims and prints, the condition

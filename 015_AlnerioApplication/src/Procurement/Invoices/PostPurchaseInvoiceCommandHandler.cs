@@ -84,8 +84,7 @@ public sealed class PostPurchaseInvoiceCommandHandler : IRequestHandler<PostPurc
         {
             try
             {
-                var posted = await PostOnceAsync(request, store, ct);
-                return posted;
+                return await PostOnceAsync(request, store, ct);
             }
             catch (DbUpdateException ex)
             {
@@ -493,9 +492,7 @@ public sealed class PostPurchaseInvoiceCommandHandler : IRequestHandler<PostPurc
 
         // Read after commit, so the response shows the invoice exactly as a later replay would
         // return it.
-        var posting = await PurchaseInvoiceReader.ReadAsync(_db, _tenant.TenantId, businessCalendar.IanaZoneId(), invoice.Id, ct);
-
-        return posting;
+        return await PurchaseInvoiceReader.ReadAsync(_db, _tenant.TenantId, businessCalendar.IanaZoneId(), invoice.Id, ct);
     }
 
     /// <summary>

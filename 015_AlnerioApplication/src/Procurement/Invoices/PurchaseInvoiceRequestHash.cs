@@ -111,8 +111,7 @@ public static class PurchaseInvoiceRequestHash
         // A null date maps to JSON null, never to a default day.
         if (value is not { } day) return null;
         // The calendar day only — time-of-day never enters.
-        var normalized = day.Date;
-        return normalized.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        return day.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
     }
 
     /// <summary>

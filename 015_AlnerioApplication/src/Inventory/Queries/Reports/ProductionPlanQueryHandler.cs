@@ -214,14 +214,12 @@ public class ProductionPlanQueryHandler : IRequestHandler<ProductionPlanQuery, P
         var shortageCount = ingredientDtos.Count(i => !i.IsSufficient);
         var estimatedTotal = ingredientDtos.Sum(i => i.EstimatedCost);
 
-        var result = new ProductionPlanResultDto(
+        return new ProductionPlanResultDto(
             ingredientDtos,
             ingredientDtos.Count,
             sufficientCount,
             shortageCount,
             Math.Round(estimatedTotal, 4, MidpointRounding.AwayFromZero),
             "EGP");
-
-        return result;
     }
 }

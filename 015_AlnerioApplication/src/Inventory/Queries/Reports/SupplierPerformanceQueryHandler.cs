@@ -162,13 +162,11 @@ public class SupplierPerformanceQueryHandler
             ? Math.Round(ordersWithLeadTime.Average(i => i.AvgLeadTimeDays), 1, MidpointRounding.AwayFromZero)
             : 0m;
 
-        var result = new SupplierPerformanceReportDto(
+        return new SupplierPerformanceReportDto(
             items,
             totalSuppliers,
             overallCompletionRate,
             avgLeadTime,
             days);
-
-        return result;
     }
 }
