@@ -257,14 +257,14 @@ public sealed class PostgresDatabaseAssessmentService : IDatabaseAssessmentServi
         {
             // A separate session with the migrator login, so its privilege check reflects that
             // role rather than the runtime one.
-            var a = SharedPostgresTls.CreateCandidateConnection(
+            var connection = SharedPostgresTls.CreateCandidateConnection(
                 BuildConnectionString(r, r.MigratorUsername!, r.MigratorPassword!), SafeThumbprint(r.RootCertificateThumbprint));
             try
             {
-                await a.OpenAsync(ct);
-                return await ScalarBoolAsync(a, "SELECT has_schema_privilege(current_user, 'public', 'CREATE')", ct);
+                await connection.OpenAsync(ct);
+                return await ScalarBoolAsync(connection, "SELECT has_schema_privilege(current_user, 'public', 'CREATE')", ct);
             }
-            finally { await a.DisposeAsync(); }
+            finally { await connection.DisposeAsync(); }
         }
         catch { return false; }
     }

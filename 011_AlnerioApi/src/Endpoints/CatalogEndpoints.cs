@@ -148,13 +148,11 @@ public static class CatalogEndpoints
         // productId always comes from the URL.
         group.MapPost("/products/{productId:guid}/modifier-groups", async (Guid productId, CreateModifierGroupBody body, ISender sender, CancellationToken ct) =>
         {
-            // The local is named group2 because the name group is already used by the route group
-            // in this method.
-            var group2 = await sender.Send(new Alnerio.Application.Catalog.Commands.CreateModifierGroupCommand(
+            var modifierGroup = await sender.Send(new Alnerio.Application.Catalog.Commands.CreateModifierGroupCommand(
                 productId, body.NameAr, body.NameEn, body.IsRequired, body.AllowMultiple, body.MinSelections, body.MaxSelections, body.SortOrder), ct);
             // The Location header points at the product's whole modifier list, because no route
             // fetches a single group.
-            return Results.Created($"/api/catalog/products/{productId}/modifiers", ApiResponse<ModifierGroupDto>.Ok(group2));
+            return Results.Created($"/api/catalog/products/{productId}/modifiers", ApiResponse<ModifierGroupDto>.Ok(modifierGroup));
         }).WithName("CreateModifierGroup");
 
         // Update reads the same body type as create, so every field is sent every time.

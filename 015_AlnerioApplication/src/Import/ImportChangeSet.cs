@@ -500,7 +500,7 @@ public sealed record ImportChangeSet(
             if (category is not null)
             {
                 Guid resolved = r.Resolution.CategoryId
-                                ?? (lookups.Index.CategoriesNamed(category) is [{ } c1] ? c1.Id : Guid.Empty);
+                                ?? (lookups.Index.CategoriesNamed(category) is [{ } onlyCategory] ? onlyCategory.Id : Guid.Empty);
                 if (resolved == Guid.Empty || resolved != product.CategoryId)
                     changes.Add(new ImportCellChangeDto("product.category",
                         lookups.CategoryName(product.CategoryId), category,

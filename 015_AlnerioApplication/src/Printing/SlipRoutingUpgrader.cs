@@ -71,27 +71,27 @@ public static class SlipRoutingUpgrader
 
             // Only printer-named rows are collapsed; rows already on the sending till stay and
             // seed legacySlip.
-            var all2 = all.Where(r => r.PrinterId != PrinterRouting.SendingTillPrinterId).ToList();
+            var printerNamed = all.Where(r => r.PrinterId != PrinterRouting.SendingTillPrinterId).ToList();
 
             var legacySlip = all.Where(r => r.PrinterId == PrinterRouting.SendingTillPrinterId)
                                 .Select(r => r.CategoryId).ToHashSet();
 
             // Live printers are looked up before the removal is queued, from the rows about to be
             // collapsed.
-            var live = await SlipRouteRule.LivePrintersAsync(db, tenant.TenantId, all2, ct);
+            var live = await SlipRouteRule.LivePrintersAsync(db, tenant.TenantId, printerNamed, ct);
 
-            if (all2.Count > 0)
+            if (printerNamed.Count > 0)
             {
-                db.PrinterRoutings.RemoveRange(all2);
+                db.PrinterRoutings.RemoveRange(printerNamed);
 
                 // Dropped rows are removed without a replacement; the audit lists them apart so
                 // the loss stays traceable.
-                var dropped = all2.Where(r => !SlipRouteRule.TurnsSlipOn(r, live)).ToList();
+                var dropped = printerNamed.Where(r => !SlipRouteRule.TurnsSlipOn(r, live)).ToList();
 
                 // TurnsSlipOn decides per row; only categories without an existing sending-till
                 // route survive legacySlip.Add, so Distinct plus Add yields at most one new route
                 // per category.
-                var recreate = all2.Where(r => SlipRouteRule.TurnsSlipOn(r, live))
+                var recreate = printerNamed.Where(r => SlipRouteRule.TurnsSlipOn(r, live))
                                    .Select(r => r.CategoryId)
                                    .Distinct()
                                    .Where(legacySlip.Add)
@@ -107,14 +107,14 @@ public static class SlipRoutingUpgrader
                     JsonSerializer.Serialize(new
                     {
                         Reason = "the slip on send prints on the sending till; a slip route no longer names a printer",
-                        Removed = all2.Select(r => new { r.PrinterId, r.CategoryId }).ToArray(),
+                        Removed = printerNamed.Select(r => new { r.PrinterId, r.CategoryId }).ToArray(),
                         Dropped = dropped.Select(r => new { r.PrinterId, r.CategoryId }).ToArray(),
                         Added = recreate.ToArray()
                     }),
                     null,
                     tenant.TenantId));
 
-                converted += all2.Count;
+                converted += printerNamed.Count;
             }
 
             // The tenant is marked even when it had nothing to collapse, so the collapse never

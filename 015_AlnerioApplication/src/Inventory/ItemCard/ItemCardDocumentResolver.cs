@@ -122,8 +122,8 @@ public static class ItemCardDocumentResolver
                     kind,
                     string.IsNullOrWhiteSpace(row.Reason) ? null : row.Reason.Trim(),
                     null, null, null, null),
-                "TransferIn" or "TransferOut" => row.ReferenceId is { } ref2 && transfers.TryGetValue(ref2, out var tr)
-                    ? FromTransfer(kind, ref2, tr, row.QuantityInBaseUnit > 0, branchNames, storeNames)
+                "TransferIn" or "TransferOut" => row.ReferenceId is { } transferId && transfers.TryGetValue(transferId, out var tr)
+                    ? FromTransfer(kind, transferId, tr, row.QuantityInBaseUnit > 0, branchNames, storeNames)
                     : new ItemCardDocument(kind, null, null, null, Counterpart(row, transferLegs, branchNames), null),
                 _ => new ItemCardDocument(kind, null, null, null, null, null),
             };

@@ -46,8 +46,8 @@ public static class ItemCardReader
         var branchNames = await db.Branches.AsNoTracking().Where(b => b.TenantId == tenantId)
             .ToDictionaryAsync(b => b.Id, b => b.Name, ct);
         // An unknown branch fails before any movement is read.
-        if (branchId is { } b1 && !branchNames.ContainsKey(b1))
-            throw new NotFoundException("Branch", b1);
+        if (branchId is { } requestedBranchId && !branchNames.ContainsKey(requestedBranchId))
+            throw new NotFoundException("Branch", requestedBranchId);
 
         var stores = await db.Stores.AsNoTracking().Where(s => s.TenantId == tenantId)
             .Select(s => new { s.Id, s.BranchId, s.Name }).ToListAsync(ct);

@@ -99,7 +99,7 @@ public class ListBatchStocksQueryHandler : IRequestHandler<ListBatchStocksQuery,
         // Store names for the page, resolved in one lookup.
         var storeNames = await StoreNames.ForAsync(_db, page.Select(b => b.StoreId), ct);
 
-        var items2 = page.Select(b =>
+        var dtos = page.Select(b =>
         {
             // A batch whose item row is absent is still returned, with empty name and SKU strings
             // rather than dropped, so the page length matches the count.
@@ -122,6 +122,6 @@ public class ListBatchStocksQueryHandler : IRequestHandler<ListBatchStocksQuery,
                 b.StoreId, storeNames.GetValueOrDefault(b.StoreId));
         }).ToList();
 
-        return new PagedResult<BatchStockDetailDto>(items2, total, request.Page, pageSize);
+        return new PagedResult<BatchStockDetailDto>(dtos, total, request.Page, pageSize);
     }
 }

@@ -61,15 +61,15 @@ public static class ReturnBaseUnits
         foreach (var r in returns)
         {
             // Lines are unique by id after the join, so the first match is the only one.
-            var x = data.FirstOrDefault(x => x.LineId == r.OrderLineId);
-            if (x is null) continue;
+            var line = data.FirstOrDefault(x => x.LineId == r.OrderLineId);
+            if (line is null) continue;
             // Applies the factor only when the product's current inventory item matches the item
             // the return was stocked against; a null on one side and a value on the other counts
             // as a mismatch, so the return keeps 1.
-            if (x.InventoryItemId != r.InventoryItemId) continue;
+            if (line.InventoryItemId != r.InventoryItemId) continue;
 
             // Drawn factor when positive, else product current factor when positive, else 1.
-            var f = x.DrawnUnitFactor is > 0 ? x.DrawnUnitFactor.Value : x.InventoryUnitFactor;
+            var f = line.DrawnUnitFactor is > 0 ? line.DrawnUnitFactor.Value : line.InventoryUnitFactor;
             // A zero or negative product factor leaves the default 1, e.g. drawn null, product 0
             // gives 1; drawn 6 gives 6 regardless of product.
             if (f > 0) factors[r.Id] = f;

@@ -126,7 +126,7 @@ public class UpdatePrinterCommandHandler
         // Explicit set/unset (single-select) — only when the caller supplies it.
         if (request.IsDefault is bool makeDefault) printer.SetDefault(makeDefault);
         // A null policy leaves the stored drawer kick policy unchanged rather than resetting it.
-        if (request.DrawerKickPolicy is { } k2) printer.SetDrawerKickPolicy(k2);
+        if (request.DrawerKickPolicy is { } kickPolicy) printer.SetDrawerKickPolicy(kickPolicy);
 
         // Single-select default: when this printer is default and the caller
         // set the flag or the printer type changed, clear the other printers.

@@ -52,17 +52,17 @@ public class GetReceiptPreviewQueryHandler : IRequestHandler<GetReceiptPreviewQu
 
             // If the source row also lacks a snapshot, Decode's result passes through unchanged
             // when Read finds no issuance block.
-            string? orig0 = SnapshotCodec.Decode(orig.Snapshot, orig.SnapshotEncoding, orig.SnapshotBytes);
-            IssuanceBlock? core = IssuancePayload.Read(orig0);
+            string? origSnap = SnapshotCodec.Decode(orig.Snapshot, orig.SnapshotEncoding, orig.SnapshotBytes);
+            IssuanceBlock? core = IssuancePayload.Read(origSnap);
             snap = core is not null
-                ? IssuancePayload.Stamp(orig0!, core with
+                ? IssuancePayload.Stamp(origSnap!, core with
                 {
                     Kind = issuance.Kind,
                     CopyOfKind = core.Kind,
                     CopyOfIssuedAt = core.IssuedAt,
                     IssuedAt = issuance.CreatedAt
                 })
-                : orig0;
+                : origSnap;
         }
 
         // The logo always comes from current branding, even when the snapshot is exact, so a

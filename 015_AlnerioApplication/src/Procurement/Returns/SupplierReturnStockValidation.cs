@@ -176,12 +176,12 @@ public static class SupplierReturnStock
                     else
                     {
                         // Across several lots each movement carries its lot's share in base units.
-                        foreach (var taken1 in taken)
+                        foreach (var slice in taken)
                         {
                             // Each slice is already in base units, so quantity and base quantity
                             // match and the unit is the item's base unit.
-                            movements.Add(Movement(tenantId, userId, line, taken1.Quantity, item.BaseUomId,
-                                taken1.Quantity, BatchLedger.SliceCost(item, taken1.Batch, average), taken1.Batch));
+                            movements.Add(Movement(tenantId, userId, line, slice.Quantity, item.BaseUomId,
+                                slice.Quantity, BatchLedger.SliceCost(item, slice.Batch, average), slice.Batch));
                         }
                     }
                 }

@@ -211,9 +211,9 @@ public sealed class WorkflowBundleApplier
         var entityTypeIds = new Dictionary<string, Guid>(StringComparer.Ordinal);
         foreach (var row in definition.EntityTypes)
         {
-            var r0 = r.EntityTypes[row.BootstrapKey];
+            var resolvedEntityType = r.EntityTypes[row.BootstrapKey];
 
-            if (r0.Outcome == WorkflowBundleRowOutcome.WillCreate)
+            if (resolvedEntityType.Outcome == WorkflowBundleRowOutcome.WillCreate)
             {
                 var entityType = EntityType.Create(tenantId, row.NameAr, row.NameEn, row.DefaultState, row.BootstrapKey);
                 entityType.StatesJson = row.StatesJson;
@@ -225,11 +225,11 @@ public sealed class WorkflowBundleApplier
             }
             else
             {
-                entityTypeIds[row.BootstrapKey] = r0.Id!.Value;
+                entityTypeIds[row.BootstrapKey] = resolvedEntityType.Id!.Value;
 
                 // A table type found without the shared key gets the key now.
-                if (row.BootstrapKey == "wf:shared:entity:table" && r0.Outcome == WorkflowBundleRowOutcome.ReusesOwnerRow)
-                    await StampTableKeyAsync(db, tenantId, r0.Id!.Value, definition.Key, options.ActorUserId, ct);
+                if (row.BootstrapKey == "wf:shared:entity:table" && resolvedEntityType.Outcome == WorkflowBundleRowOutcome.ReusesOwnerRow)
+                    await StampTableKeyAsync(db, tenantId, resolvedEntityType.Id!.Value, definition.Key, options.ActorUserId, ct);
             }
         }
 
