@@ -73,9 +73,9 @@ public class OpenShiftCommandHandler : IRequestHandler<OpenShiftCommand, ShiftDt
         if (await _shiftRepository.HasOpenShiftForDrawerAsync(request.BranchId, drawer.Key, ct))
             throw AlreadyOpen(drawer);
 
-        // Only branch-scoped drawers need confirmation; a resolved drawer that is not this
-        // device's own throws unless the request sets ConfirmOtherTerminal.
-        if (scope == ShiftScope.Branch && !drawer.IsOwnDevice && !request.ConfirmOtherTerminal)
+        // A resolved drawer that is not this device's own (only a per-till drawer can be) throws
+        // unless the request sets ConfirmOtherTerminal.
+        if (!drawer.IsOwnDevice && !request.ConfirmOtherTerminal)
             throw new DomainException(
                 "SHIFT_OPEN_FOR_OTHER_TERMINAL",
                 $"This opens the drawer of '{drawer.Name}' from another device. Confirm to open it from here.")
