@@ -44,7 +44,7 @@ public static class ScaleSticker
             throw new DomainException("SCALE_BARCODE_PRODUCT_MISMATCH",
                 $"The sticker names scale code {reading.ScaleCode}, not this product's.")
             {
-                Details = new { expected = reading.ScaleCode },
+                Details = new { expected = product.ScaleCode },
             };
         }
 
