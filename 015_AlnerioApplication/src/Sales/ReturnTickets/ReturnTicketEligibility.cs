@@ -9,7 +9,7 @@ namespace Alnerio.Application.Sales.ReturnTickets;
 /// </summary>
 public static class ReturnTicketEligibility
 {
-    public static readonly string[] States = ["Closed", "Paid"];
+    public static readonly string[] States = ["Closed"];
 
     /// <summary>
     /// Returns only for "Closed". Any other state throws, including null or a state with different
