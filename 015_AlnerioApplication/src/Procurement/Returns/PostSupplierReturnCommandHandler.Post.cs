@@ -128,7 +128,7 @@ public sealed partial class PostSupplierReturnCommandHandler
 
             var stock = await SupplierReturnStock.RemoveAsync(_db, _tenant.TenantId, _tenant.UserId,
                 new SupplierReturnStockLine(line.Item, line.Uom, store, input.Quantity, line.BaseQuantity,
-                    input.BatchStockId, serials, line.InvoiceLine?.SerialNumberList ?? [],
+                    input.BatchStockId, serials, line.InvoiceLine?.SerialNumberList,
                     ret.Id, number, request.Reason), ct);
             returnLine.RecordStock(stock.CarryingCost, stock.Lot?.Id, stock.Lot?.BatchNumber, stock.Lot?.ExpiryDate);
         }

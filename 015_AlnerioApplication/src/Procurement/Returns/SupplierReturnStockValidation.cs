@@ -23,8 +23,8 @@ public sealed record SupplierReturnStockLine(
     Guid? BatchStockId,
     /// <summary>For a SERIAL item, the numbers it goes back with - no lot.</summary>
     IReadOnlyList<string> SerialNumbers,
-    /// <summary>The serials the invoice line carried, so a return can be refused for one never received.</summary>
-    IReadOnlyCollection<string> InvoiceLineSerials,
+    /// <summary>The serials the invoice line carried, so a return can be refused for one never received; null without an invoice line.</summary>
+    IReadOnlyCollection<string>? InvoiceLineSerials,
     Guid SupplierReturnId,
     string Number,
     string ReasonCode);
