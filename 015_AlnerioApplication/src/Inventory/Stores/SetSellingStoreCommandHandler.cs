@@ -8,12 +8,12 @@ using Microsoft.EntityFrameworkCore;
 namespace Alnerio.Application.Inventory.Stores;
 
 /// <summary>
-/// Tenant-promotion handler — clears the flag on whichever store is
-/// currently the selling store and sets it on the target, atomically.
+/// Selling-store promotion handler — clears the flag on whichever store is
+/// currently the selling store of the target's branch and sets it on the target, atomically.
 ///
 /// <para>Decoupled from the rest of store update (name / phone / hours —
 /// those still go through <c>UpdateStoreCommand</c>) so promoting a
-/// branch to be the tenant storefront doesn't rewrite a stale shape of
+/// store to be its branch's selling store doesn't rewrite a stale shape of
 /// the rest of the store.</para>
 /// </summary>
 public sealed class SetSellingStoreCommandHandler
@@ -42,10 +42,10 @@ public sealed class SetSellingStoreCommandHandler
         // transaction that bumps the modified-audit fields for no reason.
         if (target.IsSellingStore) return await StoreReader.ReadAsync(_db, _tenant.TenantId, target.Id, ct);
 
-        // Find the current selling store across the tenant — there's one
-        // storefront per tenant.
+        // Find the current selling store of the target's branch — there's one
+        // selling store per branch.
         var currentId = await _db.Stores
-            .Where(s => s.IsSellingStore)
+            .Where(s => s.IsSellingStore && s.BranchId == target.BranchId)
             .Select(s => (Guid?)s.Id)
             .FirstOrDefaultAsync(ct);
 
