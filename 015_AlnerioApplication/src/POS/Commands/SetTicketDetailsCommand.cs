@@ -3,6 +3,7 @@ using Alnerio.Application.Common.Behaviors;
 using Alnerio.Application.Common.Exceptions;
 using Alnerio.Application.Common.Interfaces;
 using Alnerio.Application.Common.Patch;
+using Alnerio.Application.POS.Services;
 using Alnerio.Domain.POS;
 using Alnerio.Mediation;
 using Microsoft.Extensions.Logging;
@@ -60,12 +61,13 @@ public class SetTicketDetailsCommandHandler : IRequestHandler<SetTicketDetailsCo
         // allows a name without an ID, so we must never clear one without the other.
         if (request.CustomerId.HasValue)
         {
-            // A new ID without a new name keeps the current name, so switching customers alone
-            // leaves the old display name on the ticket.
+            // A new ID without a new name takes that customer's name; the same ID keeps the
+            // current name.
             if (request.CustomerId.Value is { } guid)
                 ticket.LinkCustomer(guid, request.CustomerName.HasValue
                     ? request.CustomerName.Value ?? string.Empty
-                    : ticket.CustomerName ?? string.Empty);
+                    : guid == ticket.CustomerId ? ticket.CustomerName ?? string.Empty
+                    : (await TicketCustomerLink.ResolveAsync(_db, guid, ct)).Name);
             else
                 ticket.UnlinkCustomer();
         }
