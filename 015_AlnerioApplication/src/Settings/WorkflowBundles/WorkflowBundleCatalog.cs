@@ -267,7 +267,7 @@ public static class WorkflowBundleCatalog
         new("UpdateEntityState", RiderStateParameters(typeName, state), sort);
 
     internal static string RiderStateParameters(string typeName, string state) =>
-        JsonSerializer.Serialize(new Dictionary<string, string> { ["entityTypeName"] = typeName, ["stateName"] = state });
+        JsonSerializer.Serialize(new Dictionary<string, string> { ["entityType"] = typeName, ["newState"] = state });
 
     /// <summary>Condition on the linked entity's type name.</summary>
     internal static string RiderCondition(string typeName) =>
