@@ -175,6 +175,11 @@ public sealed class AutomationDataTests(AutomationDataTests.Host host) : IClassF
         }));
         var groupId = Id(group);
         var stateIds = group.GetProperty("states").EnumerateArray().ToDictionary(s => s.GetProperty("code").GetString()!, Id);
+        await Data(owner.PostAsJsonAsync("/api/automation/rules", new
+        {
+            name = "Cooking tag", eventType = "TicketStatusChanged", sortOrder = 10, conditionsJson = """{"type":"ticketStatus","groupCode":"prep","operator":"eq","value":"cooking"}""",
+            actions = new[] { new { actionType = "SetTag", parametersJson = """{"tagName":"prep","tagValue":"cooking"}""", sortOrder = 1, executionMode = "Transactional" } },
+        }));
 
         var first = Id(await SellAsync(shop, (shop.Tea, 1)));
         var second = Id(await SellAsync(shop, (shop.Coffee, 1)));
@@ -183,6 +188,7 @@ public sealed class AutomationDataTests(AutomationDataTests.Host host) : IClassF
         Assert.Equal("cooking", (await Data(Move(first, "cooking"))).GetProperty("current").GetProperty("stateCode").GetString());
         Assert.Equal("done", (await Data(Move(first, "done"))).GetProperty("current").GetProperty("stateCode").GetString());
         Assert.Equal("TICKET_STATUS_TRANSITION_NOT_ALLOWED", await ApiHost.ErrorCodeAsync(await Move(second, "done")));
+        Assert.Contains((await Data(owner.GetAsync($"/api/pos/tickets/{first}"))).GetProperty("tags").EnumerateArray(), t => t.GetProperty("value").GetString() == "cooking");
 
         var board = await Data(owner.GetAsync($"/api/pos/ticket-status-board?groupId={groupId}"));
         var columns = board.GetProperty("columns").EnumerateArray().ToDictionary(

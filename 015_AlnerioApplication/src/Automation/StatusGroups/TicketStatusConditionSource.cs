@@ -31,13 +31,13 @@ public class TicketStatusConditionSource : IRuleConditionPropertySource
                 join g in _db.TicketStateGroups.AsNoTracking() on v.GroupId equals g.Id
                 join s in _db.TicketStateDefinitions.AsNoTracking() on v.StateId equals s.Id
                 where v.TicketId == ticketId
-                select new { GroupId = g.Id.ToString(), StateId = s.Id.ToString() })
+                select new { g.Code, s.Name })
             .ToListAsync(ct);
 
-        // Keys look like "ticketStatus.{groupId}" with the state id as a string; if a ticket has
-        // two values for one group, the last row read wins.
+        // Keys look like "ticketStatus.{groupCode}" with the state code as the value; if a ticket
+        // has two values for one group, the last row read wins.
         foreach (var row in rows)
-            map[$"{ConditionType}.{row.GroupId}"] = row.StateId;
+            map[$"{ConditionType}.{row.Code}"] = row.Name;
 
         return map;
     }
