@@ -163,18 +163,20 @@ public sealed class AutomationDataTests(AutomationDataTests.Host host) : IClassF
         var shop = await host.ShopAsync();
         var owner = shop.Owner;
         var ticketTypeId = (await SellAsync(shop)).GetProperty("ticketTypeId").GetGuid();
+        Dictionary<string, Guid>? stateIds = null;
         object State(string code, int order, bool initial = false, bool terminal = false) => new
         {
-            statusStateId = (Guid?)null, code, nameAr = code, nameEn = code, color = "#123456", isInitial = initial, isTerminal = terminal, isActive = true, sortOrder = order,
+            statusStateId = stateIds?[code], code, nameAr = code, nameEn = code, color = "#123456", isInitial = initial, isTerminal = terminal, isActive = true, sortOrder = order,
         };
-        var group = await Data(owner.PostAsJsonAsync("/api/automation/status-groups", new
+        object Group(string nameEn) => new
         {
-            code = "prep", nameAr = "تحضير", nameEn = "Preparation", sortOrder = 1, isActive = true, ticketTypeIds = new[] { ticketTypeId },
+            code = "prep", nameAr = "تحضير", nameEn, sortOrder = 1, isActive = true, ticketTypeIds = new[] { ticketTypeId },
             states = new[] { State("new", 1, initial: true), State("cooking", 2), State("done", 3, terminal: true) },
             transitions = new[] { new { fromCode = "new", toCode = "cooking" }, new { fromCode = "cooking", toCode = "done" } },
-        }));
+        };
+        var group = await Data(owner.PostAsJsonAsync("/api/automation/status-groups", Group("Preparation")));
         var groupId = Id(group);
-        var stateIds = group.GetProperty("states").EnumerateArray().ToDictionary(s => s.GetProperty("code").GetString()!, Id);
+        stateIds = group.GetProperty("states").EnumerateArray().ToDictionary(s => s.GetProperty("code").GetString()!, Id);
         await Data(owner.PostAsJsonAsync("/api/automation/rules", new
         {
             name = "Cooking tag", eventType = "TicketStatusChanged", sortOrder = 10, conditionsJson = """{"type":"ticketStatus","groupCode":"prep","operator":"eq","value":"cooking"}""",
@@ -189,6 +191,7 @@ public sealed class AutomationDataTests(AutomationDataTests.Host host) : IClassF
         Assert.Equal("done", (await Data(Move(first, "done"))).GetProperty("current").GetProperty("stateCode").GetString());
         Assert.Equal("TICKET_STATUS_TRANSITION_NOT_ALLOWED", await ApiHost.ErrorCodeAsync(await Move(second, "done")));
         Assert.Contains((await Data(owner.GetAsync($"/api/pos/tickets/{first}"))).GetProperty("tags").EnumerateArray(), t => t.GetProperty("value").GetString() == "cooking");
+        Assert.Equal("Prep", (await Data(owner.PutAsJsonAsync($"/api/automation/status-groups/{groupId}", Group("Prep")))).GetProperty("nameEn").GetString());
 
         var board = await Data(owner.GetAsync($"/api/pos/ticket-status-board?groupId={groupId}"));
         var columns = board.GetProperty("columns").EnumerateArray().ToDictionary(

@@ -208,18 +208,18 @@ public class TicketStatusGroupStore(
 
     /// <summary>
     /// Counts the open tickets holding an existing state whose money effect the request changes; a
-    /// state sent without an effect counts as a change. A positive count without
+    /// state sent without an effect keeps its own. A positive count without
     /// <c>ConfirmHeldEffectChange</c> is refused with <c>TICKET_STATUS_EFFECT_HELD</c>; otherwise the
     /// count is returned.
     /// </summary>
     private async Task<int> EnsureHeldEffectChangeConfirmedAsync(
         TicketStatusGroupInput input, List<TicketStateDefinition> existing, CancellationToken ct)
     {
-        // A state sent without a money effect compares unequal to any stored effect, so leaving it
-        // out counts as a change and needs confirmation when tickets hold that state.
+        // A state sent without a money effect keeps its stored one, so only a sent, different
+        // effect counts as a change and needs confirmation when tickets hold that state.
         var ids = input.States.Where(i => i.StatusStateId is not null)
             .Select(i => (Input: i, Existing: existing.FirstOrDefault(s => s.Id == i.StatusStateId)))
-            .Where(x => x.Existing is not null && x.Existing.MoneyEffect != x.Input.MoneyEffect)
+            .Where(x => x.Existing is not null && x.Input.MoneyEffect is not null && x.Existing.MoneyEffect != x.Input.MoneyEffect)
             .Select(x => x.Existing!).ToList();
 
         if (ids.Count == 0)
