@@ -178,7 +178,7 @@ public sealed class PrintDeviceTests : IDisposable
             var till = _host.Bearer((await _host.LoginAsync(ApiHost.OwnerEmail, ApiHost.OwnerPassword, registrationToken)).GetProperty("accessToken").GetString()!);
             var departmentId = (await ApiHost.DataAsync(await till.GetAsync("/api/settings/departments")))[0].GetProperty("id").GetGuid();
             await ApiHost.DataAsync(await till.PostAsJsonAsync("/api/shifts", new { branchId = _branchId, openingBalance = 0 }));
-            await SellAsync(till, departmentId, sendToKitchen: false);
+            var ticketId = await SellAsync(till, departmentId, sendToKitchen: false);
             await WaitForAsync(() => Directory.GetFiles(Path.Combine(hostSpool, "TillPrinter")).Length == 1);
 
             // A device test and a rescan are answered by the host.
@@ -188,6 +188,8 @@ public sealed class PrintDeviceTests : IDisposable
             Assert.Equal(2, Directory.GetFiles(Path.Combine(hostSpool, "TillPrinter")).Length);
             var rescan = await ApiHost.DataAsync(await _owner.PostAsync($"/api/devices/hosts/{terminalId}/rescan", null));
             Assert.Equal(terminalId, rescan.GetProperty("hostId").GetString());
+            // The till's host is connected, so a reprint there is not reported queued for an offline host.
+            Assert.False((await ApiHost.DataAsync(await till.PostAsJsonAsync($"/api/pos/tickets/{ticketId}/reprint", new { }))).GetProperty("queuedHostOffline").GetBoolean());
 
             // Revoking the terminal stops the host: it leaves the hub and serves nothing more.
             await ApiHost.DataAsync(await _owner.DeleteAsync($"/api/terminals/{terminalId}"));

@@ -580,16 +580,16 @@ public sealed class PrintDocumentPlanner
     // ---------------------------------------------------------------
 
     /// <summary>
-    /// Whether the printer's host is a terminal, as seen by the host registry
-    /// of this tenant.
+    /// Whether the printer's host is a terminal that the host registry of this
+    /// tenant does not have connected.
     /// </summary>
     private bool IsAwayTill(Printer printer, Guid tenantId)
     {
         // A job counts as away only when a registry is present, the host id names a terminal, and
-        // that host is registered for this tenant.
+        // that host is not connected for this tenant.
         return _hosts is not null &&
                DeviceHostIds.IsTerminal(printer.HostId, out _) &&
-               _hosts.GetForTenant(DeviceHostIds.ForPrinter(printer.HostId), tenantId) is not null;
+               _hosts.GetForTenant(DeviceHostIds.ForPrinter(printer.HostId), tenantId) is null;
     }
 
     // ---------------------------------------------------------------
