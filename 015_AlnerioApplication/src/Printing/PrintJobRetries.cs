@@ -62,14 +62,13 @@ public static class PrintJobRetries
         // 0 is returned.
         var current = await db.PrintJobs.AsNoTracking()
             .Where(j => j.Id == jobId
-                && !j.DeliveryUncertain
                 && j.SupersededAt == null
                 && (j.AttemptToken == null || j.AttemptToken == attemptToken)
                 && (j.Status == "Queued" || j.Status == "Sent"))
             .Select(j => new { j.RetryCount })
             .FirstOrDefaultAsync(ct);
-        // No matching row means the job is uncertain, superseded, owned by another attempt token
-        // or already terminal, so nothing is recorded.
+        // No matching row means the job is superseded, owned by another attempt token or already
+        // terminal, so nothing is recorded.
         if (current is null)
             return 0;
 
@@ -84,7 +83,6 @@ public static class PrintJobRetries
         // against the budget from the same read.
         return await db.PrintJobs
             .Where(j => j.Id == jobId
-                && !j.DeliveryUncertain
                 && j.SupersededAt == null
                 && (j.AttemptToken == null || j.AttemptToken == attemptToken)
                 && (j.Status == "Queued" || j.Status == "Sent"))
