@@ -470,7 +470,7 @@ public static class PrintService
             terminalName = names.TerminalName,
             documentName = names.DocumentName,
             createdAt,
-            isCopy = true,
+            isCopy = false,
             items = lines.Select(l => new
             {
                 productNameAr = l.ProductNameAr,
