@@ -91,7 +91,7 @@ public sealed class MoveServerPrintersToTillCommandHandler
 
         // Only the printers that are actually on the server.
         var candidates = (await _db.Printers
-                .Where(p => p.IsActive)
+                .Where(p => p.IsActive && p.TenantId == _tenant.TenantId)
                 .ToListAsync(ct))
             .Where(p => DeviceHostIds.ForPrinter(p.ScopedToServer ? null : p.HostId) == "server")
             .OrderBy(p => p.Name)
