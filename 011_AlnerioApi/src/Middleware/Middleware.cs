@@ -420,9 +420,10 @@ public sealed class PrecompressedAssetsMiddleware
 
     /// <summary>
     /// An entry with q=0 refuses that encoding. A "*" entry accepts any encoding, but an explicit
-    /// "br;q=0" next to "*;q=1" still counts as accepted through the wildcard.
+    /// "br;q=0" next to "*;q=1" still refuses br.
     /// </summary>
     private static bool Accepts(IList<StringWithQualityHeaderValue> accepted, string encoding) =>
+        !accepted.Any(a => a.Quality is 0 && string.Equals(a.Value.Value, encoding, StringComparison.OrdinalIgnoreCase)) &&
         accepted.Any(a =>
             a.Quality is not 0 &&
                 (string.Equals(a.Value.Value, encoding, StringComparison.OrdinalIgnoreCase) ||
