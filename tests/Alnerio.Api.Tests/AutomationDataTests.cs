@@ -249,6 +249,19 @@ public sealed class AutomationDataTests(AutomationDataTests.Host host) : IClassF
 
         await PayAndCloseAsync(shop, ticketId);
         Assert.Equal("Available", (await EventuallyAsync(States, s => s[window] == "Available"))[window]);
+
+        // A type stored under another tenant is not found by its id.
+        var rooms = Id(await Data(owner.PostAsJsonAsync("/api/entities/types", new { nameAr = "غرف", nameEn = "Rooms", defaultState = "Free" })));
+        await using (var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={host.Api.DbPath}"))
+        {
+            await db.OpenAsync();
+            var update = db.CreateCommand();
+            update.CommandText = "UPDATE entity_types SET TenantId = $other WHERE upper(Id) = upper($id)";
+            update.Parameters.AddWithValue("$other", Guid.NewGuid().ToString().ToUpperInvariant());
+            update.Parameters.AddWithValue("$id", rooms.ToString());
+            Assert.Equal(1, await update.ExecuteNonQueryAsync());
+        }
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await owner.GetAsync($"/api/entities/types/{rooms}")).StatusCode);
     }
 
     [Fact]

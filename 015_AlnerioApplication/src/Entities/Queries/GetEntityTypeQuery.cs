@@ -18,11 +18,13 @@ public record GetEntityTypeQuery(Guid EntityTypeId) : IRequest<EntityTypeDto>;
 
 public class GetEntityTypeQueryHandler : IRequestHandler<GetEntityTypeQuery, EntityTypeDto>
 {
+    private readonly ICurrentTenantService _tenant;
     private readonly ITenantDbContext _db;
     private readonly ILogger<GetEntityTypeQueryHandler> _logger;
 
-    public GetEntityTypeQueryHandler(ITenantDbContext db, ILogger<GetEntityTypeQueryHandler> logger)
+    public GetEntityTypeQueryHandler(ICurrentTenantService tenant, ITenantDbContext db, ILogger<GetEntityTypeQueryHandler> logger)
     {
+        _tenant = tenant;
         _db = db;
         _logger = logger;
     }
@@ -30,7 +32,7 @@ public class GetEntityTypeQueryHandler : IRequestHandler<GetEntityTypeQuery, Ent
     public async Task<EntityTypeDto> Handle(GetEntityTypeQuery request, CancellationToken ct)
     {
         _logger.LogInformation("Getting entity type {EntityTypeId}", request.EntityTypeId);
-        var type = await _db.EntityTypes.AsNoTracking().FirstOrDefaultAsync(e => e.Id == request.EntityTypeId, ct);
+        var type = await _db.EntityTypes.AsNoTracking().FirstOrDefaultAsync(e => e.Id == request.EntityTypeId && e.TenantId == _tenant.TenantId, ct);
         if (type is null) throw new NotFoundException(nameof(EntityType), request.EntityTypeId);
         return EntityTypeMapping.ToDto(type);
     }
