@@ -26,5 +26,8 @@ public sealed class FirstRunTests(ApiHost host) : IClassFixture<ApiHost>
         }));
         Assert.True(settings.GetProperty("isSetupComplete").GetBoolean());
         Assert.Equal("Corner Shop", settings.GetProperty("name").GetString());
+        // The settings read carries the stored setup outcome, as the setup answer did.
+        var read = await ApiHost.DataAsync(await owner.GetAsync("/api/settings/tenant"));
+        Assert.Equal(settings.GetProperty("setupOutcome").GetRawText(), read.GetProperty("setupOutcome").GetRawText());
     }
 }

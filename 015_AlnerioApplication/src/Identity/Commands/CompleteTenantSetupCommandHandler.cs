@@ -315,9 +315,10 @@ public class CompleteTenantSetupCommandHandler
     /// <summary>
     /// A missing list reads as empty and the body is otherwise returned
     /// verbatim. A body without a starter, or unreadable content, yields
-    /// null so the caller answers the canonical already-complete error.
+    /// null, so the repeat path answers the canonical already-complete error
+    /// and the settings reads report no outcome.
     /// </summary>
-    private static SetupOutcomeDto? ReadStoredOutcome(string json)
+    internal static SetupOutcomeDto? ReadStoredOutcome(string json)
     {
         try
         {

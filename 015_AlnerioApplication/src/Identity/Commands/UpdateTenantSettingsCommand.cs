@@ -134,6 +134,7 @@ public class UpdateTenantSettingsCommandHandler : IRequestHandler<UpdateTenantSe
             settings.ReceiptFooter, settings.ReceiptFooterAr,
             settings.BaseCurrency, settings.DefaultLanguage,
             settings.RequireShiftForSales, settings.IsSetupComplete,
-            settings.BusinessType, settings.TelemetryOptIn);
+            settings.BusinessType, settings.TelemetryOptIn,
+            settings.SetupOutcomeJson is null ? null : CompleteTenantSetupCommandHandler.ReadStoredOutcome(settings.SetupOutcomeJson));
     }
 }

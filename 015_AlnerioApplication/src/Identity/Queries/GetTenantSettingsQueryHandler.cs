@@ -81,6 +81,7 @@ public class GetTenantSettingsQueryHandler : IRequestHandler<GetTenantSettingsQu
             settings.RequireShiftForSales,
             settings.IsSetupComplete,
             settings.BusinessType,
-            settings.TelemetryOptIn);
+            settings.TelemetryOptIn,
+            settings.SetupOutcomeJson is null ? null : Commands.CompleteTenantSetupCommandHandler.ReadStoredOutcome(settings.SetupOutcomeJson));
     }
 }
