@@ -59,5 +59,23 @@ public sealed class SettingsTests(ApiHost host) : IClassFixture<ApiHost>
         tenant = await ApiHost.DataAsync(await owner.GetAsync("/api/settings/tenant"));
         Assert.Equal(("Corner Shop 2", "1 Nile St", false),
             (tenant.GetProperty("name").GetString(), tenant.GetProperty("address").GetString(), tenant.GetProperty("requireShiftForSales").GetBoolean()));
+
+        // A shop with no settings row yet still saves its till and receipt-printing behaviour, and keeps its name.
+        foreach (var (path, body) in new (string, object)[]
+        {
+            ("/api/settings/till-behaviour", new { showChangeDuePanel = false, changeDueAutoDismissSeconds = 5, confirmUnsentBeforePay = true, showTillModuleJumps = true, showClosedTodayTab = true, reopenHeldEntitiesPolicy = "ask" }),
+            ("/api/settings/receipt-printing", new { autoPrintRefundSlip = true, autoPrintReturnSlip = false }),
+        })
+        {
+            await using (var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={host.DbPath}"))
+            {
+                await db.OpenAsync();
+                var delete = db.CreateCommand();
+                delete.CommandText = "DELETE FROM tenant_settings";
+                Assert.Equal(1, await delete.ExecuteNonQueryAsync());
+            }
+            await ApiHost.DataAsync(await owner.PutAsJsonAsync(path, body));
+        }
+        Assert.Equal("Corner Shop 2", (await ApiHost.DataAsync(await owner.GetAsync("/api/settings/tenant"))).GetProperty("name").GetString());
     }
 }

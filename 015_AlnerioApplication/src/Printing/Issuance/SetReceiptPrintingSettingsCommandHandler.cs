@@ -9,7 +9,7 @@ namespace Alnerio.Application.Printing.Issuance;
 
 /// <summary>
 /// Updates the current tenant's receipt printing settings and returns the stored values; a tenant
-/// without a settings row gets NotFoundException rather than a new row.
+/// without a settings row gets a new row, named from its metadata as the settings read does.
 /// </summary>
 public class SetReceiptPrintingSettingsCommandHandler : IRequestHandler<SetReceiptPrintingSettingsCommand, ReceiptPrintingSettingsDto>
 {
@@ -27,7 +27,11 @@ public class SetReceiptPrintingSettingsCommandHandler : IRequestHandler<SetRecei
         TenantSettings? settings = await _db.TenantSettings
             .FirstOrDefaultAsync(s => s.TenantId == _tenant.TenantId, ct);
         if (settings is null)
-            throw new NotFoundException(nameof(TenantSettings), _tenant.TenantId);
+        {
+            var meta = await _db.TenantMetadata.AsNoTracking().FirstOrDefaultAsync(t => t.TenantId == _tenant.TenantId, ct);
+            settings = TenantSettings.Create(_tenant.TenantId, meta?.Name ?? "My Business", meta?.BaseCurrency ?? "EGP", meta?.DefaultLanguage ?? "ar");
+            _db.TenantSettings.Add(settings);
+        }
 
         // Both slip flags are always overwritten, so a request that omits them turns auto-printing
         // off.

@@ -87,10 +87,15 @@ public class SetTillBehaviourSettingsCommandHandler
     public async Task<TillBehaviourSettingsDto> Handle(
         SetTillBehaviourSettingsCommand request, CancellationToken ct)
     {
-        // Throws instead of creating a row when the tenant has no settings, so this command only
-        // ever edits an existing record.
-        var settings = await _db.TenantSettings.FirstOrDefaultAsync(s => s.TenantId == _tenant.TenantId, ct)
-            ?? throw new NotFoundException(nameof(TenantSettings), _tenant.TenantId);
+        // A tenant with no settings row (served the defaults by the loader) gets one, named from
+        // its metadata as the settings read does.
+        var settings = await _db.TenantSettings.FirstOrDefaultAsync(s => s.TenantId == _tenant.TenantId, ct);
+        if (settings is null)
+        {
+            var meta = await _db.TenantMetadata.AsNoTracking().FirstOrDefaultAsync(t => t.TenantId == _tenant.TenantId, ct);
+            settings = TenantSettings.Create(_tenant.TenantId, meta?.Name ?? "My Business", meta?.BaseCurrency ?? "EGP", meta?.DefaultLanguage ?? "ar");
+            _db.TenantSettings.Add(settings);
+        }
 
         settings.SetTillBehaviour(
             request.ShowChangeDuePanel,
