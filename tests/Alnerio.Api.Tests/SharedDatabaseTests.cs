@@ -106,6 +106,11 @@ public sealed class SharedDatabaseTests : IClassFixture<PostgresFixture>, IDispo
         var incomplete = await TestAsync(third, database, DatabaseSetupIntent.JoinShared);
         Assert.Equal((int)DatabaseAssessmentOverall.Required, incomplete.GetProperty("overall").GetInt32());
         Assert.Equal(JsonValueKind.Null, incomplete.GetProperty("commitToken").ValueKind);
+
+        // Another shop's manifest fails closed even when a history table is missing.
+        await ScalarAsync(database, "DROP TABLE \"__EFMigrationsHistory_Tenant\"");
+        var foreign = await TestAsync(third, database, DatabaseSetupIntent.InitShared, expectedTenantId: Guid.NewGuid());
+        Assert.Equal((int)DatabaseAssessmentOverall.Required, foreign.GetProperty("overall").GetInt32());
     }
 
     [Theory]
@@ -129,7 +134,7 @@ public sealed class SharedDatabaseTests : IClassFixture<PostgresFixture>, IDispo
     }
 
     private Task<JsonElement> TestAsync(SharedHost host, string database, DatabaseSetupIntent intent,
-        string? password = null, int? port = null)
+        string? password = null, int? port = null, Guid? expectedTenantId = null)
     {
         var server = new NpgsqlConnectionStringBuilder(_pg.ServerConnectionString);
         return host.PresentClient().PostAsJsonAsync("/api/desktop/database/test", new
@@ -140,6 +145,7 @@ public sealed class SharedDatabaseTests : IClassFixture<PostgresFixture>, IDispo
             runtimeUsername = server.Username,
             runtimePassword = password ?? server.Password,
             intent,
+            expectedTenantId,
         }).ContinueWith(t => ApiHost.DataAsync(t.Result)).Unwrap();
     }
 

@@ -206,7 +206,7 @@ public sealed class PostgresDatabaseAssessmentService : IDatabaseAssessmentServi
         Guid? manifestTenantId, SharedCompatibility? compatibility)
     {
         // wrong / mismatched identity fails closed for every intent
-        if (initialized && manifestTenantId is not null && !matchesExpected) return DatabaseAssessmentOverall.Required;
+        if (manifestTenantId is not null && !matchesExpected) return DatabaseAssessmentOverall.Required;
         // FailClosed compatibility rejects an initialized DB for every intent, before intent is
         // considered.
         if (initialized && compatibility == SharedCompatibility.ServerUpgradeRequired) return DatabaseAssessmentOverall.Required;
