@@ -22,7 +22,7 @@ public class AddKdsTicketDisplayNumber : Migration
         // default of zero fills them, and inserts that omit it also get zero.
         migrationBuilder.AddColumn<int>(
             name: "KdsDisplaySequence",
-            table: "KdsTickets",
+            table: "kds_tickets",
             type: "integer",
             nullable: false,
             defaultValue: 0);
