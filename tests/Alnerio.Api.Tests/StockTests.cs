@@ -26,6 +26,8 @@ public sealed class StockTests(ApiHost host) : IClassFixture<ApiHost>
             barcode = "C-102", etaItemCode = "", soldBy = 1, unitCode = "KGM", quantityDecimals = 3, scaleCode = "00042",
         });
         Assert.Equal("42", cheese.GetProperty("scaleCode").GetString());
+        var tooLarge = await c.PutAsJsonAsync($"/api/catalog/products/{coffee}/image", new { imageData = "data:image/png;base64," + Convert.ToBase64String(new byte[600 * 1024]) });
+        Assert.Equal(512 * 1024, JsonDocument.Parse(await tooLarge.Content.ReadAsStringAsync()).RootElement.GetProperty("details").GetProperty("maxBytes").GetInt32());
 
         var size = Id(await Post(c, $"/api/catalog/products/{coffee}/modifier-groups", new
         { nameAr = "حجم", nameEn = "Size", isRequired = false, allowMultiple = false, minSelections = 0, maxSelections = 1, sortOrder = 0 }));

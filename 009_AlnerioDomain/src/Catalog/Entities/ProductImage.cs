@@ -122,10 +122,10 @@ public static class ProductImageData
 
         if (data.Length > MaxBytes)
         {
-            // Details reports the limit in KB (512), not in bytes.
+            // Details reports the limit in bytes; the message gives it in KB.
             throw new DomainException("PRODUCT_IMAGE_TOO_LARGE", $"Product images must be {MaxBytes / 1024} KB or smaller.")
             {
-                Details = new { MaxBytes = MaxBytes / 1024 }
+                Details = new { MaxBytes }
             };
         }
     }
