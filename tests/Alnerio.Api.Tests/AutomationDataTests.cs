@@ -129,6 +129,8 @@ public sealed class AutomationDataTests(AutomationDataTests.Host host) : IClassF
         Assert.Equal(["bulk=yes"], Tags(await SellAsync(shop, (shop.Tea, 1), (shop.Coffee, 2))));
         Assert.Equal(["SetTag:Success", "ShowMessage:Success"], await EventuallyAsync(Logged, l => l.Length == 2));
         Assert.Equal(1, await EventuallyAsync(Messages, n => n == 1));
+        var showMessage = (await Data(owner.GetAsync("/api/automation/metadata"))).GetProperty("actionTypes").EnumerateArray().Single(a => a.GetProperty("actionType").GetString() == "ShowMessage");
+        Assert.Equal("String", showMessage.GetProperty("parameters").EnumerateArray().Single(p => p.GetProperty("parameterName").GetString() == "severity").GetProperty("parameterType").GetString());
 
         await Data(owner.PostAsJsonAsync($"/api/automation/rules/{ruleId}/toggle", new { isEnabled = false }));
         Assert.Empty(Tags(await SellAsync(shop, (shop.Coffee, 3))));

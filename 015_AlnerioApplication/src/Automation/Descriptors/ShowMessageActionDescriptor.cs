@@ -11,6 +11,6 @@ public class ShowMessageActionDescriptor : IActionTypeDescriptor
     public IReadOnlyList<ActionParameterDescriptor> Parameters { get; } = new List<ActionParameterDescriptor>
     {
         new("message", "نص الرسالة", "Message Text", ActionParameterType.String, IsRequired: true),
-        new("severity", "النوع", "Severity", ActionParameterType.EntityReference, false, "info")
+        new("severity", "النوع", "Severity", ActionParameterType.String, false, "info")
     };
 }
