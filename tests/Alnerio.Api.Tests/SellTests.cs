@@ -232,6 +232,15 @@ public sealed class SellTests(ApiHost host) : IClassFixture<ApiHost>
         Assert.Equal("Preparing", (await Post(s.Owner, kds + "/recall")).GetProperty("state").GetString());
         var states = (await Get(s.Owner, $"/api/kds/ticket-status/{Id(t)}")).GetProperty("orderLineStates");
         Assert.Equal(["New", "Preparing"], states.EnumerateObject().Select(p => p.Value.GetString()!).Order());
+
+        // A split that takes the only open kitchen card along leaves the paid source as it was.
+        var paid = await TicketAsync(s, null, (s.Coffee, 1));
+        await Post(s.Owner, $"/api/pos/tickets/{Id(paid)}/send");
+        paid = await Post(s.Owner, $"/api/pos/tickets/{Id(paid)}/orders", new { productId = s.Cake, quantity = 1, modifiers = Array.Empty<object>() });
+        paid = await PayAsync(s, paid, s.Cash, "Cash", Money(paid, "grandTotal"));
+        var coffee = paid.GetProperty("orderLines").EnumerateArray().Single(l => l.GetProperty("productId").GetGuid() == s.Coffee);
+        var split = await Post(s.Owner, $"/api/pos/tickets/{Id(paid)}/split", new { orderLineIds = new[] { Id(coffee) } });
+        Assert.Equal((int)TicketState.Paid, split.GetProperty("source").GetProperty("state").GetInt32());
     }
 
     [Fact]

@@ -278,17 +278,17 @@ public class SplitTicketCommandHandler : IRequestHandler<SplitTicketCommand, Spl
                 newTicket.LinkEntity(link.EntityId, link.EntityTypeName, link.EntityName, link.EntityTypeId);
             }
 
-            // This is read before the kitchen cards move, so it sees cards that may leave with the
-            // new ticket. Any non-closed card on the source at this point sets the source to
-            // "Open"; otherwise it keeps its prior state.
+            // The cards move before the totals are computed. The header updates and the final
+            // SaveChangesAsync below then run in the same transaction as the card changes.
+            await MoveKitchenCardsAsync(source.Id, newTicket, toSplitSet, ct);
+
+            // This is read after the kitchen cards move, so cards that left with the new ticket no
+            // longer count. Any non-closed card still on the source sets it to "Open"; otherwise
+            // it keeps its prior state.
             var sourceNewState = await kle.KdsTickets.AnyAsync(
                 k => k.TicketId == source.Id && k.State != KdsTicketState.Served && k.State != KdsTicketState.Voided, ct)
                 ? "Open"
                 : source.State;
-
-            // The cards move before the totals are computed. The header updates and the final
-            // SaveChangesAsync below then run in the same transaction as the card changes.
-            await MoveKitchenCardsAsync(source.Id, newTicket, toSplitSet, ct);
 
             // Subtotals are summed in the database after the ExecuteUpdate moved the lines, so
             // each ticket counts only its own lines. Example: lines 2×5.00 and 1×3.00, split the
