@@ -63,7 +63,7 @@ public class UpdateKdsStationCommandHandler : IRequestHandler<UpdateKdsStationCo
                 t => t.StationId == station.Id
                 && t.TenantId == _tenant.TenantId
                 && t.State != KdsTicketState.Served && t.State != KdsTicketState.Voided, ct);
-            // Only Served and Cancelled count as finished; a ticket in any other state blocks
+            // Only Served and Voided count as finished; a ticket in any other state blocks
             // deactivation.
             if (hasActiveTickets)
             {
