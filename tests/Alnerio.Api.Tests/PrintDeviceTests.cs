@@ -115,6 +115,12 @@ public sealed class PrintDeviceTests : IDisposable
         await WaitForAsync(async () => (await ApiHost.DataAsync(await _owner.GetAsync(stuckUrl)))[0].GetProperty("deliveryState").GetString() == "Printed");
         Assert.Equal(4, Jobs("Front").Count);
 
+        // A print agent's printer has its receipts pushed to the agent as soon as they are issued: at the close and on a reprint.
+        var agent = await CreatePrinterAsync("Agent", "agent-1", isDefault: true, createQueue: false);
+        await ApiHost.DataAsync(await _owner.PostAsJsonAsync($"/api/pos/tickets/{await SellAsync(_owner, departmentId, sendToKitchen: false)}/reprint", new { }));
+        var pushed = await ApiHost.DataAsync(await _owner.GetAsync($"/api/printing/jobs?printerId={agent.GetProperty("id")}"));
+        Assert.Equal(["Sent", "Sent"], pushed.GetProperty("items").EnumerateArray().Select(j => j.GetProperty("status").GetString()));
+
         // The department's printer gets the kitchen slip of the lines sent.
         var kitchen = await CreatePrinterAsync("Kitchen", "server");
         await ApiHost.DataAsync(await _owner.PutAsJsonAsync($"/api/settings/departments/{departmentId}/printer",

@@ -30,7 +30,7 @@ public sealed class ReceiptIssuanceDeferredHandler : IDeferredEventHandler
         // This cast throws if a payload of another type arrives under this Kind.
         var p = (ReceiptIssuancePayloadV1)payload;
         var outcome = await services.GetRequiredService<ReceiptIssuer>()
-            .ClaimAsync(ReceiptIssuer.RequestOf(p), ct);
+            .ClaimManualAsync(ReceiptIssuer.RequestOf(p), ct);
         // A Rule issuance has no page owning its bell — the commit IS
         // system-triggered, so its outcome reaches the operator here
         // instead of only the log. The VAT refusals are acts refused

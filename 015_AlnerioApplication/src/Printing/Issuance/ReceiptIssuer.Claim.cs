@@ -8,8 +8,9 @@ namespace Alnerio.Application.Printing.Issuance;
 
 public sealed partial class ReceiptIssuer
 {
-    /// <summary>An operator's own request: claimed on a fresh connection, then the created jobs
-    /// are pushed to their printers once the claim has committed.</summary>
+    /// <summary>An operator's own request, or one a caller's transaction deferred: claimed on a
+    /// fresh connection, then the created jobs are pushed to their printers once the claim has
+    /// committed.</summary>
     public async Task<IssuanceOutcome> ClaimManualAsync(IssuanceRequest request, CancellationToken ct)
     {
         var outcome = await ClaimAsync(request, ct);

@@ -78,12 +78,12 @@ public sealed partial class ReceiptIssuer(
             return new IssuanceOutcome(IssuanceStatus.Deferred);
         }
 
-        return await ClaimAsync(request, ct);
+        return await ClaimManualAsync(request, ct);
     }
 
     /// <summary>
     /// The drain's inverse of the record: rebuilds the request the deferred work re-runs through
-    /// <see cref="ClaimAsync"/>. The scope comes from the envelope, never the queue row.
+    /// <see cref="ClaimManualAsync"/>. The scope comes from the envelope, never the queue row.
     /// </summary>
     public static IssuanceRequest RequestOf(ReceiptIssuancePayloadV1 p) => new(
         p.Scope.TenantId,
