@@ -117,9 +117,15 @@ public sealed class PrintDeviceTests : IDisposable
 
         // A print agent's printer has its receipts pushed to the agent as soon as they are issued: at the close and on a reprint.
         var agent = await CreatePrinterAsync("Agent", "agent-1", isDefault: true, createQueue: false);
-        await ApiHost.DataAsync(await _owner.PostAsJsonAsync($"/api/pos/tickets/{await SellAsync(_owner, departmentId, sendToKitchen: false)}/reprint", new { }));
+        var sold = await SellAsync(_owner, departmentId, sendToKitchen: false);
+        var copy = await ApiHost.DataAsync(await _owner.PostAsJsonAsync($"/api/pos/tickets/{sold}/reprint", new { }));
         var pushed = await ApiHost.DataAsync(await _owner.GetAsync($"/api/printing/jobs?printerId={agent.GetProperty("id")}"));
         Assert.Equal(["Sent", "Sent"], pushed.GetProperty("items").EnumerateArray().Select(j => j.GetProperty("status").GetString()));
+
+        // A copy of that copy keeps no body, nor does its source: its preview and its resolve are refused, not failed.
+        var copyOfCopy = $"/api/pos/receipts/{(await ApiHost.DataAsync(await _owner.PostAsJsonAsync($"/api/pos/tickets/{sold}/reprint", new { issuanceId = copy.GetProperty("issuanceId").GetGuid() }))).GetProperty("issuanceId")}";
+        Assert.Equal("RECEIPT_ISSUANCE_NOT_FOUND", await ApiHost.ErrorCodeAsync(await _owner.GetAsync(copyOfCopy + "/preview")));
+        Assert.Equal("RECEIPT_ISSUANCE_NOT_FOUND", await ApiHost.ErrorCodeAsync(await _owner.PostAsJsonAsync(copyOfCopy + "/resolve", new { expectedGeneration = 1, idempotencyKey = "copy-of-copy" })));
 
         // The department's printer gets the kitchen slip of the lines sent.
         var kitchen = await CreatePrinterAsync("Kitchen", "server");

@@ -44,14 +44,15 @@ public class GetReceiptPreviewQueryHandler : IRequestHandler<GetReceiptPreviewQu
             // LEGACY V1 ROW (never previewed): the original issue stored no snapshot
             // or original_transaction_id, and Reprint read it from the ORIGINAL
             // issuance row. Replicate that, restamped with THIS row's kind + time so
-            // an older receipt's dates/type aren't carried into a new copy.
+            // an older receipt's dates/type aren't carried into a new copy. A row with no
+            // source, or whose source kept no snapshot either, is reported as not found.
             var orig = await db.ReceiptIssuances.AsNoTracking()
-                .Where(i => i.Id == issuance.SourceIssuanceId)
+                .Where(i => i.Id == issuance.SourceIssuanceId && i.Snapshot != null)
                 .Select(i => new { i.Snapshot, i.SnapshotEncoding, i.SnapshotBytes })
-                .FirstAsync(ct);
+                .FirstOrDefaultAsync(ct)
+                ?? throw new Domain.Common.DomainException("RECEIPT_ISSUANCE_NOT_FOUND", "That receipt does not exist.");
 
-            // If the source row also lacks a snapshot, Decode's result passes through unchanged
-            // when Read finds no issuance block.
+            // A source snapshot in which Read finds no issuance block passes through unchanged.
             string? origSnap = SnapshotCodec.Decode(orig.Snapshot, orig.SnapshotEncoding, orig.SnapshotBytes);
             IssuanceBlock? core = IssuancePayload.Read(origSnap);
             snap = core is not null

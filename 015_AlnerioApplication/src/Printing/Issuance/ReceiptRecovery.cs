@@ -564,14 +564,16 @@ public class ReceiptRecovery
     // of its own.
     private async Task<string> SourceSnapshotAsync(ReceiptIssuance issuance, CancellationToken ct)
     {
-        // A receipt with neither a snapshot nor a source is reported as not found.
+        // A receipt with neither a snapshot nor a source, or whose source kept no snapshot either,
+        // is reported as not found.
         var source = issuance.SourceIssuanceId
             ?? throw new DomainException("RECEIPT_ISSUANCE_NOT_FOUND", "That receipt does not exist.");
 
         var stored = await _db.ReceiptIssuances.AsNoTracking()
-            .Where(i => i.Id == source)
+            .Where(i => i.Id == source && i.Snapshot != null)
             .Select(i => new { i.Snapshot, i.SnapshotEncoding, i.SnapshotBytes })
-            .FirstAsync(ct);
+            .FirstOrDefaultAsync(ct)
+            ?? throw new DomainException("RECEIPT_ISSUANCE_NOT_FOUND", "That receipt does not exist.");
 
         var snapshot = SnapshotCodec.Decode(stored.Snapshot, stored.SnapshotEncoding, stored.SnapshotBytes);
 
