@@ -150,6 +150,29 @@ public sealed class PrintDeviceTests : IDisposable
     }
 
     [Fact]
+    public async Task A_stuck_till_receipt_with_no_printer_left_is_resolved_and_its_job_cleared()
+    {
+        await OpenShopAsync();
+        var departmentId = (await ApiHost.DataAsync(await _owner.GetAsync("/api/settings/departments")))[0].GetProperty("id").GetGuid();
+        await ApiHost.DataAsync(await _owner.PostAsJsonAsync("/api/shifts", new { branchId = _branchId, openingBalance = 0 }));
+        var paired = await _host.PairTillAsync(_owner);
+        var tillHost = paired.GetProperty("terminal").GetProperty("id").GetString()!;
+        var away = await CreatePrinterAsync("Away", tillHost, createQueue: false);
+        var till = _host.Bearer((await _host.LoginAsync(ApiHost.OwnerEmail, ApiHost.OwnerPassword, paired.GetProperty("registrationToken").GetString())).GetProperty("accessToken").GetString()!);
+        var stuck = (await ApiHost.DataAsync(await _owner.GetAsync($"/api/pos/tickets/{await SellAsync(till, departmentId, sendToKitchen: false)}/receipts")))[0];
+
+        // The till's printer is switched off and the shop has no other: a resolve clears the stuck job and the receipt reads Confirmed.
+        await ApiHost.DataAsync(await _owner.PutAsJsonAsync($"/api/printing/printers/{away.GetProperty("id")}", new
+        {
+            name = "Away", displayNameAr = "Away", displayNameEn = "Away", printerType = "Receipt", paperWidth = 80, hasCutter = true,
+            hasCashDrawer = false, hostId = tillHost, connectionKind = "UsbPort", connectionTarget = "Away", printMode = "Raw", isActive = false,
+        }));
+        var resolved = await ApiHost.DataAsync(await _owner.PostAsJsonAsync($"/api/pos/receipts/{stuck.GetProperty("id")}/resolve", new { expectedGeneration = 1, idempotencyKey = "resolve" }));
+        Assert.Equal(("Confirmed", true), (resolved.GetProperty("deliveryState").GetString(),
+            Assert.Single(resolved.GetProperty("jobs").EnumerateArray()).GetProperty("superseded").GetBoolean()));
+    }
+
+    [Fact]
     public async Task The_host_program_connects_prints_the_tills_receipts_answers_tests_and_stops_when_revoked()
     {
         _host.UseKestrel(0);

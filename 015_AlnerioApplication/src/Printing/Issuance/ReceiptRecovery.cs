@@ -349,6 +349,7 @@ public class ReceiptRecovery
                         // Sweep-before-insert inside the tx (advisory locks aren't re-entrant
                         // within a chain, so the supersede must commit before Added marks
                         // the issuance Pending).
+                        var cleared = 0;
                         if (replacements.Count == 0)
                         {
                             // Jobless CANCEL: post-commit the issuance is VOIDED and void is
@@ -366,7 +367,7 @@ public class ReceiptRecovery
                             // Jobless reconcile: ClearJoblessOrphanAsync supersedes jobless
                             // RESENDS only, not the original connectivity Unknown from the
                             // receiving phone. Clear it now.
-                            await _db.PrintJobs.AsNoTracking()
+                            cleared = await _db.PrintJobs.AsNoTracking()
                                 .Where(j => j.IssuanceId == issuance.Id
                                     && j.SupersededAt == null
                                     && j.Status != "Completed")
@@ -378,9 +379,9 @@ public class ReceiptRecovery
 
                         int swept;
                         now = DateTime.UtcNow;
-                        // Every live job for the receipt is swept here, including the rows already
-                        // killed above when there were no replacements.
-                        swept = await _db.PrintJobs
+                        // Every live job left for the receipt is swept here; the rows already
+                        // killed above when there were no replacements count with them.
+                        swept = cleared + await _db.PrintJobs
                             .Where(j => j.IssuanceId == issuance.Id && j.SupersededAt == null)
                             .ExecuteUpdateAsync(s => s
                                 .SetProperty(j => j.SupersededAt, now)
@@ -392,10 +393,13 @@ public class ReceiptRecovery
                         // partial replacement.
                         if (swept != superseded.Count) throw Changed();
 
-                        _db.ReceiptIssuances.Where(i => i.Id == issuance.Id)
-                            .ExecuteUpdate(s => s
-                                .SetProperty(i => i.DeliveryState, "Pending")
-                                .SetProperty(i => i.DeliveryUpdatedAt, now));
+                        // Only added replacements mark the issuance Pending; without any, the state
+                        // the conditional update set stands.
+                        if (replacements.Count > 0)
+                            _db.ReceiptIssuances.Where(i => i.Id == issuance.Id)
+                                .ExecuteUpdate(s => s
+                                    .SetProperty(i => i.DeliveryState, "Pending")
+                                    .SetProperty(i => i.DeliveryUpdatedAt, now));
                     }
 
                     // The new jobs are written inside the transaction, after the sweep.
