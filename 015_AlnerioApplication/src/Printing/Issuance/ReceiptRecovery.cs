@@ -337,11 +337,14 @@ public class ReceiptRecovery
                             // zero means another caller already superseded it, and the recovery
                             // backs out as a state change.
                             if (swept != 1) throw Changed();
-                            await _db.ReceiptIssuances
-                                .Where(i => i.Id == issuance.Id)
-                                .ExecuteUpdateAsync(s => s
-                                    .SetProperty(i => i.DeliveryState, IssuanceDelivery.Unknown)
-                                    .SetProperty(i => i.DeliveryUpdatedAt, now), ct);
+                            // Only a resend hands the receipt to that Unknown chain; the Voided of a
+                            // cancel and the Confirmed of a reconcile stand.
+                            if (resend)
+                                await _db.ReceiptIssuances
+                                    .Where(i => i.Id == issuance.Id)
+                                    .ExecuteUpdateAsync(s => s
+                                        .SetProperty(i => i.DeliveryState, IssuanceDelivery.Unknown)
+                                        .SetProperty(i => i.DeliveryUpdatedAt, now), ct);
                         }
                     }
                     else
