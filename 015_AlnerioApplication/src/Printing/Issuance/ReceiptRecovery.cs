@@ -436,6 +436,8 @@ public class ReceiptRecovery
             // wording is suppressed at read time.
             if (!resend && confirmMayHavePrinted)
             {
+                // The row loaded at the start missed the bulk updates above, so it is read again.
+                await _db.Entry(issuance).ReloadAsync(ct);
                 // Voided together with a possible duplicate adds the extra "may have reprinted" sentence;
                 // in every other case the outcome stays null.
                 var outcome = issuance.DeliveryState == IssuanceDelivery.Voided
