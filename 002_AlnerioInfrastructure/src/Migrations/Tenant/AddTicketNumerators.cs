@@ -25,7 +25,7 @@ namespace Alnerio.Infrastructure.Migrations.Tenant
         /// written as E'\x1Fpending', so the two must be changed together.
         /// </summary>
         private const string SentinelDisplayNumber = "\x1Fpending";
-        private static readonly Guid DefaultNumeratorId = new("0195a1b2-0000-7000-8000-000000000001");
+        private static readonly Guid DefaultNumeratorId = new("0f1e2d3c-4b5a-6978-8796-a5b4c3d2e1f0");
 
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
