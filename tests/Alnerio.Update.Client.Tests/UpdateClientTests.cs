@@ -105,6 +105,7 @@ public sealed class UpdateClientTests : IDisposable
         Assert.Equal(executorOutcome is not null, page.ExecutorHistoryAvailable);
         // A recorded outcome closes the attempt in the server's own log; a pending one stays open.
         Assert.Equal(executorOutcome is null, client.Reader.LatestTriggeredWithoutOutcome()?.Id == attemptId);
+        Assert.Equal(executorOutcome is not null, attempt.IsTerminal);
         Assert.Equal(expected, Assert.Single(client.Reader.Read(1, 25, expected).Items).Outcome);
         Assert.StartsWith("Staged", client.Reader.LastCheck()!.Detail);
     }

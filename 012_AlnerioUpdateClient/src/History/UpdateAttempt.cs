@@ -23,6 +23,5 @@ public sealed record UpdateAttempt(
 {
     /// <summary>True quando Outcome è uno stato finale.</summary>
     public bool IsTerminal => Outcome is not (UpdateAttemptOutcome.Pending
-        or UpdateAttemptOutcome.InProgress
-        or UpdateAttemptOutcome.Applied);
+        or UpdateAttemptOutcome.InProgress);
 }
